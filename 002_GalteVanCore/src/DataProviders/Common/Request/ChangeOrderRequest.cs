@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.Market;
+
+namespace GalteVan.Core.DataProviders.Common.Request;
+
+/// <summary>
+/// Order carries the changed values; the sender must set it before sending.
+/// </summary>
+[DataContract]
+public class ChangeOrderRequest : IRequest
+{
+    [DataMember(Order = 1, Name = "order")]
+    public Order Order { get; set; } = null!;
+
+    [DataMember(Order = 2, Name = "externalAccountId")]
+    public string? ExternalAccountId { get; set; }
+
+    [DataMember(Order = 3, Name = "providerScopeKey")]
+    public string? ProviderScopeKey { get; set; }
+}

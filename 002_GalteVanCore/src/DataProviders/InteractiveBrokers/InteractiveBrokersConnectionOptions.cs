@@ -1,0 +1,25 @@
+using System.ComponentModel.DataAnnotations;
+using GalteVan.Core.Attributes;
+using GalteVan.Core.DataProviders.Common;
+
+namespace GalteVan.Core.DataProviders.InteractiveBrokers
+{
+    /// <summary>
+    /// Connection settings for the broker. Display Order counts within each GroupName, so UserName
+    /// and ConnectionType both use 0.
+    /// </summary>
+    public sealed class InteractiveBrokersConnectionOptions : ConnectionOptionsBase
+    {
+        [CustomConnectionOption]
+        [Display(Name = "UserName", GroupName = "Credential", Order = 0)]
+        public string UserName { get; set; }
+
+        [CustomConnectionOption]
+        [Display(Name = "Password", GroupName = "Credential", Order = 1)]
+        public string Password { get; set; }
+
+        [CustomConnectionOption]
+        [Display(Name = "Connection type", GroupName = "Connection", Order = 0)]
+        public ConnectionType ConnectionType { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+using GalteVan.Core.UI.Controls;
+using GalteVan.Core.UI.Views;
+
+namespace GalteVan.Core.UI.Windows
+{
+    /// <summary>
+    /// Interaction logic for InstrumentWindow.xaml
+    /// </summary>
+    public partial class InstrumentWindow
+    {
+        public InstrumentWindow(object instrument)
+        {
+            // The DataContext is assigned before InitializeComponent, so the elements built from
+            // XAML inherit it from the start.
+            DataContext = instrument;
+            InitializeComponent();
+        }
+
+        void btnOKClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+    }
+}

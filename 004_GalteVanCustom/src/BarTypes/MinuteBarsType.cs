@@ -1,0 +1,19 @@
+namespace GalteVan.Custom.BarTypes;
+
+/// <summary>
+/// Passes GalteVan minute bars through as a custom bar type.
+/// </summary>
+public sealed class MinuteBarsType : PassThroughCustomBarType
+{
+    public override string Name => "MinuteBarsType";
+    public override string DisplayName => "Minute Bars";
+    public override string Description => "Passes GalteVan minute bars through as a custom bar type.";
+
+    /// <summary>
+    /// Minute bars pass through unchanged, with historical data kept and five days loaded by
+    /// default.
+    /// </summary>
+    public MinuteBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Minute, maintainBarHistoricalData: true, defaultDaysToLoad: 5)
+    {
+    }
+}

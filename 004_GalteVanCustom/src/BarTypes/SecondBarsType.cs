@@ -1,0 +1,19 @@
+namespace GalteVan.Custom.BarTypes;
+
+/// <summary>
+/// Passes GalteVan second bars through as a custom bar type.
+/// </summary>
+public sealed class SecondBarsType : PassThroughCustomBarType
+{
+    public override string Name => "SecondBarsType";
+    public override string DisplayName => "Second Bars";
+    public override string Description => "Passes GalteVan second bars through as a custom bar type.";
+
+    /// <summary>
+    /// Second bars pass through unchanged, with historical data kept and five days loaded by
+    /// default.
+    /// </summary>
+    public SecondBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Second, maintainBarHistoricalData: true, defaultDaysToLoad: 5)
+    {
+    }
+}

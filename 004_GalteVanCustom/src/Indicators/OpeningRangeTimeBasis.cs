@@ -1,0 +1,12 @@
+namespace GalteVan.Custom.Indicators;
+
+public enum OpeningRangeTimeBasis
+{
+    /// <summary>
+    /// Sets which clock is used to read opening range times.
+    /// </summary>
+    ChartTime,
+    NewYork,
+    Utc,
+    Local
+}
