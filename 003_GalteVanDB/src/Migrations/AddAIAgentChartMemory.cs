@@ -14,9 +14,8 @@ namespace GalteVan.DB.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Every text column and LastBarTime are nullable, while counts and price statistics
-            // are required, so a row is written with numbers even when the key, symbol or JSON
-            // parts are absent.
+            // Every column except Id is nullable, so a row can be written even when the key,
+            // symbol, bar time or summary parts are absent.
             migrationBuilder.CreateTable(
                 name: "AIAgentChartMemories",
                 schema: "public",
@@ -24,24 +23,15 @@ namespace GalteVan.DB.Migrations
                 {
                     Id = table.Column<int>(nullable: false)
                         .Annotation("Sqlite:Autoincrement", true),
-                    CreatedAt = table.Column<DateTime>(nullable: false),
-                    SnapshotKey = table.Column<string>(nullable: true),
-                    ChartSnapshotId = table.Column<string>(nullable: true),
-                    LastBarTime = table.Column<DateTime>(nullable: true),
-                    UpdatedAt = table.Column<DateTime>(nullable: true),
-                    BarCount = table.Column<int>(nullable: false),
-                    UpCount = table.Column<int>(nullable: false),
-                    DownCount = table.Column<int>(nullable: false),
-                    LastClose = table.Column<double>(nullable: false),
-                    HighestHigh = table.Column<double>(nullable: false),
-                    LowestLow = table.Column<double>(nullable: false),
-                    AverageVolume = table.Column<double>(nullable: false),
                     Symbol = table.Column<string>(nullable: true),
                     TimeFrame = table.Column<string>(nullable: true),
-                    PaletteSummaryJson = table.Column<string>(nullable: true),
-                    IndicatorSummaryJson = table.Column<string>(nullable: true),
-                    DrawingStateJson = table.Column<string>(nullable: true),
-                    AgentInsightJson = table.Column<string>(nullable: true)
+                    LastBarTime = table.Column<DateTime>(nullable: true),
+                    Summary = table.Column<string>(nullable: true),
+                    CandleCsv = table.Column<string>(nullable: true),
+                    IndicatorSummary = table.Column<string>(nullable: true),
+                    StrategySummary = table.Column<string>(nullable: true),
+                    ChartTraderSummary = table.Column<string>(nullable: true),
+                    SnapshotKey = table.Column<string>(nullable: true)
                 },
                 constraints: table =>
                 {

@@ -16,7 +16,7 @@ namespace GalteVan.DB.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             // Creates the per-series roll log; every column is required, so inserts must supply
-            // each value, including CreatedAtUtc and UpdatedAtUtc, which get no default here.
+            // each value, including both contracts and RollTimeUtc, which get no default here.
             migrationBuilder.CreateTable(
                 name: "ContinuousFuturesRollMetaDatas",
                 schema: "public",
@@ -27,17 +27,13 @@ namespace GalteVan.DB.Migrations
                     DataProviderId = table.Column<int>(nullable: false),
                     IsTest = table.Column<bool>(nullable: false),
                     RootSymbol = table.Column<string>(nullable: false),
+                    FromContract = table.Column<string>(nullable: false),
+                    ToContract = table.Column<string>(nullable: false),
                     DataSeriesType = table.Column<string>(nullable: false),
                     DataSeriesValue = table.Column<string>(nullable: false),
                     MergeMode = table.Column<string>(nullable: false),
                     PolicyVersion = table.Column<int>(nullable: false),
-                    RollIndex = table.Column<int>(nullable: false),
-                    ToExchangeSymbol = table.Column<string>(nullable: false),
-                    RollTimeUtc = table.Column<DateTime>(nullable: false),
-                    NewPriceLevel = table.Column<double>(nullable: false),
-                    ToExpiry = table.Column<DateTime>(nullable: false),
-                    CreatedAtUtc = table.Column<DateTime>(nullable: false),
-                    UpdatedAtUtc = table.Column<DateTime>(nullable: false)
+                    RollTimeUtc = table.Column<DateTime>(nullable: false)
                 },
                 constraints: table =>
                 {
@@ -55,8 +51,8 @@ namespace GalteVan.DB.Migrations
 
             // Unique over the full series identity plus PolicyVersion and RollTimeUtc: a second
             // roll at the same instant for the same series and policy fails, while a new
-            // PolicyVersion can record its own rolls alongside the old ones. RollIndex and
-            // ToExchangeSymbol are not part of it, so duplicates there are not rejected.
+            // PolicyVersion can record its own rolls alongside the old ones. FromContract and
+            // ToContract are not part of it, so duplicates there are not rejected.
             migrationBuilder.CreateIndex(
                 name: "IX_ContinuousFuturesRollMetaDatas_DataProviderId_IsTest_RootSymbol_DataSeriesType_DataSeriesValue_MergeMode_PolicyVersion_RollTimeUtc",
                 schema: "public",

@@ -13,8 +13,8 @@ public class AddPerformanceResults : Migration
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
     {
-        // Every column except Id, CreatedUtc and UpdatedUtc is nullable, so a row can be inserted
-        // with only its two timestamps set.
+        // Every column except Id and DateCreated is nullable, so a row can be inserted with only
+        // its creation time set.
         migrationBuilder.CreateTable(
             name: "PerformanceResults",
             schema: "public",
@@ -23,35 +23,26 @@ public class AddPerformanceResults : Migration
                 Id = table.Column<int>(nullable: false)
                     .Annotation("Sqlite:Autoincrement", true),
                 Guid = table.Column<string>(nullable: true),
-                ApplicationGuid = table.Column<string>(nullable: true),
-                ArticleGuid = table.Column<string>(nullable: true),
-                ApplicationCondition = table.Column<string>(nullable: true),
-                ServiceCondition = table.Column<string>(nullable: true),
-                OperatingPoint = table.Column<string>(nullable: true),
-                Source = table.Column<string>(nullable: true),
-                ResultJson = table.Column<string>(nullable: true),
-                MetricsJson = table.Column<string>(nullable: true),
-                SourceReference = table.Column<string>(nullable: true),
-                Notes = table.Column<string>(nullable: true),
-                SourceYear = table.Column<int>(nullable: true),
+                Name = table.Column<string>(nullable: true),
+                ResultType = table.Column<string>(nullable: true),
+                Status = table.Column<string>(nullable: true),
+                StrategyGuid = table.Column<string>(nullable: true),
+                StrategyName = table.Column<string>(nullable: true),
+                StrategyVersion = table.Column<string>(nullable: true),
+                Symbol = table.Column<string>(nullable: true),
+                AccountName = table.Column<string>(nullable: true),
+                ConnectionName = table.Column<string>(nullable: true),
+                DataSeriesType = table.Column<string>(nullable: true),
+                BarType = table.Column<string>(nullable: true),
+                StoragePath = table.Column<string>(nullable: true),
                 LegacyOptimizerResultGuid = table.Column<string>(nullable: true),
-                MeasurementStartedUtc = table.Column<DateTime>(nullable: true),
-                MeasurementEndedUtc = table.Column<DateTime>(nullable: true),
-                TempInlet_C = table.Column<double>(nullable: true),
-                TempOutlet_C = table.Column<double>(nullable: true),
-                VibrationRms_mmps = table.Column<double>(nullable: true),
-                StopCount = table.Column<int>(nullable: true),
-                RuntimeHours = table.Column<double>(nullable: true),
-                StopReason = table.Column<string>(nullable: true),
-                CreatedBy = table.Column<string>(nullable: true),
-                CreatedUtc = table.Column<DateTime>(nullable: false),
-                UpdatedUtc = table.Column<DateTime>(nullable: false)
+                DateCreated = table.Column<DateTime>(nullable: false)
             },
             constraints: table =>
             {
-                // Id is the only key; Guid, ApplicationGuid and ArticleGuid carry no key or
-                // foreign-key constraint, so rows referencing absent applications or articles are
-                // accepted.
+                // Id is the only key; Guid, StrategyGuid and LegacyOptimizerResultGuid carry no key
+                // or foreign-key constraint, so rows referencing absent strategies or optimizer
+                // results are accepted.
                 table.PrimaryKey("PK_PerformanceResults", x => x.Id);
             });
 

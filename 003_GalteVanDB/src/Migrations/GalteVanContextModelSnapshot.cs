@@ -1,5 +1,4 @@
 using GalteVan.DB.DAL;
-using GalteVan.Model.Enums;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
