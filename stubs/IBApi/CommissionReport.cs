@@ -1,0 +1,10 @@
+// Stand-in for IB's TWS API (IBApi), not served here: written from GalteVan's callers, not the real library.
+namespace IBApi
+{
+    /// <summary>
+    /// The commission TWS reports for one execution. GalteVan's message classes only carry it, so it has no members here.
+    /// </summary>
+    public class CommissionReport
+    {
+    }
+}
