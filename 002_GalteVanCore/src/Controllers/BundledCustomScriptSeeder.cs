@@ -56,7 +56,7 @@ public static class BundledCustomScriptSeeder
         }
         catch (Exception e)
         {
-            LogController.Print($"Bundled custom scripts seed skipped: {e.Message}", debug: true);
+            LogController.PrintDebug($"Bundled custom scripts seed skipped: {e.Message}");
         }
     }
 
@@ -96,7 +96,7 @@ public static class BundledCustomScriptSeeder
         // Logs only when something was installed, updated or kept.
         if (result.Installed > 0 || result.Updated > 0 || result.Conflicts > 0)
         {
-            LogController.Print($"Bundled custom scripts synchronized: installed={result.Installed}, updated={result.Updated}, preserved user edits={result.Conflicts}.", debug: true);
+            LogController.PrintDebug($"Bundled custom scripts synchronized: installed={result.Installed}, updated={result.Updated}, preserved user edits={result.Conflicts}.");
         }
     }
 

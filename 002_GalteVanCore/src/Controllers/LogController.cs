@@ -36,7 +36,10 @@ public class LogController : INotifyPropertyChanged
     {
         LogList = new ObservableCollection<LogMessage>();
         // Lets WPF bindings read LogList from other threads, provided every writer holds _logLock.
-        BindingOperations.EnableCollectionSynchronization(LogList, _logLock);
+        if (IsWpfLoaded)
+        {
+            EnableCollectionSynchronization();
+        }
         ClearCommand = new OperationCommand(Clear);
         CopySelectedCommand = new OperationCommand(CopySelected);
         CopyAllCommand = new OperationCommand(CopyAll);
@@ -315,15 +318,38 @@ public class LogController : INotifyPropertyChanged
     /// </summary>
     private void InsertLogMessage(LogMessage logMessage)
     {
+        if (!IsWpfLoaded || !QueueOnDispatcher(logMessage))
+        {
+            InsertLogMessageOnCurrentThread(logMessage);
+        }
+    }
+
+    /// <summary>
+    /// WPF is loaded only in the program; elsewhere (tests, tools) there is no Application, so
+    /// Application.Current is null and the WPF members below are never reached.
+    /// </summary>
+    private static bool IsWpfLoaded => AppDomain.CurrentDomain.GetAssemblies()
+        .Any(assembly => assembly.GetName().Name == "PresentationFramework");
+
+    private void EnableCollectionSynchronization()
+    {
+        BindingOperations.EnableCollectionSynchronization(LogList, _logLock);
+    }
+
+    /// <summary>
+    /// False when there is no dispatcher or this is its thread, so the caller inserts inline.
+    /// </summary>
+    private bool QueueOnDispatcher(LogMessage logMessage)
+    {
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher == null || dispatcher.CheckAccess())
         {
-            InsertLogMessageOnCurrentThread(logMessage);
-            return;
+            return false;
         }
 
         dispatcher.BeginInvoke(() => InsertLogMessageOnCurrentThread(logMessage),
             System.Windows.Threading.DispatcherPriority.Background);
+        return true;
     }
 
     private void InsertLogMessageOnCurrentThread(LogMessage logMessage)

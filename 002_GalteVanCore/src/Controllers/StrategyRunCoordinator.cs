@@ -11,7 +11,8 @@ public enum StrategyRunMode
     Forward,
     AnalyseOnly,
     Sensor,
-    CompileMaintenance
+    CompileMaintenance,
+    Optimizer
 }
 
 public enum StrategyRunState

@@ -89,7 +89,7 @@ namespace GalteVan.Core.Controllers
         /// Release the active-run slot. Idempotent — calling Complete() twice,
         /// or Dispose() after it, is safe.
         /// </summary>
-        public void Complete(StrategyRunState terminalState = StrategyRunState.Completed)
+        public void Complete(StrategyRunState terminalState = StrategyRunState.Stopped)
         {
             // Each field is swapped to null, so a repeated Complete() or Dispose() finds null and
             // returns without releasing the slot a second time.
@@ -113,7 +113,7 @@ namespace GalteVan.Core.Controllers
             // (not as a cancellation). Callers that want Canceled run state
             // should call Complete(StrategyRunState.Canceled) explicitly
             // before disposal.
-            Complete(StrategyRunState.Completed);
+            Complete(StrategyRunState.Stopped);
         }
     }
 }

@@ -1,15 +1,6 @@
 using System.Collections.Concurrent;
-using CSharpAPI;
 using GalteVan.Chart;
-using GalteVan.Core.Collections;
-using GalteVan.Core.Trading.Execution;
-using GalteVan.Core.Utility;
-using GalteVan.DB.Model;
-using GalteVan.DB.Services;
 using GalteVan.Model.Model;
-using GalteVan.Model.TypeLookup;
-using GalteVan.SDK.Contracts;
-using rapiplus.Enums;
 
 namespace GalteVan.Core.Managers;
 

@@ -1,4 +1,3 @@
-using GalteVan.Core.Models;
 
 using System;
 
@@ -36,7 +35,7 @@ public sealed class ClientOrderReconciliationResult
         Status == ClientOrderReconciliationStatus.Rejected &&
         !string.IsNullOrWhiteSpace(ClientOrderId) &&
         !string.IsNullOrWhiteSpace(AuthoritativeProofId) ||
-        Status is ClientOrderReconciliationStatus.New
+        Status is ClientOrderReconciliationStatus.Accepted
             or ClientOrderReconciliationStatus.PartiallyFilled
             or ClientOrderReconciliationStatus.Filled
             or ClientOrderReconciliationStatus.Cancelled

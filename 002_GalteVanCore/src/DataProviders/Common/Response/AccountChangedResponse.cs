@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using GalteVan.Core.DataProviders.Common.DataStructs;
 using GalteVan.Core.DataProviders.Interfaces;
 
 namespace GalteVan.Core.DataProviders.Common.Response;

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GalteVan.DB.DAL;
+using GalteVan.Model.Model;
+using Newtonsoft.Json;
+
+namespace GalteVan.Core.Classes;
+
+/// <summary>
+/// The program options, read from the SystemOptions table (by Code) and the grid layouts from the
+/// ViewOptions table. Until Load runs, every option has its default.
+/// </summary>
+public class SystemOptions
+{
+    private static SystemOptions _instance;
+
+    public static SystemOptions Instance => _instance ??= new SystemOptions();
+
+    /// <summary>
+    /// Log lines are also appended to a file under Documents\GalteVan\Log.
+    /// </summary>
+    public bool LogInFile { get; set; }
+
+    /// <summary>
+    /// The time zone chart and provider times are shown in; the local zone when none is set or the
+    /// stored one is unknown here.
+    /// </summary>
+    public TimeZoneInfo TimeZone { get; set; } = TimeZoneInfo.Local;
+
+    /// <summary>
+    /// The folder of the custom-script project; Documents\GalteVan\Custom when not set.
+    /// </summary>
+    public string CstPrjPath { get; set; } = DefaultCustomProjectPath;
+
+    /// <summary>
+    /// Where the compiled custom-script assembly goes; "$(ConfigurationName)" stands for Debug and
+    /// Release. The project's bin\$(ConfigurationName) folder when not set.
+    /// </summary>
+    public string CstPrjDllPath { get; set; } = Path.Combine(DefaultCustomProjectPath, "bin", "$(ConfigurationName)");
+
+    /// <summary>
+    /// Saved grid column layouts, by grid name.
+    /// </summary>
+    public Dictionary<string, GridColumnCustomization> ViewOptions { get; } = new Dictionary<string, GridColumnCustomization>();
+
+    private static string DefaultCustomProjectPath =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GalteVan", "Custom");
+
+    /// <summary>
+    /// Reads the options from the database. A custom project path that is not set keeps the
+    /// default, and its assembly path then follows the project path.
+    /// </summary>
+    public void Load(GalteVanContext context)
+    {
+        var options = context.SystemOptions.ToList()
+            .Where(option => !string.IsNullOrWhiteSpace(option.Code))
+            .GroupBy(option => option.Code, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
+
+        if (options.TryGetValue("LogInFile", out var logInFile))
+            LogInFile = logInFile.ValueBool;
+
+        if (options.TryGetValue("TimeZone", out var timeZone))
+            TimeZone = FindTimeZone(timeZone.Value);
+
+        if (options.TryGetValue("CstPrjPath", out var projectPath) && !string.IsNullOrWhiteSpace(projectPath.Value))
+        {
+            CstPrjPath = projectPath.Value;
+            CstPrjDllPath = Path.Combine(CstPrjPath, "bin", "$(ConfigurationName)");
+        }
+
+        if (options.TryGetValue("CstPrjDllPath", out var dllPath) && !string.IsNullOrWhiteSpace(dllPath.Value))
+            CstPrjDllPath = dllPath.Value;
+
+        var viewOptions = context.ViewOptions.ToList();
+        if (viewOptions.Count > 0)
+            LoadViewOptions(viewOptions);
+    }
+
+    /// <summary>
+    /// Each row's Data is the JSON of one layout; the row's Code is the grid name.
+    /// </summary>
+    private void LoadViewOptions(IEnumerable<ViewOption> rows)
+    {
+        foreach (var row in rows.Where(row => !string.IsNullOrWhiteSpace(row.Code) && !string.IsNullOrWhiteSpace(row.Data)))
+        {
+            var customization = JsonConvert.DeserializeObject<GridColumnCustomization>(row.Data);
+            if (customization != null)
+                ViewOptions[row.Code] = customization;
+        }
+    }
+
+    private static TimeZoneInfo FindTimeZone(string id)
+    {
+        if (string.IsNullOrWhiteSpace(id))
+            return TimeZoneInfo.Local;
+
+        return TimeZoneInfo.TryFindSystemTimeZoneById(id.Trim(), out var timeZone) ? timeZone : TimeZoneInfo.Local;
+    }
+}

@@ -1,0 +1,603 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Common.Request;
+using GalteVan.Core.DataProviders.Common.Response;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Helpers;
+using GalteVan.Model.Model;
+
+namespace GalteVan.Core.Market;
+
+/// <summary>
+/// A trading account of one connection: its order book and open positions, the P&amp;L and
+/// balance figures the provider reports, and order submit, cancel and change through the
+/// connection's client. Provider updates arrive as OrderStatusChangedResponse,
+/// PositionChangedResponse and AccountChangedResponse through the client's callbacks; an update
+/// is taken only when its account id and scope key match this account's (a blank one matches any).
+/// A local paper account never routes orders to the provider.
+/// </summary>
+public class Account : INotifyPropertyChanged
+{
+    private readonly object _gate = new object();
+    private readonly List<Order> _orders = new List<Order>();
+    private readonly List<Position> _positions = new List<Position>();
+    private IDataProviderClient _subscribedClient;
+    private bool _isActive;
+    private double _startingCapital;
+    private double? _realized;
+    private double? _unrealized;
+    private double? _externalAvailableBalance;
+    private string _externalAccountCurrency;
+    private int _selectedLeverage = 1;
+
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    public event EventHandler<OrderChangeEventArgs> OnOrdersChanged;
+
+    public event EventHandler<PositionChangeEventArgs> OnPositionsChanged;
+
+    public string LocalId { get; set; }
+
+    public AccountType AccountType { get; set; }
+
+    public ConnectionBase Connection { get; private set; }
+
+    public bool IsActive
+    {
+        get => _isActive;
+        set => SetField(ref _isActive, value);
+    }
+
+    public string ExternalAccountId { get; set; }
+
+    public string ProviderScopeKey { get; set; }
+
+    public string ProviderDisplayName { get; set; }
+
+    public string ExternalAccountCurrency
+    {
+        get => _externalAccountCurrency;
+        set => SetField(ref _externalAccountCurrency, value);
+    }
+
+    public double? ExternalAvailableBalance
+    {
+        get => _externalAvailableBalance;
+        set => SetField(ref _externalAvailableBalance, value);
+    }
+
+    public double StartingCapital
+    {
+        get => _startingCapital;
+        set => SetField(ref _startingCapital, value);
+    }
+
+    public double? Realized
+    {
+        get => _realized;
+        set => SetField(ref _realized, value);
+    }
+
+    public double? Unrealized
+    {
+        get => _unrealized;
+        set => SetField(ref _unrealized, value);
+    }
+
+    /// <summary>
+    /// Realized plus unrealized; null while neither has been reported.
+    /// </summary>
+    public double? TotalPnL => Realized.HasValue || Unrealized.HasValue
+        ? Realized.GetValueOrDefault() + Unrealized.GetValueOrDefault()
+        : null;
+
+    public double Equity => StartingCapital + TotalPnL.GetValueOrDefault();
+
+    /// <summary>
+    /// The available balance the provider reported, or else equity less the margin the open
+    /// positions tie up.
+    /// </summary>
+    public double BuyingPower => ExternalAvailableBalance
+        ?? Equity - GetPositionsSnapshot().Sum(position => position.MarginRequirement);
+
+    public int SelectedLeverage
+    {
+        get => _selectedLeverage;
+        set => SetField(ref _selectedLeverage, value);
+    }
+
+    public double SimulationCommissionPerOrder { get; set; }
+
+    public double SimulationCommissionPerUnit { get; set; }
+
+    public double? AutoLiquidateThreshold { get; set; }
+
+    public DateTime? AutoLiquidateThresholdTime { get; set; }
+
+    public IReadOnlyList<Position> Positions => GetPositionsSnapshot();
+
+    /// <summary>
+    /// The provider's name for the account when it gave one; otherwise the connection name, with
+    /// the broker account id or the account type added.
+    /// </summary>
+    public string TradingDisplayName
+    {
+        get
+        {
+            if (!string.IsNullOrWhiteSpace(ProviderDisplayName))
+                return ProviderDisplayName;
+
+            string name = Connection?.Name ?? LocalId ?? "Account";
+            if (AccountType != AccountType.Broker)
+                return $"{name} ({AccountType.Description()})";
+
+            return string.IsNullOrWhiteSpace(ExternalAccountId) ? name : $"{name} {ExternalAccountId}";
+        }
+    }
+
+    /// <summary>
+    /// The available balance when reported, else the equity, with the account currency (USD when
+    /// unknown).
+    /// </summary>
+    public string BalanceDisplay =>
+        $"{(ExternalAvailableBalance ?? Equity).ToString("N2", System.Globalization.CultureInfo.InvariantCulture)} {ExternalAccountCurrency ?? "USD"}";
+
+    public IReadOnlyList<Order> GetOrdersSnapshot()
+    {
+        lock (_gate)
+        {
+            return _orders.ToList();
+        }
+    }
+
+    public IReadOnlyList<Position> GetPositionsSnapshot()
+    {
+        lock (_gate)
+        {
+            return _positions.ToList();
+        }
+    }
+
+    /// <summary>
+    /// Ties the account to a connection and listens to its client's order, position and account
+    /// callbacks. A previous connection's callbacks are released first.
+    /// </summary>
+    public void InitConnection(ConnectionBase connection)
+    {
+        if (Connection != null && !ReferenceEquals(Connection, connection))
+            UnsubscribeServer(Connection);
+
+        Connection = connection;
+        SubscribeServer();
+        RefreshDisplayMetadata();
+    }
+
+    /// <summary>
+    /// Stops listening to the connection's client; the account keeps its connection, orders and
+    /// positions.
+    /// </summary>
+    public void UnsubscribeServer(ConnectionBase connection)
+    {
+        if (connection == null || !ReferenceEquals(connection, Connection))
+            return;
+
+        var client = _subscribedClient;
+        _subscribedClient = null;
+        if (client == null)
+            return;
+
+        client.OrderStatusChanged -= ClientOrderStatusChanged;
+        client.PositionChanged -= ClientPositionChanged;
+        client.AccountChanged -= ClientAccountChanged;
+    }
+
+    /// <summary>
+    /// Stops listening to the provider. The order book and positions stay as they were.
+    /// </summary>
+    public void Disconnect()
+    {
+        UnsubscribeServer(Connection);
+    }
+
+    public void RefreshDisplayMetadata()
+    {
+        OnPropertyChanged(nameof(TradingDisplayName));
+        OnPropertyChanged(nameof(BalanceDisplay));
+    }
+
+    /// <summary>
+    /// Adds the order to the book, or replaces the tracked order with the same Guid.
+    /// </summary>
+    public void AddOrder(Order order)
+    {
+        if (order == null)
+            return;
+
+        OrderChangeAction action;
+        lock (_gate)
+        {
+            int index = _orders.FindIndex(existing => IsSameOrder(existing, order));
+            if (index >= 0)
+            {
+                _orders[index] = order;
+                action = OrderChangeAction.Update;
+            }
+            else
+            {
+                _orders.Add(order);
+                action = OrderChangeAction.Add;
+            }
+        }
+
+        RaiseOrdersChanged(action, order);
+    }
+
+    public void RemoveOrder(string orderId)
+    {
+        Order removed = FindOrder(orderId);
+        if (removed == null)
+            return;
+
+        lock (_gate)
+        {
+            _orders.Remove(removed);
+        }
+
+        RaiseOrdersChanged(OrderChangeAction.Remove, removed);
+    }
+
+    /// <summary>
+    /// Sends an order that is already filled in to the provider, tracking it in the book first.
+    /// The instrument, when given, replaces the order's; the account id and scope key fill in what
+    /// the order leaves blank. A local paper account keeps the order working here without routing
+    /// it. A routing failure marks the order Rejected and is rethrown.
+    /// </summary>
+    public async Task<Order> SubmitPreparedOrderAsync(Order order, Instrument instrument, double? immediateMarketPrice = null)
+    {
+        ArgumentNullException.ThrowIfNull(order);
+
+        if (instrument != null)
+            order.Instrument = instrument;
+        if (string.IsNullOrWhiteSpace(order.ExternalAccountId))
+            order.ExternalAccountId = ExternalAccountId;
+        if (string.IsNullOrWhiteSpace(order.ProviderScopeKey))
+            order.ProviderScopeKey = ProviderScopeKey;
+        if (order.OrderInitDate == default)
+            order.OrderInitDate = DateTime.Now;
+        if (order.RemainingQuantity <= 0)
+            order.RemainingQuantity = Math.Max(0, order.Quantity - order.FilledQuantity);
+
+        if (FindOrder(order.Guid) == null)
+            AddOrder(order);
+
+        if (AccountType == AccountType.LocalPaper)
+        {
+            UpdateOrderState(order, OrderState.Working);
+            return order;
+        }
+
+        var client = Connection?.Client ?? throw new InvalidOperationException($"Account {TradingDisplayName} has no connection to route the order.");
+        UpdateOrderState(order, OrderState.Submitted);
+        try
+        {
+            await client.SubmitOrder(new SubmitOrderRequest
+            {
+                Order = order,
+                ExternalAccountId = order.ExternalAccountId,
+                ProviderScopeKey = order.ProviderScopeKey
+            }).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            UpdateOrderState(order, OrderState.Rejected);
+            LogController.Print($"Order {order.Name ?? order.Guid} was not submitted on {TradingDisplayName}: {exception.Message}", true);
+            throw;
+        }
+
+        return order;
+    }
+
+    /// <summary>
+    /// Cancels the tracked order whose Guid or provider id is orderId. An order in a final state,
+    /// or one not tracked here, is left alone.
+    /// </summary>
+    public void CancelOrder(string orderId)
+    {
+        Order order = FindOrder(orderId);
+        if (order == null || IsFinal(order.OrderState))
+            return;
+
+        if (AccountType == AccountType.LocalPaper)
+        {
+            UpdateOrderState(order, OrderState.Cancelled);
+            return;
+        }
+
+        UpdateOrderState(order, OrderState.CancelPending);
+        Route(client => client.CancelOrder(new CancelOrderRequest
+        {
+            Order = order,
+            ExternalAccountId = order.ExternalAccountId ?? ExternalAccountId,
+            ProviderScopeKey = order.ProviderScopeKey ?? ProviderScopeKey
+        }), order, "cancel");
+    }
+
+    public void ChangeOrderQuantity(string orderId, double quantity)
+    {
+        Order order = FindOrder(orderId);
+        if (order == null || IsFinal(order.OrderState) || quantity <= 0)
+            return;
+
+        order.Quantity = quantity;
+        order.RemainingQuantity = Math.Max(0, quantity - order.FilledQuantity);
+        SendChange(order);
+    }
+
+    /// <summary>
+    /// Moves the order's price: the stop price of a stop-market or MIT order, the limit price of
+    /// any other order.
+    /// </summary>
+    public void ChangeOrderPrice(string orderId, double price)
+    {
+        Order order = FindOrder(orderId);
+        if (order == null || IsFinal(order.OrderState) || price <= 0)
+            return;
+
+        if (order.OrderType is OrderType.StopMarket or OrderType.MIT)
+            order.StopPrice = price;
+        else
+            order.LimitPrice = price;
+
+        SendChange(order);
+    }
+
+    public override string ToString()
+    {
+        return TradingDisplayName;
+    }
+
+    private void SendChange(Order order)
+    {
+        if (AccountType == AccountType.LocalPaper)
+        {
+            RaiseOrdersChanged(OrderChangeAction.Update, order);
+            return;
+        }
+
+        UpdateOrderState(order, OrderState.ChangePending);
+        Route(client => client.ChangeOrder(new ChangeOrderRequest
+        {
+            Order = order,
+            ExternalAccountId = order.ExternalAccountId ?? ExternalAccountId,
+            ProviderScopeKey = order.ProviderScopeKey ?? ProviderScopeKey
+        }), order, "change");
+    }
+
+    private void Route(Func<IDataProviderClient, Task> send, Order order, string operation)
+    {
+        var client = Connection?.Client;
+        if (client == null)
+        {
+            LogController.Print($"Order {operation} on {TradingDisplayName} failed: the account has no connection.", true);
+            return;
+        }
+
+        send(client).ContinueWith(task =>
+            LogController.Print($"Order {operation} for {order.Name ?? order.Guid} on {TradingDisplayName} failed: {task.Exception?.GetBaseException().Message}", true),
+            TaskContinuationOptions.OnlyOnFaulted);
+    }
+
+    private void SubscribeServer()
+    {
+        var client = Connection?.Client;
+        if (client == null || ReferenceEquals(client, _subscribedClient))
+            return;
+
+        _subscribedClient = client;
+        client.OrderStatusChanged += ClientOrderStatusChanged;
+        client.PositionChanged += ClientPositionChanged;
+        client.AccountChanged += ClientAccountChanged;
+    }
+
+    private void ClientOrderStatusChanged(object sender, IResponse response)
+    {
+        if (response is not OrderStatusChangedResponse { Order: not null } update ||
+            !IsForThisAccount(update.ExternalAccountId, update.ProviderScopeKey))
+            return;
+
+        Order reported = update.Order;
+        OrderChangeAction action;
+        Order changed;
+        lock (_gate)
+        {
+            Order tracked = _orders.FirstOrDefault(existing => IsSameOrder(existing, reported));
+            if (tracked == null)
+            {
+                _orders.Add(reported);
+                changed = reported;
+                action = OrderChangeAction.Add;
+            }
+            else
+            {
+                if (!ReferenceEquals(tracked, reported))
+                    CopyProviderState(reported, tracked);
+                changed = tracked;
+                action = OrderChangeAction.Update;
+            }
+        }
+
+        RaiseOrdersChanged(action, changed);
+    }
+
+    /// <summary>
+    /// A flat or empty position removes the one held for the same instrument and provider key.
+    /// </summary>
+    private void ClientPositionChanged(object sender, IResponse response)
+    {
+        if (response is not PositionChangedResponse { Position: not null } update ||
+            !IsForThisAccount(update.ExternalAccountId, update.ProviderScopeKey))
+            return;
+
+        Position reported = update.Position;
+        PositionChangeAction action;
+        Position changed;
+        lock (_gate)
+        {
+            int index = _positions.FindIndex(existing => IsSamePosition(existing, reported));
+            bool flat = reported.MarketPosition == MarketPosition.Flat || reported.Quantity == 0;
+            if (flat)
+            {
+                if (index < 0)
+                    return;
+                changed = _positions[index];
+                _positions.RemoveAt(index);
+                action = PositionChangeAction.Remove;
+            }
+            else if (index < 0)
+            {
+                _positions.Add(reported);
+                changed = reported;
+                action = PositionChangeAction.Add;
+            }
+            else
+            {
+                _positions[index] = reported;
+                changed = reported;
+                action = PositionChangeAction.Update;
+            }
+        }
+
+        OnPositionsChanged?.Invoke(this, new PositionChangeEventArgs(action, new[] { changed }));
+        OnPropertyChanged(nameof(BuyingPower));
+    }
+
+    private void ClientAccountChanged(object sender, IResponse response)
+    {
+        if (response is not AccountChangedResponse update ||
+            !IsForThisAccount(update.ExternalAccountId, update.ProviderScopeKey))
+            return;
+
+        if (update.Realized.HasValue)
+            Realized = update.Realized;
+        if (update.Unrealized.HasValue)
+            Unrealized = update.Unrealized;
+        if (update.StartingCapital.HasValue)
+            StartingCapital = update.StartingCapital.Value;
+        if (update.AvailableBalance.HasValue)
+            ExternalAvailableBalance = update.AvailableBalance;
+        if (!string.IsNullOrWhiteSpace(update.ExternalAccountCurrency))
+            ExternalAccountCurrency = update.ExternalAccountCurrency;
+        if (update.AutoLiquidateThreshold.HasValue)
+            AutoLiquidateThreshold = update.AutoLiquidateThreshold;
+        if (update.AutoLiquidateThresholdTime.HasValue)
+            AutoLiquidateThresholdTime = update.AutoLiquidateThresholdTime;
+        if (!string.IsNullOrWhiteSpace(update.ProviderDisplayName))
+            ProviderDisplayName = update.ProviderDisplayName;
+
+        OnPropertyChanged(nameof(TotalPnL));
+        OnPropertyChanged(nameof(Equity));
+        RefreshDisplayMetadata();
+    }
+
+    private bool IsForThisAccount(string externalAccountId, string providerScopeKey)
+    {
+        return Matches(ExternalAccountId, externalAccountId) && Matches(ProviderScopeKey, providerScopeKey);
+
+        static bool Matches(string own, string reported) =>
+            string.IsNullOrWhiteSpace(own) || string.IsNullOrWhiteSpace(reported) ||
+            string.Equals(own.Trim(), reported.Trim(), StringComparison.OrdinalIgnoreCase);
+    }
+
+    private Order FindOrder(string orderId)
+    {
+        if (string.IsNullOrWhiteSpace(orderId))
+            return null;
+
+        lock (_gate)
+        {
+            return _orders.FirstOrDefault(order =>
+                string.Equals(order.Guid, orderId, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(order.RealGuid, orderId, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(order.Sid, orderId, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    private static bool IsSameOrder(Order left, Order right)
+    {
+        if (string.Equals(left.Guid, right.Guid, StringComparison.OrdinalIgnoreCase))
+            return true;
+
+        return !string.IsNullOrWhiteSpace(left.RealGuid) &&
+               string.Equals(left.RealGuid, right.RealGuid, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool IsSamePosition(Position left, Position right)
+    {
+        if (!string.IsNullOrWhiteSpace(left.ProviderPositionKey) || !string.IsNullOrWhiteSpace(right.ProviderPositionKey))
+            return string.Equals(left.ProviderPositionKey, right.ProviderPositionKey, StringComparison.OrdinalIgnoreCase);
+
+        return InstrumentProviderIdentity.Equals(left.Instrument, right.Instrument) &&
+               string.Equals(left.ProviderPositionSide ?? string.Empty, right.ProviderPositionSide ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Copies what the provider reports about an order onto the tracked order, keeping the
+    /// program's own identity and ownership fields.
+    /// </summary>
+    private static void CopyProviderState(Order reported, Order tracked)
+    {
+        tracked.OrderState = reported.OrderState;
+        tracked.FilledQuantity = reported.FilledQuantity;
+        tracked.RemainingQuantity = reported.RemainingQuantity;
+        tracked.FillPrice = reported.FillPrice;
+        tracked.OrderFillDate = reported.OrderFillDate ?? tracked.OrderFillDate;
+        tracked.Fee = reported.Fee;
+        tracked.FeeCurrency = reported.FeeCurrency ?? tracked.FeeCurrency;
+        if (reported.Quantity > 0)
+            tracked.Quantity = reported.Quantity;
+        if (reported.LimitPrice > 0)
+            tracked.LimitPrice = reported.LimitPrice;
+        if (reported.StopPrice > 0)
+            tracked.StopPrice = reported.StopPrice;
+        if (reported.RealId > 0)
+            tracked.RealId = reported.RealId;
+        tracked.RealGuid = reported.RealGuid ?? tracked.RealGuid;
+        tracked.Sid = reported.Sid ?? tracked.Sid;
+    }
+
+    private void UpdateOrderState(Order order, OrderState state)
+    {
+        order.OrderState = state;
+        RaiseOrdersChanged(OrderChangeAction.Update, order);
+    }
+
+    private static bool IsFinal(OrderState state) =>
+        state is OrderState.Filled or OrderState.Cancelled or OrderState.Rejected or OrderState.Expired;
+
+    private void RaiseOrdersChanged(OrderChangeAction action, Order order)
+    {
+        OnOrdersChanged?.Invoke(this, new OrderChangeEventArgs(action, new[] { order }));
+    }
+
+    private void SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+            return;
+
+        field = value;
+        OnPropertyChanged(propertyName);
+    }
+
+    protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.ObjectModel;
+
+namespace GalteVan.Core.ViewModels.Instruments;
+
+/// <summary>
+/// A named list of instruments: a saved instrument list, or the instruments of one connection.
+/// </summary>
+public class InstrumentListViewModel
+{
+    public string Name { get; set; }
+
+    public ObservableCollection<InstrumentViewModel> Instruments { get; set; } = new ObservableCollection<InstrumentViewModel>();
+}
