@@ -280,8 +280,9 @@ public sealed class PlatformApiStandInServer : IAsyncDisposable
 
     private static IResult Post(string status, string? reason = null) => Results.Json(new { status, reason });
 
+    // The error body the client reads (GalteVanError: code, msg).
     private static IResult Error(HttpStatusCode code, string message) =>
-        Results.Json(new { message }, statusCode: (int)code);
+        Results.Json(new { code = (int)code, msg = message }, statusCode: (int)code);
 
     private static IResult Unauthorized() => Error(HttpStatusCode.Unauthorized, "Invalid or missing token");
 }

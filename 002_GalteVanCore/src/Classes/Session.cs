@@ -12,11 +12,13 @@ using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Backtest;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.ServerApi;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
 using GalteVan.Core.ViewModels.Instruments;
 using GalteVan.DB.DAL;
+using GalteVan.Model.Configuration;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 
@@ -58,6 +60,12 @@ public class Session
     public ObservableCollection<ConnectionBase> ConfiguredConnections { get; } = new ObservableCollection<ConnectionBase>();
 
     /// <summary>
+    /// The platform API client made at Start; null when the ApiServerUrl option is not a valid
+    /// address.
+    /// </summary>
+    public IServerApiClient ServerApiClient { get; private set; }
+
+    /// <summary>
     /// Instruments met so far, keyed "{connection id}:{symbol}".
     /// </summary>
     public ConcurrentDictionary<string, Instrument> Instruments { get; } = new ConcurrentDictionary<string, Instrument>();
@@ -94,6 +102,7 @@ public class Session
         {
             context.Migrate();
             SystemOptions.Instance.Load(context);
+            ServerApiClient = CreateServerApiClient(context);
         }
 
         LogController.Init();
@@ -165,6 +174,33 @@ public class Session
             if (connection.Options.AutoConnect)
                 connection.Connect();
         }
+    }
+
+    /// <summary>
+    /// The platform API client from the ApiServerUrl, ApiUserName and ApiPassword options: the
+    /// normalized address becomes ServerEndpoints.BaseUrl. The options hold no API key, so a fixed
+    /// one is sent to the token endpoint; login and password decide there. Null, with a log line,
+    /// when the address is not valid.
+    /// </summary>
+    public static IServerApiClient CreateServerApiClient(GalteVanContext context)
+    {
+        var options = context.SystemOptions.ToList();
+        string Option(string code) => options.FirstOrDefault(option => option.Code == code)?.Value ?? string.Empty;
+
+        if (!GalteVanPlatformEndpoints.TryNormalizeApiBaseUrl(Option("ApiServerUrl"), out var baseUrl, out var error))
+        {
+            LogController.Print($"The platform API client is not started: {error}", true);
+            return null;
+        }
+
+        ServerEndpoints.BaseUrl = baseUrl;
+        return new ServerClient(new ClientConfiguration
+        {
+            ApiKey = "GalteVan",
+            UserName = Option("ApiUserName"),
+            Password = Option("ApiPassword"),
+            ServerName = baseUrl
+        });
     }
 
     /// <summary>
@@ -346,7 +382,18 @@ public class Session
             return null;
 
         string name = providerCode.Replace(" ", string.Empty);
-        return typeof(ConnectionBase).Assembly.GetTypes().FirstOrDefault(type =>
+        Type[] types;
+        try
+        {
+            types = typeof(ConnectionBase).Assembly.GetTypes();
+        }
+        catch (System.Reflection.ReflectionTypeLoadException exception)
+        {
+            // Where WPF does not load (tests on Linux) the window types fail; the rest still count.
+            types = exception.Types.Where(type => type != null).ToArray();
+        }
+
+        return types.FirstOrDefault(type =>
             !type.IsAbstract &&
             typeof(ConnectionBase).IsAssignableFrom(type) &&
             type.GetConstructor(Type.EmptyTypes) != null &&
