@@ -88,6 +88,9 @@ public sealed class PlatformApiStandInServer : IAsyncDisposable
         lock (_sync) return _runs.GetValueOrDefault(testGuid);
     }
 
+    /// <summary>Completes when the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

@@ -12,7 +12,4 @@ if (args.Length > 2)
 }
 
 Console.WriteLine($"Platform API stand-in listening on {server.BaseAddress}");
-
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await server.WaitForShutdownAsync();
