@@ -1,4 +1,5 @@
 using System.Windows;
+using GalteVan.Core.Controllers;
 
 namespace GalteVan
 {
@@ -10,6 +11,7 @@ namespace GalteVan
         public MainWindow()
         {
             InitializeComponent();
+            LogList.ItemsSource = LogController.Instance.LogList;
         }
     }
 }

@@ -337,8 +337,8 @@ public class Session
     }
 
     /// <summary>
-    /// The connection class for a provider code: a ConnectionBase in this assembly whose name is
-    /// the code without spaces, ignoring case ("Kucoin" gives Kucoin).
+    /// The connection class for a provider code: the provider's folder holds a class of the same
+    /// name, the code without spaces, ignoring case ("Kucoin" gives DataProviders.Kucoin.Kucoin).
     /// </summary>
     private static Type FindConnectionType(string providerCode)
     {
@@ -346,11 +346,10 @@ public class Session
             return null;
 
         string name = providerCode.Replace(" ", string.Empty);
-        return typeof(ConnectionBase).Assembly.GetTypes().FirstOrDefault(type =>
-            !type.IsAbstract &&
-            typeof(ConnectionBase).IsAssignableFrom(type) &&
-            type.GetConstructor(Type.EmptyTypes) != null &&
-            string.Equals(type.Name, name, StringComparison.OrdinalIgnoreCase));
+        var type = typeof(ConnectionBase).Assembly.GetType($"GalteVan.Core.DataProviders.{name}.{name}", false, true);
+        return type != null && !type.IsAbstract && typeof(ConnectionBase).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null
+            ? type
+            : null;
     }
 
     /// <summary>

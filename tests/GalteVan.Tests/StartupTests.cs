@@ -1,0 +1,266 @@
+using System.Runtime.CompilerServices;
+using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Backtest;
+using GalteVan.Model.Model;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The test process gets its own home folder before any test runs, so every path the code
+    /// takes from the documents or local-data folder lands in a temp folder.
+    /// </summary>
+    internal static class TestHome
+    {
+        public static string Root { get; private set; }
+
+        public static string Home { get; private set; }
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "GalteVanTests", Guid.NewGuid().ToString("N"));
+            Home = Path.Combine(Root, "home");
+            // The documents and local-data folders must exist, or the runtime reports them as empty.
+            Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+            Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        }
+
+        public static string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+    }
+
+    /// <summary>
+    /// Starts the session once, as the program does, on an empty data folder with a custom-script
+    /// bundle beside the executable. Tests that use the session share it.
+    /// </summary>
+    public sealed class SessionFixture : IDisposable
+    {
+        public SessionFixture()
+        {
+            DataPath = Path.Combine(TestHome.Root, "data");
+            BundleRoot = Path.Combine(AppContext.BaseDirectory, "BundledCustom");
+            Directory.CreateDirectory(Path.Combine(BundleRoot, "src", "Indicators"));
+            Directory.CreateDirectory(Path.Combine(BundleRoot, "bin", "Release"));
+            File.WriteAllText(Path.Combine(BundleRoot, "GalteVan.Custom.csproj"), "<Project />");
+            File.WriteAllText(Path.Combine(BundleRoot, "src", "Indicators", "Sample.cs"), "// sample indicator");
+            File.WriteAllText(Path.Combine(BundleRoot, "bin", "Release", "GalteVan.Custom.dll"), "assembly bytes");
+
+            Session.Instance.Start(DataPath);
+        }
+
+        public string DataPath { get; }
+
+        public string BundleRoot { get; }
+
+        public void Dispose()
+        {
+            Directory.Delete(BundleRoot, true);
+            Directory.Delete(TestHome.Root, true);
+        }
+    }
+
+    [CollectionDefinition("Session")]
+    public sealed class SessionCollection : ICollectionFixture<SessionFixture>
+    {
+    }
+
+    [Collection("Session")]
+    public class StartupTests
+    {
+        private readonly SessionFixture _fixture;
+
+        public StartupTests(SessionFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void Start_OnEmptyDataFolder_MigratesLoadsOptionsLogsToFileAndSeedsBundle()
+        {
+            Assert.True(File.Exists(Path.Combine(_fixture.DataPath, "DB", "GalteVan.db3")));
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                Assert.Contains(context.SystemOptions, option => option.Code == "LogInFile");
+                Assert.Contains(context.DataProviders, provider => provider.Code == "Historical Data");
+            }
+
+            // LogInFile is seeded on, so start-up opened a log file and wrote its start line.
+            Assert.True(SystemOptions.Instance.LogInFile);
+            Assert.True(File.Exists(LogController.CurrentFilePath));
+            Assert.Contains("GalteVan started.", File.ReadAllText(LogController.CurrentFilePath));
+
+            // The custom project path is not set in a new database, so it defaults under Documents.
+            Assert.StartsWith(TestHome.Home, TestHome.Documents);
+            string project = Path.Combine(TestHome.Documents, "GalteVan", "Custom");
+            Assert.Equal(project, SystemOptions.Instance.CstPrjPath);
+            Assert.Equal("// sample indicator", File.ReadAllText(Path.Combine(project, "src", "Indicators", "Sample.cs")));
+            Assert.True(File.Exists(Path.Combine(project, "GalteVan.Custom.csproj")));
+            Assert.Equal("assembly bytes", File.ReadAllText(Path.Combine(project, "bin", "Debug", "GalteVan.Custom.dll")));
+            Assert.Equal("assembly bytes", File.ReadAllText(Path.Combine(project, "bin", "Release", "GalteVan.Custom.dll")));
+            Assert.False(File.Exists(Path.Combine(project, "bin", "Release", "GalteVan.Custom.dll.renritro-update")));
+
+            // A new database has no connections.
+            Assert.DoesNotContain(Session.Instance.ConfiguredConnections, connection => connection is not BacktestConnection);
+        }
+
+        [Fact]
+        public void LoadConfiguredConnections_MakesOneConnectionPerRow_BacktestThroughEnsure_SkipsUnknownProviders()
+        {
+            int backtestId;
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                var backtest = new Connection { Name = "Stored bars", DataProviderId = 5 };
+                var tickData = new Connection { Name = "Tick archive", DataProviderId = 6 };
+                context.Connections.AddRange(backtest, tickData);
+                context.SaveChanges();
+                backtestId = backtest.Id;
+            }
+
+            Session.Instance.LoadConfiguredConnections();
+            Session.Instance.LoadConfiguredConnections();
+
+            var loaded = Assert.Single(Session.Instance.ConfiguredConnections);
+            var connection = Assert.IsType<BacktestConnection>(loaded);
+            Assert.Equal(backtestId, connection.Id);
+            Assert.Same(connection, Session.Instance.EnsureBacktestConnection());
+            Assert.Same(connection, Session.Instance.GetConnection(backtestId));
+            // TickDataLLC has no connection class, so its row is reported and skipped.
+            Assert.Contains(LogController.SnapshotLogLines(), line => line.Contains("Tick archive is not loaded"));
+        }
+
+        [Fact]
+        public void Log_PrintReachesListAndFile_DebugRoutingAndDiagnostics_ClearAndCopyCommands()
+        {
+            string marker = Guid.NewGuid().ToString("N");
+            LogController.Print("visible " + marker);
+            LogController.Print("[CHART] Loaded " + marker);
+            LogController.Print("[CHART] Load failed " + marker);
+            LogController.Print("live heartbeat " + marker);
+            LogController.PrintDebug("debug " + marker);
+
+            var shown = LogController.Instance.LogList.Select(message => message.Message).ToList();
+            Assert.Contains("visible " + marker, shown);
+            Assert.Contains("[CHART] Load failed " + marker, shown);
+            // Chart chatter goes to the debug log; diagnostics skip the screen but reach the file.
+            Assert.DoesNotContain("[CHART] Loaded " + marker, shown);
+            Assert.DoesNotContain("live heartbeat " + marker, shown);
+            Assert.Contains(LogController.SnapshotDebugLines(), line => line.EndsWith("[CHART] Loaded " + marker));
+            Assert.Contains(LogController.SnapshotDebugLines(), line => line.EndsWith("debug " + marker));
+
+            string file = File.ReadAllText(LogController.CurrentFilePath);
+            Assert.Contains("visible " + marker, file);
+            Assert.Contains("live heartbeat " + marker, file);
+            Assert.DoesNotContain("[CHART] Loaded " + marker, file);
+
+            // Newest first in the list, oldest first in the snapshot.
+            Assert.StartsWith("[CHART] Load failed", LogController.Instance.LogList[0].Message);
+            var lines = LogController.SnapshotLogLines();
+            Assert.True(lines.ToList().FindIndex(l => l.EndsWith("visible " + marker)) < lines.ToList().FindIndex(l => l.EndsWith("[CHART] Load failed " + marker)));
+
+            // Nothing selected, or a parameter that holds no log entries, copies nothing.
+            int count = LogController.InMemoryLogCount;
+            LogController.Instance.CopySelectedCommand.Execute(null);
+            LogController.Instance.CopySelectedCommand.Execute(new List<string> { "not a log entry" });
+            Assert.Equal(count, LogController.InMemoryLogCount);
+
+            LogController.Instance.ClearCommand.Execute(null);
+            Assert.Equal(0, LogController.InMemoryLogCount);
+            LogController.Instance.CopyAllCommand.Execute(null);
+            Assert.Equal(0, LogController.InMemoryLogCount);
+        }
+
+        [Fact]
+        public void Log_DebugFileIsWrittenUnderDocuments()
+        {
+            string marker = Guid.NewGuid().ToString("N");
+            LogController.PrintDebug("first " + marker);
+            // A write flushes at most every 2 seconds, so a later write pushes the first one out.
+            Thread.Sleep(2100);
+            LogController.PrintDebug("second " + marker);
+
+            string folder = Path.Combine(TestHome.Documents, "GalteVan", "Log");
+            string content = string.Join("\n", Directory.GetFiles(folder, "debug_*.log").Select(ReadShared));
+            Assert.Contains("first " + marker, content);
+        }
+
+        private static string ReadShared(string path)
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var reader = new StreamReader(stream);
+            return reader.ReadToEnd();
+        }
+    }
+
+    [Collection("Session")]
+    public class BundledCustomScriptSeederTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(TestHome.Root, "seed-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+        }
+
+        [Fact]
+        public void Synchronize_InstallsUpdatesAndKeepsUserEditsWithUpdateCopy()
+        {
+            string bundle = Path.Combine(_root, "bundle");
+            string project = Path.Combine(_root, "project");
+            string dlls = Path.Combine(project, "bin", "$(ConfigurationName)");
+            Directory.CreateDirectory(Path.Combine(bundle, "src"));
+            Directory.CreateDirectory(Path.Combine(bundle, "obj"));
+            File.WriteAllText(Path.Combine(bundle, "src", "A.cs"), "a1");
+            File.WriteAllText(Path.Combine(bundle, "src", "B.cs"), "b1");
+            File.WriteAllText(Path.Combine(bundle, "obj", "skip.cs"), "build output");
+            File.WriteAllText(Path.Combine(bundle, "GalteVan.Custom.dll"), "dll1");
+
+            BundledCustomScriptSeeder.SynchronizeBundle(bundle, project, dlls);
+
+            Assert.Equal("a1", File.ReadAllText(Path.Combine(project, "src", "A.cs")));
+            Assert.False(Directory.Exists(Path.Combine(project, "obj")));
+            Assert.Equal("dll1", File.ReadAllText(Path.Combine(project, "bin", "Debug", "GalteVan.Custom.dll")));
+            Assert.Equal("dll1", File.ReadAllText(Path.Combine(project, "bin", "Release", "GalteVan.Custom.dll")));
+
+            // The user edits B; then the product ships new versions of A and B.
+            File.WriteAllText(Path.Combine(project, "src", "B.cs"), "b-user");
+            File.WriteAllText(Path.Combine(bundle, "src", "A.cs"), "a2");
+            File.WriteAllText(Path.Combine(bundle, "src", "B.cs"), "b2");
+            BundledCustomScriptSeeder.SynchronizeBundle(bundle, project, dlls);
+
+            Assert.Equal("a2", File.ReadAllText(Path.Combine(project, "src", "A.cs")));
+            Assert.Equal("b-user", File.ReadAllText(Path.Combine(project, "src", "B.cs")));
+            Assert.Equal("b2", File.ReadAllText(Path.Combine(project, "src", "B.cs.renritro-update")));
+
+            // Once the user takes the shipped content, the file is the product's again and the
+            // update copy goes away.
+            File.WriteAllText(Path.Combine(project, "src", "B.cs"), "b2");
+            BundledCustomScriptSeeder.SynchronizeBundle(bundle, project, dlls);
+            Assert.False(File.Exists(Path.Combine(project, "src", "B.cs.renritro-update")));
+            File.WriteAllText(Path.Combine(bundle, "src", "B.cs"), "b3");
+            BundledCustomScriptSeeder.SynchronizeBundle(bundle, project, dlls);
+            Assert.Equal("b3", File.ReadAllText(Path.Combine(project, "src", "B.cs")));
+        }
+
+        [Fact]
+        public void Synchronize_RequiresPaths_AndKeepsUserFilesWhenItsStateFileIsCorrupt()
+        {
+            Assert.Throws<ArgumentException>(() => BundledCustomScriptSeeder.SynchronizeBundle(_root, " ", "x"));
+
+            // A corrupt state file is treated as unknown, so an existing different file is kept.
+            string bundle = Path.Combine(_root, "bundle");
+            string project = Path.Combine(_root, "project");
+            Directory.CreateDirectory(bundle);
+            Directory.CreateDirectory(project);
+            File.WriteAllText(Path.Combine(bundle, "A.cs"), "shipped");
+            File.WriteAllText(Path.Combine(project, "A.cs"), "mine");
+            File.WriteAllText(Path.Combine(project, ".galtevan-bundle-state.json"), "{ not json");
+            BundledCustomScriptSeeder.SynchronizeBundle(bundle, project, Path.Combine(project, "bin"));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(project, "A.cs")));
+            Assert.Equal("shipped", File.ReadAllText(Path.Combine(project, "A.cs.renritro-update")));
+
+        }
+    }
+}
