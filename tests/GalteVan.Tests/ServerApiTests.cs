@@ -1,7 +1,6 @@
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
-using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.ServerApi;
 using GalteVan.Core.DataProviders.ServerApi.Models;
 using GalteVan.Core.Market;
@@ -11,18 +10,14 @@ using PlatformApiStandIn;
 
 namespace GalteVan.Tests
 {
-    [CollectionDefinition("ServerApi", DisableParallelization = true)]
-    public class ServerApiCollection
-    {
-    }
-
     /// <summary>
     /// The platform API client as the program makes it (Session.CreateServerApiClient from the
     /// options of a fresh database per test) against the platform API stand-in; and the "coming
-    /// soon" connections. Not run in parallel: ServerEndpoints.BaseUrl, the client's credentials
-    /// and Session are process-wide.
+    /// soon" connections loaded by the started session. In the Session collection, so not run
+    /// beside the start-up tests: ServerEndpoints.BaseUrl, the client's credentials and Session are
+    /// process-wide.
     /// </summary>
-    [Collection("ServerApi")]
+    [Collection("Session")]
     public class ServerApiTests : IAsyncLifetime
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanServerApiTests", Guid.NewGuid().ToString("N"));
@@ -237,27 +232,26 @@ namespace GalteVan.Tests
         }
 
         [Theory]
-        [InlineData("Tradovate", 918001, "Tradovate connection support is coming soon.")]
-        [InlineData("O1Exchange", 918002, "o1.exchange connection support is coming soon.")]
-        [InlineData("Jupiter", 918003, "Jupiter Exchange connection support is coming soon.")]
-        public void ComingSoonConnections_AreLoadedFromTheirRows_ConnectOnlyLogs_AndRefuseTheRest(string code, int connectionId, string message)
+        [InlineData("Tradovate", "Tradovate connection support is coming soon.")]
+        [InlineData("O1Exchange", "o1.exchange connection support is coming soon.")]
+        [InlineData("Jupiter", "Jupiter Exchange connection support is coming soon.")]
+        public void ComingSoonConnections_AreLoadedFromTheirRows_ConnectOnlyLogs_AndRefuseTheRest(string code, string message)
         {
             var session = Session.Instance;
-            session.DbContextFactory.Init(_folder);
-            using (var context = _factory.GetContext())
+            var provider = new DataProvider { Name = code, Code = code };
+            var row = new Connection { Name = code + " test", DataProvider = provider };
+            using (var context = session.DbContextFactory.GetContext())
             {
-                var provider = new DataProvider { Name = code, Code = code };
-                context.DataProviders.Add(provider);
-                context.SaveChanges();
-                // An id no other test's connection has, since Session keeps connections by id.
-                context.Connections.Add(new Connection { Id = connectionId, Name = code + " test", DataProviderId = provider.Id });
+                context.Connections.Add(row);
                 context.SaveChanges();
             }
 
-            session.LoadConfiguredConnections();
-            var connection = Assert.IsAssignableFrom<ConnectionBase>(session.GetConnection(connectionId));
             try
             {
+                session.LoadConfiguredConnections();
+                var connection = Assert.IsAssignableFrom<ConnectionBase>(session.GetConnection(row.Id));
+                session.ConfiguredConnections.Remove(connection);
+
                 Assert.Equal(code, connection.GetType().Name);
                 Assert.Equal(code + " test", connection.Options.Name);
                 Assert.False(connection.Options.AutoConnect);
@@ -271,7 +265,11 @@ namespace GalteVan.Tests
             }
             finally
             {
-                session.ConfiguredConnections.Remove(connection);
+                // The session's database is shared with the start-up tests.
+                using var context = session.DbContextFactory.GetContext();
+                context.Connections.Remove(context.Connections.Single(x => x.Id == row.Id));
+                context.DataProviders.Remove(context.DataProviders.Single(x => x.Id == provider.Id));
+                context.SaveChanges();
             }
         }
     }
