@@ -18,7 +18,8 @@ namespace GalteVan.Core.Services
     /// </summary>
     public static class EconomicNewsCalendarService
     {
-        private const string FeedUrl = "http://nfs.faireconomy.media/ff_calendar_thisweek.xml";
+        /// <summary>The weekly feed's address; FairEconomy's unless set otherwise.</summary>
+        public static string FeedUrl { get; set; } = "http://nfs.faireconomy.media/ff_calendar_thisweek.xml";
         private const string IndicatorVersion = "1.0";
         private const string CacheFolderName = "NewsEcon";
         private const string CacheFileName = "ff_calendar_thisweek.xml";
