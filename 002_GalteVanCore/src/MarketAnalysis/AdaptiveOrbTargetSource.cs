@@ -15,6 +15,7 @@ namespace GalteVan.Core.MarketAnalysis
         WeeklyHighLow = 1 << 2,
         Swing = 1 << 3,
         EqualHighLow = 1 << 4,
+        EqualHighsLows = EqualHighLow,
         ValueArea = 1 << 5,
         PointOfControl = 1 << 6,
         Vwap = 1 << 7,
