@@ -166,8 +166,9 @@ public static class InstrumentMarketMetadataResolver
         var normalizedStep = meta.QuantityStep;
         // Without a known step the quantity passes through unchanged.
         if (normalizedStep <= 0d) return quantity;
-        // Other venues round to the nearest step, so 0.15 with step 0.1 becomes 0.2.
-        var rounded = Math.Round(quantity / normalizedStep, 0, MidpointRounding.AwayFromZero) * normalizedStep;
+        // Other venues round to the nearest step, so 0.15 with step 0.1 becomes 0.2. The same 1e-8
+        // term keeps such a midpoint from rounding down: 0.15 / 0.1 gives 1.4999999999999998.
+        var rounded = Math.Round((quantity / normalizedStep) + 0.00000001d, 0, MidpointRounding.AwayFromZero) * normalizedStep;
         var decimals = CountDecimals(normalizedStep);
         return Math.Round(rounded, decimals, MidpointRounding.AwayFromZero);
     }

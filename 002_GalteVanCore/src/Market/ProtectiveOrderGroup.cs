@@ -6,17 +6,6 @@ using System.Collections.Generic;
 
 namespace GalteVan.Core.Market;
 
-public enum ProtectiveOrderGroupState
-{
-    Unknown,
-    Pending,
-    FullyProtected,
-    Partial,
-    Unprotected,
-    Flat,
-    ReconciliationRequired
-}
-
 public enum ProtectiveOrderMemberRole
 {
     Take,
