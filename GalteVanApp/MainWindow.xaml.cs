@@ -1,4 +1,5 @@
 using System.Windows;
+using GalteVan.Core.Services;
 
 namespace GalteVan
 {
@@ -10,6 +11,14 @@ namespace GalteVan
         public MainWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The machine, runtime and render facts a support request needs (remote session, WPF render tier).
+        /// </summary>
+        private void SupportInfo_Click(object sender, RoutedEventArgs e)
+        {
+            MessageBox.Show(this, string.Join(Environment.NewLine, ChartRenderEnvironmentService.FormatSupportLines()), "Support info");
         }
     }
 }
