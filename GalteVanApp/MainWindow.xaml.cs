@@ -1,4 +1,5 @@
 using System.Windows;
+using GalteVan.Core.Controllers;
 using GalteVan.Core.Services;
 
 namespace GalteVan
@@ -11,6 +12,7 @@ namespace GalteVan
         public MainWindow()
         {
             InitializeComponent();
+            LogList.ItemsSource = LogController.Instance.LogList;
         }
 
         /// <summary>
