@@ -7,14 +7,12 @@ using System.Threading.Tasks;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Rithmic.Models;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
-using GalteVan.Core.UI;
-using GalteVan.Model.Trading.Order;
-using GalteVan.Model.Trading;
 using Newtonsoft.Json;
 using System.Text.Json;
 using Brush = System.Windows.Media.Brush;
@@ -25,7 +23,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
-using GalteVan.Core.Extensions;
 
 
 namespace GalteVan.Core.DataProviders.Rithmic

@@ -6,7 +6,6 @@ using com.omnesys.rapi;
 using System.Threading.Tasks;
 using System.Linq;
 using System.IO;
-using com.omnesys.omne.login;
 using System.Diagnostics;
 using GalteVan.Core.Controllers;
 using System.Security.Cryptography;
@@ -17,31 +16,9 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using GalteVan.Model;
 using System.Globalization;
-using GalteVan.Model.StrategyModel;
-using GalteVan.Core.Services.MarketData;
-using GalteVan.Core.Services.MarketData.AggTrade;
-using GalteVan.Core.Services.MarketData.Footprint;
-using GalteVan.Core.Services.MarketData.Liquidation;
-using GalteVan.Core.Services.MarketData.Market;
-using GalteVan.Core.Services.MarketData.MarketDepth;
-using GalteVan.Core.Services.MarketData.Market24h;
-using GalteVan.Core.Services.MarketData.MarkPrice;
-using GalteVan.Core.Services.MarketData.OIMoreThan2024;
-using GalteVan.Core.Services.MarketData.OITotal;
-using GalteVan.Core.Services.MarketData.TopLongShort;
-using GalteVan.Core.Services.MarketData.TopLongShortIndividual;
-using GalteVan.Core.Services.MarketData.TopTrader;
-using GalteVan.Core.Services.MarketData.TopTraderIndividual;
-using GalteVan.Core.Services.MarketData.Trade;
-using GalteVan.Core.Services.Order;
 using GalteVan.Core.DataProviders.Interfaces;
-using GalteVan.Core.DataProviders.TradeData;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.AddOn;
-using GalteVan.Core.AddOns;
 
-using static GalteVan.Core.ChartPattern.BinanceFuturesPatternChart;
-using GalteVan.Core.ExchModel;
 
 namespace GalteVan.Core.DataProviders.Rithmic
 {

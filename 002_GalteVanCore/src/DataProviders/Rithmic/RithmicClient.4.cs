@@ -15,15 +15,10 @@ using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Rithmic.Models;
 using GalteVan.Core.DataProviders.Rithmic.Models.Request;
 using GalteVan.Core.DataProviders.Rithmic.Models.Response;
-using GalteVan.Core.MarketData;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
-using GalteVan.Models;
-using GalteVan.Services;
-using Instrument = GalteVan.Core.MarketData.Instrument;
 using Order = GalteVan.Core.Market.Order;
-using RapiOrder = com.omnesys.rapi.Order;
 using RithmicConstants = com.omnesys.rapi.Constants;
 
 namespace GalteVan.Core.DataProviders.Rithmic

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using com.omnesys.rapi;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
-using GalteVan.Core.DataProviders.Converters;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Rithmic.Models.Request;
@@ -18,7 +17,6 @@ using GalteVan.Core.DataProviders.Rithmic.Models.Response;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Model.Model;
 using GalteVan.Core.DataProviders;
-using GalteVan.Core.DataProviders.Rithmic.Models.Chart;
 using GalteVan.Core;
 using com.omnesys.omne.om;
 

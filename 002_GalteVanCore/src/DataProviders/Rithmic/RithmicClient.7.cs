@@ -66,7 +66,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
         if (string.IsNullOrWhiteSpace(reason))
             return false;
 
-        LogController.Print($"[RITHMIC-ORDER] Cannot {operation} order: {reason}", sendMessage: true);
+        LogController.Print($"[RITHMIC-ORDER] Cannot {operation} order: {reason}", true);
         return true;
     }
 
@@ -81,7 +81,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
         order.OrderState = OrderState.Rejected;
         order.Comment = reason;
         PublishOrder(order);
-        LogController.Print($"[RITHMIC-ORDER] Order {operation} rejected: {reason}", sendMessage: true);
+        LogController.Print($"[RITHMIC-ORDER] Order {operation} rejected: {reason}", true);
     }
 
     /// <summary>
@@ -295,7 +295,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
                 ? "Rithmic forced logout: session ended by Rithmic."
                 : $"Rithmic forced logout: {oInfo.Message}";
 
-        BeginTerminalSessionFailure(reason, stopPlayback: true, notify: true);
+        BeginTerminalSessionFailure(reason, suppressAutoReconnect: true, providerInitiatedLogout: true);
     }
 
     private static bool IsMaximumSessionForcedLogout(AlertInfo oInfo)
@@ -389,7 +389,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
 
             // Any other primary break ends the session without stopping playback or notifying the
             // user.
-            BeginTerminalSessionFailure($"Rithmic connection interrupted: {message}", stopPlayback: false, notify: false);
+            BeginTerminalSessionFailure($"Rithmic connection interrupted: {message}", suppressAutoReconnect: false, providerInitiatedLogout: false);
             return;
         }
 
@@ -415,7 +415,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
         string reason = $"{oInfo.ConnectionId} heartbeat quiet for {quietDuration.TotalSeconds:0}s.";
         if (ReferenceEquals(sourceCallbacks, _callbacks))
         {
-            BeginTerminalSessionFailure($"Rithmic session lost: {reason}", stopPlayback: false, notify: false);
+            BeginTerminalSessionFailure($"Rithmic session lost: {reason}", suppressAutoReconnect: false, providerInitiatedLogout: false);
             return;
         }
 
@@ -476,7 +476,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
 
     private void MarkPrimaryMarketDataDisconnected(string reason)
     {
-        BeginTerminalSessionFailure($"Rithmic connection interrupted: {reason}", stopPlayback: false, notify: false);
+        BeginTerminalSessionFailure($"Rithmic connection interrupted: {reason}", suppressAutoReconnect: false, providerInitiatedLogout: false);
     }
 
     private void RestartHistorySessionForLiveBars(string reason)
@@ -659,7 +659,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
             TradeCount = 1
         };
 
-        InvokeLiveCallbacks(tradeInfo.Exchange, tradeInfo.Symbol, null, new[] { candle }, isPartialBarUpdate: true);
+        InvokeLiveCallbacks(tradeInfo.Exchange, tradeInfo.Symbol, null, new[] { candle }, printFallbackOnly: true);
     }
 
     private void AppendBestQuoteToCache(string exchange, string symbol, BidInfo bid, AskInfo ask)

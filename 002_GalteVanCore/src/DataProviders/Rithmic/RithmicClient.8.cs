@@ -36,7 +36,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                     state.HasSnapshot = false;
                     state.FullDepthReady = false;
                     state.FullDepthUnavailable = true;
-                    snapshot = UpdateSnapshotLocked(state, force: true);
+                    snapshot = UpdateSnapshotLocked(state, forcePublish: true);
                     // The full-depth waiter is released only when the forced snapshot is
                     // top-of-book only; otherwise it stays pending.
                     if (snapshot?.IsTopOfBookOnly == true)
@@ -80,7 +80,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 state.HasSnapshot = true;
                 state.FullDepthReady = true;
                 state.FullDepthUnavailable = false;
-                snapshot = UpdateSnapshotLocked(state, force: true);
+                snapshot = UpdateSnapshotLocked(state, forcePublish: true);
                 // TrySetResult keeps a second snapshot from throwing once the waiter has already
                 // been completed.
                 if (snapshot != null)
@@ -268,7 +268,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 _lastBracketOpenOrderRefreshUtc = now;
             }
             // The replay request is made outside _stateLock.
-            RequestOpenOrdersReplay(reason, logIfSkipped: false);
+            RequestOpenOrdersReplay(reason, includeBrackets: false);
         }
 
         public void OnFillReport(com.omnesys.rapi.OrderFillReport oReport)
@@ -312,7 +312,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
             int retryAttempt = RegisterCancelRetryAttempt(order);
             // Every failure asks for an open-order refresh, so the local state can catch up with
             // the broker whether or not a retry follows.
-            RequestOpenOrdersReplay($"cancel-not-cancelled-{retryAttempt}", logIfSkipped: true);
+            RequestOpenOrdersReplay($"cancel-not-cancelled-{retryAttempt}", includeBrackets: true);
             if (retryAttempt <= 2)
             {
                 order.Comment = $"Rithmic did not cancel the order yet; retry {retryAttempt}/2 queued.";
@@ -466,7 +466,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                         string.Empty,
                         retryOrder.Name ?? "GalteVan cancel retry",
                         retryOrder);
-                    RequestOpenOrdersReplay($"cancel-retry-{retryAttempt}-sent", logIfSkipped: true);
+                    RequestOpenOrdersReplay($"cancel-retry-{retryAttempt}-sent", includeBrackets: true);
                 }
                 catch (Exception retryEx) when (IsRithmicOrderNotFoundCancelFailure(retryEx.Message))
                 {
@@ -477,7 +477,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 catch (Exception retryEx)
                 {
                     LogController.PrintDebug("[RITHMIC-CANCEL] Cancel retry skipped: " + retryEx.Message);
-                    RequestOpenOrdersReplay($"cancel-retry-{retryAttempt}-failed", logIfSkipped: true);
+                    RequestOpenOrdersReplay($"cancel-retry-{retryAttempt}-failed", includeBrackets: true);
                 }
             });
         }

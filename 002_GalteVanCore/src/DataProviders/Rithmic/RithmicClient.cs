@@ -1,7 +1,6 @@
 using com.omnesys.rapi;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
-using GalteVan.Core.DataProviders.Common.Implementations;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Interfaces;
@@ -11,8 +10,6 @@ using GalteVan.Core.DataProviders.Rithmic.Models.Response;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
-using GalteVan.Core.Fx;
-using GalteVan.Core.Utilities;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Model;
 using Microsoft.EntityFrameworkCore;
@@ -230,7 +227,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
 
         public async Task<IResponse> TestConnection(IRequest request)
         {
-            return await Task.Run<IResponse>(() =>
+            return await Task.Run<IResponse>(IResponse () =>
             {
                 throw new NotImplementedException("TestConnection not implemented for Rithmic");
             });
@@ -238,7 +235,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
 
         public async Task<IResponse> GetInstruments(IRequest request)
         {
-            return await Task.Run<IResponse>(() =>
+            return await Task.Run<IResponse>(IResponse () =>
             {
                 throw new NotImplementedException("GetInstruments not implemented for Rithmic");
             });
@@ -246,7 +243,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
 
         public async Task<object> GetInstrument(IRequest request)
         {
-            return await Task.Run<object>(() =>
+            return await Task.Run<object>(object () =>
             {
                 throw new NotImplementedException("GetInstrument not implemented for Rithmic");
             });
@@ -254,7 +251,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
 
         public async Task<IResponse> FindInstruments(IRequest request)
         {
-            return await Task.Run<IResponse>(() =>
+            return await Task.Run<IResponse>(IResponse () =>
             {
                 throw new NotImplementedException("FindInstruments not implemented for Rithmic");
             });
