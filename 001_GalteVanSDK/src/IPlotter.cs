@@ -36,5 +36,7 @@ public enum MarkerShape
     Square,
     TriangleUp,
     TriangleDown,
-    Diamond
+    Diamond,
+    Arrow,
+    Triangle
 }

@@ -20,5 +20,13 @@ public struct Tick
     /// Volume of the tick.
     /// </summary>
     public float Volume { get; set; }
+    /// <summary>
+    /// Time of the tick.
+    /// </summary>
+    public DateTime Time { get; set; }
+    /// <summary>
+    /// Last traded price, as the host fills it from the tick's close.
+    /// </summary>
+    public float Last { get; set; }
 
 }

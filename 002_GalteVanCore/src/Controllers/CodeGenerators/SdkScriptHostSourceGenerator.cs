@@ -1,6 +1,5 @@
 using System.Text;
-using GalteVan.SDK.Attributes;
-using GalteVan.SDK.Base;
+using GalteVan.SDK;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;

@@ -1,0 +1,10 @@
+namespace GalteVan.Core.DataCalc.Bars
+{
+    public enum BarUpdateType
+    {
+        Add,
+        UpdateLast,
+        ReplaceLast,
+        RemoveLast
+    }
+}

@@ -1,0 +1,9 @@
+namespace GalteVan.Chart.Enums;
+
+public enum ArrowDirection
+{
+    Up,
+    Down,
+    UpHollow,
+    DownHollow
+}

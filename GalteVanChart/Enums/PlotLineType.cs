@@ -1,0 +1,6 @@
+namespace GalteVan.Chart.Enums;
+
+public enum PlotLineType
+{
+    Solid
+}
