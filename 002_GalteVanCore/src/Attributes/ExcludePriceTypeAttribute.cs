@@ -1,16 +1,17 @@
+using System;
 using GalteVan.Core.Enums;
 
 namespace GalteVan.Core.Attributes;
 
 /// <summary>
-/// Lists the PriceType values that ExcludePriceTypeConverter leaves out of a property's choices.
+/// Price types that a property's drop-down leaves out.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property)]
 public sealed class ExcludePriceTypeAttribute : Attribute
 {
     public ExcludePriceTypeAttribute(params PriceType[] exclude)
     {
-        Exclude = exclude ?? Array.Empty<PriceType>();
+        Exclude = exclude;
     }
 
     public PriceType[] Exclude { get; }
