@@ -92,7 +92,7 @@ namespace GalteVan.Core.DataCalc
         /// <summary>
         /// Indicates if live updates can reuse the prepared builder instead of reprocessing.
         /// </summary>
-        public bool HasPreparedLiveBuilder => _builder != null && _dataSeriesParams.BarType != BarType.Standard;
+        public bool HasPreparedLiveBuilder => _builder != null && _dataSeriesParams.BarType != BarType.Time;
 
         /// <summary>
         /// Process a single candle through the configured bar type

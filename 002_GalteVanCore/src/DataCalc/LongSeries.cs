@@ -1,4 +1,3 @@
-using CSharpAPI.Utils;
 using GalteVan.Core.Enums;
 
 namespace GalteVan.Core.DataCalc

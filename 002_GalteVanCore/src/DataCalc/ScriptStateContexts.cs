@@ -1,11 +1,9 @@
-using CSharpAPI.Utils;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Market;
-using GalteVan.Core.Scripting;
 using GalteVan.Model.Model;
 
 namespace GalteVan.Core.DataCalc;

@@ -13,7 +13,7 @@ namespace GalteVan.Core.DataCalc
     /// series ExtraSeriesIndex when IsExtraSeries); any other series holds what scripts write. A
     /// series without a context (not yet added to a script) takes positions as they are.
     /// </summary>
-    public class Series<T> : ISeries<T>
+    public class Series<T> : ISeries<T>, IBoundSeries
     {
         private readonly List<T> _values = new List<T>();
         private readonly List<bool> _valid = new List<bool>();
@@ -31,6 +31,12 @@ namespace GalteVan.Core.DataCalc
         }
 
         public DataCalcContext DataCalcContext { get; internal set; }
+
+        DataCalcContext IBoundSeries.DataCalcContext
+        {
+            get => DataCalcContext;
+            set => DataCalcContext = value;
+        }
 
         public CandleProperty CandleProperty { get; }
 
@@ -105,7 +111,7 @@ namespace GalteVan.Core.DataCalc
         /// <summary>
         /// Drops written values past the given number of bars (after the last bar was removed).
         /// </summary>
-        internal void TrimTo(int count)
+        void IBoundSeries.TrimTo(int count)
         {
             if (count < 0)
                 count = 0;
@@ -193,5 +199,18 @@ namespace GalteVan.Core.DataCalc
 
             return (T)Convert.ChangeType(value, typeof(T));
         }
+    }
+
+    /// <summary>
+    /// A script's own series, whatever its value type: bound to the script's context, cleared and
+    /// trimmed with the bars.
+    /// </summary>
+    internal interface IBoundSeries
+    {
+        DataCalcContext DataCalcContext { get; set; }
+
+        void Clear();
+
+        void TrimTo(int count);
     }
 }

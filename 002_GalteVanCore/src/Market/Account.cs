@@ -108,6 +108,16 @@ public class Account : INotifyPropertyChanged
     public double BuyingPower => ExternalAvailableBalance
         ?? Equity - GetPositionsSnapshot().Sum(position => position.MarginRequirement);
 
+    /// <summary>
+    /// Margin the open positions tie up.
+    /// </summary>
+    public double UsedMargin => GetPositionsSnapshot().Sum(position => position.MarginRequirement);
+
+    /// <summary>
+    /// Equity not tied up as margin.
+    /// </summary>
+    public double ExcessMargin => Equity - UsedMargin;
+
     public int SelectedLeverage
     {
         get => _selectedLeverage;

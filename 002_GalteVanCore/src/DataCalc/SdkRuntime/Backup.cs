@@ -254,7 +254,7 @@ namespace GalteVan.Core.DataCalc.SdkRuntime
 
         public void CancelAllOrders()
         {
-            _host.Ctx.Orders.CancelStrategyWorking(useLegacyFallbackMatching: true);
+            _host.Ctx.Orders.CancelStrategyWorking();
         }
 
         private GalteVan.SDK.OrderId Submit(bool buy, OrderType type, float price, float qty)
