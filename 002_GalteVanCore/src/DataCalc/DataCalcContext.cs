@@ -107,12 +107,12 @@ namespace GalteVan.Core.DataCalc
         public IReadOnlyList<ScriptBase> Scripts => _scripts;
 
         /// <summary>
-        /// Builds the main series from raw bars through its bar type.
+        /// Builds the main series from raw bars through its bar type; live ticks then go on from
+        /// where the bar type's builder stopped.
         /// </summary>
         public void LoadCandles(IEnumerable<ICandle> rawCandles)
         {
             Candles = _processor.ProcessCandles(rawCandles ?? Array.Empty<ICandle>());
-            _processor.Reset();
         }
 
         /// <summary>
@@ -122,7 +122,6 @@ namespace GalteVan.Core.DataCalc
         {
             var series = new ExtraDataSeries(dataSeriesParams);
             series.Candles = series.Processor.ProcessCandles(rawCandles ?? Array.Empty<ICandle>());
-            series.Processor.Reset();
             ExtraDataSeries.Add(series);
             CurrentBarsBySeries = new int[ExtraDataSeries.Count + 1];
             return series;
