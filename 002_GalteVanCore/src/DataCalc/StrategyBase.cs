@@ -295,7 +295,7 @@ namespace GalteVan.Core.DataCalc
 
             if (_position.MarketPosition == MarketPosition.Flat)
             {
-                CancelManagedExits();
+                CancelManagedExits(order);
             }
             else if (!_managedExitOrders.Contains(order))
             {
@@ -376,9 +376,9 @@ namespace GalteVan.Core.DataCalc
             return exits.TryGetValue(string.Empty, out exit) ? exit : null;
         }
 
-        private void CancelManagedExits()
+        private void CancelManagedExits(Order filled = null)
         {
-            foreach (var order in _managedExitOrders.ToList())
+            foreach (var order in _managedExitOrders.Where(order => !ReferenceEquals(order, filled)).ToList())
                 CancelOrder(order, false);
             _managedExitOrders.Clear();
         }
