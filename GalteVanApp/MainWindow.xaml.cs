@@ -1,4 +1,6 @@
 using System.Windows;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.Services;
 
 namespace GalteVan
 {
@@ -10,6 +12,15 @@ namespace GalteVan
         public MainWindow()
         {
             InitializeComponent();
+            LogList.ItemsSource = LogController.Instance.LogList;
+        }
+
+        /// <summary>
+        /// The machine, runtime and render facts a support request needs (remote session, WPF render tier).
+        /// </summary>
+        private void SupportInfo_Click(object sender, RoutedEventArgs e)
+        {
+            MessageBox.Show(this, string.Join(Environment.NewLine, ChartRenderEnvironmentService.FormatSupportLines()), "Support info");
         }
     }
 }
