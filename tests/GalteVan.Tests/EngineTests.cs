@@ -17,14 +17,6 @@ public class EngineTests
 {
     private static readonly DateTime Start = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
 
-    static EngineTests()
-    {
-        // The log controller's debug file goes under the home folder: keep it in a temp folder.
-        var home = Path.Combine(Path.GetTempPath(), "galtevan-engine-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("HOME", home);
-    }
-
     private static DataSeriesParams Params(int minutes = 1) => new DataSeriesParams
     {
         Instrument = new Instrument { Symbol = "ESH6", PriceIncrements = "0.25" },
