@@ -103,10 +103,12 @@ public class Session
     }
 
     /// <summary>
-    /// Waits until no strategy run or compile holds the strategy runtime.
+    /// Releases the detached strategies, then waits until no strategy run or compile holds the
+    /// strategy runtime.
     /// </summary>
     public Task ShutdownAsync(CancellationToken cancellationToken = default)
     {
+        DetachedStrategyService.Instance.ReleaseAll();
         return StrategyRunCoordinator.Instance.WaitForIdleAsync(cancellationToken);
     }
 
