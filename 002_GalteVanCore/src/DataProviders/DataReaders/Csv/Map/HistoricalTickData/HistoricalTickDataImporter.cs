@@ -27,7 +27,7 @@ namespace GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
 /// </remarks>
 public class HistoricalTickDataImporter
 {
-    private const string HistoricalData = $"\\GalteVan\\DB\\HistoricalData";
+    private static readonly string HistoricalData = Path.Combine("GalteVan", "DB", "HistoricalData");
     private const string ImportedHistoricalProvider = "Historical Data";
     private const string ImportedAssetClass = "futures";
     private const string LegacyImportedProvider = "Historical Data";
@@ -64,9 +64,8 @@ public class HistoricalTickDataImporter
     /// </summary>
     public HistoricalTickDataImporter()
     {
-        // The folder constant begins with a backslash, so plain concatenation with the Documents
-        // path yields a valid path.
-        _pathToHistoricalData = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + HistoricalData;
+        // The folder is joined to the Documents path with the platform's separator.
+        _pathToHistoricalData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), HistoricalData);
         Directory.CreateDirectory(_pathToHistoricalData);
         _marketDataStore = MarketDataStoreFactory.CreateDefault();
     }
@@ -943,7 +942,7 @@ public class HistoricalTickDataImporter
         string symbol,
         bool isTestMode)
     {
-        var pathToHistoricalData = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + HistoricalData;
+        var pathToHistoricalData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), HistoricalData);
         var providerDirectory = isTestMode
             ? Path.Combine(pathToHistoricalData, "test", providerName)
             : Path.Combine(pathToHistoricalData, providerName);
@@ -959,7 +958,7 @@ public class HistoricalTickDataImporter
 
     private static string GetLegacyDataSeriesDirectory(string timeframePath, string symbol, bool isTestMode)
     {
-        var pathToHistoricalData = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + HistoricalData;
+        var pathToHistoricalData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), HistoricalData);
         var providerDirectory = isTestMode
             ? Path.Combine(pathToHistoricalData, "test", LegacyImportedProvider)
             : Path.Combine(pathToHistoricalData, LegacyImportedProvider);
