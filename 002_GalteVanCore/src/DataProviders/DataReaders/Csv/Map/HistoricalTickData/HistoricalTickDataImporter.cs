@@ -6,7 +6,6 @@ using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Messages;
-using GalteVan.Core.Tools;
 using GalteVan.Core.ViewModels.DataSeries;
 using GalteVan.DB.DAL;
 
