@@ -9,7 +9,7 @@ namespace GalteVan.Core.DataProviders.DataWriters.Csv.Map.DxFeed.MapHeaders;
 /// order; times in round-trip ("O") form so their kind survives and is read back, missing values as
 /// empty fields, enums by name.
 /// </summary>
-public class HistoricalCandleWriteMapHeader : ClassMap<Candle>
+public sealed class HistoricalCandleWriteMapHeader : ClassMap<Candle>
 {
     public HistoricalCandleWriteMapHeader()
     {
