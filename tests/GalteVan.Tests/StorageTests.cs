@@ -9,8 +9,8 @@ using GalteVan.Core.Interfaces;
 namespace GalteVan.Tests
 {
     /// <summary>
-    /// Tests that change process-wide environment variables (HOME, GALTEVAN_MARKET_DATA_FORMAT) run
-    /// in this collection, alone.
+    /// Tests that change the process-wide GALTEVAN_MARKET_DATA_FORMAT variable run in this
+    /// collection, alone.
     /// </summary>
     [CollectionDefinition("Process environment", DisableParallelization = true)]
     public class ProcessEnvironmentCollection
@@ -19,25 +19,16 @@ namespace GalteVan.Tests
 
     /// <summary>
     /// Candle files through MarketDataStoreFactory.CreateDefault: Parquet first, CSV as fallback,
-    /// GALTEVAN_MARKET_DATA_FORMAT=csv swapping them; writes replace the file atomically. HOME is a
-    /// temp folder, so the debug log of a failed read lands there.
+    /// GALTEVAN_MARKET_DATA_FORMAT=csv swapping them; writes replace the file atomically.
     /// </summary>
     [Collection("Process environment")]
     public class MarketDataStoreTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanStorageTests", Guid.NewGuid().ToString("N"));
-        private readonly string? _previousHome = Environment.GetEnvironmentVariable("HOME");
-
-        public MarketDataStoreTests()
-        {
-            Directory.CreateDirectory(Path.Combine(_folder, "Documents"));
-            Environment.SetEnvironmentVariable("HOME", _folder);
-        }
 
         public void Dispose()
         {
             Environment.SetEnvironmentVariable(MarketDataStoreFactory.FormatEnvironmentVariable, null);
-            Environment.SetEnvironmentVariable("HOME", _previousHome);
             if (Directory.Exists(_folder))
                 Directory.Delete(_folder, true);
         }
@@ -137,6 +128,7 @@ namespace GalteVan.Tests
         {
             var store = MarketDataStoreFactory.CreateDefault();
             var basePath = Path.Combine(_folder, "20250115");
+            Directory.CreateDirectory(_folder);
             File.WriteAllText(basePath + ".parquet", "not parquet");
 
             Assert.Empty(store.Read(basePath, "m"));
@@ -354,43 +346,41 @@ namespace GalteVan.Tests
 namespace GalteVan.Tests
 {
     /// <summary>
-    /// Historical tick files imported into the documents folder and the session's database, both
-    /// under a temp home of the test's own.
+    /// Historical tick files imported into the documents folder of the test home and the session's
+    /// database, each test under a provider folder and symbol of its own.
     /// </summary>
-    [Collection("Process environment")]
+    [Collection("Session")]
     public class TickImportTests : IDisposable
     {
-        private readonly string _home = Path.Combine(Path.GetTempPath(), "GalteVanImportTests", Guid.NewGuid().ToString("N"));
-        private readonly string? _previousHome = Environment.GetEnvironmentVariable("HOME");
-        private readonly string _folder;
-        private readonly string _provider = "Imported";
-        private readonly string _symbol = "ESH5";
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanImportTests", Guid.NewGuid().ToString("N"));
+        private readonly string _provider = "Imported" + Guid.NewGuid().ToString("N")[..8];
+        private readonly string _symbol = "T" + Guid.NewGuid().ToString("N")[..8];
         private readonly int _providerId;
-        private readonly HistoricalTickDataImporter _importer;
+        private readonly HistoricalTickDataImporter _importer = new();
         private readonly List<string> _messages = new();
 
-        public TickImportTests()
+        public TickImportTests(SessionFixture fixture)
         {
-            _folder = Path.Combine(_home, "files");
             Directory.CreateDirectory(_folder);
-            // The documents folder is HOME/Documents on Linux, and only once it exists.
-            Directory.CreateDirectory(Path.Combine(_home, "Documents"));
-            Environment.SetEnvironmentVariable("HOME", _home);
-            Session.Instance.DbContextFactory.Init(Path.Combine(_home, "data"));
-            using var context = Session.Instance.DbContextFactory.GetContext();
-            context.Migrate();
-            _providerId = context.DataProviders.Single(provider => provider.Code == "Historical Data").Id;
-
-            _importer = new HistoricalTickDataImporter();
             _importer.RaiseMessageEvent += (_, e) => _messages.Add(e.Message);
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            _providerId = context.DataProviders.Single(provider => provider.Code == "Historical Data").Id;
         }
 
-        private string HistoricalData => Path.Combine(_home, "Documents", "GalteVan", "DB", "HistoricalData");
+        private static string HistoricalData => Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData");
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("HOME", _previousHome);
-            Directory.Delete(_home, true);
+            Directory.Delete(_folder, true);
+            foreach (var folder in new[] { Path.Combine(HistoricalData, _provider), Path.Combine(HistoricalData, "Historical Data", "futures", "tick", "ES 06-25") })
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            }
+
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            context.HistoricalMetaDatas.RemoveRange(context.HistoricalMetaDatas.Where(row => row.Symbol == _symbol || row.Symbol == "ES 06-25"));
+            context.SaveChanges();
         }
 
         private string TickFile(string name, params string[] lines)
@@ -400,7 +390,7 @@ namespace GalteVan.Tests
             return path;
         }
 
-        private IReadOnlyList<IHistoricalCandle> Stored(params string[] parts)
+        private static IReadOnlyList<IHistoricalCandle> Stored(params string[] parts)
             => MarketDataStoreFactory.CreateDefault().Read(Path.Combine(new[] { HistoricalData }.Concat(parts).ToArray()), "test");
 
         private List<(string Type, DateTime Start, DateTime End)> MetaData(string symbol)
