@@ -1,5 +1,7 @@
 using System.Windows;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
 using GalteVan.Core.Services;
 
 namespace GalteVan
@@ -13,6 +15,29 @@ namespace GalteVan
         {
             InitializeComponent();
             LogList.ItemsSource = LogController.Instance.LogList;
+        }
+
+        /// <summary>
+        /// Imports a tick file (symbol from its name) into the stored historical data, with minute
+        /// and day bars made from its ticks; the importer's progress goes to the log.
+        /// </summary>
+        private async void ImportTickFile_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Tick files (*.txt;*.csv)|*.txt;*.csv|All files (*.*)|*.*" };
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            var backtest = Session.Instance.EnsureBacktestConnection();
+            var importer = new HistoricalTickDataImporter();
+            importer.RaiseMessageEvent += (_, args) => LogController.Print($"{args.Message} {args.SubMessage}", false);
+            try
+            {
+                await importer.ImportTickDataAutoAsync(dialog.FileName, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
+            }
+            catch (Exception exc)
+            {
+                LogController.Print($"Tick import failed: {exc.Message}");
+            }
         }
 
         /// <summary>
