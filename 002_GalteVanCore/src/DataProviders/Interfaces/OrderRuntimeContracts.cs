@@ -58,17 +58,17 @@ public sealed class OrderRoutingException : Exception
 {
     public OrderRoutingException(string message, OrderRoutingFailureDisposition disposition,
         string providerCode = null, Exception innerException = null,
-        string reconciliationCommandId = null, string reconciliationOperationKind = null) : base(message, innerException)
+        string gatewayCommandId = null, string gatewayAction = null) : base(message, innerException)
     {
         Disposition = disposition;
         ProviderCode = providerCode;
         // Blank ids become null, and others are trimmed, so callers can test for null alone.
-        ReconciliationCommandId = string.IsNullOrWhiteSpace(reconciliationCommandId) ? null : reconciliationCommandId.Trim();
+        ReconciliationCommandId = string.IsNullOrWhiteSpace(gatewayCommandId) ? null : gatewayCommandId.Trim();
         // Normalized to trimmed upper case, so " submit " matches the "SUBMIT" default used by
         // reconciliation requests.
-        ReconciliationOperationKind = string.IsNullOrWhiteSpace(reconciliationOperationKind)
+        ReconciliationOperationKind = string.IsNullOrWhiteSpace(gatewayAction)
             ? null
-            : reconciliationOperationKind.Trim().ToUpperInvariant();
+            : gatewayAction.Trim().ToUpperInvariant();
     }
 
     public OrderRoutingFailureDisposition Disposition { get; }

@@ -431,6 +431,7 @@ public class Kucoin : ConnectionBase, IDataProvider
 			options.LoadSpot,
 			options.LoadFutures,
 			options.UseSandbox,
+			options.ServerName ?? string.Empty,
 			options.ConnectionType,
 			options.AuthMode,
 			options.GatewayConnectionId ?? string.Empty,

@@ -29,6 +29,15 @@ public sealed record KucoinClassicRawCacheMigrationResult(
     public bool Succeeded => FilesFailed == 0;
 }
 
+/// <summary>
+/// The outcome for one cache file; the run's counts add these up.
+/// </summary>
+public sealed record KucoinClassicRawCacheMigrationFileResult(
+    string Path,
+    bool Migrated,
+    int RowsRemoved,
+    string? Error);
+
 public sealed record KucoinClassicRawCacheMigrationCompletion(
     int Version,
     DateTime CompletedUtc,

@@ -10,7 +10,6 @@ namespace GalteVan.Core.DataProviders.Kucoin
 {
     public sealed partial class KucoinClient : IDataProviderClient, GalteVan.Core.DataProviders.MarketDepth.IStreamingMarketDepthProvider, GalteVan.Core.DataProviders.MarketDepth.IMarketDepthProvider, IOrderRoutingCapabilities, IClientOrderReconciliationProvider, System.IDisposable
     {
-        public string Message { get; set; }
         internal const string SpotActiveOrderSymbolsPath = "/api/v1/hf/orders/active/symbols";
         internal const string SpotActiveOrdersByPagePath = "/api/v1/hf/orders/active/page";
         private readonly string _spotBaseUrl;

@@ -7,18 +7,13 @@ using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Common.Response;
-using GalteVan.Core.DataProviders.CSharp.Interfaces;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.DataProviders.RapiPlus;
-using GalteVan.Core.DataProviders.RapiPlus.Enums;
 using GalteVan.Core.Enums;
-using GalteVan.Core.Logging;
 using GalteVan.Core.Market;
-using GalteVan.Core.Network;
 using GalteVan.Core.Security;
 using GalteVan.Model.Model;
 using Newtonsoft.Json;
@@ -285,7 +280,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
             value.HasValue ? ToDecimal(value.Value) : null;
 
         private static bool IsReduceOnlyAction(OrderAction orderAction) =>
-            orderAction is OrderAction.BUY_TO_COVER or OrderAction.SELL;
+            orderAction is OrderAction.BuyToCover or OrderAction.Sell;
 
         private void NormalizeFuturesOrderUnits(CreateOrderRequest orderRequest)
         {
@@ -613,16 +608,16 @@ namespace GalteVan.Core.DataProviders.Kucoin
         /// </summary>
         private static bool IsStopOrder(CreateOrderRequest orderRequest) =>
             orderRequest.StopPrice is > 0 ||
-            orderRequest.OrderType is KucoinOrderType.StopLoss or KucoinOrderType.TakeProfit;
+            orderRequest.OrderType is KucoinOrderType.StopMarket or KucoinOrderType.StopLimit;
 
         private static bool IsStopOrder(Order order) =>
-            order?.OrderType is OrderType.STOP_LOSS or OrderType.TAKE_PROFIT;
+            order?.OrderType is OrderType.StopMarket or OrderType.StopLimit;
 
         private static string ResolveFuturesStopDirection(OrderAction orderAction)
         {
             // Buy actions trigger on a rising price, and all other actions trigger on a falling
             // one.
-            return orderAction is OrderAction.BUY or OrderAction.BUY_TO_COVER ? "up" : "down";
+            return orderAction is OrderAction.Buy or OrderAction.BuyToCover ? "up" : "down";
         }
     }
 }

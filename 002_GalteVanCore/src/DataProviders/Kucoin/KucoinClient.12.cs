@@ -708,7 +708,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                                 // fresh, deeper cached book, so a partial frame does not shrink
                                 // the published depth.
                                 if (IsShallowDepthSnapshot(merged, accepted) &&
-                                    TryGetFreshMarketDepthSnapshot(key, DateTime.UtcNow, out var cached, out _) &&
+                                    TryGetFreshMarketDepthSnapshot(key, DateTime.UtcNow, out var cached, out var _) &&
                                     cached?.HasDepth == true &&
                                     !IsTickerOnlySnapshot(cached) &&
                                     !IsShallowDepthSnapshot(cached, accepted))

@@ -7,23 +7,13 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using GalteVan.Core.ApiLimits;
-using GalteVan.Core.Blockchain;
 using GalteVan.Core.Controllers;
-using GalteVan.Core.DataProviders.History;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
-using GalteVan.Core.DataProviders.Kucoin.Models.WebsocketModels;
 using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.DataProviders.RealisticHistory;
-using GalteVan.Core.DataProviders.Websockets;
-using GalteVan.Core.Models;
-using GalteVan.Core.User;
-using GalteVan.Chart.Utils;
-using GalteVan.Model.Enums;
 using Newtonsoft.Json.Linq;
 
 namespace GalteVan.Core.DataProviders.Kucoin;
@@ -296,7 +286,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
          // state is still cleared.
          try
          {
-            _webSocketClient?.CloseWebSocketInstance(socketId, awaitedExit: false);
+            _webSocketClient?.CloseWebSocketInstance(socketId, cancel: false);
          }
          catch (Exception ex)
          {

@@ -18,7 +18,6 @@ using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.Entities;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Model.Model;

@@ -1,16 +1,12 @@
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
-using GalteVan.Core.DataProviders.Exceptions;
 using GalteVan.Core.DataProviders.Extensions;
 using GalteVan.Core.DataProviders.Interfaces;
-using GalteVan.Core.DataProviders.Interfaces.Orders;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.DataProviders.Models;
 using GalteVan.Core.Market;
-using GalteVan.Core.WebSockets;
 using GalteVan.Model.Model;
 using System.Collections.Concurrent;
 using System.Net.Http;
@@ -19,10 +15,6 @@ using System.Text.Json;
 using CryptoExchange.Net.Authentication;
 using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
-using PositionSide = GalteVan.Model.Model.PositionSide;
-using OrderSide = GalteVan.Core.Market.OrderSide;
-using OrderStatus = GalteVan.Core.Market.OrderStatus;
-using OrderType = GalteVan.Core.Market.OrderType;
 
 namespace GalteVan.Core.DataProviders.Kucoin
 {

@@ -11,34 +11,15 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using GalteVan.Chart.Enums;
 using GalteVan.Chart.Interfaces;
-using GalteVan.Core.Cache;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Interfaces;
-using GalteVan.Core.DataProviders.Kucoin.Data.JsonConverters;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
-using GalteVan.Core.DataProviders.Kucoin.Extensions.KlineExtensions;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
-using GalteVan.Core.DataProviders.Kucoin.Models.Request.Historical;
-using GalteVan.Core.DataProviders.Kucoin.Models.Request.Trading;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.Historical;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.Streaming.FuturesTrading.Orders;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.Streaming.Kline;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.Trading;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.Trading.ErrorMessages;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.Trading.Orders;
 using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.Extensions;
 using GalteVan.Core.Interfaces;
-using GalteVan.Core.Managers.JobScheduler.Enums;
-using GalteVan.Core.Managers.JobScheduler.Extensions;
-using GalteVan.Core.Managers.JobScheduler.Impl;
-using GalteVan.Core.Managers.JobScheduler.TimerWheel;
-using GalteVan.Core.Models.Configuration;
-using GalteVan.Core.Services.TradeManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -322,7 +303,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
             return key;
 
         // The key is escaped, then slashes are restored so the path segments stay separate.
-        return "https://historical-data.kucoin.com/" + Uri.EscapeDataString(key).Replace("%2F", "/");
+        return ArchiveBaseUrl + "/" + Uri.EscapeDataString(key).Replace("%2F", "/");
     }
 
     private static string BuildKucoinArchiveIndexUrl(string prefix, string cursor, bool useListType2)
@@ -335,7 +316,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
         if (!string.IsNullOrWhiteSpace(cursor))
             query += useListType2 ? "&continuation-token=" + Uri.EscapeDataString(cursor) : "&marker=" + Uri.EscapeDataString(cursor);
 
-        return "https://historical-data.kucoin.com/?" + query;
+        return ArchiveBaseUrl + "/?" + query;
     }
 
     private static bool TryParseKucoinArchiveKlineDateFromKey(string key, string archiveSymbol, string archiveInterval, out DateTime date)

@@ -1,16 +1,15 @@
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
-using GalteVan.Core.DataProviders.Kucoin.RestAPI;
 using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Interfaces;
-using GalteVan.Core.Models.Data.DataProviders;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -272,7 +271,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
 
             for (int attempt = 1; attempt <= 3; attempt++)
             {
-                string response = await GetJson(url, state.Cancellation.Token).ConfigureAwait(false);
+                JObject response = await GetJson(url, state.Cancellation.Token).ConfigureAwait(false);
                 List<ICandle> candles = ParseCandles(
                     response,
                     state.Symbol,
@@ -416,7 +415,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 candidate.CloseTimeUtc);
             for (int attempt = 1; attempt <= 3; attempt++)
             {
-                string response = await GetJson(url, state.Cancellation.Token).ConfigureAwait(false);
+                JObject response = await GetJson(url, state.Cancellation.Token).ConfigureAwait(false);
                 IHistoricalCandle payload = ParseCandles(
                         response,
                         state.Symbol,
@@ -544,7 +543,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
         {
             // The stored provider UTC time wins over the chart time. Chart times may be in a
             // configured local zone, where converting back can be ambiguous around clock changes.
-            if (candle is KucoinLiveCandle { ProviderOpenTimeUtc: not default(DateTime) } live)
+            if (candle is KucoinLiveCandle live && live.ProviderOpenTimeUtc != default)
             {
                 return EnsureUtc(live.ProviderOpenTimeUtc);
             }
@@ -556,7 +555,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
             ICandle candle,
             KucoinLiveSubscriptionState state)
         {
-            if (candle is KucoinLiveCandle { ProviderCloseTimeUtc: not default(DateTime) } live)
+            if (candle is KucoinLiveCandle live && live.ProviderCloseTimeUtc != default)
             {
                 return EnsureUtc(live.ProviderCloseTimeUtc);
             }

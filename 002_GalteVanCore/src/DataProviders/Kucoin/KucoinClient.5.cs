@@ -2,19 +2,13 @@ using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
-using GalteVan.Core.DataProviders.Kucoin.Models.Final;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
-using GalteVan.Core.DataProviders.Kucoin.Models.Websocket;
-using GalteVan.Core.DataProviders.Kucoin.Services;
 using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Enums;
-using GalteVan.Core.Exceptions;
-using GalteVan.Core.Infrastructure;
 using GalteVan.Core.Helpers;
 using GalteVan.Core.Market;
-using GalteVan.Core.Models.Custom;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -83,7 +77,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                         Message =
                             $"KuCoin private stream authentication failed for {marketType}. " +
                             "Verify the API key, passphrase, version, IP restriction, and permissions.";
-                        LogController.Print($"[KUCOIN-PRIVATE-WS] {Message}", preventFilter: true);
+                        LogController.Print($"[KUCOIN-PRIVATE-WS] {Message}", true);
                         return;
                     }
                     catch (Exception exception)
@@ -317,8 +311,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     try
                     {
                         // When the sockets are alive but the book is stale or came only from the
-                        // ticker, only a snapshot refresh is asked for instead of a full
-                        // resubscribe.
+                        // ticker, the streams are recycled, so the depth stream starts over with
+                        // a fresh book.
                         bool socketAlive =
                             AreMarketDepthSocketsAlive(key, marketType);
                         bool hasFreshBook =
@@ -333,7 +327,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                             symbol,
                             lease.RequestedDepth,
                             cancellationToken,
-                            snapshotRefreshOnly:
+                            forceReconnect:
                                 socketAlive && !hasFreshBook).ConfigureAwait(false);
                         // Success is judged by socket liveness after the ensure call, not by
                         // whether the call returned. Any inactive channel is turned into a failure
@@ -482,7 +476,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
             {
                 // Once the replacement's identity is adopted, the hold placed while the spot order
                 // was being altered is released.
-                ClearSpotAlterHold(clientOid, superseded: null);
+                ClearSpotAlterHold(clientOid, null);
             }
 
             ApplyOrderStatusSnapshotForIdentity(liveOrders[0], orderId, data);
@@ -829,7 +823,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 SetPrivateStateSafetyHold(
                     "account:Futures:settlement",
                     message);
-                LogController.Print("[KUCOIN] " + message, preventFilter: true);
+                LogController.Print("[KUCOIN] " + message, true);
                 return;
             }
             if (isFutures)

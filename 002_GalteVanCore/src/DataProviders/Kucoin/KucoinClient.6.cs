@@ -18,7 +18,6 @@ using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Market;
-using GalteVan.Model.Enums;
 using GalteVan.Model.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -437,13 +436,13 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                 NormalizeFuturesOrderUnits(orderRequest);
 
             ValidateOrderScopeAndPermission(request, orderRequest.Type);
-            await ValidateAndNormalizeOrderRequest(request, orderRequest).ConfigureAwait(false);
+            await PrepareOrderRequestAsync(request, orderRequest).ConfigureAwait(false);
 
             if (orderRequest.Type == KucoinMarketType.Futures)
             {
                 if (IsGatewayAuthMode)
                 {
-                    await ApplyGatewayFuturesOrderSettings(orderRequest).ConfigureAwait(false);
+                    await PrepareGatewayFuturesOrderAsync(orderRequest).ConfigureAwait(false);
                 }
                 else
                 {

@@ -85,7 +85,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
             // through its own replace path.
             if (IsGatewayAuthMode)
             {
-                await ChangeGatewaySpotOrder(localOrder, modifyRequest, oldOrderId, clientOid)
+                await GatewayReplaceSpotOrderAsync(localOrder, oldOrderId, clientOid, modifyRequest)
                     .ConfigureAwait(false);
                 return;
             }

@@ -15,21 +15,13 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
-using GalteVan.Core.Connections.Properties;
-using GalteVan.Core.DataProviders.DOM;
-using GalteVan.Core.DataProviders.Kucoin.Interfaces;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin.Models;
 using IRequest = GalteVan.Core.DataProviders.Interfaces.IRequest;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
-using GalteVan.Core.DataProviders.Kucoin.Models.Request.FundingFees;
-using GalteVan.Core.DataProviders.Kucoin.Models.Response.FundingFees;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.DataProviders.Orders;
-using GalteVan.Core.DataProviders.Trading.Interfaces;
-using GalteVan.Core.Connections.Services;
 using GalteVan.Core.Controllers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -375,8 +367,8 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
         // A usable connection without any trading capability is reported as partially authorized,
         // not as failed.
         var authStatus = capabilities.HasTradingCapability
-            ? KucoinBrokerAuthStatus.FullyAuthorized
-            : KucoinBrokerAuthStatus.PartiallyAuthorized;
+            ? KucoinBrokerAuthStatus.TradingEnabled
+            : KucoinBrokerAuthStatus.ConnectedReadOnly;
         string message;
         if (string.Equals(state, "SafetyHold", StringComparison.OrdinalIgnoreCase))
         {

@@ -50,6 +50,15 @@ namespace GalteVan.Core.DataProviders.Kucoin
         [Browsable(false)]
         public ConnectionType ConnectionType { get; set; }
 
+        /// <summary>
+        /// One host for the spot and futures REST calls and the WebSocket token requests, such as
+        /// a local stand-in; empty uses KuCoin's own hosts.
+        /// </summary>
+        [CustomConnectionOption]
+        [Display(Name = "Server", GroupName = "Connection", Order = 4)]
+        [Browsable(false)]
+        public string ServerName { get; set; } = string.Empty;
+
         [CustomConnectionOption]
         [Display(Name = "Auth Mode", GroupName = "KuCoin OAuth", Order = 0)]
         [Browsable(false)]

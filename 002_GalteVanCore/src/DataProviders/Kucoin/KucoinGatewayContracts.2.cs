@@ -25,7 +25,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
         /// Unlike Rejected, the mutation may still have taken effect.
         /// </summary>
         OutcomeUnknown,
-        SafetyHold
+        SafetyHold,
+        Conflict
     }
 
     public enum KucoinOrderPreflightError

@@ -3,7 +3,6 @@ using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.UI.Windows;
-using GalteVan.Model.Classes.Enums;
 using GalteVan.Model.Model;
 using System.ComponentModel;
 using System.Globalization;

@@ -7,6 +7,8 @@ namespace GalteVan.Core.ViewModels.Instruments;
 /// </summary>
 public class InstrumentListViewModel
 {
+    public int Id { get; set; }
+
     public string Name { get; set; }
 
     public ObservableCollection<InstrumentViewModel> Instruments { get; set; } = new ObservableCollection<InstrumentViewModel>();

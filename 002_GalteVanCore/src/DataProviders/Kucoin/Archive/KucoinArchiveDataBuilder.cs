@@ -23,7 +23,7 @@ public sealed class KucoinArchiveDataBuilder
 {
     private const string ProviderCode = "Kucoin";
 
-    private const string ArchiveBaseUrl = "https://historical-data.kucoin.com";
+    private static string ArchiveBaseUrl => KucoinClient.ArchiveBaseUrl;
     private const int ArchiveIndexMaxKeys = 1000;
     private const int ArchiveIndexMaxPages = 50;
 

@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
@@ -43,14 +44,15 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
 
         public event Action<KucoinWebSocketClosedEventArgs> WebSocketClosedUnexpectedly;
 
-        public KucoinWebSocketClient(bool useSandbox = false, int apiKeyVersion = 3, Func<long> unixTimeMillisecondsProvider = null)
+        public KucoinWebSocketClient(bool useSandbox = false, int apiKeyVersion = 3, Func<long> unixTimeMillisecondsProvider = null, string serverName = null)
         {
             // Only key versions 2 and 3 are supported, and the choice is passed through to every
             // signed request.
             if (apiKeyVersion is not (2 or 3))
                 throw new ArgumentOutOfRangeException(nameof(apiKeyVersion), "KuCoin API key version must be 2 or 3.");
-            _spotBaseUrl = useSandbox ? "https://openapi-sandbox.kucoin.com" : "https://api.kucoin.com";
-            _futuresBaseUrl = useSandbox ? "https://api-sandbox-futures.kucoin.com" : "https://api-futures.kucoin.com";
+            // A server name replaces both KuCoin hosts for the token requests.
+            _spotBaseUrl = serverName ?? (useSandbox ? "https://openapi-sandbox.kucoin.com" : "https://api.kucoin.com");
+            _futuresBaseUrl = serverName ?? (useSandbox ? "https://api-sandbox-futures.kucoin.com" : "https://api-futures.kucoin.com");
             _apiKeyVersion = apiKeyVersion;
             _unixTimeMillisecondsProvider = unixTimeMillisecondsProvider ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             _httpClient = new HttpClient
@@ -1106,7 +1108,7 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
                 // CloseWebSocketInstance takes _socketLock again through RemoveActiveWebSocket.
                 socketsToClose = _activeWebSockets.Values
                     .Where(ws => ws.MarketType == marketType &&
-                        ws.Channel == KucoinWebSocketChannel.Trade &&
+                        ws.Channel == KucoinWebSocketChannel.Trades &&
                         string.Equals(ws.Symbol, symbol, StringComparison.OrdinalIgnoreCase))
                     .Select(ws => ws.Id)
                     .ToList();
@@ -1119,7 +1121,7 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
         /// <summary>
         /// Zatvori WebSocket instanciu
         /// </summary>
-        public void CloseWebSocketInstance(Guid id, bool fromError = false)
+        public void CloseWebSocketInstance(Guid id, bool cancel = false)
         {
             // Removing the socket first makes the close happen once. A second call for the same
             // id, for example from both the receive loop and the ping timer, finds nothing and
@@ -1127,12 +1129,12 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
             var websocket = RemoveActiveWebSocket(id);
             if (websocket == null) return;
 
-            websocket.SignalClosed(fromError);
+            websocket.SignalClosed(cancel);
             UnregisterTradeCallback(websocket);
             // The event is raised synchronously before the async teardown starts. Handlers
             // therefore run on the caller's thread, which may be the receive loop or the timer.
-            if (fromError) RaiseUnexpectedClose(websocket);
-            _ = CloseAndDisposeAsync(websocket, fromError);
+            if (cancel) RaiseUnexpectedClose(websocket);
+            _ = CloseAndDisposeAsync(websocket, cancel);
         }
 
         private void RaiseUnexpectedClose(KucoinWebSocket websocket)

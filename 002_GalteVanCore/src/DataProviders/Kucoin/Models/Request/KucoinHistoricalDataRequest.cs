@@ -1,0 +1,22 @@
+using System;
+using System.Threading;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.Kucoin.Enums;
+
+namespace GalteVan.Core.DataProviders.Kucoin.Models.Request;
+
+/// <summary>
+/// A historical kline range. Futures requests page by GranularityMinutes, spot requests by the
+/// SpotInterval code.
+/// </summary>
+public class KucoinHistoricalDataRequest : ICancellableRequest
+{
+	public string Symbol { get; set; }
+	public KucoinMarketType MarketType { get; set; }
+	public int GranularityMinutes { get; set; }
+	public string SpotInterval { get; set; }
+	public DateTime StartDate { get; set; }
+	public DateTime EndDate { get; set; }
+	public bool IsCalendarMonth { get; set; }
+	public CancellationToken CancellationToken { get; set; }
+}
