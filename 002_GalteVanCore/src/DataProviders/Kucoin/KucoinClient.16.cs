@@ -8,6 +8,7 @@ using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
+using GalteVan.Core.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
