@@ -122,7 +122,16 @@ public sealed class KucoinStandInServer : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         foreach (var session in _sessions.Values)
-            session.Socket.Abort();
+        {
+            try
+            {
+                session.Socket.Abort();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The session ended while the server was stopping.
+            }
+        }
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
@@ -248,6 +257,10 @@ public sealed class KucoinStandInServer : IAsyncDisposable
         lock (_sync)
             return _orders.Values.OrderBy(o => o.CreatedAt).Select(o => o.Snapshot()).ToList();
     }
+
+    /// <summary>How many WebSocket sessions are subscribed to the topic.</summary>
+    public int SubscriberCount(string topic)
+        => _sessions.Values.Count(session => { lock (session.Topics) return session.Topics.Contains(topic); });
 
     public decimal GetSpotBalance(string currency)
     {

@@ -1,0 +1,418 @@
+using System.IO.Compression;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.Kucoin;
+using GalteVan.Core.DataProviders.Kucoin.Enums;
+using GalteVan.Core.DataProviders.Kucoin.Models.Request;
+using GalteVan.Core.DataProviders.Kucoin.Models.Response;
+using GalteVan.Core.DataProviders.MarketDepth;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Core.Market;
+using GalteVan.Model.Model;
+using KucoinStandIn;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The KuCoin connection against the KuCoin stand-in on a free local port: each test makes a
+    /// Kucoin connection whose ServerName option points at the stand-in, as a user's saved
+    /// connection would, and goes through the connection, its client and its accounts.
+    /// </summary>
+    [Collection("Session")]
+    public sealed class KucoinTests : IAsyncLifetime
+    {
+        private const string Key = "key-1";
+        private const string Secret = "secret-1";
+        private const string Passphrase = "pass-1";
+        private static int _nextConnectionId = 7100;
+
+        private KucoinStandInServer _server = null!;
+        private Kucoin _kucoin = null!;
+
+        private KucoinClient Client => (KucoinClient)_kucoin.Client;
+
+        public async Task InitializeAsync()
+        {
+            _server = await KucoinStandInServer.StartAsync();
+            _server.AddSpotSymbol(new KucoinSpotSymbol("BTC-USDT", "BTC", "USDT", 0.1m, 0.00001m, 0.00001m, 10000m, 0.1m));
+            _server.AddSpotSymbol(new KucoinSpotSymbol("ETH-USDT", "ETH", "USDT", 0.01m, 0.0001m, 0.0001m, 10000m, 0.1m, EnableTrading: false));
+            _server.AddFuturesContract(new KucoinFuturesContract("XBTUSDTM", "XBT", "USDT", 0.1m, 1m, 0.001m, 100, 1000000m, 1000000m));
+            _server.AddFuturesContract(new KucoinFuturesContract("XBTUSDM", "XBT", "XBT", 0.1m, 1m, 1m, 100, 1000000m, 1000000m));
+            _server.AddFuturesContract(new KucoinFuturesContract("ETHUSDCM", "ETH", "USDC", 0.01m, 1m, 0.01m, 50, 1000000m, 1000000m, Status: "Closed"));
+            _server.SetApiKey(Key, Secret, Passphrase);
+            _server.SetSpotBalance("USDT", 10000m);
+            _server.SetSpotBalance("BTC", 1m);
+            _server.SetFuturesBalance("USDT", 5000m);
+            _server.SetTradeFee("BTC-USDT", 0.0008m, 0.0009m);
+            _server.SetTradeFee("XBTUSDTM", 0.0002m, 0.0006m);
+            _kucoin = NewConnection(Key, Secret, Passphrase);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await _kucoin.DisconnectAsync();
+            await _server.DisposeAsync();
+            KucoinClient.ArchiveBaseUrl = "https://historical-data.kucoin.com";
+        }
+
+        private Kucoin NewConnection(string key, string secret, string passphrase)
+        {
+            var id = Interlocked.Increment(ref _nextConnectionId);
+            return new Kucoin
+            {
+                Id = id,
+                Name = "KuCoin " + id,
+                DataProvider = "Kucoin",
+                Options = new KucoinConnectionOptions
+                {
+                    ServerName = _server.BaseAddress.ToString(),
+                    APIKey = key,
+                    APISecret = secret,
+                    APIPassphrase = passphrase
+                }
+            };
+        }
+
+        private Instrument Register(string providerSymbol, string displaySymbol, KucoinMarketType marketType)
+        {
+            var instrument = new Instrument
+            {
+                Symbol = displaySymbol,
+                LocalSymbol = providerSymbol,
+                DpId = providerSymbol,
+                Type = KucoinInstrumentManager.TypeConvertTable[marketType],
+                Exchanges = marketType.ToString(),
+                ConnectionId = _kucoin.Id
+            };
+            Session.Instance.Instruments[$"{_kucoin.Id}:{providerSymbol}"] = instrument;
+            return instrument;
+        }
+
+        private Account ScopedAccount(string scope)
+            => Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, _kucoin) && account.ProviderScopeKey == scope);
+
+        private static async Task Until(Func<bool> condition, string what, int seconds = 15)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("Timed out waiting for " + what);
+                await Task.Delay(50);
+            }
+        }
+
+        /// <summary>Connects with private access and loads the instruments, as trading needs.</summary>
+        private async Task ConnectForTrading()
+        {
+            await _kucoin.ConnectAsync();
+            Assert.True(_kucoin.IsBrokerSupported, Client.Message);
+            await _kucoin.GetInstruments();
+        }
+
+        [Fact]
+        public async Task Connect_SynchronizesTheClockOffset_ValidatesThePermissions_AndLoadsScopedAccounts()
+        {
+            _server.ClockOffset = TimeSpan.FromSeconds(90);
+
+            await _kucoin.ConnectAsync();
+
+            Assert.True(_kucoin.IsConnected);
+            Assert.InRange(Client.TimestampOffset.TotalSeconds, 85, 95);
+            Assert.True(_kucoin.PrivateCapabilities.CanTradeSpot);
+            Assert.True(_kucoin.PrivateCapabilities.CanTradeFutures);
+            Assert.True(_kucoin.IsBrokerSupported);
+            Assert.Equal(10000, ScopedAccount("kucoin:spot").StartingCapital);
+            var futures = ScopedAccount("kucoin:futures:USDT");
+            Assert.Equal(5000, futures.StartingCapital);
+            Assert.Equal("Futures-USDT", futures.ExternalAccountId);
+            Assert.Equal(0, ScopedAccount("kucoin:futures:USDC").StartingCapital);
+        }
+
+        [Fact]
+        public async Task Connect_WithReadOnlyKey_OrWrongSecret_KeepsMarketDataButNoBrokerAccount()
+        {
+            _server.SetApiKey(Key, Secret, Passphrase, permission: "General");
+            await _kucoin.ConnectAsync();
+
+            Assert.True(_kucoin.IsConnected);
+            Assert.False(_kucoin.IsBrokerSupported);
+            Assert.Contains("lacks the required trading permission(s): Spot, Futures", Client.Message);
+            Assert.DoesNotContain(Session.Instance.Accounts, account => ReferenceEquals(account.Connection, _kucoin) && account.ProviderScopeKey != null);
+
+            var wrongSecret = NewConnection(Key, "not-the-secret", Passphrase);
+            await wrongSecret.ConnectAsync();
+            Assert.True(wrongSecret.IsConnected);
+            Assert.False(wrongSecret.IsBrokerSupported);
+            Assert.Equal("Invalid KC-API-PASSPHRASE", wrongSecret.Client.Message);
+            await wrongSecret.DisconnectAsync();
+        }
+
+        [Fact]
+        public async Task Instruments_ListSpotAndUsdtOrUsdcFutures_DroppingOtherSettlementsAndClosedContracts()
+        {
+            var instruments = (await _kucoin.GetInstruments()).Cast<KucoinInstrument>().ToList();
+
+            Assert.Equal(new[] { "BTC-USDT", "ETH-USDT", "XBTUSDTM" }, instruments.Select(instrument => instrument.Symbol));
+            var spot = instruments[0];
+            Assert.Equal(KucoinMarketType.Spot, spot.Type);
+            Assert.Equal(0.1, spot.TickSize);
+            Assert.Equal(0.00001, spot.LotSize);
+            Assert.Equal("TRADING", spot.Status);
+            Assert.Equal("DISABLED", instruments[1].Status);
+            var futures = instruments[2];
+            Assert.Equal(KucoinMarketType.Futures, futures.Type);
+            Assert.Equal("USDT", futures.QuoteAsset);
+            Assert.Equal(0.001, futures.Multiplier);
+            Assert.Equal(100, futures.MaxLeverage);
+        }
+
+        [Fact]
+        public async Task HistoricalCandles_OlderDaysComeFromTheArchive_RecentOnesFromRest()
+        {
+            KucoinClient.ArchiveBaseUrl = _server.BaseAddress.ToString().TrimEnd('/');
+            _server.RestCandleWindow = TimeSpan.FromHours(6);
+            var today = DateTime.UtcNow.Date;
+            var archiveDay = today.AddDays(-2);
+            var symbol = "ARC" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant() + "-USDT";
+            var archiveSymbol = symbol.Replace("-", string.Empty);
+            _server.AddSpotSymbol(new KucoinSpotSymbol(symbol, symbol[..^5], "USDT", 0.01m, 0.001m, 0.001m, 1000m, 0.1m));
+            var first = new DateTimeOffset(archiveDay.AddHours(10)).ToUnixTimeSeconds();
+            // Spot archive rows: time, open, close, high, low, volume.
+            _server.AddArchiveFile($"data/spot/daily/klines/{archiveSymbol}/1m/{archiveSymbol}-1m-{archiveDay:yyyy-MM-dd}.zip",
+                $"time,open,close,high,low,volume\n{first},10,11,12,9,5\n{first + 60},11,10.5,11.5,10,3\n");
+            // Trades older than the REST window are held but not served as candles.
+            _server.AddTrade(symbol, 50m, 1m, "buy", DateTime.UtcNow.AddDays(-1));
+            var recent = DateTime.UtcNow.AddMinutes(-30);
+            recent = new DateTime(recent.Ticks - recent.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            _server.AddTrade(symbol, 20m, 1m, "buy", recent.AddSeconds(5));
+            _server.AddTrade(symbol, 22m, 2m, "sell", recent.AddSeconds(20));
+            _server.AddTrade(symbol, 19m, 1m, "buy", recent.AddSeconds(40));
+
+            var instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Spot" };
+            var request = Client.GetHistoricalDataRequest(new DataSeriesParams { Instrument = instrument }, archiveDay, DateTime.UtcNow);
+            var candles = (await _kucoin.GetHistoricalData(request)).ToList();
+
+            Assert.Equal(new[] { archiveDay.AddHours(10), archiveDay.AddHours(10).AddMinutes(1), recent }, candles.Select(candle => candle.Time));
+            var archived = candles[0];
+            Assert.Equal("KuCoinArchive", archived.Sequence);
+            Assert.Equal((10.0, 12.0, 9.0, 11.0, 5.0), (archived.Open!.Value, archived.High!.Value, archived.Low!.Value, archived.Close!.Value, archived.Volume!.Value));
+            Assert.Equal(archiveDay.AddHours(10).AddMinutes(1), archived.CloseTime);
+            var fromRest = candles[2];
+            Assert.Equal((20.0, 22.0, 19.0, 19.0, 4.0), (fromRest.Open!.Value, fromRest.High!.Value, fromRest.Low!.Value, fromRest.Close!.Value, fromRest.Volume!.Value));
+            Assert.True(File.Exists(Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "KucoinArchive", "spot", "klines",
+                archiveSymbol, "1m", $"{archiveSymbol}-1m-{archiveDay:yyyy-MM-dd}.zip")));
+        }
+
+        [Fact]
+        public async Task HistoricalCandles_Futures_ReadTheFuturesRowShape_AndSkipRowsThatAreNotOhlc()
+        {
+            _server.AddFuturesContract(new KucoinFuturesContract("SOLUSDTM", "SOL", "USDT", 0.01m, 1m, 0.1m, 20, 100000m, 100000m));
+            var minute = DateTime.UtcNow.AddMinutes(-10);
+            minute = new DateTime(minute.Ticks - minute.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            _server.AddTrade("SOLUSDTM", 100m, 1m, "buy", minute.AddSeconds(1));
+            _server.AddTrade("SOLUSDTM", 104m, 1m, "buy", minute.AddSeconds(2));
+            _server.AddTrade("SOLUSDTM", 98m, 1m, "sell", minute.AddSeconds(3));
+            _server.AddTrade("SOLUSDTM", 101m, 3m, "sell", minute.AddSeconds(4));
+
+            var instrument = new Instrument { Symbol = "SOLUSDT.PERP", LocalSymbol = "SOLUSDTM", DpId = "SOLUSDTM", Exchanges = "Futures" };
+            var request = (KucoinHistoricalDataRequest)Client.GetHistoricalDataRequest(
+                new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 1 },
+                minute.AddMinutes(-5), minute.AddMinutes(5));
+            Assert.Equal(KucoinMarketType.Futures, request.MarketType);
+            var candle = Assert.Single(await _kucoin.GetHistoricalData(request));
+
+            Assert.Equal(minute, candle.Time);
+            Assert.Equal((100.0, 104.0, 98.0, 101.0, 6.0), (candle.Open!.Value, candle.High!.Value, candle.Low!.Value, candle.Close!.Value, candle.Volume!.Value));
+        }
+
+        [Fact]
+        public async Task LiveCandles_FromTheWebSocket_AreBuiltIntoTheChartTimeframe()
+        {
+            var instrument = new Instrument { Symbol = "BTCUSDT", LocalSymbol = "BTC-USDT", DpId = "BTC-USDT", Exchanges = "Spot" };
+            var request = (KucoinLiveDataRequest)Client.GetLiveDataRequest(new DataSeriesParams { Instrument = instrument, DataSeriesValue = 5 });
+            // Spot 5-minute charts stream 1-minute klines and build the 5-minute bar here.
+            Assert.Equal((1, "1min", 5), (request.GranularityMinutes, request.SpotInterval, request.TargetGranularityMinutes));
+            var received = new List<ICandle>();
+            Action<string, IEnumerable<ICandle>> callback = (_, candles) => { lock (received) received.AddRange(candles); };
+
+            Client.SubscribeToLive(request, callback);
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 1, "the kline subscription");
+            var now = DateTime.UtcNow;
+            _server.AddTrade("BTC-USDT", 30000m, 0.5m, "buy", now);
+            _server.AddTrade("BTC-USDT", 30100m, 0.25m, "buy", now);
+            _server.AddTrade("BTC-USDT", 29950m, 0.25m, "sell", now);
+            await Until(() => { lock (received) return received.Count >= 3; }, "three candle pushes");
+
+            ICandle last;
+            lock (received) last = received[^1];
+            Assert.Equal((30000.0, 30100.0, 29950.0, 29950.0, 1.0), (last.O, last.H, last.L, last.C, last.V));
+            Assert.Equal(TimeSpan.FromMinutes(5), last.ct - last.t);
+            Assert.Equal(0, last.t.Minute % 5);
+
+            Client.UnSubscribeFromLive(request, callback);
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 0, "the unsubscribe");
+        }
+
+        [Fact]
+        public async Task MarketDepth_SnapshotFromRest_ThenStreamedBooksAreCachedAndPublished()
+        {
+            _server.SetOrderBook("BTC-USDT", new[] { (30000m, 1m), (29999m, 2m) }, new[] { (30001m, 1.5m), (30002m, 3m) });
+            var instrument = new Instrument { Symbol = "BTCUSDT", LocalSymbol = "BTC-USDT", DpId = "BTC-USDT", Exchanges = "Spot" };
+
+            var snapshot = await Client.GetMarketDepthAsync(instrument, 5);
+            Assert.Equal(new[] { 30000.0, 29999.0 }, snapshot.Bids.Select(level => level.Price));
+            Assert.Equal(new[] { 1.5, 3.0 }, snapshot.Asks.Select(level => level.Size));
+
+            var published = new List<MarketDepthSnapshot>();
+            Client.MarketDepthUpdated += (_, args) => { lock (published) published.Add(args.Snapshot); };
+            await Client.EnsureMarketDepthSubscriptionAsync(instrument, 5);
+            Assert.Equal(1, _server.SubscriberCount("/spotMarket/level2Depth5:BTC-USDT"));
+            _server.SetOrderBook("BTC-USDT", new[] { (30010m, 4m) }, new[] { (30011m, 5m) });
+            await Until(() => { lock (published) return published.Any(book => book.Bids.FirstOrDefault()?.Price == 30010); }, "the streamed book");
+
+            Assert.True(Client.TryGetMarketDepthSnapshot(instrument, out var cached));
+            Assert.Equal(30010, cached.Bids[0].Price);
+            Assert.Equal(30011, cached.Asks[0].Price);
+
+            Client.ReleaseMarketDepthSubscription(instrument, 5);
+            await Until(() => _server.SubscriberCount("/spotMarket/level2Depth5:BTC-USDT") == 0, "the released depth stream");
+            Assert.False(Client.TryGetMarketDepthSnapshot(instrument, out _));
+        }
+
+        [Fact]
+        public async Task SpotOrders_PreflightNormalizesAndRefuses_CancelAndModifyReachTheExchange_FillsComeOverThePrivateStream()
+        {
+            await ConnectForTrading();
+            var instrument = Register("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
+            Assert.True(await Client.SubscribeToOrderRouting(null));
+            await Until(() => _server.SubscriberCount("/spotMarket/tradeOrdersV2") == 1, "the private order stream");
+            var account = ScopedAccount("kucoin:spot");
+
+            // Preflight rounds the price down for a buy and the size to the base increment.
+            var normalized = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 0.0012345, LimitPrice = 30000.77, Name = "normalized" };
+            await account.SubmitPreparedOrderAsync(normalized, instrument);
+            var onExchange = _server.GetOrder(normalized.RealGuid)!;
+            Assert.Equal((30000.7m, 0.00123m, normalized.Guid), (onExchange.Price, onExchange.Size, onExchange.ClientOid));
+            Assert.Equal(OrderState.Working, normalized.OrderState);
+
+            // Below the minimum funds the order is refused before anything is sent.
+            var tooSmall = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 0.00001, LimitPrice = 1000 };
+            var refused = await Assert.ThrowsAsync<OrderRoutingException>(() => account.SubmitPreparedOrderAsync(tooSmall, instrument));
+            Assert.Equal(nameof(KucoinOrderPreflightError.MinimumFundsNotMet), refused.ProviderCode);
+            Assert.Equal(OrderState.Rejected, tooSmall.OrderState);
+            Assert.Single(_server.GetOrders());
+
+            account.CancelOrder(normalized.Guid);
+            await Until(() => normalized.OrderState == OrderState.Cancelled, "the cancellation");
+            Assert.True(_server.GetOrder(onExchange.OrderId)!.CancelExist);
+
+            var resting = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 0.002, LimitPrice = 29000 };
+            await account.SubmitPreparedOrderAsync(resting, instrument);
+            var firstId = resting.RealGuid;
+            account.ChangeOrderPrice(resting.Guid, 28500);
+            await Until(() => resting.RealGuid != firstId, "the replacement order id");
+            Assert.False(_server.GetOrder(firstId)!.IsActive);
+            var replacement = _server.GetOrder(resting.RealGuid)!;
+            Assert.Equal((28500m, resting.Guid, true), (replacement.Price, replacement.ClientOid, replacement.IsActive));
+
+            // A trade through the limit fills it on the exchange; the fill arrives on the stream.
+            _server.AddTrade("BTC-USDT", 28400m, 1m, "sell", DateTime.UtcNow);
+            await Until(() => resting.OrderState == OrderState.Filled, "the fill");
+            Assert.Equal((0.002, 28500.0), (resting.FilledQuantity, resting.FillPrice));
+            Assert.Contains(account.GetOrdersSnapshot(), order => order.Guid == resting.Guid && order.OrderState == OrderState.Filled);
+        }
+
+        [Fact]
+        public async Task FuturesOrders_UseTheAccountsMarginAndPositionMode_AndThePositionAndBalanceFollowTheFill()
+        {
+            await ConnectForTrading();
+            var instrument = Register("XBTUSDTM", "BTCUSDT.PERP", KucoinMarketType.Futures);
+            _server.SetOrderBook("XBTUSDTM", new[] { (40000m, 100m) }, new[] { (40001m, 100m) });
+            _server.AddTrade("XBTUSDTM", 40000m, 1m, "buy", DateTime.UtcNow);
+            _server.SetMarginMode("XBTUSDTM", "ISOLATED");
+            Assert.True(await Client.SubscribeToOrderRouting(null));
+            await Until(() => _server.SubscriberCount("/contractMarket/tradeOrders") == 1, "the private futures stream");
+            var account = ScopedAccount("kucoin:futures:USDT");
+
+            var order = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Market, Quantity = 2, Leverage = 5 };
+            await account.SubmitPreparedOrderAsync(order, instrument);
+            await Until(() => order.OrderState == OrderState.Filled, "the futures fill");
+            Assert.Equal(("ISOLATED", "BOTH", "kucoin:futures:USDT"), (order.MarginMode, order.ProviderPositionSide, order.ProviderScopeKey));
+            Assert.Equal(2, order.FilledQuantity);
+
+            await Until(() => account.Positions.Any(position => position.Quantity == 2), "the position");
+            var position = account.Positions.Single();
+            Assert.Equal((MarketPosition.Long, 40001.0, "ISOLATED", 5), (position.MarketPosition, position.AverageEntryPrice, position.MarginMode, position.Leverage));
+
+            // Leverage above the contract's maximum is refused by preflight.
+            var tooLeveraged = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Market, Quantity = 1, Leverage = 125 };
+            var refused = await Assert.ThrowsAsync<OrderRoutingException>(() => account.SubmitPreparedOrderAsync(tooLeveraged, instrument));
+            Assert.Equal(nameof(KucoinOrderPreflightError.LeverageAboveMaximum), refused.ProviderCode);
+
+            // Futures orders cannot be changed in place.
+            Assert.Equal(OrderOperationSupport.Submit | OrderOperationSupport.Cancel | OrderOperationSupport.ReconcileByClientOrderId,
+                Client.GetOrderOperationSupport(order));
+        }
+
+        [Fact]
+        public async Task OpenOrders_PlacedElsewhereAreImported_AndClientOrderIdsReconcile()
+        {
+            var externalId = _server.AddExternalOrder("BTC-USDT", "sell", 45000m, 0.003m, "placed-on-web");
+            await ConnectForTrading();
+            Register("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
+            var account = ScopedAccount("kucoin:spot");
+
+            Assert.True(await Client.SubscribeToOrderRouting(null));
+
+            var imported = Assert.Single(account.GetOrdersSnapshot());
+            Assert.Equal((externalId, "placed-on-web", OrderAction.Sell, OrderType.Limit), (imported.Sid, imported.Guid, imported.OrderAction, imported.OrderType));
+            Assert.Equal((0.003, 45000.0, OrderState.Working), (imported.Quantity, imported.LimitPrice, imported.OrderState));
+
+            var found = await Client.ReconcileClientOrderAsync(new ClientOrderReconciliationRequest { ClientOrderId = "placed-on-web", Symbol = "BTC-USDT", ProviderScopeKey = "kucoin:spot" });
+            Assert.Equal((ClientOrderReconciliationStatus.Accepted, externalId), (found.Status, found.ProviderOrderId));
+            Assert.True(found.IsConclusive);
+            var missing = await Client.ReconcileClientOrderAsync(new ClientOrderReconciliationRequest { ClientOrderId = "never-sent", Symbol = "BTC-USDT" });
+            Assert.Equal(ClientOrderReconciliationStatus.NotFound, missing.Status);
+            Assert.False(missing.IsConclusive);
+        }
+
+        [Fact]
+        public async Task InstrumentSearch_ListsTheConnectionsInstruments_WithExactFeesAndDisplayNames()
+        {
+            await _kucoin.ConnectAsync();
+            var instruments = (await _kucoin.GetInstruments()).Cast<KucoinInstrument>().ToList();
+
+            await Client.EnrichActualFeeRatesAsync(instruments);
+
+            var spot = instruments.Single(instrument => instrument.Symbol == "BTC-USDT");
+            Assert.Equal((0.0008, 0.0009), (spot.MakerFeeRate, spot.TakerFeeRate));
+            var futures = instruments.Single(instrument => instrument.Symbol == "XBTUSDTM");
+            Assert.Equal((0.0002, 0.0006), (futures.MakerFeeRate, futures.TakerFeeRate));
+            Assert.Equal("KuCoin Classic account/pair actual fee (/api/v1/trade-fees)", futures.FeeRateSource);
+
+            // The grid shows XBT contracts under BTC names and keeps the KuCoin symbol for requests.
+            Assert.Equal("BTCUSDT.PERP", KucoinInstrumentManager.GetDisplaySymbol(futures, futures.Symbol));
+            var displayed = KucoinInstrumentManager.NormalizeInstrumentForDisplay(new Instrument { Symbol = "XBTUSDTM", DpId = "XBTUSDTM", Type = "FUTURE" })!;
+            Assert.Equal(("BTCUSDT.PERP", "XBTUSDTM", "USDT"), (displayed.Symbol, displayed.LocalSymbol, displayed.Currency));
+        }
+
+        [Fact]
+        public async Task InstrumentSearch_WithoutPrivateAccess_SaysWhyFeesAreMissing()
+        {
+            var anonymous = NewConnection("", "", "");
+            var instruments = (await anonymous.GetInstruments()).Cast<KucoinInstrument>().ToList();
+
+            await ((KucoinClient)anonymous.Client).EnrichActualFeeRatesAsync(instruments);
+
+            Assert.All(instruments, instrument =>
+            {
+                Assert.Equal(0, instrument.TakerFeeRate);
+                Assert.Equal("Unavailable: a validated KuCoin Classic private account is required for exact fee lookup", instrument.FeeRateSource);
+            });
+            await anonymous.DisconnectAsync();
+        }
+    }
+}
