@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using System.Windows.Data;
 using System.Xml;
 using System.Xml.Serialization;
 using GalteVan.Core.Classes;
@@ -32,6 +33,7 @@ public abstract class BaseInstrumentManager<TViewModel, TProviderInstrument> : I
     protected BaseInstrumentManager(IConnection connection)
     {
         Connection = connection;
+        InstrumentsView = CollectionViewSource.GetDefaultView(Instruments);
         FillTypes();
     }
 
@@ -42,6 +44,11 @@ public abstract class BaseInstrumentManager<TViewModel, TProviderInstrument> : I
     public IConnection Connection { get; }
 
     public ObservableCollection<TViewModel> Instruments { get; } = new();
+
+    /// <summary>
+    /// The view of Instruments the list binds to; a provider sets its filter and refreshes it.
+    /// </summary>
+    public ICollectionView InstrumentsView { get; }
 
     public GridColumnCustomization InstrumentColumnCustomization { get; set; }
 
@@ -140,6 +147,11 @@ public abstract class BaseInstrumentManager<TViewModel, TProviderInstrument> : I
         {
             return string.Empty;
         }
+    }
+
+    protected void OnPropertyChanged(string propertyName)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     protected void SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
