@@ -13,6 +13,7 @@ using GalteVan.Core.DataProviders.Rithmic.Models;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
+using GalteVan.Core.UI;
 using Newtonsoft.Json;
 using System.Text.Json;
 using Brush = System.Windows.Media.Brush;

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using com.omnesys.rapi;
 using GalteVan.Chart.Classes;
+using GalteVan.Chart.Enums;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
