@@ -34,6 +34,11 @@ public class GalteVanException : Exception
     }
 
     public GalteVanError Error { get; }
+
+    /// <summary>
+    /// The same error, under the name the dxFeed processor reads.
+    /// </summary>
+    public GalteVanError ErrorDetails => Error;
 }
 
 /// <summary>

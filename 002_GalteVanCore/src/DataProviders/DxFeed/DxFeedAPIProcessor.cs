@@ -22,7 +22,7 @@ namespace GalteVan.Core.DataProviders.DxFeed
     /// Sends plain or signed HTTP requests, optionally caches results by result type and URL, and
     /// turns JSON or gzip CSV file responses into typed objects or typed exceptions.
     /// </summary>
-    public class DxFeedAPIProcessor : IAPIProcessor
+    public class DxFeedAPIProcessor : Common.IAPIProcessor
     {
         private readonly IAPICacheManager _apiCache;
         private readonly string _apiKey;

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Authentication;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Caching;
 using GalteVan.Core.DataProviders.Common.Response;
@@ -442,17 +443,17 @@ public class DxFeedClient : IDataProviderClient
         {
             if (_isActive)
             {
-                // Copied into a list so every callback sees the same candles independent of the
-                // native buffer.
+                // Copied into a list of chart candles so every callback sees the same candles
+                // independent of the native buffer.
                 var ticksCopy = new List<ICandle>();
                 foreach (var tick in tickEvents)
                 {
-                    ticksCopy.Add(tick);
+                    ticksCopy.Add(new GalteVan.Chart.Classes.Candle { t = tick.Time, ct = tick.Time, O = tick.Open, H = tick.High, L = tick.Low, C = tick.Close, V = tick.Volume, BidVolume = tick.BidVolume, AskVolume = tick.AskVolume, TradeCount = (int)tick.Count });
                 }
                 
-                 // The symbol comes from the first candle; the code assumes a batch is never
+                 // The symbol comes from the first dxFeed candle; the code assumes a batch is never
                  // empty.
-                 var symbol = ticksCopy[0].EventSymbol.BaseSymbol;
+                 var symbol = tickEvents.First().EventSymbol.BaseSymbol;
                  // Iterates without the lock; an AddCallback or RemoveCallback during delivery can
                  // make this enumeration throw.
                  foreach (var callback in _callbacks)

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.DxFeed.Models;

@@ -7,7 +7,6 @@ using GalteVan.Chart.Annotations;
 using GalteVan.Core.Classes;
 using GalteVan.Core.DataProviders.DxFeed.Models;
 using GalteVan.Core.UI.Windows;
-using GalteVan.Model.Interfaces;
 
 namespace GalteVan.Core.DataProviders.DxFeed
 {
