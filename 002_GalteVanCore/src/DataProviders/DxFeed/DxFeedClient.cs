@@ -327,8 +327,8 @@ public class DxFeedClient : IDataProviderClient
 
     public Task Disconnect()
     {
-        // Every subscription is disposed before the connection is closed, and Token is kept so a
-        // later subscribe can reconnect.
+        // Every subscription is disposed before the connection is closed, and its listener
+        // dropped with it; Token is kept so a later subscribe can reconnect.
         foreach (var subscription in _subscriptions)
         {
             subscription.Value.Clear();
@@ -336,6 +336,7 @@ public class DxFeedClient : IDataProviderClient
         }
 
         _subscriptions.Clear();
+        _listeners.Clear();
         if (_nativeConnection != null)
         {
             _nativeConnection.Disconnect();

@@ -1,0 +1,391 @@
+using System.Collections.Concurrent;
+using com.dxfeed.native;
+using DxFeedStandIn;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.DxFeed;
+using GalteVan.Core.DataProviders.DxFeed.Models;
+using GalteVan.Core.DataProviders.DxFeed.Models.Request;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Model.Model;
+using Microsoft.EntityFrameworkCore;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The DxFeed connection as the program makes it (a Connections row of the DxFeed provider
+    /// loaded by the started session) against the dxFeed HTTP stand-in, whose addresses go into
+    /// DxFeedEndpoints, and the simulated live feed of the DxFeedNative stand-in, registered on the
+    /// stand-in's host and port as DxFeedEndpoints.LiveDataAddress. In the Session collection:
+    /// the endpoints, DxFeed's credentials and Session are process-wide.
+    /// </summary>
+    [Collection("Session")]
+    public class DxFeedTests : IAsyncLifetime
+    {
+        private static readonly DateTime Day = new DateTime(2025, 1, 15, 0, 0, 0, DateTimeKind.Utc);
+        private readonly List<int> _rows = new List<int>();
+        private readonly List<DxFeed> _connections = new List<DxFeed>();
+        private readonly (string Token, string Instruments, string Historical, string Live) _shipped =
+            (DxFeedEndpoints.TokenBaseUrl, DxFeedEndpoints.InstrumentsBaseUrl, DxFeedEndpoints.HistoricalDataBaseUrl, DxFeedEndpoints.LiveDataAddress);
+        private DxFeedStandInServer _server;
+
+        private string LiveAddress => _server.BaseAddress.Authority;
+
+        public async Task InitializeAsync()
+        {
+            _server = await DxFeedStandInServer.StartAsync();
+            _server.AddUser("trader", "secret");
+            DxFeedEndpoints.TokenBaseUrl = _server.TokenAddress.ToString();
+            DxFeedEndpoints.InstrumentsBaseUrl = _server.InstrumentsAddress.ToString();
+            DxFeedEndpoints.HistoricalDataBaseUrl = _server.CandleDataAddress.ToString();
+            DxFeedEndpoints.LiveDataAddress = LiveAddress;
+        }
+
+        public async Task DisposeAsync()
+        {
+            foreach (var connection in _connections)
+            {
+                Session.Instance.ConfiguredConnections.Remove(connection);
+                connection.Disconnect();
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection)).ToList())
+                {
+                    Session.Instance.Accounts.Remove(account);
+                }
+            }
+
+            SimulatedDxFeed.Unregister(LiveAddress);
+            (DxFeedEndpoints.TokenBaseUrl, DxFeedEndpoints.InstrumentsBaseUrl, DxFeedEndpoints.HistoricalDataBaseUrl, DxFeedEndpoints.LiveDataAddress) = _shipped;
+            await _server.DisposeAsync();
+
+            // The session's database is shared with the other Session tests.
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
+            context.SaveChanges();
+        }
+
+        /// <summary>
+        /// A DxFeed Connections row with the login options, loaded by the session as at start-up;
+        /// with autoConnect the session connects it and this waits for the outcome.
+        /// </summary>
+        private async Task<DxFeed> Load(string password = "secret", bool autoConnect = true)
+        {
+            var session = Session.Instance;
+            var row = new Connection { Name = "dxFeed " + Guid.NewGuid().ToString("N") };
+            using (var context = session.DbContextFactory.GetContext())
+            {
+                row.DataProviderId = context.DataProviders.Single(x => x.Code == "DxFeed").Id;
+                row.Options = new List<ConnectionOption>
+                {
+                    new ConnectionOption { Name = "UserName", Value = "trader" },
+                    new ConnectionOption { Name = "Password", Value = password },
+                    new ConnectionOption { Name = "AutoConnect", Value = autoConnect.ToString() }
+                };
+                context.Connections.Add(row);
+                context.SaveChanges();
+            }
+
+            _rows.Add(row.Id);
+            session.LoadConfiguredConnections();
+            // Left in the session until the test ends, so a later load does not make it again.
+            var connection = Assert.IsType<DxFeed>(session.GetConnection(row.Id));
+            _connections.Add(connection);
+            if (autoConnect)
+            {
+                Assert.True(await WaitUntil(() => connection.IsConnected || Logged(row.Name, "disconnected")));
+            }
+
+            return connection;
+        }
+
+        private static bool Logged(string name, string text)
+        {
+            return LogController.SnapshotLogLines().Any(x => x.Contains(name + ": connecting -> " + text));
+        }
+
+        private static async Task<bool> WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 500 && !condition(); i++)
+            {
+                await Task.Delay(20);
+            }
+
+            return condition();
+        }
+
+        private static DataSeriesParams Series(string symbol, DataSeriesType type, int value = 1, DateTime periodEnd = default)
+        {
+            return new DataSeriesParams
+            {
+                Instrument = new Instrument { Symbol = symbol },
+                DataSeriesType = type,
+                DataSeriesValue = value,
+                PeriodEnd = periodEnd
+            };
+        }
+
+        /// <summary>
+        /// One-minute candles from 09:30 on Day, minute i opening at 100 + i.
+        /// </summary>
+        private void AddMinutes(string symbol, int count)
+        {
+            _server.AddCandles(symbol, Enumerable.Range(0, count)
+                .Select(i => new DxFeedStandInCandle(Day.AddHours(9.5).AddMinutes(i), 100 + i, 101 + i, 99 + i, 100.5 + i, 10, 2, 4, 6))
+                .ToArray());
+        }
+
+        private static SimulatedCandle Tick(DateTime time, double price)
+        {
+            return new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = 1, AskVolume = 1 };
+        }
+
+        private sealed class Receiver
+        {
+            public readonly ConcurrentQueue<(string Symbol, ICandle[] Candles)> Batches = new();
+
+            public Action<string, IEnumerable<ICandle>> Callback => (symbol, candles) => Batches.Enqueue((symbol, candles.ToArray()));
+
+            public double[] Prices => Batches.SelectMany(x => x.Candles).Select(x => x.C).ToArray();
+        }
+
+        [Fact]
+        public async Task Connect_AsTheProgramLoadsIt_LogsInWithItsOptions()
+        {
+            var connection = await Load();
+
+            Assert.True(connection.IsConnected);
+            Assert.False(string.IsNullOrEmpty(((DxFeedClient)connection.Client).Token));
+            Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("DxFeed successfully connected!"));
+        }
+
+        [Fact]
+        public async Task Connect_WithAWrongPassword_IsRefusedWithTheReason_AndDataCallsStayUnauthorized()
+        {
+            var connection = await Load(password: "wrong");
+
+            Assert.False(connection.IsConnected);
+            Assert.Equal("Invalid login or password", connection.Client.Message);
+            Assert.Null(((DxFeedClient)connection.Client).Token);
+            Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("DxFeed not connected: Invalid login or password"));
+
+            // The API key, not a token, is still the bearer value, so the data services refuse.
+            var refused = await Assert.ThrowsAsync<Exception>(() => connection.GetInstruments());
+            Assert.Equal("Unauthorized", refused.Message);
+        }
+
+        [Fact]
+        public async Task GetInstruments_ListsEveryProfileTheServiceHolds()
+        {
+            _server.AddInstrument("FUTURE", "/ESH25", ("DESCRIPTION", "E-mini S&P 500, March 2025"), ("PRODUCT", "/ES"), ("MULTIPLIER", "50"));
+            _server.AddInstrument("PRODUCT", "/ES", ("DESCRIPTION", "E-mini S&P 500"));
+            _server.AddInstrument("STOCK", "AAPL", ("DESCRIPTION", "Apple Inc."), ("CURRENCY", "USD"));
+            var connection = await Load();
+
+            var instruments = (await connection.GetInstruments()).Cast<DxFeedInstrument>().ToList();
+
+            Assert.Equal(new[] { "/ESH25", "/ES", "AAPL" }, instruments.Select(x => x.Symbol));
+            Assert.Equal(new[] { "FUTURE", "PRODUCT", "STOCK" }, instruments.Select(x => x.Type));
+            Assert.Equal("E-mini S&P 500, March 2025", instruments[0].Description);
+            Assert.Equal("/ES", instruments[0].Product);
+            Assert.Equal(50, instruments[0].Multiplier);
+            Assert.Equal("USD", instruments[2].Currency);
+        }
+
+        [Fact]
+        public async Task FindInstruments_ByTypeAndSymbolPattern_AsTheInstrumentManagerAsks()
+        {
+            _server.AddInstrument("FUTURE", "/ESH25", ("PRODUCT", "/ES"), ("MULTIPLIER", "50"));
+            _server.AddInstrument("FUTURE", "/ESM25", ("PRODUCT", "/ES"), ("MULTIPLIER", "50"));
+            _server.AddInstrument("FUTURE", "/NQH25", ("PRODUCT", "/NQ"), ("MULTIPLIER", "20"));
+            _server.AddInstrument("PRODUCT", "/ES");
+            _server.AddInstrument("STOCK", "ESRT");
+            var connection = await Load();
+
+            async Task<string[]> Find(FindInstrumentsRequest request) =>
+                (await connection.FindInstruments(request)).Cast<DxFeedInstrument>().Select(x => x.Symbol).ToArray();
+
+            // The manager wraps the search text in wildcards; the query is sent upper-cased, so
+            // lower-case text finds the upper-case symbols.
+            Assert.Equal(new[] { "/ESH25", "/ESM25" }, await Find(new FindInstrumentsRequest { Type = "FUTURE", Symbol = "*es*" }));
+            Assert.Equal(new[] { "/ESH25", "/ESM25", "/ES", "ESRT" }, await Find(new FindInstrumentsRequest { Symbol = "*ES*" }));
+            Assert.Equal(new[] { "/ES" }, await Find(new FindInstrumentsRequest { Type = "product" }));
+            Assert.Empty(await Find(new FindInstrumentsRequest { Type = "OPTION" }));
+            // With no filter set ("ALL" and an empty search box) it is the full list.
+            Assert.Equal(5, (await Find(new FindInstrumentsRequest())).Length);
+
+            // The futures carry the product and multiplier the manager keys ProductMultipliers by.
+            var futures = (await connection.FindInstruments(new FindInstrumentsRequest { Type = "FUTURE" })).Cast<DxFeedInstrument>();
+            Assert.Equal(new[] { ("/ES", 50.0), ("/ES", 50.0), ("/NQ", 20.0) }, futures.Select(x => (x.Product, x.Multiplier.Value)));
+        }
+
+        [Fact]
+        public async Task GetHistoricalData_ForADataSeries_GivesCandlesOfItsPeriod()
+        {
+            AddMinutes("AAPL", 15);
+            var connection = await Load();
+
+            var request = connection.Client.GetHistoricalDataRequest(Series("AAPL", DataSeriesType.Minute, 5), Day, Day.AddHours(9).AddMinutes(44));
+            var candles = (await connection.GetHistoricalData(request)).ToList();
+
+            Assert.Equal(new[] { Day.AddHours(9.5), Day.AddHours(9.5).AddMinutes(5), Day.AddHours(9.5).AddMinutes(10) }, candles.Select(x => x.Time));
+            Assert.All(candles, x => Assert.Equal(DateTimeKind.Utc, x.Time.Kind));
+            Assert.All(candles, x => Assert.Equal("AAPL{=5m}", x.Symbol));
+            var first = candles[0];
+            Assert.Equal((100.0, 105.0, 99.0, 104.5, 50.0), (first.Open.Value, first.High.Value, first.Low.Value, first.Close.Value, first.Volume.Value));
+            Assert.Equal((10, 20, 30), (first.Count.Value, first.BidVolume.Value, first.AskVolume.Value));
+        }
+
+        [Fact]
+        public async Task GetHistoricalDataRequest_StartsAtMidnight_EndsAtTheEndTime_AndTickSeriesRunToTheEndOfTheDay()
+        {
+            AddMinutes("AAPL", 15);
+            _server.AddCandles("AAPL", new DxFeedStandInCandle(Day.AddDays(-1).AddHours(23), 1, 1, 1, 1, 1));
+            var connection = await Load();
+
+            // The start's time of day is dropped; the end's is kept.
+            var minutes = connection.Client.GetHistoricalDataRequest(Series("AAPL", DataSeriesType.Minute), Day.AddHours(9).AddMinutes(40), Day.AddHours(9).AddMinutes(33));
+            Assert.Equal(new[] { 100.0, 101, 102, 103 }, (await connection.GetHistoricalData(minutes)).Select(x => x.Open.Value));
+
+            var ticks = connection.Client.GetHistoricalDataRequest(Series("AAPL", DataSeriesType.Tick), Day, Day.AddHours(9).AddMinutes(33));
+            Assert.Equal(15, (await connection.GetHistoricalData(ticks)).Count());
+        }
+
+        [Fact]
+        public async Task GetHistoricalData_WithNothingInTheRange_IsEmpty_AndForAnUnknownSymbolIsNotFound()
+        {
+            AddMinutes("AAPL", 15);
+            var connection = await Load();
+
+            // The service answers one row of NaN for a range without candles.
+            var empty = connection.Client.GetHistoricalDataRequest(Series("AAPL", DataSeriesType.Minute), Day.AddDays(1), Day.AddDays(2));
+            Assert.Empty(await connection.GetHistoricalData(empty));
+
+            var unknown = connection.Client.GetHistoricalDataRequest(Series("MSFT", DataSeriesType.Minute), Day, Day.AddDays(1));
+            var missing = await Assert.ThrowsAsync<Exception>(() => connection.GetHistoricalData(unknown));
+            Assert.Equal("File not found", missing.Message);
+        }
+
+        [Fact]
+        public async Task SubscribeToLive_DeliversOneTickCandles_UntilUnsubscribed()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            var chart = new Receiver();
+            var probe = new Receiver();
+            var request = connection.Client.GetLiveDataRequest(Series("AAPL", DataSeriesType.Minute, periodEnd: DateTime.UtcNow));
+
+            connection.Client.SubscribeToLive(request, chart.Callback);
+            connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("MSFT", DataSeriesType.Minute, periodEnd: DateTime.UtcNow)), probe.Callback);
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 187.5), Tick(DateTime.UtcNow, 187.75));
+            Assert.True(await WaitUntil(() => chart.Batches.Count == 1));
+
+            var (symbol, candles) = Assert.Single(chart.Batches);
+            Assert.Equal("AAPL", symbol);
+            Assert.Equal(new[] { 187.5, 187.75 }, candles.Select(x => x.C));
+            Assert.All(candles, x => Assert.Equal((1.0, 1.0, 1), (x.V, x.AskVolume, x.TradeCount.Value)));
+
+            connection.Client.UnSubscribeFromLive(request, chart.Callback);
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 188));
+            // Deliveries keep their order, so once the probe's arrives the chart's would have.
+            SimulatedDxFeed.Publish(LiveAddress, "MSFT", Tick(DateTime.UtcNow, 400));
+            Assert.True(await WaitUntil(() => probe.Batches.Count == 1));
+            Assert.Single(chart.Batches);
+        }
+
+        [Theory]
+        [InlineData(DataSeriesType.Minute, 14)]
+        [InlineData(DataSeriesType.Day, 10)]
+        [InlineData(DataSeriesType.Week, 13)]
+        [InlineData(DataSeriesType.Month, 1)]
+        public async Task SubscribeToLive_ReplaysTheFeedFromTheStartOfTheSeriesPeriod(DataSeriesType type, int firstDay)
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            // Kept by the feed before the subscription: one tick at midnight of each day from
+            // 2024-12-31 to the period end's day, 2025-01-15 (a Wednesday), priced by the day.
+            foreach (var day in Enumerable.Range(-1, 16).Select(x => new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(x)))
+            {
+                SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(day, day.Month * 100 + day.Day));
+            }
+
+            var chart = new Receiver();
+            connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("AAPL", type, periodEnd: Day.AddHours(12))), chart.Callback);
+
+            var expected = Enumerable.Range(firstDay, 16 - firstDay).Select(x => 100.0 + x).ToArray();
+            Assert.True(await WaitUntil(() => chart.Prices.Length >= expected.Length));
+            Assert.Equal(expected, chart.Prices);
+        }
+
+        [Fact]
+        public async Task SecondSubscriber_SharesTheSymbolsFeed_AndOnlyTheLastUnsubscribeEndsIt()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            var first = new Receiver();
+            var second = new Receiver();
+            var request = connection.Client.GetLiveDataRequest(Series("AAPL", DataSeriesType.Minute, periodEnd: DateTime.UtcNow));
+            connection.Client.SubscribeToLive(request, first.Callback);
+            connection.Client.SubscribeToLive(request, second.Callback);
+
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 1));
+            Assert.True(await WaitUntil(() => first.Batches.Count == 1 && second.Batches.Count == 1));
+
+            connection.Client.UnSubscribeFromLive(request, first.Callback);
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 2));
+            Assert.True(await WaitUntil(() => second.Batches.Count == 2));
+            Assert.Single(first.Batches);
+
+            // The last one tears the subscription down: the feed has nobody to deliver to.
+            connection.Client.UnSubscribeFromLive(request, second.Callback);
+            Assert.Equal(0, SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 3)));
+        }
+
+        [Fact]
+        public async Task SubscribeToLive_WithoutALogin_IsRefusedByTheFeed_AndLogged()
+        {
+            var loggedIn = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)loggedIn.Client).Token);
+            var notLoggedIn = await Load(autoConnect: false);
+            var refused = new Receiver();
+            var accepted = new Receiver();
+            var series = Series("AAPL", DataSeriesType.Minute, periodEnd: DateTime.UtcNow);
+
+            notLoggedIn.Client.SubscribeToLive(notLoggedIn.Client.GetLiveDataRequest(series), refused.Callback);
+            Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("Subscribe to live DxFeed native exception: Failed to connect: the feed refused the token."));
+
+            loggedIn.Client.SubscribeToLive(loggedIn.Client.GetLiveDataRequest(series), accepted.Callback);
+            Assert.Equal(1, SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 1)));
+            Assert.True(await WaitUntil(() => accepted.Batches.Count == 1));
+            Assert.Empty(refused.Batches);
+        }
+
+        [Fact]
+        public async Task Disconnect_EndsLiveDelivery_AndClearsTheProductMultipliers_AndALaterSubscribeWorksAgain()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress);
+            var request = connection.Client.GetLiveDataRequest(Series("AAPL", DataSeriesType.Minute, periodEnd: DateTime.UtcNow));
+            connection.Client.SubscribeToLive(request, new Receiver().Callback);
+            connection.ProductMultipliers["/ES"] = 50;
+
+            connection.Disconnect();
+            Assert.False(connection.IsConnected);
+            Assert.Empty(connection.ProductMultipliers);
+            Assert.Equal(0, SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 1)));
+
+            // Cleared even when not connected.
+            connection.ProductMultipliers["/ES"] = 50;
+            connection.Disconnect();
+            Assert.Empty(connection.ProductMultipliers);
+
+            // Subscribing again after the disconnect: both new subscribers of the symbol receive.
+            var first = new Receiver();
+            var second = new Receiver();
+            connection.Client.SubscribeToLive(request, first.Callback);
+            connection.Client.SubscribeToLive(request, second.Callback);
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 2));
+            Assert.True(await WaitUntil(() => first.Prices.Contains(2) && second.Prices.Contains(2)));
+        }
+    }
+}
