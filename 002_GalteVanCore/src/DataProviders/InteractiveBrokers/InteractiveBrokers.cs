@@ -41,13 +41,14 @@ public class InteractiveBrokers : ConnectionBase, IDataProvider
     {
         get
         {
-            // Created once and cached. It uses the credentials and paper or real mode as they were
-            // on first access, so later option changes have no effect on this instance. Reading
-            // this before Connect has set _options throws.
+            // Created once and cached. It uses the credentials, paper or real mode and the TWS
+            // address ("host:port") as they were on first access, so later option changes have no
+            // effect on this instance. Reading this before Connect has set _options throws.
             _client ??= new InteractiveBrokersClient(new()
             {
                 UserName = _userName,
                 Password = _password,
+                ServerName = $"{_options.Host}:{(_options.ConnectionType == ConnectionType.Paper ? _options.PaperPort : _options.RealPort)}",
                 ConnectionId = Id
             }, _options.ConnectionType == ConnectionType.Paper);
             return _client;

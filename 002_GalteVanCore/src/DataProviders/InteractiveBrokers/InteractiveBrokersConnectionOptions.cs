@@ -21,5 +21,21 @@ namespace GalteVan.Core.DataProviders.InteractiveBrokers
         [CustomConnectionOption]
         [Display(Name = "Connection type", GroupName = "Connection", Order = 0)]
         public ConnectionType ConnectionType { get; set; }
+
+        /// <summary>
+        /// Where TWS (or IB Gateway) listens. Paper connects to PaperPort, Real to RealPort; the
+        /// defaults are TWS's own socket ports.
+        /// </summary>
+        [CustomConnectionOption]
+        [Display(Name = "Host", GroupName = "Connection", Order = 1)]
+        public string Host { get; set; } = "127.0.0.1";
+
+        [CustomConnectionOption]
+        [Display(Name = "Paper port", GroupName = "Connection", Order = 2)]
+        public int PaperPort { get; set; } = 7497;
+
+        [CustomConnectionOption]
+        [Display(Name = "Real port", GroupName = "Connection", Order = 3)]
+        public int RealPort { get; set; } = 7496;
     }
 }

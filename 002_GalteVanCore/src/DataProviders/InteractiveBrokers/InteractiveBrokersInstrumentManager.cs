@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.InteractiveBrokers.Models;
