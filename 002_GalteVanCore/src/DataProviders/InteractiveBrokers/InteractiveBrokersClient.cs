@@ -144,7 +144,7 @@ public class InteractiveBrokersClient : IDataProviderClient, EWrapper
     /// <summary>
     /// The contracts of the requested type whose symbol matches: TWS's matching symbols that are of
     /// that type or have derivatives of it, then the contract details of each such symbol and
-    /// type, once per contract id. A failed request leaves the list empty and its error in Message.
+    /// type. A failed request leaves the list empty and its error in Message.
     /// </summary>
     public async Task<IResponse> FindInstruments(IRequest request)
     {
@@ -171,8 +171,7 @@ public class InteractiveBrokersClient : IDataProviderClient, EWrapper
                     _clientSocket.reqContractDetails(reqId, new Contract { Symbol = symbol, SecType = findRequest.Type });
                 });
 
-                foreach (var contractDetails in details.Where(x => response.Instruments.All(y => y.ConId != x.Contract.ConId)))
-                    response.Instruments.Add(ToInstrument(contractDetails));
+                response.Instruments.AddRange(details.Select(ToInstrument));
             }
         }
         catch (Exception e)
