@@ -380,11 +380,14 @@ public class InteractiveBrokersClient : IDataProviderClient, EWrapper
     void EWrapper.error(int id, int errorCode, string errorMsg)
     {
         Message = errorMsg;
-        var handled = id == -1
-            ? _handshake?.TrySetResult(false) == true
-            : errorCode == NoSecurityDefinition
-                ? Answer(id, new ContractDetailsEndMessage())
-                : _requests.TryRemove(id, out var answer) && answer.TrySetException(new InvalidOperationException(errorMsg));
+        bool handled;
+        if (id == -1)
+            handled = _handshake?.TrySetResult(false) == true;
+        else if (errorCode == NoSecurityDefinition)
+            handled = Answer(id, new ContractDetailsEndMessage());
+        else
+            handled = _requests.TryRemove(id, out var answer) && answer.TrySetException(new InvalidOperationException(errorMsg));
+
         if (!handled)
             LogController.Print($"InteractiveBrokers error {errorCode}: {errorMsg}", true);
     }
