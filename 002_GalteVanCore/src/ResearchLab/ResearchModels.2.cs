@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GalteVan.Chart;
 
 namespace GalteVan.Core.ResearchLab
 {

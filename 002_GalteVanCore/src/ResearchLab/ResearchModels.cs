@@ -2,20 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using GalteVan.Chart.Models;
 using Newtonsoft.Json;
 
 namespace GalteVan.Core.ResearchLab;
-
-public enum ResearchJobStatus
-{
-    Scheduled,
-    Queued,
-    Running,
-    Completed,
-    Failed,
-    Cancelled
-}
 
 /// <summary>
 /// A research job record that is serialized with Newtonsoft.Json; properties marked JsonIgnore are
@@ -32,7 +21,7 @@ public class ResearchJob
     public string Period { get; set; } = string.Empty;
     public string JobType { get; set; } = string.Empty;
     public Dictionary<string, object?> Parameters { get; set; } = new();
-    public ResearchJobStatus Status { get; set; } = ResearchJobStatus.Scheduled;
+    public ResearchJobStatus Status { get; set; } = ResearchJobStatus.Pending;
     public string StatusMessage { get; set; } = string.Empty;
     public double ProgressPercent { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
