@@ -1,0 +1,618 @@
+using GalteVan.Core.DataCalc.Performance;
+using GalteVan.Core.ResearchLab;
+using Newtonsoft.Json;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// Research Lab jobs on a temporary storage folder per test: features and datasets from bars,
+    /// pattern scans with costs and walk-forward, market scans, stored jobs and reports.
+    /// </summary>
+    public class ResearchLabTests : IDisposable
+    {
+        private readonly string _folder;
+        private readonly ResearchLabStorage _storage;
+
+        public ResearchLabTests()
+        {
+            _folder = Path.Combine(Path.GetTempPath(), "GalteVanResearchTests", Guid.NewGuid().ToString("N"));
+            _storage = new ResearchLabStorage(Path.Combine(_folder, "ResearchLab"));
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(_folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        // ------------------------------------------------------------------ data
+
+        /// <summary>
+        /// 5-minute bars from 14:30 to 20:55 UTC each day (the same calendar day in New York), an
+        /// oscillating upward path with a volume cycle.
+        /// </summary>
+        private static List<ResearchBar> MakeBars(int count, double start = 100, string symbol = "ES", string timeframe = "5 Minute")
+        {
+            var bars = new List<ResearchBar>();
+            var time = new DateTime(2024, 1, 2, 14, 30, 0, DateTimeKind.Utc);
+            var price = start;
+            for (var i = 0; i < count; i++)
+            {
+                var open = price;
+                var close = open * (1 + 0.004 * Math.Sin(i / 6.0) + 0.0005);
+                bars.Add(new ResearchBar
+                {
+                    Time = time,
+                    Symbol = symbol,
+                    Timeframe = timeframe,
+                    Open = open,
+                    High = Math.Max(open, close) * 1.001,
+                    Low = Math.Min(open, close) * 0.999,
+                    Close = close,
+                    Volume = 1000 + (i % 7) * 150
+                });
+                price = close;
+                time = time.AddMinutes(5);
+                if (time.Hour >= 21)
+                    time = time.Date.AddDays(1).AddHours(14).AddMinutes(30);
+            }
+
+            return bars;
+        }
+
+        private static ResearchFeatureRow Row(DateTime time, double? futureReturn, params (string Key, double Value)[] features)
+        {
+            var row = new ResearchFeatureRow { Time = time, Symbol = "ES", Timeframe = "5 Minute", Open = 100, High = 101, Low = 99, Close = 100, FutureReturn10Bars = futureReturn };
+            foreach (var (key, value) in features)
+                row.Features[key] = value;
+            return row;
+        }
+
+        private static ResearchDataset Dataset(List<ResearchFeatureRow> rows, string symbol = "ES", string name = "ES 5m")
+        {
+            return new ResearchDataset
+            {
+                Name = name,
+                Symbol = symbol,
+                Timeframe = "5 Minute",
+                StartDate = new DateTime(2024, 1, 1),
+                EndDate = new DateTime(2024, 1, 11),
+                Rows = rows
+            };
+        }
+
+        /// <summary>
+        /// Writes a dataset in the plain .json form LoadDataset and GetDatasetSummaries read beside
+        /// the encrypted one (the encrypted form needs DPAPI, which runs only on Windows).
+        /// </summary>
+        private string SavePlainDataset(ResearchDataset dataset)
+        {
+            var path = Path.Combine(_storage.DatasetsPath, $"{dataset.Id}_{dataset.Name}.json");
+            File.WriteAllText(path, JsonConvert.SerializeObject(dataset));
+            return path;
+        }
+
+        // ------------------------------------------------------------------ features
+
+        [Fact]
+        public void BuildFeatureRows_ComputesBarFeaturesSfgLevelsGapsAndFutureReturns()
+        {
+            var bars = MakeBars(120);
+            // Day two (row 78) opens above day one's high: a gap beyond the prior range.
+            var dayOneHigh = bars.Take(78).Max(bar => bar.High);
+            bars[78].Open = dayOneHigh + 1;
+            bars[78].High = Math.Max(bars[78].High, bars[78].Open);
+
+            var rows = new ResearchFeatureBuilder().BuildFeatureRows(bars, new[] { 5, 10, 20 });
+
+            Assert.Equal(120, rows.Count);
+            var trueRanges = bars.Select((bar, i) => i == 0
+                ? bar.High - bar.Low
+                : Math.Max(bar.High - bar.Low, Math.Max(Math.Abs(bar.High - bars[i - 1].Close), Math.Abs(bar.Low - bars[i - 1].Close)))).ToList();
+            Assert.Equal(trueRanges.Take(4).Average(), rows[3].Features["atr14"], 12);
+            Assert.Equal(trueRanges.Skip(27).Take(14).Average(), rows[40].Features["atr14"], 12);
+            Assert.Equal(bars[40].High - bars[40].Low, rows[40].Features["range_size"], 12);
+            Assert.Equal(Math.Abs(bars[40].Close - bars[40].Open) / (bars[40].High - bars[40].Low), rows[40].Features["body_ratio"], 12);
+            Assert.Equal(bars[40].Volume / bars.Skip(21).Take(20).Average(bar => bar.Volume), rows[40].Features["volume_ratio20"], 12);
+
+            Assert.Equal((bars[15].Close - bars[10].Close) / bars[10].Close, rows[10].FutureReturn5Bars!.Value, 12);
+            Assert.Equal((bars[30].Close - bars[10].Close) / bars[10].Close, rows[10].FutureReturn20Bars!.Value, 12);
+            Assert.Null(rows[115].FutureReturn5Bars);
+            Assert.Null(rows[110].FutureReturn10Bars);
+            Assert.NotNull(rows[109].FutureReturn10Bars);
+
+            // Rolling SFG: 20-bar volume-weighted close, band of 0.0618 x the window's range.
+            var window = bars.Skip(31).Take(20).ToList();
+            var vwap = window.Sum(bar => bar.Close * Math.Max(1, bar.Volume)) / window.Sum(bar => Math.Max(1, bar.Volume));
+            var band = (window.Max(bar => bar.High) - window.Min(bar => bar.Low)) / 10.0 * 0.618;
+            var close = bars[50].Close;
+            var expectedSfg = close > vwap + band ? vwap + band : close < vwap - band ? vwap - band : vwap;
+            Assert.Equal(vwap, rows[50].Features["rsfg_vwap"], 9);
+            Assert.Equal(expectedSfg, rows[50].Features["rsfg"], 9);
+            Assert.Equal((close - expectedSfg) / close, rows[50].Features["distance_from_rsfg"], 9);
+
+            Assert.Equal(0d, rows[77].Features["gap_type"]);
+            Assert.Equal(2d, rows[78].Features["gap_type"]);
+            Assert.Equal(100d, rows[78].Features["gap_bias"]);
+            Assert.Equal(2d, rows[119].Features["gap_type"]);
+        }
+
+        [Fact]
+        public void BuildFeatureRows_LabelsTripleBarrierOutcomesWithinTheLookahead()
+        {
+            var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
+            var bars = new List<ResearchBar>();
+            void Add(double high, double low, double close) =>
+                bars.Add(new ResearchBar { Time = time.AddMinutes(5 * bars.Count), Symbol = "ES", Timeframe = "5 Minute", Open = close, High = high, Low = low, Close = close, Volume = 100 });
+            Add(100.05, 99.95, 100);
+            Add(100.1, 99.9, 100.05);
+            Add(100.2, 99.92, 100.1);
+            Add(100.4, 99.95, 100.35); // +0.3% target reached three bars ahead; the 0.3% stop never is
+            Add(100.3, 100.1, 100.2);
+            Add(99.6, 99.5, 99.55);    // the short target (-0.3%) comes later than the short stop
+            for (var i = 0; i < 8; i++)
+                Add(99.8, 99.6, 99.7);
+
+            var rows = new ResearchFeatureBuilder().BuildFeatureRows(
+                bars,
+                new[] { 5 },
+                null,
+                new ResearchTargetLabelSettings { LookaheadBars = 10, ProfitTargetPercent = 0.003, StopLossPercent = 0.003 });
+
+            var first = rows[0];
+            Assert.True(first.LongTargetBeforeStop10Bars);
+            Assert.False(first.ShortTargetBeforeStop10Bars);
+            Assert.Equal(1, first.TripleBarrierLabel10Bars);
+            Assert.Equal(3, first.TripleBarrierBarsToEvent10Bars);
+            Assert.Equal((100.4 - 100) / 100, first.FutureMfe10Bars!.Value, 12);
+            Assert.Equal((99.5 - 100) / 100, first.FutureMae10Bars!.Value, 12);
+            Assert.Equal(1d, first.Features["label_triple_barrier_10_bars"]);
+            Assert.False(first.FutureMoveWasGreen); // five bars on, 99.55 is below 100
+
+            // From row 4 (close 100.2): the short target 99.8994 is hit one bar later, no stop.
+            Assert.Equal(-1, rows[4].TripleBarrierLabel10Bars);
+            Assert.Equal(1, rows[4].TripleBarrierBarsToEvent10Bars);
+            // The last row has nothing ahead of it.
+            Assert.Null(rows[^1].TripleBarrierLabel10Bars);
+            Assert.Null(rows[^1].FutureMoveWasGreen);
+        }
+
+        [Fact]
+        public void BuildFeatureRows_WithNoBars_GivesNoRows_AndCopiesPrebuiltAndIndicatorValues()
+        {
+            Assert.Empty(new ResearchFeatureBuilder().BuildFeatureRows(new List<ResearchBar>(), null));
+
+            var bars = MakeBars(5);
+            bars[2].Features["my_signal"] = 1.5;
+            bars[2].Indicators["RSI"] = 61;
+            bars[2].Indicators["Broken"] = double.NaN;
+            bars[2].Metadata["vwap"] = 50.0;
+
+            var rows = new ResearchFeatureBuilder().BuildFeatureRows(bars, Array.Empty<int>());
+
+            Assert.Equal(1.5, rows[2].Features["my_signal"]);
+            Assert.Equal(61, rows[2].Features["indicator.RSI"]);
+            Assert.False(rows[2].Features.ContainsKey("indicator.Broken"));
+            Assert.Equal((bars[2].Close - 50) / 50, rows[2].Features["distance_from_vwap"], 12);
+            Assert.False(rows[1].Features.ContainsKey("distance_from_vwap"));
+            Assert.Null(rows[0].FutureReturn5Bars);
+        }
+
+        // ------------------------------------------------------------------ pattern scans
+
+        private static ResearchDataset ScanDataset()
+        {
+            var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
+            var rows = new List<ResearchFeatureRow>();
+            // 30 compression breakouts: 20 wins of 1%, then 10 losses of 0.5%.
+            for (var i = 0; i < 30; i++)
+                rows.Add(Row(time.AddMinutes(5 * rows.Count), i < 20 ? 0.01 : -0.005, ("compression_flag", 1), ("breakout_flag", 1)));
+            // 26 high-ATR reversals that win 0.01% each: positive before costs, negative after.
+            for (var i = 0; i < 26; i++)
+                rows.Add(Row(time.AddMinutes(5 * rows.Count), 0.0001, ("range_to_atr", 2), ("upper_wick_ratio", 0.5)));
+            // 15 volume spikes: below the sample minimum.
+            for (var i = 0; i < 15; i++)
+                rows.Add(Row(time.AddMinutes(5 * rows.Count), 0.02, ("volume_ratio20", 2), ("trend_direction3", 1)));
+            return Dataset(rows);
+        }
+
+        [Fact]
+        public void ScanPatterns_RatesEachPatternOnFutureReturnsWithCostsAndRiskProfile()
+        {
+            var candidates = new ResearchPatternScanner().Scan(
+                ScanDataset(),
+                new[] { "compression_breakout", " Compression_Breakout ", "high_atr_reversal", "volume_spike_continuation" },
+                minSampleSize: 20);
+
+            Assert.Equal(new[] { "high_atr_reversal", "compression_breakout" }, candidates.Select(c => c.PatternName));
+
+            var breakout = candidates[1];
+            Assert.Equal(30, breakout.SampleSize);
+            Assert.Equal(20d / 30, breakout.WinRate, 12);
+            Assert.Equal(0.005, breakout.AverageReturn, 12);
+            Assert.Equal(4d, breakout.ProfitFactor, 9);
+            Assert.Equal(0.05, breakout.MaxDrawdown, 12);
+            Assert.Equal(20d / 30 * 35 + 35 + 5 + 3, breakout.EdgeScore, 9);
+            Assert.Equal(0.15 - 30 * 0.0002, breakout.CostMetrics.RealCostNetReturn, 12);
+            Assert.Equal(3d, breakout.CostMetrics.TradesPerDay, 12);
+            Assert.Equal("Tradable after costs", breakout.CostMetrics.EdgeQuality);
+            Assert.Equal(new[] { "Low sample size" }, breakout.CostMetrics.Warnings);
+            Assert.Equal(0.00625, breakout.RiskProfile.RecommendedStopPercent, 12);
+            Assert.Equal(0.25 / 30, breakout.RiskProfile.RecommendedTargetPercent, 12);
+            Assert.Equal(10, breakout.RiskProfile.RecommendedHoldBars);
+            Assert.Equal(true, breakout.Conditions["compression_flag"]);
+            Assert.Equal("Low sample size", breakout.Conditions["Cost warnings"]);
+
+            var reversal = candidates[0];
+            Assert.Equal(1d, reversal.WinRate);
+            Assert.Equal(999d, reversal.ProfitFactor);
+            Assert.Equal("Predictive only - fails costs", reversal.CostMetrics.EdgeQuality);
+            Assert.Contains("Edge exists before costs but fails after commission/slippage", reversal.CostMetrics.Warnings);
+            Assert.Equal(35 + 35 + 0.1 + 2.6 - 25 - 10, reversal.EdgeScore, 9);
+        }
+
+        [Fact]
+        public void ScanPatterns_CostModelAndSampleMinimumChangeTheResult()
+        {
+            var dataset = ScanDataset();
+            var costly = new ResearchCostModel { SlippagePerSidePercent = 0.003, CommissionPerSide = 50, StartingCapital = 100000 };
+
+            var candidates = new ResearchPatternScanner().Scan(dataset, new[] { "compression_breakout" }, 20, costly);
+
+            var metrics = candidates.Single().CostMetrics;
+            Assert.Equal(0.006 + 0.001, costly.RoundTripCostPercent, 12);
+            Assert.Equal(0.15 - 30 * 0.007, metrics.RealCostNetReturn, 12);
+            Assert.Equal(30 * 0.001, metrics.CommissionDrag, 12);
+            Assert.Equal("Predictive only - fails costs", metrics.EdgeQuality);
+
+            Assert.Single(new ResearchPatternScanner().Scan(dataset, new[] { "volume_spike_continuation" }, 15));
+            Assert.Empty(new ResearchPatternScanner().Scan(dataset, new[] { "volume_spike_continuation" }, 16));
+            Assert.Empty(new ResearchPatternScanner().Scan(dataset, new[] { "no_such_pattern", " " }, 1));
+            Assert.Throws<ArgumentNullException>(() => new ResearchPatternScanner().Scan(null!));
+        }
+
+        [Fact]
+        public void AnalyzeCandidate_GradesTheCandidateSampleAndWritesCostStats()
+        {
+            var dataset = Dataset(new List<ResearchFeatureRow>
+            {
+                Row(new DateTime(2024, 1, 1), null) , Row(new DateTime(2024, 1, 11), null)
+            });
+            dataset.Rows[0].Close = 100;
+            dataset.Rows[1].Close = 200;
+
+            var metrics = ResearchCostAnalyzer.AnalyzeCandidate(dataset, new PatternCandidate { AverageReturn = 0.01, SampleSize = 60 });
+            Assert.Equal("Candidate sample estimate", metrics.CostBasis);
+            Assert.Equal(1.0, metrics.BuyAndHoldReturn, 12);
+            Assert.Equal(60 * 0.0098 - 1.0, metrics.VsBuyAndHold, 9);
+            Assert.Equal("Tradable after costs", metrics.EdgeQuality);
+            Assert.Equal(new[] { "Underperforms buy-and-hold baseline" }, metrics.Warnings);
+
+            var stats = new Dictionary<string, object?>();
+            ResearchCostAnalyzer.AddStats(stats, metrics, "cost");
+            Assert.Equal("Tradable after costs", stats["cost.edgeQuality"]);
+            Assert.Equal("Underperforms buy-and-hold baseline", stats["cost.warnings"]);
+
+            Assert.Equal("No candidate", ResearchCostAnalyzer.AnalyzeCandidate(dataset, null).EdgeQuality);
+            Assert.Equal("No samples", ResearchCostAnalyzer.Analyze(dataset, new[] { double.NaN }).EdgeQuality);
+        }
+
+        [Fact]
+        public void WalkForward_SumsContiguousFoldsAndGradesTheirStability()
+        {
+            var mixed = ResearchWalkForwardAnalyzer.Analyze(Enumerable.Repeat(0.01, 20).Concat(Enumerable.Repeat(-0.02, 3)), 5);
+            Assert.Equal(6, mixed.FoldCount);
+            Assert.Equal(5, mixed.PassingFolds);
+            Assert.Equal(0.04, mixed.BestFoldReturn, 12);
+            Assert.Equal(-0.06, mixed.WorstFoldReturn, 12);
+            Assert.Equal(2.5, mixed.Degradation, 9);
+            Assert.Equal("Mixed return stability", mixed.Result);
+
+            Assert.Equal("Return stability passed", ResearchWalkForwardAnalyzer.Analyze(Enumerable.Repeat(0.01, 12)).Result);
+            Assert.Equal("Return stability failed", ResearchWalkForwardAnalyzer.Analyze(Enumerable.Repeat(-0.01, 12)).Result);
+            Assert.Equal("Not enough samples", ResearchWalkForwardAnalyzer.Analyze(Enumerable.Repeat(0.01, 9)).Result);
+
+            var stats = new Dictionary<string, object>();
+            ResearchWalkForwardAnalyzer.AddStats(stats, mixed);
+            Assert.Equal("Mixed return stability", stats["walkForward.result"]);
+            Assert.Equal(6, stats["returnStability.foldCount"]);
+        }
+
+        private static ResearchDataset WalkForwardDataset(int count, Func<int, double> patternReturn)
+        {
+            var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
+            var rows = new List<ResearchFeatureRow>();
+            for (var i = 0; i < count; i++)
+            {
+                rows.Add(i % 2 == 0
+                    ? Row(time.AddMinutes(5 * i), patternReturn(i), ("compression_flag", 1), ("breakout_flag", 1))
+                    : Row(time.AddMinutes(5 * i), -0.01, ("body_ratio", 0.9)));
+            }
+
+            // Rows arrive out of order: the analyzer sorts them by time before splitting.
+            rows.Reverse();
+            return Dataset(rows);
+        }
+
+        [Fact]
+        public void TrueWalkForward_SelectsOnTrainRowsAndScoresOnLaterTestBlocks()
+        {
+            var steady = ResearchTrueWalkForwardAnalyzer.Analyze(WalkForwardDataset(140, _ => 0.01), 20);
+
+            Assert.True(steady.IsAvailable);
+            Assert.Equal(5, steady.WindowCount);
+            Assert.Equal(5, steady.PassingWindows);
+            Assert.Equal("compression_breakout", steady.SelectedPatterns);
+            Assert.Equal(1d, steady.Efficiency, 12);
+            Assert.Equal("True walk-forward passed", steady.Result);
+            var firstWindow = steady.Windows[0];
+            Assert.Equal((40, 20, 10), (firstWindow.TrainRows, firstWindow.TestRows, firstWindow.TestSampleSize));
+            Assert.True(firstWindow.TrainEnd < firstWindow.TestStart);
+
+            // The pattern stops working from row 80 on: later test blocks lose.
+            var decaying = ResearchTrueWalkForwardAnalyzer.Analyze(WalkForwardDataset(140, i => i < 80 ? 0.01 : -0.01), 20);
+            Assert.Equal(2, decaying.PassingWindows);
+            Assert.Equal("True walk-forward failed", decaying.Result);
+
+            var candidates = new List<PatternCandidate> { new() { PatternName = "compression_breakout" }, new() { PatternName = "pmg_bull" } };
+            ResearchTrueWalkForwardAnalyzer.ApplyCandidateDiagnostics(candidates, steady);
+            Assert.Equal("5/5 windows passed", candidates[0].Conditions["True walk-forward"]);
+            Assert.Equal("Not selected by train windows", candidates[1].Conditions["True walk-forward"]);
+
+            var stats = new Dictionary<string, object>();
+            ResearchTrueWalkForwardAnalyzer.AddStats(stats, steady);
+            Assert.Equal(5, ((System.Collections.ICollection)stats["trueWalkForward.windows"]).Count);
+
+            var tooShort = ResearchTrueWalkForwardAnalyzer.Analyze(WalkForwardDataset(50, _ => 0.01), 20);
+            Assert.False(tooShort.IsAvailable);
+            Assert.Equal("Not enough rows for true walk-forward", tooShort.Result);
+        }
+
+        // ------------------------------------------------------------------ market scan
+
+        private static ResearchDataset MarketDataset(string symbol, bool breakout)
+        {
+            var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
+            var rows = new List<ResearchFeatureRow>();
+            for (var i = 0; i < 30; i++)
+            {
+                var close = breakout && i == 29 ? 103.0 : breakout && i == 28 ? 100.5 : 100.0;
+                rows.Add(new ResearchFeatureRow
+                {
+                    Time = time.AddMinutes(5 * i),
+                    Symbol = symbol,
+                    Timeframe = "5 Minute",
+                    Open = 100,
+                    High = Math.Max(close, 100.5),
+                    Low = 99.5,
+                    Close = close,
+                    Volume = breakout && i == 29 ? 3000 : 1000
+                });
+            }
+
+            return new ResearchDataset { Name = symbol + " 5m", Symbol = symbol, Timeframe = "5 Minute", Rows = rows };
+        }
+
+        [Fact]
+        public void MarketScan_RanksDatasetsByConfidenceAndFiltersBySymbol()
+        {
+            var datasets = new[] { MarketDataset("NQ", breakout: false), MarketDataset("ES", breakout: true) };
+
+            var results = new ResearchMarketScanner().Scan(datasets);
+
+            Assert.Equal(new[] { "ES", "NQ" }, results.Select(result => result.Symbol));
+            var es = results[0];
+            Assert.Equal("BreakoutUp", es.Direction);
+            Assert.Equal((99.5, 100.5), (es.Support, es.Resistance));
+            Assert.Equal(3d, es.VolumeRatio, 12);
+            Assert.Equal((103 - 100.5) / 100.5 * 100, es.PriceChangePercent, 9);
+            Assert.Equal(25 + 30 + 20 + (103 - 100.5) / 100.5 * 100 * 2, es.ConfidenceScore, 9);
+            Assert.Contains("Volume expansion 3.00x", es.Reasons);
+            Assert.Equal("Range", results[1].Direction);
+            Assert.Equal(25d, results[1].ConfidenceScore);
+
+            var request = new ResearchMarketScanRequest { Symbols = new List<string> { " nq ", "" }, MaxResults = 0 };
+            var filtered = new ResearchMarketScanner().Scan(datasets, request);
+            Assert.Equal("NQ", filtered.Single().Symbol);
+            Assert.Equal(new[] { "nq" }, request.Symbols);
+            Assert.Equal(20, request.MaxResults);
+
+            Assert.Single(new ResearchMarketScanner().Scan(datasets, new ResearchMarketScanRequest { MaxResults = 1 }));
+        }
+
+        // ------------------------------------------------------------------ jobs and reports
+
+        [Fact]
+        public void JobManager_StoresJobsThroughTheirLifecycle()
+        {
+            var manager = new ResearchJobManager(_storage);
+
+            var job = manager.CreateJob("Scan ES", Guid.NewGuid(), ResearchJobType.ScanPatterns.ToString(),
+                new Dictionary<string, object> { ["minSampleSize"] = 20 }, "ES", "5 Minute", "Jan", "Sim");
+            Assert.Equal(ResearchJobStatus.Pending, _storage.GetJobs().Single().Status);
+
+            job.ProgressPercent = 40;
+            manager.MarkRunning(job, "Scanning");
+            var running = _storage.GetJobs().Single();
+            Assert.Equal((ResearchJobStatus.Running, 5d, "Scanning"), (running.Status, running.ProgressPercent, running.StatusMessage));
+            Assert.False(running.IsIndeterminateProgress);
+
+            manager.MarkCompleted(job);
+            var completed = _storage.GetJobs().Single();
+            Assert.Equal((ResearchJobStatus.Completed, 100d), (completed.Status, completed.ProgressPercent));
+            Assert.NotNull(completed.CompletedAt);
+            Assert.Equal("Scan ES", completed.Name);
+            Assert.Equal(20L, completed.Parameters["minSampleSize"]);
+
+            var failing = manager.CreateJob("Build", Guid.Empty, ResearchJobType.BuildDataset.ToString());
+            failing.ProgressPercent = 30;
+            manager.MarkFailed(failing, "no bars");
+            var failed = _storage.GetJobs().Single(item => item.Id == failing.Id);
+            Assert.Equal((ResearchJobStatus.Failed, 30d, "no bars"), (failed.Status, failed.ProgressPercent, failed.StatusMessage));
+
+            manager.MarkCancelled(null);
+            Assert.Equal(2, _storage.GetJobs().Count);
+            Assert.False(_storage.DeleteJob(Guid.Empty));
+            Assert.True(_storage.DeleteJob(job.Id));
+            Assert.Equal(1, _storage.DeleteAllJobs());
+            Assert.Empty(_storage.GetJobs());
+        }
+
+        [Fact]
+        public void StoredJobStatusNumbers_KeepTheJobManagersMeaning()
+        {
+            var manager = new ResearchJobManager(_storage);
+            var job = manager.CreateJob("Done", Guid.Empty, "ScanPatterns");
+            manager.MarkCompleted(job);
+            var file = Directory.GetFiles(_storage.JobsPath).Single();
+            Assert.Contains("\"Status\":2", File.ReadAllText(file));
+
+            // A job written with status numbers 0..4 reads back as Pending..Cancelled.
+            foreach (var (number, status) in new[] { (0, ResearchJobStatus.Pending), (1, ResearchJobStatus.Running), (3, ResearchJobStatus.Failed), (4, ResearchJobStatus.Cancelled) })
+            {
+                File.WriteAllText(file, $"{{\"Id\":\"{job.Id}\",\"Name\":\"Done\",\"Status\":{number}}}");
+                Assert.Equal(status, _storage.GetJobs().Single().Status);
+            }
+
+            Assert.Equal(ResearchJobStatus.Pending, new ResearchJob().Status);
+        }
+
+        [Fact]
+        public void CancelPlaceholders_CancelsOnlyPendingBacktestsThatAskForExecutionWithoutAnOwner()
+        {
+            var manager = new ResearchJobManager(_storage);
+            ResearchJob Backtest(params (string Key, object Value)[] parameters)
+            {
+                var values = parameters.ToDictionary(pair => pair.Key, pair => pair.Value);
+                return manager.CreateJob("Backtest", Guid.Empty, "runbacktest", values);
+            }
+
+            var placeholder = Backtest(("requiresExecution", "True"), ("sourceJobId", Guid.NewGuid()));
+            var withReport = Backtest(("requiresExecution", true), ("sourceJobId", "x"), ("reportId", "r"));
+            var owned = Backtest(("RequiresExecution", "true"), ("sourceJobId", "x"), ("executionOwner", "Rion"));
+            var notAsked = Backtest(("requiresExecution", "yes"), ("sourceJobId", "x"));
+            var running = Backtest(("requiresExecution", "true"), ("sourceJobId", "x"));
+            manager.MarkRunning(running);
+
+            var cancelled = manager.CancelNonExecutableStrategyImprovementPlaceholders(_storage.GetJobs());
+
+            Assert.Equal(1, cancelled);
+            var jobs = _storage.GetJobs().ToDictionary(job => job.Id);
+            Assert.Equal(ResearchJobStatus.Cancelled, jobs[placeholder.Id].Status);
+            Assert.Equal(ResearchJobStatus.Pending, jobs[withReport.Id].Status);
+            Assert.Equal(ResearchJobStatus.Pending, jobs[owned.Id].Status);
+            Assert.Equal(ResearchJobStatus.Pending, jobs[notAsked.Id].Status);
+            Assert.Equal(ResearchJobStatus.Running, jobs[running.Id].Status);
+        }
+
+        [Fact]
+        public void SaveReport_WritesJsonAndMarkdownWithItsManifest_AndDeletesBoth()
+        {
+            var datasetId = Guid.NewGuid();
+            var report = new ResearchReport
+            {
+                JobId = Guid.NewGuid(),
+                Title = "Scan: ES/5m",
+                Source = ResearchReportSource.LocalScanner,
+                Summary = "Two candidates.",
+                Candidates =
+                {
+                    new PatternCandidate { PatternName = "compression_breakout", SampleSize = 30, WinRate = 0.6, AverageReturn = 0.005, ProfitFactor = 4, MaxDrawdown = 0.05, EdgeScore = 66.3, CostMetrics = { EdgeQuality = "Tradable after costs", RealCostNetReturn = 0.144 } }
+                },
+                PredictionColumns = { new ResearchPredictionColumn { Name = "p_up", Source = "model", Target = "label_10" } },
+                ModelArtifacts = { new ResearchModelArtifact { Name = "gbm", Kind = "onnx", Path = "models/gbm.onnx" } },
+                ValidationComparisons =
+                {
+                    new ResearchValidationComparison
+                    {
+                        PythonTitle = "Py", CSharpTitle = "Cs", Verdict = "needs_engine_review",
+                        Metrics = { new ResearchMetricComparisonEntry { Metric = "Sharpe", PythonValue = 1.5, CSharpValue = null, Status = "missing" } },
+                        Warnings = { "Sharpe: missing" }
+                    }
+                },
+                AuditReport = new StrategyAuditReport { Status = StrategyAuditStatus.Failed }
+            };
+            report.Stats["datasetId"] = datasetId.ToString();
+            report.Stats["symbol"] = "ES";
+            report.Stats["timeframe"] = "5 Minute";
+
+            var path = _storage.SaveReport(report);
+
+            Assert.StartsWith(report.Id + "_Scan", Path.GetFileName(path));
+            Assert.EndsWith(" ES_5m.json", path);
+            var markdown = File.ReadAllText(Path.ChangeExtension(path, ".md"));
+            Assert.Contains("# Scan: ES/5m", markdown);
+            Assert.Contains("| compression_breakout | 30 |", markdown);
+            Assert.Contains("| Sharpe | 1.5 | missing | missing | missing | missing |", markdown);
+            Assert.Contains("- p_up (model) target: label_10", markdown);
+            Assert.Contains("- gbm [onnx] models/gbm.onnx", markdown);
+
+            var stored = _storage.GetReports().Single();
+            Assert.Equal((report.Id, report.JobId, datasetId, "ES", "5 Minute", 1, "Failed", "LocalScanner"),
+                (stored.RunManifest.ReportId, stored.RunManifest.JobId, stored.RunManifest.DatasetId, stored.RunManifest.Symbol,
+                 stored.RunManifest.TimeFrame, stored.RunManifest.CandidateCount, stored.RunManifest.AuditStatus, stored.RunManifest.Source));
+            Assert.Equal(1.5, stored.ValidationComparisons.Single().Metrics.Single().PythonValue);
+
+            Assert.True(_storage.DeleteReport(report.Id));
+            Assert.Empty(Directory.GetFiles(_storage.ReportsPath));
+            Assert.False(_storage.DeleteReport(report.Id));
+        }
+
+        [Fact]
+        public void PlainDatasets_AreListedLoadedExportedAndDeleted()
+        {
+            var dataset = Dataset(new List<ResearchFeatureRow>
+            {
+                Row(new DateTime(2024, 1, 2, 15, 0, 0), 0.01, ("atr14", 1.25), ("note,with comma", 2)),
+                Row(new DateTime(2024, 1, 2, 15, 5, 0), null, ("atr14", 0.1))
+            });
+            dataset.Rows[0].TripleBarrierLabel10Bars = 1;
+            SavePlainDataset(dataset);
+
+            var summary = _storage.GetDatasetSummaries().Single();
+            Assert.Equal((dataset.Id, "ES 5m", "ES", -1), (summary.Id, summary.Name, summary.Symbol, summary.RowCount));
+            Assert.Equal("rows load on demand", summary.RowCountDisplay);
+            Assert.Equal(2, _storage.LoadDataset(dataset.Id).Rows.Count);
+            Assert.Null(_storage.LoadDataset(Guid.NewGuid()));
+
+            var csvPath = _storage.ExportDatasetCsv(dataset);
+            var lines = File.ReadAllLines(csvPath);
+            Assert.Equal(3, lines.Length);
+            Assert.EndsWith("short_target_before_stop_10_bars,atr14,\"note,with comma\"", lines[0]);
+            Assert.StartsWith("2024-01-02T15:00:00.0000000,100,101,99,100,0,ES,5 Minute,,0.01,,,,,1,,,,1.25,2", lines[1]);
+            Assert.EndsWith(",0.10000000000000001,", lines[2]);
+            var jsonPath = _storage.ExportDatasetJson(dataset);
+            Assert.Equal(dataset.Id, JsonConvert.DeserializeObject<ResearchDataset>(File.ReadAllText(jsonPath))!.Id);
+
+            Assert.True(_storage.DeleteDataset(dataset.Id));
+            Assert.Empty(Directory.GetFiles(_storage.DatasetsPath));
+            Assert.Empty(Directory.GetFiles(_storage.ExportsPath));
+            Assert.False(_storage.DeleteDataset(dataset.Id));
+        }
+
+        [Fact]
+        public void SaveDataset_EncryptsWithDpapi_WhichRunsOnlyOnWindows()
+        {
+            var dataset = Dataset(new List<ResearchFeatureRow> { Row(new DateTime(2024, 1, 2), 0.01, ("atr14", 1)) });
+
+            if (OperatingSystem.IsWindows())
+            {
+                var path = _storage.SaveDataset(dataset);
+                Assert.EndsWith(ResearchLabStorage.EncryptedDatasetExtension, path);
+                Assert.StartsWith("HXRD1\n", File.ReadAllText(path)[..6]);
+                Assert.Single(_storage.LoadDataset(dataset.Id).Rows);
+                Assert.Equal(1, _storage.GetDatasetSummaries().Single().RowCount);
+            }
+            else
+            {
+                Assert.Throws<PlatformNotSupportedException>(() => _storage.SaveDataset(dataset));
+                Assert.Empty(Directory.GetFiles(_storage.DatasetsPath));
+            }
+        }
+    }
+}
