@@ -1,6 +1,9 @@
+using GalteVan.Chart.Classes;
+using GalteVan.Chart.Interfaces;
 using GalteVan.Core.DataCalc.Performance;
 using GalteVan.Core.ResearchLab;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace GalteVan.Tests
 {
@@ -36,7 +39,7 @@ namespace GalteVan.Tests
         /// 5-minute bars from 14:30 to 20:55 UTC each day (the same calendar day in New York), an
         /// oscillating upward path with a volume cycle.
         /// </summary>
-        private static List<ResearchBar> MakeBars(int count, double start = 100, string symbol = "ES", string timeframe = "5 Minute")
+        internal static List<ResearchBar> MakeBars(int count, double start = 100, string symbol = "ES", string timeframe = "5 Minute")
         {
             var bars = new List<ResearchBar>();
             var time = new DateTime(2024, 1, 2, 14, 30, 0, DateTimeKind.Utc);
@@ -65,7 +68,7 @@ namespace GalteVan.Tests
             return bars;
         }
 
-        private static ResearchFeatureRow Row(DateTime time, double? futureReturn, params (string Key, double Value)[] features)
+        internal static ResearchFeatureRow Row(DateTime time, double? futureReturn, params (string Key, double Value)[] features)
         {
             var row = new ResearchFeatureRow { Time = time, Symbol = "ES", Timeframe = "5 Minute", Open = 100, High = 101, Low = 99, Close = 100, FutureReturn10Bars = futureReturn };
             foreach (var (key, value) in features)
@@ -73,7 +76,7 @@ namespace GalteVan.Tests
             return row;
         }
 
-        private static ResearchDataset Dataset(List<ResearchFeatureRow> rows, string symbol = "ES", string name = "ES 5m")
+        internal static ResearchDataset Dataset(List<ResearchFeatureRow> rows, string symbol = "ES", string name = "ES 5m")
         {
             return new ResearchDataset
             {
@@ -98,6 +101,55 @@ namespace GalteVan.Tests
         }
 
         // ------------------------------------------------------------------ features
+
+        [Fact]
+        public void BuildDataset_FromCandles_KeepsTheRequestedRangeInTimeOrderWithFeaturesAndLabels()
+        {
+            var source = MakeBars(100);
+            var candles = source
+                .Select(bar => (ICandle)new Candle
+                {
+                    t = bar.Time, ct = bar.Time.AddMinutes(5), O = bar.Open, H = bar.High, L = bar.Low, C = bar.Close, V = bar.Volume,
+                    BidVolume = bar.Volume * 0.4, AskVolume = bar.Volume * 0.6, IsClosed = true
+                })
+                .Reverse()
+                .ToList();
+            candles.Insert(3, null!);
+
+            var bars = ResearchDatasetBuilder.FromCandles("ES", "5 Minute", candles);
+
+            Assert.Equal(100, bars.Count);
+            Assert.Equal(source.Select(bar => bar.Time), bars.Select(bar => bar.Time));
+            Assert.Equal((0.4 * source[7].Volume, 0, true), ((double)bars[7].Metadata["bid_volume"], (int)bars[7].Metadata["trade_count"], (bool)bars[7].Metadata["is_closed"]));
+
+            var request = new ResearchDatasetRequest
+            {
+                Symbol = "ES",
+                Timeframe = "5 Minute",
+                ConnectionName = "Sim",
+                StartDate = source[10].Time,
+                EndDate = source[89].Time,
+                LabelSettings = new ResearchTargetLabelSettings { LookaheadBars = 0, ProfitTargetPercent = 5, StopLossPercent = double.NaN },
+                FeaturePack = new ResearchFeaturePackSettings { Name = " ", SelectedFeatures = { "atr14", " ATR14 ", "" } }
+            };
+
+            var dataset = new ResearchDatasetBuilder().BuildDataset(request, bars);
+
+            Assert.Equal("ES 5 Minute dataset", dataset.Name);
+            Assert.Equal(80, dataset.Rows.Count);
+            Assert.Equal(source[10].Time, dataset.Rows[0].Time);
+            Assert.Equal(source[89].Time, dataset.Rows[^1].Time);
+            Assert.Equal((10, 0.25, 0.003), (dataset.LabelSettings.LookaheadBars, dataset.LabelSettings.ProfitTargetPercent, dataset.LabelSettings.StopLossPercent));
+            Assert.Equal("balanced", dataset.FeaturePack.Name);
+            Assert.Equal(new[] { "atr14" }, dataset.FeaturePack.SelectedFeatures);
+            // Order flow comes from the candles' bid and ask volume: asks 60% of volume.
+            Assert.Equal(0.2, dataset.Rows[0].Features["orderflow_delta_ratio"], 9);
+            Assert.Equal((source[25].Close - source[20].Close) / source[20].Close, dataset.Rows[10].FutureReturn5Bars!.Value, 12);
+            Assert.Null(dataset.Rows[^1].FutureReturn5Bars);
+            Assert.Contains("sfg_tsi", dataset.Rows[40].Features.Keys);
+
+            Assert.Throws<ArgumentNullException>(() => new ResearchDatasetBuilder().BuildDataset(null!, bars));
+        }
 
         [Fact]
         public void BuildFeatureRows_ComputesBarFeaturesSfgLevelsGapsAndFutureReturns()
@@ -205,7 +257,7 @@ namespace GalteVan.Tests
 
         // ------------------------------------------------------------------ pattern scans
 
-        private static ResearchDataset ScanDataset()
+        internal static ResearchDataset ScanDataset()
         {
             var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
             var rows = new List<ResearchFeatureRow>();
@@ -375,7 +427,7 @@ namespace GalteVan.Tests
 
         // ------------------------------------------------------------------ market scan
 
-        private static ResearchDataset MarketDataset(string symbol, bool breakout)
+        internal static ResearchDataset MarketDataset(string symbol, bool breakout)
         {
             var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
             var rows = new List<ResearchFeatureRow>();
@@ -613,6 +665,470 @@ namespace GalteVan.Tests
                 Assert.Throws<PlatformNotSupportedException>(() => _storage.SaveDataset(dataset));
                 Assert.Empty(Directory.GetFiles(_storage.DatasetsPath));
             }
+        }
+    }
+
+    /// <summary>
+    /// ResearchLabCommandBridge.Execute called as its host (Rion/MCP) calls it: a tool name and a
+    /// dictionary of arguments. The Python tools reach the engine stand-in
+    /// (stubs/PythonResearchEngineStandIn/research_engine.py) through GALTEVAN_RESEARCH_ENGINE, a
+    /// process-wide setting, hence the collection.
+    /// </summary>
+    [Collection("ResearchEngineEnvironment")]
+    public class ResearchLabCommandBridgeTests : IDisposable
+    {
+        private readonly string _folder;
+        private readonly ResearchLabStorage _storage;
+        private readonly ResearchLabCommandBridge _bridge;
+        private readonly string? _previousEngine;
+        private readonly string? _previousPython;
+
+        public ResearchLabCommandBridgeTests()
+        {
+            _folder = Path.Combine(Path.GetTempPath(), "GalteVanResearchBridgeTests", Guid.NewGuid().ToString("N"));
+            _storage = new ResearchLabStorage(Path.Combine(_folder, "ResearchLab"));
+            _previousEngine = Environment.GetEnvironmentVariable("GALTEVAN_RESEARCH_ENGINE");
+            _previousPython = Environment.GetEnvironmentVariable("GALTEVAN_PYTHON");
+            Environment.SetEnvironmentVariable("GALTEVAN_RESEARCH_ENGINE", StandInPath());
+            Environment.SetEnvironmentVariable("GALTEVAN_PYTHON", null);
+            _bridge = new ResearchLabCommandBridge(_storage);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("GALTEVAN_RESEARCH_ENGINE", _previousEngine);
+            Environment.SetEnvironmentVariable("GALTEVAN_PYTHON", _previousPython);
+            try
+            {
+                Directory.Delete(_folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private static string StandInPath()
+        {
+            for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
+            {
+                var path = Path.Combine(folder.FullName, "stubs", "PythonResearchEngineStandIn", "research_engine.py");
+                if (File.Exists(path))
+                    return path;
+            }
+
+            throw new FileNotFoundException("The Python research engine stand-in was not found above " + AppContext.BaseDirectory);
+        }
+
+        private ResearchLabCommandResult Run(string tool, params (string Key, object Value)[] args)
+            => _bridge.Execute(tool, args.ToDictionary(pair => pair.Key, pair => pair.Value));
+
+        private static JToken Ok(ResearchLabCommandResult result)
+        {
+            Assert.True(result.Success, result.Error);
+            return JToken.FromObject(result.Data!);
+        }
+
+        private static void Refused(ResearchLabCommandResult result, string error)
+        {
+            Assert.False(result.Success);
+            Assert.Contains(error, result.Error);
+        }
+
+        private string SavePlainDataset(ResearchDataset dataset)
+        {
+            var path = Path.Combine(_storage.DatasetsPath, $"{dataset.Id}_{dataset.Name}.json");
+            File.WriteAllText(path, JsonConvert.SerializeObject(dataset));
+            return path;
+        }
+
+        private string WriteJson(string name, object value)
+        {
+            var path = Path.Combine(_folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, JsonConvert.SerializeObject(value));
+            return path;
+        }
+
+        /// <summary>
+        /// Closes 10,10,10,10,11,13,15,14,12,10,9,9: a 2/3-bar SMA cross goes long at 11 (bar 4)
+        /// and flat at 12 (bar 8), one trade of +1/11.
+        /// </summary>
+        private ResearchDataset CrossDataset()
+        {
+            var closes = new[] { 10d, 10, 10, 10, 11, 13, 15, 14, 12, 10, 9, 9 };
+            var time = new DateTime(2024, 1, 2, 15, 0, 0, DateTimeKind.Utc);
+            var rows = closes.Select((close, i) => new ResearchFeatureRow
+            {
+                Time = time.AddMinutes(5 * i), Symbol = "ES", Timeframe = "5 Minute",
+                Open = close, High = close + 0.5, Low = close - 0.5, Close = close, Volume = 100,
+                Features = { ["atr14"] = 1 }
+            }).ToList();
+            return new ResearchDataset { Name = "ES cross", Symbol = "ES", Timeframe = "5 Minute", StartDate = rows[0].Time, EndDate = rows[^1].Time, Rows = rows };
+        }
+
+        private string CrossConfig(ResearchDataset dataset, object? thresholds = null)
+        {
+            var csvPath = Ok(Run("research.export_dataset", ("datasetId", dataset.Id.ToString())))["path"]!.ToString();
+            return WriteJson("prescan.json", new
+            {
+                strategy = "sma_cross",
+                parameters = new { fast = 2, slow = 3 },
+                barsPath = csvPath,
+                costs = new { slippagePerSidePct = 0 },
+                thresholds = thresholds ?? new { minTrades = 10 }
+            });
+        }
+
+        [Fact]
+        public void StatusListAndReportTools_AnswerFromStorage()
+        {
+            var dataset = ResearchLabTests.ScanDataset();
+            SavePlainDataset(dataset);
+            var scan = Ok(Run("research.scan_patterns", ("datasetId", dataset.Id.ToString()), ("patterns", "compression_breakout"), ("minSampleSize", "20")));
+
+            var status = Ok(Run(" Research.Status "));
+            Assert.Equal((1, 1, 1), ((int)status["datasetCount"]!, (int)status["jobCount"]!, (int)status["reportCount"]!));
+            Assert.Equal("Bridge local pattern scan - ES 5m", status["latestReport"]!["Title"]!.ToString());
+            Assert.Equal((int)ResearchJobStatus.Completed, (int)status["latestJob"]!["Status"]!);
+
+            var datasets = Ok(Run("research.list_datasets"));
+            Assert.Equal(dataset.Id.ToString(), datasets.Single()["Id"]!.ToString());
+            var reports = Ok(Run("research.list_reports"));
+            Assert.Equal(1, (int)reports.Single()["candidateCount"]!);
+
+            var report = Ok(Run("research.get_report", ("reportId", scan["reportId"]!.ToString())));
+            Assert.Equal("compression_breakout", report["Candidates"]![0]!["PatternName"]!.ToString());
+            Refused(Run("research.get_report"), "reportId is required.");
+            Refused(Run("research.get_report", ("reportId", Guid.NewGuid().ToString())), "Report not found");
+        }
+
+        [Fact]
+        public void BuildDatasetFromBars_AsTheWorkerSendsIt_BuildsAndStoresTheDataset()
+        {
+            var bars = ResearchLabTests.MakeBars(120);
+            var inputPath = WriteJson("worker/input.json", new ResearchDatasetBuildPayload
+            {
+                Request = new ResearchDatasetRequest { Name = "ES worker", Symbol = "ES", Timeframe = "5 Minute", StartDate = bars[0].Time, EndDate = bars[^1].Time },
+                Bars = bars,
+                RunLocalScan = true,
+                MinSampleSize = 5
+            });
+
+            var result = Run("research.build_dataset_from_bars", ("inputPath", inputPath));
+
+            var job = _storage.GetJobs().Single(item => item.JobType == "BuildDataset");
+            Assert.Equal((120L, "ES worker"), ((long)job.Parameters["bars"]!, job.Name.Replace("Worker dataset build - ", "")));
+            if (OperatingSystem.IsWindows())
+            {
+                var data = Ok(result);
+                Assert.Equal(120, (int)data["rowCount"]!);
+                var stored = _storage.LoadDataset(Guid.Parse(data["datasetId"]!.ToString()));
+                Assert.Equal(120, stored.Rows.Count);
+                Assert.Equal(ResearchJobStatus.Completed, job.Status);
+                Assert.NotNull(_storage.GetReports().Single(item => item.Id == Guid.Parse(data["scanReportId"]!.ToString())));
+                Assert.False(File.Exists(inputPath));
+            }
+            else
+            {
+                // The dataset is built, then saving it needs DPAPI, which is Windows only: the job fails there.
+                Refused(result, "not supported");
+                Assert.Equal(ResearchJobStatus.Failed, job.Status);
+                Assert.Empty(_storage.GetDatasetSummaries());
+                Assert.True(File.Exists(inputPath));
+            }
+        }
+
+        [Fact]
+        public void BuildDatasetFromBars_RefusesMissingOrUnusableInput()
+        {
+            Refused(Run("research.build_dataset_from_bars"), "inputPath is required.");
+            Refused(Run("research.build_dataset_from_bars", ("inputPath", Path.Combine(_folder, "none.json"))), "Worker input file was not found");
+            var broken = Path.Combine(_folder, "broken.json");
+            File.WriteAllText(broken, "{ not json");
+            Refused(Run("research.build_dataset_from_bars", ("inputPath", broken)), "Could not read dataset build payload");
+            Refused(Run("research.build_dataset_from_bars", ("inputPath", WriteJson("norequest.json", new { Bars = ResearchLabTests.MakeBars(3) }))), "missing the request");
+            Refused(Run("research.build_dataset_from_bars", ("inputPath", WriteJson("nobars.json", new { Request = new ResearchDatasetRequest() }))), "does not contain bars");
+            Assert.Empty(_storage.GetJobs());
+        }
+
+        [Fact]
+        public void ScanPatterns_OnAStoredDataset_SavesAReportAndCompletesTheJob()
+        {
+            var dataset = ResearchLabTests.ScanDataset();
+            SavePlainDataset(dataset);
+
+            var scan = Ok(Run("research.scan_patterns", ("datasetId", dataset.Id.ToString()), ("patterns", "compression_breakout; high_atr_reversal,volume_spike_continuation")));
+
+            Assert.Equal(2, (int)scan["candidateCount"]!);
+            var report = _storage.GetReports().Single();
+            Assert.Equal((ResearchReportSource.LocalScanner, dataset.Id), (report.Source, report.RunManifest.DatasetId));
+            Assert.Equal(new[] { "high_atr_reversal", "compression_breakout" }, report.Candidates.Select(candidate => candidate.PatternName));
+            var job = _storage.GetJobs().Single();
+            Assert.Equal((ResearchJobStatus.Completed, "ES", "Bridge local scan - ES 5m"), (job.Status, job.Instrument, job.Name));
+
+            // A worker passes its own job: that job is used, no new one is made.
+            var linked = Ok(Run("research.scan_patterns", ("datasetId", dataset.Id.ToString()), ("jobId", job.Id.ToString()), ("minSampleSize", 15)));
+            Assert.Equal(job.Id.ToString(), linked["jobId"]!.ToString());
+            // Every default pattern with 15 matching rows or more: the three the compression rows
+            // match, the high-ATR reversals, and the volume spikes as continuations and pullbacks.
+            Assert.Equal(6, (int)linked["candidateCount"]!);
+            Assert.Single(_storage.GetJobs());
+
+            Refused(Run("research.scan_patterns"), "datasetId is required.");
+            Refused(Run("research.scan_patterns", ("datasetId", "not-a-guid")), "datasetId is required.");
+            Refused(Run("research.scan_patterns", ("datasetId", Guid.NewGuid().ToString())), "Dataset not found");
+        }
+
+        [Fact]
+        public void MarketScan_ScansTheStoredDatasets()
+        {
+            Refused(Run("research.market_scan"), "No saved Research Lab datasets were available for the market scan.");
+
+            var es = ResearchLabTests.MarketDataset("ES", breakout: true);
+            var nq = ResearchLabTests.MarketDataset("NQ", breakout: false);
+            SavePlainDataset(es);
+            SavePlainDataset(nq);
+
+            var all = Ok(Run("research.market_scan", ("lookback", 30)));
+            Assert.Equal(2, (int)all["resultCount"]!);
+            Assert.Equal(("ES", "BreakoutUp"), (all["strongest"]!["Symbol"]!.ToString(), all["strongest"]!["Direction"]!.ToString()));
+            var report = _storage.GetReports().Single();
+            Assert.Equal(("Market scanner - All markets", ResearchReportSource.MarketScanner), (report.Title, report.Source));
+            Assert.Equal("BreakoutUp ES 5 Minute", report.Candidates[0].PatternName);
+            Assert.Equal(30L, report.Stats["lookbackBars"]);
+
+            var one = Ok(Run("research.scan_market", ("symbol", "nq")));
+            Assert.Equal(("NQ", 1), (one["strongest"]!["Symbol"]!.ToString(), (int)one["resultCount"]!));
+            var byId = Ok(Run("research.market_scan", ("datasetId", es.Id.ToString())));
+            Assert.Equal(1, (int)byId["resultCount"]!);
+        }
+
+        [Fact]
+        public void ExportDataset_WritesCsvByDefaultOrJson()
+        {
+            var dataset = CrossDataset();
+            SavePlainDataset(dataset);
+
+            var csv = Ok(Run("research.export_dataset", ("datasetId", dataset.Id.ToString())));
+            Assert.Equal("csv", csv["format"]!.ToString());
+            Assert.Equal(13, File.ReadAllLines(csv["path"]!.ToString()).Length);
+            var json = Ok(Run("research.export_dataset", ("datasetId", dataset.Id.ToString()), ("format", "JSON")));
+            Assert.Equal(12, JsonConvert.DeserializeObject<ResearchDataset>(File.ReadAllText(json["path"]!.ToString()))!.Rows.Count);
+
+            Refused(Run("research.export_dataset"), "datasetId is required.");
+            Refused(Run("research.export_dataset", ("datasetId", Guid.NewGuid().ToString())), "Dataset not found");
+        }
+
+        [Fact]
+        public void PythonPrescan_ThroughTheStandIn_ReportsWhatItComputedAndPromotes()
+        {
+            var dataset = CrossDataset();
+            SavePlainDataset(dataset);
+            var outputPath = Path.Combine(_folder, "out", "prescan.json");
+
+            var prescan = Ok(Run("research.prescan_strategy", ("configPath", CrossConfig(dataset)), ("outputPath", outputPath)));
+
+            Assert.Equal(("needs_review", 1), (prescan["verdict"]!.ToString(), (int)prescan["candidateCount"]!));
+            Assert.Equal("Profitable but failed: 1 trades < 10.", prescan["promotionReason"]!.ToString());
+            Assert.True(File.Exists(outputPath));
+            var report = _storage.GetReports().Single();
+            Assert.Equal(ResearchReportSource.PythonPrescanner, report.Source);
+            Assert.Equal(100.0 / 11, Convert.ToDouble(report.Stats["totalReturnPct"]), 9);
+            Assert.Equal(1L, report.Stats["trades"]);
+            Assert.Equal(100000 * 12.0 / 11, Convert.ToDouble(report.Stats["finalEquity"]), 6);
+            Assert.Equal(("ES", "5 Minute"), (report.RunManifest.Symbol, report.RunManifest.TimeFrame));
+            Assert.Equal(("sma_cross", 2L), (report.Candidates[0].PatternName, report.Candidates[0].Conditions["fast"]));
+            Assert.Equal(ResearchJobStatus.Completed, _storage.GetJobs().Single(job => job.JobType == "PythonPrescan").Status);
+
+            var review = Ok(Run("research.promote_prescan_to_research_lab", ("reportId", report.Id.ToString())));
+            Assert.Equal((false, "HumanReview"), ((bool)review["promoted"]!, review["nextStep"]!.ToString()));
+
+            var passing = Ok(Run("research.prescan_strategy", ("configPath", CrossConfig(dataset, new { minTrades = 1, minProfitFactor = 1.0 }))));
+            Assert.Equal("promote_to_research_lab", passing["verdict"]!.ToString());
+            var promoted = Ok(Run("research.promote_prescan_to_research_lab", ("reportId", passing["reportId"]!.ToString())));
+            Assert.Equal((true, "ResearchLabReview"), ((bool)promoted["promoted"]!, promoted["nextStep"]!.ToString()));
+            var handoff = _storage.GetJobs().Single(job => job.Id.ToString() == promoted["jobId"]!.ToString());
+            Assert.Equal(("StrategyImprovement", ResearchJobStatus.Completed, "ES"), (handoff.JobType, handoff.Status, handoff.Instrument));
+
+            Refused(Run("research.promote_prescan_to_research_lab"), "reportId is required.");
+            Refused(Run("research.promote_prescan_to_research_lab", ("reportId", Guid.NewGuid().ToString())), "Report not found");
+        }
+
+        [Fact]
+        public void PythonPrescan_RefusesAMissingConfig_AndReportsTheEnginesError()
+        {
+            Refused(Run("research.prescan_strategy"), "Python prescan config was not found: " + Path.Combine(Path.GetDirectoryName(StandInPath())!, "configs", "prescan_default.json"));
+
+            var noBars = WriteJson("nobars.json", new { strategy = "sma_cross" });
+            Refused(Run("research.prescan_strategy", ("configPath", noBars)), "The prescan config gives no bars");
+            var job = _storage.GetJobs().Single();
+            Assert.Equal((ResearchJobStatus.Failed, "PythonPrescan"), (job.Status, job.JobType));
+            Assert.Empty(_storage.GetReports());
+
+            var unknown = WriteJson("unknown.json", new { strategy = "martingale", bars = new[] { new { time = "2024-01-02T15:00:00Z", open = 1, high = 1, low = 1, close = 1 } } });
+            Refused(Run("research.prescan_strategy", ("configPath", unknown)), "Unknown strategy: martingale");
+        }
+
+        [Fact]
+        public void ComparePythonAndCSharpReports_MatchesMetricsWithinTolerance()
+        {
+            var dataset = CrossDataset();
+            SavePlainDataset(dataset);
+            var pythonId = Ok(Run("research.prescan_strategy", ("configPath", CrossConfig(dataset))))["reportId"]!.ToString();
+            var python = _storage.GetReports().Single(report => report.Id.ToString() == pythonId);
+
+            ResearchReport Validator(double trades, ResearchReportSource source = ResearchReportSource.Rion)
+            {
+                var report = new ResearchReport { Title = "C# Validator - sma_cross", Source = source };
+                foreach (var key in new[] { "totalReturnPct", "maxDrawdownPct", "sharpe", "winRatePct", "profitFactor", "finalEquity" })
+                    report.Stats[key] = Convert.ToDouble(python.Stats[key]) + 0.05;
+                report.Stats["trades"] = trades;
+                _storage.SaveReport(report);
+                return report;
+            }
+
+            var matching = Validator(1);
+            var matched = Ok(Run("research.compare_python_csharp_reports", ("pythonReportId", pythonId), ("cSharpReportId", matching.Id.ToString())));
+            Assert.Equal("matched_within_tolerance", matched["verdict"]!.ToString());
+            Assert.Empty(matched["warnings"]!);
+            var comparison = _storage.GetReports().Single(report => report.Source == ResearchReportSource.PythonCSharpComparison);
+            Assert.Equal("Python vs C# validation comparison - ES 5 Minute", comparison.Title);
+            Assert.Equal("missing", comparison.ValidationComparisons.Single().Metrics.Single(metric => metric.Metric == "Calmar").Status);
+
+            var empty = Validator(0);
+            var mismatched = Ok(Run("research.compare_python_csharp_reports", ("pythonReportId", pythonId), ("csharpReportId", empty.Id.ToString())));
+            Assert.Equal("needs_engine_review", mismatched["verdict"]!.ToString());
+            Assert.Contains(mismatched["warnings"]!, warning => warning.ToString().StartsWith("Trades: Python 1, C# 0, diff 1."));
+            Assert.Contains(mismatched["warnings"]!, warning => warning.ToString().StartsWith("Trade count: Python generated trades, but C# Validator generated none."));
+
+            var notValidator = Validator(1, ResearchReportSource.LocalScanner);
+            Refused(Run("research.compare_python_csharp_reports", ("pythonReportId", pythonId), ("csharpReportId", notValidator.Id.ToString())), "C# report is not a validator report");
+            Refused(Run("research.compare_python_csharp_reports", ("csharpReportId", notValidator.Id.ToString())), "pythonReportId is required.");
+            Refused(Run("research.compare_python_csharp_reports", ("pythonReportId", pythonId)), "csharpReportId is required.");
+            Refused(Run("research.compare_python_csharp_reports", ("pythonReportId", Guid.NewGuid().ToString()), ("csharpReportId", matching.Id.ToString())), "Python report not found");
+        }
+
+        [Fact]
+        public void PythonCatalogStatusAndAgentJob_ThroughTheStandIn()
+        {
+            var status = Ok(Run("research.python_status"));
+            Assert.True((bool)status["success"]!);
+            Assert.Equal(StandInPath(), status["enginePath"]!.ToString());
+
+            var strategies = Ok(Run("research.python_list_strategies"))["strategies"]!.Select(item => item["name"]!.ToString());
+            Assert.Equal(new[] { "breakout", "sma_cross" }, strategies);
+            var presets = Ok(Run("research.python_list_presets"))["presets"]!;
+            Assert.Contains(presets, preset => preset["name"]!.ToString() == "sma_cross_fast" && (int)preset["parameters"]!["slow"]! == 20);
+
+            var workspace = Path.Combine(_folder, "agent");
+            var dataset = CrossDataset();
+            WriteJson("agent/job.json", new
+            {
+                symbol = "ES",
+                timeframe = "5 Minute",
+                bars = dataset.Rows.Select(row => new { time = row.Time, open = row.Open, high = row.High, low = row.Low, close = row.Close, volume = row.Volume }),
+                costs = new { slippagePerSidePct = 0 },
+                candidates = new object[]
+                {
+                    new { strategy = "sma_cross", parameters = new { fast = 2, slow = 3 } },
+                    new { strategy = "sma_cross", parameters = new { fast = 3, slow = 5 } }
+                }
+            });
+
+            var agent = Ok(Run("research.python_agent_job", ("workspacePath", workspace)));
+
+            Assert.Equal(Path.Combine(workspace, "worker_prescan_result.json"), agent["outputPath"]!.ToString());
+            var result = JObject.Parse(File.ReadAllText(agent["outputPath"]!.ToString()));
+            Assert.Equal(2, result["candidates"]!.Count());
+            var best = result["candidates"]!.OrderByDescending(item => (double)item["score"]!).First();
+            Assert.Equal(best["parameters"]!.ToString(), result["parameters"]!.ToString());
+            var report = _storage.GetReports().Single(item => item.Id.ToString() == agent["reportId"]!.ToString());
+            Assert.Equal((double)best["score"]!, Convert.ToDouble(report.Stats["score"]), 9);
+            Assert.Equal(ResearchJobStatus.Completed, _storage.GetJobs().Single().Status);
+
+            Refused(Run("research.python_agent_job"), "workspacePath is required.");
+            Refused(Run("research.python_agent_job", ("workspacePath", Path.Combine(_folder, "empty"))), "job.json");
+            Assert.Equal(ResearchJobStatus.Failed, _storage.GetJobs().OrderBy(job => job.CreatedAt).Last().Status);
+        }
+
+        [Fact]
+        public void StrategySession_StartsStepsAndSummarizesInItsWorkspace()
+        {
+            var dataset = CrossDataset();
+            SavePlainDataset(dataset);
+            var config = CrossConfig(dataset, new { minTrades = 1, minProfitFactor = 1.0 });
+            var workspace = Path.Combine(_folder, "session");
+
+            var start = Ok(Run("research.start_strategy_session", ("goal", "Find an ES trend entry"), ("workspacePath", workspace), ("symbol", "ES"), ("metadata", "{\"owner\":\"test\"}")));
+            Assert.Equal(("active", "research"), (start["status"]!.ToString(), start["stage"]!.ToString()));
+            var sessionId = start["sessionId"]!.ToString();
+            var state = JObject.Parse(File.ReadAllText(Path.Combine(workspace, "session.json")));
+            Assert.Equal(("ES", "test"), (state["metadata"]!["symbol"]!.ToString(), state["metadata"]!["owner"]!.ToString()));
+
+            var note = Ok(Run("research.strategy_session_step", ("workspacePath", workspace), ("message", "Looking at trend days")));
+            Assert.Equal("note", note["decision"]!["action"]!.ToString());
+
+            var step = Ok(Run("research.strategy_session_step", ("workspacePath", workspace), ("message", "Try the 2/3 cross"), ("configPath", config)));
+            Assert.Equal(sessionId, step["sessionId"]!.ToString());
+            Assert.Equal(("promote_to_research_lab", "keep"), (step["experiment"]!["verdict"]!.ToString(), step["decision"]!["action"]!.ToString()));
+            Assert.Single(step["rionChatReviewQueue"]!);
+            Assert.True(File.Exists(step["summaryPath"]!.ToString()));
+
+            var summary = Ok(Run("research.strategy_session_summary", ("workspacePath", workspace)));
+            Assert.Equal("Find an ES trend entry", summary["goal"]!.ToString());
+            Assert.Single(summary["experiments"]!);
+            Assert.Equal(2, summary["decisions"]!.Count());
+            Assert.Equal(1, (int)summary["bestConfigs"]![0]!["experiment"]!);
+            Assert.Contains("Try the 2/3 cross", File.ReadAllText(Path.Combine(workspace, "session.json")));
+
+            var closed = Ok(Run("research.strategy_session_step", ("workspacePath", workspace), ("message", "done"), ("stage", "complete")));
+            Assert.Equal("completed", closed["status"]!.ToString());
+            Refused(Run("research.strategy_session_step", ("workspacePath", workspace), ("message", "more")), "is completed");
+
+            Refused(Run("research.start_strategy_session", ("workspacePath", workspace)), "goal is required.");
+            Refused(Run("research.start_strategy_session", ("goal", "again"), ("workspacePath", workspace)), "already exists");
+            Refused(Run("research.strategy_session_step", ("message", "x")), "workspacePath is required.");
+            Refused(Run("research.strategy_session_step", ("workspacePath", workspace)), "message is required.");
+            Refused(Run("research.strategy_session_step", ("workspacePath", Path.Combine(_folder, "none")), ("message", "x")), "No strategy session");
+            Refused(Run("research.strategy_session_summary"), "workspacePath is required.");
+        }
+
+        [Fact]
+        public void PythonRepair_FindsAWorkingInterpreter_OrSaysWhyNot()
+        {
+            var healthy = Ok(Run("research.python_repair"));
+            Assert.True((bool)healthy["success"]!);
+            Assert.Equal("GalteVan research engine stand-in", healthy["engine"]!.ToString());
+
+            Environment.SetEnvironmentVariable("GALTEVAN_PYTHON", Path.Combine(_folder, "no-python"));
+            var broken = new ResearchLabCommandBridge(_storage);
+            Assert.False((bool)Ok(broken.Execute("research.python_status", null))["success"]!);
+            var repaired = Ok(broken.Execute("research.python_repair", null));
+            Assert.Equal((true, true, "python3"), ((bool)repaired["success"]!, (bool)repaired["repaired"]!, repaired["python"]!.ToString()));
+            Assert.True((bool)Ok(broken.Execute("research.python_status", null))["success"]!);
+
+            Environment.SetEnvironmentVariable("GALTEVAN_RESEARCH_ENGINE", Path.Combine(_folder, "missing", "research_engine.py"));
+            var missing = new ResearchLabCommandBridge(_storage);
+            var status = Ok(missing.Execute("research.python_status", null));
+            Assert.Contains("Python research engine was not found", status["error"]!.ToString());
+            var notRepaired = Ok(missing.Execute("research.python_repair", null));
+            Assert.False((bool)notRepaired["success"]!);
+            Refused(missing.Execute("research.python_list_strategies", null), "Python research engine was not found");
+        }
+
+        [Theory]
+        [InlineData("research.run_ml_scan", "Cloud ML scan requires the desktop ML client settings")]
+        [InlineData("research.create_dataset", "Dataset creation requires a chart/data source context.")]
+        [InlineData("research.run_backtest", "Backtest execution is reserved for a later Research Lab phase.")]
+        [InlineData("research.optimize_strategy", "Strategy optimization is reserved for a later Research Lab phase.")]
+        [InlineData("research.save_strategy_version", "Strategy versioning is reserved for a later Research Lab phase.")]
+        [InlineData("research.verify_four_bot_golden_master", "The 4-bot golden-master verifier is not included in this team build.")]
+        [InlineData("research.nope", "Unknown research tool: research.nope")]
+        [InlineData("  ", "Research tool name is required.")]
+        public void ToolsThatAreNotAvailable_AndUnknownTools_AreRefused(string tool, string error)
+        {
+            Refused(_bridge.Execute(tool, null), error);
+            Assert.Empty(_storage.GetJobs());
         }
     }
 }
