@@ -1,6 +1,10 @@
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataCalc.Performance;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Model.Model;
 using GalteVan.Core.ResearchLab;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -149,6 +153,71 @@ namespace GalteVan.Tests
             Assert.Contains("sfg_tsi", dataset.Rows[40].Features.Keys);
 
             Assert.Throws<ArgumentNullException>(() => new ResearchDatasetBuilder().BuildDataset(null!, bars));
+        }
+
+        /// <summary>
+        /// An indicator the calculation engine runs: twice the close, plus a research feature per bar.
+        /// </summary>
+        private sealed class DoubleCloseIndicator : IndicatorBase, IResearchFeatureProvider
+        {
+            public Series<double> Doubled { get; private set; } = null!;
+
+            public override void OnStateChanged()
+            {
+                if (State == State.SetDefaults)
+                    Name = "Twice";
+                else if (State == State.DataLoaded)
+                    AddSeries(Doubled = new Series<double>());
+            }
+
+            public override void OnBarUpdate() => Doubled[0] = Input[0] * 2;
+
+            public IEnumerable<ResearchIndicatorFeature> GetResearchFeatures(int barIndex)
+            {
+                yield return new ResearchIndicatorFeature { Name = "above_200", Value = Doubled.GetValueAt(barIndex) > 200 ? 1 : 0 };
+                yield return new ResearchIndicatorFeature { Name = "broken", Value = double.NaN };
+            }
+        }
+
+        [Fact]
+        public void BuildDataset_FromCandlesAndTheIndicatorsTheEngineRanOverThem_CarriesIndicatorFeatures()
+        {
+            var source = MakeBars(60);
+            var context = new DataCalcContext(new DataSeriesParams
+            {
+                Instrument = new Instrument { Symbol = "ES", PriceIncrements = "0.25" },
+                DataSeriesType = DataSeriesType.Minute,
+                DataSeriesValue = 5
+            });
+            context.LoadCandles(source.Select(bar => (ICandle)new Candle
+            {
+                t = bar.Time, ct = bar.Time.AddMinutes(5), O = bar.Open, H = bar.High, L = bar.Low, C = bar.Close, V = bar.Volume, IsClosed = true
+            }));
+            var indicator = new DoubleCloseIndicator();
+            context.AddScript(indicator);
+            context.Calculate();
+
+            var bars = ResearchDatasetBuilder.FromCandles("ES", "5 Minute", context.Candles, new IndicatorBase[] { indicator });
+
+            Assert.Equal(60, bars.Count);
+            Assert.Equal(source[30].Close * 2, bars[30].Indicators["Twice"], 9);
+            if (OperatingSystem.IsWindows())
+            {
+                // Public series properties are found by reflecting over the indicator; where WPF is
+                // absent ScriptBase's Brush property cannot be resolved and the builder skips them.
+                Assert.Equal(source[30].Close * 2, bars[30].Indicators["Twice.Doubled"], 9);
+                Assert.Equal(source[30].Close, bars[30].Indicators["Twice.Close"], 9);
+            }
+
+            Assert.Equal(source[30].Close > 100 ? 1 : 0, bars[30].Indicators["Twice.above_200"]);
+            Assert.False(bars[30].Indicators.ContainsKey("Twice.broken"));
+
+            var dataset = new ResearchDatasetBuilder().BuildDataset(
+                new ResearchDatasetRequest { Symbol = "ES", Timeframe = "5 Minute", StartDate = source[0].Time, EndDate = source[^1].Time },
+                bars);
+
+            Assert.Equal(source[30].Close * 2, dataset.Rows[30].Features["indicator.Twice"], 9);
+            Assert.Equal(bars[59].Indicators["Twice.above_200"], dataset.Rows[59].Features["indicator.Twice.above_200"]);
         }
 
         [Fact]
