@@ -2,7 +2,9 @@ using System.Windows;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
+using GalteVan.Core.ResearchLab;
 using GalteVan.Core.Services;
+using Newtonsoft.Json;
 
 namespace GalteVan
 {
@@ -38,6 +40,19 @@ namespace GalteVan
             {
                 LogController.Print($"Tick import failed: {exc.Message}");
             }
+        }
+
+        /// <summary>
+        /// Runs the Research Lab tool named in the menu item's Tag through the command bridge (as
+        /// Rion calls it) and writes its answer to the log.
+        /// </summary>
+        private void ResearchTool_Click(object sender, RoutedEventArgs e)
+        {
+            var tool = (string)((FrameworkElement)sender).Tag;
+            var result = new ResearchLabCommandBridge().Execute(tool, null);
+            LogController.Print(result.Success
+                ? $"{tool}: {JsonConvert.SerializeObject(result.Data)}"
+                : $"{tool} failed: {result.Error}");
         }
 
         /// <summary>
