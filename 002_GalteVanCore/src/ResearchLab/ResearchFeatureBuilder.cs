@@ -1075,7 +1075,7 @@ public class ResearchFeatureBuilder
         {
             var confluent = pivotHighs.Count(other => Math.Abs(other - price) <= tolerance) > 1;
             AddResearchCandidate(candidates, price,
-                confluent ? AdaptiveOrbTargetSource.EqualHighLow : AdaptiveOrbTargetSource.Swing,
+                confluent ? AdaptiveOrbTargetSource.EqualHighsLows : AdaptiveOrbTargetSource.Swing,
                 confluent ? 84.0 : 70.0,
                 confluent ? "Equal highs" : "Swing high");
         }
@@ -1084,7 +1084,7 @@ public class ResearchFeatureBuilder
         {
             var confluent = pivotLows.Count(other => Math.Abs(other - price) <= tolerance) > 1;
             AddResearchCandidate(candidates, price,
-                confluent ? AdaptiveOrbTargetSource.EqualHighLow : AdaptiveOrbTargetSource.Swing,
+                confluent ? AdaptiveOrbTargetSource.EqualHighsLows : AdaptiveOrbTargetSource.Swing,
                 confluent ? 84.0 : 70.0,
                 confluent ? "Equal lows" : "Swing low");
         }
