@@ -69,10 +69,10 @@ public class LogController : INotifyPropertyChanged
 
     /// <summary>
     /// Order matters: debug routing runs first, so a routed message reaches neither the on-screen
-    /// list nor the log file, even with saveToFile true. Diagnostic-only messages skip the screen
+    /// list nor the log file, even with force true. Diagnostic-only messages skip the screen
     /// but are still written to file.
     /// </summary>
-    public static void Print(string message, bool saveToFile = true)
+    public static void Print(string message, bool force = true)
     {
         if (ShouldRouteToDebugLog(message))
         {
@@ -86,7 +86,7 @@ public class LogController : INotifyPropertyChanged
             Instance.InsertLogMessage(logMessage);
         }
 
-        if (saveToFile && SystemOptions.Instance.LogInFile)
+        if (force && SystemOptions.Instance.LogInFile)
         {
             Instance.AppendLogMessage(logMessage);
         }

@@ -670,7 +670,7 @@ namespace GalteVan.Core.TradeCopier
             {
                 foreach (var order in e.Orders)
                 {
-                    if (_config.Mode == CopyMode.Fill)
+                    if (_config.Mode == CopyMode.Execution)
                     {
                         // In fill mode only fills are copied as orders. Working protective orders
                         // are mirrored as they are added, changed or cancelled.
@@ -680,7 +680,7 @@ namespace GalteVan.Core.TradeCopier
                         }
                         else if (ShouldMirrorProtectiveWorkingOrder(order))
                         {
-                            if (e.ChangeAction == NotifyCollectionChangedAction.Add)
+                            if (e.ChangeAction == OrderChangeAction.Add)
                                 ProcessOrder(order, fillOnly: false);
                             else
                                 MirrorWorkingOrderChange(order, e.ChangeAction);
@@ -690,7 +690,7 @@ namespace GalteVan.Core.TradeCopier
                     {
                         ProcessFastMarketOrderUpdate(order, e.ChangeAction);
                     }
-                    else if (_config.Mode == CopyMode.Order && e.ChangeAction == NotifyCollectionChangedAction.Add)
+                    else if (_config.Mode == CopyMode.Order && e.ChangeAction == OrderChangeAction.Add)
                     {
                         ProcessOrder(order, fillOnly: false);
                     }
