@@ -9,6 +9,7 @@ using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Common.Response;
+using GalteVan.Core.DataProviders.ExchangeMockUp;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Helpers;
@@ -22,7 +23,9 @@ namespace GalteVan.Core.Market;
 /// connection's client. Provider updates arrive as OrderStatusChangedResponse,
 /// PositionChangedResponse and AccountChangedResponse through the client's callbacks; an update
 /// is taken only when its account id and scope key match this account's (a blank one matches any).
-/// A local paper account never routes orders to the provider.
+/// A local paper account never routes orders to the provider: its orders go to its own
+/// LocalPaperExchange, which fills them against the connection's prices and reports back fills,
+/// positions and profit.
 /// </summary>
 public class Account : INotifyPropertyChanged
 {
@@ -30,6 +33,7 @@ public class Account : INotifyPropertyChanged
     private readonly List<Order> _orders = new List<Order>();
     private readonly List<Position> _positions = new List<Position>();
     private IDataProviderClient _subscribedClient;
+    private LocalPaperExchange _paperExchange;
     private bool _isActive;
     private double _startingCapital;
     private double? _realized;
@@ -280,7 +284,7 @@ public class Account : INotifyPropertyChanged
 
         if (AccountType == AccountType.LocalPaper)
         {
-            UpdateOrderState(order, OrderState.Working);
+            PaperExchange.Submit(order);
             return order;
         }
 
@@ -317,7 +321,7 @@ public class Account : INotifyPropertyChanged
 
         if (AccountType == AccountType.LocalPaper)
         {
-            UpdateOrderState(order, OrderState.Cancelled);
+            PaperExchange.Cancel(order);
             return;
         }
 
@@ -359,16 +363,160 @@ public class Account : INotifyPropertyChanged
         SendChange(order);
     }
 
+    /// <summary>
+    /// Cancels the tracked order whose Guid or provider id is orderId and waits until the cancel is
+    /// done (local paper) or sent. False when the order is not tracked here or already final; a
+    /// routing failure is thrown.
+    /// </summary>
+    public async Task<bool> CancelOrderAsync(string orderId)
+    {
+        Order order = FindOrder(orderId);
+        if (order == null || IsFinal(order.OrderState))
+            return false;
+
+        if (AccountType == AccountType.LocalPaper)
+            return PaperExchange.Cancel(order);
+
+        var client = Connection?.Client ?? throw new InvalidOperationException($"Account {TradingDisplayName} has no connection to route the cancel.");
+        UpdateOrderState(order, OrderState.CancelPending);
+        await client.CancelOrder(new CancelOrderRequest
+        {
+            Order = order,
+            ExternalAccountId = order.ExternalAccountId ?? ExternalAccountId,
+            ProviderScopeKey = order.ProviderScopeKey ?? ProviderScopeKey
+        }).ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>
+    /// Changes the quantity, the limit price (price) and the stop price (trigger) of a tracked
+    /// order; a null or non-positive value keeps the current one. False when the order is not
+    /// tracked here, already final, or nothing would change; a routing failure is thrown.
+    /// </summary>
+    public async Task<bool> ChangeOrderAsync(string orderId, double? quantity, double? price, double? trigger)
+    {
+        Order order = FindOrder(orderId);
+        if (order == null || IsFinal(order.OrderState))
+            return false;
+
+        bool changes = (quantity > 0 && quantity != order.Quantity)
+                       || (price > 0 && price != order.LimitPrice)
+                       || (trigger > 0 && trigger != order.StopPrice);
+        if (!changes)
+            return false;
+
+        if (quantity > 0)
+        {
+            order.Quantity = quantity.Value;
+            order.RemainingQuantity = Math.Max(0, quantity.Value - order.FilledQuantity);
+        }
+        if (price > 0)
+            order.LimitPrice = price.Value;
+        if (trigger > 0)
+            order.StopPrice = trigger.Value;
+
+        if (AccountType == AccountType.LocalPaper)
+            return PaperExchange.Change(order);
+
+        var client = Connection?.Client ?? throw new InvalidOperationException($"Account {TradingDisplayName} has no connection to route the change.");
+        UpdateOrderState(order, OrderState.ChangePending);
+        await client.ChangeOrder(new ChangeOrderRequest
+        {
+            Order = order,
+            ExternalAccountId = order.ExternalAccountId ?? ExternalAccountId,
+            ProviderScopeKey = order.ProviderScopeKey ?? ProviderScopeKey
+        }).ConfigureAwait(false);
+        return true;
+    }
+
     public override string ToString()
     {
         return TradingDisplayName;
+    }
+
+    /// <summary>
+    /// The local paper account's exchange, made on first use, on the account's connection.
+    /// </summary>
+    private LocalPaperExchange PaperExchange
+    {
+        get
+        {
+            lock (_gate)
+            {
+                if (_paperExchange == null)
+                {
+                    _paperExchange = new LocalPaperExchange(Connection);
+                    _paperExchange.OrderStatusChanged += PaperExchangeOrderStatusChanged;
+                    _paperExchange.AccountChanged += PaperExchangeAccountChanged;
+                }
+
+                return _paperExchange;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A fill changes the positions first, so listeners of the order see the position it left.
+    /// </summary>
+    private void PaperExchangeOrderStatusChanged(object sender, ExchangeOrderStatusEventArgs e)
+    {
+        if (e?.Order == null)
+            return;
+
+        if (e.Order.OrderState == OrderState.Filled)
+            SyncPaperPositions(e.Order.Instrument);
+        RaiseOrdersChanged(OrderChangeAction.Update, e.Order);
+    }
+
+    private void PaperExchangeAccountChanged(object sender, AccountEventArgs e)
+    {
+        Realized = e.Realized;
+        Unrealized = e.Unrealized;
+        OnPropertyChanged(nameof(TotalPnL));
+        OnPropertyChanged(nameof(Equity));
+        RefreshDisplayMetadata();
+    }
+
+    /// <summary>
+    /// Takes the exchange's open positions: new ones are added, those of the filled instrument
+    /// updated, closed ones removed.
+    /// </summary>
+    private void SyncPaperPositions(Instrument filledInstrument)
+    {
+        var open = _paperExchange.GetPositionsSnapshot();
+        var changes = new List<(PositionChangeAction Action, Position Position)>();
+        lock (_gate)
+        {
+            foreach (var held in _positions.Where(held => !open.Contains(held)).ToList())
+            {
+                _positions.Remove(held);
+                changes.Add((PositionChangeAction.Remove, held));
+            }
+
+            foreach (var position in open)
+            {
+                if (!_positions.Contains(position))
+                {
+                    _positions.Add(position);
+                    changes.Add((PositionChangeAction.Add, position));
+                }
+                else if (InstrumentProviderIdentity.Equals(position.Instrument, filledInstrument))
+                {
+                    changes.Add((PositionChangeAction.Update, position));
+                }
+            }
+        }
+
+        foreach (var (action, position) in changes)
+            OnPositionsChanged?.Invoke(this, new PositionChangeEventArgs(action, new[] { position }));
+        OnPropertyChanged(nameof(BuyingPower));
     }
 
     private void SendChange(Order order)
     {
         if (AccountType == AccountType.LocalPaper)
         {
-            RaiseOrdersChanged(OrderChangeAction.Update, order);
+            PaperExchange.Change(order);
             return;
         }
 
