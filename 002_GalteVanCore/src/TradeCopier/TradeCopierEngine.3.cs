@@ -8,7 +8,6 @@ using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Market;
-using GalteVan.Core.Trading;
 using GalteVan.Model.Model;
 using System.Windows;
 

@@ -1,15 +1,10 @@
-using GalteVan.Core.Configuration;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
-using GalteVan.Core.DataProviders.Config;
-using GalteVan.Core.DataProviders.Connections;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.Enums;
-using GalteVan.Core.HyperionStrategies;
 using GalteVan.Core.Market;
-using GalteVan.Model.Enums;
 using GalteVan.Model.Model;
 using System;
 using System.Collections.Concurrent;

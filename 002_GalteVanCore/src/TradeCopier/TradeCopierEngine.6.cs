@@ -332,12 +332,12 @@ namespace GalteVan.Core.TradeCopier
 
             var activePositions = GetActivePositions(positions);
             var displayRealized = ResolveDisplayRealizedPnl(account, orders);
-            // Unrealized PnL is estimated as a market exit net of costs; exitPrice 0 is passed,
+            // Unrealized PnL is estimated as a market exit net of costs; a reference price of 0 is passed,
             // which PositionPnlEstimator receives as is.
             var displayUnrealized = activePositions.Count == 0
                 ? 0
                 : activePositions.Sum(position =>
-                    PositionPnlEstimator.CalculateNetOpenPnl(position, connection, exitPrice: 0, exitOrderType: OrderType.Market));
+                    PositionPnlEstimator.CalculateNetOpenPnl(position, connection, referencePrice: 0, exitOrderType: OrderType.Market));
             var displayTotal = displayRealized + displayUnrealized;
             // Equity is starting capital plus realized and unrealized, e.g. 10000 + 150 - 40 =
             // 10110; AccountBalance stays at starting capital.
