@@ -1,0 +1,531 @@
+using System.Reflection;
+using GalteVan.Chart.Classes;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Core.Market;
+using GalteVan.Core.TradeCopier;
+using GalteVan.Model.Model;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The session, the origin registry and the copier configuration folder (under HOME) are
+    /// process-wide, so the copier tests run apart from the others.
+    /// </summary>
+    [CollectionDefinition("TradeCopier", DisableParallelization = true)]
+    public class TradeCopierCollection
+    {
+    }
+
+    /// <summary>
+    /// Connections connected as the program does, whose local paper accounts trade on the local
+    /// paper exchange against prices the test gives through the connection's live data.
+    /// </summary>
+    [Collection("TradeCopier")]
+    public class TradeCopierTests : IDisposable
+    {
+        private static int _nextConnectionId = 90000;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanCopierTests", Guid.NewGuid().ToString("N"));
+
+        public TradeCopierTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(_folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        // ---- local paper exchange -------------------------------------------------------------
+
+        [Fact]
+        public async Task LocalPaperAccount_FillsAgainstConnectionPrices_AndReportsPositionAndProfit()
+        {
+            var venue = Venue.Connect("Paper");
+            venue.Feed.SetPrice("XYZ", 100);
+            var positionEvents = new List<PositionChangeAction>();
+            venue.Account.OnPositionsChanged += (_, e) => positionEvents.Add(e.ChangeAction);
+
+            var buy = await venue.Account.SubmitPreparedOrderAsync(venue.Order(OrderAction.Buy, OrderType.Market, 2), venue.Instrument("XYZ"));
+
+            Assert.Equal(AccountType.LocalPaper, venue.Account.AccountType);
+            Assert.Equal(OrderState.Filled, buy.OrderState);
+            Assert.Equal(100, buy.FillPrice);
+            var position = Assert.Single(venue.Account.GetPositionsSnapshot());
+            Assert.Equal((MarketPosition.Long, 2d, 100d), (position.MarketPosition, position.Quantity, position.AverageEntryPrice));
+
+            venue.Feed.SetPrice("XYZ", 110);
+            Assert.Equal(20, venue.Account.Unrealized);
+
+            await venue.Account.SubmitPreparedOrderAsync(venue.Order(OrderAction.Sell, OrderType.Market, 2), venue.Instrument("XYZ"));
+            Assert.Empty(venue.Account.GetPositionsSnapshot());
+            Assert.Equal(20, venue.Account.Realized);
+            Assert.Equal(0, venue.Account.Unrealized);
+            Assert.Equal(new[] { PositionChangeAction.Add, PositionChangeAction.Remove }, positionEvents);
+        }
+
+        [Fact]
+        public async Task LocalPaperExchange_RestingOrders_FillOnlyWhenThePriceReachesThem()
+        {
+            var venue = Venue.Connect("Resting");
+            venue.Feed.SetPrice("XYZ", 100);
+            var limit = await venue.Submit(OrderAction.Buy, OrderType.Limit, 1, limit: 95);
+            var stop = await venue.Submit(OrderAction.Buy, OrderType.StopMarket, 1, stop: 105);
+            var stopLimit = await venue.Submit(OrderAction.SellShort, OrderType.StopLimit, 1, stop: 90, limit: 91);
+            Assert.All(new[] { limit, stop, stopLimit }, order => Assert.Equal(OrderState.Working, order.OrderState));
+
+            venue.Feed.SetPrice("XYZ", 96);
+            Assert.Equal(OrderState.Working, limit.OrderState);
+            venue.Feed.SetPrice("XYZ", 94);
+            Assert.Equal((OrderState.Filled, 94d), (limit.OrderState, limit.FillPrice));
+
+            venue.Feed.SetPrice("XYZ", 106);
+            Assert.Equal((OrderState.Filled, 106d), (stop.OrderState, stop.FillPrice));
+
+            // The stop-limit sell triggers at 90 but rests as a limit at 91 until the price is back up.
+            venue.Feed.SetPrice("XYZ", 89);
+            Assert.Equal(OrderState.Working, stopLimit.OrderState);
+            venue.Feed.SetPrice("XYZ", 91.5);
+            Assert.Equal((OrderState.Filled, 91.5), (stopLimit.OrderState, stopLimit.FillPrice));
+            // Long 2 (94, 106: entry 100) less 1 sold at 91.5 realizes -8.5.
+            Assert.Equal(-8.5, venue.Account.Realized);
+        }
+
+        [Fact]
+        public async Task LocalPaperExchange_OcoFill_CancelsTheSibling_AndReversalOpensTheOtherSide()
+        {
+            var venue = Venue.Connect("Oco");
+            venue.Feed.SetPrice("XYZ", 100);
+            await venue.Submit(OrderAction.Buy, OrderType.Market, 1);
+            var target = await venue.Submit(OrderAction.Sell, OrderType.Limit, 1, limit: 110, oco: "G1");
+            var stop = await venue.Submit(OrderAction.Sell, OrderType.StopMarket, 1, stop: 90, oco: "G1");
+
+            venue.Feed.SetPrice("XYZ", 111);
+            Assert.Equal(OrderState.Filled, target.OrderState);
+            Assert.Equal(OrderState.Cancelled, stop.OrderState);
+            Assert.Empty(venue.Account.GetPositionsSnapshot());
+
+            await venue.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await venue.Submit(OrderAction.Sell, OrderType.Market, 3);
+            var position = Assert.Single(venue.Account.GetPositionsSnapshot());
+            Assert.Equal((MarketPosition.Short, 2d, 111d), (position.MarketPosition, position.Quantity, position.AverageEntryPrice));
+        }
+
+        [Fact]
+        public async Task LocalPaperExchange_ChangeCancelAndRejections()
+        {
+            var venue = Venue.Connect("Changes");
+            venue.Feed.SetPrice("XYZ", 100);
+            var limit = await venue.Submit(OrderAction.Buy, OrderType.Limit, 1, limit: 90);
+
+            Assert.False(await venue.Account.ChangeOrderAsync(limit.Guid, 1, 90, null));
+            Assert.True(await venue.Account.ChangeOrderAsync(limit.Guid, 2, 101, null));
+            Assert.Equal((OrderState.Filled, 2d, 100d), (limit.OrderState, limit.Quantity, limit.FillPrice));
+            Assert.False(await venue.Account.CancelOrderAsync(limit.Guid));
+            Assert.False(await venue.Account.ChangeOrderAsync("unknown", 1, 1, null));
+
+            var resting = await venue.Submit(OrderAction.Sell, OrderType.Limit, 1, limit: 120);
+            Assert.True(await venue.Account.CancelOrderAsync(resting.Guid));
+            Assert.Equal(OrderState.Cancelled, resting.OrderState);
+            venue.Feed.SetPrice("XYZ", 125);
+            Assert.Equal(OrderState.Cancelled, resting.OrderState);
+
+            var unsupported = await venue.Submit(OrderAction.Buy, OrderType.MIT, 1, stop: 95);
+            Assert.Equal(OrderState.Rejected, unsupported.OrderState);
+
+            // A client order id the exchange accepted before is not traded again.
+            var repeat = venue.Order(OrderAction.Buy, OrderType.Market, 5);
+            repeat.Guid = limit.Guid;
+            await venue.Account.SubmitPreparedOrderAsync(repeat, venue.Instrument("XYZ"));
+            Assert.Equal(2, Assert.Single(venue.Account.GetPositionsSnapshot()).Quantity);
+        }
+
+        // ---- origin registry ------------------------------------------------------------------
+
+        [Fact]
+        public async Task OriginRegistry_AccountIsEitherCopierFollowerOrMarketplacePublisher()
+        {
+            var follower = Venue.Connect("RegFollower").Account;
+            var lease = Guid.NewGuid();
+            TradeOriginAccountRegistry.AcquireCopierFollowers(lease, new[] { follower, follower, null });
+            Assert.True(TradeOriginAccountRegistry.IsCopierFollower(follower));
+            Assert.Contains("trade-copier follower", Assert.Throws<InvalidOperationException>(
+                () => TradeOriginAccountRegistry.AcquireManualPublisher(follower)).Message);
+
+            var publisher = Venue.Connect("RegPublisher").Account;
+            var publisherLease = TradeOriginAccountRegistry.AcquireManualPublisher(publisher);
+            Assert.Throws<InvalidOperationException>(() => TradeOriginAccountRegistry.AcquireManualPublisher(publisher));
+            Assert.Throws<InvalidOperationException>(
+                () => TradeOriginAccountRegistry.AcquireCopierFollowers(Guid.NewGuid(), new[] { follower, publisher }));
+            // A refused request leaves no partial lease behind.
+            TradeOriginAccountRegistry.ReleaseCopierFollowers(lease);
+            Assert.False(TradeOriginAccountRegistry.IsCopierFollower(follower));
+
+            // A stale publisher lease id does not end the binding; the right one does.
+            TradeOriginAccountRegistry.ReleaseManualPublisher(publisher, Guid.NewGuid());
+            Assert.Throws<InvalidOperationException>(() => TradeOriginAccountRegistry.AcquireManualPublisher(publisher));
+            TradeOriginAccountRegistry.ReleaseManualPublisher(publisher, publisherLease);
+            TradeOriginAccountRegistry.AcquireCopierFollowers(lease, new[] { publisher });
+            TradeOriginAccountRegistry.ReleaseCopierFollowers(lease);
+
+            // Publishing starts flat: an account with a position or working order is refused.
+            var venue = Venue.Connect("RegExposed");
+            venue.Feed.SetPrice("XYZ", 100);
+            await venue.Submit(OrderAction.Buy, OrderType.Market, 1);
+            Assert.Contains("flat account", Assert.Throws<InvalidOperationException>(
+                () => TradeOriginAccountRegistry.EnsurePublisherStartsFlat(venue.Account)).Message);
+            await venue.Submit(OrderAction.Sell, OrderType.Market, 1);
+            await venue.Submit(OrderAction.Buy, OrderType.Limit, 1, limit: 50);
+            Assert.Throws<InvalidOperationException>(() => TradeOriginAccountRegistry.AcquireManualPublisher(venue.Account));
+        }
+
+        // ---- configurations -------------------------------------------------------------------
+
+        [Fact]
+        public void Configurations_AreStoredAndLoadedFromTheCopierFolder()
+        {
+            WithHome(() =>
+            {
+                var manager = NewConfigurationManager();
+                var config = new TradeCopierConfiguration
+                {
+                    Name = "Lead to two",
+                    MasterAccountName = "Lead",
+                    FollowerAccountNames = new List<string> { "A", "B" },
+                    Mode = CopyMode.Position,
+                    InstrumentSymbolMappings = { new InstrumentSymbolMapping { MasterSymbol = "ES", FollowerSymbol = "MES" } }
+                };
+                manager.SaveConfiguration(config);
+
+                var reloaded = NewConfigurationManager();
+                var loaded = reloaded.LoadConfiguration(config.Id);
+                Assert.NotNull(loaded);
+                Assert.Same(loaded, reloaded.LoadConfiguration("lead TO two"));
+                Assert.Equal(new[] { "A", "B" }, loaded.FollowerAccountNames);
+                Assert.Equal(CopyMode.Position, loaded.Mode);
+                Assert.Equal("MES", loaded.ResolveFollowerSymbol("A", "ES"));
+                Assert.Equal(Path.Combine(_folder, "home", ".config", "GalteVan", "TradeCopier"), reloaded.GetConfigurationDirectory());
+
+                reloaded.DeleteConfiguration(config.Id);
+                Assert.Empty(NewConfigurationManager().GetAllConfigurations());
+            });
+        }
+
+        [Fact]
+        public void Configurations_ExportImportBackupAndRestore()
+        {
+            WithHome(() =>
+            {
+                var manager = NewConfigurationManager();
+                var config = new TradeCopierConfiguration { Name = "Exported", MasterAccountName = "Lead", IsEnabled = true };
+                config.FollowerAccountNames.Add("A");
+                manager.SaveConfiguration(config);
+
+                var exportPath = Path.Combine(_folder, "export.json");
+                manager.ExportConfiguration(config, exportPath);
+                var imported = manager.ImportConfiguration(exportPath);
+                Assert.NotEqual(config.Id, imported.Id);
+                Assert.False(imported.IsEnabled);
+                Assert.Equal(2, manager.GetAllConfigurations().Count);
+                Assert.Throws<FileNotFoundException>(() => manager.ImportConfiguration(Path.Combine(_folder, "missing.json")));
+
+                var backup = manager.CreateBackup();
+                Assert.Contains(backup, manager.GetBackupFiles());
+                manager.DeleteConfiguration(imported.Id);
+                manager.DeleteConfiguration(config.Id);
+                Assert.Empty(manager.GetAllConfigurations());
+
+                // Restoring first backs up the current file under a name to the second, which would
+                // overwrite a backup made in the same second; the test restores a copy of it.
+                var saved = Path.Combine(_folder, "saved-backup.json");
+                File.Copy(backup, saved);
+                manager.RestoreFromBackup(saved);
+                Assert.Equal(2, manager.GetAllConfigurations().Count);
+                Assert.Equal(2, NewConfigurationManager().GetAllConfigurations().Count);
+            });
+        }
+
+        [Theory]
+        [InlineData("name", "Configuration name is required")]
+        [InlineData("master", "Master account is required")]
+        [InlineData("followers", "At least one follower account is required")]
+        [InlineData("masterFollows", "Master account cannot be a follower account")]
+        [InlineData("multiplier", "Quantity multiplier must be greater than 0")]
+        [InlineData("quantities", "Max quantity must be greater than or equal to min quantity")]
+        [InlineData("retries", "Max retries cannot be negative")]
+        [InlineData("timeout", "Order timeout must be greater than zero")]
+        [InlineData("valid", "")]
+        public void Configurations_AreValidated(string fault, string expected)
+        {
+            WithHome(() =>
+            {
+                var config = new TradeCopierConfiguration { Name = "Valid", MasterAccountName = "Lead" };
+                config.FollowerAccountNames.Add("A");
+                switch (fault)
+                {
+                    case "name": config.Name = " "; break;
+                    case "master": config.MasterAccountName = null; break;
+                    case "followers": config.FollowerAccountNames.Clear(); break;
+                    case "masterFollows": config.FollowerAccountNames.Add("Lead"); break;
+                    case "multiplier": config.QuantityMultiplier = 0; break;
+                    case "quantities": config.MaxQuantityPerOrder = 1; config.MinQuantityPerOrder = 2; break;
+                    case "retries": config.MaxRetries = -1; break;
+                    case "timeout": config.OrderTimeout = TimeSpan.Zero; break;
+                }
+
+                var (isValid, message) = NewConfigurationManager().ValidateConfiguration(config);
+                Assert.Equal(fault == "valid", isValid);
+                Assert.Equal(expected, message);
+            });
+        }
+
+        // ---- reconciliation journal -----------------------------------------------------------
+
+        [Fact]
+        public async Task ReconciliationHolds_ArePersisted_AndReleasedOnlyByAConclusiveAnswerForTheSameOrder()
+        {
+            var path = Path.Combine(_folder, "journal", "holds.json");
+            var copierId = Guid.NewGuid();
+            var hold = new TradeCopierReconciliationHold
+            {
+                CopierId = copierId,
+                FollowerAccountName = "A",
+                ClientOrderId = "client-1",
+                OperationKind = "CANCEL",
+                CommandId = "cmd-1",
+                Reason = "unknown"
+            };
+            new TradeCopierReconciliationJournal(path).Upsert(hold);
+            new TradeCopierReconciliationJournal(path).Upsert(hold);
+            var journal = new TradeCopierReconciliationJournal(path);
+            Assert.Single(journal.Load(copierId));
+            Assert.Empty(journal.Load(Guid.NewGuid()));
+
+            var provider = new FakeClient();
+            var coordinator = new TradeCopierReconciliationCoordinator(journal);
+            foreach (var answer in new[]
+                     {
+                         Conclusive("client-1", "cmd-2"),
+                         Conclusive("client-2", "cmd-1"),
+                         new ClientOrderReconciliationResult { Status = ClientOrderReconciliationStatus.Active, ClientOrderId = "client-1", ProviderOrderId = "9", CommandId = "cmd-1" }
+                     })
+            {
+                provider.Reconcile = _ => answer;
+                Assert.False((await coordinator.TryResolveAsync(hold, provider)).Released);
+                Assert.Single(new TradeCopierReconciliationJournal(path).Load(copierId));
+            }
+
+            provider.Reconcile = request =>
+            {
+                Assert.Equal(("client-1", "cmd-1", "CANCEL"), (request.ClientOrderId, request.CommandId, request.OperationKind));
+                return Conclusive("client-1", "cmd-1");
+            };
+            var attempt = await coordinator.TryResolveAsync(hold, provider);
+            Assert.True(attempt.Released);
+            Assert.Equal(ClientOrderReconciliationStatus.Cancelled, attempt.Result.Status);
+            Assert.Empty(new TradeCopierReconciliationJournal(path).Load(copierId));
+        }
+
+        // ---- helpers --------------------------------------------------------------------------
+
+        private static ClientOrderReconciliationResult Conclusive(string clientOrderId, string commandId) => new()
+        {
+            Status = ClientOrderReconciliationStatus.Cancelled,
+            ClientOrderId = clientOrderId,
+            CommandId = commandId,
+            ProviderOrderId = "exchange-" + clientOrderId
+        };
+
+        /// <summary>
+        /// Runs the action with HOME (and the XDG config folder, which .NET prefers) in this test's
+        /// folder, so the copier configuration folder is made there.
+        /// </summary>
+        private void WithHome(Action action)
+        {
+            var home = Environment.GetEnvironmentVariable("HOME");
+            var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(_folder, "home"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "home", ".config"));
+            // .NET gives no application-data folder while the folder does not exist.
+            Directory.CreateDirectory(Path.Combine(_folder, "home", ".config"));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", home);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            }
+        }
+
+        /// <summary>
+        /// A manager as Instance makes it, reading the folder under the current HOME.
+        /// </summary>
+        private static TradeCopierConfigurationManager NewConfigurationManager() =>
+            (TradeCopierConfigurationManager)Activator.CreateInstance(typeof(TradeCopierConfigurationManager), nonPublic: true);
+
+        private static async Task WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "The expected state was not reached in time.");
+                await Task.Delay(20);
+            }
+        }
+
+        /// <summary>
+        /// A connection of the session, connected, with its client and the account it made.
+        /// </summary>
+        private sealed class Venue
+        {
+            public TestConnection Connection { get; private init; }
+            public FakeClient Feed { get; private init; }
+            public Account Account { get; private init; }
+
+            public static Venue Connect(string name, bool broker = false)
+            {
+                var id = Interlocked.Increment(ref _nextConnectionId);
+                var feed = new FakeClient();
+                var connection = new TestConnection(broker)
+                {
+                    Id = id,
+                    Name = name + id,
+                    DataProvider = "Test",
+                    Client = feed
+                };
+                Session.Instance.ConfiguredConnections.Add(connection);
+                connection.Connect();
+                var account = Session.Instance.Accounts.Single(candidate => ReferenceEquals(candidate.Connection, connection));
+                return new Venue { Connection = connection, Feed = feed, Account = account };
+            }
+
+            public string Name => Connection.Name;
+
+            public Instrument Instrument(string symbol) => new Instrument { Symbol = symbol, ConnectionId = Connection.Id };
+
+            public Order Order(OrderAction action, OrderType type, double quantity, double limit = 0, double stop = 0, string oco = null) => new Order
+            {
+                OrderAction = action,
+                OrderType = type,
+                Quantity = quantity,
+                LimitPrice = limit,
+                StopPrice = stop,
+                Oco = oco
+            };
+
+            public Task<Order> Submit(OrderAction action, OrderType type, double quantity, double limit = 0, double stop = 0,
+                string oco = null, string symbol = "XYZ") =>
+                Account.SubmitPreparedOrderAsync(Order(action, type, quantity, limit, stop, oco), Instrument(symbol));
+
+            public double SignedPosition(string symbol = "XYZ") => Account.GetPositionsSnapshot()
+                .Where(position => position.Instrument?.Symbol == symbol)
+                .Sum(position => position.MarketPosition == MarketPosition.Short ? -position.Quantity : position.Quantity);
+        }
+
+        private sealed class TestConnection : ConnectionBase
+        {
+            private readonly bool _broker;
+
+            public TestConnection(bool broker)
+            {
+                _broker = broker;
+            }
+
+            public override bool IsLocalPaperSupported => !_broker;
+
+            public override bool IsBrokerSupported => _broker;
+
+            public override void Connect() => IsConnected = true;
+
+            public override void Disconnect() => IsConnected = false;
+
+            public override IInstrumentManager CreateInstrumentManager() => null;
+        }
+
+        /// <summary>
+        /// The connection's client: live data is a price per symbol the test sets, sent to every
+        /// subscriber and to a new one at once; submits and reconciliation answer as the test says.
+        /// </summary>
+        private sealed class FakeClient : IDataProviderClient, IClientOrderReconciliationProvider
+        {
+            private readonly object _gate = new object();
+            private readonly Dictionary<string, double> _prices = new Dictionary<string, double>();
+            private readonly List<(string Symbol, Action<string, IEnumerable<ICandle>> Callback)> _subscribers = new();
+
+            public Func<IRequest, Task> OnSubmit { get; set; } = _ => Task.CompletedTask;
+            public Func<ClientOrderReconciliationRequest, ClientOrderReconciliationResult> Reconcile { get; set; } =
+                _ => ClientOrderReconciliationResult.Unresolved();
+
+            public void SetPrice(string symbol, double price)
+            {
+                List<Action<string, IEnumerable<ICandle>>> callbacks;
+                lock (_gate)
+                {
+                    _prices[symbol] = price;
+                    callbacks = _subscribers.Where(item => item.Symbol == symbol).Select(item => item.Callback).ToList();
+                }
+
+                foreach (var callback in callbacks)
+                    callback(symbol, new ICandle[] { new Candle { t = DateTime.UtcNow, C = price } });
+            }
+
+            public IRequest GetLiveDataRequest(DataSeriesParams dataSeriesParams) => new LiveRequest(dataSeriesParams.Instrument.Symbol);
+
+            public void SubscribeToLive(IRequest request, Action<string, IEnumerable<ICandle>> callback)
+            {
+                var symbol = ((LiveRequest)request).Symbol;
+                double price;
+                bool known;
+                lock (_gate)
+                {
+                    _subscribers.Add((symbol, callback));
+                    known = _prices.TryGetValue(symbol, out price);
+                }
+
+                if (known)
+                    callback(symbol, new ICandle[] { new Candle { t = DateTime.UtcNow, C = price } });
+            }
+
+            public Task SubmitOrder(IRequest request) => OnSubmit(request);
+
+            public Task<ClientOrderReconciliationResult> ReconcileClientOrderAsync(ClientOrderReconciliationRequest request,
+                CancellationToken cancellationToken = default) => Task.FromResult(Reconcile(request));
+
+            public string ServerName { get; set; }
+            public TimeSpan TimestampOffset { get; set; }
+            public string Message { get; set; }
+            public bool IsTestMode { get; set; }
+            public EventHandler<IResponse> OrderStatusChanged { get; set; }
+            public EventHandler<IResponse> PositionChanged { get; set; }
+            public EventHandler<IResponse> AccountChanged { get; set; }
+            public Task<IResponse> TestConnection(IRequest request) => throw new NotSupportedException();
+            public Task<bool> Connect(IRequest request = null) => Task.FromResult(true);
+            public Task<bool> SubscribeToOrderRouting(IRequest request) => Task.FromResult(true);
+            public Task<IResponse> GetInstruments(IRequest request = null) => throw new NotSupportedException();
+            public Task<object> GetInstrument(IRequest request) => throw new NotSupportedException();
+            public Task<IResponse> FindInstruments(IRequest request) => throw new NotSupportedException();
+            public Task<IResponse> GetHistoricalData(IRequest request) => throw new NotSupportedException();
+            public void UnSubscribeFromLive(IRequest request, Action<string, IEnumerable<ICandle>> callback) { }
+            public Task InitAccount() => Task.CompletedTask;
+            public Task CancelOrder(IRequest request) => Task.CompletedTask;
+            public Task ChangeOrder(IRequest request) => Task.CompletedTask;
+            public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) => throw new NotSupportedException();
+            public Task Disconnect() => Task.CompletedTask;
+
+            private sealed record LiveRequest(string Symbol) : IRequest;
+        }
+    }
+}
