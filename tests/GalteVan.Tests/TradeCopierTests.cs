@@ -30,6 +30,9 @@ namespace GalteVan.Tests
     {
         private static int _nextConnectionId = 90000;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanCopierTests", Guid.NewGuid().ToString("N"));
+#if TRADE_COPIER_ENGINE
+        private readonly List<TradeCopierEngine> _engines = new List<TradeCopierEngine>();
+#endif
 
         public TradeCopierTests()
         {
@@ -38,6 +41,10 @@ namespace GalteVan.Tests
 
         public void Dispose()
         {
+#if TRADE_COPIER_ENGINE
+            foreach (var engine in _engines)
+                engine.Dispose();
+#endif
             try
             {
                 Directory.Delete(_folder, true);
@@ -336,6 +343,371 @@ namespace GalteVan.Tests
             Assert.Equal(ClientOrderReconciliationStatus.Cancelled, attempt.Result.Status);
             Assert.Empty(new TradeCopierReconciliationJournal(path).Load(copierId));
         }
+
+#if TRADE_COPIER_ENGINE
+        // ---- copier engine (compiled once TradeCopierEngine joins the build) -------------------
+
+        [Theory]
+        [InlineData(CopyMode.FastMarket)]
+        [InlineData(CopyMode.Execution)]
+        [InlineData(CopyMode.Position)]
+        public async Task Copier_CopiesTheMastersTrades_ToEveryFollower(CopyMode mode)
+        {
+            var (master, a, b) = ThreeVenues("Mode");
+            StartCopier(master, new[] { a, b }, config => config.Mode = mode);
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => a.SignedPosition() == 2 && b.SignedPosition() == 2);
+            await master.Submit(OrderAction.Sell, OrderType.Market, 2);
+            await WaitFor(() => a.SignedPosition() == 0 && b.SignedPosition() == 0);
+        }
+
+        [Fact]
+        public async Task OrderMode_CopiesWorkingOrdersScaled_WhichFillOnTheFollowersPrices()
+        {
+            var (master, a, _) = ThreeVenues("OrderMode");
+            StartCopier(master, new[] { a }, config =>
+            {
+                config.Mode = CopyMode.Order;
+                config.UseQuantityMultiplier = true;
+                config.QuantityMultiplier = 2;
+            });
+
+            await master.Submit(OrderAction.Buy, OrderType.Limit, 1.5, limit: 95);
+            await WaitFor(() => a.Account.GetOrdersSnapshot().Any(order =>
+                order.OrderState == OrderState.Working && order.LimitPrice == 95 && order.Quantity == 3));
+            a.Feed.SetPrice("XYZ", 94);
+            await WaitFor(() => a.SignedPosition() == 3);
+        }
+
+        [Fact]
+        public async Task Filters_InstrumentListsAndOrderTypes_DecideWhatIsCopied()
+        {
+            var (master, a, _) = ThreeVenues("Filters", "BAD", "ABC");
+            var engine = StartCopier(master, new[] { a }, config =>
+            {
+                config.Mode = CopyMode.Order;
+                config.InstrumentWhitelist = new List<string> { "XYZ", "BAD" };
+                config.InstrumentBlacklist = new List<string> { "BAD" };
+                config.CopyStopOrders = false;
+            });
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1, symbol: "BAD");
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1, symbol: "ABC");
+            await master.Submit(OrderAction.Buy, OrderType.StopMarket, 1, stop: 120);
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+
+            await WaitFor(() => a.SignedPosition() == 1);
+            Assert.Equal(0, a.SignedPosition("BAD"));
+            Assert.Equal(0, a.SignedPosition("ABC"));
+            Assert.DoesNotContain(a.Account.GetOrdersSnapshot(), order => order.OrderType == OrderType.StopMarket);
+            Assert.Equal(3, engine.Statistics.SkippedCopies);
+        }
+
+        [Theory]
+        [InlineData(false, 0, 3, 5, 3)]
+        [InlineData(false, 2, 1000, 1, 2)]
+        [InlineData(true, 1, 1000, 2, -2)]
+        public async Task QuantityLimits_AndReverse_ShapeTheFollowerTrade(bool reverse, int min, int max, double quantity, double expected)
+        {
+            var (master, a, _) = ThreeVenues("Sizes");
+            StartCopier(master, new[] { a }, config =>
+            {
+                config.ReverseOrders = reverse;
+                config.MinQuantityPerOrder = min;
+                config.MaxQuantityPerOrder = max;
+            });
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, quantity);
+            await WaitFor(() => a.SignedPosition() == expected);
+        }
+
+        [Fact]
+        public async Task SymbolMapping_TradesTheMappedInstrument_AndBlocksOneThatIsNotLoaded()
+        {
+            var (master, a, b) = ThreeVenues("Mapping", "MAPD");
+            Session.Instance.Instruments[$"{a.Connection.Id}:MAPD"] = a.Instrument("MAPD");
+            var engine = StartCopier(master, new[] { a, b }, config => config.InstrumentSymbolMappings = new List<InstrumentSymbolMapping>
+            {
+                new() { MasterSymbol = "XYZ", TargetConnectionName = a.Name, FollowerSymbol = "MAPD" },
+                new() { MasterSymbol = "XYZ", TargetConnectionName = b.Name, FollowerSymbol = "GONE" }
+            });
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => a.SignedPosition("MAPD") == 1);
+            await WaitFor(() => engine.Statistics.GetRecentErrors().Any(error => error.ErrorMessage.Contains("not available")));
+            Assert.Equal(0, a.SignedPosition());
+            Assert.Empty(b.Account.GetPositionsSnapshot());
+        }
+
+        [Fact]
+        public async Task DailyLossLimit_StopsCopyingToTheLosingFollower()
+        {
+            var (master, a, b) = ThreeVenues("Loss");
+            await a.Submit(OrderAction.Buy, OrderType.Market, 1);
+            a.Feed.SetPrice("XYZ", 90);
+            await a.Submit(OrderAction.Sell, OrderType.Market, 1);
+            Assert.Equal(-10, a.Account.Realized);
+            var engine = StartCopier(master, new[] { a, b }, config =>
+            {
+                config.LimitDailyLoss = true;
+                config.MaxDailyLossAmount = 5;
+            });
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => b.SignedPosition() == 1);
+            Assert.Equal(0, a.SignedPosition());
+            Assert.Contains(engine.Statistics.GetRecentErrors(), error => error.ErrorMessage.Contains("Daily loss limit exceeded"));
+        }
+
+        [Fact]
+        public async Task ProtectiveOcoOrders_AreCopiedCloseOnly_AndTheirChangesAndCancelsMirrored()
+        {
+            var (master, a, _) = ThreeVenues("Mirror");
+            var failures = new List<string>();
+            var engine = StartCopier(master, new[] { a }, config => config.Mode = CopyMode.Order);
+            engine.WorkingOrderMutationFailed += (_, e) => failures.Add(e.SourceOrderId);
+            await master.Submit(OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => a.SignedPosition() == 2);
+
+            var stop = await master.Submit(OrderAction.Sell, OrderType.StopMarket, 5, stop: 90, oco: "G1");
+            Order FollowerStop() => a.Account.GetOrdersSnapshot().SingleOrDefault(order => order.OrderType == OrderType.StopMarket);
+            await WaitFor(() => FollowerStop()?.OrderState == OrderState.Working);
+            Assert.Equal((2d, 90d, OrderAction.Sell), (FollowerStop().Quantity, FollowerStop().StopPrice, FollowerStop().OrderAction));
+            Assert.StartsWith("TC-", FollowerStop().Oco);
+
+            Assert.True(await master.Account.ChangeOrderAsync(stop.Guid, null, null, 95));
+            await WaitFor(() => FollowerStop().StopPrice == 95);
+            Assert.True(await master.Account.CancelOrderAsync(stop.Guid));
+            await WaitFor(() => FollowerStop().OrderState == OrderState.Cancelled);
+            Assert.DoesNotContain(stop.Guid, failures);
+            Assert.Equal(2, a.SignedPosition());
+        }
+
+        [Fact]
+        public async Task SyncFollowerPositions_BringsTheFollowerToTheMaster_FromEitherSide()
+        {
+            var (master, a, _) = ThreeVenues("Sync", "ABC");
+            await master.Submit(OrderAction.Buy, OrderType.Market, 3);
+            await a.Submit(OrderAction.SellShort, OrderType.Market, 2);
+            await a.Submit(OrderAction.Buy, OrderType.Market, 1, symbol: "ABC");
+            var engine = StartCopier(master, new[] { a }, start: false);
+
+            await engine.SyncFollowerPositionsAsync(a.Account.TradingDisplayName);
+            Assert.Equal(3, a.SignedPosition());
+            Assert.Equal(0, a.SignedPosition("ABC"));
+        }
+
+        [Fact]
+        public async Task FollowerGuard_RepairsPositionDrift()
+        {
+            var (master, a, _) = ThreeVenues("Repair");
+            var engine = StartCopier(master, new[] { a }, config =>
+            {
+                config.EnableFollowerGuard = true;
+                config.AutoRepairFollowerPositions = true;
+            });
+            await master.Submit(OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => a.SignedPosition() == 2);
+
+            await a.Submit(OrderAction.Sell, OrderType.Market, 1);
+            Assert.Equal(1, a.SignedPosition());
+            await WaitFor(() => a.SignedPosition() == 2, 15000);
+        }
+
+        [Fact]
+        public async Task Flatten_AllowListedOwnedAndAll()
+        {
+            var (master, a, _) = ThreeVenues("Flatten", "ABC");
+            await a.Submit(OrderAction.Buy, OrderType.Market, 2);
+            await a.Submit(OrderAction.SellShort, OrderType.Market, 1, symbol: "ABC");
+            var engine = StartCopier(master, new[] { a }, start: false);
+            var name = a.Account.TradingDisplayName;
+
+            await engine.FlattenFollowerPositionsAsync(name, new[] { "ABC" });
+            Assert.Equal((2d, 0d), (a.SignedPosition(), a.SignedPosition("ABC")));
+
+            Assert.False(await engine.FlattenOwnedFollowerPositionsAsync(name, null, "owner-1",
+                new Dictionary<string, decimal> { ["XYZ"] = 1m }));
+            Assert.Equal(2, a.SignedPosition());
+            Assert.True(await engine.FlattenOwnedFollowerPositionsAsync(name, null, "owner-1",
+                new Dictionary<string, decimal> { ["XYZ"] = 2m }));
+            Assert.Equal(0, a.SignedPosition());
+            await Assert.ThrowsAsync<ArgumentException>(() =>
+                engine.FlattenOwnedFollowerPositionsAsync(name, null, " ", new Dictionary<string, decimal>()));
+
+            await a.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await a.Submit(OrderAction.Buy, OrderType.Market, 1, symbol: "ABC");
+            await engine.FlattenFollowerPositionsAsync(name);
+            Assert.Empty(a.Account.GetPositionsSnapshot());
+        }
+
+        [Fact]
+        public async Task PausedFollower_GetsNoCopies_UntilResumed()
+        {
+            var (master, a, b) = ThreeVenues("Pause");
+            var engine = StartCopier(master, new[] { a, b });
+            engine.SetFollowerPaused(a.Account.TradingDisplayName, true);
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => b.SignedPosition() == 1);
+            Assert.Equal(0, a.SignedPosition());
+
+            engine.SetFollowerPaused(a.Account.TradingDisplayName, false);
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => b.SignedPosition() == 2 && a.SignedPosition() == 1);
+        }
+
+        [Fact]
+        public async Task UnknownOutcome_HoldsTheFollower_PersistsTheHold_AndReconciliationReleasesIt()
+        {
+            var (master, _, _) = ThreeVenues("Hold");
+            var held = Venue.Connect("Held", broker: true);
+            var submits = 0;
+            held.Feed.OnSubmit = _ =>
+            {
+                Interlocked.Increment(ref submits);
+                throw new OrderRoutingException("gateway timeout", OrderRoutingFailureDisposition.OutcomeUnknown);
+            };
+            var engine = StartCopier(master, new[] { held });
+            var name = held.Account.TradingDisplayName;
+
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => engine.GetPendingReconciliationHoldsForTests().Count == 1);
+            engine.SetFollowerPaused(name, false);
+            await WaitFor(() => engine.GetFollowerStates().Any(state => state.AccountName == name && state.RequiresReconciliation && state.IsPaused));
+            await master.Submit(OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => engine.Statistics.SkippedCopies == 1);
+            Assert.Equal(1, submits);
+
+            // A new copier with the same configuration restores the hold from the journal.
+            var config = engine.GetType().GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine);
+            engine.Dispose();
+            var restarted = new TradeCopierEngine((TradeCopierConfiguration)config, new TradeCopierReconciliationJournal(JournalPath));
+            _engines.Add(restarted);
+            Assert.True(restarted.Initialize());
+            var hold = Assert.Single(restarted.GetPendingReconciliationHoldsForTests());
+            Assert.Equal(("SUBMIT", name), (hold.OperationKind, hold.FollowerAccountName));
+
+            held.Feed.Reconcile = request => new ClientOrderReconciliationResult
+            {
+                Status = ClientOrderReconciliationStatus.Filled,
+                ClientOrderId = request.ClientOrderId,
+                ProviderOrderId = "exchange-1"
+            };
+            Assert.False(restarted.ClearFollowerReconciliationHold(name));
+            await WaitFor(() => restarted.GetPendingReconciliationHoldsForTests().Count == 0);
+            Assert.Empty(new TradeCopierReconciliationJournal(JournalPath).Load(((TradeCopierConfiguration)config).Id));
+        }
+
+        [Fact]
+        public async Task FollowerStatusSnapshots_ShowPositionsPnlAndPause()
+        {
+            var (master, a, b) = ThreeVenues("Status");
+            var engine = StartCopier(master, new[] { a, b });
+            await master.Submit(OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => a.SignedPosition() == 2 && b.SignedPosition() == 2);
+            a.Feed.SetPrice("XYZ", 105);
+            engine.SetFollowerPaused(b.Account.TradingDisplayName, true);
+
+            TradeCopierFollowerState State(Venue venue) =>
+                engine.GetFollowerStates().SingleOrDefault(state => state.AccountName == venue.Account.TradingDisplayName);
+            await WaitFor(() => State(a)?.UnrealizedPnL == 10 && State(b)?.IsPaused == true
+                                && engine.MasterState?.LongPositionCount == 2);
+            var followerA = State(a);
+            Assert.True(followerA.IsConnected && followerA.IsActive && !followerA.IsPaused);
+            Assert.Equal((2, 0, 2), (followerA.LongPositionCount, followerA.ShortPositionCount, followerA.NetPositionCount));
+            Assert.Equal(("XYZ", "2", "100"), (followerA.PositionInstrumentDisplay, followerA.PositionQuantityDisplay, followerA.FillPriceDisplay));
+            Assert.Equal(10, followerA.TotalPnL);
+            Assert.Equal("Paused", State(b).LastError);
+        }
+
+        [Fact]
+        public async Task ExternalSource_EnqueuesChangesAndCancelsFollowerOrders_AndValidatesIsolation()
+        {
+            var (_, a, b) = ThreeVenues("External");
+            var name = a.Account.TradingDisplayName;
+            var engine = NewCopier(a, new[] { a });
+            Assert.True(engine.InitializeExternalSource());
+            Assert.False(NewCopier(a, new[] { a, b }).InitializeExternalSource());
+            Assert.False(engine.EnqueueExternalOrder(ExternalOrder("src-1", 2, 95)));
+            engine.Start();
+            Assert.Null(engine.ValidateExternalFollowerIsolation(name, new[] { "XYZ" }));
+
+            Assert.False(engine.EnqueueExternalOrder(ExternalOrder("src-0", 0, 95)));
+            Assert.True(engine.EnqueueExternalOrder(ExternalOrder("src-1", 2, 95)));
+            Order Copied() => a.Account.GetOrdersSnapshot().SingleOrDefault(order => order.OrderType == OrderType.Limit);
+            await WaitFor(() => Copied()?.OrderState == OrderState.Working);
+            Assert.Equal((2d, 95d), (Copied().Quantity, Copied().LimitPrice));
+            Assert.True(engine.EnqueueExternalOrder(ExternalOrder("src-1", 2, 95)));
+            Assert.Contains("working XYZ order", engine.ValidateExternalFollowerIsolation(name, new[] { "XYZ" }));
+            Assert.Null(engine.ValidateExternalFollowerIsolation(name, new[] { "ABC" }));
+
+            Assert.False(engine.ChangeExternalOrder(ExternalOrder("unknown", 2, 96)));
+            Assert.True(engine.ChangeExternalOrder(ExternalOrder("src-1", 2, 96)));
+            await WaitFor(() => Copied().LimitPrice == 96);
+            Assert.True(engine.CancelExternalOrder("src-1"));
+            await WaitFor(() => Copied().OrderState == OrderState.Cancelled);
+            Assert.Single(a.Account.GetOrdersSnapshot());
+
+            CopyOrder ExternalOrder(string id, double quantity, double price) =>
+                new("Marketplace", id, "XYZ", "XYZ", OrderAction.Buy, OrderType.Limit, quantity)
+                {
+                    Instrument = a.Instrument("XYZ"),
+                    LimitPrice = price
+                };
+        }
+
+        [Fact]
+        public void CopierFollower_CannotPublish_UntilTheCopierReleasesIt()
+        {
+            var (master, a, _) = ThreeVenues("Origin");
+            var engine = StartCopier(master, new[] { a });
+            Assert.Throws<InvalidOperationException>(() => TradeOriginAccountRegistry.AcquireManualPublisher(a.Account));
+
+            engine.Dispose();
+            var lease = TradeOriginAccountRegistry.AcquireManualPublisher(a.Account);
+            Assert.False(NewCopier(master, new[] { a }).Initialize());
+            TradeOriginAccountRegistry.ReleaseManualPublisher(a.Account, lease);
+        }
+
+        private string JournalPath => Path.Combine(_folder, "holds.json");
+
+        /// <summary>
+        /// A master and two followers, each on its own connection, every symbol priced at 100.
+        /// </summary>
+        private static (Venue Master, Venue A, Venue B) ThreeVenues(string name, params string[] symbols)
+        {
+            var venues = new[] { Venue.Connect(name + "Lead"), Venue.Connect(name + "A"), Venue.Connect(name + "B") };
+            foreach (var venue in venues)
+            {
+                foreach (var symbol in symbols.Append("XYZ"))
+                    venue.Feed.SetPrice(symbol, 100);
+            }
+
+            return (venues[0], venues[1], venues[2]);
+        }
+
+        private TradeCopierEngine NewCopier(Venue master, IEnumerable<Venue> followers, Action<TradeCopierConfiguration> configure = null)
+        {
+            var config = new TradeCopierConfiguration { Name = "Test", MasterAccountName = master.Name, MaxRetries = 0 };
+            config.FollowerAccountNames.AddRange(followers.Select(follower => follower.Name));
+            configure?.Invoke(config);
+            var engine = new TradeCopierEngine(config, new TradeCopierReconciliationJournal(JournalPath));
+            _engines.Add(engine);
+            return engine;
+        }
+
+        private TradeCopierEngine StartCopier(Venue master, IEnumerable<Venue> followers,
+            Action<TradeCopierConfiguration> configure = null, bool start = true)
+        {
+            var engine = NewCopier(master, followers, configure);
+            Assert.True(engine.Initialize());
+            if (start)
+                engine.Start();
+            return engine;
+        }
+#endif
 
         // ---- helpers --------------------------------------------------------------------------
 

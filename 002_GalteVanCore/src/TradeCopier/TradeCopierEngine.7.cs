@@ -178,9 +178,10 @@ namespace GalteVan.Core.TradeCopier
             if (!IsRestingWorkingOrder(masterOrder) || !IsPositiveFinite(masterOrder.Quantity))
                 return false;
 
+            // The relationship holds the copied (scaled) quantity, so the source is scaled the same way.
             var relationship = _orderMap.FindBySourceOrderId(ResolveSourceOrderId(masterOrder));
             return relationship == null || relationship.TryUpdateSourceTerms(
-                masterOrder.Quantity,
+                CalculateQuantity(masterOrder.Quantity),
                 IsPositiveFinite(masterOrder.LimitPrice) ? masterOrder.LimitPrice : null,
                 IsPositiveFinite(masterOrder.StopPrice) ? masterOrder.StopPrice : null);
         }
