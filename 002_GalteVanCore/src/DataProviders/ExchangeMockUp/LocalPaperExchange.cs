@@ -53,8 +53,8 @@ public class LocalPaperExchange
     /// <summary>
     /// Accepts the order as working and fills it at once when the price allows. An order id that
     /// was accepted before is ignored, as an exchange ignores a repeated client order id; an order
-    /// without an instrument or quantity, or of a type other than market, limit, stop-market and
-    /// stop-limit, is rejected.
+    /// without a quantity, or of a type other than market, limit, stop-market and stop-limit, is
+    /// rejected. An order without an instrument has no price to fill against and stays working.
     /// </summary>
     public void Submit(Order order)
     {
@@ -67,7 +67,7 @@ public class LocalPaperExchange
             if (!_acceptedOrderIds.Add(order.Guid ?? string.Empty))
                 return;
 
-            if (key == null || !(order.Quantity > 0)
+            if (!(order.Quantity > 0)
                 || order.OrderType is not (OrderType.Market or OrderType.Limit or OrderType.StopMarket or OrderType.StopLimit))
             {
                 order.OrderState = OrderState.Rejected;
@@ -79,13 +79,13 @@ public class LocalPaperExchange
                 order.RemainingQuantity = order.Quantity - order.FilledQuantity;
                 _workingOrders.Add(order);
                 changed.Add(order);
-                if (_lastPrices.TryGetValue(key, out var price))
+                if (key != null && _lastPrices.TryGetValue(key, out var price))
                     filled = Match(key, price, changed);
             }
         }
 
         Raise(changed, filled);
-        if (order.OrderState != OrderState.Rejected)
+        if (key != null && order.OrderState != OrderState.Rejected)
             EnsurePriceFeed(order.Instrument, key);
     }
 
@@ -122,7 +122,7 @@ public class LocalPaperExchange
 
             changed.Add(order);
             var key = GetInstrumentKey(order.Instrument);
-            if (_lastPrices.TryGetValue(key, out var price))
+            if (key != null && _lastPrices.TryGetValue(key, out var price))
                 filled = Match(key, price, changed);
         }
 
