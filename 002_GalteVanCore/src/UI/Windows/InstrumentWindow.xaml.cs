@@ -1,4 +1,3 @@
-using GalteVan.Core.UI.Controls;
 
 namespace GalteVan.Core.UI.Windows
 {
