@@ -3,10 +3,12 @@ using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin;
+using GalteVan.Core.DataProviders.Kucoin.Archive;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.MarketDepth;
+using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
@@ -226,6 +228,54 @@ namespace GalteVan.Tests
 
             Assert.Equal(minute, candle.Time);
             Assert.Equal((100.0, 104.0, 98.0, 101.0, 6.0), (candle.Open!.Value, candle.High!.Value, candle.Low!.Value, candle.Close!.Value, candle.Volume!.Value));
+        }
+
+        [Fact]
+        public async Task ArchiveBulkDownload_StoresTheDaysFound_AndWidensTheirHistoricalMetaDataRow()
+        {
+            KucoinClient.ArchiveBaseUrl = _server.BaseAddress.ToString().TrimEnd('/');
+            var symbol = "BLK" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+            var day = new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+            string Key(DateTime date) => $"data/spot/daily/klines/{symbol}USDT/1m/{symbol}USDT-1m-{date:yyyy-MM-dd}.zip";
+            long Seconds(DateTime time) => new DateTimeOffset(time).ToUnixTimeSeconds();
+            _server.AddArchiveFile(Key(day), $"time,open,close,high,low,volume\n{Seconds(day.AddHours(1))},10,11,12,9,5\n");
+            _server.AddArchiveFile(Key(day.AddDays(2)), $"time,open,close,high,low,volume\n{Seconds(day.AddDays(2).AddHours(1))},20,21,22,19,1\n{Seconds(day.AddDays(2).AddHours(2))},21,20,21.5,19.5,2\n");
+            var builder = new KucoinArchiveDataBuilder();
+            var request = new KucoinArchiveBuildRequest
+            {
+                Symbol = symbol + "-USDT", Market = KucoinArchiveMarket.Spot, DataKind = KucoinArchiveDataKind.Klines,
+                DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 1, DataProviderId = 8,
+                PeriodStartUtc = day, PeriodEndUtc = day.AddDays(2).AddHours(23)
+            };
+
+            var result = await builder.BuildAsync(request);
+
+            // The middle day has no file: it is counted missing and the build goes on.
+            Assert.Equal((3, 2, 1, 2), (result.CandleCount, result.FilesFound, result.FilesMissing, result.FilesDownloaded));
+            Assert.Equal((symbol + "USDT", day.AddHours(1), day.AddDays(2).AddHours(2).AddMinutes(1)), (result.CacheSymbol, result.PeriodStartUtc, result.PeriodEndUtc));
+            var stored = MarketDataStoreFactory.CreateDefault().Read(
+                Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Kucoin", "minute", "1", symbol + "USDT", "20240101"),
+                $"{symbol}USDT-Minute-1-20240101");
+            Assert.Equal(new[] { 11.0, 21.0, 20.0 }, stored.Select(candle => candle.Close!.Value));
+            Assert.Equal((day.AddHours(1), day.AddDays(2).AddHours(2).AddMinutes(1)), MetaDataPeriod(symbol + "USDT"));
+
+            // A later build of an earlier range reuses the cached day and moves only the start of
+            // the stored period.
+            _server.AddArchiveFile(Key(day.AddDays(-1)), $"time,open,close,high,low,volume\n{Seconds(day.AddDays(-1).AddHours(5))},8,9,9.5,7.5,4\n");
+            request.PeriodStartUtc = day.AddDays(-1);
+            request.PeriodEndUtc = day.AddHours(23);
+            var earlier = await builder.BuildAsync(request);
+
+            Assert.Equal((2, 2, 1), (earlier.CandleCount, earlier.FilesFound, earlier.FilesDownloaded));
+            Assert.Equal((day.AddDays(-1).AddHours(5), day.AddDays(2).AddHours(2).AddMinutes(1)), MetaDataPeriod(symbol + "USDT"));
+        }
+
+        private static (DateTime Start, DateTime End) MetaDataPeriod(string symbol)
+        {
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            var row = context.HistoricalMetaDatas.Single(item => item.Symbol == symbol && item.DataProviderId == 8);
+            Assert.Equal(("Candle", "Minute", 1, false), (row.DataType, row.DataSeriesType, row.DataSeriesValue, row.IsTest));
+            return (row.PeriodStart, row.PeriodEnd);
         }
 
         [Fact]
