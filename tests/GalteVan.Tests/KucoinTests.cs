@@ -153,6 +153,15 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void StartUp_GivesOAuthConnectionsTheGatewayTransport_AndManualKeysNone()
+        {
+            var oauth = new KucoinConnectionOptions { AuthMode = KucoinAuthMode.BrokerOAuth, GatewayConnectionId = "linked-1" };
+            using var transport = Assert.IsType<KucoinGatewayTransport>(KucoinGatewayTransportRuntime.Create(oauth));
+
+            Assert.Null(KucoinGatewayTransportRuntime.Create(new KucoinConnectionOptions()));
+        }
+
+        [Fact]
         public async Task Instruments_ListSpotAndUsdtOrUsdcFutures_DroppingOtherSettlementsAndClosedContracts()
         {
             var instruments = (await _kucoin.GetInstruments()).Cast<KucoinInstrument>().ToList();

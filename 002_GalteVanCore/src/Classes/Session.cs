@@ -13,6 +13,7 @@ using GalteVan.Core.DataProviders.Backtest;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.ServerApi;
+using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
@@ -107,6 +108,7 @@ public class Session
 
         LogController.Init();
         BundledCustomScriptSeeder.Seed(SystemOptions.Instance.CstPrjPath, SystemOptions.Instance.CstPrjDllPath);
+        KucoinGatewayTransportRuntime.Configure(options => new KucoinGatewayTransport(options));
         LoadConfiguredConnections();
         LogController.Print("GalteVan started.", true);
     }
