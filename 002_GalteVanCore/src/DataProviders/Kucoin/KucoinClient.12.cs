@@ -636,17 +636,17 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     {
                         // Closing uses cancel: false, consistent with every other close in this
                         // method.
-                        _webSocketClient.CloseWebSocketInstance(staleDepthId, cancel: false);
+                        _webSocketClient.CloseWebSocketInstance(staleDepthId, false);
                     }
 
                     if (_tickerWebSockets.TryRemove(key, out var staleTickerId))
                     {
-                        _webSocketClient.CloseWebSocketInstance(staleTickerId, cancel: false);
+                        _webSocketClient.CloseWebSocketInstance(staleTickerId, false);
                     }
 
                     if (_instrumentWebSockets.TryRemove(key, out var staleInstrumentId))
                     {
-                        _webSocketClient.CloseWebSocketInstance(staleInstrumentId, cancel: false);
+                        _webSocketClient.CloseWebSocketInstance(staleInstrumentId, false);
                     }
 
                     _marketDepthSocketDepths.TryRemove(key, out _);
@@ -684,7 +684,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     // opens a deeper replacement.
                     _marketDepthWebSockets.TryRemove(key, out _);
                     _marketDepthSocketDepths.TryRemove(key, out _);
-                    _webSocketClient.CloseWebSocketInstance(existingDepth, cancel: false);
+                    _webSocketClient.CloseWebSocketInstance(existingDepth, false);
                 }
 
                 if (!_marketDepthWebSockets.ContainsKey(key))
@@ -729,7 +729,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     }
                     else
                     {
-                        _webSocketClient.CloseWebSocketInstance(depthWebSocketId, cancel: false);
+                        _webSocketClient.CloseWebSocketInstance(depthWebSocketId, false);
                         return;
                     }
                 }
@@ -780,7 +780,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     {
                         // Unlike the depth branch, this branch does not return, so the futures
                         // mark-price stream is still checked.
-                        _webSocketClient.CloseWebSocketInstance(tickerWebSocketId, cancel: false);
+                        _webSocketClient.CloseWebSocketInstance(tickerWebSocketId, false);
                     }
                 }
 
@@ -819,7 +819,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     }
                     else
                     {
-                        _webSocketClient.CloseWebSocketInstance(instrumentWebSocketId, cancel: false);
+                        _webSocketClient.CloseWebSocketInstance(instrumentWebSocketId, false);
                     }
                 }
             }

@@ -286,7 +286,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
          // state is still cleared.
          try
          {
-            _webSocketClient?.CloseWebSocketInstance(socketId, cancel: false);
+            _webSocketClient?.CloseWebSocketInstance(socketId, false);
          }
          catch (Exception ex)
          {

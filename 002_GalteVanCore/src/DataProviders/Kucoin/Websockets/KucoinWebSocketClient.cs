@@ -1121,7 +1121,7 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
         /// <summary>
         /// Zatvori WebSocket instanciu
         /// </summary>
-        public void CloseWebSocketInstance(Guid id, bool cancel = false)
+        public void CloseWebSocketInstance(Guid id, bool fromError = false)
         {
             // Removing the socket first makes the close happen once. A second call for the same
             // id, for example from both the receive loop and the ping timer, finds nothing and
@@ -1129,12 +1129,12 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
             var websocket = RemoveActiveWebSocket(id);
             if (websocket == null) return;
 
-            websocket.SignalClosed(cancel);
+            websocket.SignalClosed(fromError);
             UnregisterTradeCallback(websocket);
             // The event is raised synchronously before the async teardown starts. Handlers
             // therefore run on the caller's thread, which may be the receive loop or the timer.
-            if (cancel) RaiseUnexpectedClose(websocket);
-            _ = CloseAndDisposeAsync(websocket, cancel);
+            if (fromError) RaiseUnexpectedClose(websocket);
+            _ = CloseAndDisposeAsync(websocket, fromError);
         }
 
         private void RaiseUnexpectedClose(KucoinWebSocket websocket)
