@@ -30,6 +30,7 @@ namespace GalteVan.Tests
         private const string Passphrase = "pass-1";
         private static int _nextConnectionId = 7100;
 
+        private readonly string _archiveBaseUrl = KucoinClient.ArchiveBaseUrl;
         private KucoinStandInServer _server = null!;
         private Kucoin _kucoin = null!;
 
@@ -38,6 +39,7 @@ namespace GalteVan.Tests
         public async Task InitializeAsync()
         {
             _server = await KucoinStandInServer.StartAsync();
+            KucoinClient.ArchiveBaseUrl = _server.BaseAddress.ToString().TrimEnd('/');
             _server.AddSpotSymbol(new KucoinSpotSymbol("BTC-USDT", "BTC", "USDT", 0.1m, 0.00001m, 0.00001m, 10000m, 0.1m));
             _server.AddSpotSymbol(new KucoinSpotSymbol("ETH-USDT", "ETH", "USDT", 0.01m, 0.0001m, 0.0001m, 10000m, 0.1m, EnableTrading: false));
             _server.AddFuturesContract(new KucoinFuturesContract("XBTUSDTM", "XBT", "USDT", 0.1m, 1m, 0.001m, 100, 1000000m, 1000000m));
@@ -56,7 +58,7 @@ namespace GalteVan.Tests
         {
             await _kucoin.DisconnectAsync();
             await _server.DisposeAsync();
-            KucoinClient.ArchiveBaseUrl = "https://historical-data.kucoin.com";
+            KucoinClient.ArchiveBaseUrl = _archiveBaseUrl;
         }
 
         private Kucoin NewConnection(string key, string secret, string passphrase)
@@ -183,7 +185,6 @@ namespace GalteVan.Tests
         [Fact]
         public async Task HistoricalCandles_OlderDaysComeFromTheArchive_RecentOnesFromRest()
         {
-            KucoinClient.ArchiveBaseUrl = _server.BaseAddress.ToString().TrimEnd('/');
             _server.RestCandleWindow = TimeSpan.FromHours(6);
             var today = DateTime.UtcNow.Date;
             var archiveDay = today.AddDays(-2);
@@ -242,7 +243,6 @@ namespace GalteVan.Tests
         [Fact]
         public async Task ArchiveBulkDownload_StoresTheDaysFound_AndWidensTheirHistoricalMetaDataRow()
         {
-            KucoinClient.ArchiveBaseUrl = _server.BaseAddress.ToString().TrimEnd('/');
             var symbol = "BLK" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
             var day = new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc);
             string Key(DateTime date) => $"data/spot/daily/klines/{symbol}USDT/1m/{symbol}USDT-1m-{date:yyyy-MM-dd}.zip";
