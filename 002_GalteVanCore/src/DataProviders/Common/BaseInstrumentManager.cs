@@ -29,11 +29,11 @@ public abstract class BaseInstrumentManager<TViewModel, TProviderInstrument> : I
     private bool _isFindEnable = true;
     private int _maxCount;
     private TViewModel _selectedInstrument;
+    private ICollectionView _instrumentsView;
 
     protected BaseInstrumentManager(IConnection connection)
     {
         Connection = connection;
-        InstrumentsView = CollectionViewSource.GetDefaultView(Instruments);
         FillTypes();
     }
 
@@ -46,9 +46,10 @@ public abstract class BaseInstrumentManager<TViewModel, TProviderInstrument> : I
     public ObservableCollection<TViewModel> Instruments { get; } = new();
 
     /// <summary>
-    /// The view of Instruments the list binds to; a provider sets its filter and refreshes it.
+    /// The view of Instruments the list binds to; a provider sets its filter and refreshes it. It
+    /// is made on first use, so a manager that never shows a list needs no WPF.
     /// </summary>
-    public ICollectionView InstrumentsView { get; }
+    public ICollectionView InstrumentsView => _instrumentsView ??= CollectionViewSource.GetDefaultView(Instruments);
 
     public GridColumnCustomization InstrumentColumnCustomization { get; set; }
 
