@@ -50,6 +50,12 @@ namespace GalteVan.Core.DataCalc
         public event EventHandler<LiveDataResyncRequiredEventArgs> LiveDataResyncRequired;
 
         /// <summary>
+        /// Raised by Calculate with the index of each main bar before the scripts calculate it: the
+        /// backtest fills the strategies' working orders on that bar.
+        /// </summary>
+        internal event Action<int> HistoricalBarOpening;
+
+        /// <summary>
         /// A script asked the chart to redraw; the sender is the script (overlay-only when the
         /// argument says so).
         /// </summary>
@@ -201,7 +207,10 @@ namespace GalteVan.Core.DataCalc
                     script.SetState(State.Historical);
 
                 for (var index = 0; index < Candles.Count; index++)
+                {
+                    HistoricalBarOpening?.Invoke(index);
                     ProcessBar(_scripts, index, _extraNext);
+                }
             }
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc.Optimization;
+using GalteVan.Core.DataCalc.Performance;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
@@ -100,6 +101,11 @@ namespace GalteVan.Core.DataCalc
         public double BacktestMinEquity { get; set; }
 
         public int BacktestMarginRejectedOrders { get; set; }
+
+        /// <summary>
+        /// The backtest's equity at the close of each bar of the evaluation range.
+        /// </summary>
+        public IReadOnlyList<EquityCurvePoint> BacktestEquityCurve { get; set; }
 
         /// <summary>
         /// Places an order for the strategy. Outside the context's evaluation range (when the

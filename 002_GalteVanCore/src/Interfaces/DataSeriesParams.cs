@@ -37,6 +37,11 @@ public class DataSeriesParams
     public ContinuousFuturesMergeMode ContinuousFuturesMergeMode { get; set; }
 
     /// <summary>
+    /// How a backtest fills orders inside the series' historical bars.
+    /// </summary>
+    public HistoricalFillModel HistoricalFillModel { get; set; }
+
+    /// <summary>
     /// The period in short form, value then unit: "5m", "1h", "1mo", "100t".
     /// </summary>
     public string DataSeries => $"{DataSeriesValue}{DataSeriesType.ToAbbr()}";

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
-using GalteVan.Core.Logger;
 using System.Text;
 
 namespace GalteVan.Core.DataCalc.Performance;

@@ -1,3 +1,5 @@
+using System;
+using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 
 namespace GalteVan.Core.ViewModels.DataSeries;
@@ -9,4 +11,31 @@ namespace GalteVan.Core.ViewModels.DataSeries;
 public class DataSeriesParamsViewModel : DataSeriesParams
 {
     public string Symbol { get; set; }
+
+    /// <summary>
+    /// How the period to load is given: back from now in days, weeks, months or years, or from
+    /// PeriodStart to PeriodEnd (CustomRange).
+    /// </summary>
+    public TimeFrameBase SelectedTimeFrameBase { get; set; }
+
+    /// <summary>
+    /// Whole calendar days from the start date to the end date, both included: the start date at
+    /// 00:00 and the last tick of the end date, marked UTC. Times of day given are dropped.
+    /// </summary>
+    public static (DateTime StartUtc, DateTime EndUtc) NormalizeInclusiveCalendarRange(DateTime start, DateTime end)
+    {
+        return (DateTime.SpecifyKind(start.Date, DateTimeKind.Utc),
+                DateTime.SpecifyKind(end.Date.AddDays(1).AddTicks(-1), DateTimeKind.Utc));
+    }
+
+    /// <summary>
+    /// The instrument is a standard exchange future (not a crypto derivative), whose dates name
+    /// trading sessions.
+    /// </summary>
+    public bool IsStandardFuturesInstrument => Market.HistoricalMarginPolicy.IsStandardExchangeFuture(Instrument);
+
+    /// <summary>
+    /// A copy of the parameters; the instrument is shared.
+    /// </summary>
+    public object Clone() => MemberwiseClone();
 }

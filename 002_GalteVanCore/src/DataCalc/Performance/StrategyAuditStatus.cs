@@ -1,0 +1,9 @@
+namespace GalteVan.Core.DataCalc.Performance
+{
+    public enum StrategyAuditStatus
+    {
+        Passed,
+        Warning,
+        Failed
+    }
+}
