@@ -41,6 +41,14 @@ namespace GalteVan
         }
 
         /// <summary>
+        /// Backtests a strategy over stored data and exports its trades.
+        /// </summary>
+        private void Backtest_Click(object sender, RoutedEventArgs e)
+        {
+            new BacktestWindow { Owner = this }.ShowDialog();
+        }
+
+        /// <summary>
         /// The machine, runtime and render facts a support request needs (remote session, WPF render tier).
         /// </summary>
         private void SupportInfo_Click(object sender, RoutedEventArgs e)

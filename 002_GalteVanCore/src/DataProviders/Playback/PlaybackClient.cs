@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
+
+namespace GalteVan.Core.DataProviders.Playback
+{
+    /// <summary>
+    /// The playback connection's client: live subscriptions are fed from the store as the replay
+    /// moves on. It has no instruments, no history requests and no order routing.
+    /// </summary>
+    internal sealed class PlaybackClient : IDataProviderClient
+    {
+        private readonly PlaybackConnection _connection;
+        private readonly object _lock = new object();
+        private readonly List<Subscription> _subscriptions = new List<Subscription>();
+
+        public PlaybackClient(PlaybackConnection connection)
+        {
+            _connection = connection;
+        }
+
+        public string ServerName { get; set; } = "Playback";
+
+        public TimeSpan TimestampOffset { get; set; }
+
+        public string Message { get; set; }
+
+        public bool IsTestMode { get; set; }
+
+        public EventHandler<IResponse> OrderStatusChanged { get; set; }
+        public EventHandler<IResponse> PositionChanged { get; set; }
+        public EventHandler<IResponse> AccountChanged { get; set; }
+
+        public Task<IResponse> TestConnection(IRequest request) => Task.FromResult<IResponse>(null);
+
+        public Task<bool> Connect(IRequest request = null) => Task.FromResult(true);
+
+        public Task<bool> SubscribeToOrderRouting(IRequest request) => Task.FromResult(false);
+
+        public Task<IResponse> GetInstruments(IRequest request = null) => Task.FromResult<IResponse>(null);
+
+        public Task<object> GetInstrument(IRequest request) => Task.FromResult<object>(null);
+
+        public Task<IResponse> FindInstruments(IRequest request) => Task.FromResult<IResponse>(null);
+
+        public Task<IResponse> GetHistoricalData(IRequest request) => Task.FromResult<IResponse>(null);
+
+        public void SubscribeToLive(IRequest request, Action<string, IEnumerable<ICandle>> callback)
+        {
+            if (request is not PlaybackLiveRequest live || live.DataSeriesParams?.Instrument == null || callback == null)
+                return;
+
+            lock (_lock)
+            {
+                _subscriptions.Add(new Subscription(live.DataSeriesParams, callback));
+            }
+        }
+
+        public void UnSubscribeFromLive(IRequest request, Action<string, IEnumerable<ICandle>> callback)
+        {
+            if (request is not PlaybackLiveRequest live)
+                return;
+
+            lock (_lock)
+            {
+                _subscriptions.RemoveAll(subscription => ReferenceEquals(subscription.DataSeriesParams, live.DataSeriesParams) && subscription.Callback == callback);
+            }
+        }
+
+        public Task InitAccount() => Task.CompletedTask;
+
+        public Task SubmitOrder(IRequest request) => Task.CompletedTask;
+
+        public Task CancelOrder(IRequest request) => Task.CompletedTask;
+
+        public Task ChangeOrder(IRequest request) => Task.CompletedTask;
+
+        public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) => null;
+
+        public IRequest GetLiveDataRequest(DataSeriesParams dataSeriesParams) => new PlaybackLiveRequest(dataSeriesParams);
+
+        public Task Disconnect() => Task.CompletedTask;
+
+        /// <summary>
+        /// Gives each subscription the stored ticks after from up to to, and returns them by
+        /// symbol. A subscription keeps what it read up to the end of to's day, so steps within a
+        /// day read the store once.
+        /// </summary>
+        internal IReadOnlyList<(string Symbol, IReadOnlyList<ICandle> Ticks)> Play(DateTime from, DateTime to)
+        {
+            List<Subscription> subscriptions;
+            lock (_lock)
+            {
+                subscriptions = _subscriptions.ToList();
+            }
+
+            var played = new List<(string, IReadOnlyList<ICandle>)>();
+            foreach (var subscription in subscriptions)
+            {
+                if (from < subscription.ReadFrom || to > subscription.ReadTo)
+                {
+                    subscription.ReadFrom = from;
+                    subscription.ReadTo = to.Date.AddDays(1).AddTicks(-1);
+                    subscription.Read = ReadTicks(subscription.DataSeriesParams, subscription.ReadFrom, subscription.ReadTo);
+                }
+
+                var ticks = subscription.Read.Where(tick => tick.t > from && tick.t <= to).ToList();
+                if (ticks.Count == 0)
+                    continue;
+
+                var symbol = subscription.DataSeriesParams.Instrument.Symbol;
+                subscription.Callback(symbol, ticks);
+                played.Add((symbol, ticks));
+            }
+
+            return played;
+        }
+
+        /// <summary>
+        /// The symbol's stored ticks as trade ticks; where it has none, the series' own bars as
+        /// bar snapshots.
+        /// </summary>
+        private List<ICandle> ReadTicks(DataSeriesParams dataSeriesParams, DateTime from, DateTime to)
+        {
+            var tickSeries = new DataSeriesParams { Instrument = dataSeriesParams.Instrument, DataSeriesType = DataSeriesType.Tick };
+            var ticks = HistoricalDataManager.ReadStored(_connection, tickSeries, from, to)
+                .Select(Session.MapHistoricalCandle)
+                .ToList();
+            foreach (var tick in ticks)
+                tick.IsAggVolume = false;
+
+            return ticks.Count > 0
+                ? ticks
+                : HistoricalDataManager.ReadStored(_connection, dataSeriesParams, from, to).Select(Session.MapHistoricalCandle).ToList();
+        }
+
+        private sealed class Subscription
+        {
+            public Subscription(DataSeriesParams dataSeriesParams, Action<string, IEnumerable<ICandle>> callback)
+            {
+                DataSeriesParams = dataSeriesParams;
+                Callback = callback;
+            }
+
+            public DataSeriesParams DataSeriesParams { get; }
+
+            public Action<string, IEnumerable<ICandle>> Callback { get; }
+
+            public DateTime ReadFrom { get; set; } = DateTime.MaxValue;
+
+            public DateTime ReadTo { get; set; } = DateTime.MinValue;
+
+            public List<ICandle> Read { get; set; } = new List<ICandle>();
+        }
+    }
+
+    internal sealed class PlaybackLiveRequest : IRequest
+    {
+        public PlaybackLiveRequest(DataSeriesParams dataSeriesParams)
+        {
+            DataSeriesParams = dataSeriesParams;
+        }
+
+        public DataSeriesParams DataSeriesParams { get; }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Interfaces;
+
+namespace GalteVan.Core.DataProviders.Playback;
+
+/// <summary>
+/// Replays the stored historical data as a live feed. Playback.CurrentDate is the moment the
+/// replay stands at: AdvanceTo plays what the store holds after it, up to a later time, to the
+/// live subscribers and moves it there; setting it (Go To Date) moves the replay to that moment
+/// without playing what lies between.
+/// </summary>
+public sealed class PlaybackConnection : ConnectionBase
+{
+    private readonly PlaybackClient _client;
+
+    public PlaybackConnection()
+    {
+        Options = new PlaybackConnectionOptions { Name = "Playback", DataProvider = "Historical Data" };
+        Name = Options.Name;
+        DataProvider = Options.DataProvider;
+        _client = new PlaybackClient(this);
+        Client = _client;
+    }
+
+    public Playback Playback { get; } = new Playback();
+
+    /// <summary>
+    /// Raised for each symbol with the ticks played to its subscribers.
+    /// </summary>
+    public event EventHandler<PlaybackEventArgs> TicksPlayed;
+
+    public override bool IsReadonly => true;
+
+    public override IDataProviderClient Client { get; set; }
+
+    public override void Connect()
+    {
+        IsConnected = true;
+    }
+
+    public override void Disconnect()
+    {
+        IsConnected = false;
+    }
+
+    public override IInstrumentManager CreateInstrumentManager()
+    {
+        return null;
+    }
+
+    /// <summary>
+    /// Plays the stored ticks (bars where the store has no ticks of a symbol) from after
+    /// Playback.CurrentDate up to time, then sets CurrentDate to time; nothing when time is not
+    /// later.
+    /// </summary>
+    public void AdvanceTo(DateTime time)
+    {
+        var from = Playback.CurrentDate;
+        if (time <= from)
+            return;
+
+        foreach (var (symbol, ticks) in _client.Play(from, time))
+            TicksPlayed?.Invoke(this, new PlaybackEventArgs { Symbol = symbol, Ticks = ticks });
+
+        Playback.CurrentDate = time;
+    }
+}
