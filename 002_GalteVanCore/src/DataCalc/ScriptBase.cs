@@ -124,12 +124,14 @@ namespace GalteVan.Core.DataCalc
         internal DataCalcContext DataCalcContextInternal => _dataCalcContext;
 
         /// <summary>
-        /// Names and types of the [GalteVanProperty] settings of this script's class.
+        /// Names and types of the [GalteVanProperty] settings of this script's class. The attribute is
+        /// read without the inherited-attribute walk, which would load the types of every property
+        /// (WPF's Brush of BackBrushAll among them).
         /// </summary>
         public IReadOnlyDictionary<string, Type> GalteVanPropertyTypes =>
             _galteVanPropertyTypes ??= GetType()
                 .GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(property => property.GetCustomAttribute<GalteVanPropertyAttribute>() != null)
+                .Where(property => property.GetCustomAttribute<GalteVanPropertyAttribute>(false) != null)
                 .ToDictionary(property => property.Name, property => property.PropertyType);
 
         public virtual void OnStateChanged()

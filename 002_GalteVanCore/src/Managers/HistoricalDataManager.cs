@@ -144,7 +144,8 @@ public class HistoricalDataManager
     }
 
     /// <summary>
-    /// The candles the store holds for the series from start to end: the series' own files, or for
+    /// The candles the store holds for the series from start to end: the series' own files (time
+    /// bars closing one bar length after they open), or for
     /// seconds, minutes and hours with no files of their own the 1-minute (1-second) files made
     /// into bars of the series' length. The connection's provider folder is read first, then the
     /// imported-data folder; times already read are not read again.
@@ -158,12 +159,17 @@ public class HistoricalDataManager
         var store = MarketDataStoreFactory.CreateDefault();
         var type = dataSeriesParams.DataSeriesType;
         var value = Math.Max(1, dataSeriesParams.DataSeriesValue);
+        var interval = GetInterval(dataSeriesParams);
         var own = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, type, value, start, end);
         if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour))
+        {
+            // The store keeps open times only; a time bar closes one bar length later.
+            foreach (var candle in own.Where(candle => interval > TimeSpan.Zero && candle.CloseTime <= candle.Time))
+                candle.CloseTime = candle.Time + interval;
             return own;
+        }
 
         var baseType = type == DataSeriesType.Second ? DataSeriesType.Second : DataSeriesType.Minute;
-        var interval = GetInterval(dataSeriesParams);
         var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, end + interval);
         return Aggregate(baseCandles, interval)
             .Where(candle => candle.Time >= start && candle.Time <= end)
