@@ -43,6 +43,14 @@ namespace GalteVan
         }
 
         /// <summary>
+        /// Backtests a strategy over stored data and exports its trades.
+        /// </summary>
+        private void Backtest_Click(object sender, RoutedEventArgs e)
+        {
+            new BacktestWindow { Owner = this }.ShowDialog();
+        }
+
+        /// <summary>
         /// Runs the Research Lab tool named in the menu item's Tag through the command bridge (as
         /// Rion calls it) and writes its answer to the log.
         /// </summary>
