@@ -278,6 +278,7 @@ public class Session
             .ToList()
             .Select(list => new InstrumentListViewModel
             {
+                Id = list.Id,
                 Name = list.Name,
                 Instruments = new ObservableCollection<InstrumentViewModel>(list.InstrumentInstrumentLists
                     .Where(link => link.Instrument != null)

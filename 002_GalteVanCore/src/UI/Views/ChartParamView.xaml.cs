@@ -79,8 +79,8 @@ namespace GalteVan.Core.UI.Views
             periodEndDatePicker.SelectedDate = end.Date;
 
             var range = DataSeriesParamsViewModel.NormalizeInclusiveCalendarRange(start, end);
-            viewModel.PeriodStart = range.start;
-            viewModel.PeriodEnd = range.end;
+            viewModel.PeriodStart = range.StartUtc;
+            viewModel.PeriodEnd = range.EndUtc;
             return true;
         }
 

@@ -1,5 +1,4 @@
 using GalteVan.Core.UI.Controls;
-using GalteVan.Core.UI.Views;
 
 namespace GalteVan.Core.UI.Windows
 {

@@ -1,4 +1,7 @@
+using System;
+using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.ViewModels.Instruments;
 
 namespace GalteVan.Core.ViewModels.DataSeries;
 
@@ -9,4 +12,30 @@ namespace GalteVan.Core.ViewModels.DataSeries;
 public class DataSeriesParamsViewModel : DataSeriesParams
 {
     public string Symbol { get; set; }
+
+    /// <summary>
+    /// How the period to load is given: back from now in days, weeks, months or years, or from
+    /// PeriodStart to PeriodEnd (CustomRange).
+    /// </summary>
+    public TimeFrameBase SelectedTimeFrameBase { get; set; }
+
+    /// <summary>
+    /// The instrument picked in a selector becomes the series' instrument and symbol; null clears
+    /// both.
+    /// </summary>
+    public void SelectSymbol(InstrumentViewModel instrument)
+    {
+        Instrument = instrument?.DataModel;
+        Symbol = instrument?.Symbol;
+    }
+
+    /// <summary>
+    /// Whole calendar days from the start date to the end date, both included: the start date at
+    /// 00:00 and the last tick of the end date, marked UTC. Times of day given are dropped.
+    /// </summary>
+    public static (DateTime StartUtc, DateTime EndUtc) NormalizeInclusiveCalendarRange(DateTime start, DateTime end)
+    {
+        return (DateTime.SpecifyKind(start.Date, DateTimeKind.Utc),
+                DateTime.SpecifyKind(end.Date.AddDays(1).AddTicks(-1), DateTimeKind.Utc));
+    }
 }

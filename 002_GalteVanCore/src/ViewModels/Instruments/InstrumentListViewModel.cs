@@ -7,6 +7,11 @@ namespace GalteVan.Core.ViewModels.Instruments;
 /// </summary>
 public class InstrumentListViewModel
 {
+    /// <summary>
+    /// The saved list's id; 0 for a list built from a connection.
+    /// </summary>
+    public int Id { get; set; }
+
     public string Name { get; set; }
 
     public ObservableCollection<InstrumentViewModel> Instruments { get; set; } = new ObservableCollection<InstrumentViewModel>();
