@@ -1,20 +1,47 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using GalteVan.Chart.Controls;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.CustomProperties.Editors;
+using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Common.UI;
 using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
+using GalteVan.Core.DataProviders.Hyperliquid;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.Playback;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Helpers;
 using GalteVan.Core.Services;
+using GalteVan.Core.UI.Windows;
+using GalteVan.Core.UI.Windows.Presets;
+using GalteVan.Core.ViewModels.DataSeries;
+using GalteVan.Core.ViewModels.Instruments;
+using GalteVan.Model.Model;
+using MahApps.Metro.Controls;
 
 namespace GalteVan
 {
     /// <summary>
-    /// The main window: the menu that reaches the program's windows and the log list.
+    /// The main window: the menu that reaches the program's windows, the configured connections
+    /// (connect, disconnect, search their instruments) and the log list (copy, clear).
     /// </summary>
-    public partial class MainWindow : Window
+    public partial class MainWindow : MetroWindow
     {
+        private readonly Playback _playback = new Playback { CurrentDate = DateTime.Now };
+        private ChartParamsViewModel _lastChartParams;
+
         public MainWindow()
         {
             InitializeComponent();
             LogList.ItemsSource = LogController.Instance.LogList;
+            LogList.DataContext = LogController.Instance;
+            ConnectionList.ItemsSource = Session.Instance.ConfiguredConnections;
+            SourceInitialized += (_, _) => WindowBackdropHelper.ApplyBackdropWithFallback(this);
         }
 
         /// <summary>
@@ -46,6 +73,217 @@ namespace GalteVan
         private void SupportInfo_Click(object sender, RoutedEventArgs e)
         {
             MessageBox.Show(this, string.Join(Environment.NewLine, ChartRenderEnvironmentService.FormatSupportLines()), "Support info");
+        }
+
+        private static ConnectionBase ConnectionOf(object sender) => (sender as FrameworkElement)?.DataContext as ConnectionBase;
+
+        private async void Connect_Click(object sender, RoutedEventArgs e)
+        {
+            var connection = ConnectionOf(sender);
+            if (connection == null)
+                return;
+
+            try
+            {
+                await connection.ConnectAsync();
+            }
+            catch (Exception exc)
+            {
+                await DialogHelper.ShowError($"{connection.Name} could not connect: {exc.Message}");
+            }
+        }
+
+        private async void Disconnect_Click(object sender, RoutedEventArgs e)
+        {
+            var connection = ConnectionOf(sender);
+            if (connection == null || !await DialogHelper.ShowConfirmation($"Disconnect {connection.Name}?"))
+                return;
+
+            await connection.DisconnectAsync();
+        }
+
+        /// <summary>
+        /// The connection's instrument search; instruments it adds are stored for the connection
+        /// (one row per symbol), so the chart's instrument selector offers them.
+        /// </summary>
+        private async void Instruments_Click(object sender, RoutedEventArgs e)
+        {
+            var connection = ConnectionOf(sender);
+            var manager = connection?.CreateInstrumentManager();
+            if (manager == null)
+            {
+                await DialogHelper.ShowMessage($"{connection?.Name} has no instrument search.");
+                return;
+            }
+
+            manager.InstrumentsAddedEvent += StoreInstruments;
+            var window = new MetroWindow
+            {
+                Title = $"{connection.Name} instruments",
+                Owner = this,
+                Width = 800,
+                Height = 500,
+                Content = new GenericProviderInstrumentsView { DataContext = manager }
+            };
+            window.Closed += (_, _) => manager.InstrumentsAddedEvent -= StoreInstruments;
+            window.Show();
+        }
+
+        private static void StoreInstruments(List<Instrument> instruments)
+        {
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            var added = instruments
+                .Where(instrument => !context.Instruments.Any(stored => stored.ConnectionId == instrument.ConnectionId && stored.Symbol == instrument.Symbol))
+                .ToList();
+            context.Instruments.AddRange(added);
+            context.SaveChanges();
+            LogController.Print($"{added.Count} instrument(s) stored, {instruments.Count - added.Count} already there.");
+        }
+
+        /// <summary>
+        /// The chart parameters: the instrument (asked by symbol and resolved through the session)
+        /// and the last 30 days; the chart opens on them.
+        /// </summary>
+        private async void NewChart_Click(object sender, RoutedEventArgs e)
+        {
+            var symbol = await DialogHelper.ShowInput("Instrument symbol", "New chart");
+            if (string.IsNullOrWhiteSpace(symbol))
+                return;
+
+            var chartParams = new ChartParamsViewModel();
+            chartParams.DataSeriesParams.Symbol = symbol;
+            chartParams.DataSeriesParams.SelectedTimeFrameBase = TimeFrameBase.CustomRange;
+            (chartParams.DataSeriesParams.PeriodStart, chartParams.DataSeriesParams.PeriodEnd) =
+                DataSeriesParamsViewModel.NormalizeInclusiveCalendarRange(DateTime.UtcNow.AddDays(-30), DateTime.UtcNow);
+            try
+            {
+                await DataSeriesInstrumentResolver.ResolveRequiredAsync(chartParams.DataSeriesParams);
+            }
+            catch (InvalidOperationException exc)
+            {
+                await DialogHelper.ShowError(exc.Message);
+                return;
+            }
+
+            _lastChartParams = chartParams;
+            await OpenChart(chartParams);
+        }
+
+        /// <summary>
+        /// Bars come from the instrument's connection when it serves history; the chart's context
+        /// is calculated over them before the chart opens.
+        /// </summary>
+        private async Task OpenChart(ChartParamsViewModel chartParams)
+        {
+            var parameters = chartParams.DataSeriesParams;
+            var connection = Session.Instance.GetConnection(parameters.Instrument.ConnectionId) as ConnectionBase;
+            var context = new DataCalcContext(parameters, connection);
+            if (connection is IDataProvider provider && connection.Client != null)
+            {
+                var progress = await DialogHelper.ShowProgress($"Loading {parameters.DataSeriesName}...");
+                try
+                {
+                    var request = connection.Client.GetHistoricalDataRequest(parameters, parameters.PeriodStart, parameters.PeriodEnd);
+                    var candles = await provider.GetHistoricalData(request);
+                    context.LoadCandles(candles.Select(Session.MapHistoricalCandle));
+                }
+                catch (Exception exc)
+                {
+                    LogController.Print($"Bars of {parameters.DataSeriesName} could not be loaded: {exc.Message}");
+                }
+                finally
+                {
+                    if (progress != null)
+                        await progress.CloseAsync();
+                }
+            }
+
+            context.Calculate();
+            new ChartWindow(context) { Owner = this }.Show();
+        }
+
+        /// <summary>
+        /// Names the last chart's parameters and stores them as a chart preset.
+        /// </summary>
+        private async void SaveChartPreset_Click(object sender, RoutedEventArgs e)
+        {
+            if (_lastChartParams == null)
+            {
+                await DialogHelper.ShowWarning("Open a chart first.");
+                return;
+            }
+
+            if (new PresetNameWindow(_lastChartParams) { Owner = this }.ShowDialog() != true || string.IsNullOrWhiteSpace(_lastChartParams.PresetName))
+                return;
+
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            context.Presets.Add(new Preset
+            {
+                Name = _lastChartParams.PresetName,
+                Guid = Guid.NewGuid().ToString(),
+                Type = (int)PresetType.Chart,
+                Data = JsonHelper.ToJson(_lastChartParams.DataSeriesParams)
+            });
+            context.SaveChanges();
+            LogController.Print($"Chart preset {_lastChartParams.PresetName} saved.");
+        }
+
+        private async void InstrumentDetails_Click(object sender, RoutedEventArgs e)
+        {
+            var symbol = await DialogHelper.ShowInput("Instrument symbol", "Instrument details");
+            if (string.IsNullOrWhiteSpace(symbol))
+                return;
+
+            var instrument = await Session.Instance.GetInstrument(symbol);
+            if (instrument == null)
+            {
+                await DialogHelper.ShowWarning($"Instrument {symbol} is not known.");
+                return;
+            }
+
+            new InstrumentWindow(new InstrumentViewModel(instrument)) { Owner = this }.ShowDialog();
+        }
+
+        /// <summary>
+        /// One entry per loaded strategy, opening its optimizer parameters.
+        /// </summary>
+        private void OptimizerParametersMenu_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            OptimizerParametersMenu.Items.Clear();
+            foreach (var strategy in Session.Instance.Strategies.OfType<StrategyBase>())
+            {
+                var item = new MenuItem { Header = strategy.DisplayName };
+                item.Click += (_, _) => new OptimizerParametersWindow(strategy.Optimizer) { Owner = this }.ShowDialog();
+                OptimizerParametersMenu.Items.Add(item);
+            }
+
+            if (OptimizerParametersMenu.Items.Count == 0)
+                OptimizerParametersMenu.Items.Add(new MenuItem { Header = "(no strategy loaded)", IsEnabled = false });
+        }
+
+        private void GoToDate_Click(object sender, RoutedEventArgs e)
+        {
+            if (new GoToDateWindow(_playback) { Owner = this }.ShowDialog() == true)
+                LogController.Print($"Playback moved to {_playback.CurrentDate:yyyy-MM-dd HH:mm:ss}.");
+        }
+
+        /// <summary>
+        /// The wallet-connect window for a WalletConnect pairing URI; a blank URI shows the
+        /// restored-session form.
+        /// </summary>
+        private async void HyperliquidWallet_Click(object sender, RoutedEventArgs e)
+        {
+            var uri = await DialogHelper.ShowInput("WalletConnect URI (blank to reuse the saved session)", "Hyperliquid wallet");
+            if (uri == null)
+                return;
+
+            new HyperliquidWalletConnectWindow(uri, "Arbitrum", builderConfigured: false) { Owner = this }.Show();
+        }
+
+        private void HyperliquidDeposit_Click(object sender, RoutedEventArgs e)
+        {
+            if (HyperliquidDepositAmountWindow.TryPrompt(this, 5m, out var amount))
+                LogController.Print($"Hyperliquid deposit of {amount} USDC requested.");
         }
     }
 }
