@@ -16,6 +16,7 @@ using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Playback;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Helpers;
+using GalteVan.Core.ResearchLab;
 using GalteVan.Core.Services;
 using GalteVan.Core.UI.Windows;
 using GalteVan.Core.UI.Windows.Presets;
@@ -23,6 +24,7 @@ using GalteVan.Core.ViewModels.DataSeries;
 using GalteVan.Core.ViewModels.Instruments;
 using GalteVan.Model.Model;
 using MahApps.Metro.Controls;
+using Newtonsoft.Json;
 
 namespace GalteVan
 {
@@ -65,6 +67,19 @@ namespace GalteVan
             {
                 LogController.Print($"Tick import failed: {exc.Message}");
             }
+        }
+
+        /// <summary>
+        /// Runs the Research Lab tool named in the menu item's Tag through the command bridge (as
+        /// Rion calls it) and writes its answer to the log.
+        /// </summary>
+        private void ResearchTool_Click(object sender, RoutedEventArgs e)
+        {
+            var tool = (string)((FrameworkElement)sender).Tag;
+            var result = new ResearchLabCommandBridge().Execute(tool, null);
+            LogController.Print(result.Success
+                ? $"{tool}: {JsonConvert.SerializeObject(result.Data)}"
+                : $"{tool} failed: {result.Error}");
         }
 
         /// <summary>
