@@ -40,11 +40,11 @@ public abstract class BaseInstrumentManager<TViewModel, TModel> : ViewModelBase,
     private bool _isAddEnable;
     private bool _isAddAllEnable;
     private bool _isFindEnable = true;
+    private ICollectionView _instrumentsView;
 
     protected BaseInstrumentManager(ConnectionBase connection)
     {
         Connection = connection;
-        InstrumentsView = CollectionViewSource.GetDefaultView(Instruments);
         FindCommand = new OperationCommand(_ => RunFind());
         AddCommand = new OperationCommand(_ => AddInstruments(SelectedInstrument == null ? Array.Empty<TViewModel>() : new[] { SelectedInstrument }));
         AddAllCommand = new OperationCommand(_ => AddInstruments(InstrumentsView.Cast<TViewModel>().ToList()));
@@ -58,9 +58,10 @@ public abstract class BaseInstrumentManager<TViewModel, TModel> : ViewModelBase,
     public ObservableCollection<TViewModel> Instruments { get; } = new ObservableCollection<TViewModel>();
 
     /// <summary>
-    /// The view the grid shows over Instruments; a provider may filter it.
+    /// The view the grid shows over Instruments; a provider may filter it. Made on first use, so a
+    /// manager that no grid shows needs no WPF.
     /// </summary>
-    public ICollectionView InstrumentsView { get; }
+    public ICollectionView InstrumentsView => _instrumentsView ??= CollectionViewSource.GetDefaultView(Instruments);
 
     public OperationCommand FindCommand { get; }
 
@@ -189,20 +190,28 @@ public abstract class BaseInstrumentManager<TViewModel, TModel> : ViewModelBase,
     protected abstract Task FindInstruments();
 
     /// <summary>
-    /// The provider model as XML, for Instrument.ProviderData; null gives an empty string.
+    /// The provider model as XML, for Instrument.ProviderData; empty when it is null or does not
+    /// serialize.
     /// </summary>
     protected static string Serialize(TModel model)
     {
         if (model == null)
             return string.Empty;
 
-        var serializer = new XmlSerializer(typeof(TModel));
-        using var writer = new StringWriter();
-        using var xmlWriter = XmlWriter.Create(writer);
-        var namespaces = new XmlSerializerNamespaces();
-        namespaces.Add(string.Empty, string.Empty);
-        serializer.Serialize(xmlWriter, model, namespaces);
-        return writer.ToString();
+        try
+        {
+            var serializer = new XmlSerializer(typeof(TModel));
+            using var writer = new StringWriter();
+            using var xmlWriter = XmlWriter.Create(writer);
+            var namespaces = new XmlSerializerNamespaces();
+            namespaces.Add(string.Empty, string.Empty);
+            serializer.Serialize(xmlWriter, model, namespaces);
+            return writer.ToString();
+        }
+        catch (InvalidOperationException)
+        {
+            return string.Empty;
+        }
     }
 
     /// <summary>
