@@ -38,4 +38,15 @@ public class DataSeriesParamsViewModel : DataSeriesParams
         return (DateTime.SpecifyKind(start.Date, DateTimeKind.Utc),
                 DateTime.SpecifyKind(end.Date.AddDays(1).AddTicks(-1), DateTimeKind.Utc));
     }
+
+    /// <summary>
+    /// The instrument is a standard exchange future (not a crypto derivative), whose dates name
+    /// trading sessions.
+    /// </summary>
+    public bool IsStandardFuturesInstrument => Market.HistoricalMarginPolicy.IsStandardExchangeFuture(Instrument);
+
+    /// <summary>
+    /// A copy of the parameters; the instrument is shared.
+    /// </summary>
+    public object Clone() => MemberwiseClone();
 }
