@@ -1,6 +1,7 @@
 using System;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.ViewModels.Instruments;
 
 namespace GalteVan.Core.ViewModels.DataSeries;
 
@@ -17,6 +18,16 @@ public class DataSeriesParamsViewModel : DataSeriesParams
     /// PeriodStart to PeriodEnd (CustomRange).
     /// </summary>
     public TimeFrameBase SelectedTimeFrameBase { get; set; }
+
+    /// <summary>
+    /// The instrument picked in a selector becomes the series' instrument and symbol; null clears
+    /// both.
+    /// </summary>
+    public void SelectSymbol(InstrumentViewModel instrument)
+    {
+        Instrument = instrument?.DataModel;
+        Symbol = instrument?.Symbol;
+    }
 
     /// <summary>
     /// Whole calendar days from the start date to the end date, both included: the start date at
