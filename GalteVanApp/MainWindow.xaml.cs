@@ -56,6 +56,15 @@ namespace GalteVan
         }
 
         /// <summary>
+        /// Recompiles the custom-script project off the UI thread and loads it, as at start-up;
+        /// errors go to the log.
+        /// </summary>
+        private async void CompileCustomScripts_Click(object sender, RoutedEventArgs e)
+        {
+            await Task.Run(() => CustomScriptCompiler.CompileAsync(SystemOptions.Instance.CstPrjPath, SystemOptions.Instance.CstPrjDllPath));
+        }
+
+        /// <summary>
         /// The machine, runtime and render facts a support request needs (remote session, WPF render tier).
         /// </summary>
         private void SupportInfo_Click(object sender, RoutedEventArgs e)

@@ -87,8 +87,8 @@ public class Session
     /// <summary>
     /// Brings the program's core up: the database under appDataPath (Documents\GalteVan when not
     /// given) migrated, the options read, file logging started, the bundled custom scripts seeded
-    /// into the custom project, and the configured connections loaded, those set to auto-connect
-    /// being connected.
+    /// into the custom project, that project compiled and loaded (bar types, add-ons), and the
+    /// configured connections loaded, those set to auto-connect being connected.
     /// </summary>
     public void Start(string appDataPath = null)
     {
@@ -107,6 +107,7 @@ public class Session
 
         LogController.Init();
         BundledCustomScriptSeeder.Seed(SystemOptions.Instance.CstPrjPath, SystemOptions.Instance.CstPrjDllPath);
+        CustomScriptCompiler.CompileAsync(SystemOptions.Instance.CstPrjPath, SystemOptions.Instance.CstPrjDllPath).GetAwaiter().GetResult();
         LoadConfiguredConnections();
         LogController.Print("GalteVan started.", true);
     }

@@ -41,6 +41,17 @@ public class SystemOptions
     public string CstPrjDllPath { get; set; } = Path.Combine(DefaultCustomProjectPath, "bin", "$(ConfigurationName)");
 
     /// <summary>
+    /// The custom scripts are compiled as Debug (into bin\Debug) rather than Release.
+    /// </summary>
+    public bool CompileDebug { get; set; }
+
+    /// <summary>
+    /// A recompile swaps the new custom-script assembly in at once; off, the running one stays
+    /// until the next start.
+    /// </summary>
+    public bool ReloadOnRecompile { get; set; } = true;
+
+    /// <summary>
     /// Saved grid column layouts, by grid name.
     /// </summary>
     public Dictionary<string, GridColumnCustomization> ViewOptions { get; } = new Dictionary<string, GridColumnCustomization>();
@@ -73,6 +84,12 @@ public class SystemOptions
 
         if (options.TryGetValue("CstPrjDllPath", out var dllPath) && !string.IsNullOrWhiteSpace(dllPath.Value))
             CstPrjDllPath = dllPath.Value;
+
+        if (options.TryGetValue("CompileDebug", out var compileDebug))
+            CompileDebug = compileDebug.ValueBool;
+
+        if (options.TryGetValue("ReloadOnRecompile", out var reloadOnRecompile))
+            ReloadOnRecompile = reloadOnRecompile.ValueBool;
 
         var viewOptions = context.ViewOptions.ToList();
         if (viewOptions.Count > 0)

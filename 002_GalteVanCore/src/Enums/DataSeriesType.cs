@@ -22,4 +22,10 @@ public enum DataSeriesType
     Second = 5,
     [Description("Tick")]
     Tick = 6,
+
+    /// <summary>
+    /// Built from whatever base series the chart supplies (the custom line-break bars).
+    /// </summary>
+    [Description("Default")]
+    Default = 7,
 }

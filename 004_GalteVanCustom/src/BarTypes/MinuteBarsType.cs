@@ -10,10 +10,10 @@ public sealed class MinuteBarsType : PassThroughCustomBarType
     public override string Description => "Passes GalteVan minute bars through as a custom bar type.";
 
     /// <summary>
-    /// Minute bars pass through unchanged, with historical data kept and five days loaded by
+    /// Minute bars pass through unchanged as intraday bars, with five days loaded by
     /// default.
     /// </summary>
-    public MinuteBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Minute, maintainBarHistoricalData: true, defaultDaysToLoad: 5)
+    public MinuteBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Minute, isIntraday: true, defaultDaysToLoad: 5)
     {
     }
 }

@@ -12,7 +12,7 @@ public sealed class MonthBarsType : CalendarPeriodCustomBarType
     /// <summary>
     /// Daily bars are grouped under the first day of their month.
     /// </summary>
-    public MonthBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Daily, time => new DateTime(time.Year, time.Month, 1), 365)
+    public MonthBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Day, time => new DateTime(time.Year, time.Month, 1), 365)
     {
     }
 }

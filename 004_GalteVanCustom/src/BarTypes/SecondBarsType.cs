@@ -10,10 +10,10 @@ public sealed class SecondBarsType : PassThroughCustomBarType
     public override string Description => "Passes GalteVan second bars through as a custom bar type.";
 
     /// <summary>
-    /// Second bars pass through unchanged, with historical data kept and five days loaded by
+    /// Second bars pass through unchanged as intraday bars, with five days loaded by
     /// default.
     /// </summary>
-    public SecondBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Second, maintainBarHistoricalData: true, defaultDaysToLoad: 5)
+    public SecondBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Second, isIntraday: true, defaultDaysToLoad: 5)
     {
     }
 }

@@ -10,7 +10,7 @@ public sealed class WeekBarsType : CalendarPeriodCustomBarType
     public override string Description => "Builds Monday-start week bars from GalteVan daily data.";
 
     public WeekBarsType() : base(
-        GalteVan.Core.Enums.DataSeriesType.Daily,
+        GalteVan.Core.Enums.DataSeriesType.Day,
         GetWeekStart,
         180)
     {

@@ -12,7 +12,7 @@ public sealed class YearsBarsType : CalendarPeriodCustomBarType
     /// <summary>
     /// Monthly bars are grouped under January 1 of their year.
     /// </summary>
-    public YearsBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Monthly, time => new DateTime(time.Year, 1, 1), 3650)
+    public YearsBarsType() : base(GalteVan.Core.Enums.DataSeriesType.Month, time => new DateTime(time.Year, 1, 1), 3650)
     {
     }
 }
