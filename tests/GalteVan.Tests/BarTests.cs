@@ -9,6 +9,7 @@ using GalteVan.Model.Model;
 
 namespace GalteVan.Tests;
 
+[Collection("Session")]
 public class BarTests
 {
     private static readonly DateTime Start = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);

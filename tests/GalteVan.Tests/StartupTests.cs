@@ -99,7 +99,8 @@ namespace GalteVan.Tests
             Assert.Equal("// sample indicator", File.ReadAllText(Path.Combine(project, "src", "Indicators", "Sample.cs")));
             Assert.True(File.Exists(Path.Combine(project, "GalteVan.Custom.csproj")));
             Assert.Equal("assembly bytes", File.ReadAllText(Path.Combine(project, "bin", "Debug", "GalteVan.Custom.dll")));
-            Assert.Equal("assembly bytes", File.ReadAllText(Path.Combine(project, "bin", "Release", "GalteVan.Custom.dll")));
+            // Start then compiled the project into bin\Release (CompileDebug is off), over the seeded one.
+            Assert.Equal("GalteVan.Custom", System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(project, "bin", "Release", "GalteVan.Custom.dll")).Name);
             Assert.False(File.Exists(Path.Combine(project, "bin", "Release", "GalteVan.Custom.dll.renritro-update")));
 
             // A new database has no connections.

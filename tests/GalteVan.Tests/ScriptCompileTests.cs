@@ -1,0 +1,377 @@
+using System.Reflection;
+using GalteVan.Chart.Classes;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataCalc.Addons;
+using GalteVan.Core.DataCalc.Bars;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Core.Market;
+using GalteVan.Model.Model;
+
+namespace GalteVan.Tests;
+
+/// <summary>
+/// The custom-script compile as the program runs it at start: a folder of scripts compiled at run
+/// time into GalteVan.Custom.dll and loaded (bar types registered, add-ons loaded). The folder is
+/// written here and uses no WPF type. The loaded assembly, the bar registry and the options are
+/// process-wide, so these run in the Session collection.
+/// </summary>
+[Collection("Session")]
+public class ScriptCompileTests : IDisposable
+{
+    private const string PairBarsSource = """
+        using GalteVan.Chart.Interfaces;
+        using GalteVan.Core.DataCalc.Bars;
+
+        namespace GalteVan.Custom.BarTypes;
+
+        /// Two base bars make one bar.
+        public sealed class PairBars : BarTypeBase
+        {
+            private GalteVan.Chart.Classes.Candle? _open;
+
+            public override string Name => "PairBars";
+
+            public override string DisplayName => "Pair Bars VERSION";
+
+            public override void Reset(BarBuilderContext context) => _open = null;
+
+            public override IReadOnlyList<BarUpdate> ProcessBaseBar(ICandle candle)
+            {
+                if (_open == null)
+                {
+                    _open = new GalteVan.Chart.Classes.Candle { t = candle.t, ct = candle.ct, O = candle.O, H = candle.H, L = candle.L, C = candle.C, V = candle.V };
+                    return Array.Empty<BarUpdate>();
+                }
+
+                var bar = _open;
+                _open = null;
+                bar.ct = candle.ct;
+                bar.H = Math.Max(bar.H, candle.H);
+                bar.L = Math.Min(bar.L, candle.L);
+                bar.C = candle.C;
+                bar.V += candle.V;
+                bar.IsClosed = true;
+                return new[] { BarUpdate.Add(bar) };
+            }
+        }
+        """;
+
+    private const string ScaledSource = """
+        using GalteVan.Core.Attributes;
+        using GalteVan.Core.DataCalc;
+        using GalteVan.Core.Enums;
+
+        namespace GalteVan.Custom.Indicators;
+
+        public class Scaled : Indicator
+        {
+            [GalteVanProperty]
+            public double Factor { get; set; }
+
+            public Series<double> Value { get; private set; }
+
+            public override void OnStateChanged()
+            {
+                if (State == State.SetDefaults)
+                    Factor = 1;
+                else if (State == State.DataLoaded)
+                    AddSeries(Value = new Series<double>());
+            }
+
+            public override void OnBarUpdate() => Value[0] = Input[0] * Factor;
+        }
+        """;
+
+    /// <summary>
+    /// The base the generated indicator factories of Strategy reach the indicators through.
+    /// </summary>
+    private const string StrategySource = """
+        using GalteVan.Custom.Indicators;
+
+        namespace GalteVan.Custom.Strategies;
+
+        public abstract partial class Strategy : GalteVan.Core.DataCalc.StrategyBase
+        {
+            protected Indicator indicator = new Indicator();
+        }
+        """;
+
+    private const string ScaledUserSource = """
+        namespace GalteVan.Custom.Strategies;
+
+        public class ScaledUser : Strategy
+        {
+            public List<double> Seen { get; } = new();
+
+            public override void OnBarUpdate() => Seen.Add(Scaled(2).Value[0]);
+        }
+        """;
+
+    private const string StepBuyerSource = """
+        using GalteVan.SDK;
+
+        namespace GalteVan.Custom.Strategies;
+
+        [Display(Name = "Step buyer")]
+        public sealed class StepBuyer : StrategyBase
+        {
+            [Parameter(Display = "Quantity", Min = 1, Max = 5)]
+            public int Quantity { get; set; } = 1;
+
+            public override void OnBar(int index)
+            {
+                if (index == 1)
+                    BuyMarket(Quantity);
+            }
+        }
+        """;
+
+    private const string AddonSource = """
+        using GalteVan.Core.DataCalc.Addons;
+
+        namespace GalteVan.Custom.Addons;
+
+        public sealed class ProbeAddon : AddonBase
+        {
+            public override string Version => "VERSION";
+
+            protected override void OnLoad() => Print($"Probe add-on VERSION loaded, on the session: {ReferenceEquals(Context.Session, GalteVan.Core.Classes.Session.Instance)}");
+
+            protected override void OnUnload() => Print("Probe add-on VERSION unloaded");
+        }
+
+        public sealed class BrokenAddon : AddonBase
+        {
+            protected override void OnLoad() => throw new InvalidOperationException("no feed VERSION");
+        }
+        """;
+
+    private static readonly DateTime Start = new DateTime(2026, 3, 2, 9, 0, 0);
+
+    private readonly string _project = Path.Combine(TestHome.Root, "custom-" + Guid.NewGuid().ToString("N"));
+
+    public ScriptCompileTests()
+    {
+        SystemOptions.Instance.CompileDebug = false;
+        SystemOptions.Instance.ReloadOnRecompile = true;
+    }
+
+    private string DllPath => Path.Combine(_project, "bin", "$(ConfigurationName)");
+
+    private string ReleaseDll => Path.Combine(_project, "bin", "Release", "GalteVan.Custom.dll");
+
+    public void Dispose()
+    {
+        SystemOptions.Instance.CompileDebug = false;
+        SystemOptions.Instance.ReloadOnRecompile = true;
+        if (Directory.Exists(_project))
+            Directory.Delete(_project, true);
+    }
+
+    private void Write(string relativePath, string text)
+    {
+        string path = Path.Combine(_project, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    private void WriteBarType(string version) => Write(Path.Combine("src", "BarTypes", "PairBars.cs"), PairBarsSource.Replace("VERSION", version));
+
+    private Task<CompileState> Compile() => CustomScriptCompiler.CompileAsync(_project, DllPath);
+
+    private static BarBuilderDescriptor PairBars() =>
+        BarBuilderRegistry.GetDescriptors().Single(descriptor => descriptor.Key == "custom:PairBars");
+
+    private static DataCalcContext Context(params double[] closes)
+    {
+        var context = new DataCalcContext(new DataSeriesParams
+        {
+            Instrument = new Instrument { Symbol = "ESH6", PriceIncrements = "0.25" },
+            DataSeriesType = DataSeriesType.Minute,
+            DataSeriesValue = 1
+        });
+        context.LoadCandles(closes.Select((close, i) => (ICandle)new Candle
+        {
+            t = Start.AddMinutes(i), ct = Start.AddMinutes(i + 1), O = close, H = close + 1, L = close - 1, C = close, V = 100, IsClosed = true
+        }));
+        return context;
+    }
+
+    private static List<string> LogLines() => LogController.SnapshotLogLines().ToList();
+
+    [Fact]
+    public async Task CompiledFolderRegistersItsBarTypeMakesItsIndicatorAndRunsItsSdkStrategy()
+    {
+        WriteBarType("v1");
+        Write(Path.Combine("src", "Indicators", "Scaled.cs"), ScaledSource);
+        Write(Path.Combine("src", "Strategies", "Strategy.cs"), StrategySource);
+        Write(Path.Combine("src", "Strategies", "ScaledUser.cs"), ScaledUserSource);
+        Write(Path.Combine("src", "Strategies", "StepBuyer.cs"), StepBuyerSource);
+
+        Assert.Equal(CompileState.Compiled, await Compile());
+
+        Assert.Equal("GalteVan.Custom", AssemblyName.GetAssemblyName(ReleaseDll).Name);
+        Assert.Contains(LogLines(), line => line.Contains("Custom scripts compiled: 5 file(s)"));
+
+        // The bar type is registered and builds bars by its name.
+        var descriptor = PairBars();
+        Assert.Equal("Pair Bars v1", descriptor.DisplayName);
+        var bars = BarSeriesBuilder.BuildObservable(
+            new DataSeriesParams { BarType = BarType.Custom, CustomBarTypeName = "PairBars" },
+            Enumerable.Range(0, 4).Select(i => (ICandle)new Candle { t = Start.AddMinutes(i), ct = Start.AddMinutes(i + 1), O = 10 + i, H = 10 + i, L = 10 + i, C = 10 + i, V = 1 }));
+        Assert.Equal(new[] { 11.0, 13 }, bars.Select(bar => bar.C));
+        Assembly assembly = descriptor.BuilderType!.Assembly;
+
+        // A native strategy gets the indicator through the generated factory: made once, then
+        // taken from the cache on every bar.
+        var user = (StrategyBase)Activator.CreateInstance(assembly.GetType("GalteVan.Custom.Strategies.ScaledUser")!)!;
+        var context = Context(10, 11, 12);
+        context.AddScript(user);
+        context.Calculate();
+        Assert.Equal(new[] { 20.0, 22, 24 }, (List<double>)user.GetType().GetProperty("Seen")!.GetValue(user)!);
+        var scaled = Assert.Single(context.Scripts, script => script.GetType().Name == "Scaled");
+        Assert.Equal(2.0, scaled.GetType().GetProperty("Factor")!.GetValue(scaled));
+
+        // The SDK strategy runs through the host generated for it, its parameter projected.
+        var host = (StrategyBase)Activator.CreateInstance(assembly.GetType("GalteVan.Custom.Strategies.StepBuyer" + "GalteVanHost")!)!;
+        var sdkContext = Context(10, 11, 12);
+        sdkContext.AddScript(host);
+        host.GetType().GetProperty("Quantity")!.SetValue(host, 3);
+        sdkContext.Calculate();
+        Assert.Equal("Step buyer", host.Name);
+        var buy = Assert.Single(host.GetOrders(TradeSourceType.Historical));
+        Assert.Equal((OrderAction.Buy, 3.0), (buy.OrderAction, buy.Quantity));
+    }
+
+    [Fact]
+    public async Task SourceWithAnErrorIsReportedAndThePreviousAssemblyStays()
+    {
+        WriteBarType("v1");
+        Assert.Equal(CompileState.Compiled, await Compile());
+        byte[] compiled = File.ReadAllBytes(ReleaseDll);
+
+        WriteBarType("v2");
+        Write(Path.Combine("src", "Broken.cs"), "namespace GalteVan.Custom; public class Broken { int Value => missing; }");
+        Assert.Equal(CompileState.Failed, await Compile());
+
+        var lines = LogLines();
+        Assert.Contains(lines, line => line.Contains("Custom script compile error:") && line.Contains("Broken.cs") && line.Contains("CS0103"));
+        Assert.Contains(lines, line => line.Contains("Custom script compile failed with 1 error(s)"));
+        Assert.Equal("Pair Bars v1", PairBars().DisplayName);
+        Assert.Equal(compiled, File.ReadAllBytes(ReleaseDll));
+    }
+
+    [Fact]
+    public async Task CompileDebugWritesBinDebugAndReloadOnRecompileOffKeepsTheRunningAssembly()
+    {
+        SystemOptions.Instance.CompileDebug = true;
+        WriteBarType("v1");
+        Assert.Equal(CompileState.Compiled, await Compile());
+        Assert.True(File.Exists(Path.Combine(_project, "bin", "Debug", "GalteVan.Custom.dll")));
+        Assert.True(File.Exists(Path.Combine(_project, "bin", "Debug", "GalteVan.Custom.pdb")));
+        Assert.False(File.Exists(ReleaseDll));
+
+        SystemOptions.Instance.CompileDebug = false;
+        SystemOptions.Instance.ReloadOnRecompile = false;
+        WriteBarType("v2");
+        Assert.Equal(CompileState.Compiled, await Compile());
+
+        // Written, but the running scripts stay until the next start.
+        Assert.True(File.Exists(ReleaseDll));
+        Assert.Equal("Pair Bars v1", PairBars().DisplayName);
+
+        SystemOptions.Instance.ReloadOnRecompile = true;
+        Assert.Equal(CompileState.Compiled, await Compile());
+        Assert.Equal("Pair Bars v2", PairBars().DisplayName);
+    }
+
+    [Fact]
+    public async Task FilesTheProjectFileRemovesAndBinObjAreLeftOut()
+    {
+        WriteBarType("v1");
+        Write("GalteVan.Custom.csproj", """
+            <Project Sdk="Microsoft.NET.Sdk">
+              <ItemGroup Label="Not yet built">
+                <Compile Remove="src\Unfinished\Draft.cs" />
+              </ItemGroup>
+            </Project>
+            """);
+        Write(Path.Combine("src", "Unfinished", "Draft.cs"), "this is not C#");
+        Write(Path.Combine("obj", "Debug", "Stale.cs"), "neither is this");
+
+        Assert.Equal(CompileState.Compiled, await Compile());
+        Assert.Contains(LogLines(), line => line.Contains("Custom scripts compiled: 1 file(s)"));
+    }
+
+    [Fact]
+    public async Task AddonsAreLoadedOnTheSessionAndUnloadedBeforeAReload()
+    {
+        Write(Path.Combine("src", "Addons", "ProbeAddon.cs"), AddonSource.Replace("VERSION", "v1"));
+        Assert.Equal(CompileState.Compiled, await Compile());
+
+        var lines = LogLines();
+        Assert.Contains(lines, line => line.EndsWith("Probe add-on v1 loaded, on the session: True"));
+        Assert.Contains(lines, line => line.EndsWith("Add-on loaded: ProbeAddon v1"));
+        // One add-on failing to load is reported and does not stop the others.
+        Assert.Contains(lines, line => line.EndsWith("Add-on BrokenAddon failed to load: no feed v1"));
+
+        Write(Path.Combine("src", "Addons", "ProbeAddon.cs"), AddonSource.Replace("VERSION", "v2"));
+        Assert.Equal(CompileState.Compiled, await Compile());
+
+        lines = LogLines();
+        int unloaded = lines.FindLastIndex(line => line.EndsWith("Probe add-on v1 unloaded"));
+        int loaded = lines.FindLastIndex(line => line.EndsWith("Probe add-on v2 loaded, on the session: True"));
+        Assert.True(unloaded >= 0 && unloaded < loaded);
+        Assert.DoesNotContain(lines, line => line.EndsWith("Add-on unloaded: BrokenAddon"));
+
+        // A compile that fails unloads nothing.
+        Write(Path.Combine("src", "Broken.cs"), "class Broken {");
+        Assert.Equal(CompileState.Failed, await Compile());
+        Assert.DoesNotContain(LogLines(), line => line.EndsWith("Probe add-on v2 unloaded"));
+    }
+
+    [Fact]
+    public void AddonLoadsWithItsContextAndUnloadsOnceOnlyWhenLoaded()
+    {
+        var context = new AddonContext(Session.Instance);
+        var addon = new CountingAddon();
+
+        addon.Load(context);
+        Assert.True(addon.IsLoaded);
+        Assert.Same(Session.Instance, addon.Context.Session);
+        addon.Unload();
+        addon.Unload();
+        Assert.Equal(1, addon.Unloads);
+        Assert.False(addon.IsLoaded);
+
+        // A failing OnLoad leaves it unloaded, its context kept, and Unload does nothing.
+        var failing = new CountingAddon { Fail = true };
+        Assert.Throws<InvalidOperationException>(() => failing.Load(context));
+        Assert.False(failing.IsLoaded);
+        Assert.Same(context, failing.Context);
+        failing.Unload();
+        Assert.Equal(0, failing.Unloads);
+    }
+
+    /// <summary>
+    /// An add-on on the 004 Addon base, as add-ons in the custom project are written.
+    /// </summary>
+    private sealed class CountingAddon : GalteVan.Custom.Addons.Addon
+    {
+        public bool Fail { get; init; }
+
+        public int Unloads { get; private set; }
+
+        protected override void OnLoad()
+        {
+            if (Fail)
+                throw new InvalidOperationException("no feed");
+        }
+
+        protected override void OnUnload() => Unloads++;
+    }
+}
