@@ -2,10 +2,12 @@ using System.Collections.ObjectModel;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataCalc.Backtesting;
 using GalteVan.Core.DataCalc.Bars;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
+using GalteVan.Core.ViewModels.DataSeries;
 using GalteVan.Custom.BarTypes;
 using GalteVan.Custom.Commissions;
 using GalteVan.Model.Model;
@@ -257,6 +259,28 @@ public class CustomBarTypeTests
             Assert.Equal(expected.Select(b => (b.t, Ohlcv(b), b.IsClosed)), actual.Select(b => (b.t, Ohlcv(b), b.IsClosed)));
             Assert.Equal(BarBuilderRegistry.FindDescriptor(Settings(core, null))!.Metadata.SourceRequirement,
                 BarBuilderRegistry.FindDescriptor(Settings(BarType.Custom, custom))!.Metadata.SourceRequirement);
+        }
+    }
+
+    [Fact]
+    public async Task BacktestChargesThePerContractCommissionOnEachClosedTrade()
+    {
+        var day = new DateTime(2025, 3, 12, 10, 0, 0);
+        string symbol = TestStore.NewSymbol("CM");
+        try
+        {
+            TestStore.WriteMinuteBars("Historical Data", symbol, TestStore.Closes(day, 10, 10, 10, 10, 12, 14, 15, 13, 11, 9, 10, 12, 14, 15, 15));
+            var series = new DataSeriesParamsViewModel { Symbol = symbol, Instrument = TestStore.Stock(symbol), HistoricalFillModel = HistoricalFillModel.OhlcStopFirst };
+
+            var result = await new BacktestRunner { Commission = new PerContract { Commission = 2.5 } }
+                .RunAsync(new BacktestRunTests.SmaCross(), series, day.Date, day.Date);
+
+            // Long 12 → 11 and short 11 → 12, one contract each: a point lost and 2.5 charged.
+            Assert.Equal(new[] { (2.5, -3.5), (2.5, -3.5) }, result.Trades.Select(t => (t.Commission, t.Profit)));
+        }
+        finally
+        {
+            TestStore.Delete(symbol);
         }
     }
 
