@@ -2,7 +2,6 @@ using GalteVan.Chart.Enums;
 using GalteVan.Core.DataCalc;
 using Brush = System.Windows.Media.Brush;
 using DashStyle = System.Windows.Media.DashStyle;
-using FontFamily = System.Windows.Media.FontFamily;
 
 namespace GalteVan.Chart.Classes;
 
@@ -41,7 +40,7 @@ public class Draw
     }
 
     public TextDrawing Text(ScriptBase owner, string tag, string text, int barsAgo, double y, Brush brush,
-        FontFamily font, double fontSize, Brush outlineBrush, Brush areaBrush, int areaOpacity, bool isBelowPrice)
+        string font, double fontSize, Brush outlineBrush, Brush areaBrush, int areaOpacity, bool isBelowPrice)
     {
         return Put(owner, new TextDrawing
         {
@@ -129,7 +128,7 @@ public class TextDrawing : DrawingObject
 {
     public string Text { get; set; }
 
-    public FontFamily Font { get; set; }
+    public string Font { get; set; }
 
     public double FontSize { get; set; }
 
@@ -166,4 +165,35 @@ public class HorizontalLineDrawing : DrawingObject
     public bool IsGlobal { get; set; }
 
     public bool IsAutoScale { get; set; }
+}
+
+/// <summary>
+/// Text held at a fixed place of the pane (not at a bar): Offset X / Y from the anchor corner, in
+/// pixels. Width null sizes the box to the text; the box is never narrower than MinWidth.
+/// </summary>
+public class HudTextDrawing : DrawingObject
+{
+    public string Text { get; set; }
+
+    public ChartHudAnchor Anchor { get; set; }
+
+    public double OffsetX { get; set; }
+
+    public double OffsetY { get; set; }
+
+    public Brush BackgroundBrush { get; set; }
+
+    public Brush BorderBrush { get; set; }
+
+    public string FontFamily { get; set; }
+
+    public double FontSize { get; set; }
+
+    public double BorderThickness { get; set; }
+
+    public double Padding { get; set; }
+
+    public double? Width { get; set; }
+
+    public double MinWidth { get; set; }
 }

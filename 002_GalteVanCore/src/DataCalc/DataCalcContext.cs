@@ -107,6 +107,24 @@ namespace GalteVan.Core.DataCalc
         public IReadOnlyList<ScriptBase> Scripts => _scripts;
 
         /// <summary>
+        /// The context follows live data (a chart on a connection); false for a context that only
+        /// calculates stored history.
+        /// </summary>
+        public bool AllowLive { get; set; } = true;
+
+        /// <summary>
+        /// A live tick has gone through ProcessTicks since the context went real time.
+        /// </summary>
+        public bool HasProcessedLiveTick { get; private set; }
+
+        /// <summary>
+        /// The newest bar of the main series (the one live ticks build); null before any bar.
+        /// </summary>
+        public ICandle LastCandle => Candles.Count > 0 ? Candles[Candles.Count - 1] : null;
+
+        public int LastCandleIndex => Candles.Count - 1;
+
+        /// <summary>
         /// Builds the main series from raw bars through its bar type; live ticks then go on from
         /// where the bar type's builder stopped.
         /// </summary>
@@ -494,6 +512,7 @@ namespace GalteVan.Core.DataCalc
                     script.SetState(State.RealTime);
             }
 
+            HasProcessedLiveTick = true;
             var before = Candles.Count;
             var lastClose = before > 0 ? Candles[before - 1].C : double.NaN;
             if (_processor.HasPreparedLiveBuilder)

@@ -48,7 +48,7 @@ namespace GalteVan.Core.DataCalc
 
         public string DisplayName => string.IsNullOrWhiteSpace(Name) ? GetType().Name : Name;
 
-        public Guid Guid { get; }
+        public Guid Guid { get; set; }
 
         public string LocalId { get; set; }
 
@@ -307,6 +307,14 @@ namespace GalteVan.Core.DataCalc
         public void Log(object message)
         {
             LogController.Print($"{DisplayName}: {message}");
+        }
+
+        /// <summary>
+        /// Empties the log list that Print writes to (the scripts' output).
+        /// </summary>
+        public void ClearDebug()
+        {
+            LogController.Clear();
         }
 
         public object GetGalteVanPropertyValue(string name)

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using GalteVan.Chart.Classes;
+using GalteVan.Chart.Enums;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Enums;
+using Brush = System.Windows.Media.Brush;
 
 namespace GalteVan.Core.DataCalc
 {
@@ -46,6 +49,34 @@ namespace GalteVan.Core.DataCalc
         internal ScriptDrawingContext(ScriptBase script)
         {
             _script = script;
+        }
+
+        /// <summary>
+        /// Puts a HUD text under its tag (replacing the one drawn before with that tag) and asks the
+        /// chart to redraw its overlay.
+        /// </summary>
+        public void HudText(string tag, string text, ChartHudAnchor anchor, double offsetX, double offsetY,
+            Brush textBrush, Brush backgroundBrush, Brush borderBrush, string fontFamily, double fontSize,
+            double borderThickness, double padding, double? width, double minWidth)
+        {
+            _script.DrawObjects[tag ?? string.Empty] = new HudTextDrawing
+            {
+                Tag = tag,
+                Text = text,
+                Anchor = anchor,
+                OffsetX = offsetX,
+                OffsetY = offsetY,
+                Brush = textBrush,
+                BackgroundBrush = backgroundBrush,
+                BorderBrush = borderBrush,
+                FontFamily = fontFamily,
+                FontSize = fontSize,
+                BorderThickness = borderThickness,
+                Padding = padding,
+                Width = width,
+                MinWidth = minWidth
+            };
+            _script.DataCalcContextInternal?.RequestChartRefresh(_script, true);
         }
 
         /// <summary>

@@ -10,7 +10,11 @@ public enum AdaptiveOrbRegime
     /// </summary>
     Unknown,
     Trending,
+    OneSidedTrend = Trending,
     Rotational,
+    FalseBreakRotation = Rotational,
     Breakout,
-    MeanReverting
+    Expansion = Breakout,
+    MeanReverting,
+    ExhaustedReversal = MeanReverting
 }

@@ -83,7 +83,8 @@ namespace GalteVan.Custom.Indicators
 
         public override void OnStateChanged()
         {
-            // Defaults return early. Only the Active state starts the render timer.
+            // Defaults return early. Only the Historical state, the first one a running script
+            // reaches, starts the render timer.
             if (State == State.SetDefaults)
             {
                 Name = IndicatorName;
@@ -103,7 +104,7 @@ namespace GalteVan.Custom.Indicators
                 return;
             }
 
-            if (State == State.Active)
+            if (State == State.Historical)
             {
                 StartRenderTimer();
             }
@@ -396,16 +397,16 @@ namespace GalteVan.Custom.Indicators
         {
             if (barTime.Kind == DateTimeKind.Utc)
             {
-                return DateTime.UtcNow;
+                return System.DateTime.UtcNow;
             }
 
             if (barTime.Kind == DateTimeKind.Local)
             {
-                return DateTime.Now;
+                return System.DateTime.Now;
             }
 
-            var localNow = DateTime.Now;
-            var utcNow = DateTime.UtcNow;
+            var localNow = System.DateTime.Now;
+            var utcNow = System.DateTime.UtcNow;
             return Math.Abs((barTime - utcNow).TotalHours) < Math.Abs((barTime - localNow).TotalHours)
                 ? utcNow
                 : localNow;
@@ -457,7 +458,7 @@ namespace GalteVan.Custom.Indicators
         /// </summary>
         private void StartRenderTimer()
         {
-            // Prevents a second timer when Active is reached again.
+            // Prevents a second timer when Historical is reached again.
             if (_renderTimer != null)
             {
                 return;

@@ -5,7 +5,7 @@ namespace GalteVan.Custom.Indicators
 	/// instance whose input and every listed setting match is returned; otherwise a new instance is
 	/// created, its settings are assigned, and ChangeState is called before it is returned.
 	/// </summary>
-	public class Indicator : GalteVan.Core.DataCalc.IndicatorBase
+	public partial class Indicator : GalteVan.Core.DataCalc.IndicatorBase
 	{
 		/// <summary>
 		/// Overloads without an input use this script's Input. They give the same cache hit as
@@ -77,12 +77,12 @@ namespace GalteVan.Custom.Indicators
 			return indicator;
 		}
 
-		public GalteVan.Custom.Indicators.BarTimer BarTimer(System.Windows.HorizontalAlignment horizontalPosition, System.Windows.VerticalAlignment verticalPosition, int xOffset, int yOffset, bool showSeconds, int fontSize, System.Windows.Media.Color textColor, System.Windows.Media.Color backgroundColor, int opacity, bool showBackground, GalteVan.Core.DataCalc.ScriptOptions options = null)
+		public GalteVan.Custom.Indicators.BarTimer BarTimer(GalteVan.Custom.Indicators.HorizontalAlignment horizontalPosition, GalteVan.Custom.Indicators.VerticalAlignment verticalPosition, int xOffset, int yOffset, bool showSeconds, int fontSize, System.Windows.Media.Color textColor, System.Windows.Media.Color backgroundColor, int opacity, bool showBackground, GalteVan.Core.DataCalc.ScriptOptions options = null)
 		{
 			return BarTimer(Input, horizontalPosition, verticalPosition, xOffset, yOffset, showSeconds, fontSize, textColor, backgroundColor, opacity, showBackground, options);
 		}
 
-		public GalteVan.Custom.Indicators.BarTimer BarTimer(GalteVan.Chart.Interfaces.ISeries<double> input, System.Windows.HorizontalAlignment horizontalPosition, System.Windows.VerticalAlignment verticalPosition, int xOffset, int yOffset, bool showSeconds, int fontSize, System.Windows.Media.Color textColor, System.Windows.Media.Color backgroundColor, int opacity, bool showBackground, GalteVan.Core.DataCalc.ScriptOptions options = null)
+		public GalteVan.Custom.Indicators.BarTimer BarTimer(GalteVan.Chart.Interfaces.ISeries<double> input, GalteVan.Custom.Indicators.HorizontalAlignment horizontalPosition, GalteVan.Custom.Indicators.VerticalAlignment verticalPosition, int xOffset, int yOffset, bool showSeconds, int fontSize, System.Windows.Media.Color textColor, System.Windows.Media.Color backgroundColor, int opacity, bool showBackground, GalteVan.Core.DataCalc.ScriptOptions options = null)
 		{
 			foreach (var cache in DataCalcContext.GetIndicatorCache<GalteVan.Custom.Indicators.BarTimer>())
 				if (cache.EqualsInput(input) && cache.HorizontalPosition == horizontalPosition && cache.VerticalPosition == verticalPosition && cache.XOffset == xOffset && cache.YOffset == yOffset && cache.ShowSeconds == showSeconds && cache.FontSize == fontSize && cache.TextColor == textColor && cache.BackgroundColor == backgroundColor && cache.Opacity == opacity && cache.ShowBackground == showBackground)

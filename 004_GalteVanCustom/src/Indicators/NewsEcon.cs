@@ -51,8 +51,8 @@ namespace GalteVan.Custom.Indicators
         private readonly object _sync = new object();
         private readonly HashSet<string> _alertedEvents = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private List<NewsEvent> _events = new List<NewsEvent>();
-        private DateTime _nextDownloadLocal = DateTime.MinValue;
-        private DateTime _nextHudUpdateUtc = DateTime.MinValue;
+        private DateTime _nextDownloadLocal = System.DateTime.MinValue;
+        private DateTime _nextHudUpdateUtc = System.DateTime.MinValue;
         private bool _downloadInProgress;
         private bool _isTerminated;
         private string _lastLoadError = string.Empty;
@@ -242,8 +242,8 @@ namespace GalteVan.Custom.Indicators
                 _isTerminated = false;
                 _events = new List<NewsEvent>();
                 _alertedEvents.Clear();
-                _nextDownloadLocal = DateTime.MinValue;
-                _nextHudUpdateUtc = DateTime.MinValue;
+                _nextDownloadLocal = System.DateTime.MinValue;
+                _nextHudUpdateUtc = System.DateTime.MinValue;
                 _lastLoadError = string.Empty;
                 _downloadInProgress = false;
                 _hudLineCount = 0;
@@ -262,7 +262,7 @@ namespace GalteVan.Custom.Indicators
             if (_isTerminated)
                 return;
 
-            DateTime nowLocal = DateTime.Now;
+            DateTime nowLocal = System.DateTime.Now;
 
             StartNewsDownloadIfNeeded(nowLocal);
             TryWarnForUpcomingEvents(nowLocal);
@@ -320,7 +320,7 @@ namespace GalteVan.Custom.Indicators
                     _downloadInProgress = false;
                     // Resetting the HUD timer makes the next OnBarUpdate redraw right away instead
                     // of waiting up to 15 seconds to show the new data.
-                    _nextHudUpdateUtc = DateTime.MinValue;
+                    _nextHudUpdateUtc = System.DateTime.MinValue;
                 }
 
                 if (Debug)
@@ -355,7 +355,7 @@ namespace GalteVan.Custom.Indicators
 
         private void UpdateHudIfNeeded(DateTime nowLocal)
         {
-            DateTime nowUtc = DateTime.UtcNow;
+            DateTime nowUtc = System.DateTime.UtcNow;
 
             if (nowUtc < _nextHudUpdateUtc)
                 return;
@@ -743,7 +743,7 @@ namespace GalteVan.Custom.Indicators
                 events = _events.ToList();
             }
 
-            DateTime nowLocal = DateTime.Now;
+            DateTime nowLocal = System.DateTime.Now;
 
             // This output is sorted by event time, while the HUD keeps the order in which the
             // calendar service returned the events.

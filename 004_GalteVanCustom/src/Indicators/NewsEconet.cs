@@ -16,7 +16,7 @@ public enum VerticalAlignment
 
 public enum NewsEconAlertImpact
 {
-	None,
+	Disabled,
 	High_Only,
 	High_Medium,
 	All
@@ -25,7 +25,7 @@ public enum NewsEconAlertImpact
 public enum NewsEconEventImpact
 {
 	/// <summary>
-	/// Numbering starts at 1, unlike NewsEconAlertImpact where None is zero.
+	/// Numbering starts at 1, unlike NewsEconAlertImpact where Disabled is zero.
 	/// </summary>
 	High_Only = 1,
 	High_Medium,

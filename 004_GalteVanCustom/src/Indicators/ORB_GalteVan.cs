@@ -363,7 +363,7 @@ namespace GalteVan.Custom.Indicators
                 SetDefaults();
                 CreatePlots();
             }
-            else if (State == State.Configure)
+            else if (State == State.Configured)
             {
                 _usesSeparateConfirmationSeries = ShouldUseSeparateConfirmationSeries();
                 if (_usesSeparateConfirmationSeries)
@@ -2372,7 +2372,7 @@ namespace GalteVan.Custom.Indicators
                 {
                     DateTimeKind.Utc => TimeZoneInfo.ConvertTimeFromUtc(time, newYork),
                     DateTimeKind.Local => TimeZoneInfo.ConvertTime(time, TimeZoneInfo.Local, newYork),
-                    _ => TimeZoneInfo.ConvertTime(time, SystemOptions.Instance?.TimeZone ?? TimeZoneInfo.Local, newYork)
+                    _ => TimeZoneInfo.ConvertTime(time, GalteVan.Core.Classes.SystemOptions.Instance?.TimeZone ?? TimeZoneInfo.Local, newYork)
                 };
             }
             catch

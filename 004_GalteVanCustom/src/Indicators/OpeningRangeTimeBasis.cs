@@ -5,7 +5,7 @@ public enum OpeningRangeTimeBasis
     /// <summary>
     /// Sets which clock is used to read opening range times.
     /// </summary>
-    ChartTime,
+    Chart,
     NewYork,
     Utc,
     Local

@@ -26,10 +26,11 @@ public static class IndicatorSupportSourceGenerator
 				continue;
 
 			// Skips classes whose factory text already appears anywhere in the input, so a
-			// hand-written or previously generated "public X X(" method is not emitted twice; the
-			// check is plain text, so a match inside a comment or string also suppresses
-			// generation.
-			if (compilationText.Contains($"public {className} {className}(", StringComparison.Ordinal))
+			// hand-written or previously generated "public X X(" method (Indicator.cs spells it
+			// "public GalteVan.Custom.Indicators.X X(") is not emitted twice; the check is plain
+			// text, so a match inside a comment or string also suppresses generation.
+			if (compilationText.Contains($"public {className} {className}(", StringComparison.Ordinal) ||
+				compilationText.Contains($"public GalteVan.Custom.Indicators.{className} {className}(", StringComparison.Ordinal))
 				continue;
 
 			HashSet<string> nestedEnumNames = declaration.Members
