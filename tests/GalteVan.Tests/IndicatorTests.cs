@@ -96,7 +96,7 @@ public class IndicatorTests
         Expect(new[] { 1, 1.5, 2.25, 3.125, 4.0625, 5.03125 }, values["EMA"]);
         Expect(new[] { 1, 1.25, (1 + 1.5 + 2.25) / 3, (1.5 + 2.25 + 3.125) / 3, (2.25 + 3.125 + 4.0625) / 3, (3.125 + 4.0625 + 5.03125) / 3 }, values["SMA of EMA"]);
         // Weights 1, 2, 3 (newest heaviest): on a line the WMA lags by 2/3.
-        Expect(new[] { 1, 5d / 3, 14d / 6, 6 - 2d / 3 - 2, 5 - 2d / 3, 6 - 2d / 3 }, values["WMA"]);
+        Expect(new[] { 1, 5d / 3, 14d / 6, 4 - 2d / 3, 5 - 2d / 3, 6 - 2d / 3 }, values["WMA"]);
         // Once WMA(4) has four bars, 2 × WMA(2) − WMA(4) runs 1/3 ahead of the line and its WMA(2)
         // brings it back onto the line: no lag.
         Expect(new[] { 1, 13d / 9, 23d / 9, 35d / 9, 5, 6 }, values["HMA"]);

@@ -80,19 +80,17 @@ namespace GalteVan.Custom.Indicators
 
         public override void OnBarUpdate()
         {
-            double trueRange = High[0] - Low[0];
             double plusMove = 0;
             double minusMove = 0;
             if (CurrentBar > 1)
             {
-                trueRange = Math.Max(trueRange, Math.Max(Math.Abs(High[0] - Close[1]), Math.Abs(Low[0] - Close[1])));
                 double up = High[0] - High[1];
                 double down = Low[1] - Low[0];
                 plusMove = up > down && up > 0 ? up : 0;
                 minusMove = down > up && down > 0 ? down : 0;
             }
 
-            _trueRange[0] = IndicatorMath.Wilder(_trueRange, trueRange, Period, CurrentBar);
+            _trueRange[0] = IndicatorMath.Wilder(_trueRange, IndicatorMath.TrueRange(High, Low, Close, CurrentBar), Period, CurrentBar);
             _plusMove[0] = IndicatorMath.Wilder(_plusMove, plusMove, Period, CurrentBar);
             _minusMove[0] = IndicatorMath.Wilder(_minusMove, minusMove, Period, CurrentBar);
             DIPlus[0] = _trueRange[0] == 0 ? 0 : 100 * _plusMove[0] / _trueRange[0];

@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Xml.Serialization;
@@ -53,12 +52,8 @@ namespace GalteVan.Custom.Indicators
 
         public override void OnBarUpdate()
         {
-            double trueRange = High[0] - Low[0];
-            if (CurrentBar > 1)
-                trueRange = Math.Max(trueRange, Math.Max(Math.Abs(High[0] - Close[1]), Math.Abs(Low[0] - Close[1])));
-
-            TrueRange[0] = trueRange;
-            ATRValue[0] = IndicatorMath.Wilder(ATRValue, trueRange, Period, CurrentBar);
+            TrueRange[0] = IndicatorMath.TrueRange(High, Low, Close, CurrentBar);
+            ATRValue[0] = IndicatorMath.Wilder(ATRValue, TrueRange[0], Period, CurrentBar);
         }
     }
 }

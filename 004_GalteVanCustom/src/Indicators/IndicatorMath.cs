@@ -76,6 +76,16 @@ namespace GalteVan.Custom.Indicators
         }
 
         /// <summary>
+        /// The bar's high − low, stretched to the previous close when the bar gaps away from it (from
+        /// the second bar on).
+        /// </summary>
+        internal static double TrueRange(ISeries<double> high, ISeries<double> low, ISeries<double> close, int bars)
+        {
+            double range = high[0] - low[0];
+            return bars <= 1 ? range : Math.Max(range, Math.Max(Math.Abs(high[0] - close[1]), Math.Abs(low[0] - close[1])));
+        }
+
+        /// <summary>
         /// The next exponential average: the first value starts it, then each value moves it
         /// 2 / (period + 1) of the way. Example: period 3 moves half-way, so 10 then 20 give 15.
         /// </summary>
