@@ -24,9 +24,20 @@ public class CustomBarTypeTests
 {
     private static readonly DateTime Start = new DateTime(2026, 3, 2, 9, 0, 0);   // a Monday
 
+    // The custom assembly also holds indicators with WPF colour settings, whose types don't load on
+    // Linux, so the bar types are registered one by one instead of through the whole assembly.
+    private static readonly Type[] BarTypes =
+    {
+        typeof(HourBarsType), typeof(DayBarsType), typeof(WeekBarsType), typeof(MonthBarsType), typeof(YearsBarsType),
+        typeof(MinuteBarsType), typeof(SecondBarsType), typeof(TickBarsType), typeof(KagiBarsType),
+        typeof(LineBreakBarsType), typeof(PointAndFigureBarsType), typeof(HeikenAshiBarsType), typeof(RangeBarsType),
+        typeof(RenkoBarsType), typeof(UniRenkoBarsType), typeof(VolumeBarsType)
+    };
+
     public CustomBarTypeTests()
     {
-        BarBuilderRegistry.RegisterCustomBuilders(typeof(HourBarsType).Assembly);
+        foreach (var type in BarTypes)
+            BarBuilderRegistry.RegisterCustomBuilder(type);
     }
 
     private static Candle Bar(DateTime t, double o, double h, double l, double c, double v = 1) => new Candle
