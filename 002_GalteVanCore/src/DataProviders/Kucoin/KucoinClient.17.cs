@@ -114,7 +114,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
         /// order state moves CancelSubmitted then CancelPending; the final state is left to
         /// reconciliation.
         /// </summary>
-        public async Task CancelOrder(IRequest request)
+        public async Task CancelOrderAsync(IRequest request)
         {
             if (request == null)
                 throw new ArgumentNullException(nameof(request));

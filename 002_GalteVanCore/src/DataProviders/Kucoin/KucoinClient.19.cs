@@ -11,6 +11,7 @@ using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Binance.Models.Response;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.Enums;
@@ -20,6 +21,7 @@ using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
+using GalteVan.Model.Model;
 using Newtonsoft.Json.Linq;
 
 namespace GalteVan.Core.DataProviders.Kucoin;
@@ -155,6 +157,12 @@ public sealed partial class KucoinClient
 		Message = $"KuCoin reached; clock offset {TimestampOffset.TotalMilliseconds.ToString("0", CultureInfo.InvariantCulture)} ms.";
 		return new EmptyResponse();
 	}
+
+	/// <summary>
+	/// The connection's cancel (Account.CancelOrder) reaches CancelOrderAsync: the gateway or REST
+	/// cancel with command-identity proof. The older CancelOrder stays callable on the class.
+	/// </summary>
+	Task IDataProviderClient.CancelOrder(IRequest request) => CancelOrderAsync(request);
 
 	/// <summary>
 	/// Nothing without trading permission for the order's market. Spot orders can be changed in
@@ -407,5 +415,71 @@ public sealed partial class KucoinClient
 		snapshot["fee"] = DecimalToDouble(fills.Sum(fill => fill.Fee));
 		snapshot["feeCurrency"] = fills.Select(fill => fill.FeeCurrency).FirstOrDefault(currency => !string.IsNullOrWhiteSpace(currency));
 		snapshot["avgDealPrice"] = DecimalToDouble(fills.Sum(fill => fill.Price * fill.Size) / size);
+	}
+
+	/// <summary>
+	/// A remembered order reference is "MARKET|SYMBOL" or "MARKET|SYMBOL|ORDERID" (market SPOT or
+	/// FUTURES); its trimmed parts, or null for a plain provider order id.
+	/// </summary>
+	private static string[] ParseRememberedOrderReferenceToken(string token)
+	{
+		if (string.IsNullOrWhiteSpace(token) || !token.Contains('|'))
+			return null;
+		return token.Split('|', StringSplitOptions.TrimEntries);
+	}
+
+	/// <summary>
+	/// An order for a cancel that came without one: the market as the instrument's type (so
+	/// GetOrderMarketType reads it), the provider symbol, and the provider order id. A Spot order
+	/// gets the Spot scope; a Futures one gets its settlement scope from the scope check.
+	/// </summary>
+	private static Order CreateFallbackOrder(string market, string symbol, string orderId)
+	{
+		var isFutures = IsFuturesMarketText(market);
+		return new Order
+		{
+			RealGuid = orderId,
+			Instrument = new Instrument { Symbol = symbol, Type = isFutures ? "FUTURES" : "SPOT" },
+			ProviderScopeKey = isFutures ? null : KucoinProviderScopes.Spot
+		};
+	}
+
+	/// <summary>
+	/// Whether a cancel may be sent for this order now: the trading permission and scope checks
+	/// every route makes (they also give an older Futures order its settlement scope). The scope
+	/// key is the order's; the hold message, when there is one, says why nothing may be sent.
+	/// </summary>
+	private (string ScopeKey, string HoldMessage) ResolveOrderScopeReadiness(Order order)
+	{
+		var marketType = GetOrderMarketType(order);
+		try
+		{
+			ValidateOrderScopeAndPermission(new CancelOrderRequest { Order = order }, marketType);
+		}
+		catch (OrderRoutingException exception)
+		{
+			return (order.ProviderScopeKey, exception.Message);
+		}
+		return (order.ProviderScopeKey ?? KucoinProviderScopes.ForMarket(marketType), null);
+	}
+
+	/// <summary>
+	/// A signed REST cancel by the provider order id alone, on the Spot path (with no order there
+	/// is nothing to tell a stop or Futures order by). False, with the reason in Message, when
+	/// KuCoin refuses it or it cannot be sent.
+	/// </summary>
+	private async Task<bool> TryCancelOrderViaSignedFallback(string orderId)
+	{
+		try
+		{
+			await DeleteJson(GetCancelOrderUrl(KucoinMarketType.Spot, null, orderId), KucoinMarketType.Spot).ConfigureAwait(false);
+			return true;
+		}
+		catch (Exception exception)
+		{
+			Message = "KuCoin cancellation rejected by signed fallback: " + exception.Message;
+			LogController.PrintDebug("[KUCOIN-ORDER] Signed fallback cancel failed for " + orderId + ": " + exception.Message);
+			return false;
+		}
 	}
 }

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Enums;
 using GalteVan.Core.DataProviders.Interfaces;
@@ -511,6 +512,115 @@ namespace GalteVan.Core.DataProviders.Kucoin
             }
 
             return _spotBaseUrl + $"/api/v1/hf/orders/client-order/{clientOid}?symbol={symbol}";
+        }
+
+        public async Task CancelOrder(IRequest request)
+        {
+            var req = request as CancelOrderRequest;
+            if (req == null || string.IsNullOrWhiteSpace(req.OrderId))
+            {
+                LogController.Print("[KUCOIN-ORDER] CancelOrder skipped: missing provider order id or order argument.", true);
+                return;
+            }
+
+            var order = req.RequestArg?.RequestArg as Order;
+            if (order == null)
+            {
+                // With no Order attached, the id may be a remembered reference token. Its parts
+                // are symbol-related fields and an optional third element, and at least two parts
+                // are needed to build a fallback order.
+                var rememberedReference = ParseRememberedOrderReferenceToken(req.OrderId);
+                if (rememberedReference != null && rememberedReference.Length > 1)
+                {
+                    order = CreateFallbackOrder(
+                        rememberedReference[0],
+                        rememberedReference[1],
+                        rememberedReference.Length > 2 ? rememberedReference[2] : null);
+                }
+            }
+
+            var commandId = order?.ExternalOrderId;
+            // Only an ExternalOrderId prefixed "CMD-" is used as the command id. Otherwise the
+            // provider order id serves as the command id, and that must match for a rejection to
+            // count as authoritative.
+            if (string.IsNullOrWhiteSpace(commandId)
+                || !commandId.Trim().StartsWith("CMD-", StringComparison.OrdinalIgnoreCase))
+            {
+                commandId = req.OrderId;
+            }
+            if (order != null)
+            {
+                var (scopeKey, scopeHoldMessage) = ResolveOrderScopeReadiness(order);
+                // If the scope is not ready, the order is marked CancelPending without sending
+                // anything. Nothing schedules reconciliation in this case.
+                if (!string.IsNullOrWhiteSpace(scopeHoldMessage))
+                {
+                    order.OrderState = OrderState.CancelPending;
+                    LogController.Print("[KUCOIN-ORDER] " + scopeHoldMessage, true);
+                    Message = scopeHoldMessage;
+                    return;
+                }
+                try
+                {
+                    var result = await GetGatewayTransport()
+                        .CancelOrderAsync(commandId, new KucoinGatewayCancelOrderRequest { OrderId = req.OrderId, MarketType = GetOrderMarketType(order), Symbol = ResolveProviderSymbol(order.Instrument, GetOrderMarketType(order)), IsStop = IsStopOrder(order) })
+                        .ConfigureAwait(false);
+                    if (result?.Status is KucoinGatewayMutationStatus.Rejected or KucoinGatewayMutationStatus.Conflict)
+                        throw new KucoinGatewayMutationConflictException(result);
+                    // The order is marked CancelPending rather than Cancelled after the request,
+                    // and the background loop below confirms the final state.
+                    SetOrderGroupState(order, req.OrderId, OrderState.CancelPending);
+                    ScheduleCancellationReconciliation(order, req.OrderId);
+                }
+                catch (KucoinGatewayMutationConflictException conflict)
+                    when (HasAuthoritativeGatewayCancelRejection(conflict.Result, commandId))
+                {
+                    var message = $"KuCoin cancellation was definitively rejected for OrderId: {req.OrderId}";
+                    SetOrderGroupState(order, req.OrderId, OrderState.Rejected);
+                    LogController.Print("[KUCOIN-ORDER] " + message + ": " + conflict.Result.Message, true);
+                    Message = conflict.Result.Message;
+                }
+                catch (KucoinGatewayMutationConflictException conflict) when (IsKucoinCancelAlreadyFinalError(conflict))
+                {
+                    LogController.Print(
+                        "[KUCOIN-ORDER] CancelOrder reached an authoritative final state for OrderId " +
+                        req.OrderId + ": " + conflict.Result.Message,
+                        false);
+                    Message = $"KuCoin cancellation reached an authoritative final state for OrderId: {req.OrderId}";
+                }
+                catch (Exception ex) when (IsKucoinCancelAlreadyFinalError(ex))
+                {
+                    LogController.Print(
+                        "[KUCOIN-ORDER] CancelOrder reached an authoritative final state for OrderId " +
+                        req.OrderId + ": " + ex.Message,
+                        false);
+                    Message = $"KuCoin cancellation reached an authoritative final state for OrderId: {req.OrderId}";
+                }
+                catch (Exception ex)
+                {
+                    LogController.Print("[KUCOIN-ORDER] CancelOrder Error " + ex.Message, true);
+                    Message = ex.Message;
+                }
+                // The signed fallback is used only when no Order could be built.
+                return;
+            }
+
+            if (await TryCancelOrderViaSignedFallback(req.OrderId))
+            {
+                SetOrderGroupState(null, req.OrderId, OrderState.CancelPending);
+                var cancellationFallback = CreateFallbackOrder("SPOT", null, req.OrderId);
+                _ = ReconcileCancellationUntilFinal(cancellationFallback, req.OrderId);
+                Message = $"KuCoin cancellation accepted for OrderId: {req.OrderId}";
+                return;
+            }
+
+            var rejectionMessage = "KuCoin cancellation rejected by signed fallback.";
+            SetOrderGroupState(null, req.OrderId, OrderState.Rejected);
+            LogController.Print("[KUCOIN-ORDER] " + rejectionMessage, true);
+            if (string.IsNullOrWhiteSpace(Message))
+            {
+                Message = rejectionMessage;
+            }
         }
 
         private static bool IsKucoinCancelAlreadyFinalError(Exception ex)

@@ -18,4 +18,15 @@ public class CancelOrderRequest : IRequest
 
     [DataMember(Order = 3, Name = "providerScopeKey")]
     public string? ProviderScopeKey { get; set; }
+
+    /// <summary>
+    /// The provider's order id (or a remembered order reference), for a cancel by id.
+    /// </summary>
+    [DataMember(Order = 4, Name = "orderId")]
+    public string? OrderId { get; set; }
+
+    /// <summary>
+    /// What the sender attached to the cancel; an Order there is the order being cancelled.
+    /// </summary>
+    public RequestArgument? RequestArg { get; set; }
 }
