@@ -1,3 +1,4 @@
+using GalteVan.Core.UI.Controls;
 
 namespace GalteVan.Core.UI.Windows
 {
