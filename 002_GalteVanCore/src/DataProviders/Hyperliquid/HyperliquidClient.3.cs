@@ -2,6 +2,7 @@ using CryptoExchange.Net.Objects;
 using CryptoExchange.Net.Objects.Sockets;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Hyperliquid.Models;
 using GalteVan.Core.DataProviders.Hyperliquid.Models.MarketData;
@@ -29,7 +30,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using OrderState = GalteVan.Core.Enums.OrderState;
 using OrderType = GalteVan.Core.Enums.OrderType;
-using TimeInForce = GalteVan.Core.Enums.TimeInForce;
 
 namespace GalteVan.Core.DataProviders.Hyperliquid
 {

@@ -5,16 +5,10 @@ using HyperLiquid.Net.Enums;
 using HyperLiquid.Net.Objects.Models;
 using HyperLiquid.Net.Objects.Options;
 using GalteVan.Core.Controllers;
-using GalteVan.Core.DataProviders.Common.OrdrerProvider;
-using GalteVan.Core.DataProviders.Common.Quote;
-using GalteVan.Core.DataProviders.Common.Subscription;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Market;
-using GalteVan.Core.Models;
-using GalteVan.Core.Models.Chart;
-using GalteVan.Core.Models.Instruments;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -30,7 +24,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using SystemDateTime = System.DateTime;
 using SystemTimeSpan = System.TimeSpan;
-using MarketDepthUpdate = GalteVan.Core.DataProviders.Common.MarketDepth.MarketDepth;
 
 namespace GalteVan.Core.DataProviders.Hyperliquid
 {
@@ -64,6 +57,11 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             if (_options.UseTestnet)
             {
                 SetOption(options, "Environment", HyperLiquidEnvironment.Testnet);
+            }
+
+            if (GetCustomRestAddress() != null)
+            {
+                SetOption(options, "Environment", HyperLiquidEnvironment.CreateCustom("custom", GetCustomRestAddress(), GetCustomSocketAddress()));
             }
         }
 
@@ -358,11 +356,21 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
         private Uri GetHyperliquidAccountWebSocketUri()
         {
+            if (GetCustomSocketAddress() != null)
+            {
+                return new Uri(GetCustomSocketAddress() + "/ws");
+            }
+
             return GetHyperliquidAccountWebSocketUri(_options.UseTestnet);
         }
 
         private Uri GetHyperliquidInfoUri()
         {
+            if (GetCustomRestAddress() != null)
+            {
+                return new Uri(GetCustomRestAddress() + "/info");
+            }
+
             return _options.UseTestnet
                 ? new Uri("https://api.hyperliquid-testnet.xyz/info")
                 : new Uri("https://api.hyperliquid.xyz/info");

@@ -16,7 +16,6 @@ using GalteVan.Core.DataProviders.Hyperliquid.Models.Response;
 using GalteVan.Core.DataProviders.Hyperliquid.Enums;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.MarketDepth;
-using GalteVan.Core.Models.Common;
 using GalteVan.Core.Services;
 using GalteVan.Model.Model;
 using Newtonsoft.Json;

@@ -111,7 +111,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                         Description = ticker == null ? originalName : $"{displayName} - spot - {originalName}",
                         Type = HyperliquidMarketType.Spot,
                         QuoteAsset = "USDC",
-                        ConnectionId = DpId,
+                        ConnectionId = ConnectionId,
                         QuantityDecimals = symbol.SizeDecimals,
                         Index = symbol.SpotIndex,
                         Multiplier = 1,

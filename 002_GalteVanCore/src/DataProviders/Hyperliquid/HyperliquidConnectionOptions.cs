@@ -133,6 +133,18 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             Order = 0)]
         public bool UseTestnet { get; set; } = false;
 
+        /// <summary>
+        /// Blank (the default) keeps Hyperliquid's own addresses, mainnet or testnet as Use Testnet
+        /// says. Otherwise the REST base of another Hyperliquid API server, such as
+        /// http://127.0.0.1:5000: info and exchange requests go to it, and its socket is the same
+        /// address with ws (wss for https) and /ws.
+        /// </summary>
+        [CustomConnectionOption]
+        [Display(Name = "API Address",
+            GroupName = "Connection",
+            Order = 3)]
+        public string ApiAddress { get; set; } = string.Empty;
+
         [CustomConnectionOption]
         [Browsable(false)]
         [Display(Name = "Connection type",

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using GalteVan.Core.DataProviders.Interfaces;
-using GalteVan.Model.Enums;
 using GalteVan.Core.Controllers;
 using System.Windows.Threading;
 using GalteVan.Model.Model;

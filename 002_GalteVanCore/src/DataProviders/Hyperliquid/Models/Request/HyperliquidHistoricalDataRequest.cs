@@ -1,0 +1,23 @@
+using System;
+using System.Threading;
+using GalteVan.Core.DataProviders.Interfaces;
+using HyperLiquid.Net.Enums;
+
+namespace GalteVan.Core.DataProviders.Hyperliquid.Models.Request;
+
+/// <summary>
+/// Candles of one market and exchange interval between two times; a time without a kind is read
+/// as local time.
+/// </summary>
+public sealed class HyperliquidHistoricalDataRequest : IRequest
+{
+    public string Symbol { get; set; }
+
+    public KlineInterval Interval { get; set; }
+
+    public DateTime StartDate { get; set; }
+
+    public DateTime EndDate { get; set; }
+
+    public CancellationToken CancellationToken { get; set; }
+}
