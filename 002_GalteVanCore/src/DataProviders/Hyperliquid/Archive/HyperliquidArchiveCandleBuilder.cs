@@ -21,7 +21,11 @@ namespace GalteVan.Core.DataProviders.Hyperliquid.Archive;
 public sealed class HyperliquidArchiveCandleBuilder
 {
     private const string ProviderCode = "Hyperliquid";
-    private const string ArchiveBaseUrl = "https://hyperliquid-archive.s3.amazonaws.com";
+    /// <summary>
+    /// The archive bucket's address, without a trailing slash; another S3-style server (listing,
+    /// HEAD and GET of the same keys) can stand in for it.
+    /// </summary>
+    public static string ArchiveBaseUrl { get; set; } = "https://hyperliquid-archive.s3.amazonaws.com";
     private static readonly HttpClient HttpClient = new()
     {
         Timeout = TimeSpan.FromSeconds(60)
