@@ -105,6 +105,8 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
     private readonly List<Trade> _trades = new();
     private readonly Dictionary<string, UserState> _users = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<JsonObject> _actions = new();
+    private readonly Dictionary<string, int> _refusals = new();
+    private readonly Dictionary<string, string> _sent = new();
     private readonly Dictionary<string, byte[]> _archive = new(StringComparer.Ordinal);
     private readonly List<SocketClient> _sockets = new();
     private readonly List<SocketClient> _l4Sockets = new();
@@ -232,6 +234,15 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
         lock (_sync) return User(user).Leverage.TryGetValue(coin, out var value) ? value : null;
     }
 
+    /// <summary>
+    /// The next `times` /info requests of the type are answered as the exchange answers over its
+    /// rate limit: 429 with Retry-After: 1.
+    /// </summary>
+    public void RefuseInfo(string type, int times)
+    {
+        lock (_sync) _refusals[type] = times;
+    }
+
     /// <summary>Stores an hour of l2Book snapshots (one JSON per line) as the archive's LZ4 frame under the key.</summary>
     public void AddArchiveFile(string key, IEnumerable<string> lines)
     {
@@ -269,6 +280,14 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
             var body = await ReadBody(request);
             lock (_sync)
             {
+                var type = (string?)body?["type"] ?? "";
+                if (_refusals.GetValueOrDefault(type) > 0)
+                {
+                    _refusals[type]--;
+                    request.HttpContext.Response.Headers.RetryAfter = "1";
+                    return Results.Text("Too many requests", statusCode: 429);
+                }
+
                 var answer = Info(body);
                 return answer.Found
                     ? Results.Text(answer.Data?.ToJsonString() ?? "null", "application/json")
@@ -646,8 +665,9 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
                     return Err("Cannot modify canceled or filled order");
                 }
 
+                // The order keeps its oid and takes the new order's price, size and cloid.
                 RemoveOrder(target, "canceled");
-                response = Ok("order", new JsonArray(PlaceOrder(user, action["order"] as JsonObject ?? new JsonObject(), null)));
+                response = Ok("order", new JsonArray(PlaceOrder(user, action["order"] as JsonObject ?? new JsonObject(), null, target.Oid)));
                 break;
             case "updateLeverage":
                 var market = _markets.FirstOrDefault(x => x.Asset == ((int?)action["asset"] ?? -1) && !x.IsSpot);
@@ -678,7 +698,7 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
     /// Checks the order as the exchange does (size decimals, $10 minimum, builder fee approved,
     /// reduce-only against the position, margin), then matches it against the book.
     /// </summary>
-    private JsonNode PlaceOrder(string user, JsonObject order, JsonObject? builder)
+    private JsonNode PlaceOrder(string user, JsonObject order, JsonObject? builder, long? oid = null)
     {
         var asset = (int?)order["a"] ?? -1;
         var market = _markets.FirstOrDefault(x => x.Asset == asset);
@@ -727,7 +747,7 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
 
         var resting = new RestingOrder
         {
-            Oid = _nextOid++, User = user, Market = market, IsBuy = isBuy, Price = price, Size = size, OriginalSize = size,
+            Oid = oid ?? _nextOid++, User = user, Market = market, IsBuy = isBuy, Price = price, Size = size, OriginalSize = size,
             Cloid = (string?)order["c"], Timestamp = Now(), ReduceOnly = reduceOnly, Tif = tif
         };
 
@@ -988,7 +1008,9 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
                 Send(client, new JsonObject { ["channel"] = "l2Book", ["data"] = Book(market) });
                 break;
             case "clearinghouseState" or "spotClearinghouseState" or "openOrders":
-                Send(client, new JsonObject { ["channel"] = type, ["data"] = AccountMessage(type, normalizedUser) });
+                var state = AccountMessage(type, normalizedUser);
+                Changed(type, normalizedUser, state);
+                Send(client, new JsonObject { ["channel"] = type, ["data"] = state });
                 break;
             case "userFills":
                 Send(client, new JsonObject
@@ -1026,12 +1048,33 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
         };
     }
 
+    /// <summary>Pushes each of the user's states that changed since it was last sent.</summary>
     private void PushAccount(string user)
     {
         foreach (var type in new[] { "clearinghouseState", "spotClearinghouseState", "openOrders" })
         {
-            Push(type, null, null, user, AccountMessage(type, user));
+            var message = AccountMessage(type, user);
+            if (Changed(type, user, message))
+            {
+                Push(type, null, null, user, message);
+            }
         }
+    }
+
+    /// <summary>Records the state as the one last sent; false when it is the same (its time aside).</summary>
+    private bool Changed(string type, string user, JsonObject message)
+    {
+        var compared = (JsonObject)message.DeepClone();
+        (compared["clearinghouseState"] as JsonObject)?.Remove("time");
+        var text = compared.ToJsonString();
+        var key = type + "|" + user;
+        if (_sent.TryGetValue(key, out var last) && last == text)
+        {
+            return false;
+        }
+
+        _sent[key] = text;
+        return true;
     }
 
     private void PushOrderUpdate(RestingOrder order, string status)

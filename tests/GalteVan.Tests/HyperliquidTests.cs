@@ -1,0 +1,491 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Common.Request;
+using GalteVan.Core.DataProviders.Hyperliquid;
+using GalteVan.Core.DataProviders.Hyperliquid.Archive;
+using GalteVan.Core.DataProviders.Hyperliquid.Enums;
+using GalteVan.Core.DataProviders.Hyperliquid.Models.MarketData;
+using GalteVan.Core.DataProviders.MarketDepth;
+using GalteVan.Core.DataProviders.Storage;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Core.Market;
+using GalteVan.Model.Model;
+using HyperliquidStandIn;
+using Microsoft.EntityFrameworkCore;
+using HyperliquidConnection = GalteVan.Core.DataProviders.Hyperliquid.Hyperliquid;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The Hyperliquid connection against the Hyperliquid stand-in server: each test starts its own
+    /// server on a free port and points the connection's API Address option at it, and removes the
+    /// connections, accounts and rows it made.
+    /// </summary>
+    [Collection("Session")]
+    public class HyperliquidTests : IAsyncLifetime
+    {
+        private const string MainWallet = "0x1234567890abcdef1234567890abcdef12345678";
+        private const string AgentKey = "0x4c0883a69102937d6231471b5dbb6204fe5129617082792ae468d01a3f362318";
+        private const string Builder = "0x0000000000000000000000000000000000000000";
+
+        private readonly List<int> _rows = new();
+        private readonly List<HyperliquidStandInServer> _servers = new();
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        public async Task DisposeAsync()
+        {
+            foreach (var connection in Session.Instance.ConfiguredConnections.Where(x => _rows.Contains(x.Id)).ToList())
+            {
+                await connection.DisconnectAsync();
+                Session.Instance.ConfiguredConnections.Remove(connection);
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection)).ToList())
+                    Session.Instance.Accounts.Remove(account);
+            }
+
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
+                context.SaveChanges();
+            }
+
+            foreach (var server in _servers)
+                await server.DisposeAsync();
+        }
+
+        [Fact]
+        public async Task Connect_ListsPerpetualsAndSpot_RefusedServerNotConnected()
+        {
+            var server = await Server();
+            server.AddRestingOrder("BTC", true, 64990m, 1m);
+            server.AddRestingOrder("BTC", false, 65010m, 2m);
+            var connection = Load(server);
+            WaitFor(() => connection.IsConnected);
+
+            var instruments = (await connection.GetInstruments()).Cast<HyperliquidInstrument>().ToList();
+            Assert.Equal(new[] { "BTC", "kPEPE", "@107", "PURR/USDC" }.OrderBy(x => x), instruments.Select(x => x.Symbol).OrderBy(x => x));
+            Assert.Equal(new[] { HyperliquidMarketType.Perpetual, HyperliquidMarketType.Perpetual, HyperliquidMarketType.Spot, HyperliquidMarketType.Spot }, instruments.Select(x => x.Type));
+            var btc = instruments.Single(x => x.Symbol == "BTC");
+            Assert.Equal((40, 5, 65000.0, 65000.0, "BTC-PERP"), (btc.MaxLeverage, btc.QuantityDecimals, btc.MidPrice, btc.MarkPrice, btc.Description));
+            // Five significant figures at 65000 leave no decimals; the lot is one unit of 5 size decimals.
+            Assert.Equal((1.0, 0.00001), (btc.TickSize, btc.LotSize));
+            Assert.True(instruments.Single(x => x.Symbol == "kPEPE").OnlyIsolated);
+            Assert.Equal("Spot #107 - spot - @107", instruments.Single(x => x.Symbol == "@107").Description);
+            Assert.Equal((2, 1), (instruments.Single(x => x.Symbol == "@107").QuantityDecimals, instruments.Single(x => x.Symbol == "@107").Index));
+
+            // Nothing listens on this one's address.
+            var refused = Load(null, ("ApiAddress", "http://127.0.0.1:" + FreePort()));
+            WaitFor(() => LogController.SnapshotLogLines().Any(x => x.Contains($"{refused.Name}: connecting -> disconnected. Hyperliquid /info request failed")));
+            Assert.False(refused.IsConnected);
+        }
+
+        [Fact]
+        public async Task HistoricalCandles_FromTrades_RateLimitedLibraryFallsBackToDirectInfo_BothFailingThrows()
+        {
+            var server = await Server();
+            var minute = DateTime.UtcNow.AddMinutes(-10);
+            minute = new DateTime(minute.Year, minute.Month, minute.Day, minute.Hour, minute.Minute, 0, DateTimeKind.Utc);
+            server.AddTrade("BTC", true, 100m, 1m, minute.AddSeconds(5));
+            server.AddTrade("BTC", false, 104m, 2m, minute.AddSeconds(20));
+            server.AddTrade("BTC", true, 98m, 1m, minute.AddSeconds(40));
+            server.AddTrade("BTC", true, 101m, 3m, minute.AddMinutes(2).AddSeconds(1));
+            var connection = Load(server);
+            WaitFor(() => connection.IsConnected);
+            var request = connection.Client.GetHistoricalDataRequest(Series("BTC", 1), minute.AddMinutes(-30), DateTime.UtcNow);
+
+            var candles = (await connection.GetHistoricalData(request)).ToList();
+            Assert.Equal(new[] { minute, minute.AddMinutes(2) }, candles.Select(x => x.Time));
+            Assert.Equal((100.0, 104.0, 98.0, 98.0, 4.0, 3), (candles[0].Open, candles[0].High, candles[0].Low, candles[0].Close, candles[0].Volume, candles[0].Count));
+            Assert.Equal(minute.AddMinutes(1).AddMilliseconds(-1), candles[0].CloseTime);
+
+            // The library's request is refused; the direct /info request gets the candles.
+            server.RefuseInfo("candleSnapshot", 1);
+            candles = (await connection.GetHistoricalData(request)).ToList();
+            Assert.Equal(2, candles.Count);
+            Assert.Contains(LogController.SnapshotDebugLines(), x => x.Contains("Direct historical fallback used for BTC OneMinute") && x.Contains("received 2 candles"));
+
+            // Refused for the library and all three direct attempts: nothing came back, so it throws.
+            server.RefuseInfo("candleSnapshot", 4);
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => connection.GetHistoricalData(request));
+            Assert.Contains("Hyperliquid historical data request failed for BTC", error.Message);
+        }
+
+        [Fact]
+        public async Task LiveData_TradesAndCandles_SevenMinutesFromTradesOnly_UnsubscribeStops()
+        {
+            var server = await Server();
+            var connection = Load(server);
+            WaitFor(() => connection.IsConnected);
+            var client = connection.Client;
+            var oneMinute = client.GetLiveDataRequest(Series("BTC", 1));
+            var sevenMinutes = client.GetLiveDataRequest(Series("BTC", 7));
+            var oneMinuteCandles = new ConcurrentQueue<ICandle>();
+            var sevenMinuteCandles = new ConcurrentQueue<ICandle>();
+            Action<string, IEnumerable<ICandle>> onOneMinute = (_, x) => { foreach (var c in x) oneMinuteCandles.Enqueue(c); };
+            Action<string, IEnumerable<ICandle>> onSevenMinutes = (_, x) => { foreach (var c in x) sevenMinuteCandles.Enqueue(c); };
+            // The subscriptions are made in the background; each is given time to be confirmed.
+            client.SubscribeToLive(oneMinute, onOneMinute);
+            await Task.Delay(1000);
+            client.SubscribeToLive(sevenMinutes, onSevenMinutes);
+            await Task.Delay(1000);
+
+            server.AddTrade("BTC", false, 65000m, 0.5m, DateTime.UtcNow);
+            WaitFor(() => oneMinuteCandles.Any(x => x.IsAggVolume));
+            var tick = Assert.Single(sevenMinuteCandles);
+            Assert.Equal((65000.0, 0.5, 0.5, 0.0, 1), (tick.C, tick.V, tick.BidVolume, tick.AskVolume, tick.TradeCount ?? 0));
+            var kline = oneMinuteCandles.Single(x => x.IsAggVolume);
+            Assert.Equal((65000.0, 0.5, 1), (kline.C, kline.V, kline.TradeCount ?? 0));
+            Assert.Equal(2, oneMinuteCandles.Count);
+
+            client.UnSubscribeFromLive(oneMinute, onOneMinute);
+            client.UnSubscribeFromLive(sevenMinutes, onSevenMinutes);
+            await Task.Delay(300);
+            server.AddTrade("BTC", true, 65100m, 1m, DateTime.UtcNow);
+            await Task.Delay(300);
+            Assert.Single(sevenMinuteCandles);
+        }
+
+        [Fact]
+        public async Task MarketDepth_SnapshotAndStream_L4FromPremiumSocket_OfficialBookWithoutIt()
+        {
+            var server = await Server();
+            server.AddRestingOrder("BTC", true, 64990m, 1m);
+            server.AddRestingOrder("BTC", true, 64990m, 0.5m, "0x00000000000000000000000000000000000000bb");
+            server.AddRestingOrder("BTC", false, 65010m, 2m);
+            var connection = Load(server, ("MarketDataTier", "Pro"), ("PremiumDataProvider", "Custom"), ("PremiumWebSocketUrl", $"ws://127.0.0.1:{server.BaseAddress.Port}/l4"));
+            WaitFor(() => connection.IsConnected);
+            var client = (HyperliquidClient)connection.Client;
+            var instrument = new Instrument { Symbol = "BTC", ConnectionId = connection.Id, Exchanges = "Perpetual" };
+
+            var snapshot = await client.GetMarketDepthAsync(instrument, 5);
+            Assert.Equal((64990.0, 1.5, 2), (snapshot.BestBid, snapshot.Bids[0].Size, snapshot.Bids[0].OrderCount));
+            Assert.Equal(65010.0, snapshot.BestAsk);
+
+            var updates = new ConcurrentQueue<MarketDepthUpdatedEventArgs>();
+            client.MarketDepthUpdated += (_, e) => updates.Enqueue(e);
+            await client.EnsureMarketDepthSubscriptionAsync(instrument, 5);
+            server.AddRestingOrder("BTC", false, 65005m, 1m);
+            WaitFor(() => updates.Any(x => x.Snapshot.BestAsk == 65005.0));
+            Assert.Equal($"{connection.Id}:PERPETUAL:BTC", updates.Last().InstrumentKey);
+            Assert.True(client.TryGetMarketDepthSnapshot(instrument, out var cached));
+            Assert.Equal(65005.0, cached.BestAsk);
+
+            // The premium socket lists each order with its owner.
+            var l4 = new ConcurrentQueue<HyperliquidL4BookMessage>();
+            Assert.True(await client.ConnectPremiumMarketData());
+            Assert.True(await client.SubscribeToL4Book("btc", (_, m) => l4.Enqueue(m)));
+            WaitFor(() => l4.Any(x => x.Orders.Count > 0));
+            var book = l4.First(x => x.Orders.Count > 0);
+            Assert.True(book.IsSnapshot);
+            Assert.Equal(2, book.Orders.Count(x => x.IsBid && x.Price == 64990m));
+            Assert.Contains(book.Orders, x => x.UserAddress == "0x00000000000000000000000000000000000000bb" && x.Size == 0.5m);
+
+            // Without premium data the same call streams the official book, one entry per level.
+            var plain = (HyperliquidClient)Load(server).Client;
+            var official = new ConcurrentQueue<HyperliquidL4BookMessage>();
+            Assert.True(await plain.SubscribeToL4Book("BTC", (_, m) => official.Enqueue(m)));
+            WaitFor(() => !official.IsEmpty);
+            Assert.Equal("Hyperliquid Official Book", official.First().Provider);
+            Assert.Equal(3, official.First().Orders.Count);
+        }
+
+        [Fact]
+        public async Task AccountState_BalancesPositionsOrders_ThenAccountSocketUpdates()
+        {
+            var server = await Server();
+            server.Deposit(MainWallet, 1000m);
+            // Another trader's sell rests; the wallet's own bid rests below it.
+            server.AddRestingOrder("BTC", false, 100m, 2m);
+            server.ApproveAgent(MainWallet, EvmWalletValidator.DeriveAddressFromPrivateKey(AgentKey), "galtevan");
+            var trader = new HyperliquidClient(null, new HyperliquidConnectionOptions { ApiAddress = server.BaseAddress.ToString(), MainWalletAddress = MainWallet, ApiWalletPrivateKey = AgentKey, EnableTrading = true });
+            trader.MarkBuilderFeeApproved(true);
+            server.ApproveBuilderFee(MainWallet, Builder, 100);
+            await trader.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Buy, OrderType.Limit, 1, 100, "BTC") });
+            trader.Dispose();
+
+            // Address only: balances can be read, nothing can be traded.
+            var connection = Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet.ToUpperInvariant().Replace("0X", "0x")));
+            WaitFor(() => Session.Instance.Accounts.Any(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker));
+            var account = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker);
+            var positions = new ConcurrentQueue<Position>();
+            connection.Client.PositionChanged += (_, r) => positions.Enqueue(((GalteVan.Core.DataProviders.Common.Response.PositionChangedResponse)r).Position);
+
+            await connection.Client.InitAccount();
+            // 1000 less the fees on 100 (taker 0.045, builder 0.1 %); the order asked no leverage, so
+            // it went at 1x and its position holds all 100 as margin. The balance shown is what can
+            // be withdrawn.
+            Assert.Equal(899.855, account.StartingCapital, 6);
+            Assert.Equal(899.855, account.ExternalAvailableBalance!.Value, 6);
+            var position = positions.First();
+            Assert.Equal(("BTC", MarketPosition.Long, 1.0, 100.0, 1), (position.Instrument.Symbol, position.MarketPosition, position.Quantity, position.AverageEntryPrice, position.Leverage));
+
+            // The account socket pushes what changes.
+            server.Deposit(MainWallet, 500m);
+            WaitFor(() => Math.Abs(account.StartingCapital - 1399.855) < 1e-6);
+            Assert.Equal("Hyperliquid account streams connected.", connection.Client.Message);
+        }
+
+        [Fact]
+        public async Task AccountState_EmptyPerpsFallBackToSpotUsdc_InvalidAddressSkipped()
+        {
+            var server = await Server();
+            server.SetSpotBalance(MainWallet, "USDC", 250m);
+            var client = new HyperliquidClient(null, new HyperliquidConnectionOptions { ApiAddress = server.BaseAddress.ToString(), MainWalletAddress = MainWallet });
+            var balances = new ConcurrentQueue<GalteVan.Core.DataProviders.Common.Response.AccountChangedResponse>();
+            client.AccountChanged += (_, r) => balances.Enqueue((GalteVan.Core.DataProviders.Common.Response.AccountChangedResponse)r);
+
+            await client.InitAccount();
+            Assert.Contains(balances, x => x.StartingCapital == 250 && x.AvailableBalance == 250 && x.ExternalAccountCurrency == "USDC");
+            await client.Disconnect();
+
+            var blocked = new HyperliquidClient(null, new HyperliquidConnectionOptions { ApiAddress = server.BaseAddress.ToString(), MainWalletAddress = "not an address" });
+            await blocked.InitAccount();
+            Assert.Equal("Hyperliquid account state requires a main wallet address.", blocked.Message);
+        }
+
+        [Fact]
+        public async Task Orders_PlaceCancelEditLeverage_ThroughTheBrokerAccount()
+        {
+            var server = await Server();
+            server.Deposit(MainWallet, 10_000m);
+            server.ApproveAgent(MainWallet, EvmWalletValidator.DeriveAddressFromPrivateKey(AgentKey), "galtevan");
+            server.ApproveBuilderFee(MainWallet, Builder, 100);
+            var connection = Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet), ("ApiWalletPrivateKey", AgentKey));
+            WaitFor(() => Session.Instance.Accounts.Any(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker));
+            Assert.True(connection.IsBuilderFeeApproved);
+            Assert.True(connection.IsWalletConnected);
+            var account = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker);
+            var btc = HyperInstrument("BTC", 5, 40);
+
+            var order = Order(OrderAction.Buy, OrderType.Limit, 0.01, 60000, null);
+            order.Leverage = 50;
+            await account.SubmitPreparedOrderAsync(order, btc);
+            WaitFor(() => order.OrderState == OrderState.Working && order.RealId > 0);
+            // 50x asked, 40x the most the market allows.
+            Assert.Equal((40, true), server.LeverageOf(MainWallet, "BTC"));
+
+            Assert.True(await account.ChangeOrderAsync(order.Guid, null, 59000, null));
+            WaitFor(() => order.OrderState == OrderState.Working && order.LimitPrice == 59000);
+            var modify = server.ExchangeActions.Last();
+            Assert.Equal("modify", (string?)modify["type"]);
+            Assert.Equal("59000", (string?)modify["order"]!["p"]);
+
+            Assert.True(await account.CancelOrderAsync(order.Guid));
+            WaitFor(() => order.OrderState == OrderState.Cancelled);
+            Assert.Equal("cancel", (string?)server.ExchangeActions.Last()["type"]);
+
+            // A market buy takes the best ask, protected 8 % above it.
+            server.AddRestingOrder("BTC", false, 65000m, 0.02m);
+            var market = Order(OrderAction.Buy, OrderType.Market, 0.02, 0, null);
+            await account.SubmitPreparedOrderAsync(market, btc);
+            WaitFor(() => market.OrderState == OrderState.Filled);
+            Assert.Equal(65000, market.FillPrice);
+            Assert.Equal("70200", (string?)server.ExchangeActions.Last()["orders"]![0]!["p"]);
+        }
+
+        [Fact]
+        public async Task Orders_Rejections_TooSmallReduceOnlyUnapprovedAgentOrBuilderFee_CancelByClientId()
+        {
+            var server = await Server();
+            server.Deposit(MainWallet, 10_000m);
+            var options = new HyperliquidConnectionOptions { ApiAddress = server.BaseAddress.ToString(), MainWalletAddress = MainWallet, ApiWalletPrivateKey = AgentKey, EnableTrading = true };
+            var client = new HyperliquidClient(null, options);
+            var published = new ConcurrentQueue<Order>();
+            client.OrderStatusChanged += (_, r) => published.Enqueue(((GalteVan.Core.DataProviders.Common.Response.OrderStatusChangedResponse)r).Order);
+
+            // No agent approved yet: the check blocks trading.
+            Assert.False(await client.EnsureAgentWalletApprovedAsync());
+            Assert.StartsWith("Hyperliquid live trading is disabled because the saved trading key is not active", client.Message);
+            server.ApproveAgent(MainWallet, EvmWalletValidator.DeriveAddressFromPrivateKey(AgentKey), "galtevan");
+            Assert.True(await client.EnsureAgentWalletApprovedAsync());
+
+            // The builder fee approved on the exchange is below the one asked.
+            server.ApproveBuilderFee(MainWallet, Builder, 50);
+            Assert.False(await client.EnsureBuilderFeeApprovalAsync());
+            await client.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Buy, OrderType.Limit, 0.01, 60000, "BTC") });
+            Assert.Equal(OrderState.Rejected, published.Last().OrderState);
+            Assert.Equal("Hyperliquid builder fee must be approved before live order routing.", client.Message);
+            server.ApproveBuilderFee(MainWallet, Builder, 100);
+            Assert.True(await client.EnsureBuilderFeeApprovalAsync());
+
+            // Under 10 USDC is refused before anything is sent.
+            var actions = server.ExchangeActions.Count;
+            await client.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Buy, OrderType.Limit, 0.0001, 60000, "BTC") });
+            Assert.Equal("Hyperliquid order value must be at least 10 USDC. Current value is 6 USDC.", client.Message);
+            Assert.Equal(actions, server.ExchangeActions.Count);
+
+            // A sell closes a long, so without a position the exchange refuses it.
+            await client.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Sell, OrderType.Limit, 0.01, 60000, "BTC") });
+            Assert.Equal(OrderState.Rejected, published.Last().OrderState);
+            Assert.Contains("Reduce only order would increase position", client.Message);
+
+            // A resting order known only by its client id is cancelled by it.
+            var resting = Order(OrderAction.Buy, OrderType.Limit, 0.01, 60000, "BTC");
+            await client.SubmitOrder(new SubmitOrderRequest { Order = resting });
+            Assert.Equal(OrderState.Working, published.Last().OrderState);
+            var other = new HyperliquidClient(null, options);
+            other.MarkBuilderFeeApproved(true);
+            var cancelled = new ConcurrentQueue<Order>();
+            other.OrderStatusChanged += (_, r) => cancelled.Enqueue(((GalteVan.Core.DataProviders.Common.Response.OrderStatusChangedResponse)r).Order);
+            var byClientId = (Order)resting.Clone();
+            byClientId.RealId = 0;
+            await other.CancelOrder(new CancelOrderRequest { Order = byClientId });
+            var cancel = server.ExchangeActions.Last();
+            Assert.Equal(("cancelByCloid", resting.RealGuid), ((string?)cancel["type"], (string?)cancel["cancels"]![0]!["cloid"]));
+            Assert.Equal(OrderState.Cancelled, cancelled.Last().OrderState);
+
+            // Cancelling it again: the exchange no longer has it, so the order is shown working again.
+            await other.CancelOrder(new CancelOrderRequest { Order = byClientId });
+            Assert.Equal(OrderState.Working, cancelled.Last().OrderState);
+            Assert.StartsWith("Order was never placed, already canceled, or filled.", other.Message);
+        }
+
+        [Fact]
+        public async Task Archive_BuildsMidPriceCandlesFromLz4Hours_SavesThemAndWidensMetadata()
+        {
+            var server = await Server();
+            var previous = HyperliquidArchiveCandleBuilder.ArchiveBaseUrl;
+            HyperliquidArchiveCandleBuilder.ArchiveBaseUrl = server.BaseAddress.ToString().TrimEnd('/');
+            var hour = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+            // Hour 3 under its exact key, hour 4 found through the bucket listing, hour 5 missing.
+            server.AddArchiveFile("market_data/20240102/3/l2Book/BTC.lz4", Snapshots(hour, (0, 99, 101), (2, 103, 105), (7, 95, 97)));
+            server.AddArchiveFile("market_data/20240102/4/l2Book/BTC.json.lz4", Snapshots(hour.AddHours(1), (1, 200, 202)));
+            var builder = new HyperliquidArchiveCandleBuilder();
+            var request = new HyperliquidArchiveBuildRequest
+            {
+                Symbol = "BTC", DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 5,
+                PeriodStartUtc = hour, PeriodEndUtc = hour.AddHours(2).AddMinutes(30), DataProviderId = 9
+            };
+
+            try
+            {
+                // The bucket is requester-pays: an unsigned request is refused.
+                var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => builder.TestArchiveAccessAsync());
+                Assert.StartsWith("Hyperliquid archive is an AWS requester-pays bucket.", refused.Message);
+
+                Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "AKIDEXAMPLE");
+                Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", "secret");
+                await Assert.ThrowsAsync<InvalidOperationException>(() => builder.TestArchiveAccessAsync());
+                server.AddArchiveFile("market_data/20230916/9/l2Book/SOL.lz4", Snapshots(hour, (0, 1, 2)));
+                await builder.TestArchiveAccessAsync();
+
+                var result = await builder.BuildCandlesAsync(request);
+                Assert.Equal((3, 4, 2, 1), (result.CandleCount, result.SnapshotCount, result.FilesFound, result.FilesMissing));
+
+                var file = Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Hyperliquid", "minute", "5", "BTC", "20240101");
+                var candles = MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-5-20240101");
+                Assert.Equal(new[] { hour, hour.AddMinutes(5), hour.AddHours(1) }, candles.Select(x => x.Time.ToUniversalTime()));
+                Assert.Equal((100.0, 104.0, 100.0, 104.0, 2), (candles[0].Open, candles[0].High, candles[0].Low, candles[0].Close, candles[0].Count));
+                Assert.Equal(96.0, candles[1].Close);
+
+                // A later hour widens the stored range; the row is not repeated.
+                server.AddArchiveFile("market_data/20240102/06/l2Book/BTC.lz4", Snapshots(hour.AddHours(3), (10, 300, 302)));
+                request.PeriodStartUtc = hour.AddHours(3);
+                request.PeriodEndUtc = hour.AddHours(3).AddMinutes(20);
+                await builder.BuildCandlesAsync(request);
+                using var context = Session.Instance.DbContextFactory.GetContext();
+                var row = Assert.Single(context.HistoricalMetaDatas.Where(x => x.Symbol == "BTC" && x.DataProviderId == 9 && x.DataSeriesValue == 5));
+                Assert.Equal((hour, hour.AddHours(3).AddMinutes(15).AddTicks(-1)), (row.PeriodStart, row.PeriodEnd));
+                Assert.Equal(4, MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-5-20240101").Count);
+            }
+            finally
+            {
+                using (var context = Session.Instance.DbContextFactory.GetContext())
+                {
+                    context.HistoricalMetaDatas.RemoveRange(context.HistoricalMetaDatas.Where(x => x.Symbol == "BTC" && x.DataProviderId == 9));
+                    context.SaveChanges();
+                }
+
+                Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", null);
+                Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", null);
+                HyperliquidArchiveCandleBuilder.ArchiveBaseUrl = previous;
+            }
+        }
+
+        private static IEnumerable<string> Snapshots(DateTime hour, params (int Minute, double Bid, double Ask)[] books)
+        {
+            return books.Select(x =>
+                $"{{\"time\":{new DateTimeOffset(hour.AddMinutes(x.Minute)).ToUnixTimeMilliseconds()},\"coin\":\"BTC\",\"levels\":[[{{\"px\":\"{x.Bid}\",\"sz\":\"1\",\"n\":1}}],[{{\"px\":\"{x.Ask}\",\"sz\":\"1\",\"n\":1}}]]}}");
+        }
+
+        private async Task<HyperliquidStandInServer> Server()
+        {
+            var server = await HyperliquidStandInServer.StartAsync();
+            _servers.Add(server);
+            server.AddPerp("BTC", 5, 40, 65000m);
+            server.AddPerp("kPEPE", 0, 10, 0.012m, onlyIsolated: true);
+            server.AddPerp("OLD", 2, 3, 1m, isDelisted: true);
+            server.AddSpot("PURR", 0, 0.2m);
+            server.AddSpot("HYPE", 2, 30m, "@107");
+            return server;
+        }
+
+        /// <summary>
+        /// The connection as the program makes it: a Connections row with its option rows, loaded
+        /// by the session, which connects it because it is set to auto-connect.
+        /// </summary>
+        private HyperliquidConnection Load(HyperliquidStandInServer? server, params (string Name, string Value)[] options)
+        {
+            var name = "Hyperliquid " + Guid.NewGuid().ToString("N");
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                var row = new Connection { Name = name, DataProviderId = context.DataProviders.Single(x => x.Code == "Hyperliquid").Id };
+                foreach (var (option, value) in options.Append(("AutoConnect", "True")).Concat(server == null ? Array.Empty<(string, string)>() : new[] { ("ApiAddress", server.BaseAddress.ToString()) }))
+                    row.Options.Add(new ConnectionOption { Name = option, Value = value });
+                context.Connections.Add(row);
+                context.SaveChanges();
+                _rows.Add(row.Id);
+            }
+
+            Session.Instance.LoadConfiguredConnections();
+            return Assert.IsType<HyperliquidConnection>(Session.Instance.ConfiguredConnections.Single(x => x.Name == name));
+        }
+
+        private static DataSeriesParams Series(string symbol, int minutes)
+        {
+            return new DataSeriesParams { Instrument = new Instrument { Symbol = symbol }, DataSeriesType = DataSeriesType.Minute, DataSeriesValue = minutes };
+        }
+
+        private static Instrument HyperInstrument(string symbol, int sizeDecimals, int maxLeverage)
+        {
+            var data = new HyperliquidInstrument { Symbol = symbol, QuantityDecimals = sizeDecimals, MaxLeverage = maxLeverage };
+            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(HyperliquidInstrument));
+            using var writer = new StringWriter();
+            serializer.Serialize(writer, data);
+            return new Instrument { Symbol = symbol, ProviderData = writer.ToString() };
+        }
+
+        private static Order Order(OrderAction action, OrderType type, double quantity, double price, string? symbol)
+        {
+            return new Order
+            {
+                OrderAction = action, OrderType = type, Quantity = quantity, LimitPrice = price,
+                Instrument = symbol == null ? null : HyperInstrument(symbol, 5, 40)
+            };
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+    }
+}
