@@ -13,6 +13,7 @@ using GalteVan.Core.DataProviders.Backtest;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.ServerApi;
+using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
@@ -107,6 +108,7 @@ public class Session
 
         LogController.Init();
         BundledCustomScriptSeeder.Seed(SystemOptions.Instance.CstPrjPath, SystemOptions.Instance.CstPrjDllPath);
+        KucoinGatewayTransportRuntime.Configure(options => new KucoinGatewayTransport(options));
         LoadConfiguredConnections();
         LogController.Print("GalteVan started.", true);
     }
@@ -316,6 +318,7 @@ public class Session
             .ToList()
             .Select(list => new InstrumentListViewModel
             {
+                Id = list.Id,
                 Name = list.Name,
                 Instruments = new ObservableCollection<InstrumentViewModel>(list.InstrumentInstrumentLists
                     .Where(link => link.Instrument != null)
