@@ -50,6 +50,23 @@ namespace GalteVan
         /// Imports a tick file (symbol from its name) into the stored historical data, with minute
         /// and day bars made from its ticks; the importer's progress goes to the log.
         /// </summary>
+        /// <summary>
+        /// Probes the Hyperliquid archive bucket (requester-pays: AWS credentials are needed) and
+        /// logs whether it can be read.
+        /// </summary>
+        private async void HyperliquidArchiveTest_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                await new GalteVan.Core.DataProviders.Hyperliquid.Archive.HyperliquidArchiveCandleBuilder().TestArchiveAccessAsync();
+                LogController.Print("Hyperliquid archive is readable.");
+            }
+            catch (Exception exc)
+            {
+                LogController.Print($"Hyperliquid archive test failed: {exc.Message}");
+            }
+        }
+
         private async void ImportTickFile_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Tick files (*.txt;*.csv)|*.txt;*.csv|All files (*.*)|*.*" };
