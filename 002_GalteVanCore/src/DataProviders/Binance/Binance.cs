@@ -1,6 +1,5 @@
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
-using GalteVan.Core.Data.Model;
 using GalteVan.Core.DataProviders.Binance;
 using GalteVan.Core.DataProviders.Binance.Models;
 using GalteVan.Core.DataProviders.Binance.Models.Response;
@@ -10,13 +9,11 @@ using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
-using GalteVan.Core.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static GalteVan.Core.Instruments.InstrumentFactory;
 
 namespace GalteVan.Core.DataProviders.Binance{
     public class Binance : ConnectionBase,  IDataProvider
