@@ -1,0 +1,441 @@
+using System.Collections.Concurrent;
+using BinanceStandIn;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Binance;
+using GalteVan.Core.DataProviders.Binance.Enums;
+using GalteVan.Core.DataProviders.Binance.Models;
+using GalteVan.Core.DataProviders.Binance.Models.Request.Custom;
+using GalteVan.Core.DataProviders.Common.Request;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Interfaces;
+using GalteVan.Model.Model;
+using Microsoft.EntityFrameworkCore;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The Binance connection as the program makes it (a Connections row of the Binance provider
+    /// loaded by the started session) against Binance stand-in hosts: one each for the live spot
+    /// and futures exchange, the testnet (spot and futures) and Binance.US, their addresses put
+    /// into BinanceEndpoints. In the Session collection: the endpoints and Session are
+    /// process-wide.
+    /// </summary>
+    [Collection("Session")]
+    public class BinanceTests : IAsyncLifetime
+    {
+        private static readonly DateTime Day = new DateTime(2025, 1, 15, 0, 0, 0, DateTimeKind.Utc);
+        private readonly List<int> _rows = new List<int>();
+        private readonly List<Binance> _connections = new List<Binance>();
+        private readonly string[] _shipped = Endpoints();
+        private BinanceStandInServer _live, _futures, _testnet, _us;
+
+        private static string[] Endpoints() => new[]
+        {
+            BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotTestnetBaseUrl, BinanceEndpoints.SpotUSBaseUrl,
+            BinanceEndpoints.FuturesBaseUrl, BinanceEndpoints.FuturesTestnetBaseUrl, BinanceEndpoints.SpotStreamUrl,
+            BinanceEndpoints.SpotTestnetStreamUrl, BinanceEndpoints.SpotUSStreamUrl, BinanceEndpoints.FuturesStreamUrl,
+            BinanceEndpoints.FuturesTestnetStreamUrl
+        };
+
+        public async Task InitializeAsync()
+        {
+            _live = await BinanceStandInServer.StartAsync();
+            _futures = await BinanceStandInServer.StartAsync();
+            _testnet = await BinanceStandInServer.StartAsync();
+            _us = await BinanceStandInServer.StartAsync();
+            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = (_live.RestAddress, _live.StreamAddress);
+            (BinanceEndpoints.FuturesBaseUrl, BinanceEndpoints.FuturesStreamUrl) = (_futures.RestAddress, _futures.StreamAddress);
+            (BinanceEndpoints.SpotTestnetBaseUrl, BinanceEndpoints.SpotTestnetStreamUrl) = (_testnet.RestAddress, _testnet.StreamAddress);
+            (BinanceEndpoints.FuturesTestnetBaseUrl, BinanceEndpoints.FuturesTestnetStreamUrl) = (_testnet.RestAddress, _testnet.StreamAddress);
+            (BinanceEndpoints.SpotUSBaseUrl, BinanceEndpoints.SpotUSStreamUrl) = (_us.RestAddress, _us.StreamAddress);
+        }
+
+        public async Task DisposeAsync()
+        {
+            foreach (var connection in _connections)
+            {
+                Session.Instance.ConfiguredConnections.Remove(connection);
+                await connection.Client.Disconnect();
+                connection.Disconnect();
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection)).ToList())
+                {
+                    Session.Instance.Accounts.Remove(account);
+                }
+            }
+
+            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotTestnetBaseUrl, BinanceEndpoints.SpotUSBaseUrl,
+                BinanceEndpoints.FuturesBaseUrl, BinanceEndpoints.FuturesTestnetBaseUrl, BinanceEndpoints.SpotStreamUrl,
+                BinanceEndpoints.SpotTestnetStreamUrl, BinanceEndpoints.SpotUSStreamUrl, BinanceEndpoints.FuturesStreamUrl,
+                BinanceEndpoints.FuturesTestnetStreamUrl) = (_shipped[0], _shipped[1], _shipped[2], _shipped[3], _shipped[4],
+                _shipped[5], _shipped[6], _shipped[7], _shipped[8], _shipped[9]);
+            foreach (var server in new[] { _live, _futures, _testnet, _us })
+            {
+                await server.DisposeAsync();
+            }
+
+            // The session's database is shared with the other Session tests.
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
+            context.SaveChanges();
+        }
+
+        /// <summary>
+        /// A Binance Connections row with these options, loaded by the session as at start-up; the
+        /// session connects it (AutoConnect) and this waits for the outcome.
+        /// </summary>
+        private async Task<Binance> Load(bool testnet = false, bool us = false)
+        {
+            var session = Session.Instance;
+            var row = new Connection { Name = "Binance " + Guid.NewGuid().ToString("N") };
+            using (var context = session.DbContextFactory.GetContext())
+            {
+                row.DataProviderId = context.DataProviders.Single(x => x.Code == "Binance").Id;
+                row.Options = new List<ConnectionOption>
+                {
+                    new ConnectionOption { Name = "APIKey", Value = "key" },
+                    new ConnectionOption { Name = "APISecret", Value = "secret" },
+                    new ConnectionOption { Name = "UseTestnet", Value = testnet.ToString() },
+                    new ConnectionOption { Name = "UseBinanceUS", Value = us.ToString() },
+                    new ConnectionOption { Name = "AutoConnect", Value = "True" }
+                };
+                context.Connections.Add(row);
+                context.SaveChanges();
+            }
+
+            _rows.Add(row.Id);
+            session.LoadConfiguredConnections();
+            var connection = Assert.IsType<Binance>(session.GetConnection(row.Id));
+            _connections.Add(connection);
+            Assert.True(await WaitUntil(() => connection.IsConnected || Logged(row.Name + ": connecting -> disconnected")));
+            return connection;
+        }
+
+        private static bool Logged(string text) => LogController.SnapshotLogLines().Any(x => x.Contains(text));
+
+        private static async Task<bool> WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 500 && !condition(); i++)
+            {
+                await Task.Delay(20);
+            }
+
+            return condition();
+        }
+
+        private static DataSeriesParams Series(string symbol, DataSeriesType type, int value = 1, string market = "Spot")
+        {
+            return new DataSeriesParams
+            {
+                Instrument = new Instrument { Symbol = symbol, Exchanges = market },
+                DataSeriesType = type,
+                DataSeriesValue = value
+            };
+        }
+
+        /// <summary>
+        /// One trade a minute from 09:30 on Day, trade i priced 100 + i with quantity 1.
+        /// </summary>
+        private static BinanceStandInTrade[] Minutes(int count)
+        {
+            return Enumerable.Range(0, count).Select(i => new BinanceStandInTrade(Day.AddHours(9.5).AddMinutes(i), 100 + i, 1)).ToArray();
+        }
+
+        private static BinanceStandInTrade Trade(int second, decimal price, decimal quantity = 1)
+        {
+            return new BinanceStandInTrade(Day.AddHours(10).AddSeconds(second), price, quantity);
+        }
+
+        private sealed class Receiver
+        {
+            public readonly ConcurrentQueue<(string Symbol, ICandle[] Candles)> Batches = new();
+
+            public Action<string, IEnumerable<ICandle>> Callback => (symbol, candles) => Batches.Enqueue((symbol, candles.ToArray()));
+
+            public ICandle[] Candles => Batches.SelectMany(x => x.Candles).ToArray();
+        }
+
+        [Theory]
+        [InlineData(false, false, "live")]
+        [InlineData(true, false, "testnet")]
+        [InlineData(false, true, "us")]
+        [InlineData(true, true, "testnet")]
+        public async Task Connect_AsTheProgramLoadsIt_ReadsTheServerTimeOfTheChosenBinance(bool testnet, bool us, string expected)
+        {
+            var hosts = new Dictionary<string, BinanceStandInServer> { ["live"] = _live, ["testnet"] = _testnet, ["us"] = _us };
+            _live.ClockOffset = TimeSpan.FromMinutes(10);
+            _testnet.ClockOffset = TimeSpan.FromMinutes(20);
+            _us.ClockOffset = TimeSpan.FromMinutes(30);
+
+            var connection = await Load(testnet, us);
+
+            Assert.True(connection.IsConnected);
+            Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("Binance successfully connected!"));
+            foreach (var (name, host) in hosts)
+            {
+                Assert.Equal(name == expected ? new[] { "/api/v3/time" } : Array.Empty<string>(), host.Requests);
+            }
+
+            // The offset is the chosen host's clock less the local one.
+            Assert.InRange(connection.Client.TimestampOffset.TotalSeconds, hosts[expected].ClockOffset.TotalSeconds - 5, hosts[expected].ClockOffset.TotalSeconds + 5);
+        }
+
+        [Fact]
+        public async Task Connect_WhenTheHostDoesNotAnswer_StaysDisconnected_AndLogsWhy()
+        {
+            var gone = await BinanceStandInServer.StartAsync();
+            var address = gone.RestAddress;
+            await gone.DisposeAsync();
+            BinanceEndpoints.SpotBaseUrl = address;
+
+            var connection = await Load();
+
+            Assert.False(connection.IsConnected);
+            Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("Binance not connected: Request to the server API was refused"));
+        }
+
+        [Fact]
+        public async Task Connect_KeepsLocalPaperOnly_AndOrdersAreNotSupported()
+        {
+            var connection = await Load();
+
+            Assert.Equal(new[] { AccountType.LocalPaper },
+                Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection) && x.IsActive).Select(x => x.AccountType));
+            Assert.False(connection.IsBrokerSupported);
+            Assert.False(connection.IsServerPaperSupported);
+            await Assert.ThrowsAsync<NotImplementedException>(() => connection.Client.SubmitOrder(new SubmitOrderRequest()));
+            await Assert.ThrowsAsync<NotImplementedException>(() => connection.Client.CancelOrder(new CancelOrderRequest()));
+            await Assert.ThrowsAsync<NotImplementedException>(() => connection.Client.SubscribeToOrderRouting(null));
+            Assert.Null(connection.Client.TestConnection(null));
+        }
+
+        [Fact]
+        public async Task GetInstruments_ListsEverySpotThenFuturesSymbol_WithItsMarketAndTickSize()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT", tickSize: 0.01m, minQty: 0.00001m, minNotional: 5m);
+            _live.AddSymbol("ETHBTC", "ETH", "BTC", tickSize: 0.00001m, minQty: 0.0001m, minNotional: 0.0001m);
+            _futures.AddSymbol("BTCUSDT", "BTC", "USDT", tickSize: 0.1m, minQty: 0.001m, minNotional: 100m);
+            var connection = await Load();
+
+            var instruments = (await connection.GetInstruments()).Cast<BinanceInstrument>().ToList();
+
+            Assert.Equal(new[] { ("BTCUSDT", MarketType.Spot), ("ETHBTC", MarketType.Spot), ("BTCUSDT", MarketType.Futures) },
+                instruments.Select(x => (x.Symbol, x.Type)));
+            Assert.Equal(new[] { 0.01, 0.00001, 0.1 }, instruments.Select(x => x.TickSize));
+            Assert.Equal(("ETH", "BTC"), (instruments[1].BaseAsset, instruments[1].QuoteAsset));
+            Assert.Equal(new[] { "PRICE_FILTER", "LOT_SIZE", "NOTIONAL" }, instruments[0].Filters.Select(x => x.FilterType));
+            Assert.Equal((0.00001, 5.0), (instruments[0].Filters[1].MinQty, instruments[0].Filters[2].MinNotional));
+            Assert.Contains("/fapi/v1/exchangeInfo", _futures.Requests);
+        }
+
+        [Fact]
+        public async Task GetInstruments_OnBinanceUS_ListsItsSpotSymbolsOnly_AndOnTheTestnetBothOfTheTestnet()
+        {
+            _us.AddSymbol("BTCUSD", "BTC", "USD");
+            _testnet.AddSymbol("BNBUSDT", "BNB", "USDT");
+            _futures.AddSymbol("BTCUSDT", "BTC", "USDT");
+
+            var us = await Load(us: true);
+            Assert.Equal(new[] { ("BTCUSD", MarketType.Spot) }, (await us.GetInstruments()).Cast<BinanceInstrument>().Select(x => (x.Symbol, x.Type)));
+            Assert.Empty(_futures.Requests);
+
+            // The testnet host serves both markets here, so its symbol comes once from each.
+            var testnet = await Load(testnet: true);
+            Assert.Equal(new[] { ("BNBUSDT", MarketType.Spot), ("BNBUSDT", MarketType.Futures) },
+                (await testnet.GetInstruments()).Cast<BinanceInstrument>().Select(x => (x.Symbol, x.Type)));
+            Assert.Empty(_futures.Requests);
+        }
+
+        [Fact]
+        public async Task FindInstruments_IsEmpty_AndAsksTheHostNothing()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+            var asked = _live.Requests.Count;
+
+            Assert.Empty(await connection.FindInstruments(new HistoricalDataRequest { Symbol = "BTCUSDT" }));
+            Assert.Empty(await connection.FindInstruments(null));
+            Assert.Equal(asked, _live.Requests.Count);
+        }
+
+        [Fact]
+        public async Task GetHistoricalData_ForADataSeries_GivesTheKlinesOfItsIntervalInTheRange()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _live.AddTrades("BTCUSDT", Minutes(15));
+            _live.AddTrades("BTCUSDT", new BinanceStandInTrade(Day.AddHours(9.5).AddSeconds(30), 99, 2));
+            var connection = await Load();
+
+            var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute, 5), Day, Day.AddHours(9).AddMinutes(44));
+            var candles = (await connection.GetHistoricalData(request)).ToList();
+
+            var open = Day.AddHours(9.5);
+            Assert.Equal(new[] { open, open.AddMinutes(5), open.AddMinutes(10) }, candles.Select(x => x.Time));
+            Assert.All(candles, x => Assert.Equal(DateTimeKind.Utc, x.Time.Kind));
+            Assert.All(candles, x => Assert.Equal("BTCUSDT", x.Symbol));
+            Assert.Equal(open.AddMinutes(5).AddMilliseconds(-1), candles[0].CloseTime);
+            var first = candles[0];
+            Assert.Equal((100.0, 104.0, 99.0, 104.0, 7.0, 6), (first.Open.Value, first.High.Value, first.Low.Value, first.Close.Value, first.Volume.Value, first.Count.Value));
+            var query = Assert.Single(_live.Requests, x => x.StartsWith("/api/v3/klines"));
+            Assert.Equal($"/api/v3/klines?symbol=BTCUSDT&interval=5m&startTime={Ms(Day)}&endTime={Ms(Day.AddHours(9).AddMinutes(44))}&limit=1000", query);
+        }
+
+        [Fact]
+        public async Task GetHistoricalData_ALongRange_IsFetchedInPagesOfTheLimit()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _live.AddTrades("BTCUSDT", Minutes(2500));
+            var connection = await Load();
+
+            var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute), Day, Day.AddDays(3));
+            var candles = (await connection.GetHistoricalData(request)).ToList();
+
+            Assert.Equal(Enumerable.Range(0, 2500).Select(i => 100.0 + i), candles.Select(x => x.Open.Value));
+            // Each page after a full one starts just after the last kline's close.
+            var starts = _live.Requests.Where(x => x.StartsWith("/api/v3/klines")).Select(x => x.Split("startTime=")[1].Split('&')[0]);
+            Assert.Equal(new[] { Ms(Day), Ms(Day.AddHours(9.5).AddMinutes(1000)), Ms(Day.AddHours(9.5).AddMinutes(2000)) }, starts);
+        }
+
+        [Fact]
+        public async Task GetHistoricalData_OfAFuturesInstrument_AsksTheFuturesHost_AndAnEmptyPageEndsTheRange()
+        {
+            _futures.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _futures.AddTrades("BTCUSDT", Minutes(1000));
+            var connection = await Load();
+
+            var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute, market: "Futures"), Day, Day.AddDays(2));
+            Assert.Equal(1000, (await connection.GetHistoricalData(request)).Count());
+
+            // The first page is full, so one more is asked for, which comes back empty.
+            Assert.Equal(2, _futures.Requests.Count(x => x.StartsWith("/fapi/v1/klines")));
+            Assert.DoesNotContain(_live.Requests, x => x.Contains("klines"));
+        }
+
+        [Fact]
+        public async Task GetHistoricalData_OfAnUnknownSymbol_FailsWithTheHostsError_AndAnotherRequestTypeGivesNothing()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+
+            var unknown = connection.Client.GetHistoricalDataRequest(Series("XYZUSDT", DataSeriesType.Minute), Day, Day.AddDays(1));
+            var refused = await Assert.ThrowsAsync<GalteVan.Core.DataProviders.Common.GalteVanBadRequestException>(() => connection.GetHistoricalData(unknown));
+            Assert.Equal(-1121, refused.Error.Code);
+            Assert.Equal("Invalid symbol.", refused.Error.Message);
+
+            Assert.Empty(await connection.GetHistoricalData(new LiveDataRequest { Symbol = "BTCUSDT" }));
+            Assert.Equal("Invalid request type", connection.Client.Message);
+        }
+
+        [Theory]
+        [InlineData(DataSeriesType.Minute, 1, KlineInterval.OneMinute)]
+        [InlineData(DataSeriesType.Minute, 15, KlineInterval.FifteenMinutes)]
+        [InlineData(DataSeriesType.Minute, 7, KlineInterval.OneMinute)]
+        [InlineData(DataSeriesType.Hour, 4, KlineInterval.FourHours)]
+        [InlineData(DataSeriesType.Hour, 3, KlineInterval.OneHour)]
+        [InlineData(DataSeriesType.Day, 3, KlineInterval.ThreeDays)]
+        [InlineData(DataSeriesType.Day, 2, KlineInterval.OneDay)]
+        [InlineData(DataSeriesType.Week, 2, KlineInterval.OneWeek)]
+        [InlineData(DataSeriesType.Month, 1, KlineInterval.OneMonth)]
+        [InlineData(DataSeriesType.Second, 5, KlineInterval.OneSecond)]
+        [InlineData(DataSeriesType.Tick, 100, KlineInterval.OneSecond)]
+        public async Task DataRequests_TakeBinancesIntervalOfTheSeries_OrTheOneUnitIntervalOfItsType(DataSeriesType type, int value, KlineInterval expected)
+        {
+            var connection = await Load();
+
+            var historical = (HistoricalDataRequest)connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", type, value), Day, Day.AddDays(1));
+            var live = (LiveDataRequest)connection.Client.GetLiveDataRequest(Series("BTCUSDT", type, value, market: "futures"));
+
+            Assert.Equal((expected, MarketType.Spot, Day, Day.AddDays(1)), (historical.interval, historical.MarketType, historical.StartDate, historical.EndDate));
+            // The market is the instrument's Exchanges text, in any case.
+            Assert.Equal((expected, MarketType.Futures, "BTCUSDT"), (live.KlineInterval, live.MarketType, live.Symbol));
+        }
+
+        [Fact]
+        public async Task SubscribeToLive_DeliversTheKlineOfEachTrade_ClosesItsMinute_UntilUnsubscribed()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+            var chart = new Receiver();
+            var request = connection.Client.GetLiveDataRequest(Series("BTCUSDT", DataSeriesType.Minute));
+
+            connection.Client.SubscribeToLive(request, chart.Callback);
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 1));
+            _live.AddTrades("BTCUSDT", Trade(0, 100), Trade(10, 101.5m, 2), Trade(65, 99));
+            Assert.True(await WaitUntil(() => chart.Candles.Length == 4));
+
+            Assert.All(chart.Batches, x => Assert.Equal("BTCUSDT", x.Symbol));
+            var candles = chart.Candles;
+            var minute = Day.AddHours(10);
+            Assert.Equal(new[] { minute, minute, minute, minute.AddMinutes(1) }, candles.Select(x => x.t));
+            Assert.Equal(minute.AddMinutes(1).AddMilliseconds(-1), candles[0].ct);
+            Assert.Equal((100.0, 101.5, 100.0, 101.5, 3.0, 2), (candles[1].O, candles[1].H, candles[1].L, candles[1].C, candles[1].V, candles[1].TradeCount.Value));
+            // The minute's last event, sent when the next minute's first trade comes, is final.
+            Assert.Equal(new[] { false, false, true, false }, candles.Select(x => x.IsClosed));
+            Assert.All(candles, x => Assert.True(x.IsAggVolume));
+
+            connection.Client.UnSubscribeFromLive(request, chart.Callback);
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 0));
+            _live.AddTrades("BTCUSDT", Trade(70, 98));
+            await Task.Delay(200);
+            Assert.Equal(4, chart.Candles.Length);
+        }
+
+        [Fact]
+        public async Task SecondSubscriber_SharesTheStream_AndOnlyTheLastUnsubscribeClosesIt()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+            var first = new Receiver();
+            var second = new Receiver();
+            var request = connection.Client.GetLiveDataRequest(Series("BTCUSDT", DataSeriesType.Minute, 5));
+            connection.Client.SubscribeToLive(request, first.Callback);
+            connection.Client.SubscribeToLive(request, second.Callback);
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_5m") == 1));
+
+            _live.AddTrades("BTCUSDT", Trade(0, 100));
+            Assert.True(await WaitUntil(() => first.Batches.Count == 1 && second.Batches.Count == 1));
+
+            connection.Client.UnSubscribeFromLive(request, first.Callback);
+            _live.AddTrades("BTCUSDT", Trade(1, 101));
+            Assert.True(await WaitUntil(() => second.Batches.Count == 2));
+            Assert.Single(first.Batches);
+            Assert.Equal(1, _live.StreamCount("btcusdt@kline_5m"));
+
+            connection.Client.UnSubscribeFromLive(request, second.Callback);
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_5m") == 0));
+        }
+
+        [Fact]
+        public async Task SubscribeToLive_OnTheTestnet_OpensTheTestnetsStreamOfTheMarket_AndDisconnectClosesIt()
+        {
+            _testnet.AddSymbol("ETHUSDT", "ETH", "USDT");
+            var connection = await Load(testnet: true);
+            var chart = new Receiver();
+
+            connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("ETHUSDT", DataSeriesType.Hour, 4, "Futures")), chart.Callback);
+            Assert.True(await WaitUntil(() => _testnet.StreamCount("ethusdt@kline_4h") == 1));
+            _testnet.AddTrades("ETHUSDT", Trade(0, 3000));
+            Assert.True(await WaitUntil(() => chart.Candles.Length == 1));
+            Assert.Equal(Day.AddHours(8), chart.Candles[0].t);
+
+            connection.Disconnect();
+            Assert.False(connection.IsConnected);
+            Assert.True(await WaitUntil(() => _testnet.StreamCount("ethusdt@kline_4h") == 0));
+        }
+
+        [Fact]
+        public async Task SubscribeToLive_OfASymbolTheHostRefuses_LogsTheFailedStream_AndDeliversNothing()
+        {
+            var connection = await Load();
+            var chart = new Receiver();
+
+            connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("XYZUSDT", DataSeriesType.Minute)), chart.Callback);
+
+            Assert.True(await WaitUntil(() => Logged("Binance stream " + _live.StreamAddress + "/xyzusdt@kline_1m failed:")));
+            Assert.Empty(chart.Batches);
+        }
+
+        private static string Ms(DateTime time) => new DateTimeOffset(time).ToUnixTimeMilliseconds().ToString();
+    }
+}
