@@ -1,7 +1,6 @@
 namespace GalteVan.Core.DataProviders.Binance;
 
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -35,7 +34,7 @@ public class BinanceClient : IDataProviderClient
     private readonly RequestClient _requestClient;
     private readonly IBinanceWebSocketClient _webSocketClient;
     private readonly bool _useBinanceUS;
-    private readonly ConcurrentDictionary<string, LiveKlineStream> _liveStreams = new();
+    private readonly Dictionary<string, LiveKlineStream> _liveStreams = new();
     private readonly object _liveLock = new();
     private TimeSpan _timestampOffset;
 
@@ -230,7 +229,7 @@ public class BinanceClient : IDataProviderClient
             var key = LiveKey(liveRequest);
             if (_liveStreams.TryGetValue(key, out var stream) && stream.RemoveCallback(callback) == 0)
             {
-                _liveStreams.TryRemove(key, out _);
+                _liveStreams.Remove(key);
                 _webSocketClient.CloseWebSocketInstance(stream.SocketId);
             }
         }
