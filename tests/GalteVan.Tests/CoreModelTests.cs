@@ -1,10 +1,17 @@
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Binance.Enums;
+using GalteVan.Core.DataProviders.Binance.Models;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Common.Response;
+using GalteVan.Core.DataProviders.Hyperliquid;
+using GalteVan.Core.DataProviders.Hyperliquid.Enums;
 using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.Kucoin;
+using GalteVan.Core.DataProviders.Kucoin.Enums;
+using GalteVan.Core.DataProviders.Rithmic.Models;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Helpers;
 using GalteVan.Core.Interfaces;
@@ -14,6 +21,7 @@ using GalteVan.Core.ViewModels.DataSeries;
 using GalteVan.Core.ViewModels.Instruments;
 using GalteVan.Model.Model;
 using Newtonsoft.Json;
+using System.Xml.Serialization;
 
 namespace GalteVan.Tests
 {
@@ -465,6 +473,108 @@ namespace GalteVan.Tests
             public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) => null;
             public IRequest GetLiveDataRequest(DataSeriesParams dataSeriesParams) => null;
             public Task Disconnect() => Task.CompletedTask;
+        }
+    }
+
+    public class ProviderInstrumentMapperTests
+    {
+        private readonly MapperConnection _connection = new MapperConnection { Id = 7 };
+
+        [Fact]
+        public void ProviderInstruments_BecomeInstrumentsOfTheConnection_WithTheirProviderData()
+        {
+            var binance = new BinanceInstrument { Symbol = "ETHUSDT", Type = MarketType.Futures, BaseAsset = "ETH", QuoteAsset = "USDT", TickSize = 0.01 };
+            var kucoin = new KucoinInstrument { Symbol = "ETHUSDTM", Type = KucoinMarketType.Futures, BaseAsset = "ETH", QuoteAsset = "USDT", TickSize = 0.05, Multiplier = 0.01 };
+            var hyperliquid = new HyperliquidInstrument { Symbol = "SOL", Type = HyperliquidMarketType.Perpetual, Description = "SOL perpetual", TickSize = 0.001, MaxLeverage = 20 };
+            var rithmic = new RithmicInstrument { Symbol = "ESZ5", Name = "ES Dec 25", Exchange = "CME", Type = "Future", Product = "ES", Currency = "USD", Multiplier = 50, TickSize = 0.25, TradingHours = "CME US Index Futures ETH" };
+
+            var binanceRow = ProviderInstrumentMapper.ToInstrumentViewModel(binance, _connection)!;
+            Assert.Same(binance, binanceRow.ProviderData);
+            var b = binanceRow.DataModel;
+            Assert.Equal(("ETHUSDT", "ETHUSDT", "ETHUSDT", 7, "ETH/USDT", "USDT", "Futures", "FUTURE", 1d, "0.01"),
+                (b.Symbol, b.LocalSymbol, b.DpId, b.ConnectionId, b.Description, b.Currency, b.Exchanges, b.Type, b.Multiplier, b.PriceIncrements));
+            Assert.Equal(MarketType.Futures, Read<BinanceInstrument>(b.ProviderData).Type);
+
+            var k = ProviderInstrumentMapper.ToInstrumentViewModel(kucoin, _connection)!.DataModel;
+            Assert.Equal(("ETHUSDT.PERP", "ETHUSDTM", "ETHUSDTM", 7, "ETH/USDT", "ETH", "Futures", "FUTURE", 0.01d, "0.05"),
+                (k.Symbol, k.LocalSymbol, k.DpId, k.ConnectionId, k.Description, k.Product, k.Exchanges, k.Type, k.Multiplier, k.PriceIncrements));
+            Assert.Equal(("ETHUSDTM", 0.05), (Read<KucoinInstrument>(k.ProviderData).Symbol, Read<KucoinInstrument>(k.ProviderData).TickSize));
+
+            var h = ProviderInstrumentMapper.ToInstrumentViewModel(hyperliquid, _connection)!.DataModel;
+            Assert.Equal(("SOL", "SOL", "SOL", "SOL", 7, "SOL perpetual", "USDC", "Perpetual", "FUTURE", 1d, "0.001"),
+                (h.Symbol, h.LocalSymbol, h.DpId, h.Product, h.ConnectionId, h.Description, h.Currency, h.Exchanges, h.Type, h.Multiplier, h.PriceIncrements));
+            Assert.Equal(20, Read<HyperliquidInstrument>(h.ProviderData).MaxLeverage);
+
+            var r = ProviderInstrumentMapper.ToInstrumentViewModel(rithmic, _connection)!.DataModel;
+            Assert.Equal(("ESZ5", "ES Dec 25", "ESZ5", 7, "ESZ5", "CME", "Future", "ES", "USD", 50d, "0.25", "CME US Index Futures ETH"),
+                (r.Symbol, r.LocalSymbol, r.DpId, r.ConnectionId, r.Description, r.Exchanges, r.Type, r.Product, r.Currency, r.Multiplier, r.PriceIncrements, r.TradingHours));
+            Assert.Equal(("CME", "ES Dec 25"), (Read<RithmicInstrument>(r.ProviderData).Exchange, Read<RithmicInstrument>(r.ProviderData).Name));
+        }
+
+        [Fact]
+        public void KucoinXbtContract_IsShownUnderBtc_AndKeepsTheVenueSymbolForRequests()
+        {
+            var xbt = new KucoinInstrument { Symbol = "XBTUSDTM", Type = KucoinMarketType.Futures, BaseAsset = "XBT", QuoteAsset = "USDT", TickSize = 0.1, Multiplier = 0.001 };
+
+            var instrument = ProviderInstrumentMapper.ToInstrument(xbt, _connection)!;
+
+            Assert.Equal(("BTCUSDT.PERP", "XBTUSDTM", "XBTUSDTM", "BTC", "USDT", "BTC/USDT Perpetual (KuCoin: XBTUSDTM)"),
+                (instrument.Symbol, instrument.LocalSymbol, instrument.DpId, instrument.Product, instrument.Currency, instrument.Description));
+        }
+
+        [Fact]
+        public void BlankProviderFields_FallBack_BinanceToTheSymbol_RithmicToSymbolTickSizeAndFuture()
+        {
+            var binance = ProviderInstrumentMapper.ToInstrument(new BinanceInstrument { Symbol = "BTCUSDT", Type = MarketType.Spot, QuoteAsset = "USDT" }, _connection)!;
+            Assert.Equal(("BTCUSDT", "SPOT", "Spot"), (binance.Description, binance.Type, binance.Exchanges));
+
+            var bare = ProviderInstrumentMapper.ToInstrument(new RithmicInstrument { Symbol = "NQZ5", Exchanges = "CME", TickSize = 0.25 }, _connection)!;
+            Assert.Equal(("NQZ5", "NQZ5", "NQZ5", "CME", "Future", "0.25"),
+                (bare.LocalSymbol, bare.DpId, bare.Description, bare.Exchanges, bare.Type, bare.PriceIncrements));
+
+            var explicitValues = ProviderInstrumentMapper.ToInstrument(new RithmicInstrument { Symbol = "CLZ5", DpId = "CLZ5.NYMEX", Exchange = "NYMEX", Exchanges = "CME", Type = "Spread", PriceIncrements = "0.01;0.05", TickSize = 0.25 }, _connection)!;
+            Assert.Equal(("CLZ5.NYMEX", "NYMEX", "Spread", "0.01;0.05"),
+                (explicitValues.DpId, explicitValues.Exchanges, explicitValues.Type, explicitValues.PriceIncrements));
+
+            var noTick = ProviderInstrumentMapper.ToInstrument(new RithmicInstrument { Symbol = "GCZ5" }, _connection)!;
+            Assert.Equal("0.01", noTick.PriceIncrements);
+        }
+
+        [Fact]
+        public void StoredInstrument_IsClonedAndBoundOnlyWhenUnassigned_NullOrUnknownInputMapsToNothing()
+        {
+            var unassigned = new Instrument { Symbol = "ES", ConnectionId = 0 };
+            var clone = ProviderInstrumentMapper.ToInstrument(unassigned, _connection)!;
+            Assert.NotSame(unassigned, clone);
+            Assert.Equal((7, 0), (clone.ConnectionId, unassigned.ConnectionId));
+
+            var assigned = ProviderInstrumentMapper.ToInstrument(new Instrument { Symbol = "ES", ConnectionId = 3 }, _connection)!;
+            Assert.Equal(3, assigned.ConnectionId);
+
+            Assert.Null(ProviderInstrumentMapper.ToInstrument(null, _connection));
+            Assert.Null(ProviderInstrumentMapper.ToInstrument(new BinanceInstrument { Symbol = "ETHUSDT" }, null));
+            Assert.Null(ProviderInstrumentMapper.ToInstrumentViewModel("ETHUSDT", _connection));
+        }
+
+        private static T Read<T>(string xml)
+        {
+            using var reader = new StringReader(xml);
+            return (T)new XmlSerializer(typeof(T)).Deserialize(reader)!;
+        }
+
+        private sealed class MapperConnection : ConnectionBase
+        {
+            public override bool IsBrokerSupported => false;
+
+            public override void Connect()
+            {
+            }
+
+            public override void Disconnect()
+            {
+            }
+
+            public override IInstrumentManager CreateInstrumentManager() => null;
         }
     }
 }
