@@ -114,7 +114,7 @@ public class CQGClient : IDataProviderClient
                     // A failed information report stores its text in Message and cancels the token
                     // the current caller is waiting on. That wait then ends early instead of
                     // running to its timeout. The rest of this message is skipped.
-                    if (informationReport.StatusCode != InformationReportStatusCodeStatus.INFORMATION_REPORT_STATUS_CODE_SUCCESS)
+                    if (informationReport.StatusCode != GalteVan.Core.DataProviders.CQG.Models.WebSocket.Server.StatusCode.STATUS_CODE_SUCCESS)
                     {
                         Message = informationReport.TextMessage;
                         _wsCancellationTokenSource.Cancel();
@@ -643,7 +643,7 @@ public class CQGClient : IDataProviderClient
                     _wsCancellationTokenSource = new CancellationTokenSource();
 
                     if (_results.WaitOne<LogonResult>(50000, _wsCancellationTokenSource.Token) &&
-                        (LogonResultCode)_results.GetValue<LogonResult>().ResultCode == LogonResultCode.LOGON_RESULT_CODE_SUCCESS)
+                        _results.GetValue<LogonResult>().ResultCode == ResultCode.RESULT_CODE_SUCCESS)
                     {
                         // These stores are created only here. Processing orders or positions
                         // before a successful Connect would meet null collections.
@@ -891,7 +891,7 @@ public class CQGClient : IDataProviderClient
                     // TradeSubscriptionStatus. Any other value becomes null here and throws on the
                     // next line.
                     var tradeSubscriptionStatus = _results.GetValue(requestId) as TradeSubscriptionStatus;
-                    if (tradeSubscriptionStatus.StatusCode != TradeSubscriptionStatus.TradeSubscriptionStatusCode.TRADE_SUBSCRIPTION_STATUS_CODE_SUCCESS)
+                    if (tradeSubscriptionStatus.StatusCode != GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.TradeRouting.StatusCode.STATUS_CODE_SUCCESS)
                     {
                         Message = tradeSubscriptionStatus.Details;
                         return false;
@@ -1221,6 +1221,19 @@ public class CQGClient : IDataProviderClient
     }
 
     public Task<IResponse> TestConnection(IRequest request)
+    {
+        return null;
+    }
+
+    /// <summary>
+    /// CQG gives no historical or live data here, so there is no request for them.
+    /// </summary>
+    public IRequest GetHistoricalDataRequest(GalteVan.Core.Interfaces.DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate)
+    {
+        return null;
+    }
+
+    public IRequest GetLiveDataRequest(GalteVan.Core.Interfaces.DataSeriesParams dataSeriesParams)
     {
         return null;
     }

@@ -1,6 +1,7 @@
 using GalteVan.Core.Attributes;
 using GalteVan.Core.DataProviders.CQG.Models;
 using GalteVan.Core.DataProviders.Common;
+using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
 namespace GalteVan.Core.DataProviders.CQG;
@@ -22,4 +23,13 @@ public sealed class CQGConnectionOptions : ConnectionOptionsBase
     [CustomConnectionOption]
     [Display(Name = "Connection type", GroupName = "Connection", Order = 0)]
     public ConnectionType ConnectionType { get; set; }
+
+    /// <summary>
+    /// The WebAPI server, such as a local stand-in; empty uses CQG's own servers (the demo server
+    /// for Paper, production for Real).
+    /// </summary>
+    [CustomConnectionOption]
+    [Display(Name = "Server", GroupName = "Connection", Order = 1)]
+    [Browsable(false)]
+    public string ServerName { get; set; } = string.Empty;
 }
