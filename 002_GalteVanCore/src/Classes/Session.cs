@@ -79,7 +79,8 @@ public class Session
     public ObservableCollection<object> Strategies { get; } = new ObservableCollection<object>();
 
     /// <summary>
-    /// The synchronization context of the thread that called Start (the UI thread in the program).
+    /// The synchronization context of the thread that called Start (the UI thread in the program);
+    /// the thread pool's when that thread has none.
     /// </summary>
     public SynchronizationContext UiContext { get; private set; }
 
@@ -93,7 +94,7 @@ public class Session
     /// </summary>
     public void Start(string appDataPath = null)
     {
-        UiContext = SynchronizationContext.Current;
+        UiContext = SynchronizationContext.Current ?? new SynchronizationContext();
         appDataPath = string.IsNullOrWhiteSpace(appDataPath)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GalteVan")
             : appDataPath;

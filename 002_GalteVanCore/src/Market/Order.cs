@@ -13,7 +13,7 @@ namespace GalteVan.Core.Market;
 /// </summary>
 public class Order : ICloneable
 {
-    public int Id { get; set; }
+    public long Id { get; set; }
 
     public long RealId { get; set; }
 

@@ -30,6 +30,8 @@ using GalteVan.DB.DAL;
 using GalteVan.DB.DAL.Repositories.Instruments;
 using GalteVan.Model.Model;
 using Order = GalteVan.Core.Market.Order;
+using SubmitOrderRequest = GalteVan.Core.DataProviders.Common.Request.SubmitOrderRequest;
+using Trade = GalteVan.Core.Market.Trade;
 
 namespace GalteVan.Core.DataProviders.CQG;
 
@@ -1069,8 +1071,8 @@ public class CQGClient : IDataProviderClient
                                         Duration = NativeTimeInForceToCQG(submitOrderRequest.Order.TimeInForce),
                                         Side = NativeOrderActionToCQG(submitOrderRequest.Order.OrderAction),
                                         Uint32Qty = (uint)submitOrderRequest.Order.Quantity,
-                                        ScaledStopPrice = (long)(submitOrderRequest.Order.StopPrice / contractMetadata.CorrectPriceScale) * 2,
-                                        ScaledLimitPrice = (long)(submitOrderRequest.Order.LimitPrice / contractMetadata.CorrectPriceScale) * 2,
+                                        ScaledStopPrice = Convert.ToInt64(submitOrderRequest.Order.StopPrice / contractMetadata.CorrectPriceScale) * 2,
+                                        ScaledLimitPrice = Convert.ToInt64(submitOrderRequest.Order.LimitPrice / contractMetadata.CorrectPriceScale) * 2,
                                     },
                                     Suspend = false
                                 }

@@ -1,3 +1,4 @@
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.CQG.Models.Request;

@@ -17,6 +17,12 @@ public abstract class AbstractCQGWebSocketClient
 
     public const string ServerAddress = "wss://api.cqg.com:443";
 
+    /// <summary>
+    /// Set while the thread runs the handler of a received message.
+    /// </summary>
+    [ThreadStatic]
+    private static bool _inMessageHandler;
+
     private readonly IDataProviderClient _dataProviderClient;
 
     protected AbstractCQGWebSocketClient(IDataProviderClient dataProviderClient)
@@ -62,7 +68,15 @@ public abstract class AbstractCQGWebSocketClient
                 return;
             }
 
-            messageEventHandler(message);
+            _inMessageHandler = true;
+            try
+            {
+                messageEventHandler(message);
+            }
+            finally
+            {
+                _inMessageHandler = false;
+            }
         };
         AllSockets.Add(webSocket);
 
@@ -79,8 +93,10 @@ public abstract class AbstractCQGWebSocketClient
     }
 
     /// <summary>
-    /// Sends the message as one binary frame on a worker thread, so a caller that goes on to wait
-    /// for the reply does not hold the thread that delivers it.
+    /// Sends the message as one binary frame. From the handler of a received message the send is
+    /// made on a worker thread, so a handler that goes on to wait for the reply gives back the
+    /// thread that delivers it; anywhere else it is made on the calling thread, so a caller that
+    /// blocks on the returned task holds no thread the send needs.
     /// </summary>
     public Task SendMessage(Guid id, ClientMsg message)
     {
@@ -90,7 +106,11 @@ public abstract class AbstractCQGWebSocketClient
         using var stream = new MemoryStream();
         Serializer.Serialize(stream, message);
         var frame = stream.ToArray();
-        return Task.Run(() => webSocket.Send(frame));
+        if (_inMessageHandler)
+            return Task.Run(() => webSocket.Send(frame));
+
+        webSocket.Send(frame);
+        return Task.CompletedTask;
     }
 
     /// <summary>

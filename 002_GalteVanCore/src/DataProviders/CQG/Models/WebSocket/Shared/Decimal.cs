@@ -12,6 +12,10 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Shared
         [ProtoMember(2)] public int Exponent;
         [ProtoMember(1)] public long Significand;
 
+        public Decimal()
+        {
+        }
+
         /// <summary>
         /// The second argument is a count of billionths, not a power of ten.
         /// </summary>

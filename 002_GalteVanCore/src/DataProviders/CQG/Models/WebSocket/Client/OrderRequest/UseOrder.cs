@@ -17,7 +17,7 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest
         /// <summary>
         /// Account ID
         /// </summary>
-        [ProtoMember(1)]
+        [ProtoMember(2)]
         public int AccountId { get; set; }
     }
 }
