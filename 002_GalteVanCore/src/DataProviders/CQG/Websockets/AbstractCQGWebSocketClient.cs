@@ -13,9 +13,9 @@ namespace GalteVan.Core.DataProviders.CQG.Websockets;
 /// </summary>
 public abstract class AbstractCQGWebSocketClient
 {
-    public const string DemoServerAddress = "wss://demoapi.cqg.com:443";
+    private const string DemoServerAddress = "wss://demoapi.cqg.com:443";
 
-    public const string ServerAddress = "wss://api.cqg.com:443";
+    private const string ServerAddress = "wss://api.cqg.com:443";
 
     /// <summary>
     /// Set while the thread runs the handler of a received message.
@@ -40,7 +40,7 @@ public abstract class AbstractCQGWebSocketClient
     /// </summary>
     public Dictionary<Guid, CQGWebSocket> ActiveWebSockets { get; set; } = new Dictionary<Guid, CQGWebSocket>();
 
-    public string Address => string.IsNullOrWhiteSpace(_dataProviderClient.ServerName)
+    private string Address => string.IsNullOrWhiteSpace(_dataProviderClient.ServerName)
         ? _dataProviderClient.IsTestMode ? DemoServerAddress : ServerAddress
         : _dataProviderClient.ServerName;
 
