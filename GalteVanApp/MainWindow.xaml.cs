@@ -190,20 +190,57 @@ namespace GalteVan
         }
 
         /// <summary>
-        /// The chart parameters: the instrument (asked by symbol and resolved through the session)
-        /// and the last 30 days; the chart opens on them.
+        /// The chart parameters of a new chart: the instrument picked in the instrument parameters
+        /// window and the calendar range entered there; the chart opens on them.
         /// </summary>
         private async void NewChart_Click(object sender, RoutedEventArgs e)
         {
-            var symbol = await DialogHelper.ShowInput("Instrument symbol", "New chart");
-            if (string.IsNullOrWhiteSpace(symbol))
+            var chartParams = new ChartParamsViewModel();
+            chartParams.DataSeriesParams.SelectedTimeFrameBase = TimeFrameBase.CustomRange;
+            await OpenChartAfter(new InstrumentParamWindow(chartParams), chartParams);
+        }
+
+        /// <summary>
+        /// The last chart's instrument and range, edited on a copy; a chart opens on the result.
+        /// </summary>
+        private async void ChartParameters_Click(object sender, RoutedEventArgs e)
+        {
+            if (_lastChartParams == null)
+            {
+                await DialogHelper.ShowWarning("Open a chart first.");
+                return;
+            }
+
+            var chartParams = new ChartParamsViewModel { DataSeriesParams = (DataSeriesParamsViewModel)_lastChartParams.DataSeriesParams.Clone() };
+            await OpenChartAfter(new InstrumentParamWindow(chartParams), chartParams);
+        }
+
+        /// <summary>
+        /// The last chart's data series, edited on a copy in the data-series window; a chart opens
+        /// on the result.
+        /// </summary>
+        private async void DataSeriesParameters_Click(object sender, RoutedEventArgs e)
+        {
+            if (_lastChartParams == null)
+            {
+                await DialogHelper.ShowWarning("Open a chart first.");
+                return;
+            }
+
+            var chartParams = new ChartParamsViewModel { DataSeriesParams = (DataSeriesParamsViewModel)_lastChartParams.DataSeriesParams.Clone() };
+            await OpenChartAfter(new DataSeriesParamWindow(chartParams.DataSeriesParams) { Title = "Data series" }, chartParams);
+        }
+
+        /// <summary>
+        /// Shows the parameters window; on OK the instrument is resolved through the session (an
+        /// empty pick is refused) and the chart opens.
+        /// </summary>
+        private async Task OpenChartAfter(Window parametersWindow, ChartParamsViewModel chartParams)
+        {
+            parametersWindow.Owner = this;
+            if (parametersWindow.ShowDialog() != true)
                 return;
 
-            var chartParams = new ChartParamsViewModel();
-            chartParams.DataSeriesParams.Symbol = symbol;
-            chartParams.DataSeriesParams.SelectedTimeFrameBase = TimeFrameBase.CustomRange;
-            (chartParams.DataSeriesParams.PeriodStart, chartParams.DataSeriesParams.PeriodEnd) =
-                DataSeriesParamsViewModel.NormalizeInclusiveCalendarRange(DateTime.UtcNow.AddDays(-30), DateTime.UtcNow);
             try
             {
                 await DataSeriesInstrumentResolver.ResolveRequiredAsync(chartParams.DataSeriesParams);

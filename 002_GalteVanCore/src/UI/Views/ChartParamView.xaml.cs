@@ -27,7 +27,7 @@ namespace GalteVan.Core.UI.Views
         private ChartParamsViewModel _subscribedParentViewModel;
 
         public static readonly DependencyProperty IsControlEnabledProperty =
-            DependencyProperty.Register("IsControlEnabled", typeof(bool), typeof(ChartParamView), new UIPropertyMetadata(null));
+            DependencyProperty.Register("IsControlEnabled", typeof(bool), typeof(ChartParamView), new UIPropertyMetadata(false));
 
         public bool IsControlEnabled
         {
