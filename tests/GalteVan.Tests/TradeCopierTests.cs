@@ -30,9 +30,7 @@ namespace GalteVan.Tests
     {
         private static int _nextConnectionId = 90000;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanCopierTests", Guid.NewGuid().ToString("N"));
-#if TRADE_COPIER_ENGINE
         private readonly List<TradeCopierEngine> _engines = new List<TradeCopierEngine>();
-#endif
 
         public TradeCopierTests()
         {
@@ -41,10 +39,8 @@ namespace GalteVan.Tests
 
         public void Dispose()
         {
-#if TRADE_COPIER_ENGINE
             foreach (var engine in _engines)
                 engine.Dispose();
-#endif
             try
             {
                 Directory.Delete(_folder, true);
@@ -344,7 +340,6 @@ namespace GalteVan.Tests
             Assert.Empty(new TradeCopierReconciliationJournal(path).Load(copierId));
         }
 
-#if TRADE_COPIER_ENGINE
         // ---- copier engine (compiled once TradeCopierEngine joins the build) -------------------
 
         [Theory]
@@ -707,7 +702,6 @@ namespace GalteVan.Tests
                 engine.Start();
             return engine;
         }
-#endif
 
         // ---- helpers --------------------------------------------------------------------------
 
