@@ -18,6 +18,7 @@ using GalteVan.Core.Enums;
 using GalteVan.Core.Helpers;
 using GalteVan.Core.ResearchLab;
 using GalteVan.Core.Services;
+using GalteVan.Core.TradeCopier;
 using GalteVan.Core.UI.Windows;
 using GalteVan.Core.UI.Windows.Presets;
 using GalteVan.Core.ViewModels.DataSeries;
@@ -36,6 +37,7 @@ namespace GalteVan
     {
         private readonly Playback _playback = new Playback { CurrentDate = DateTime.Now };
         private ChartParamsViewModel _lastChartParams;
+        private readonly Dictionary<Guid, TradeCopierEngine> _tradeCopiers = new Dictionary<Guid, TradeCopierEngine>();
 
         public MainWindow()
         {
@@ -308,6 +310,58 @@ namespace GalteVan
 
             if (OptimizerParametersMenu.Items.Count == 0)
                 OptimizerParametersMenu.Items.Add(new MenuItem { Header = "(no strategy loaded)", IsEnabled = false });
+        }
+
+        /// <summary>
+        /// One entry per stored copier configuration, checked while its copier runs; a click starts
+        /// it (its accounts must be connected) or stops it.
+        /// </summary>
+        private void TradeCopierMenu_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            TradeCopierMenu.Items.Clear();
+            foreach (var config in TradeCopierConfigurationManager.Instance.GetAllConfigurations())
+            {
+                var item = new MenuItem { Header = config.Name, IsChecked = _tradeCopiers.ContainsKey(config.Id) };
+                item.Click += (_, _) => ToggleTradeCopier(config);
+                TradeCopierMenu.Items.Add(item);
+            }
+
+            if (TradeCopierMenu.Items.Count == 0)
+                TradeCopierMenu.Items.Add(new MenuItem { Header = "(no copier configuration)", IsEnabled = false });
+        }
+
+        private void ToggleTradeCopier(TradeCopierConfiguration config)
+        {
+            if (_tradeCopiers.Remove(config.Id, out var running))
+            {
+                running.Dispose();
+                return;
+            }
+
+            var (isValid, error) = TradeCopierConfigurationManager.Instance.ValidateConfiguration(config);
+            if (!isValid)
+            {
+                LogController.Print($"Trade copier {config.Name} not started: {error}");
+                return;
+            }
+
+            var engine = new TradeCopierEngine(config);
+            try
+            {
+                if (!engine.Initialize())
+                {
+                    engine.Dispose();
+                    return;
+                }
+
+                engine.Start();
+                _tradeCopiers[config.Id] = engine;
+            }
+            catch (Exception exc)
+            {
+                engine.Dispose();
+                LogController.Print($"Trade copier {config.Name} could not start: {exc.Message}");
+            }
         }
 
         private void GoToDate_Click(object sender, RoutedEventArgs e)
