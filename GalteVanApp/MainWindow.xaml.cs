@@ -18,6 +18,7 @@ using GalteVan.Core.Enums;
 using GalteVan.Core.Helpers;
 using GalteVan.Core.ResearchLab;
 using GalteVan.Core.Services;
+using GalteVan.Core.TradeCopier;
 using GalteVan.Core.UI.Windows;
 using GalteVan.Core.UI.Windows.Presets;
 using GalteVan.Core.ViewModels.DataSeries;
@@ -36,6 +37,7 @@ namespace GalteVan
     {
         private readonly Playback _playback = new Playback { CurrentDate = DateTime.Now };
         private ChartParamsViewModel _lastChartParams;
+        private readonly Dictionary<Guid, TradeCopierEngine> _tradeCopiers = new Dictionary<Guid, TradeCopierEngine>();
 
         public MainWindow()
         {
@@ -190,20 +192,57 @@ namespace GalteVan
         }
 
         /// <summary>
-        /// The chart parameters: the instrument (asked by symbol and resolved through the session)
-        /// and the last 30 days; the chart opens on them.
+        /// The chart parameters of a new chart: the instrument picked in the instrument parameters
+        /// window and the calendar range entered there; the chart opens on them.
         /// </summary>
         private async void NewChart_Click(object sender, RoutedEventArgs e)
         {
-            var symbol = await DialogHelper.ShowInput("Instrument symbol", "New chart");
-            if (string.IsNullOrWhiteSpace(symbol))
+            var chartParams = new ChartParamsViewModel();
+            chartParams.DataSeriesParams.SelectedTimeFrameBase = TimeFrameBase.CustomRange;
+            await OpenChartAfter(new InstrumentParamWindow(chartParams), chartParams);
+        }
+
+        /// <summary>
+        /// The last chart's instrument and range, edited on a copy; a chart opens on the result.
+        /// </summary>
+        private async void ChartParameters_Click(object sender, RoutedEventArgs e)
+        {
+            if (_lastChartParams == null)
+            {
+                await DialogHelper.ShowWarning("Open a chart first.");
+                return;
+            }
+
+            var chartParams = new ChartParamsViewModel { DataSeriesParams = (DataSeriesParamsViewModel)_lastChartParams.DataSeriesParams.Clone() };
+            await OpenChartAfter(new InstrumentParamWindow(chartParams), chartParams);
+        }
+
+        /// <summary>
+        /// The last chart's data series, edited on a copy in the data-series window; a chart opens
+        /// on the result.
+        /// </summary>
+        private async void DataSeriesParameters_Click(object sender, RoutedEventArgs e)
+        {
+            if (_lastChartParams == null)
+            {
+                await DialogHelper.ShowWarning("Open a chart first.");
+                return;
+            }
+
+            var chartParams = new ChartParamsViewModel { DataSeriesParams = (DataSeriesParamsViewModel)_lastChartParams.DataSeriesParams.Clone() };
+            await OpenChartAfter(new DataSeriesParamWindow(chartParams.DataSeriesParams) { Title = "Data series" }, chartParams);
+        }
+
+        /// <summary>
+        /// Shows the parameters window; on OK the instrument is resolved through the session (an
+        /// empty pick is refused) and the chart opens.
+        /// </summary>
+        private async Task OpenChartAfter(Window parametersWindow, ChartParamsViewModel chartParams)
+        {
+            parametersWindow.Owner = this;
+            if (parametersWindow.ShowDialog() != true)
                 return;
 
-            var chartParams = new ChartParamsViewModel();
-            chartParams.DataSeriesParams.Symbol = symbol;
-            chartParams.DataSeriesParams.SelectedTimeFrameBase = TimeFrameBase.CustomRange;
-            (chartParams.DataSeriesParams.PeriodStart, chartParams.DataSeriesParams.PeriodEnd) =
-                DataSeriesParamsViewModel.NormalizeInclusiveCalendarRange(DateTime.UtcNow.AddDays(-30), DateTime.UtcNow);
             try
             {
                 await DataSeriesInstrumentResolver.ResolveRequiredAsync(chartParams.DataSeriesParams);
@@ -308,6 +347,58 @@ namespace GalteVan
 
             if (OptimizerParametersMenu.Items.Count == 0)
                 OptimizerParametersMenu.Items.Add(new MenuItem { Header = "(no strategy loaded)", IsEnabled = false });
+        }
+
+        /// <summary>
+        /// One entry per stored copier configuration, checked while its copier runs; a click starts
+        /// it (its accounts must be connected) or stops it.
+        /// </summary>
+        private void TradeCopierMenu_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            TradeCopierMenu.Items.Clear();
+            foreach (var config in TradeCopierConfigurationManager.Instance.GetAllConfigurations())
+            {
+                var item = new MenuItem { Header = config.Name, IsChecked = _tradeCopiers.ContainsKey(config.Id) };
+                item.Click += (_, _) => ToggleTradeCopier(config);
+                TradeCopierMenu.Items.Add(item);
+            }
+
+            if (TradeCopierMenu.Items.Count == 0)
+                TradeCopierMenu.Items.Add(new MenuItem { Header = "(no copier configuration)", IsEnabled = false });
+        }
+
+        private void ToggleTradeCopier(TradeCopierConfiguration config)
+        {
+            if (_tradeCopiers.Remove(config.Id, out var running))
+            {
+                running.Dispose();
+                return;
+            }
+
+            var (isValid, error) = TradeCopierConfigurationManager.Instance.ValidateConfiguration(config);
+            if (!isValid)
+            {
+                LogController.Print($"Trade copier {config.Name} not started: {error}");
+                return;
+            }
+
+            var engine = new TradeCopierEngine(config);
+            try
+            {
+                if (!engine.Initialize())
+                {
+                    engine.Dispose();
+                    return;
+                }
+
+                engine.Start();
+                _tradeCopiers[config.Id] = engine;
+            }
+            catch (Exception exc)
+            {
+                engine.Dispose();
+                LogController.Print($"Trade copier {config.Name} could not start: {exc.Message}");
+            }
         }
 
         private void GoToDate_Click(object sender, RoutedEventArgs e)
