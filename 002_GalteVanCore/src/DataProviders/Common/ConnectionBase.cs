@@ -165,8 +165,10 @@ public abstract class ConnectionBase : IConnection, IAsyncConnectionLifecycle, I
                         AccountType = accountType,
                         LocalId = $"{DataProvider}:{Id}:{accountType}"
                     };
-                    Session.Instance.Accounts.Add(account);
+                    // Listening before it is listed: whoever finds the account in the session
+                    // then sees every update the client raises from that point on.
                     account.InitConnection(this);
+                    Session.Instance.Accounts.Add(account);
                 }
 
                 account.IsActive = true;

@@ -449,6 +449,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 " marginAccount=" + (marginSummaryValue?.ToString(CultureInfo.InvariantCulture) ?? "null") +
                 " resolved=" + accountBalance.ToString(CultureInfo.InvariantCulture));
 
+            _lastPerpsAccountValue = accountBalance;
             // A zero or negative perps balance is not published while the last spot USDC value is
             // positive, so an empty perps account does not overwrite a funded spot balance that
             // was published earlier. Positions are still published below either way.
@@ -513,8 +514,12 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
             // Available funds are the total minus held USDC, floored at zero. For example, a total
             // of 100 with a hold of 30 publishes 70, and a hold of 120 publishes 0. Spot balances
-            // carry no unrealized PnL, so 0 is passed.
-            PublishAccountBalance(accountBalance, 0, Math.Max(0, accountBalance - usdcHold));
+            // carry no unrealized PnL, so 0 is passed. Like a zero perps snapshot, a spot wallet
+            // without USDC does not overwrite a funded perps balance, whichever stream came last.
+            if (accountBalance > 0 || _lastPerpsAccountValue <= 0)
+            {
+                PublishAccountBalance(accountBalance, 0, Math.Max(0, accountBalance - usdcHold));
+            }
         }
 
         private void PublishRawPositionSnapshot(JArray positions)

@@ -60,6 +60,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
         private HyperLiquidSocketClient _socketClient;
         private double? _realizedPnl;
         private double? _lastSpotAccountValue;
+        private double _lastPerpsAccountValue;
         private string _tradingCredentialBlockReason;
         private readonly BuilderCodeTracker _builderTracker = new("0x0000000000000000000000000000000000000000", 10);
         private readonly ConcurrentDictionary<string, List<Action<string, IEnumerable<ICandle>>>> _liveCallbacks = new();

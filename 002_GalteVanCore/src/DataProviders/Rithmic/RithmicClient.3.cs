@@ -136,6 +136,9 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 // The market snapshot is captured before sending, so the logged prices show what
                 // was displayed at submit time rather than after the order affected the market.
                 CaptureOrderSubmitSnapshot(tag, order, side, exchange, symbol, quantity);
+                // Submitted is set before the hand-off: the engine's callbacks may report the
+                // order working or filled before sendOrder returns to this thread.
+                order.OrderState = OrderState.Submitted;
 
                 switch (order.OrderType)
                 {
@@ -223,9 +226,8 @@ namespace GalteVan.Core.DataProviders.Rithmic
                         throw new NotSupportedException($"Rithmic does not support order type '{order.OrderType}' in the current adapter.");
                 }
 
-                // The order is marked Submitted as soon as sendOrder returns. This means the
-                // request was handed to the engine, not that the broker accepted it.
-                order.OrderState = OrderState.Submitted;
+                // Submitted means the request was handed to the engine, not that the broker
+                // accepted it.
                 PublishOrder(order);
             });
         }
@@ -321,11 +323,13 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 ResolveSymbol(entryOrder.Instrument));
 
             com.omnesys.rapi.BracketParams bracketParams = BuildBracketParams(targetTiers, stopTiers);
+            // Submitted is set before the hand-off, so a fill the engine reports first is not
+            // overwritten by it.
+            entryOrder.OrderState = OrderState.Submitted;
             _engine.sendBracketOrder(entryParams, bracketParams);
 
             // Submitted here only reflects the hand-off to the engine. The open-order replays that
             // follow are what pick up the actual legs.
-            entryOrder.OrderState = OrderState.Submitted;
             PublishOrder(entryOrder);
             ScheduleOpenOrdersReplayRefresh("native-bracket-submit");
 
