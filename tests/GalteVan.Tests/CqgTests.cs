@@ -137,6 +137,10 @@ namespace GalteVan.Tests
             Assert.Equal(("CL", OrderAction.Sell, OrderType.Limit, OrderState.Working), (order.Instrument.LocalSymbol, order.OrderAction, order.OrderType, order.OrderState));
             Assert.Equal((4.0, orderId), (order.Quantity, order.Sid));
             Assert.Equal(75.13, order.LimitPrice, 6);
+
+            // The collateral's purchasing power and the summary's current balance are the account's figures.
+            Assert.True(await WaitUntil(() => account.StartingCapital == 100000));
+            Assert.Equal(((double?)88000, 88000.0, "USD"), (account.ExternalAvailableBalance, account.BuyingPower, account.ExternalAccountCurrency));
         }
 
         [Fact]

@@ -229,6 +229,22 @@ public class CQGClient : IDataProviderClient
                 }
             }
 
+            // Collateral and the account summary reach the account as they come, snapshot or not:
+            // purchasing power is its available balance, the summary's current balance its capital.
+            // A summary update carries only the fields that changed, so a zero balance outside the
+            // snapshot is read as not sent.
+            if (serverMsg.CollateralStatuses != null && serverMsg.CollateralStatuses.Any())
+            {
+                foreach (var collateral in serverMsg.CollateralStatuses)
+                    AccountChanged?.Invoke(this, new AccountChangedResponse { AvailableBalance = collateral.PurchasingPower, ExternalAccountCurrency = collateral.Currency });
+            }
+
+            if (serverMsg.AccountSummaryStatuses != null && serverMsg.AccountSummaryStatuses.Any())
+            {
+                foreach (var summary in serverMsg.AccountSummaryStatuses)
+                    AccountChanged?.Invoke(this, new AccountChangedResponse { StartingCapital = summary.IsSnapshot || summary.CurrentBalance != 0 ? summary.CurrentBalance : null, ExternalAccountCurrency = summary.Currency });
+            }
+
             // When the snapshot for a scope completes, the buffered statuses of that scope are
             // processed in one pass. Unlike live updates, this call is made directly rather than
             // posted to the UI context.
@@ -878,7 +894,7 @@ public class CQGClient : IDataProviderClient
                             LastOrderUpdateUtcTimestamp = new DateTime(1970, 1, 1),
                             AccountSummaryParameters = new AccountSummaryParameters
                             {
-                                RequestedFields = new List<uint>{6}
+                                RequestedFields = new List<uint>{6, 15}
                             }
                         }
                     }
