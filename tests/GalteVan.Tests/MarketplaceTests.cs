@@ -1,0 +1,319 @@
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using GalteVan.Core.DataProviders.ServerApi;
+using GalteVan.Core.Enums;
+using GalteVan.Core.Market;
+using GalteVan.Core.Marketplace;
+using GalteVan.Core.Marketplace.Contracts;
+using GalteVan.Core.Marketplace.Packages;
+using GalteVan.Core.Marketplace.Security;
+using GalteVan.Core.TradeCopier;
+using GalteVan.Model.Model;
+using MarketplaceStandIn;
+
+namespace GalteVan.Tests
+{
+    /// <summary>
+    /// The marketplace client as the program joins it: the platform address from the settings
+    /// (ServerEndpoints.BaseUrl, pointed at the marketplace stand-in), sign-in through
+    /// MarketplaceSignIn with a host that plays the browser, one connection file per device in a
+    /// folder per test. In the Session collection: ServerEndpoints.BaseUrl and the origin registry
+    /// are process-wide.
+    /// </summary>
+    [Collection("Session")]
+    public class MarketplaceTests : IAsyncLifetime
+    {
+        private const string RiskProfileJson = """
+            {"displayName":"Trend agent","supportedInstruments":["ES","NQ"],"supportedOrderTypes":["Market","Limit"],
+             "defaultQuantityMultiplier":1,"maximumQuantityMultiplier":2,"maximumOrderQuantity":2,"maximumAbsolutePosition":3,
+             "maximumDailyLoss":500,"maximumSignalAgeSeconds":30,"publisherEntryBlockSeconds":45,"publisherFlattenSeconds":90,"flattenOnStop":true}
+            """;
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanMarketplaceTests", Guid.NewGuid().ToString("N"));
+        private readonly List<MarketplacePlatformClient> _clients = new();
+        private MarketplaceStandInServer _server;
+        private string _previousBaseUrl;
+
+        public async Task InitializeAsync()
+        {
+            Directory.CreateDirectory(_folder);
+            _server = await MarketplaceStandInServer.StartAsync();
+            _previousBaseUrl = ServerEndpoints.BaseUrl;
+            ServerEndpoints.BaseUrl = _server.BaseAddress.ToString().TrimEnd('/');
+        }
+
+        public async Task DisposeAsync()
+        {
+            ServerEndpoints.BaseUrl = _previousBaseUrl;
+            foreach (var client in _clients)
+                client.Dispose();
+            await _server.DisposeAsync();
+            try
+            {
+                Directory.Delete(_folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        // ---- connect, refresh, disconnect --------------------------------------------------------
+
+        [Fact]
+        public async Task Connect_SignsInWithPkce_BindsTheDevice_AndItsTokensAreKept()
+        {
+            var (client, store) = NewDevice("a");
+            _server.SignInBrowserAs("buyer");
+
+            await MarketplaceSignIn.ConnectAsync(client, MarketplaceSignIn.PlatformBaseUri, Browse);
+
+            Assert.True(client.HasUsableAuthorization);
+            Assert.Empty(await client.GetLibraryAsync());
+            // The identity and tokens are on disk: the same file opens as the same device, connected.
+            var reopened = new MarketplaceConnectionStore(Path.Combine(_folder, "a.json")).LoadOrCreate();
+            Assert.Equal(client.ConnectionState.DeviceId, reopened.DeviceId);
+            Assert.Equal(client.ConnectionState.DevicePublicKeySpki, reopened.DevicePublicKeySpki);
+            Assert.Equal(store.GetRefreshToken(client.ConnectionState), store.GetRefreshToken(reopened));
+        }
+
+        [Fact]
+        public async Task Connect_IsRefused_WithoutASignedInUser_AForgedCallback_AWrongVerifier_OrASpentCode()
+        {
+            var (client, _) = NewDevice("a");
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                MarketplaceSignIn.ConnectAsync(client, MarketplaceSignIn.PlatformBaseUri, Browse));
+            Assert.Contains("login_required", error.Message);
+
+            _server.SignInBrowserAs("buyer");
+            var flow = MarketplaceAuthorizationFlow.Create(MarketplaceSignIn.PlatformBaseUri, client.ConnectionState);
+            var callback = await Browse(flow, CancellationToken.None);
+            var forged = new Uri(callback.ToString().Replace("state=", "state=x", StringComparison.Ordinal));
+            Assert.True(flow.TryReadCallback(forged, out var forgedCode, out var forgedError));
+            Assert.Equal(string.Empty, forgedCode);
+            Assert.Contains("state did not match", forgedError);
+            Assert.False(flow.TryReadCallback(new Uri("https://elsewhere.example/marketplace/callback?code=1"), out _, out _));
+
+            Assert.True(flow.TryReadCallback(callback, out var code, out _));
+            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => client.ExchangeCodeAsync(code, flow.CodeVerifier + "x"));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            // A refused exchange spends the code, so even the right verifier cannot use it again.
+            await Assert.ThrowsAsync<HttpRequestException>(() => client.ExchangeCodeAsync(code, flow.CodeVerifier));
+            Assert.False(client.HasUsableAuthorization);
+        }
+
+        [Fact]
+        public async Task Refresh_RenewsTheTokens_AnExpiredAccessTokenIsRefreshedOnce_AndAReplayedRefreshDisconnects()
+        {
+            _server.AccessTokenLifetime = TimeSpan.FromSeconds(30);
+            var (client, store) = await Connected("a");
+            // Thirty seconds is inside the one-minute margin, so the token counts as unusable.
+            Assert.False(client.HasUsableAuthorization);
+            var firstAccess = store.GetAccessToken(client.ConnectionState);
+            var firstRefresh = store.GetRefreshToken(client.ConnectionState);
+
+            Assert.True(await client.TryRefreshAuthorizationAsync());
+            Assert.NotEqual(firstRefresh, store.GetRefreshToken(client.ConnectionState));
+
+            // The server ends the access token; the 401 makes the client refresh and resend.
+            _server.AccessTokenLifetime = TimeSpan.FromMinutes(15);
+            _server.ExpireAccessTokens();
+            Assert.Empty(await client.GetLibraryAsync());
+            Assert.True(client.HasUsableAuthorization);
+
+            // Put the first, already spent, tokens back: the server refuses the access token, the
+            // one forced refresh replays a spent refresh token, and the client disconnects.
+            store.SaveAuthorization(client.ConnectionState, firstAccess, DateTimeOffset.UtcNow.AddMinutes(10), firstRefresh);
+            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => client.GetLibraryAsync());
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+            Assert.Null(store.GetRefreshToken(client.ConnectionState));
+            Assert.False(await client.TryRefreshAuthorizationAsync());
+        }
+
+        [Fact]
+        public async Task Disconnect_ForgetsTheTokens_AndKeepsTheDevice()
+        {
+            var (client, store) = await Connected("a");
+            var deviceId = client.ConnectionState.DeviceId;
+
+            client.Disconnect();
+
+            Assert.False(client.HasUsableAuthorization);
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetLibraryAsync());
+            Assert.Contains("Connect GalteVan to the marketplace first", error.Message);
+            var reopened = new MarketplaceConnectionStore(Path.Combine(_folder, "a.json")).LoadOrCreate();
+            Assert.Equal(deviceId, reopened.DeviceId);
+            Assert.Null(store.GetAccessToken(reopened));
+        }
+
+        [Fact]
+        public async Task TokensOfAnotherDevice_AreRefused()
+        {
+            var (first, firstStore) = await Connected("a");
+            var (second, secondStore) = await Connected("b");
+            Assert.NotEqual(first.ConnectionState.DeviceId, second.ConnectionState.DeviceId);
+
+            // The second device presents the first device's tokens with its own id and proof.
+            secondStore.SaveAuthorization(second.ConnectionState, firstStore.GetAccessToken(first.ConnectionState),
+                first.ConnectionState.AccessTokenExpiresAtUtc, firstStore.GetRefreshToken(first.ConnectionState));
+            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => second.GetLibraryAsync());
+
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+            Assert.False(second.HasUsableAuthorization);
+            Assert.Empty(await first.GetLibraryAsync());
+        }
+
+        // ---- library and device registration -------------------------------------------------------
+
+        [Fact]
+        public async Task Library_ListsTheUsersLiveEntitlements_AndTheDeviceRegistersForAListing()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            var other = _server.AddListing("other", "Other agent", "2.0.0", RiskProfileJson);
+            var entitlement = _server.AddEntitlement("buyer", listing, canFollow: true, canPublish: false);
+            _server.AddEntitlement("buyer", other, canFollow: true, canPublish: false, until: DateTimeOffset.UtcNow.AddMinutes(-1));
+            _server.AddEntitlement("someone else", other, canFollow: true, canPublish: true);
+            var (client, _) = await Connected("a");
+
+            var item = Assert.Single(await client.GetLibraryAsync());
+            Assert.Equal((entitlement, listing, "Trend agent", "1.0.0", true, false, "Stopped"),
+                (item.EntitlementPublicId, item.ListingPublicId, item.Title, item.ListingVersion, item.CanFollow, item.CanPublish, item.RuntimeState));
+            Assert.Equal("Trend agent", item.ToString());
+
+            var registered = await client.RegisterDeviceAsync(listing);
+            var again = await client.RegisterDeviceAsync(listing);
+            Assert.Equal((listing, false, Environment.MachineName), (registered.ListingPublicId, registered.AlreadyRegistered, registered.Label));
+            Assert.True(again.AlreadyRegistered);
+            Assert.Equal(registered.FirstSeenAtUtc, again.FirstSeenAtUtc);
+
+            var notEntitled = await Assert.ThrowsAsync<HttpRequestException>(() => client.RegisterDeviceAsync(other));
+            Assert.Equal(HttpStatusCode.Forbidden, notEntitled.StatusCode);
+        }
+
+        // ---- package and guide downloads -----------------------------------------------------------
+
+        [Fact]
+        public async Task Download_TheSignedPackageInstalls_AndTheGuideIsKept()
+        {
+            var guide = "# Trend agent\nWatch the 20-bar breakout.";
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson, guide);
+            _server.AddEntitlement("buyer", listing, canFollow: true, canPublish: false, includesLlmGuide: true);
+            var (client, _) = await Connected("a");
+            var item = Assert.Single(await client.GetLibraryAsync());
+
+            var packagePath = await client.DownloadAgentPackageAsync(item);
+            var installed = MarketplaceAgentPackageInstaller.Install(packagePath, item, await client.GetSigningKeysAsync());
+            var guidePath = await client.DownloadLlmGuideAsync(item);
+
+            Assert.Equal((listing, "1.0.0", _server.SigningKeyId), (installed.Manifest.ListingPublicId, installed.Manifest.ListingVersion, installed.Manifest.SigningKeyId));
+            Assert.Equal(new[] { "ES", "NQ" }, installed.RiskProfile.SupportedInstruments);
+            Assert.Equal(new[] { MarketplaceAgentOrderType.Market, MarketplaceAgentOrderType.Limit }, installed.RiskProfile.SupportedOrderTypes);
+            Assert.Equal(guide, File.ReadAllText(guidePath));
+            Assert.Equal(Path.GetDirectoryName(packagePath), Path.GetDirectoryName(guidePath));
+        }
+
+        [Fact]
+        public async Task Download_RefusesAWrongGuideHash_OversizedFiles_AndAGuideNotIncluded()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson, "guide");
+            var big = _server.AddListing("big", "Big agent", "1.0.0", RiskProfileJson, new string('x', 512 * 1024 + 1));
+            var plain = _server.AddListing("plain", "Plain agent", "1.0.0", RiskProfileJson, "guide");
+            _server.AddEntitlement("buyer", listing, canFollow: true, canPublish: false, includesLlmGuide: true);
+            _server.AddEntitlement("buyer", big, canFollow: true, canPublish: false, includesLlmGuide: true);
+            _server.AddEntitlement("buyer", plain, canFollow: true, canPublish: false);
+            var (client, _) = await Connected("a");
+            var items = (await client.GetLibraryAsync()).ToDictionary(item => item.Slug);
+
+            var wrongHash = items["trend"] with { LlmGuideSha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("other"))) };
+            await Assert.ThrowsAsync<CryptographicException>(() => client.DownloadLlmGuideAsync(wrongHash));
+            Assert.Empty(FilesOf(listing, "*.llm.md*"));
+            await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadLlmGuideAsync(items["trend"] with { LlmGuideSha256 = "abc" }));
+
+            var tooLarge = await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadLlmGuideAsync(items["big"]));
+            Assert.Contains("exceeds the supported size", tooLarge.Message);
+            _server.SetPackage(big, new byte[2 * 1024 * 1024 + 1]);
+            await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadAgentPackageAsync(items["big"]));
+            Assert.Empty(FilesOf(big, "*.hpxpkg*"));
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => client.DownloadLlmGuideAsync(items["plain"]));
+            // The link to another origin is refused before any token is attached.
+            var elsewhere = items["trend"] with { PackageDownloadUrl = "http://localhost:1/package" };
+            await Assert.ThrowsAsync<InvalidOperationException>(() => client.DownloadAgentPackageAsync(elsewhere));
+        }
+
+        [Fact]
+        public async Task Install_RefusesATamperedRiskProfile_AnUnpublishedKey_AndAnotherListingVersion()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("buyer", listing, canFollow: true, canPublish: false);
+            var (client, _) = await Connected("a");
+            var item = Assert.Single(await client.GetLibraryAsync());
+            var keys = await client.GetSigningKeysAsync();
+            var path = await client.DownloadAgentPackageAsync(item);
+
+            Assert.Throws<InvalidDataException>(() => MarketplaceAgentPackageInstaller.Install(path, item with { ListingVersion = "1.0.1" }, keys));
+            using (var other = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+            {
+                var foreignKey = new[] { new MarketplaceSigningKeyDescriptor(_server.SigningKeyId, Convert.ToBase64String(other.ExportSubjectPublicKeyInfo())) };
+                Assert.Throws<CryptographicException>(() => MarketplaceAgentPackageInstaller.Install(path, item, foreignKey));
+            }
+
+            Assert.Throws<CryptographicException>(() => MarketplaceAgentPackageInstaller.Install(path, item, Array.Empty<MarketplaceSigningKeyDescriptor>()));
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Update))
+            {
+                zip.GetEntry("risk-profile.json")!.Delete();
+                using var writer = new StreamWriter(zip.CreateEntry("risk-profile.json").Open());
+                writer.Write(RiskProfileJson.Replace("\"maximumOrderQuantity\":2", "\"maximumOrderQuantity\":3", StringComparison.Ordinal));
+            }
+
+            var tampered = Assert.Throws<CryptographicException>(() => MarketplaceAgentPackageInstaller.Install(path, item, keys));
+            Assert.Contains("risk profile hash", tampered.Message);
+        }
+
+        // ---- helpers -------------------------------------------------------------------------------
+
+        private (MarketplacePlatformClient Client, MarketplaceConnectionStore Store) NewDevice(string name)
+        {
+            var store = new MarketplaceConnectionStore(Path.Combine(_folder, name + ".json"));
+            var client = new MarketplacePlatformClient(MarketplaceSignIn.PlatformBaseUri, store);
+            _clients.Add(client);
+            return (client, store);
+        }
+
+        private async Task<(MarketplacePlatformClient Client, MarketplaceConnectionStore Store)> Connected(string name, string user = "buyer")
+        {
+            var device = NewDevice(name);
+            _server.SignInBrowserAs(user);
+            await MarketplaceSignIn.ConnectAsync(device.Client, MarketplaceSignIn.PlatformBaseUri, Browse);
+            return device;
+        }
+
+        /// <summary>
+        /// Plays the sign-in host: follows the sign-in page's redirects until the flow takes the
+        /// address as its callback.
+        /// </summary>
+        private static async Task<Uri> Browse(MarketplaceAuthorizationFlow flow, CancellationToken cancellationToken)
+        {
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            var address = flow.AuthorizationUri;
+            for (var hop = 0; hop < 5 && !flow.TryReadCallback(address, out _, out _); hop++)
+            {
+                using var response = await http.GetAsync(address, cancellationToken);
+                address = response.Headers.Location ?? throw new InvalidOperationException($"The sign-in page answered {(int)response.StatusCode}.");
+            }
+
+            return address;
+        }
+
+        /// <summary>The downloaded files of a listing (its folder under the local application data).</summary>
+        private static IEnumerable<string> FilesOf(Guid listing, string pattern)
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "GalteVan", "Marketplace", "Packages", listing.ToString("N"));
+            return Directory.Exists(folder) ? Directory.EnumerateFiles(folder, pattern) : [];
+        }
+    }
+}
