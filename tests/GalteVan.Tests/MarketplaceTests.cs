@@ -273,7 +273,249 @@ namespace GalteVan.Tests
             Assert.Contains("risk profile hash", tampered.Message);
         }
 
+        // ---- publishing ----------------------------------------------------------------------------
+
+        [Fact]
+        public async Task Publish_RelaysTheStartSnapshot_JournaledOrderEvents_AndTheStopSnapshot()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("seller", listing, canFollow: false, canPublish: true);
+            var (client, _) = await Connected("a", "seller");
+            var account = new Account { LocalId = "publisher-" + Guid.NewGuid().ToString("N") };
+            var order = new Order { Guid = "o-1", Instrument = new Instrument { Symbol = "ES" }, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 2, LimitPrice = 5000, OrderState = OrderState.Working };
+
+            var publisher = Publisher(account, listing, client);
+            await publisher.StartAsync();
+            account.AddOrder(order);
+            order.LimitPrice = 4990;
+            account.AddOrder(order);
+            order.OrderState = OrderState.Cancelled;
+            account.AddOrder(order);
+            await publisher.StopAsync();
+
+            var batches = _server.RelayedBatchesOf(listing);
+            Assert.Equal(new[] { "Running", null, null, null, "Stopping" }, batches.Select(batch => (string)batch["snapshot"]?["publisherStatus"]?["state"]));
+            Assert.Empty(batches[0]["snapshot"]!["positions"]!.AsArray());
+            var events = batches.Skip(1).Take(3).Select(batch => Assert.Single(batch["events"]!.AsArray())!).ToList();
+            Assert.Equal(new[] { "Submit", "Change", "Cancel" }, events.Select(item => (string)item["eventType"]));
+            Assert.Equal(new long[] { 1, 2, 3 }, events.Select(item => (long)item["sequence"]));
+            Assert.Equal(new[] { 5000m, 4990m }, events.Take(2).Select(item => (decimal)item["limitPrice"]));
+            // V1 signal age: an event expires 30 seconds after it was observed.
+            Assert.All(events, item => Assert.Equal(TimeSpan.FromSeconds(30), (DateTimeOffset)item["expiresAtUtc"] - (DateTimeOffset)item["observedAtUtc"]));
+            Assert.Equal(3, (long)batches[4]["snapshot"]!["throughSequence"]);
+            Assert.Empty(PendingInJournal(listing));
+
+            // The journal keeps numbering across runs, in the same source generation.
+            var restarted = Publisher(account, listing, client);
+            await restarted.StartAsync();
+            account.AddOrder(new Order { Guid = "o-2", Instrument = new Instrument { Symbol = "ES" }, OrderAction = OrderAction.Sell, OrderType = OrderType.Limit, Quantity = 1, LimitPrice = 5100, OrderState = OrderState.Working });
+            await WaitFor(() => _server.RelayedBatchesOf(listing).Count == 7);
+            var next = _server.RelayedBatchesOf(listing)[6];
+            Assert.Equal(4, (long)next["events"]![0]!["sequence"]);
+            Assert.Equal(restarted.SourceGenerationPublicId, (Guid)next["sourceGenerationPublicId"]);
+            Assert.Equal((Guid)batches[0]["sourceGenerationPublicId"], restarted.SourceGenerationPublicId);
+            Assert.True((bool)next["events"]![0]!["reduceOnly"]);
+            await restarted.StopAsync();
+        }
+
+        [Fact]
+        public async Task Publish_BatchesNotRelayedStayInTheJournal_AndAreSentOnTheNextStart()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("seller", listing, canFollow: false, canPublish: true);
+            var (client, _) = await Connected("a", "seller");
+            var account = new Account { LocalId = "publisher-" + Guid.NewGuid().ToString("N") };
+            var order = new Order { Guid = "o-1", Instrument = new Instrument { Symbol = "NQ" }, OrderAction = OrderAction.SellShort, OrderType = OrderType.Limit, Quantity = 1, LimitPrice = 18000, OrderState = OrderState.Working };
+
+            // The relay cannot be reached during the first run.
+            var offline = new MarketplaceAgentPublisher(account, listing, "1.0.0", MarketplaceAgentSourceType.ManualTrader, _ =>
+                Task.FromResult(new MarketplacePublisherAccessDescriptor(listing, "1.0.0", new Uri("http://127.0.0.1:1/relay"), "token", DateTimeOffset.UtcNow.AddMinutes(10))));
+            await offline.StartAsync();
+            account.AddOrder(order);
+            await offline.StopAsync();
+            Assert.Empty(_server.RelayedBatchesOf(listing));
+            Assert.Equal(3, PendingInJournal(listing).Count);
+            order.OrderState = OrderState.Cancelled;
+            account.AddOrder(order);
+
+            var publisher = Publisher(account, listing, client);
+            await publisher.StartAsync();
+            await WaitFor(() => _server.RelayedBatchesOf(listing).Count == 4);
+            await publisher.StopAsync();
+
+            // The first run's baseline, its order and its stop are replayed before the new baseline.
+            var batches = _server.RelayedBatchesOf(listing);
+            Assert.Equal(new[] { "Running", null, "Stopping", "Running", "Stopping" }, batches.Select(batch => (string)batch["snapshot"]?["publisherStatus"]?["state"]));
+            Assert.Equal("Submit", (string)batches[1]["events"]![0]!["eventType"]);
+            Assert.Equal(new[] { offline.PublisherSessionPublicId, offline.PublisherSessionPublicId, offline.PublisherSessionPublicId, publisher.PublisherSessionPublicId },
+                batches.Take(4).Select(batch => (Guid)batch["publisherSessionPublicId"]));
+            Assert.Empty(PendingInJournal(listing));
+        }
+
+        [Fact]
+        public async Task Publish_V1Rules_AFlatStart_OneRolePerAccount_AndAnExactStrategySource()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            var notMine = _server.AddListing("other", "Other agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("seller", listing, canFollow: false, canPublish: true);
+            _server.AddEntitlement("seller", notMine, canFollow: true, canPublish: false);
+            var (client, _) = await Connected("a", "seller");
+            var account = new Account { LocalId = "publisher-" + Guid.NewGuid().ToString("N") };
+            var working = new Order { Guid = "w-1", Instrument = new Instrument { Symbol = "ES" }, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 1, LimitPrice = 10, OrderState = OrderState.Working };
+
+            account.AddOrder(working);
+            var notFlat = await Assert.ThrowsAsync<InvalidOperationException>(() => Publisher(account, listing, client).StartAsync());
+            Assert.Contains("flat account", notFlat.Message);
+            working.OrderState = OrderState.Cancelled;
+            account.AddOrder(working);
+
+            var copierLease = Guid.NewGuid();
+            TradeOriginAccountRegistry.AcquireCopierFollowers(copierLease, new[] { account });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Publisher(account, listing, client).StartAsync());
+            TradeOriginAccountRegistry.ReleaseCopierFollowers(copierLease);
+
+            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => Publisher(account, notMine, client).StartAsync());
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+
+            // The refused start gave the account back, so it can publish; while it does, it can be
+            // neither a copier follower nor a second manual source.
+            var publisher = Publisher(account, listing, client);
+            await publisher.StartAsync();
+            Assert.Throws<InvalidOperationException>(() => TradeOriginAccountRegistry.AcquireCopierFollowers(Guid.NewGuid(), new[] { account }));
+            var second = await Assert.ThrowsAsync<InvalidOperationException>(() => Publisher(account, listing, client).StartAsync());
+            Assert.Contains("already publishing", second.Message);
+            await publisher.StopAsync();
+
+            var automated = new MarketplaceAgentPublisher(new Account { LocalId = "auto-" + Guid.NewGuid().ToString("N") }, listing, "1.0.0",
+                MarketplaceAgentSourceType.AutomatedStrategy, ct => client.GetPublisherAccessAsync(listing, ct));
+            var unpinned = await Assert.ThrowsAsync<InvalidOperationException>(() => automated.StartAsync());
+            Assert.Contains("exact local strategy instance", unpinned.Message);
+        }
+
+        // ---- buyer risk and agent performance ------------------------------------------------------
+
+        [Fact]
+        public void BuyerRisk_StaysWithinTheSellersSignedCeiling()
+        {
+            var seller = SellerProfile();
+
+            var risk = seller.CreateEffectiveRisk(1.5m, 2m, 3m, 400m);
+            Assert.Equal(new MarketplaceEffectiveRisk(1.5m, 2m, 3m, 400m, 30, 45, 90), risk);
+            Assert.Throws<InvalidOperationException>(() => seller.CreateEffectiveRisk(2.5m, 2m, 3m, 400m));
+            Assert.Throws<InvalidOperationException>(() => seller.CreateEffectiveRisk(1m, 3m, 3m, 400m));
+            Assert.Throws<InvalidOperationException>(() => seller.CreateEffectiveRisk(1m, 2m, 4m, 400m));
+            Assert.Throws<InvalidOperationException>(() => seller.CreateEffectiveRisk(1m, 2m, 3m, 600m));
+            Assert.Throws<InvalidOperationException>(() => seller.CreateEffectiveRisk(0m, 2m, 3m, 400m));
+            // A seller daily loss of zero sets no ceiling on the buyer's.
+            Assert.Equal(10_000m, (seller with { MaximumDailyLoss = 0m }).CreateEffectiveRisk(1m, 1m, 1m, 10_000m).MaximumDailyLoss);
+            // An invalid seller profile gives no effective risk at all.
+            Assert.Throws<InvalidOperationException>(() => (seller with { FlattenOnStop = false }).CreateEffectiveRisk(1m, 1m, 1m, 1m));
+        }
+
+        [Theory]
+        [InlineData("flatten on stop off")]
+        [InlineData("flatten not after entry block")]
+        [InlineData("entry block past 45s")]
+        [InlineData("entry block before signal age")]
+        [InlineData("instruments unsorted")]
+        [InlineData("instrument lower case")]
+        [InlineData("order types repeated")]
+        [InlineData("default multiplier over maximum")]
+        [InlineData("order larger than position")]
+        [InlineData("display name untrimmed")]
+        public void SellerProfile_BreakingAV1Rule_IsInvalid(string broken)
+        {
+            var seller = SellerProfile();
+            var profile = broken switch
+            {
+                "flatten on stop off" => seller with { FlattenOnStop = false },
+                "flatten not after entry block" => seller with { PublisherEntryBlockSeconds = 30, PublisherFlattenSeconds = 30 },
+                "entry block past 45s" => seller with { MaximumSignalAgeSeconds = 46, PublisherEntryBlockSeconds = 46 },
+                "entry block before signal age" => seller with { MaximumSignalAgeSeconds = 40, PublisherEntryBlockSeconds = 35 },
+                "instruments unsorted" => seller with { SupportedInstruments = new[] { "NQ", "ES" } },
+                "instrument lower case" => seller with { SupportedInstruments = new[] { "es" } },
+                "order types repeated" => seller with { SupportedOrderTypes = new[] { MarketplaceAgentOrderType.Market, MarketplaceAgentOrderType.Market } },
+                "default multiplier over maximum" => seller with { DefaultQuantityMultiplier = 3m },
+                "order larger than position" => seller with { MaximumOrderQuantity = 4m },
+                _ => seller with { DisplayName = " Trend agent" }
+            };
+
+            seller.Validate();
+            Assert.Throws<InvalidOperationException>(profile.Validate);
+        }
+
+        [Fact]
+        public void AgentPerformance_CountsOnlyTheAgentsFills_RealizesOnClose_AndSurvivesARestart()
+        {
+            var account = new Account { LocalId = "follower-" + Guid.NewGuid().ToString("N") };
+            var ledger = Path.Combine(_folder, "performance.json");
+            var tracker = new MarketplaceAgentPerformanceTracker(account, "agent-1", ledger);
+            var changes = 0;
+            tracker.Changed += (_, _) => changes++;
+
+            account.AddOrder(Filled("b-1", "agent-1", OrderAction.Buy, 2, 100, fee: 1));
+            account.AddOrder(Filled("m-1", null, OrderAction.Buy, 5, 90, fee: 0));
+            account.AddOrder(Filled("s-1", "agent-1", OrderAction.Sell, 3, 105, fee: 0.5));
+            // A repeated fill report adds nothing.
+            account.AddOrder(Filled("s-1", "agent-1", OrderAction.Sell, 3, 105, fee: 0.5));
+
+            // Long 2 at 100, sold 3 at 105: 5 points on 2 contracts at 50 a point, less 1.5 in fees,
+            // and short 1 left.
+            var snapshot = tracker.Snapshot;
+            Assert.Equal((498.5m, "ES -1", true, true), (snapshot.DailyRealizedPnl, snapshot.PositionText, snapshot.HasOpenPosition, snapshot.IsReliable));
+            Assert.Equal(-1m, tracker.OwnedPositionQuantities["ES"]);
+            // No broker position backs the ledger, so unrealized profit is unknown.
+            Assert.Null(snapshot.UnrealizedPnl);
+            Assert.Equal(2, changes);
+            tracker.Dispose();
+
+            var restarted = new MarketplaceAgentPerformanceTracker(account, "agent-1", ledger);
+            Assert.Equal(tracker.Snapshot, restarted.Snapshot);
+            account.AddOrder(Filled("c-1", "agent-1", OrderAction.BuyToCover, 1, 110, fee: 0));
+            Assert.Equal((248.5m, "Flat", 0m), (restarted.Snapshot.DailyRealizedPnl, restarted.Snapshot.PositionText, restarted.Snapshot.UnrealizedPnl));
+            restarted.Dispose();
+
+            File.WriteAllText(ledger, "{");
+            var unreadable = Assert.Throws<InvalidOperationException>(() => new MarketplaceAgentPerformanceTracker(account, "agent-1", ledger));
+            Assert.Contains("daily-loss history", unreadable.Message);
+        }
+
         // ---- helpers -------------------------------------------------------------------------------
+
+        private static MarketplaceAgentPublisher Publisher(Account account, Guid listing, MarketplacePlatformClient client) =>
+            new(account, listing, "1.0.0", MarketplaceAgentSourceType.ManualTrader, ct => client.GetPublisherAccessAsync(listing, ct));
+
+        /// <summary>The batches a publisher's journal still holds for the listing.</summary>
+        private static JsonArray PendingInJournal(Guid listing) => JsonNode.Parse(File.ReadAllText(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalteVan", "Marketplace", "Publisher", $"{listing:N}.json")))!["Pending"]!.AsArray();
+
+        private static MarketplacePortableRiskProfile SellerProfile() =>
+            JsonSerializer.Deserialize<MarketplacePortableRiskProfile>(RiskProfileJson, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+
+        private static Order Filled(string id, string owner, OrderAction action, double quantity, double price, double fee) => new()
+        {
+            Guid = id,
+            StrategyOwnerId = owner,
+            Instrument = new Instrument { Symbol = "ES" },
+            OrderAction = action,
+            OrderType = OrderType.Market,
+            Quantity = quantity,
+            FilledQuantity = quantity,
+            FillPrice = price,
+            Fee = fee,
+            OrderState = OrderState.Filled,
+            OrderFillDate = DateTime.UtcNow
+        };
+
+        private static async Task WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "The expected state was not reached in time.");
+                await Task.Delay(20);
+            }
+        }
 
         private (MarketplacePlatformClient Client, MarketplaceConnectionStore Store) NewDevice(string name)
         {
