@@ -4,7 +4,13 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using GalteVan.Chart.Classes;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.ServerApi;
+using GalteVan.Core.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Market;
 using GalteVan.Core.Marketplace;
@@ -34,7 +40,9 @@ namespace GalteVan.Tests
             """;
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "GalteVanMarketplaceTests", Guid.NewGuid().ToString("N"));
+        private static int _nextConnectionId = 97000;
         private readonly List<MarketplacePlatformClient> _clients = new();
+        private readonly List<Venue> _venues = new();
         private MarketplaceStandInServer _server;
         private string _previousBaseUrl;
 
@@ -49,6 +57,14 @@ namespace GalteVan.Tests
         public async Task DisposeAsync()
         {
             ServerEndpoints.BaseUrl = _previousBaseUrl;
+            foreach (var venue in _venues)
+            {
+                venue.Connection.Disconnect();
+                Session.Instance.ConfiguredConnections.Remove(venue.Connection);
+                Session.Instance.Accounts.Remove(venue.Account);
+                Session.Instance.Instruments.TryRemove($"{venue.Connection.Id}:ES", out _);
+            }
+
             foreach (var client in _clients)
                 client.Dispose();
             await _server.DisposeAsync();
@@ -392,6 +408,134 @@ namespace GalteVan.Tests
             Assert.Contains("exact local strategy instance", unpinned.Message);
         }
 
+        // ---- following ---------------------------------------------------------------------------
+
+        [Fact]
+        public async Task Follow_CopiesThePublishersOrdersScaled_ReportsHeartbeats_AndAStopCommandFlattens()
+        {
+            var (listing, seller, buyer, item, package) = await FollowableListing();
+            var entitlement = item.EntitlementPublicId;
+            var venue = PaperVenue();
+            var source = new Account { LocalId = "publisher-" + Guid.NewGuid().ToString("N") };
+            var publisher = Publisher(source, listing, seller);
+            await publisher.StartAsync();
+
+            var runtime = new MarketplaceFollowerRuntime(buyer, item, package, package.RiskProfile.CreateEffectiveRisk(2m, 2m, 3m, 500m), venue.Account.TradingDisplayName);
+            await runtime.StartAsync();
+            await WaitFor(() => runtime.State == MarketplaceFollowerRuntimeState.Running);
+
+            var limit = new Order { Guid = "l-1", Instrument = new Instrument { Symbol = "ES" }, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 1, LimitPrice = 4990, OrderState = OrderState.Working };
+            source.AddOrder(limit);
+            await WaitFor(() => venue.Working().Any(order => order.LimitPrice == 4990));
+            var copied = Assert.Single(venue.Working());
+            Assert.Equal((OrderAction.Buy, 2d), (copied.OrderAction, copied.Quantity));
+            limit.LimitPrice = 4995;
+            source.AddOrder(limit);
+            await WaitFor(() => venue.Working().Any(order => order.LimitPrice == 4995));
+
+            // A market order the publisher reports filled is copied as a market order.
+            source.AddOrder(new Order { Guid = "m-1", Instrument = new Instrument { Symbol = "ES" }, OrderAction = OrderAction.Buy, OrderType = OrderType.Market, Quantity = 1, FilledQuantity = 1, FillPrice = 5000, OrderState = OrderState.Filled });
+            await WaitFor(() => venue.SignedPosition() == 2);
+            await WaitFor(() => _server.HeartbeatsOf(entitlement).Any(beat => (string)beat.Body["agentPosition"] == "ES +2"));
+
+            var stop = _server.AddCommand(entitlement, "Stop");
+            await WaitFor(() => _server.AcknowledgementsOf(entitlement).Count == 1);
+            Assert.Equal((stop, "Applied"), (_server.AcknowledgementsOf(entitlement)[0].Sequence, _server.AcknowledgementsOf(entitlement)[0].Outcome));
+            await WaitFor(() => venue.SignedPosition() == 0 && !venue.Working().Any());
+            await WaitFor(() => _server.HeartbeatsOf(entitlement).Any(beat => beat.DesiredState == "Stopped" && beat.LastCommandSequence == stop));
+            Assert.Equal(MarketplaceFollowerRuntimeState.Stopped, runtime.State);
+
+            await runtime.StopAsync();
+            await publisher.StopAsync();
+            Assert.Equal("Stopped", _server.HeartbeatsOf(entitlement)[^1].ObservedState);
+        }
+
+        [Fact]
+        public async Task Follow_EntersOnlyFreshSignalsWithinTheRisk_BlocksOnAStalePublisher_AndFlattensWhenItIsGone()
+        {
+            var (listing, seller, buyer, item, package) = await FollowableListing();
+            var venue = PaperVenue();
+            var relay = new RelayPublisher(seller, listing);
+            await relay.Send(snapshotAge: 0);
+            var runtime = new MarketplaceFollowerRuntime(buyer, item, package, package.RiskProfile.CreateEffectiveRisk(2m, 2m, 3m, 500m), venue.Account.TradingDisplayName);
+            await runtime.StartAsync();
+            await WaitFor(() => runtime.State == MarketplaceFollowerRuntimeState.Running);
+
+            await relay.Send(events: new[]
+            {
+                relay.Submit("stale", "ES", "Market", 1, age: 60),
+                relay.Submit("unlisted", "CL", "Market", 1),
+                relay.Submit("too-large", "ES", "Market", 2),
+                relay.Submit("stop-order", "ES", "StopMarket", 1),
+                relay.Submit("entry", "ES", "Market", 1)
+            });
+            await WaitFor(() => venue.SignedPosition() == 2);
+            // The position limit is 3: another 2 would make 4.
+            await relay.Send(events: new[] { relay.Submit("over-position", "ES", "Market", 1) });
+
+            // The publisher's last heartbeat is older than the entry block: entries wait.
+            await relay.Send(snapshotAge: 50, events: new[] { relay.Submit("blocked", "ES", "Limit", 0.5m, limit: 4000) });
+            await WaitFor(() => runtime.State == MarketplaceFollowerRuntimeState.EntryBlocked);
+            Assert.Equal(2, venue.SignedPosition());
+            Assert.Empty(venue.Working());
+
+            // Past the flatten time the follower flattens the agent's position and stops.
+            await relay.Send(snapshotAge: 100);
+            await WaitFor(() => runtime.State == MarketplaceFollowerRuntimeState.SafetyStopped);
+            await WaitFor(() => venue.SignedPosition() == 0);
+            await runtime.StopAsync();
+        }
+
+        [Fact]
+        public async Task Follow_V1Start_NeedsAFlatIsolatedAccount_HeldByOneFollower_AndAnActiveAccount()
+        {
+            var (_, _, buyer, item, package) = await FollowableListing();
+            var risk = package.RiskProfile.CreateEffectiveRisk(1m, 1m, 1m, 100m);
+            var venue = PaperVenue();
+
+            var unknown = new MarketplaceFollowerRuntime(buyer, item, package, risk, "No such account");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => unknown.StartAsync());
+            Assert.Equal(MarketplaceFollowerRuntimeState.Faulted, unknown.State);
+
+            var first = new MarketplaceFollowerRuntime(buyer, item, package, risk, venue.Account.TradingDisplayName);
+            await first.StartAsync();
+            var second = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                new MarketplaceFollowerRuntime(buyer, item, package, risk, venue.Account.TradingDisplayName).StartAsync());
+            Assert.Contains("already controlled", second.Message);
+            await first.StopAsync();
+
+            await venue.Account.SubmitPreparedOrderAsync(new Order { OrderAction = OrderAction.Buy, OrderType = OrderType.Market, Quantity = 1 }, venue.Instrument);
+            var notFlat = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                new MarketplaceFollowerRuntime(buyer, item, package, risk, venue.Account.TradingDisplayName).StartAsync());
+            Assert.Contains("flat, isolated", notFlat.Message);
+            Assert.Throws<InvalidOperationException>(() => new MarketplaceFollowerRuntime(buyer, item with { CanFollow = false }, package, risk, venue.Account.TradingDisplayName));
+        }
+
+        [Fact]
+        public void FollowerCheckpoint_KeepsItsCursorPerGeneration_AndRefusesACursorItCannotTrust()
+        {
+            var path = Path.Combine(_folder, "follower.checkpoint");
+            var listing = Guid.NewGuid();
+            var generation = Guid.NewGuid();
+            var checkpoint = new MarketplaceFollowerCheckpoint(listing, "1.0.0", "account", path);
+            checkpoint.ReplaceGeneration(generation, 4);
+            checkpoint.Advance(7, generation);
+            checkpoint.Advance(5, generation);
+            Assert.Throws<InvalidOperationException>(() => checkpoint.Advance(8, Guid.NewGuid()));
+
+            var reopened = new MarketplaceFollowerCheckpoint(listing, "1.0.0", "account", path);
+            Assert.Equal((generation, 7L), (reopened.SourceGenerationPublicId, reopened.LastSequence));
+            // Another listing version starts over.
+            Assert.Equal(0, new MarketplaceFollowerCheckpoint(listing, "2.0.0", "account", path).LastSequence);
+
+            File.WriteAllText(path, "12");
+            Assert.Equal(Guid.Empty, new MarketplaceFollowerCheckpoint(listing, "2.0.0", "account", path).SourceGenerationPublicId);
+            File.WriteAllText(path, "{\"listingVersion\":\"2.0.0\",\"lastSequence\":3}");
+            Assert.Throws<InvalidOperationException>(() => new MarketplaceFollowerCheckpoint(listing, "2.0.0", "account", path));
+            File.WriteAllText(path, "{");
+            Assert.Throws<InvalidOperationException>(() => new MarketplaceFollowerCheckpoint(listing, "2.0.0", "account", path));
+        }
+
         // ---- buyer risk and agent performance ------------------------------------------------------
 
         [Fact]
@@ -482,6 +626,42 @@ namespace GalteVan.Tests
 
         // ---- helpers -------------------------------------------------------------------------------
 
+        /// <summary>
+        /// A listing a seller publishes and a buyer follows: both connected, the buyer's device
+        /// registered, its package downloaded and installed.
+        /// </summary>
+        private async Task<(Guid Listing, MarketplacePlatformClient Seller, MarketplacePlatformClient Buyer, MarketplaceAgentLibraryItem Item, MarketplaceInstalledAgentPackage Package)> FollowableListing()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("seller", listing, canFollow: false, canPublish: true);
+            _server.AddEntitlement("buyer", listing, canFollow: true, canPublish: false);
+            var (seller, _) = await Connected("seller", "seller");
+            var (buyer, _) = await Connected("buyer", "buyer");
+            var item = Assert.Single(await buyer.GetLibraryAsync());
+            await buyer.RegisterDeviceAsync(listing);
+            var package = MarketplaceAgentPackageInstaller.Install(await buyer.DownloadAgentPackageAsync(item), item, await buyer.GetSigningKeysAsync());
+            return (listing, seller, buyer, item, package);
+        }
+
+        /// <summary>
+        /// A connected paper connection of the session with its local paper account, trading ES at
+        /// 5000 from the feed; removed from the session when the test ends.
+        /// </summary>
+        private Venue PaperVenue()
+        {
+            var id = Interlocked.Increment(ref _nextConnectionId);
+            var feed = new PriceFeed();
+            var connection = new PaperConnection { Id = id, Name = "Marketplace follower " + id, DataProvider = "Test", Client = feed };
+            Session.Instance.ConfiguredConnections.Add(connection);
+            connection.Connect();
+            var venue = new Venue(connection, Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, connection)),
+                new Instrument { Symbol = "ES", ConnectionId = id });
+            Session.Instance.Instruments.TryAdd($"{id}:ES", venue.Instrument);
+            feed.SetPrice("ES", 5000);
+            _venues.Add(venue);
+            return venue;
+        }
+
         private static MarketplaceAgentPublisher Publisher(Account account, Guid listing, MarketplacePlatformClient client) =>
             new(account, listing, "1.0.0", MarketplaceAgentSourceType.ManualTrader, ct => client.GetPublisherAccessAsync(listing, ct));
 
@@ -556,6 +736,140 @@ namespace GalteVan.Tests
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "GalteVan", "Marketplace", "Packages", listing.ToString("N"));
             return Directory.Exists(folder) ? Directory.EnumerateFiles(folder, pattern) : [];
+        }
+
+        private sealed record Venue(PaperConnection Connection, Account Account, Instrument Instrument)
+        {
+            public List<Order> Working() => Account.GetOrdersSnapshot().Where(order => order.OrderState == OrderState.Working).ToList();
+
+            public double SignedPosition() => Account.GetPositionsSnapshot()
+                .Sum(position => position.MarketPosition == MarketPosition.Short ? -position.Quantity : position.Quantity);
+        }
+
+        /// <summary>Plays a publisher on the relay with the batches a test composes (event times included).</summary>
+        private sealed class RelayPublisher(MarketplacePlatformClient seller, Guid listing)
+        {
+            private readonly Guid _generation = Guid.NewGuid();
+            private readonly Guid _session = Guid.NewGuid();
+            private long _sequence;
+
+            public JsonObject Submit(string id, string instrument, string orderType, decimal quantity, int age = 0, decimal? limit = null)
+            {
+                var observed = DateTimeOffset.UtcNow.AddSeconds(-age);
+                return new JsonObject
+                {
+                    ["eventPublicId"] = Guid.NewGuid(), ["listingPublicId"] = listing, ["listingVersion"] = "1.0.0",
+                    ["sourceGenerationPublicId"] = _generation, ["publisherSessionPublicId"] = _session, ["sourceType"] = "ManualTrader",
+                    ["sequence"] = ++_sequence, ["eventType"] = "Submit", ["sourceOrderId"] = id, ["instrument"] = instrument, ["side"] = "Buy",
+                    ["orderType"] = orderType, ["quantity"] = quantity, ["limitPrice"] = limit, ["stopPrice"] = orderType == "StopMarket" ? 5100m : null,
+                    ["observedAtUtc"] = observed, ["expiresAtUtc"] = observed.AddSeconds(30)
+                };
+            }
+
+            /// <summary>One batch of the events, with a flat running snapshot observed snapshotAge seconds ago when given.</summary>
+            public async Task Send(int? snapshotAge = null, JsonObject[] events = null)
+            {
+                var batch = new JsonObject
+                {
+                    ["batchPublicId"] = Guid.NewGuid(), ["listingPublicId"] = listing, ["listingVersion"] = "1.0.0",
+                    ["sourceGenerationPublicId"] = _generation, ["publisherSessionPublicId"] = _session, ["sentAtUtc"] = DateTimeOffset.UtcNow,
+                    ["events"] = new JsonArray((events ?? []).Select(item => (JsonNode)item).ToArray())
+                };
+                if (snapshotAge is { } age)
+                {
+                    var status = new JsonObject
+                    {
+                        ["listingPublicId"] = listing, ["listingVersion"] = "1.0.0", ["sourceGenerationPublicId"] = _generation,
+                        ["publisherSessionPublicId"] = _session, ["state"] = "Running", ["canAcceptEntries"] = true,
+                        ["observedAtUtc"] = DateTimeOffset.UtcNow.AddSeconds(-age)
+                    };
+                    batch["snapshot"] = new JsonObject
+                    {
+                        ["listingPublicId"] = listing, ["listingVersion"] = "1.0.0", ["sourceGenerationPublicId"] = _generation,
+                        ["publisherSessionPublicId"] = _session, ["throughSequence"] = _sequence, ["observedAtUtc"] = status["observedAtUtc"]!.DeepClone(),
+                        ["workingOrders"] = new JsonArray(), ["positions"] = new JsonArray(), ["publisherStatus"] = status
+                    };
+                }
+
+                var access = await seller.GetPublisherAccessAsync(listing);
+                using var http = new HttpClient();
+                using var request = new HttpRequestMessage(HttpMethod.Post, access.RelayIngestUrl) { Content = new StringContent(batch.ToJsonString(), Encoding.UTF8, "application/json") };
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access.AccessToken);
+                (await http.SendAsync(request)).EnsureSuccessStatusCode();
+            }
+        }
+
+        private sealed class PaperConnection : ConnectionBase
+        {
+            public override bool IsLocalPaperSupported => true;
+
+            public override void Connect() => IsConnected = true;
+
+            public override void Disconnect() => IsConnected = false;
+
+            public override IInstrumentManager CreateInstrumentManager() => null;
+        }
+
+        /// <summary>Live data: a price per symbol the test sets, sent to every subscriber and to a new one at once.</summary>
+        private sealed class PriceFeed : IDataProviderClient
+        {
+            private readonly object _gate = new();
+            private readonly Dictionary<string, double> _prices = new();
+            private readonly List<(string Symbol, Action<string, IEnumerable<ICandle>> Callback)> _subscribers = new();
+
+            public void SetPrice(string symbol, double price)
+            {
+                List<Action<string, IEnumerable<ICandle>>> callbacks;
+                lock (_gate)
+                {
+                    _prices[symbol] = price;
+                    callbacks = _subscribers.Where(item => item.Symbol == symbol).Select(item => item.Callback).ToList();
+                }
+
+                foreach (var callback in callbacks)
+                    callback(symbol, new ICandle[] { new Candle { t = DateTime.UtcNow, C = price } });
+            }
+
+            public IRequest GetLiveDataRequest(DataSeriesParams dataSeriesParams) => new LiveRequest(dataSeriesParams.Instrument.Symbol);
+
+            public void SubscribeToLive(IRequest request, Action<string, IEnumerable<ICandle>> callback)
+            {
+                var symbol = ((LiveRequest)request).Symbol;
+                double price;
+                bool known;
+                lock (_gate)
+                {
+                    _subscribers.Add((symbol, callback));
+                    known = _prices.TryGetValue(symbol, out price);
+                }
+
+                if (known)
+                    callback(symbol, new ICandle[] { new Candle { t = DateTime.UtcNow, C = price } });
+            }
+
+            public string ServerName { get; set; }
+            public TimeSpan TimestampOffset { get; set; }
+            public string Message { get; set; }
+            public bool IsTestMode { get; set; }
+            public EventHandler<IResponse> OrderStatusChanged { get; set; }
+            public EventHandler<IResponse> PositionChanged { get; set; }
+            public EventHandler<IResponse> AccountChanged { get; set; }
+            public Task<IResponse> TestConnection(IRequest request) => throw new NotSupportedException();
+            public Task<bool> Connect(IRequest request = null) => Task.FromResult(true);
+            public Task<bool> SubscribeToOrderRouting(IRequest request) => Task.FromResult(true);
+            public Task<IResponse> GetInstruments(IRequest request = null) => throw new NotSupportedException();
+            public Task<object> GetInstrument(IRequest request) => throw new NotSupportedException();
+            public Task<IResponse> FindInstruments(IRequest request) => throw new NotSupportedException();
+            public Task<IResponse> GetHistoricalData(IRequest request) => throw new NotSupportedException();
+            public void UnSubscribeFromLive(IRequest request, Action<string, IEnumerable<ICandle>> callback) { }
+            public Task InitAccount() => Task.CompletedTask;
+            public Task SubmitOrder(IRequest request) => Task.CompletedTask;
+            public Task CancelOrder(IRequest request) => Task.CompletedTask;
+            public Task ChangeOrder(IRequest request) => Task.CompletedTask;
+            public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) => throw new NotSupportedException();
+            public Task Disconnect() => Task.CompletedTask;
+
+            private sealed record LiveRequest(string Symbol) : IRequest;
         }
     }
 }
