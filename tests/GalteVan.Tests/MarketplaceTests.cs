@@ -650,8 +650,8 @@ namespace GalteVan.Tests
         private Venue PaperVenue()
         {
             var id = Interlocked.Increment(ref _nextConnectionId);
-            var feed = new PriceFeed();
-            var connection = new PaperConnection { Id = id, Name = "Marketplace follower " + id, DataProvider = "Test", Client = feed };
+            var feed = new TradeCopierTests.FakeClient();
+            var connection = new TradeCopierTests.TestConnection(broker: false) { Id = id, Name = "Marketplace follower " + id, DataProvider = "Test", Client = feed };
             Session.Instance.ConfiguredConnections.Add(connection);
             connection.Connect();
             var venue = new Venue(connection, Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, connection)),
@@ -738,7 +738,7 @@ namespace GalteVan.Tests
             return Directory.Exists(folder) ? Directory.EnumerateFiles(folder, pattern) : [];
         }
 
-        private sealed record Venue(PaperConnection Connection, Account Account, Instrument Instrument)
+        private sealed record Venue(TradeCopierTests.TestConnection Connection, Account Account, Instrument Instrument)
         {
             public List<Order> Working() => Account.GetOrdersSnapshot().Where(order => order.OrderState == OrderState.Working).ToList();
 
@@ -797,79 +797,6 @@ namespace GalteVan.Tests
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access.AccessToken);
                 (await http.SendAsync(request)).EnsureSuccessStatusCode();
             }
-        }
-
-        private sealed class PaperConnection : ConnectionBase
-        {
-            public override bool IsLocalPaperSupported => true;
-
-            public override void Connect() => IsConnected = true;
-
-            public override void Disconnect() => IsConnected = false;
-
-            public override IInstrumentManager CreateInstrumentManager() => null;
-        }
-
-        /// <summary>Live data: a price per symbol the test sets, sent to every subscriber and to a new one at once.</summary>
-        private sealed class PriceFeed : IDataProviderClient
-        {
-            private readonly object _gate = new();
-            private readonly Dictionary<string, double> _prices = new();
-            private readonly List<(string Symbol, Action<string, IEnumerable<ICandle>> Callback)> _subscribers = new();
-
-            public void SetPrice(string symbol, double price)
-            {
-                List<Action<string, IEnumerable<ICandle>>> callbacks;
-                lock (_gate)
-                {
-                    _prices[symbol] = price;
-                    callbacks = _subscribers.Where(item => item.Symbol == symbol).Select(item => item.Callback).ToList();
-                }
-
-                foreach (var callback in callbacks)
-                    callback(symbol, new ICandle[] { new Candle { t = DateTime.UtcNow, C = price } });
-            }
-
-            public IRequest GetLiveDataRequest(DataSeriesParams dataSeriesParams) => new LiveRequest(dataSeriesParams.Instrument.Symbol);
-
-            public void SubscribeToLive(IRequest request, Action<string, IEnumerable<ICandle>> callback)
-            {
-                var symbol = ((LiveRequest)request).Symbol;
-                double price;
-                bool known;
-                lock (_gate)
-                {
-                    _subscribers.Add((symbol, callback));
-                    known = _prices.TryGetValue(symbol, out price);
-                }
-
-                if (known)
-                    callback(symbol, new ICandle[] { new Candle { t = DateTime.UtcNow, C = price } });
-            }
-
-            public string ServerName { get; set; }
-            public TimeSpan TimestampOffset { get; set; }
-            public string Message { get; set; }
-            public bool IsTestMode { get; set; }
-            public EventHandler<IResponse> OrderStatusChanged { get; set; }
-            public EventHandler<IResponse> PositionChanged { get; set; }
-            public EventHandler<IResponse> AccountChanged { get; set; }
-            public Task<IResponse> TestConnection(IRequest request) => throw new NotSupportedException();
-            public Task<bool> Connect(IRequest request = null) => Task.FromResult(true);
-            public Task<bool> SubscribeToOrderRouting(IRequest request) => Task.FromResult(true);
-            public Task<IResponse> GetInstruments(IRequest request = null) => throw new NotSupportedException();
-            public Task<object> GetInstrument(IRequest request) => throw new NotSupportedException();
-            public Task<IResponse> FindInstruments(IRequest request) => throw new NotSupportedException();
-            public Task<IResponse> GetHistoricalData(IRequest request) => throw new NotSupportedException();
-            public void UnSubscribeFromLive(IRequest request, Action<string, IEnumerable<ICandle>> callback) { }
-            public Task InitAccount() => Task.CompletedTask;
-            public Task SubmitOrder(IRequest request) => Task.CompletedTask;
-            public Task CancelOrder(IRequest request) => Task.CompletedTask;
-            public Task ChangeOrder(IRequest request) => Task.CompletedTask;
-            public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) => throw new NotSupportedException();
-            public Task Disconnect() => Task.CompletedTask;
-
-            private sealed record LiveRequest(string Symbol) : IRequest;
         }
     }
 }

@@ -801,7 +801,7 @@ namespace GalteVan.Tests
                 .Sum(position => position.MarketPosition == MarketPosition.Short ? -position.Quantity : position.Quantity);
         }
 
-        private sealed class TestConnection : ConnectionBase
+        internal sealed class TestConnection : ConnectionBase
         {
             private readonly bool _broker;
 
@@ -825,7 +825,7 @@ namespace GalteVan.Tests
         /// The connection's client: live data is a price per symbol the test sets, sent to every
         /// subscriber and to a new one at once; submits and reconciliation answer as the test says.
         /// </summary>
-        private sealed class FakeClient : IDataProviderClient, IClientOrderReconciliationProvider
+        internal sealed class FakeClient : IDataProviderClient, IClientOrderReconciliationProvider
         {
             private readonly object _gate = new object();
             private readonly Dictionary<string, double> _prices = new Dictionary<string, double>();
