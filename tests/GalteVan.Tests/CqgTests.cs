@@ -67,8 +67,13 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { "trader" }, _server.LoggedOnUsers);
             Assert.Contains(Session.Instance.Accounts, x => ReferenceEquals(x.Connection, paper) && x.AccountType == AccountType.ServerPaper);
 
-            paper.Disconnect();
+            // Connections > Disconnect / Connect, twice: each disconnect logs off.
+            await paper.DisconnectAsync();
             Assert.False(paper.IsConnected);
+            Assert.True(await WaitUntil(() => _server.LoggedOnUsers.Count == 0));
+            await paper.ConnectAsync();
+            Assert.True(await WaitUntil(() => paper.IsConnected && _server.LoggedOnUsers.Count == 1));
+            await paper.DisconnectAsync();
             Assert.True(await WaitUntil(() => _server.LoggedOnUsers.Count == 0));
 
             // A Real connection trades as a broker account.
@@ -83,6 +88,7 @@ namespace GalteVan.Tests
             var refused = await Load(password: "wrong");
             Assert.False(refused.IsConnected);
             Assert.Empty(_server.LoggedOnUsers);
+            Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("CQG not connected: Incorrect user name or password."));
 
             // Nothing listens at this address: the port of a server that has stopped.
             var stopped = await CQGStandInServer.StartAsync();

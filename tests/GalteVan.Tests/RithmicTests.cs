@@ -1,5 +1,6 @@
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Rithmic;
@@ -55,7 +56,6 @@ namespace GalteVan.Tests
         {
             foreach (var (rowId, connection) in _connections)
             {
-                connection.MarkManualDisconnectRequested(null);
                 await connection.DisconnectAsync();
                 Session.Instance.ConfiguredConnections.Remove(connection);
                 foreach (var account in Session.Instance.Accounts.Where(account => ReferenceEquals(account.Connection, connection)).ToList())
@@ -148,9 +148,10 @@ namespace GalteVan.Tests
             RithmicSimulation.SetAutoLiquidateThreshold(AccountId, 47500);
             await Until(() => account.AutoLiquidateThreshold == 47500, "the auto-liquidate update");
 
-            connection.MarkManualDisconnectRequested(null);
+            // Connections > Disconnect: the user's disconnect is not taken for a dropped connection.
             await connection.DisconnectAsync();
             Assert.False(connection.IsConnected);
+            Assert.DoesNotContain(LogController.SnapshotLogLines(), line => line.Contains($"Connection {connection.Name} dropped unexpectedly"));
             Assert.Equal("Disconnected successfully", client.Message);
             Assert.NotSame(client, connection.Client);
             // The old session is shut down: its engine no longer answers.
@@ -158,6 +159,19 @@ namespace GalteVan.Tests
             RithmicSimulation.SetAutoLiquidateThreshold(AccountId, 40000);
             await Task.Delay(300);
             Assert.Equal(47500, account.AutoLiquidateThreshold);
+        }
+
+        [Fact]
+        public async Task ForcedLogout_StaysDisconnected_UntilTheUserConnectsAgain()
+        {
+            var connection = await Connected();
+            RithmicSimulation.ForceLogout("Rithmic forced logout: maximum session count exceeded.");
+            await Until(() => !connection.IsConnected, "the forced logout");
+            await Task.Delay(300);
+            Assert.False(connection.IsConnected);
+
+            await connection.ConnectAsync();
+            Assert.True(connection.IsConnected, connection.Client.Message);
         }
 
         [Fact]
@@ -408,7 +422,6 @@ namespace GalteVan.Tests
             await client.SubmitOrder(new SubmitOrderRequest { Order = unknownAccount, ExternalAccountId = "NOPE" });
             Assert.Equal(("Rithmic account 'NOPE' is unavailable.", OrderState.Rejected), (unknownAccount.Comment, unknownAccount.OrderState));
 
-            connection.MarkManualDisconnectRequested(null);
             await connection.DisconnectAsync();
             var late = NewOrder(OrderAction.Buy, OrderType.Market, 1);
             late.Instrument = Es(connection);

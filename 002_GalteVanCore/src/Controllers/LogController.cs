@@ -328,7 +328,7 @@ public class LogController : INotifyPropertyChanged
     /// WPF is loaded only in the program; elsewhere (tests, tools) there is no Application, so
     /// Application.Current is null and the WPF members below are never reached.
     /// </summary>
-    private static bool IsWpfLoaded => AppDomain.CurrentDomain.GetAssemblies()
+    internal static bool IsWpfLoaded => AppDomain.CurrentDomain.GetAssemblies()
         .Any(assembly => assembly.GetName().Name == "PresentationFramework");
 
     private void EnableCollectionSynchronization()

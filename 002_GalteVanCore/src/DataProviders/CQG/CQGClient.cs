@@ -109,6 +109,12 @@ public class CQGClient : IDataProviderClient
                 _results.Set<LogonResult>();
             }
 
+            if (serverMsg.LoggedOff != null)
+            {
+                _results.SetValue(serverMsg.LoggedOff);
+                _results.Set<LoggedOff>();
+            }
+
             if (serverMsg.InformationReports != null && serverMsg.InformationReports.Any())
                 foreach (var informationReport in serverMsg.InformationReports)
                 {
@@ -673,6 +679,8 @@ public class CQGClient : IDataProviderClient
                         SymbolContracts.Clear();
                         return true;
                     }
+
+                    Message = _results.GetValue<LogonResult>()?.TextMessage;
                 }
                 finally
                 {
@@ -1420,7 +1428,8 @@ public class CQGClient : IDataProviderClient
     
     /// <summary>
     /// Sends a logoff and waits up to 5 s for the LoggedOff result. The result is read but not
-    /// used, and the socket is not disposed here.
+    /// used, and the socket is not disposed here. The LoggedOff slot is always removed, so a later
+    /// Disconnect can register it again.
     /// </summary>
     public async Task Disconnect()
     {
@@ -1437,6 +1446,10 @@ public class CQGClient : IDataProviderClient
         catch (Exception e)
         {
             Message = e.Message;
+        }
+        finally
+        {
+            _results.Remove<LoggedOff>();
         }
     }
 

@@ -552,13 +552,22 @@ namespace GalteVan.Core.DataProviders.Rithmic
         {
             // Fire-and-forget: ConnectAsync reports failures through the connection status and
             // logging rather than by throwing.
-            GalteVan.Core.Controllers.TaskExtensions.FireAndForget(ConnectAsync());
+            GalteVan.Core.Controllers.TaskExtensions.FireAndForget(ConnectCoreAsync());
         }
 
-        public override async Task ConnectAsync(CancellationToken cancellationToken = default)
+        /// <summary>
+        /// The user's connect: it clears a disconnect the user asked for, or a forced logout.
+        /// </summary>
+        public override Task ConnectAsync(CancellationToken cancellationToken = default)
         {
-            // A disconnect the user asked for, or a forced logout, blocks connects until the flag
-            // is cleared elsewhere.
+            MarkConnectRequested();
+            return ConnectCoreAsync(cancellationToken);
+        }
+
+        private async Task ConnectCoreAsync(CancellationToken cancellationToken = default)
+        {
+            // A disconnect the user asked for, or a forced logout, blocks connects until the
+            // user's next ConnectAsync clears the flag.
             if (IsManualDisconnectRequested)
             {
                 LogController.PrintDebug($"[RITHMIC] Connect ignored for {Name} because disconnect was requested.");
@@ -887,23 +896,35 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 ? "Rithmic forced logout: maximum session count exceeded."
                 : reason;
 
-            var dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
+            void MarkForcedLogout()
             {
                 // The manual flag is set before IsConnected changes, so any reconnect logic that
                 // reacts to the change already sees it.
                 MarkManualDisconnectRequested(disconnectReason);
                 SetConnectionStatusReason(disconnectReason);
                 IsConnected = false;
-                return;
             }
 
-            dispatcher.BeginInvoke(new Action(() =>
+            // WPF is loaded only in the program; elsewhere there is no dispatcher and it runs inline.
+            if (!LogController.IsWpfLoaded || !QueueOnDispatcher(MarkForcedLogout))
             {
-                MarkManualDisconnectRequested(disconnectReason);
-                SetConnectionStatusReason(disconnectReason);
-                IsConnected = false;
-            }));
+                MarkForcedLogout();
+            }
+        }
+
+        /// <summary>
+        /// False when there is no dispatcher or this is its thread, so the caller runs inline.
+        /// </summary>
+        private static bool QueueOnDispatcher(Action action)
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+            {
+                return false;
+            }
+
+            dispatcher.BeginInvoke(action);
+            return true;
         }
 
         private List<RithmicInstrument> GetCMEInstruments()
@@ -953,6 +974,8 @@ namespace GalteVan.Core.DataProviders.Rithmic
 
         public override async Task DisconnectAsync(CancellationToken cancellationToken = default)
         {
+            MarkManualDisconnectRequested(null);
+
             // Clear cache on disconnect
             _cachedInstruments = null;
             _cachedInstrumentsUtc = DateTime.MinValue;
