@@ -7,6 +7,8 @@ using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataCalc.Backtesting;
+using GalteVan.Core.DataCalc.BuiltIns;
+using GalteVan.Core.DataCalc.Commissions;
 using GalteVan.Core.DataCalc.Performance;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
@@ -27,21 +29,9 @@ namespace GalteVan
         public BacktestWindow()
         {
             InitializeComponent();
-            StrategyBox.ItemsSource = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly =>
-                {
-                    try
-                    {
-                        return assembly.GetTypes();
-                    }
-                    catch (System.Reflection.ReflectionTypeLoadException exception)
-                    {
-                        return exception.Types.Where(type => type != null).ToArray();
-                    }
-                })
-                .Where(type => typeof(StrategyBase).IsAssignableFrom(type) && !type.IsAbstract && !type.ContainsGenericParameters && type.GetConstructor(Type.EmptyTypes) != null)
-                .OrderBy(type => type.Name)
-                .ToList();
+            StrategyBox.ItemsSource = CustomScriptCompiler.GetLoadedTypes<StrategyBase>();
+            CommissionBox.ItemsSource = CustomScriptCompiler.GetLoadedTypes<Commission>();
+            CommissionBox.SelectedItem = typeof(NoCommission);
             FillModelBox.ItemsSource = Enum.GetValues<HistoricalFillModel>();
             FillModelBox.SelectedIndex = 0;
             StartPicker.SelectedDate = DateTime.Today.AddDays(-7);
@@ -72,7 +62,12 @@ namespace GalteVan
                     HistoricalFillModel = (HistoricalFillModel)FillModelBox.SelectedItem
                 };
                 var strategy = (StrategyBase)Activator.CreateInstance(strategyType);
-                var runner = new BacktestRunner { StartingCapital = capital };
+                var commission = CommissionBox.SelectedItem is Type commissionType ? (Commission)Activator.CreateInstance(commissionType) : null;
+                // The commissions of the custom project keep their amount in a Commission property;
+                // an empty amount keeps the commission's default.
+                if (commission != null && double.TryParse(CommissionAmountBox.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var amount))
+                    commission.GetType().GetProperty("Commission")?.SetValue(commission, amount);
+                var runner = new BacktestRunner { StartingCapital = capital, Commission = commission };
                 runner.RaiseMessageEvent += (_, args) => LogController.Print($"{args.Message} {args.SubMessage}", false);
                 var result = await runner.RunAsync(strategy, parameters, start, end);
 

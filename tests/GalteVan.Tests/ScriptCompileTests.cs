@@ -16,8 +16,9 @@ namespace GalteVan.Tests;
 /// <summary>
 /// The custom-script compile as the program runs it at start: a folder of scripts compiled at run
 /// time into GalteVan.Custom.dll and loaded (bar types registered, add-ons loaded). The folder is
-/// written here and uses no WPF type. The loaded assembly, the bar registry and the options are
-/// process-wide, so these run in the Session collection.
+/// the seeded shipped project (less its WPF-bound files) or written here, with scripts that use no
+/// WPF type. The loaded assembly, the bar registry and the options are process-wide, so these run
+/// in the Session collection.
 /// </summary>
 [Collection("Session")]
 public class ScriptCompileTests : IDisposable
@@ -86,20 +87,6 @@ public class ScriptCompileTests : IDisposable
         }
         """;
 
-    /// <summary>
-    /// The base the generated indicator factories of Strategy reach the indicators through.
-    /// </summary>
-    private const string StrategySource = """
-        using GalteVan.Custom.Indicators;
-
-        namespace GalteVan.Custom.Strategies;
-
-        public abstract partial class Strategy : GalteVan.Core.DataCalc.StrategyBase
-        {
-            protected Indicator indicator = new Indicator();
-        }
-        """;
-
     private const string ScaledUserSource = """
         namespace GalteVan.Custom.Strategies;
 
@@ -130,6 +117,33 @@ public class ScriptCompileTests : IDisposable
         }
         """;
 
+    /// <summary>
+    /// A small SDK strategy that a user puts in the custom project: long 2 over three bars.
+    /// </summary>
+    private const string RoundTripSource = """
+        using GalteVan.SDK;
+
+        namespace GalteVan.Custom.Strategies;
+
+        public sealed class RoundTrip : StrategyBase
+        {
+            public override void OnBar(int index)
+            {
+                if (index == 3)
+                    BuyMarket(2);
+                if (index == 6)
+                    SellMarket(2);
+            }
+        }
+        """;
+
+    /// <summary>
+    /// The indicator files of the shipped custom project that name WPF types (brushes, colours,
+    /// the dispatcher timer, sounds): the tests run without WPF, so these can't compile here and
+    /// are left out of the copy that is seeded. Indicator.cs is one, so its factories are generated.
+    /// </summary>
+    private static readonly string[] WpfBoundFiles = { "BarBigTrade.cs", "BarTimer.cs", "Indicator.cs", "NewsEcon.cs", "ORB_GalteVan.cs", "VolumeProfile.cs" };
+
     private const string AddonSource = """
         using GalteVan.Core.DataCalc.Addons;
 
@@ -153,8 +167,10 @@ public class ScriptCompileTests : IDisposable
     private static readonly DateTime Start = new DateTime(2026, 3, 2, 9, 0, 0);
 
     private readonly string _project = Path.Combine(TestHome.Root, "custom-" + Guid.NewGuid().ToString("N"));
+    private readonly string _bundle = Path.Combine(TestHome.Root, "bundle-" + Guid.NewGuid().ToString("N"));
+    private readonly string _symbol = TestStore.NewSymbol("SC");
 
-    public ScriptCompileTests()
+    public ScriptCompileTests(SessionFixture fixture)
     {
         SystemOptions.Instance.CompileDebug = false;
         SystemOptions.Instance.ReloadOnRecompile = true;
@@ -170,6 +186,31 @@ public class ScriptCompileTests : IDisposable
         SystemOptions.Instance.ReloadOnRecompile = true;
         if (Directory.Exists(_project))
             Directory.Delete(_project, true);
+        if (Directory.Exists(_bundle))
+            Directory.Delete(_bundle, true);
+        TestStore.Delete(_symbol);
+    }
+
+    /// <summary>
+    /// Seeds the project as start-up does, from the custom project the program ships
+    /// (004_GalteVanCustom, copied beside the executable as its bundle) less WpfBoundFiles.
+    /// </summary>
+    private void SeedShippedProject()
+    {
+        var shipped = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(shipped.FullName, "004_GalteVanCustom")))
+            shipped = shipped.Parent!;
+        string source = Path.Combine(shipped.FullName, "004_GalteVanCustom");
+        foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            string relativePath = Path.GetRelativePath(source, file);
+            if (relativePath.Split(Path.DirectorySeparatorChar)[0] is "bin" or "obj" || WpfBoundFiles.Contains(Path.GetFileName(file)))
+                continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_bundle, relativePath))!);
+            File.Copy(file, Path.Combine(_bundle, relativePath));
+        }
+
+        BundledCustomScriptSeeder.SynchronizeBundle(_bundle, _project, DllPath);
     }
 
     private void Write(string relativePath, string text)
@@ -204,18 +245,19 @@ public class ScriptCompileTests : IDisposable
     private static List<string> LogLines() => LogController.SnapshotLogLines().ToList();
 
     [Fact]
-    public async Task CompiledFolderRegistersItsBarTypeMakesItsIndicatorAndRunsItsSdkStrategy()
+    public async Task SeededFolderRegistersItsBarTypeMakesItsIndicatorAndRunsItsSdkStrategy()
     {
+        SeedShippedProject();
         WriteBarType("v1");
         Write(Path.Combine("src", "Indicators", "Scaled.cs"), ScaledSource);
-        Write(Path.Combine("src", "Strategies", "Strategy.cs"), StrategySource);
         Write(Path.Combine("src", "Strategies", "ScaledUser.cs"), ScaledUserSource);
         Write(Path.Combine("src", "Strategies", "StepBuyer.cs"), StepBuyerSource);
 
         Assert.Equal(CompileState.Compiled, await Compile());
 
         Assert.Equal("GalteVan.Custom", AssemblyName.GetAssemblyName(ReleaseDll).Name);
-        Assert.Contains(LogLines(), line => line.Contains("Custom scripts compiled: 5 file(s)"));
+        int files = Directory.GetFiles(Path.Combine(_project, "src"), "*.cs", SearchOption.AllDirectories).Length;
+        Assert.Contains(LogLines(), line => line.Contains($"Custom scripts compiled: {files} file(s)"));
 
         // The bar type is registered and builds bars by its name.
         var descriptor = PairBars();
@@ -245,6 +287,37 @@ public class ScriptCompileTests : IDisposable
         Assert.Equal("Step buyer", host.Name);
         var buy = Assert.Single(host.GetOrders(TradeSourceType.Historical));
         Assert.Equal((OrderAction.Buy, 3.0), (buy.OrderAction, buy.Quantity));
+    }
+
+    [Fact]
+    public async Task SeededFolderWithAnSdkStrategyCompiles_TheBacktestListsItAndTheCommissions_ARunChargesTheChosenOne()
+    {
+        SeedShippedProject();
+        Write(Path.Combine("src", "Strategies", "RoundTrip.cs"), RoundTripSource);
+        Assert.Equal(CompileState.Compiled, await Compile());
+
+        // The Backtest window's lists: the strategy's host and the shipped commissions of the
+        // assembly just compiled, not those of an earlier GalteVan.Custom.
+        Type strategyType = Assert.Single(CustomScriptCompiler.GetLoadedTypes<StrategyBase>(), type => type.Name == "RoundTripGalteVanHost");
+        var commissions = CustomScriptCompiler.GetLoadedTypes<GalteVan.Core.DataCalc.Commissions.Commission>();
+        Assert.Contains(typeof(GalteVan.Core.DataCalc.BuiltIns.NoCommission), commissions);
+        Type commissionType = Assert.Single(commissions, type => type.Name == "PerContract");
+        Assert.Same(strategyType.Assembly, commissionType.Assembly);
+        Assert.Same(strategyType.Assembly, Assert.Single(commissions, type => type.Name == "PerTradePercent").Assembly);
+
+        // Run as the window runs it: 2.5 a contract.
+        var commission = (GalteVan.Core.DataCalc.Commissions.Commission)Activator.CreateInstance(commissionType)!;
+        commissionType.GetProperty("Commission")!.SetValue(commission, 2.5);
+        DateTime day = new DateTime(2025, 3, 12, 10, 0, 0);
+        TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(day, 10, 10, 10, 10, 12, 14, 15, 13));
+        var result = await new GalteVan.Core.DataCalc.Backtesting.BacktestRunner { StartingCapital = 1000, Commission = commission }.RunAsync(
+            (StrategyBase)Activator.CreateInstance(strategyType)!,
+            new GalteVan.Core.ViewModels.DataSeries.DataSeriesParamsViewModel { Symbol = _symbol, Instrument = TestStore.Stock(_symbol) },
+            day.Date,
+            day.Date);
+
+        var trade = Assert.Single(result.Trades);
+        Assert.Equal((2d, 10d, 15d, 5d, 5d), (trade.ExitQuantity, trade.EntryPrice, trade.ExitPrice, trade.Commission, trade.Profit));
     }
 
     [Fact]

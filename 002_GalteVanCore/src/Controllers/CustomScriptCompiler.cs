@@ -198,6 +198,31 @@ public static class CustomScriptCompiler
             .ToList();
     }
 
+    /// <summary>
+    /// The types of the loaded assemblies that derive from TBase and can be made without arguments,
+    /// by name; of the custom-script assemblies only the one loaded last, so a recompiled script is
+    /// listed once. The Backtest window lists its strategies and commissions from here.
+    /// </summary>
+    public static List<Type> GetLoadedTypes<TBase>()
+    {
+        return AppDomain.CurrentDomain.GetAssemblies()
+            .Where(assembly => _loadedAssembly == null || assembly == _loadedAssembly || assembly.GetName().Name != CustomAssemblyName)
+            .SelectMany(assembly =>
+            {
+                try
+                {
+                    return assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException exception)
+                {
+                    return exception.Types.Where(type => type != null).ToArray();
+                }
+            })
+            .Where(type => typeof(TBase).IsAssignableFrom(type) && !type.IsAbstract && !type.ContainsGenericParameters && type.GetConstructor(Type.EmptyTypes) != null)
+            .OrderBy(type => type.Name)
+            .ToList();
+    }
+
     private static void LoadPrevious(string path)
     {
         try
