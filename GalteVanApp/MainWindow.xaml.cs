@@ -35,7 +35,6 @@ namespace GalteVan
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
-        private readonly Playback _playback = new Playback { CurrentDate = DateTime.Now };
         private ChartParamsViewModel _lastChartParams;
         private readonly Dictionary<Guid, TradeCopierEngine> _tradeCopiers = new Dictionary<Guid, TradeCopierEngine>();
 
@@ -45,6 +44,7 @@ namespace GalteVan
             LogList.ItemsSource = LogController.Instance.LogList;
             LogList.DataContext = LogController.Instance;
             ConnectionList.ItemsSource = Session.Instance.ConfiguredConnections;
+            Session.Instance.EnsurePlaybackConnection();
             SourceInitialized += (_, _) => WindowBackdropHelper.ApplyBackdropWithFallback(this);
         }
 
@@ -237,7 +237,7 @@ namespace GalteVan
         /// Shows the parameters window; on OK the instrument is resolved through the session (an
         /// empty pick is refused) and the chart opens.
         /// </summary>
-        private async Task OpenChartAfter(Window parametersWindow, ChartParamsViewModel chartParams)
+        private async Task OpenChartAfter(Window parametersWindow, ChartParamsViewModel chartParams, ConnectionBase connection = null)
         {
             parametersWindow.Owner = this;
             if (parametersWindow.ShowDialog() != true)
@@ -254,17 +254,18 @@ namespace GalteVan
             }
 
             _lastChartParams = chartParams;
-            await OpenChart(chartParams);
+            await OpenChart(chartParams, connection);
         }
 
         /// <summary>
-        /// Bars come from the instrument's connection when it serves history; the chart's context
-        /// is calculated over them before the chart opens.
+        /// The chart is on the given connection, else on the instrument's. Bars come from that
+        /// connection when it serves history; the chart's context is calculated over them before
+        /// the chart opens.
         /// </summary>
-        private async Task OpenChart(ChartParamsViewModel chartParams)
+        private async Task OpenChart(ChartParamsViewModel chartParams, ConnectionBase connection = null)
         {
             var parameters = chartParams.DataSeriesParams;
-            var connection = Session.Instance.GetConnection(parameters.Instrument.ConnectionId) as ConnectionBase;
+            connection ??= Session.Instance.GetConnection(parameters.Instrument.ConnectionId) as ConnectionBase;
             var context = new DataCalcContext(parameters, connection);
             if (connection is IDataProvider provider && connection.Client != null)
             {
@@ -401,10 +402,19 @@ namespace GalteVan
             }
         }
 
+        /// <summary>
+        /// The date is picked on a copy of the session's playback moment (now when it has none);
+        /// the playback connection then goes to it, so the charts on it advance.
+        /// </summary>
         private void GoToDate_Click(object sender, RoutedEventArgs e)
         {
-            if (new GoToDateWindow(_playback) { Owner = this }.ShowDialog() == true)
-                LogController.Print($"Playback moved to {_playback.CurrentDate:yyyy-MM-dd HH:mm:ss}.");
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            var target = new Playback { CurrentDate = playback.Playback.CurrentDate == default ? DateTime.Now : playback.Playback.CurrentDate };
+            if (new GoToDateWindow(target) { Owner = this }.ShowDialog() != true)
+                return;
+
+            playback.GoToDate(target.CurrentDate);
+            LogController.Print($"Playback moved to {playback.Playback.CurrentDate:yyyy-MM-dd HH:mm:ss}.");
         }
 
         /// <summary>

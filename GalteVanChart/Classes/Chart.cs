@@ -1,8 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
+using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.Interfaces;
+
 namespace GalteVan.Chart.Classes;
 
 /// <summary>
-/// The chart an alert or a script belongs to.
+/// The chart an alert or a script belongs to: one data-calc context on its connection. While the
+/// chart is open its context follows the connection's live data; strategies put on it are loaded
+/// in the session and trade the connection's account; when it closes, its enabled strategies are
+/// handed to the detached-strategy service and the others are released.
 /// </summary>
 public class Chart
 {
+    private readonly List<IRequest> _liveRequests = new List<IRequest>();
+    private readonly object _tickLock = new object();
+    private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+    private readonly Action<string, IEnumerable<ICandle>> _liveCallback;
+    private Task _tickTask = Task.CompletedTask;
+
+    public Chart(DataCalcContext dataCalcContext)
+    {
+        DataCalcContext = dataCalcContext ?? throw new ArgumentNullException(nameof(dataCalcContext));
+        _liveCallback = (_, ticks) => OnLiveTicks(ticks);
+    }
+
+    public DataCalcContext DataCalcContext { get; }
+
+    /// <summary>
+    /// Raised on a worker after live ticks have moved the context's bars, so the chart redraws.
+    /// </summary>
+    public event EventHandler TicksProcessed;
+
+    /// <summary>
+    /// Subscribes the context to its connection's live data; nothing without a connection or
+    /// when the context does not follow live data.
+    /// </summary>
+    public void Open()
+    {
+        var client = DataCalcContext.Connection?.Client;
+        if (client == null || !DataCalcContext.AllowLive)
+            return;
+
+        var request = DataCalcContext.GetLiveRequest(DataCalcContext.DataSeriesParams);
+        if (request == null)
+            return;
+
+        _liveRequests.Add(request);
+        client.SubscribeToLive(request, _liveCallback);
+    }
+
+    /// <summary>
+    /// Puts a strategy on the chart: it is added to the context, trades the connection's account
+    /// and is listed in the session's loaded strategies.
+    /// </summary>
+    public void AddStrategy(StrategyBase strategy)
+    {
+        DataCalcContext.AddScript(strategy);
+        strategy.Account = Session.Instance.GetAccount(DataCalcContext.Connection);
+        Session.Instance.Strategies.Add(strategy);
+    }
+
+    /// <summary>
+    /// Enabled strategies are handed with the context to the detached-strategy service and stay
+    /// loaded; the others are removed from the loaded strategies. The chart's live data is then
+    /// unsubscribed (after the hand-over, so a stream both use stays open), and the context ends
+    /// when no strategy went on.
+    /// </summary>
+    public void Close()
+    {
+        _cts.Cancel();
+        var adopted = false;
+        foreach (var strategy in DataCalcContext.Scripts.OfType<StrategyBase>().ToList())
+        {
+            if (strategy.Enabled && DetachedStrategyService.Instance.Adopt(DataCalcContext, strategy, DataCalcContext.Connection,
+                    new List<DataSeriesParams> { DataCalcContext.DataSeriesParams }))
+                adopted = true;
+            else
+                Session.Instance.Strategies.Remove(strategy);
+        }
+
+        foreach (var request in _liveRequests)
+            DataCalcContext.Connection.Client.UnSubscribeFromLive(request, _liveCallback);
+        _liveRequests.Clear();
+        if (!adopted)
+            DataCalcContext.Destroy();
+    }
+
+    private void OnLiveTicks(IEnumerable<ICandle> ticks)
+    {
+        if (_cts.IsCancellationRequested)
+            return;
+
+        DataCalcContext.AddLiveTicks(ticks);
+        // Each batch queues one more run after the last, so no batch waits for a later one.
+        lock (_tickLock)
+        {
+            _tickTask = _tickTask
+                .ContinueWith(_ => DataCalcContext.ProcessTicks(_cts.Token), TaskScheduler.Default)
+                .Unwrap()
+                .ContinueWith(_ => TicksProcessed?.Invoke(this, EventArgs.Empty), TaskScheduler.Default);
+        }
+    }
 }

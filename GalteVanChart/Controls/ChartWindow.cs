@@ -1,8 +1,12 @@
 // The window of the plain WPF stand-in chart (the product's chart window is not rebuilt): a
 // ChartStandIn over one data-calc context, with an Indicators menu that adds an indicator (any
 // indicator class loaded in the program) and opens each script's settings: its input series,
-// its plots and, for a strategy, its optimizer parameters, in the property-grid editors.
+// its plots and, for a strategy, its optimizer parameters, in the property-grid editors; and a
+// Strategies menu that adds a strategy (any strategy class loaded, as the Backtest window lists
+// them) and switches each strategy's Enabled. While the window is open its Chart follows the
+// connection's live data and the window redraws; closing it closes the Chart.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,7 +19,9 @@ namespace GalteVan.Chart.Controls;
 public class ChartWindow : Window
 {
     private readonly ChartStandIn _chart;
+    private readonly Chart.Classes.Chart _liveChart;
     private readonly MenuItem _indicatorsMenu = new MenuItem { Header = "_Indicators" };
+    private readonly MenuItem _strategiesMenu = new MenuItem { Header = "_Strategies" };
 
     public ChartWindow(DataCalcContext dataCalcContext)
     {
@@ -26,8 +32,16 @@ public class ChartWindow : Window
 
         _indicatorsMenu.SubmenuOpened += (_, _) => FillIndicatorsMenu();
         _indicatorsMenu.Items.Add(new MenuItem());
+        _strategiesMenu.SubmenuOpened += (_, _) => FillStrategiesMenu();
+        _strategiesMenu.Items.Add(new MenuItem());
         var menu = new Menu();
         menu.Items.Add(_indicatorsMenu);
+        menu.Items.Add(_strategiesMenu);
+
+        _liveChart = new Chart.Classes.Chart(dataCalcContext);
+        _liveChart.TicksProcessed += (_, _) => Dispatcher.BeginInvoke(_chart.InvalidateVisual);
+        _liveChart.Open();
+        Closed += (_, _) => _liveChart.Close();
 
         var root = new DockPanel();
         DockPanel.SetDock(menu, Dock.Top);
@@ -42,15 +56,7 @@ public class ChartWindow : Window
     {
         _indicatorsMenu.Items.Clear();
         var addMenu = new MenuItem { Header = "Add" };
-        var indicatorTypes = AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(assembly =>
-            {
-                try { return assembly.GetTypes(); }
-                catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(type => type != null).ToArray(); }
-            })
-            .Where(type => typeof(IndicatorBase).IsAssignableFrom(type) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null)
-            .OrderBy(type => type.Name)
-            .ToList();
+        var indicatorTypes = LoadedScriptTypes(typeof(IndicatorBase));
         foreach (var type in indicatorTypes)
         {
             var item = new MenuItem { Header = type.Name };
@@ -67,6 +73,55 @@ public class ChartWindow : Window
             item.Click += (_, _) => ShowSettings(script);
             _indicatorsMenu.Items.Add(item);
         }
+    }
+
+    /// <summary>
+    /// The script classes of a base loaded in the program that can be made without arguments.
+    /// </summary>
+    private static List<Type> LoadedScriptTypes(Type baseType)
+    {
+        return AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(assembly =>
+            {
+                try { return assembly.GetTypes(); }
+                catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(type => type != null).ToArray(); }
+            })
+            .Where(type => baseType.IsAssignableFrom(type) && !type.IsAbstract && !type.ContainsGenericParameters && type.GetConstructor(Type.EmptyTypes) != null)
+            .OrderBy(type => type.Name)
+            .ToList();
+    }
+
+    /// <summary>
+    /// Add lists the loaded strategy classes; below it, each strategy on the chart with its
+    /// Enabled switch.
+    /// </summary>
+    private void FillStrategiesMenu()
+    {
+        _strategiesMenu.Items.Clear();
+        var addMenu = new MenuItem { Header = "Add" };
+        var strategyTypes = LoadedScriptTypes(typeof(StrategyBase));
+        foreach (var type in strategyTypes)
+        {
+            var item = new MenuItem { Header = type.Name };
+            item.Click += (_, _) => AddStrategy(type);
+            addMenu.Items.Add(item);
+        }
+
+        addMenu.IsEnabled = strategyTypes.Count > 0;
+        _strategiesMenu.Items.Add(addMenu);
+        _strategiesMenu.Items.Add(new Separator());
+        foreach (var strategy in DataCalcContext.Scripts.OfType<StrategyBase>())
+        {
+            var item = new MenuItem { Header = strategy.DisplayName + " enabled", IsCheckable = true, IsChecked = strategy.Enabled };
+            item.Click += (_, _) => strategy.Enabled = item.IsChecked;
+            _strategiesMenu.Items.Add(item);
+        }
+    }
+
+    private void AddStrategy(Type type)
+    {
+        _liveChart.AddStrategy((StrategyBase)Activator.CreateInstance(type));
+        Recalculate();
     }
 
     private void AddIndicator(Type type)

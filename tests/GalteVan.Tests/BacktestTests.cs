@@ -710,6 +710,7 @@ namespace GalteVan.Tests
         }
     }
 
+    [Collection("Session")]
     public class PlaybackTests : IDisposable
     {
         private static readonly DateTime Day = new DateTime(2025, 3, 12, 10, 0, 0);
@@ -756,6 +757,27 @@ namespace GalteVan.Tests
             playback.Playback.CurrentDate = Day.AddSeconds(60);
             playback.AdvanceTo(Day.AddMinutes(3));
             Assert.Equal(new[] { 99d, 102d }, played[^1].Ticks.Select(t => t.C));
+        }
+
+        [Fact]
+        public async Task GoToDate_OnTheSessionsPlaybackConnection_AdvancesAChartOnItToThatDate()
+        {
+            TestStore.WriteTicks(_symbol, new[] { Tick(Day.AddSeconds(10), 100), Tick(Day.AddSeconds(70), 99), Tick(Day.AddSeconds(130), 102) });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            Assert.Contains(playback, Session.Instance.ConfiguredConnections);
+            var context = new DataCalcContext(new DataSeriesParams { Instrument = TestStore.Stock(_symbol) }, playback);
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            playback.GoToDate(Day);
+
+            playback.GoToDate(Day.AddMinutes(2));
+
+            for (var i = 0; i < 250 && context.Candles.Count < 2; i++)
+                await Task.Delay(20);
+            Assert.Equal(new[] { (Day, 100d), (Day.AddMinutes(1), 99d) }, context.Candles.Select(c => (c.t, c.C)));
+            chart.Close();
+            // Other session tests count the configured connections.
+            Session.Instance.ConfiguredConnections.Remove(playback);
         }
     }
 }

@@ -3,6 +3,7 @@ using BinanceStandIn;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Binance;
 using GalteVan.Core.DataProviders.Binance.Enums;
 using GalteVan.Core.DataProviders.Binance.Models;
@@ -10,6 +11,7 @@ using GalteVan.Core.DataProviders.Binance.Models.Request.Custom;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 
@@ -434,6 +436,77 @@ namespace GalteVan.Tests
 
             Assert.True(await WaitUntil(() => Logged("Binance stream " + _live.StreamAddress + "/xyzusdt@kline_1m failed:")));
             Assert.Empty(chart.Batches);
+        }
+
+        [Fact]
+        public async Task Chart_OnTheLoadedConnection_BuildsTheNextBarFromLiveTicks_UntilItCloses()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _live.AddTrades("BTCUSDT", Trade(-30, 100));
+            var connection = await Load();
+            // As the main window opens a chart: its bars from the connection's history, calculated.
+            var series = Series("BTCUSDT", DataSeriesType.Minute);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, Day, Day.AddHours(10)))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+
+            chart.Open();
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 1));
+            _live.AddTrades("BTCUSDT", Trade(0, 101), Trade(10, 102.5m));
+
+            Assert.True(await WaitUntil(() => context.Candles.Count == 2 && context.LastCandle.C == 102.5));
+            Assert.Equal((Day.AddHours(10), 101.0, 102.5, 101.0), (context.LastCandle.t, context.LastCandle.O, context.LastCandle.H, context.LastCandle.L));
+            chart.Close();
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 0));
+        }
+
+        [Fact]
+        public async Task Strategy_OnAChart_OrdersReachTheConnectionsAccount_AndItGoesOnDetachedAfterTheChartCloses()
+        {
+            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+            var context = new DataCalcContext(Series("BTCUSDT", DataSeriesType.Minute), connection);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var strategy = new FirstTickBuyer();
+
+            chart.AddStrategy(strategy);
+            Assert.Contains(strategy, Session.Instance.Strategies);
+            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 1));
+            _live.AddTrades("BTCUSDT", Trade(0, 100));
+
+            var account = Session.Instance.GetAccount(connection);
+            Assert.True(await WaitUntil(() => strategy.Entry != null && account.GetOrdersSnapshot().Contains(strategy.Entry)));
+            Assert.Equal((OrderAction.Buy, 1.0), (strategy.Entry!.OrderAction, strategy.Entry.Quantity));
+
+            // Closed with the strategy enabled: it is adopted, still loaded, and still gets ticks.
+            chart.Close();
+            Assert.Contains(strategy, Session.Instance.Strategies);
+            var seen = strategy.Ticks;
+            _live.AddTrades("BTCUSDT", Trade(70, 101));
+            Assert.True(await WaitUntil(() => strategy.Ticks > seen));
+
+            // Removing it from the loaded strategies releases it.
+            Session.Instance.Strategies.Remove(strategy);
+            Assert.Equal(State.Terminated, context.State);
+        }
+
+        /// <summary>
+        /// Buys one at market on its first real-time tick; counts the ticks it sees.
+        /// </summary>
+        private sealed class FirstTickBuyer : StrategyBase
+        {
+            public int Ticks;
+
+            public Order? Entry;
+
+            public override void OnTickUpdate(ICandle candle, ICandle tick)
+            {
+                if (Interlocked.Increment(ref Ticks) == 1)
+                    Entry = EnterLong();
+            }
         }
 
         private static string Ms(DateTime time) => new DateTimeOffset(time).ToUnixTimeMilliseconds().ToString();

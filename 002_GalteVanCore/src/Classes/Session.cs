@@ -12,6 +12,7 @@ using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Backtest;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.Playback;
 using GalteVan.Core.DataProviders.ServerApi;
 using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.Enums;
@@ -238,6 +239,32 @@ public class Session
             };
             ConfiguredConnections.Add(backtest);
             return backtest;
+        }
+    }
+
+    /// <summary>
+    /// The connection that replays stored historical data as a live feed, created on first use
+    /// (of its provider's DataProviders row when one is seeded) and listed with the configured
+    /// connections.
+    /// </summary>
+    public PlaybackConnection EnsurePlaybackConnection()
+    {
+        lock (_connectionsLock)
+        {
+            var existing = ConfiguredConnections.OfType<PlaybackConnection>().FirstOrDefault();
+            if (existing != null)
+                return existing;
+
+            var playback = new PlaybackConnection();
+            using (var context = DbContextFactory.GetContext())
+            {
+                var provider = context.DataProviders.FirstOrDefault(dataProvider => dataProvider.Code == playback.Options.DataProvider);
+                if (provider != null)
+                    playback.DataProviderId = playback.Options.DataProviderId = provider.Id;
+            }
+
+            ConfiguredConnections.Add(playback);
+            return playback;
         }
     }
 

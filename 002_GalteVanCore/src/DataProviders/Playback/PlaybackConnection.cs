@@ -7,8 +7,9 @@ namespace GalteVan.Core.DataProviders.Playback;
 /// <summary>
 /// Replays the stored historical data as a live feed. Playback.CurrentDate is the moment the
 /// replay stands at: AdvanceTo plays what the store holds after it, up to a later time, to the
-/// live subscribers and moves it there; setting it (Go To Date) moves the replay to that moment
-/// without playing what lies between.
+/// live subscribers and moves it there; setting it moves the replay to that moment without
+/// playing what lies between. GoToDate (Go To Date) does the one for a later moment and the other
+/// for an earlier one.
 /// </summary>
 public sealed class PlaybackConnection : ConnectionBase
 {
@@ -47,6 +48,18 @@ public sealed class PlaybackConnection : ConnectionBase
     public override IInstrumentManager CreateInstrumentManager()
     {
         return null;
+    }
+
+    /// <summary>
+    /// Moves the replay to time: a later time is played up to (the charts on the connection
+    /// advance to it), an earlier one is set without playing.
+    /// </summary>
+    public void GoToDate(DateTime time)
+    {
+        if (time > Playback.CurrentDate)
+            AdvanceTo(time);
+        else
+            Playback.CurrentDate = time;
     }
 
     /// <summary>
