@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using GalteVan.Core.Controllers;
 using GalteVan.Core.CustomProperties.Editors;
 using GalteVan.Core.DataCalc;
 using Xceed.Wpf.Toolkit.PropertyGrid;
@@ -56,7 +57,7 @@ public class ChartWindow : Window
     {
         _indicatorsMenu.Items.Clear();
         var addMenu = new MenuItem { Header = "Add" };
-        var indicatorTypes = LoadedScriptTypes(typeof(IndicatorBase));
+        var indicatorTypes = CustomScriptCompiler.GetLoadedTypes<IndicatorBase>();
         foreach (var type in indicatorTypes)
         {
             var item = new MenuItem { Header = type.Name };
@@ -76,22 +77,6 @@ public class ChartWindow : Window
     }
 
     /// <summary>
-    /// The script classes of a base loaded in the program that can be made without arguments.
-    /// </summary>
-    private static List<Type> LoadedScriptTypes(Type baseType)
-    {
-        return AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(assembly =>
-            {
-                try { return assembly.GetTypes(); }
-                catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(type => type != null).ToArray(); }
-            })
-            .Where(type => baseType.IsAssignableFrom(type) && !type.IsAbstract && !type.ContainsGenericParameters && type.GetConstructor(Type.EmptyTypes) != null)
-            .OrderBy(type => type.Name)
-            .ToList();
-    }
-
-    /// <summary>
     /// Add lists the loaded strategy classes; below it, each strategy on the chart with its
     /// Enabled switch.
     /// </summary>
@@ -99,7 +84,7 @@ public class ChartWindow : Window
     {
         _strategiesMenu.Items.Clear();
         var addMenu = new MenuItem { Header = "Add" };
-        var strategyTypes = LoadedScriptTypes(typeof(StrategyBase));
+        var strategyTypes = CustomScriptCompiler.GetLoadedTypes<StrategyBase>();
         foreach (var type in strategyTypes)
         {
             var item = new MenuItem { Header = type.Name };
