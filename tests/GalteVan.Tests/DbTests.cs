@@ -84,7 +84,7 @@ namespace GalteVan.Tests
                 Assert.Equal(new[]
                 {
                     "1:DxFeed", "2:InteractiveBrokers", "3:CQG", "4:Binance", "5:Historical Data",
-                    "6:TickDataLLC", "7:Rithmic", "8:Kucoin", "9:Hyperliquid"
+                    "6:TickDataLLC", "7:Rithmic", "8:Kucoin", "9:Hyperliquid", "10:Tradovate", "11:O1Exchange", "12:Jupiter"
                 }, providers);
 
                 var codes = context.SystemOptions.Select(x => x.Code).ToList();

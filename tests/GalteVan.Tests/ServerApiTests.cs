@@ -238,10 +238,11 @@ namespace GalteVan.Tests
         public void ComingSoonConnections_AreLoadedFromTheirRows_ConnectOnlyLogs_AndRefuseTheRest(string code, string message)
         {
             var session = Session.Instance;
-            var provider = new DataProvider { Name = code, Code = code };
-            var row = new Connection { Name = code + " test", DataProvider = provider };
+            var row = new Connection { Name = code + " test" };
             using (var context = session.DbContextFactory.GetContext())
             {
+                // The migration seeds the provider row.
+                row.DataProviderId = context.DataProviders.Single(x => x.Code == code).Id;
                 context.Connections.Add(row);
                 context.SaveChanges();
             }
@@ -268,7 +269,6 @@ namespace GalteVan.Tests
                 // The session's database is shared with the start-up tests.
                 using var context = session.DbContextFactory.GetContext();
                 context.Connections.Remove(context.Connections.Single(x => x.Id == row.Id));
-                context.DataProviders.Remove(context.DataProviders.Single(x => x.Id == provider.Id));
                 context.SaveChanges();
             }
         }

@@ -337,7 +337,7 @@ namespace GalteVan.DB.DAL
         /********************************************************************/
         private void EnsureDataProviders()
         {
-            // Ids 1 to 9 and their Codes are fixed, and provider rows match on either one. The
+            // Ids 1 to 12 and their Codes are fixed, and provider rows match on either one. The
             // KuCoin entry has Code "Kucoin" with a different case, so lookups that compare Codes
             // exactly must use that spelling.
             var providers = new[]
@@ -395,6 +395,24 @@ namespace GalteVan.DB.DAL
                     Id = 9,
                     Name = "Hyperliquid",
                     Code = "Hyperliquid",
+                },
+                new DataProvider
+                {
+                    Id = 10,
+                    Name = "Tradovate",
+                    Code = "Tradovate",
+                },
+                new DataProvider
+                {
+                    Id = 11,
+                    Name = "o1.exchange",
+                    Code = "O1Exchange",
+                },
+                new DataProvider
+                {
+                    Id = 12,
+                    Name = "Jupiter",
+                    Code = "Jupiter",
                 },
             };
 
