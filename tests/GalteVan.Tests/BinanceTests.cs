@@ -17,10 +17,9 @@ namespace GalteVan.Tests
 {
     /// <summary>
     /// The Binance connection as the program makes it (a Connections row of the Binance provider
-    /// loaded by the started session) against Binance stand-in hosts: one each for the live spot
-    /// and futures exchange, the testnet (spot and futures) and Binance.US, their addresses put
-    /// into BinanceEndpoints. In the Session collection: the endpoints and Session are
-    /// process-wide.
+    /// loaded by the started session) against a Binance stand-in host, named by the row's
+    /// ServerName option, that serves spot and futures of whichever Binance the row chooses. In
+    /// the Session collection: the endpoints and Session are process-wide.
     /// </summary>
     [Collection("Session")]
     public class BinanceTests : IAsyncLifetime
@@ -28,28 +27,11 @@ namespace GalteVan.Tests
         private static readonly DateTime Day = new DateTime(2025, 1, 15, 0, 0, 0, DateTimeKind.Utc);
         private readonly List<int> _rows = new List<int>();
         private readonly List<Binance> _connections = new List<Binance>();
-        private readonly string[] _shipped = Endpoints();
-        private BinanceStandInServer _live, _futures, _testnet, _us;
-
-        private static string[] Endpoints() => new[]
-        {
-            BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotTestnetBaseUrl, BinanceEndpoints.SpotUSBaseUrl,
-            BinanceEndpoints.FuturesBaseUrl, BinanceEndpoints.FuturesTestnetBaseUrl, BinanceEndpoints.SpotStreamUrl,
-            BinanceEndpoints.SpotTestnetStreamUrl, BinanceEndpoints.SpotUSStreamUrl, BinanceEndpoints.FuturesStreamUrl,
-            BinanceEndpoints.FuturesTestnetStreamUrl
-        };
+        private BinanceStandInServer _server;
 
         public async Task InitializeAsync()
         {
-            _live = await BinanceStandInServer.StartAsync();
-            _futures = await BinanceStandInServer.StartAsync();
-            _testnet = await BinanceStandInServer.StartAsync();
-            _us = await BinanceStandInServer.StartAsync();
-            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = (_live.RestAddress, _live.StreamAddress);
-            (BinanceEndpoints.FuturesBaseUrl, BinanceEndpoints.FuturesStreamUrl) = (_futures.RestAddress, _futures.StreamAddress);
-            (BinanceEndpoints.SpotTestnetBaseUrl, BinanceEndpoints.SpotTestnetStreamUrl) = (_testnet.RestAddress, _testnet.StreamAddress);
-            (BinanceEndpoints.FuturesTestnetBaseUrl, BinanceEndpoints.FuturesTestnetStreamUrl) = (_testnet.RestAddress, _testnet.StreamAddress);
-            (BinanceEndpoints.SpotUSBaseUrl, BinanceEndpoints.SpotUSStreamUrl) = (_us.RestAddress, _us.StreamAddress);
+            _server = await BinanceStandInServer.StartAsync();
         }
 
         public async Task DisposeAsync()
@@ -65,15 +47,7 @@ namespace GalteVan.Tests
                 }
             }
 
-            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotTestnetBaseUrl, BinanceEndpoints.SpotUSBaseUrl,
-                BinanceEndpoints.FuturesBaseUrl, BinanceEndpoints.FuturesTestnetBaseUrl, BinanceEndpoints.SpotStreamUrl,
-                BinanceEndpoints.SpotTestnetStreamUrl, BinanceEndpoints.SpotUSStreamUrl, BinanceEndpoints.FuturesStreamUrl,
-                BinanceEndpoints.FuturesTestnetStreamUrl) = (_shipped[0], _shipped[1], _shipped[2], _shipped[3], _shipped[4],
-                _shipped[5], _shipped[6], _shipped[7], _shipped[8], _shipped[9]);
-            foreach (var server in new[] { _live, _futures, _testnet, _us })
-            {
-                await server.DisposeAsync();
-            }
+            await _server.DisposeAsync();
 
             // The session's database is shared with the other Session tests.
             using var context = Session.Instance.DbContextFactory.GetContext();
@@ -82,10 +56,11 @@ namespace GalteVan.Tests
         }
 
         /// <summary>
-        /// A Binance Connections row with these options, loaded by the session as at start-up; the
-        /// session connects it (AutoConnect) and this waits for the outcome.
+        /// A Binance Connections row with these options (the server the stand-in unless given),
+        /// loaded by the session as at start-up; the session connects it (AutoConnect) and this
+        /// waits for the outcome.
         /// </summary>
-        private async Task<Binance> Load(bool testnet = false, bool us = false)
+        private async Task<Binance> Load(bool testnet = false, bool us = false, string server = null)
         {
             var session = Session.Instance;
             var row = new Connection { Name = "Binance " + Guid.NewGuid().ToString("N") };
@@ -98,6 +73,7 @@ namespace GalteVan.Tests
                     new ConnectionOption { Name = "APISecret", Value = "secret" },
                     new ConnectionOption { Name = "UseTestnet", Value = testnet.ToString() },
                     new ConnectionOption { Name = "UseBinanceUS", Value = us.ToString() },
+                    new ConnectionOption { Name = "ServerName", Value = server ?? _server.RestAddress },
                     new ConnectionOption { Name = "AutoConnect", Value = "True" }
                 };
                 context.Connections.Add(row);
@@ -156,29 +132,19 @@ namespace GalteVan.Tests
             public ICandle[] Candles => Batches.SelectMany(x => x.Candles).ToArray();
         }
 
-        [Theory]
-        [InlineData(false, false, "live")]
-        [InlineData(true, false, "testnet")]
-        [InlineData(false, true, "us")]
-        [InlineData(true, true, "testnet")]
-        public async Task Connect_AsTheProgramLoadsIt_ReadsTheServerTimeOfTheChosenBinance(bool testnet, bool us, string expected)
+        [Fact]
+        public async Task Connect_AsTheProgramLoadsIt_ReadsTheServerTimeOfItsServer()
         {
-            var hosts = new Dictionary<string, BinanceStandInServer> { ["live"] = _live, ["testnet"] = _testnet, ["us"] = _us };
-            _live.ClockOffset = TimeSpan.FromMinutes(10);
-            _testnet.ClockOffset = TimeSpan.FromMinutes(20);
-            _us.ClockOffset = TimeSpan.FromMinutes(30);
+            _server.ClockOffset = TimeSpan.FromMinutes(10);
 
-            var connection = await Load(testnet, us);
+            var connection = await Load();
 
             Assert.True(connection.IsConnected);
             Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("Binance successfully connected!"));
-            foreach (var (name, host) in hosts)
-            {
-                Assert.Equal(name == expected ? new[] { "/api/v3/time" } : Array.Empty<string>(), host.Requests);
-            }
+            Assert.Equal(new[] { "/api/v3/time" }, _server.Requests);
 
-            // The offset is the chosen host's clock less the local one.
-            Assert.InRange(connection.Client.TimestampOffset.TotalSeconds, hosts[expected].ClockOffset.TotalSeconds - 5, hosts[expected].ClockOffset.TotalSeconds + 5);
+            // The offset is the server's clock less the local one.
+            Assert.InRange(connection.Client.TimestampOffset.TotalSeconds, 595, 605);
         }
 
         [Fact]
@@ -187,9 +153,8 @@ namespace GalteVan.Tests
             var gone = await BinanceStandInServer.StartAsync();
             var address = gone.RestAddress;
             await gone.DisposeAsync();
-            BinanceEndpoints.SpotBaseUrl = address;
 
-            var connection = await Load();
+            var connection = await Load(server: address);
 
             Assert.False(connection.IsConnected);
             Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("Binance not connected: Request to the server API was refused"));
@@ -213,58 +178,55 @@ namespace GalteVan.Tests
         [Fact]
         public async Task GetInstruments_ListsEverySpotThenFuturesSymbol_WithItsMarketAndTickSize()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT", tickSize: 0.01m, minQty: 0.00001m, minNotional: 5m);
-            _live.AddSymbol("ETHBTC", "ETH", "BTC", tickSize: 0.00001m, minQty: 0.0001m, minNotional: 0.0001m);
-            _futures.AddSymbol("BTCUSDT", "BTC", "USDT", tickSize: 0.1m, minQty: 0.001m, minNotional: 100m);
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT", tickSize: 0.01m, minQty: 0.00001m, minNotional: 5m);
+            _server.AddSymbol("ETHBTC", "ETH", "BTC", tickSize: 0.00001m, minQty: 0.0001m, minNotional: 0.0001m);
             var connection = await Load();
 
             var instruments = (await connection.GetInstruments()).Cast<BinanceInstrument>().ToList();
 
-            Assert.Equal(new[] { ("BTCUSDT", MarketType.Spot), ("ETHBTC", MarketType.Spot), ("BTCUSDT", MarketType.Futures) },
+            // The stand-in serves the same symbols to both markets.
+            Assert.Equal(new[] { ("BTCUSDT", MarketType.Spot), ("ETHBTC", MarketType.Spot), ("BTCUSDT", MarketType.Futures), ("ETHBTC", MarketType.Futures) },
                 instruments.Select(x => (x.Symbol, x.Type)));
-            Assert.Equal(new[] { 0.01, 0.00001, 0.1 }, instruments.Select(x => x.TickSize));
+            Assert.Equal(new[] { 0.01, 0.00001, 0.01, 0.00001 }, instruments.Select(x => x.TickSize));
             Assert.Equal(("ETH", "BTC"), (instruments[1].BaseAsset, instruments[1].QuoteAsset));
             Assert.Equal(new[] { "PRICE_FILTER", "LOT_SIZE", "NOTIONAL" }, instruments[0].Filters.Select(x => x.FilterType));
             Assert.Equal((0.00001, 5.0), (instruments[0].Filters[1].MinQty, instruments[0].Filters[2].MinNotional));
-            Assert.Contains("/fapi/v1/exchangeInfo", _futures.Requests);
+            Assert.Equal(new[] { "/api/v3/exchangeInfo", "/fapi/v1/exchangeInfo" }, _server.Requests.Where(x => x.EndsWith("exchangeInfo")));
         }
 
         [Fact]
         public async Task GetInstruments_OnBinanceUS_ListsItsSpotSymbolsOnly_AndOnTheTestnetBothOfTheTestnet()
         {
-            _us.AddSymbol("BTCUSD", "BTC", "USD");
-            _testnet.AddSymbol("BNBUSDT", "BNB", "USDT");
-            _futures.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("BTCUSD", "BTC", "USD");
 
             var us = await Load(us: true);
             Assert.Equal(new[] { ("BTCUSD", MarketType.Spot) }, (await us.GetInstruments()).Cast<BinanceInstrument>().Select(x => (x.Symbol, x.Type)));
-            Assert.Empty(_futures.Requests);
+            Assert.DoesNotContain(_server.Requests, x => x.StartsWith("/fapi"));
 
-            // The testnet host serves both markets here, so its symbol comes once from each.
             var testnet = await Load(testnet: true);
-            Assert.Equal(new[] { ("BNBUSDT", MarketType.Spot), ("BNBUSDT", MarketType.Futures) },
+            Assert.Equal(new[] { ("BTCUSD", MarketType.Spot), ("BTCUSD", MarketType.Futures) },
                 (await testnet.GetInstruments()).Cast<BinanceInstrument>().Select(x => (x.Symbol, x.Type)));
-            Assert.Empty(_futures.Requests);
+            Assert.Contains("/fapi/v1/exchangeInfo", _server.Requests);
         }
 
         [Fact]
         public async Task FindInstruments_IsEmpty_AndAsksTheHostNothing()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
             var connection = await Load();
-            var asked = _live.Requests.Count;
+            var asked = _server.Requests.Count;
 
             Assert.Empty(await connection.FindInstruments(new HistoricalDataRequest { Symbol = "BTCUSDT" }));
             Assert.Empty(await connection.FindInstruments(null));
-            Assert.Equal(asked, _live.Requests.Count);
+            Assert.Equal(asked, _server.Requests.Count);
         }
 
         [Fact]
         public async Task GetHistoricalData_ForADataSeries_GivesTheKlinesOfItsIntervalInTheRange()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
-            _live.AddTrades("BTCUSDT", Minutes(15));
-            _live.AddTrades("BTCUSDT", new BinanceStandInTrade(Day.AddHours(9.5).AddSeconds(30), 99, 2));
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddTrades("BTCUSDT", Minutes(15));
+            _server.AddTrades("BTCUSDT", new BinanceStandInTrade(Day.AddHours(9.5).AddSeconds(30), 99, 2));
             var connection = await Load();
 
             var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute, 5), Day, Day.AddHours(9).AddMinutes(44));
@@ -277,15 +239,15 @@ namespace GalteVan.Tests
             Assert.Equal(open.AddMinutes(5).AddMilliseconds(-1), candles[0].CloseTime);
             var first = candles[0];
             Assert.Equal((100.0, 104.0, 99.0, 104.0, 7.0, 6), (first.Open.Value, first.High.Value, first.Low.Value, first.Close.Value, first.Volume.Value, first.Count.Value));
-            var query = Assert.Single(_live.Requests, x => x.StartsWith("/api/v3/klines"));
+            var query = Assert.Single(_server.Requests, x => x.StartsWith("/api/v3/klines"));
             Assert.Equal($"/api/v3/klines?symbol=BTCUSDT&interval=5m&startTime={Ms(Day)}&endTime={Ms(Day.AddHours(9).AddMinutes(44))}&limit=1000", query);
         }
 
         [Fact]
         public async Task GetHistoricalData_ALongRange_IsFetchedInPagesOfTheLimit()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
-            _live.AddTrades("BTCUSDT", Minutes(2500));
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddTrades("BTCUSDT", Minutes(2500));
             var connection = await Load();
 
             var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute), Day, Day.AddDays(3));
@@ -293,29 +255,29 @@ namespace GalteVan.Tests
 
             Assert.Equal(Enumerable.Range(0, 2500).Select(i => 100.0 + i), candles.Select(x => x.Open.Value));
             // Each page after a full one starts just after the last kline's close.
-            var starts = _live.Requests.Where(x => x.StartsWith("/api/v3/klines")).Select(x => x.Split("startTime=")[1].Split('&')[0]);
+            var starts = _server.Requests.Where(x => x.StartsWith("/api/v3/klines")).Select(x => x.Split("startTime=")[1].Split('&')[0]);
             Assert.Equal(new[] { Ms(Day), Ms(Day.AddHours(9.5).AddMinutes(1000)), Ms(Day.AddHours(9.5).AddMinutes(2000)) }, starts);
         }
 
         [Fact]
-        public async Task GetHistoricalData_OfAFuturesInstrument_AsksTheFuturesHost_AndAnEmptyPageEndsTheRange()
+        public async Task GetHistoricalData_OfAFuturesInstrument_AsksForFuturesKlines_AndAnEmptyPageEndsTheRange()
         {
-            _futures.AddSymbol("BTCUSDT", "BTC", "USDT");
-            _futures.AddTrades("BTCUSDT", Minutes(1000));
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddTrades("BTCUSDT", Minutes(1000));
             var connection = await Load();
 
             var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute, market: "Futures"), Day, Day.AddDays(2));
             Assert.Equal(1000, (await connection.GetHistoricalData(request)).Count());
 
             // The first page is full, so one more is asked for, which comes back empty.
-            Assert.Equal(2, _futures.Requests.Count(x => x.StartsWith("/fapi/v1/klines")));
-            Assert.DoesNotContain(_live.Requests, x => x.Contains("klines"));
+            Assert.Equal(2, _server.Requests.Count(x => x.StartsWith("/fapi/v1/klines")));
+            Assert.DoesNotContain(_server.Requests, x => x.StartsWith("/api/v3/klines"));
         }
 
         [Fact]
         public async Task GetHistoricalData_OfAnUnknownSymbol_FailsWithTheHostsError_AndAnotherRequestTypeGivesNothing()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
             var connection = await Load();
 
             var unknown = connection.Client.GetHistoricalDataRequest(Series("XYZUSDT", DataSeriesType.Minute), Day, Day.AddDays(1));
@@ -354,14 +316,14 @@ namespace GalteVan.Tests
         [Fact]
         public async Task SubscribeToLive_DeliversTheKlineOfEachTrade_ClosesItsMinute_UntilUnsubscribed()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
             var connection = await Load();
             var chart = new Receiver();
             var request = connection.Client.GetLiveDataRequest(Series("BTCUSDT", DataSeriesType.Minute));
 
             connection.Client.SubscribeToLive(request, chart.Callback);
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 1));
-            _live.AddTrades("BTCUSDT", Trade(0, 100), Trade(10, 101.5m, 2), Trade(65, 99));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
+            _server.AddTrades("BTCUSDT", Trade(0, 100), Trade(10, 101.5m, 2), Trade(65, 99));
             Assert.True(await WaitUntil(() => chart.Candles.Length == 4));
 
             Assert.All(chart.Batches, x => Assert.Equal("BTCUSDT", x.Symbol));
@@ -375,8 +337,8 @@ namespace GalteVan.Tests
             Assert.All(candles, x => Assert.True(x.IsAggVolume));
 
             connection.Client.UnSubscribeFromLive(request, chart.Callback);
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 0));
-            _live.AddTrades("BTCUSDT", Trade(70, 98));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 0));
+            _server.AddTrades("BTCUSDT", Trade(70, 98));
             await Task.Delay(200);
             Assert.Equal(4, chart.Candles.Length);
         }
@@ -384,44 +346,44 @@ namespace GalteVan.Tests
         [Fact]
         public async Task SecondSubscriber_SharesTheStream_AndOnlyTheLastUnsubscribeClosesIt()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
             var connection = await Load();
             var first = new Receiver();
             var second = new Receiver();
             var request = connection.Client.GetLiveDataRequest(Series("BTCUSDT", DataSeriesType.Minute, 5));
             connection.Client.SubscribeToLive(request, first.Callback);
             connection.Client.SubscribeToLive(request, second.Callback);
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_5m") == 1));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_5m") == 1));
 
-            _live.AddTrades("BTCUSDT", Trade(0, 100));
+            _server.AddTrades("BTCUSDT", Trade(0, 100));
             Assert.True(await WaitUntil(() => first.Batches.Count == 1 && second.Batches.Count == 1));
 
             connection.Client.UnSubscribeFromLive(request, first.Callback);
-            _live.AddTrades("BTCUSDT", Trade(1, 101));
+            _server.AddTrades("BTCUSDT", Trade(1, 101));
             Assert.True(await WaitUntil(() => second.Batches.Count == 2));
             Assert.Single(first.Batches);
-            Assert.Equal(1, _live.StreamCount("btcusdt@kline_5m"));
+            Assert.Equal(1, _server.StreamCount("btcusdt@kline_5m"));
 
             connection.Client.UnSubscribeFromLive(request, second.Callback);
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_5m") == 0));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_5m") == 0));
         }
 
         [Fact]
         public async Task SubscribeToLive_OnTheTestnet_OpensTheTestnetsStreamOfTheMarket_AndDisconnectClosesIt()
         {
-            _testnet.AddSymbol("ETHUSDT", "ETH", "USDT");
+            _server.AddSymbol("ETHUSDT", "ETH", "USDT");
             var connection = await Load(testnet: true);
             var chart = new Receiver();
 
             connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("ETHUSDT", DataSeriesType.Hour, 4, "Futures")), chart.Callback);
-            Assert.True(await WaitUntil(() => _testnet.StreamCount("ethusdt@kline_4h") == 1));
-            _testnet.AddTrades("ETHUSDT", Trade(0, 3000));
+            Assert.True(await WaitUntil(() => _server.StreamCount("ethusdt@kline_4h") == 1));
+            _server.AddTrades("ETHUSDT", Trade(0, 3000));
             Assert.True(await WaitUntil(() => chart.Candles.Length == 1));
             Assert.Equal(Day.AddHours(8), chart.Candles[0].t);
 
             connection.Disconnect();
             Assert.False(connection.IsConnected);
-            Assert.True(await WaitUntil(() => _testnet.StreamCount("ethusdt@kline_4h") == 0));
+            Assert.True(await WaitUntil(() => _server.StreamCount("ethusdt@kline_4h") == 0));
         }
 
         [Fact]
@@ -432,7 +394,7 @@ namespace GalteVan.Tests
 
             connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("XYZUSDT", DataSeriesType.Minute)), chart.Callback);
 
-            Assert.True(await WaitUntil(() => Logged("Binance stream " + _live.StreamAddress + "/xyzusdt@kline_1m failed:")));
+            Assert.True(await WaitUntil(() => Logged("Binance stream " + _server.StreamAddress + "/xyzusdt@kline_1m failed:")));
             Assert.Empty(chart.Batches);
         }
 

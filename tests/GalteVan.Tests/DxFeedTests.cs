@@ -16,10 +16,10 @@ namespace GalteVan.Tests
 {
     /// <summary>
     /// The DxFeed connection as the program makes it (a Connections row of the DxFeed provider
-    /// loaded by the started session) against the dxFeed HTTP stand-in, whose addresses go into
-    /// DxFeedEndpoints, and the simulated live feed of the DxFeedNative stand-in, registered on the
-    /// stand-in's host and port as DxFeedEndpoints.LiveDataAddress. In the Session collection:
-    /// the endpoints, DxFeed's credentials and Session are process-wide.
+    /// loaded by the started session) against the dxFeed HTTP stand-in, named by the row's
+    /// ServerAddress option, and the simulated live feed of the DxFeedNative stand-in, registered
+    /// on the stand-in's host and port, where that option points the live feed. In the Session
+    /// collection: the endpoints, DxFeed's credentials and Session are process-wide.
     /// </summary>
     [Collection("Session")]
     public class DxFeedTests : IAsyncLifetime
@@ -27,8 +27,6 @@ namespace GalteVan.Tests
         private static readonly DateTime Day = new DateTime(2025, 1, 15, 0, 0, 0, DateTimeKind.Utc);
         private readonly List<int> _rows = new List<int>();
         private readonly List<DxFeed> _connections = new List<DxFeed>();
-        private readonly (string Token, string Instruments, string Historical, string Live) _shipped =
-            (DxFeedEndpoints.TokenBaseUrl, DxFeedEndpoints.InstrumentsBaseUrl, DxFeedEndpoints.HistoricalDataBaseUrl, DxFeedEndpoints.LiveDataAddress);
         private DxFeedStandInServer _server;
 
         private string LiveAddress => _server.BaseAddress.Authority;
@@ -37,10 +35,6 @@ namespace GalteVan.Tests
         {
             _server = await DxFeedStandInServer.StartAsync();
             _server.AddUser("trader", "secret");
-            DxFeedEndpoints.TokenBaseUrl = _server.TokenAddress.ToString();
-            DxFeedEndpoints.InstrumentsBaseUrl = _server.InstrumentsAddress.ToString();
-            DxFeedEndpoints.HistoricalDataBaseUrl = _server.CandleDataAddress.ToString();
-            DxFeedEndpoints.LiveDataAddress = LiveAddress;
         }
 
         public async Task DisposeAsync()
@@ -56,7 +50,6 @@ namespace GalteVan.Tests
             }
 
             SimulatedDxFeed.Unregister(LiveAddress);
-            (DxFeedEndpoints.TokenBaseUrl, DxFeedEndpoints.InstrumentsBaseUrl, DxFeedEndpoints.HistoricalDataBaseUrl, DxFeedEndpoints.LiveDataAddress) = _shipped;
             await _server.DisposeAsync();
 
             // The session's database is shared with the other Session tests.
@@ -80,6 +73,7 @@ namespace GalteVan.Tests
                 {
                     new ConnectionOption { Name = "UserName", Value = "trader" },
                     new ConnectionOption { Name = "Password", Value = password },
+                    new ConnectionOption { Name = "ServerAddress", Value = _server.BaseAddress.ToString() },
                     new ConnectionOption { Name = "AutoConnect", Value = autoConnect.ToString() }
                 };
                 context.Connections.Add(row);

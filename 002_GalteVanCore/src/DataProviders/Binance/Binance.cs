@@ -87,6 +87,7 @@ namespace GalteVan.Core.DataProviders.Binance{
             try
             {
                 Session.Instance.ConnectionStatusChanged(ConnectionStatus.Disconnected, ConnectionStatus.Connecting, Id);
+                BinanceEndpoints.UseServer(_options.ServerName);
                 // Client.Connect runs on a pool thread so the caller, typically the UI, is not
                 // blocked; an exception thrown there surfaces at the await and reaches the catch
                 // below.

@@ -25,5 +25,14 @@ namespace GalteVan.Core.DataProviders.Binance
         [CustomConnectionOption]
         [Display(Name = "Use Binance.US", GroupName = "Connection", Order = 1)]
         public bool UseBinanceUS { get; set; }
+
+        /// <summary>
+        /// One host for the REST calls of every Binance, such as a local stand-in
+        /// (http://127.0.0.1:5050); its kline streams are the same address with ws (wss for https)
+        /// and /ws. Empty uses Binance's own hosts.
+        /// </summary>
+        [CustomConnectionOption]
+        [Display(Name = "Server", GroupName = "Connection", Order = 2)]
+        public string ServerName { get; set; } = string.Empty;
     }
 }

@@ -28,10 +28,36 @@ namespace GalteVan.Core.DataProviders.Binance
         internal static string FuturesStreamUrl = "wss://fstream.binance.com/ws";
         internal static string FuturesTestnetStreamUrl = "wss://stream.binancefuture.com/ws";
 
+        private static readonly string[] ShippedHosts =
+        {
+            SpotBaseUrl, SpotTestnetBaseUrl, SpotUSBaseUrl, FuturesBaseUrl, FuturesTestnetBaseUrl,
+            SpotStreamUrl, SpotTestnetStreamUrl, SpotUSStreamUrl, FuturesStreamUrl, FuturesTestnetStreamUrl
+        };
+
         /// <summary>
         /// The most klines one request asks for; a range holding more is fetched in pages.
         /// </summary>
         public const int KlinesLimit = 1000;
+
+        /// <summary>
+        /// Points every REST host at a connection's Server option and every stream at the same
+        /// address with ws (wss for https) and /ws; an empty option gives back Binance's own hosts.
+        /// </summary>
+        internal static void UseServer(string serverName)
+        {
+            string rest = null, stream = null;
+            if (!string.IsNullOrWhiteSpace(serverName))
+            {
+                var server = new Uri(serverName.Trim());
+                rest = server.GetLeftPart(UriPartial.Authority);
+                stream = (server.Scheme == Uri.UriSchemeHttps ? "wss" : "ws") + "://" + server.Authority + "/ws";
+            }
+
+            (SpotBaseUrl, SpotTestnetBaseUrl, SpotUSBaseUrl, FuturesBaseUrl, FuturesTestnetBaseUrl) =
+                (rest ?? ShippedHosts[0], rest ?? ShippedHosts[1], rest ?? ShippedHosts[2], rest ?? ShippedHosts[3], rest ?? ShippedHosts[4]);
+            (SpotStreamUrl, SpotTestnetStreamUrl, SpotUSStreamUrl, FuturesStreamUrl, FuturesTestnetStreamUrl) =
+                (stream ?? ShippedHosts[5], stream ?? ShippedHosts[6], stream ?? ShippedHosts[7], stream ?? ShippedHosts[8], stream ?? ShippedHosts[9]);
+        }
 
         private static string RestBaseUrl(MarketType marketType, bool isTestMode, bool useBinanceUS)
         {

@@ -107,6 +107,8 @@ namespace GalteVan.Core.DataProviders.DxFeed
                 // Reports Connecting before the awaited sign-in so the session sees the
                 // transition; each failure path below reports the move back to Disconnected.
                 Session.Instance.ConnectionStatusChanged(GalteVan.Core.Enums.ConnectionStatus.Disconnected, GalteVan.Core.Enums.ConnectionStatus.Connecting, Id, null);
+                ServerAddress = _options.ServerAddress;
+                DxFeedEndpoints.UseServer(ServerAddress);
                 if (await Client.Connect(new GetTokenRequest() { Login = _userName, Password = _password }))
                 {
                     IsConnected = true;

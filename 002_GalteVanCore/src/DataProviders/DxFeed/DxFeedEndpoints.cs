@@ -29,6 +29,28 @@ public static class DxFeedEndpoints
     internal static string HistoricalDataBaseUrl = $"https://valpolicella.dxfeed.com/candledata";
     internal static string LiveDataAddress = "carema.dxfeed.com:7920";
 
+    private static readonly string[] ShippedHosts = { TokenBaseUrl, InstrumentsBaseUrl, HistoricalDataBaseUrl, LiveDataAddress };
+
+    /// <summary>
+    /// Points the token, instrument-profile and candle-data services at a connection's Server
+    /// option (their paths kept) and the live feed at its host and port; an empty option gives
+    /// back dxFeed's own hosts.
+    /// </summary>
+    internal static void UseServer(string serverAddress)
+    {
+        if (string.IsNullOrWhiteSpace(serverAddress))
+        {
+            (TokenBaseUrl, InstrumentsBaseUrl, HistoricalDataBaseUrl, LiveDataAddress) = (ShippedHosts[0], ShippedHosts[1], ShippedHosts[2], ShippedHosts[3]);
+            return;
+        }
+
+        var server = new Uri(serverAddress.Trim());
+        TokenBaseUrl = new Uri(server, new Uri(ShippedHosts[0]).AbsolutePath).ToString();
+        InstrumentsBaseUrl = new Uri(server, new Uri(ShippedHosts[1]).AbsolutePath).ToString();
+        HistoricalDataBaseUrl = new Uri(server, new Uri(ShippedHosts[2]).AbsolutePath).ToString();
+        LiveDataAddress = server.Authority;
+    }
+
     private static string GenerateQueryStringFromData(IRequest request)
     {
         if (request == null) throw new Exception("No request data provided - query string can't be created");
