@@ -1,8 +1,16 @@
 using System.Runtime.CompilerServices;
+using BinanceStandIn;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Backtest;
+using GalteVan.Core.DataProviders.Binance;
+using GalteVan.Core.DataProviders.Binance.Enums;
+using GalteVan.Core.DataProviders.Binance.Models;
+using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Model.Model;
+using KucoinStandIn;
+using Microsoft.EntityFrameworkCore;
 
 namespace GalteVan.Tests
 {
@@ -262,6 +270,138 @@ namespace GalteVan.Tests
             Assert.Equal("mine", File.ReadAllText(Path.Combine(project, "A.cs")));
             Assert.Equal("shipped", File.ReadAllText(Path.Combine(project, "A.cs.renritro-update")));
 
+        }
+    }
+
+    /// <summary>
+    /// Connections > New connection... and a connection's Edit..., through the ConnectionEditor
+    /// that their window fills: the options' fields set by property name as the window's inputs
+    /// set them, then Save, which stores the rows the session loads.
+    /// </summary>
+    [Collection("Session")]
+    public class ConnectionEditorTests : IAsyncLifetime
+    {
+        private readonly List<ConnectionBase> _made = new List<ConnectionBase>();
+        private KucoinStandInServer _kucoin;
+        private BinanceStandInServer _binance;
+
+        public async Task InitializeAsync()
+        {
+            _kucoin = await KucoinStandInServer.StartAsync();
+            _binance = await BinanceStandInServer.StartAsync();
+        }
+
+        public async Task DisposeAsync()
+        {
+            foreach (var connection in _made)
+            {
+                await connection.DisconnectAsync();
+                Session.Instance.ConfiguredConnections.Remove(connection);
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection)).ToList())
+                {
+                    Session.Instance.Accounts.Remove(account);
+                }
+            }
+
+            await _kucoin.DisposeAsync();
+            await _binance.DisposeAsync();
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            var ids = _made.Select(x => x.Id).ToList();
+            context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => ids.Contains(x.Id)));
+            context.SaveChanges();
+        }
+
+        private static void Fill(ConnectionEditor editor, params (string Name, string Text)[] texts)
+        {
+            foreach (var (name, text) in texts)
+            {
+                editor.Fields.Single(field => field.Name == name).Text = text;
+            }
+        }
+
+        private ConnectionBase Create(string providerCode, params (string Name, string Text)[] texts)
+        {
+            var editor = new ConnectionEditor(providerCode);
+            Fill(editor, texts);
+            Assert.Null(editor.Save());
+            var connection = Session.Instance.ConfiguredConnections.Single(x => x.Name == editor.Options.Name);
+            _made.Add(connection);
+            return connection;
+        }
+
+        private static async Task<bool> WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 500 && !condition(); i++)
+            {
+                await Task.Delay(20);
+            }
+
+            return condition();
+        }
+
+        [Fact]
+        public async Task NewConnection_IsStoredAndListed_ConnectsToTheServerItNames_AndListsItsInstruments()
+        {
+            _kucoin.AddSpotSymbol(new KucoinSpotSymbol("BTC-USDT", "BTC", "USDT", 0.1m, 0.00001m, 0.00001m, 10000m, 0.1m));
+            _kucoin.AddFuturesContract(new KucoinFuturesContract("XBTUSDTM", "XBT", "USDT", 0.1m, 1m, 0.001m, 100, 1000000m, 1000000m));
+            _binance.AddSymbol("ETHUSDT", "ETH", "USDT");
+
+            var kucoin = Assert.IsType<Kucoin>(Create("Kucoin", ("Name", "KuCoin stand-in"), ("ServerName", _kucoin.BaseAddress.ToString()), ("LoadFutures", "False")));
+            var binance = Assert.IsType<Binance>(Create("Binance", ("Name", "Binance stand-in"), ("ServerName", _binance.RestAddress)));
+            await kucoin.ConnectAsync();
+            await binance.ConnectAsync();
+
+            Assert.True(await WaitUntil(() => kucoin.IsConnected && binance.IsConnected));
+            Assert.Equal(new[] { "BTC-USDT" }, (await kucoin.GetInstruments()).Cast<KucoinInstrument>().Select(x => x.Symbol));
+            Assert.Equal(new[] { ("ETHUSDT", MarketType.Spot), ("ETHUSDT", MarketType.Futures) },
+                (await binance.GetInstruments()).Cast<BinanceInstrument>().Select(x => (x.Symbol, x.Type)));
+        }
+
+        [Fact]
+        public async Task EditedOptions_AreStored_AndTheConnectionTakesThemAtItsNextConnect()
+        {
+            var gone = await BinanceStandInServer.StartAsync();
+            var address = gone.RestAddress;
+            await gone.DisposeAsync();
+            var connection = Create("Binance", ("Name", "Binance " + Guid.NewGuid().ToString("N")), ("ServerName", address));
+            await connection.ConnectAsync();
+            Assert.True(await WaitUntil(() => LogController.SnapshotLogLines().Any(x => x.Contains(connection.Name + ": connecting -> disconnected"))));
+
+            var editor = new ConnectionEditor(connection);
+            Assert.Equal(address, editor.Fields.Single(x => x.Name == "ServerName").Text);
+            Fill(editor, ("Name", "Binance renamed"), ("ServerName", _binance.RestAddress));
+            Assert.Null(editor.Save());
+            await connection.ConnectAsync();
+
+            Assert.True(await WaitUntil(() => connection.IsConnected));
+            Assert.Equal(new[] { "/api/v3/time" }, _binance.Requests);
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            var row = context.Connections.Include(x => x.Options).Single(x => x.Id == connection.Id);
+            Assert.Equal(("Binance renamed", "Binance renamed", _binance.RestAddress), (connection.Name, row.Name, row.Options.Single(x => x.Name == "ServerName").Value));
+        }
+
+        [Fact]
+        public void Save_RefusesAnEmptyName_AndAProviderWithoutAConnectionClass_AndStoresNothing()
+        {
+            int Rows()
+            {
+                using var context = Session.Instance.DbContextFactory.GetContext();
+                return context.Connections.Count();
+            }
+
+            var rows = Rows();
+            var editor = new ConnectionEditor("Kucoin");
+            // The Main group first, then the Connection group in its Display order; hidden options left out.
+            Assert.Equal(new[] { "Name", "Data provider", "Auto connect", "Save credentials", "Load Spot", "Load Futures", "Server" },
+                editor.Fields.Select(x => x.DisplayName));
+            Assert.Equal(new[] { "Data provider" }, editor.Fields.Where(x => x.IsReadOnly).Select(x => x.DisplayName));
+            Fill(editor, ("Name", " "));
+
+            Assert.Equal("The connection needs a name.", editor.Save());
+            Assert.Equal("Unknown provider TickDataLLC.", new ConnectionEditor("TickDataLLC").Save());
+            Assert.Equal(rows, Rows());
+            Assert.Equal(new[] { "DxFeed", "InteractiveBrokers", "CQG", "Binance", "Rithmic", "Kucoin", "Hyperliquid", "Tradovate", "O1Exchange", "Jupiter" },
+                ConnectionEditor.Providers().Select(x => x.Code));
         }
     }
 }

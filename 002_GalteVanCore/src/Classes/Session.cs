@@ -383,7 +383,7 @@ public class Session
     /// The connection class for a provider code: the provider's folder holds a class of the same
     /// name, the code without spaces, ignoring case ("Kucoin" gives DataProviders.Kucoin.Kucoin).
     /// </summary>
-    private static Type FindConnectionType(string providerCode)
+    internal static Type FindConnectionType(string providerCode)
     {
         if (string.IsNullOrWhiteSpace(providerCode))
             return null;
@@ -399,7 +399,7 @@ public class Session
     /// The provider's own options class ({connection class}ConnectionOptions beside it), or the
     /// base options when it has none.
     /// </summary>
-    private static ConnectionOptionsBase CreateOptions(Type connectionType)
+    internal static ConnectionOptionsBase CreateOptions(Type connectionType)
     {
         var optionsType = connectionType.Assembly.GetType($"{connectionType.Namespace}.{connectionType.Name}ConnectionOptions");
         return optionsType != null && typeof(ConnectionOptionsBase).IsAssignableFrom(optionsType)
@@ -412,7 +412,7 @@ public class Session
     /// type. A row that names no writable property, or whose value does not convert, is skipped
     /// with a log line.
     /// </summary>
-    private static void ApplyOptions(ConnectionOptionsBase options, IEnumerable<ConnectionOption> rows)
+    internal static void ApplyOptions(ConnectionOptionsBase options, IEnumerable<ConnectionOption> rows)
     {
         foreach (var row in rows ?? Enumerable.Empty<ConnectionOption>())
         {

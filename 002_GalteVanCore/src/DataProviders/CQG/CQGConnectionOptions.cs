@@ -1,7 +1,6 @@
 using GalteVan.Core.Attributes;
 using GalteVan.Core.DataProviders.CQG.Models;
 using GalteVan.Core.DataProviders.Common;
-using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
 namespace GalteVan.Core.DataProviders.CQG;
@@ -30,6 +29,5 @@ public sealed class CQGConnectionOptions : ConnectionOptionsBase
     /// </summary>
     [CustomConnectionOption]
     [Display(Name = "Server", GroupName = "Connection", Order = 1)]
-    [Browsable(false)]
     public string ServerName { get; set; } = string.Empty;
 }

@@ -56,7 +56,6 @@ namespace GalteVan.Core.DataProviders.Kucoin
         /// </summary>
         [CustomConnectionOption]
         [Display(Name = "Server", GroupName = "Connection", Order = 4)]
-        [Browsable(false)]
         public string ServerName { get; set; } = string.Empty;
 
         [CustomConnectionOption]
