@@ -408,22 +408,44 @@ namespace GalteVan
         }
 
         /// <summary>
-        /// The wallet-connect window for a WalletConnect pairing URI; a blank URI shows the
-        /// restored-session form.
+        /// Hyperliquid > Connect wallet for the Hyperliquid connection selected in the list: the
+        /// window shows the flow's pairing URI and each step of the flow.
         /// </summary>
         private async void HyperliquidWallet_Click(object sender, RoutedEventArgs e)
         {
-            var uri = await DialogHelper.ShowInput("WalletConnect URI (blank to reuse the saved session)", "Hyperliquid wallet");
-            if (uri == null)
+            if (await SelectedHyperliquid() is not { } connection)
                 return;
 
-            new HyperliquidWalletConnectWindow(uri, "Arbitrum", builderConfigured: false) { Owner = this }.Show();
+            var flow = new HyperliquidWalletConnectFlow(connection);
+            var window = new HyperliquidWalletConnectWindow(flow.PairingUri, flow.NetworkName, HyperliquidSettings.IsBuilderConfigured) { Owner = this };
+            window.Show();
+            if (await flow.ConnectAsync(window))
+                LogController.Print($"{connection.Name}: wallet connected for trading.");
         }
 
-        private void HyperliquidDeposit_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Hyperliquid > Deposit USDC for the Hyperliquid connection selected in the list: the
+        /// amount, then the deposit window pairs with the wallet and follows the transfer.
+        /// </summary>
+        private async void HyperliquidDeposit_Click(object sender, RoutedEventArgs e)
         {
-            if (HyperliquidDepositAmountWindow.TryPrompt(this, 5m, out var amount))
-                LogController.Print($"Hyperliquid deposit of {amount} USDC requested.");
+            if (await SelectedHyperliquid() is not { } connection || !HyperliquidDepositAmountWindow.TryPrompt(this, 5m, out var amount))
+                return;
+
+            var flow = new HyperliquidWalletConnectFlow(connection);
+            var window = new HyperliquidWalletConnectWindow(flow.PairingUri, flow.NetworkName, HyperliquidSettings.IsBuilderConfigured, "deposit") { Owner = this };
+            window.Show();
+            if (await flow.DepositAsync(window, amount) is { } deposit)
+                LogController.Print($"{connection.Name}: deposit of {deposit.Amount} USDC submitted ({deposit.TxHash}).");
+        }
+
+        private async Task<Hyperliquid> SelectedHyperliquid()
+        {
+            if (ConnectionList.SelectedItem is Hyperliquid connection)
+                return connection;
+
+            await DialogHelper.ShowError("Select a Hyperliquid connection in the list first.");
+            return null;
         }
     }
 }

@@ -8,9 +8,13 @@
 //  - an order that crosses the book fills against it (taker fee 0.045 %, maker 0.015 %, plus the
 //    order's builder fee), the rest rests (Gtc) or is cancelled (Ioc, FrontendMarket); trigger
 //    orders rest until cancelled (they are never fired);
-//  - signatures are accepted as given: the signer is not recovered, so an action is the account's
-//    named by its vaultAddress, else the account whose agent was approved last; with no agent
-//    approved it is refused as Hyperliquid refuses an unknown signer;
+//  - signatures of L1 actions are accepted as given: the signer is not recovered, so an action is
+//    the account's named by its vaultAddress, else the account whose agent was approved last; with
+//    no agent approved it is refused as Hyperliquid refuses an unknown signer. The user-signed
+//    approveAgent and approveBuilderFee are the account's whose main wallet signed them: the signer
+//    is recovered from the EIP-712 signature (Nethereum.Signer.EIP712);
+//  - Bridge2 (POST /bridge2, what the chain hands on): native USDC sent to the Bridge2 address is
+//    credited to the sender's perpetuals account;
 //  - the archive is requester-pays: a request without an AWS signature is refused with 403.
 using System.Globalization;
 using System.Net.WebSockets;
@@ -27,6 +31,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Nethereum.Signer.EIP712;
 
 namespace HyperliquidStandIn;
 
@@ -34,6 +39,10 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
 {
     /// <summary>The owner of the resting orders added with AddRestingOrder when none is named.</summary>
     public const string MakerAddress = "0x00000000000000000000000000000000000000aa";
+
+    /// <summary>Hyperliquid's Bridge2 on Arbitrum and the native USDC it takes.</summary>
+    public const string Bridge2Address = "0x2df1c51e09aecf9cacb7bc98cb1742757f163df7";
+    public const string UsdcAddress = "0xaf88d065e77c8cc2239327c5edb3a432268e5831";
 
     private const int SpotAssetOffset = 10000;
     private const decimal TakerFeeRate = 0.00045m;
@@ -302,6 +311,19 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
             {
                 return Results.Text(Exchange(body).ToJsonString(), "application/json");
             }
+        });
+
+        app.MapPost("/bridge2", async (HttpRequest request) =>
+        {
+            var body = await ReadBody(request);
+            if (!string.Equals((string?)body?["destination"], Bridge2Address, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals((string?)body?["token"], UsdcAddress, StringComparison.OrdinalIgnoreCase))
+            {
+                return Results.Text("Not a USDC transfer to Bridge2.", statusCode: 400);
+            }
+
+            Deposit((string)body!["user"]!, decimal.Parse((string)body["usdc"]!, CultureInfo.InvariantCulture));
+            return Results.Ok();
         });
 
         app.Map("/ws", (HttpContext context) => RunSocketAsync(context, _sockets, HandleSocketMessage));
@@ -620,7 +642,9 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
         }
 
         _actions.Add((JsonObject)action.DeepClone());
-        var user = (string?)body!["vaultAddress"] is { Length: > 0 } vault ? Normalize(vault) : _lastAgentUser;
+        var userSigned = (string?)action["type"] is "approveAgent" or "approveBuilderFee";
+        var user = userSigned ? SignerOf(action, body!["signature"] as JsonObject)
+            : (string?)body!["vaultAddress"] is { Length: > 0 } vault ? Normalize(vault) : _lastAgentUser;
         if (user == null)
         {
             return Err("User or API Wallet does not exist.");
@@ -684,6 +708,16 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
                 }
 
                 User(user).Leverage[market.Name] = (leverage, isCross);
+                response = new JsonObject { ["status"] = "ok", ["response"] = new JsonObject { ["type"] = "default" } };
+                break;
+            case "approveAgent":
+                ApproveAgent(user, (string?)action["agentAddress"] ?? "", (string?)action["agentName"] ?? "");
+                response = new JsonObject { ["status"] = "ok", ["response"] = new JsonObject { ["type"] = "default" } };
+                break;
+            case "approveBuilderFee":
+                // "0.1%" is 10 basis points, 100 tenths of one.
+                var percent = decimal.Parse(((string?)action["maxFeeRate"] ?? "0").TrimEnd('%'), CultureInfo.InvariantCulture);
+                ApproveBuilderFee(user, (string?)action["builder"] ?? "", (long)(percent * 1000));
                 response = new JsonObject { ["status"] = "ok", ["response"] = new JsonObject { ["type"] = "default" } };
                 break;
             default:
@@ -1175,6 +1209,55 @@ public sealed class HyperliquidStandInServer : IAsyncDisposable
     }
 
     private static string Normalize(string address) => address.Trim().ToLowerInvariant();
+
+    /// <summary>
+    /// The main wallet that signed a user-signed action: its fields (all but type and
+    /// signatureChainId) as the HyperliquidTransaction EIP-712 struct under the
+    /// HyperliquidSignTransaction domain of the action's signature chain.
+    /// </summary>
+    private static string? SignerOf(JsonObject action, JsonObject? signature)
+    {
+        try
+        {
+            var type = (string)action["type"]!;
+            var fields = type == "approveAgent"
+                ? new[] { ("hyperliquidChain", "string"), ("agentAddress", "address"), ("agentName", "string"), ("nonce", "uint64") }
+                : new[] { ("hyperliquidChain", "string"), ("maxFeeRate", "string"), ("builder", "address"), ("nonce", "uint64") };
+            var primaryType = "HyperliquidTransaction:" + char.ToUpperInvariant(type[0]) + type.Substring(1);
+            var message = new JsonObject();
+            foreach (var (name, _) in fields)
+            {
+                message[name] = action[name]?.DeepClone();
+            }
+
+            var typedData = new JsonObject
+            {
+                ["types"] = new JsonObject
+                {
+                    ["EIP712Domain"] = Fields(("name", "string"), ("version", "string"), ("chainId", "uint256"), ("verifyingContract", "address")),
+                    [primaryType] = Fields(fields)
+                },
+                ["primaryType"] = primaryType,
+                ["domain"] = new JsonObject
+                {
+                    ["name"] = "HyperliquidSignTransaction", ["version"] = "1",
+                    ["chainId"] = Convert.ToInt64((string)action["signatureChainId"]!, 16),
+                    ["verifyingContract"] = "0x0000000000000000000000000000000000000000"
+                },
+                ["message"] = message
+            };
+            var v = (int)signature!["v"]!;
+            var signatureHex = (string)signature["r"]! + ((string)signature["s"]!).Substring(2) + v.ToString("x2");
+            return Normalize(new Eip712TypedDataSigner().RecoverFromSignatureV4(typedData.ToJsonString(), signatureHex));
+        }
+        catch (Exception exception) when (exception is FormatException or ArgumentException or NullReferenceException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    private static JsonArray Fields(params (string Name, string Type)[] fields)
+        => new(fields.Select(x => (JsonNode)new JsonObject { ["name"] = x.Name, ["type"] = x.Type }).ToArray());
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 

@@ -31,7 +31,7 @@ namespace GalteVan.Tests
     {
         private const string MainWallet = "0x1234567890abcdef1234567890abcdef12345678";
         private const string AgentKey = "0x4c0883a69102937d6231471b5dbb6204fe5129617082792ae468d01a3f362318";
-        private const string Builder = "0x0000000000000000000000000000000000000000";
+        private const string Builder = HyperliquidSettings.BuilderAddress;
 
         private readonly List<int> _rows = new();
         private readonly List<HyperliquidStandInServer> _servers = new();
@@ -411,6 +411,73 @@ namespace GalteVan.Tests
         {
             return books.Select(x =>
                 $"{{\"time\":{new DateTimeOffset(hour.AddMinutes(x.Minute)).ToUnixTimeMilliseconds()},\"coin\":\"BTC\",\"levels\":[[{{\"px\":\"{x.Bid}\",\"sz\":\"1\",\"n\":1}}],[{{\"px\":\"{x.Ask}\",\"sz\":\"1\",\"n\":1}}]]}}");
+        }
+
+        [Fact]
+        public async Task ConnectWallet_ApprovesBuilderFeeAndAgent_StoresTheWallet_Trades_DepositsUsdc_ARefusedPairingFails()
+        {
+            const string WalletKey = "0x8f2a55949038a9610f50fb23b5883af3b4ecb3c3bb792cbcefbd1542c692be63";
+            var server = await Server();
+            await using var wallet = await WalletStandIn.WalletStandInServer.StartAsync(WalletKey, server.BaseAddress);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", wallet.BaseAddress.ToString());
+            var connection = Load(server);
+            WaitFor(() => connection.IsConnected);
+
+            // Hyperliquid > Connect wallet, the user funding 25 USDC when asked.
+            var steps = new WalletSteps(25m);
+            Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(steps), steps.Failure);
+            var address = wallet.Address.ToLowerInvariant();
+            var options = (HyperliquidConnectionOptions)connection.Options;
+            Assert.Equal((address, true, true), (options.MainWalletAddress, options.EnableTrading, options.BuilderFeeApproved));
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                var stored = context.ConnectionOptions.Where(x => x.ConnectionId == connection.Id).ToDictionary(x => x.Name, x => x.Value);
+                Assert.Equal((address, options.ApiWalletAddress, options.ApiWalletPrivateKey), (stored["MainWalletAddress"], stored["ApiWalletAddress"], stored["ApiWalletPrivateKey"]));
+            }
+
+            Assert.Equal(options.ApiWalletAddress, EvmWalletValidator.DeriveAddressFromPrivateKey(options.ApiWalletPrivateKey));
+            Assert.Equal(new[] { "approveBuilderFee", "approveAgent" }, server.ExchangeActions.Select(x => (string?)x["type"]));
+            Assert.Contains("deposit complete", steps.Steps);
+
+            // The deposit reached the account, and an order goes under the new agent.
+            WaitFor(() => Session.Instance.Accounts.Any(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker && x.StartingCapital == 25));
+            var account = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker);
+            var order = Order(OrderAction.Buy, OrderType.Limit, 0.0002, 60000, null);
+            await account.SubmitPreparedOrderAsync(order, HyperInstrument("BTC", 5, 40));
+            WaitFor(() => order.OrderState == OrderState.Working && order.RealId > 0);
+
+            // A wallet on another chain refuses the pairing.
+            await using var otherChain = await WalletStandIn.WalletStandInServer.StartAsync(WalletKey, server.BaseAddress, chainId: "eip155:1");
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", otherChain.BaseAddress.ToString());
+            var refused = new WalletSteps(null);
+            Assert.False(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(refused));
+            Assert.Equal("Wallet: The wallet does not support chain eip155:42161.", refused.Failure);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", null);
+        }
+
+        /// <summary>The wallet window's steps, as the flow reports them.</summary>
+        private sealed class WalletSteps : IHyperliquidWalletConnectView
+        {
+            private readonly decimal? _funding;
+
+            public WalletSteps(decimal? funding) => _funding = funding;
+
+            public List<string> Steps { get; } = new();
+
+            public string? Failure { get; private set; }
+
+            public void SetConnectedWallet(string shortAddress) => Steps.Add("connected " + shortAddress);
+            public void SetBuilderApprovalPending() => Steps.Add("builder pending");
+            public void SetBuilderApprovalComplete() => Steps.Add("builder complete");
+            public void SetBuilderApprovalSkipped() => Steps.Add("builder skipped");
+            public void SetAgentApprovalPending() => Steps.Add("agent pending");
+            public void SetAgentApprovalComplete(string shortAgentAddress) => Steps.Add("agent complete");
+            public void SetDepositPending(string amount) => Steps.Add("deposit pending " + amount);
+            public void SetDepositSubmitted(string txHash) => Steps.Add("deposit submitted");
+            public void SetDepositComplete(string txHash) => Steps.Add("deposit complete");
+            public Task<decimal?> PromptForFundingAmountAsync() => Task.FromResult(_funding);
+            public void SetComplete() => Steps.Add("complete");
+            public void SetFailure(string message) => Failure = message;
         }
 
         private async Task<HyperliquidStandInServer> Server()

@@ -50,7 +50,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
             if (HyperliquidSettings.IsBuilderConfigured)
             {
-                SetOption(options, "BuilderAddress", "0x0000000000000000000000000000000000000000".Trim());
+                SetOption(options, "BuilderAddress", HyperliquidSettings.BuilderAddress);
                 SetOption(options, "BuilderFeePercentage", HyperliquidSettings.BuilderFeePercentage);
             }
 

@@ -62,7 +62,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
         private double? _lastSpotAccountValue;
         private double _lastPerpsAccountValue;
         private string _tradingCredentialBlockReason;
-        private readonly BuilderCodeTracker _builderTracker = new("0x0000000000000000000000000000000000000000", 10);
+        private readonly BuilderCodeTracker _builderTracker = new(HyperliquidSettings.BuilderAddress, 10);
         private readonly ConcurrentDictionary<string, List<Action<string, IEnumerable<ICandle>>>> _liveCallbacks = new();
         private readonly ConcurrentDictionary<string, CryptoExchange.Net.Objects.Sockets.UpdateSubscription> _liveSubscriptions = new();
         private readonly ConcurrentDictionary<string, CryptoExchange.Net.Objects.Sockets.UpdateSubscription> _liveTradeSubscriptions = new();
@@ -285,7 +285,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 return false;
             }
 
-            var requestedBuilderAddress = "0x0000000000000000000000000000000000000000".Trim();
+            var requestedBuilderAddress = HyperliquidSettings.BuilderAddress;
             var requestedFeePercentage = HyperliquidSettings.BuilderFeePercentage;
             var approvedBuilderFee = await _restClient.FuturesApi.Account.GetApprovedBuilderFeeAsync(
                 requestedBuilderAddress,

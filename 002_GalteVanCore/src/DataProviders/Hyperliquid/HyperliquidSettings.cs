@@ -30,4 +30,13 @@ public static class HyperliquidSettings
     /// </summary>
     public static string EffectiveReownProjectId =>
         Environment.GetEnvironmentVariable("GALTEVAN_REOWN_PROJECT_ID") ?? ReownProjectId;
+
+    public const string WalletConnectRelayUrl = "https://relay.walletconnect.org";
+
+    /// <summary>
+    /// The WalletConnect relay the wallet flow pairs through: GALTEVAN_WALLETCONNECT_RELAY when it
+    /// is set, else Reown's relay.
+    /// </summary>
+    public static string EffectiveWalletConnectRelayUrl =>
+        Environment.GetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY") ?? WalletConnectRelayUrl;
 }

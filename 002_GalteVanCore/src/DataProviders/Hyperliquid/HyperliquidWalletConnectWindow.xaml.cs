@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace GalteVan.Core.DataProviders.Hyperliquid
 {
-    public partial class HyperliquidWalletConnectWindow : MetroWindow
+    public partial class HyperliquidWalletConnectWindow : MetroWindow, IHyperliquidWalletConnectView
     {
         private readonly bool _isDepositFlow;
         private TaskCompletionSource<decimal?> _fundingPromptCompletion;
