@@ -403,8 +403,8 @@ namespace GalteVan.Tests
         [Fact]
         public async Task Chart_OnTheLoadedConnection_BuildsTheNextBarFromLiveTicks_UntilItCloses()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
-            _live.AddTrades("BTCUSDT", Trade(-30, 100));
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddTrades("BTCUSDT", Trade(-30, 100));
             var connection = await Load();
             // As the main window opens a chart: its bars from the connection's history, calculated.
             var series = Series("BTCUSDT", DataSeriesType.Minute);
@@ -414,19 +414,19 @@ namespace GalteVan.Tests
             var chart = new Chart.Classes.Chart(context);
 
             chart.Open();
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 1));
-            _live.AddTrades("BTCUSDT", Trade(0, 101), Trade(10, 102.5m));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
+            _server.AddTrades("BTCUSDT", Trade(0, 101), Trade(10, 102.5m));
 
             Assert.True(await WaitUntil(() => context.Candles.Count == 2 && context.LastCandle.C == 102.5));
             Assert.Equal((Day.AddHours(10), 101.0, 102.5, 101.0), (context.LastCandle.t, context.LastCandle.O, context.LastCandle.H, context.LastCandle.L));
             chart.Close();
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 0));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 0));
         }
 
         [Fact]
         public async Task Strategy_OnAChart_OrdersReachTheConnectionsAccount_AndItGoesOnDetachedAfterTheChartCloses()
         {
-            _live.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
             var connection = await Load();
             var context = new DataCalcContext(Series("BTCUSDT", DataSeriesType.Minute), connection);
             context.Calculate();
@@ -436,8 +436,8 @@ namespace GalteVan.Tests
 
             chart.AddStrategy(strategy);
             Assert.Contains(strategy, Session.Instance.Strategies);
-            Assert.True(await WaitUntil(() => _live.StreamCount("btcusdt@kline_1m") == 1));
-            _live.AddTrades("BTCUSDT", Trade(0, 100));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
+            _server.AddTrades("BTCUSDT", Trade(0, 100));
 
             var account = Session.Instance.GetAccount(connection);
             Assert.True(await WaitUntil(() => strategy.Entry != null && account.GetOrdersSnapshot().Contains(strategy.Entry)));
@@ -447,7 +447,7 @@ namespace GalteVan.Tests
             chart.Close();
             Assert.Contains(strategy, Session.Instance.Strategies);
             var seen = strategy.Ticks;
-            _live.AddTrades("BTCUSDT", Trade(70, 101));
+            _server.AddTrades("BTCUSDT", Trade(70, 101));
             Assert.True(await WaitUntil(() => strategy.Ticks > seen));
 
             // Removing it from the loaded strategies releases it.
