@@ -128,6 +128,19 @@ public class BarTests
     }
 
     [Fact]
+    public void RangeAndVolumeBarsKeepABarThatOneInputOpensAndCloses()
+    {
+        // Range 1.0: each price after the first opens a bar and fills its range at once.
+        var range = BarSeriesBuilder.BuildObservable(Params(BarType.Range, "0.25", value: 4),
+            new[] { Price(0, 100), Price(1, 101), Price(2, 102), Price(3, 103) });
+        Assert.Equal(new[] { 101.0, 102, 103 }, Closes(range));
+        Assert.All(range, bar => Assert.True(bar.IsClosed));
+
+        var volume = BarSeriesBuilder.BuildObservable(Params(BarType.Volume, value: 250), new[] { Price(0, 10, 600) });
+        Assert.Equal(new[] { 250.0, 250, 100 }, volume.Select(b => b.V).ToArray());
+    }
+
+    [Fact]
     public void TimeBarsPassThrough()
     {
         var source = new[] { Bar(0, 1, 2, 0.5, 1.5), Bar(1, 1.5, 3, 1, 2) };

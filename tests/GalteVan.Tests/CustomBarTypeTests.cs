@@ -175,6 +175,15 @@ public class CustomBarTypeTests
     }
 
     [Fact]
+    public void TickBarsOfOneTickKeepEveryTick()
+    {
+        var bars = Prices("TickBarsType", 1, "1", 10, 11, 12, 13, 14, 15, 16, 17);
+
+        Assert.Equal(new[] { 10.0, 11, 12, 13, 14, 15, 16, 17 }, bars.Select(b => b.C));
+        Assert.All(bars, bar => Assert.True(bar.IsClosed));
+    }
+
+    [Fact]
     public void TickBarsAddThenUpdateLiveAndReplaceOnTheClosingTick()
     {
         var builder = new BarTypeProcessor(Params(BarType.Custom, "TickBarsType", 2)).PreparedBuilder;

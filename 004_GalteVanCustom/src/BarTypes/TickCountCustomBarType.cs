@@ -65,11 +65,14 @@ public abstract class TickCountCustomBarType : CustomBarType
             : BarUpdate.Add(CustomBarTypeCandles.Clone(_current, false)));
         _published = true;
 
-        // On the closing tick the update just queued is replaced by a final ReplaceLast, so one
-        // tick never produces both an update and a separate close.
+        // On the closing tick the update just queued is replaced by the final bar (an Add when this
+        // tick opened it, a ReplaceLast otherwise), so one tick never produces both an update and a
+        // separate close.
         if (_tickCount >= _ticksPerBar)
         {
-            updates[^1] = BarUpdate.ReplaceLast(CustomBarTypeCandles.Clone(_current, true));
+            updates[^1] = updates[^1].Type == BarUpdateType.Add
+                ? BarUpdate.Add(CustomBarTypeCandles.Clone(_current, true))
+                : BarUpdate.ReplaceLast(CustomBarTypeCandles.Clone(_current, true));
             _current = null;
             _published = false;
             _tickCount = 0;

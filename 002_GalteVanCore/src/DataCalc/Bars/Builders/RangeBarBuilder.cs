@@ -124,8 +124,8 @@ public sealed class RangeBarBuilder : IBarBuilder
 
         Candle closed = Clone(_current, true);
         // The update just queued for this tick is replaced, so the chart sees one operation per
-        // tick: the closing bar.
-        updates[^1] = BarUpdate.ReplaceLast(closed);
+        // tick: the closing bar, still added when this tick opened it.
+        updates[^1] = updates[^1].Type == BarUpdateType.Add ? BarUpdate.Add(closed) : BarUpdate.ReplaceLast(closed);
         // The next bar opens at the closing price with zero volume and is not published until the
         // next tick arrives.
         StartCurrent(time, closed.C);

@@ -133,9 +133,12 @@ public sealed class VolumeBarBuilder : IBarBuilder
 
             if (_current!.V >= _volumeThreshold)
             {
-                // The closed bar replaces its own just-queued update, and clearing _current makes
-                // the next slice open a new bar at the same price and time.
-                updates[^1] = BarUpdate.ReplaceLast(Clone(_current, true));
+                // The closed bar replaces its own just-queued update (still an Add when this slice
+                // opened it), and clearing _current makes the next slice open a new bar at the same
+                // price and time.
+                updates[^1] = updates[^1].Type == BarUpdateType.Add
+                    ? BarUpdate.Add(Clone(_current, true))
+                    : BarUpdate.ReplaceLast(Clone(_current, true));
                 _current = null;
                 _currentPublished = false;
             }
