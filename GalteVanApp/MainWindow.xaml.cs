@@ -286,6 +286,7 @@ namespace GalteVan
                 }
             }
 
+            await context.LoadPendingDataSeriesAsync();
             context.Calculate();
             new ChartWindow(context) { Owner = this }.Show();
         }

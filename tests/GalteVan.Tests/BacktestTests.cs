@@ -303,6 +303,7 @@ namespace GalteVan.Tests
         private static readonly DateTime Day = new DateTime(2025, 3, 12, 10, 0, 0);
         // Closes over which SMA(2) crosses above SMA(4) on bar 5, below on bar 9, above on bar 12.
         private static readonly double[] CrossCloses = { 10, 10, 10, 10, 12, 14, 15, 13, 11, 9, 10, 12, 14, 15, 15 };
+        private static readonly double[] CancelChangeCloses = { 100, 100, 100, 99, 98, 97, 98, 100, 101, 102 };
         private readonly string _symbol = TestStore.NewSymbol();
 
         public BacktestRunTests(SessionFixture fixture)
@@ -362,6 +363,36 @@ namespace GalteVan.Tests
             Assert.False(host.Script.Ctx.Position.IsLong);
             Assert.Equal(1004f, host.Script.Balances[5]);   // long from 10 at the close of 14
             Assert.Equal(1005f, host.Script.Balances[7]);
+        }
+
+        [Fact]
+        public async Task ScriptOrders_CancelAndChangeTheStrategysOwnOrders_InABacktest()
+        {
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CancelChangeCloses));
+            var strategy = new CancelChangeTwoSeries();
+
+            await Run(strategy, Series());
+
+            // The 98.5 buy would fill on bar 4, the 90 buy never; changed to 2 at 97.5 it fills on bar 5.
+            Assert.Equal(OrderState.Cancelled, strategy.Cancelled.OrderState);
+            Assert.Equal((OrderState.Filled, 2d, 97.5), (strategy.Changed.OrderState, strategy.Changed.FilledQuantity, strategy.Changed.FillPrice));
+            Assert.Equal(OrderState.Cancelled, strategy.LeftWorking.OrderState);
+            Assert.Equal((MarketPosition.Long, 2d, 97.5), (strategy.LastPosition.MarketPosition, strategy.LastPosition.Quantity, strategy.LastPosition.AverageEntryPrice));
+        }
+
+        [Fact]
+        public async Task AddDataSeries_LoadsTheExtraSeriesFromTheBacktestConnection_AndRunsItsBars()
+        {
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CancelChangeCloses));
+            var strategy = new CancelChangeTwoSeries();
+
+            var result = await Run(strategy, Series());
+
+            // Five-minute bars made from the stored minutes, 10:00 and 10:05.
+            var extra = Assert.Single(result.Context.ExtraDataSeries);
+            Assert.Equal(new[] { 98d, 102 }, extra.Candles.Select(c => c.C));
+            Assert.Empty(result.Context.PendingDataSeries);
+            Assert.Equal(2, strategy.ExtraBars);
         }
 
         [Theory]
@@ -528,6 +559,44 @@ namespace GalteVan.Tests
             {
                 if (CurrentBar <= 2)
                     EnterLong(1);
+            }
+        }
+
+        /// <summary>
+        /// Through the script API: two buy limits and a buy stop on bar 1; on bar 2 the first is
+        /// cancelled and the second changed, on bar 8 what still works is cancelled. It asks for a
+        /// five-minute series and counts that series' bars.
+        /// </summary>
+        private sealed class CancelChangeTwoSeries : StrategyBase
+        {
+            public Order Cancelled { get; private set; }
+            public Order Changed { get; private set; }
+            public Order LeftWorking { get; private set; }
+            public int ExtraBars { get; private set; }
+
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 5, "");
+            }
+
+            public override void OnBarUpdate()
+            {
+                if (BarsInProgress == 1)
+                    ExtraBars++;
+                else if (CurrentBar == 1)
+                {
+                    Cancelled = Ctx.Orders.BuyLimit(1, 98.5);
+                    Changed = Ctx.Orders.BuyLimit(1, 90);
+                    LeftWorking = Ctx.Orders.BuyStop(1, 200);
+                }
+                else if (CurrentBar == 2)
+                {
+                    Ctx.Orders.Cancel(Cancelled.Guid);
+                    Ctx.Orders.Change(Changed.Guid, quantity: 2, limitPrice: 97.5);
+                }
+                else if (CurrentBar == 8)
+                    Ctx.Orders.CancelStrategyWorking();
             }
         }
 

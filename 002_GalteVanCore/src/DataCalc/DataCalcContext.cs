@@ -7,11 +7,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
+using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc.Bars;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
 
 namespace GalteVan.Core.DataCalc
 {
@@ -155,6 +157,22 @@ namespace GalteVan.Core.DataCalc
         /// Series a script asked for with AddDataSeries and that are not loaded yet.
         /// </summary>
         public List<DataSeriesParams> PendingDataSeries { get; } = new List<DataSeriesParams>();
+
+        /// <summary>
+        /// Loads each pending series from the context's connection (what the market-data store
+        /// holds, then what the connection's client returns for the rest) and adds it as an extra
+        /// series. Called after the scripts are added and before Calculate.
+        /// </summary>
+        public async Task LoadPendingDataSeriesAsync(CancellationToken token = default)
+        {
+            foreach (var dataSeriesParams in PendingDataSeries.ToList())
+            {
+                var candles = await new HistoricalDataManager(this).GetData(dataSeriesParams, token, true, false, true).ConfigureAwait(false);
+                token.ThrowIfCancellationRequested();
+                AddExtraDataSeries(dataSeriesParams, candles.Select(Session.MapHistoricalCandle));
+                PendingDataSeries.Remove(dataSeriesParams);
+            }
+        }
 
         internal void RequestDataSeries(DataSeriesParams dataSeriesParams)
         {

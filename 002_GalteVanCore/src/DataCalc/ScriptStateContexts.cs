@@ -122,8 +122,9 @@ public sealed class ScriptOrdersContext
     }
 
     /// <summary>
-    /// A blank id does nothing. The id may match either Guid or RealGuid. An id not found in the
-    /// snapshot is still passed to the account as is.
+    /// A blank id does nothing. The id may match either Guid or RealGuid, in the account's snapshot
+    /// or else among the strategy's own orders (those a backtest fills). An id found in neither is
+    /// still passed to the account as is.
     /// </summary>
     public void Cancel(string orderId)
     {
@@ -132,7 +133,8 @@ public sealed class ScriptOrdersContext
 
         var strategy = RequireStrategy();
         var order = strategy.Account?.GetOrdersSnapshot()
-            .FirstOrDefault(x => x.Guid == orderId || x.RealGuid == orderId);
+            .FirstOrDefault(x => x.Guid == orderId || x.RealGuid == orderId)
+            ?? strategy.GetOrders(TradeSourceType.Total).FirstOrDefault(x => x.Guid == orderId || x.RealGuid == orderId);
         if (order != null)
             strategy.CancelOrder(order, false);
         else
@@ -141,7 +143,8 @@ public sealed class ScriptOrdersContext
 
     /// <summary>
     /// Works for non-strategy scripts too, using the account of the script's connection. Each
-    /// supplied value is sent as its own call, in the order quantity, limit, stop.
+    /// supplied value is sent as its own call, in the order quantity, limit, stop. A strategy
+    /// without an account (a backtest) changes its own order in place, as the account would.
     /// </summary>
     public void Change(
         string orderId,
@@ -151,6 +154,17 @@ public sealed class ScriptOrdersContext
     {
         if (string.IsNullOrWhiteSpace(orderId))
             return;
+
+        if (_script is StrategyBase { Account: null } strategy)
+        {
+            var order = strategy.GetOrders(TradeSourceType.Total).FirstOrDefault(x => x.Guid == orderId || x.RealGuid == orderId);
+            if (order != null)
+            {
+                if (IsWorkingOrder(order))
+                    ChangeOwnOrder(order, quantity, limitPrice, stopPrice);
+                return;
+            }
+        }
 
         var account = RequireAccount();
         if (quantity.HasValue)
@@ -178,14 +192,18 @@ public sealed class ScriptOrdersContext
     /// <summary>
     /// Cancels only orders owned by this strategy, matched by StrategyOwnerId or by
     /// EnabledStrategyGui equal to LocalId, both compared ordinally. A blank id on the strategy
-    /// never matches.
+    /// never matches. Without an account the strategy's own working orders are cancelled.
     /// </summary>
     public void CancelStrategyWorking(bool currentInstrumentOnly = true)
     {
         var strategy = RequireStrategy();
         var account = strategy.Account;
         if (account == null)
+        {
+            foreach (var order in strategy.GetOrders(TradeSourceType.Total).Where(IsWorkingOrder).ToList())
+                strategy.CancelOrder(order, false);
             return;
+        }
 
         // ToList finishes the filter before the first cancel is sent.
         foreach (var order in account.GetOrdersSnapshot()
@@ -281,6 +299,28 @@ public sealed class ScriptOrdersContext
                      .ToList())
         {
             strategy.CancelOrder(order, false);
+        }
+    }
+
+    /// <summary>
+    /// What Account.ChangeOrderQuantity and ChangeOrderPrice do to a tracked order: a price moves
+    /// the stop of a stop-market or MIT order and the limit of any other; non-positive values are
+    /// ignored.
+    /// </summary>
+    private static void ChangeOwnOrder(Order order, double? quantity, double? limitPrice, double? stopPrice)
+    {
+        if (quantity > 0)
+        {
+            order.Quantity = quantity.Value;
+            order.RemainingQuantity = Math.Max(0, quantity.Value - order.FilledQuantity);
+        }
+
+        foreach (var price in new[] { limitPrice, stopPrice }.Where(price => price > 0))
+        {
+            if (order.OrderType is OrderType.StopMarket or OrderType.MIT)
+                order.StopPrice = price.Value;
+            else
+                order.LimitPrice = price.Value;
         }
     }
 

@@ -83,6 +83,7 @@ public sealed class BacktestRunner
             var simulation = new BacktestSimulation(strategy, context, this);
             context.HistoricalBarOpening += simulation.FillOnBar;
             context.AddScript(strategy);
+            await context.LoadPendingDataSeriesAsync(linked.Token).ConfigureAwait(false);
             RaiseMessageEvent?.Invoke(this, new MessageEventArgs($"Backtesting {strategy.DisplayName}", $"{context.Candles.Count:N0} bars"));
             context.Calculate();
             context.HistoricalBarOpening -= simulation.FillOnBar;
