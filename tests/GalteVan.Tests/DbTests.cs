@@ -232,6 +232,9 @@ namespace GalteVan.Tests
 
             using (var context = _factory.GetContext())
             {
+                // SQLite then returns unordered rows backwards, so a page taken before ordering shows.
+                context.Database.OpenConnection();
+                context.Database.ExecuteSqlRaw("PRAGMA reverse_unordered_selects=ON;");
                 var repository = new InstrumentMapRepository(context);
                 var allIds = (await repository.GetAll()).Select(x => x.Id).ToList();
                 Assert.Equal(5, allIds.Count);

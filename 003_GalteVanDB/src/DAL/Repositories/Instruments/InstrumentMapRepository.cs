@@ -29,7 +29,7 @@ namespace GalteVan.DB.DAL.Repositories.Instruments
                 DbSet
                 .Include(x => x.FirstInstrument)
                 .Include(x => x.SecondInstrument)
-                .Skip(page * pageItems).Take(pageItems).OrderBy(x => x.Id)
+                .OrderBy(x => x.Id).Skip(page * pageItems).Take(pageItems)
                 .AsEnumerable()
             );
         }
