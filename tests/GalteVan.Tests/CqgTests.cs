@@ -226,11 +226,10 @@ namespace GalteVan.Tests
         public async Task InstrumentManager_FoundSymbolBecomesPlatformInstrumentWithResolvedDetails()
         {
             var connection = await Load();
-            // A new database has no saved layout for the list, and the manager reads it by key. A
-            // layout can't be made here (its columns hold a WPF type), so an empty one is set.
-            SystemOptions.Instance.ViewOptions["CQGInstruments"] = null;
 
+            // As Instruments... makes it, on a database with no saved layout for its list.
             var manager = Assert.IsType<CQGInstrumentManager>(connection.CreateInstrumentManager());
+            Assert.Equal("Symbol", manager.InstrumentColumnCustomization.Columns[0].Name);
             Assert.Equal("All", manager.SelectedType);
             Assert.Equal(new[] { "All", "Future", "Option", "Stock" }, manager.TypesItems);
 

@@ -220,6 +220,34 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task InstrumentManager_OnAFreshDatabase_HasAColumnLayout_WhoseEditsAreReadBackAtTheNextStart()
+        {
+            var connection = await Load(autoConnect: false);
+            // As Instruments... makes it; nothing is saved for its list yet.
+            var layout = Assert.IsType<DxFeedInstrumentManager>(connection.CreateInstrumentManager()).InstrumentColumnCustomization;
+            Assert.Equal("Symbol", layout.Columns[0].Name);
+
+            // What OK in the Columns... window does: the entries edited in place, then stored.
+            layout.Columns[1].IsVisible = false;
+            layout.Columns[0].Width = 150;
+            SystemOptions.Instance.SaveViewOption(layout);
+            try
+            {
+                // The next start reads the options from the database into new SystemOptions.
+                var restarted = new SystemOptions();
+                using (var context = Session.Instance.DbContextFactory.GetContext())
+                    restarted.Load(context);
+                Assert.Equal(layout.Columns.Select(x => (x.Name, x.IsVisible, x.Width)), restarted.ViewOptions["DxFeedInstruments"].Columns.Select(x => (x.Name, x.IsVisible, x.Width)));
+            }
+            finally
+            {
+                using var context = Session.Instance.DbContextFactory.GetContext();
+                context.ViewOptions.RemoveRange(context.ViewOptions.Where(x => x.Code == "DxFeedInstruments"));
+                context.SaveChanges();
+            }
+        }
+
+        [Fact]
         public async Task GetHistoricalData_ForADataSeries_GivesCandlesOfItsPeriod()
         {
             AddMinutes("AAPL", 15);

@@ -104,10 +104,8 @@ namespace GalteVan.Tests
             Tws(17420, Contracts());
             var connection = Load("Real", "17421", "17420");
             WaitFor(() => connection.IsConnected);
-            // A new database has no saved layout for the list, and the manager reads it by key. A
-            // layout can't be made here (its columns hold a WPF type), so an empty one is set.
-            SystemOptions.Instance.ViewOptions["IBInstruments"] = null;
 
+            // As Instruments... makes it, on a database with no saved layout for its list.
             var manager = Assert.IsType<InteractiveBrokersInstrumentManager>(connection.CreateInstrumentManager());
             Assert.Equal("STK", manager.SelectedType);
             Assert.Contains("CONTFUT", manager.TypesItems);
@@ -129,7 +127,6 @@ namespace GalteVan.Tests
             Tws(17430);
             var connection = Load("Paper", "17430", "17431");
             WaitFor(() => connection.IsConnected);
-            SystemOptions.Instance.ViewOptions["IBInstruments"] = null;
             var manager = (InteractiveBrokersInstrumentManager)connection.CreateInstrumentManager();
 
             var future = Convert(manager, new IBInstrument { ConId = 1, Type = "FUT", Multiplier = "0,5", MinTick = 0.25 });

@@ -14,7 +14,10 @@ public class GridColumnCustomization
 }
 
 /// <summary>
-/// One grid column: the property it shows, its header, whether it is shown and its width.
+/// One grid column: the property it shows, its header, whether it is shown and its width. It holds
+/// no WPF type in its fields or public members, so a layout is stored and read back (JSON) where
+/// WPF does not load; the constructor that takes a Visibility is the managers' (Hidden counts as
+/// not shown).
 /// </summary>
 public class GridColumnInfo
 {
@@ -22,11 +25,11 @@ public class GridColumnInfo
     {
     }
 
-    public GridColumnInfo(string name, string header, Visibility visibility, double width)
+    internal GridColumnInfo(string name, string header, Visibility visibility, double width)
     {
         Name = name;
         Header = header;
-        Visibility = visibility;
+        IsVisible = visibility == Visibility.Visible;
         Width = width;
     }
 
@@ -34,7 +37,7 @@ public class GridColumnInfo
 
     public string Header { get; set; }
 
-    public Visibility Visibility { get; set; }
+    public bool IsVisible { get; set; } = true;
 
     public double Width { get; set; }
 }

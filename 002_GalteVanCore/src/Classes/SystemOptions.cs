@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using GalteVan.DB.DAL;
 using GalteVan.Model.Model;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace GalteVan.Core.Classes;
 
@@ -97,16 +99,70 @@ public class SystemOptions
     }
 
     /// <summary>
-    /// Each row's Data is the JSON of one layout; the row's Code is the grid name.
+    /// Each row's Data is the JSON of one layout; the row's Code is the grid name. The columns are
+    /// read field by field: GridColumnInfo's constructor names a WPF type, which the serializer's
+    /// reflection would load (it does not load where only the tests run).
     /// </summary>
     private void LoadViewOptions(IEnumerable<ViewOption> rows)
     {
         foreach (var row in rows.Where(row => !string.IsNullOrWhiteSpace(row.Code) && !string.IsNullOrWhiteSpace(row.Data)))
         {
-            var customization = JsonConvert.DeserializeObject<GridColumnCustomization>(row.Data);
-            if (customization != null)
-                ViewOptions[row.Code] = customization;
+            if (JToken.Parse(row.Data) is not JObject data)
+                continue;
+
+            ViewOptions[row.Code] = new GridColumnCustomization
+            {
+                Name = (string)data["Name"],
+                Columns = new ObservableCollection<GridColumnInfo>((data["Columns"] as JArray ?? new JArray()).Select(column => new GridColumnInfo
+                {
+                    Name = (string)column["Name"],
+                    Header = (string)column["Header"],
+                    IsVisible = (bool?)column["IsVisible"] ?? true,
+                    Width = (double?)column["Width"] ?? 100
+                }))
+            };
         }
+    }
+
+    /// <summary>
+    /// The saved layout of a grid. A grid without one gets a layout of the given columns (each
+    /// shown, 100 wide, headed by its property name), kept here so that its edits are stored.
+    /// </summary>
+    public GridColumnCustomization GetViewOption(string name, params string[] columns)
+    {
+        if (!ViewOptions.TryGetValue(name, out var customization))
+        {
+            customization = new GridColumnCustomization
+            {
+                Name = name,
+                Columns = new ObservableCollection<GridColumnInfo>(columns.Select(column => new GridColumnInfo { Name = column, Header = column, Width = 100 }))
+            };
+            ViewOptions[name] = customization;
+        }
+
+        return customization;
+    }
+
+    /// <summary>
+    /// Stores a layout as the ViewOptions row of its name (added, or replacing the row's data),
+    /// where Load reads it at the next start; written field by field, as Load reads it.
+    /// </summary>
+    public void SaveViewOption(GridColumnCustomization customization)
+    {
+        using var context = Session.Instance.DbContextFactory.GetContext();
+        var row = context.ViewOptions.FirstOrDefault(option => option.Code == customization.Name);
+        if (row == null)
+        {
+            row = new ViewOption { Code = customization.Name };
+            context.ViewOptions.Add(row);
+        }
+
+        row.Data = JsonConvert.SerializeObject(new
+        {
+            customization.Name,
+            Columns = customization.Columns.Select(column => new { column.Name, column.Header, column.IsVisible, column.Width })
+        });
+        context.SaveChanges();
     }
 
     private static TimeZoneInfo FindTimeZone(string id)

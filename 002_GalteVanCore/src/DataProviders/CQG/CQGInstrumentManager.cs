@@ -38,7 +38,7 @@ public class CQGInstrumentManager : BaseInstrumentManager<CQGInstrumentViewModel
     public CQGInstrumentManager(CQG connection) : base(connection)
     {
         _connection = (CQG) connection;
-        InstrumentColumnCustomization = SystemOptions.Instance.ViewOptions["CQGInstruments"];
+        InstrumentColumnCustomization = SystemOptions.Instance.GetViewOption("CQGInstruments", "Symbol", "Description", "InstrumentType", "ExchangeAbbreviation", "Currency", "TickSize");
     }
 
     /// <summary>

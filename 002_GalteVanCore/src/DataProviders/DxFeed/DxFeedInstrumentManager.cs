@@ -27,8 +27,8 @@ namespace GalteVan.Core.DataProviders.DxFeed
     {
       _connection = connection;
       // The column layout of the result list is read from the "DxFeedInstruments" view options
-      // entry.
-      InstrumentColumnCustomization = SystemOptions.Instance.ViewOptions["DxFeedInstruments"];
+      // entry, a default one when none is saved.
+      InstrumentColumnCustomization = SystemOptions.Instance.GetViewOption("DxFeedInstruments", "Symbol", "Type", "Description", "Exchanges", "Currency", "Expiration");
     }
 
     /// <summary>

@@ -40,8 +40,8 @@ namespace GalteVan.Core.DataProviders.InteractiveBrokers
         {
             _connection = connection;
             // Column layout of the result list comes from the view options stored under
-            // "IBInstruments".
-            InstrumentColumnCustomization = SystemOptions.Instance.ViewOptions["IBInstruments"];
+            // "IBInstruments", a default one when none is saved.
+            InstrumentColumnCustomization = SystemOptions.Instance.GetViewOption("IBInstruments", "Symbol", "LocalSymbol", "Type", "Exchange", "Currency", "LongName");
         }
 
         /// <summary>

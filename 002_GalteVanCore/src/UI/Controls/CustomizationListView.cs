@@ -12,8 +12,9 @@ namespace GalteVan.Core.UI.Controls;
 /// <summary>
 /// The grid of an instrument search: it shows its data context's InstrumentsView, keeps
 /// SelectedInstrument in step with the selected row, and draws one column per visible entry of
-/// InstrumentColumnCustomization (header, width, the row property of the column's name). "Columns..."
-/// in its context menu edits that layout in the view settings window.
+/// InstrumentColumnCustomization (header, width, the row property of the column's name). "View..."
+/// in its context menu runs the selected row's ViewCommand; "Columns..." edits that layout in the
+/// view settings window.
 /// </summary>
 public class CustomizationListView : ListView
 {
@@ -29,7 +30,12 @@ public class CustomizationListView : ListView
 
         var columnsItem = new MenuItem { Header = "Columns..." };
         columnsItem.Click += (_, _) => EditColumns();
+        // The selected row's ViewCommand (the providers' row view models have one) opens its
+        // instrument window.
+        var viewItem = new MenuItem { Header = "View..." };
+        viewItem.SetBinding(MenuItem.CommandProperty, new Binding("SelectedInstrument.ViewCommand"));
         ContextMenu = new ContextMenu();
+        ContextMenu.Items.Add(viewItem);
         ContextMenu.Items.Add(columnsItem);
     }
 
@@ -50,7 +56,7 @@ public class CustomizationListView : ListView
     private void BuildColumns()
     {
         var gridView = new GridView();
-        foreach (var column in ColumnCustomization?.Columns?.Where(column => column.Visibility == Visibility.Visible) ?? Enumerable.Empty<GridColumnInfo>())
+        foreach (var column in ColumnCustomization?.Columns?.Where(column => column.IsVisible) ?? Enumerable.Empty<GridColumnInfo>())
         {
             var gridColumn = new GridViewColumn
             {
@@ -68,7 +74,8 @@ public class CustomizationListView : ListView
     }
 
     /// <summary>
-    /// The window edits the layout's column entries in place; OK redraws the columns.
+    /// The window edits the layout's column entries in place; OK redraws the columns and stores the
+    /// layout for the next start.
     /// </summary>
     private void EditColumns()
     {
@@ -76,7 +83,10 @@ public class CustomizationListView : ListView
             return;
 
         var window = new ViewSettingsWindow(ColumnCustomization.Columns.ToList()) { Owner = Window.GetWindow(this) };
-        if (window.ShowDialog() == true)
-            BuildColumns();
+        if (window.ShowDialog() != true)
+            return;
+
+        BuildColumns();
+        SystemOptions.Instance.SaveViewOption(ColumnCustomization);
     }
 }
