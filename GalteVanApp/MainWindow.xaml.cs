@@ -174,7 +174,7 @@ namespace GalteVan
                 Owner = this,
                 Width = 800,
                 Height = 500,
-                Content = new GenericProviderInstrumentsView { DataContext = manager }
+                Content = InstrumentsViewOf(connection, manager)
             };
             window.Closed += (_, _) => manager.InstrumentsAddedEvent -= StoreInstruments;
             window.Show();
