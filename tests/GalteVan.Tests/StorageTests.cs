@@ -5,6 +5,7 @@ using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.ViewModels.DataSeries;
 
 namespace GalteVan.Tests
 {
@@ -472,6 +473,21 @@ namespace GalteVan.Tests
             Assert.Single(Stored("Historical Data", "futures", "tick", "ES 06-25", "20250115"));
             Assert.True(HistoricalTickDataImporter.HasExistingTickData("Historical Data", "ES 06-25"));
             Assert.Single(MetaData("ES 06-25"));
+        }
+
+        [Fact]
+        public async Task ImportedSymbol_IsOfferedByTheChartsInstrumentSelector()
+        {
+            // As Data > Import historical tick file imports it.
+            var backtest = Session.Instance.EnsureBacktestConnection();
+            var file = TickFile(_symbol + " 20250115-20250115.Last.txt", "20250115 120000;5000;1");
+            await _importer.ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
+
+            // As the instrument selector of Chart > New chart fetches its lists.
+            var chartParams = new ChartParamsViewModel();
+            await chartParams.FetchData();
+            var imported = Assert.Single(chartParams.InstrumentLists, list => list.Name == "Backtest");
+            Assert.Contains(imported.Instruments, instrument => instrument.Symbol == _symbol && instrument.ConnectionId == backtest.Id);
         }
 
         [Theory]

@@ -45,13 +45,22 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public void CalendarRange_RunsFromTheStartDayToTheEndOfTheEndDay_InUtc()
+        public void CalendarRange_CommitsFromTheStartDayToTheEndOfTheEndDay_InUtc_AndFillsThePickers()
         {
-            var range = DataSeriesParamsViewModel.NormalizeInclusiveCalendarRange(new DateTime(2025, 3, 10, 14, 30, 0), new DateTime(2025, 3, 10, 9, 0, 0));
+            // Chart > Data series edits a copy of the last chart's parameters; OK commits the dates.
+            var parameters = (DataSeriesParamsViewModel)new DataSeriesParamsViewModel { SelectedTimeFrameBase = TimeFrameBase.CustomRange }.Clone();
+            Assert.Equal((null, null), parameters.CalendarRange);
 
-            Assert.Equal(new DateTime(2025, 3, 10, 0, 0, 0, DateTimeKind.Utc), range.StartUtc);
-            Assert.Equal(new DateTime(2025, 3, 11, 0, 0, 0, DateTimeKind.Utc).AddTicks(-1), range.EndUtc);
-            Assert.Equal(DateTimeKind.Utc, range.EndUtc.Kind);
+            Assert.True(parameters.TryCommitCalendarRange(new DateTime(2025, 3, 10, 14, 30, 0), new DateTime(2025, 3, 12, 9, 0, 0)));
+            Assert.Equal(new DateTime(2025, 3, 10, 0, 0, 0, DateTimeKind.Utc), parameters.PeriodStart);
+            Assert.Equal(new DateTime(2025, 3, 13, 0, 0, 0, DateTimeKind.Utc).AddTicks(-1), parameters.PeriodEnd);
+            Assert.Equal(DateTimeKind.Utc, parameters.PeriodEnd.Kind);
+            // The pickers of the next opening show the committed days.
+            Assert.Equal((new DateTime(2025, 3, 10), new DateTime(2025, 3, 12)), parameters.CalendarRange);
+
+            // A start after the end is refused and the range stays.
+            Assert.False(parameters.TryCommitCalendarRange(new DateTime(2025, 3, 14), new DateTime(2025, 3, 13)));
+            Assert.Equal(new DateTime(2025, 3, 10), parameters.PeriodStart);
         }
 
         private sealed class PriceTypeHolder

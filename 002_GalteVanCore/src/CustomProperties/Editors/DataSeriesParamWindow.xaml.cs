@@ -18,6 +18,11 @@ public partial class DataSeriesParamWindow : MetroWindow
 
     private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
     {
+        // The typed range is committed first, as in InstrumentParamWindow; a range that cannot be
+        // committed keeps the dialog open.
+        if (!paramView.TryCommitPendingDateRange())
+            return;
+
         // Setting DialogResult closes the window and makes ShowDialog return true; any other way
         // of closing returns false.
         DialogResult = true;

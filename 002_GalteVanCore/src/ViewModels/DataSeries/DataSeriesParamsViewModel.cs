@@ -40,6 +40,26 @@ public class DataSeriesParamsViewModel : DataSeriesParams
     }
 
     /// <summary>
+    /// Commits a custom range given as calendar dates (the parameter windows' OK): a start date
+    /// after the end date is refused, leaving the range as it was; otherwise the range becomes
+    /// NormalizeInclusiveCalendarRange of them.
+    /// </summary>
+    public bool TryCommitCalendarRange(DateTime start, DateTime end)
+    {
+        if (start.Date > end.Date)
+            return false;
+
+        (PeriodStart, PeriodEnd) = NormalizeInclusiveCalendarRange(start, end);
+        return true;
+    }
+
+    /// <summary>
+    /// The calendar dates the range pickers show for the current range: its start date and its
+    /// (inclusive) end date; none while no range is set.
+    /// </summary>
+    public (DateTime? Start, DateTime? End) CalendarRange => PeriodStart == default ? (null, null) : (PeriodStart.Date, PeriodEnd.Date);
+
+    /// <summary>
     /// The instrument is a standard exchange future (not a crypto derivative), whose dates name
     /// trading sessions.
     /// </summary>
