@@ -1,5 +1,6 @@
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Backtest;
 using GalteVan.Core.DataProviders.DataReaders.Csv.Map.DxFeed.Classes;
 using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
 using GalteVan.Core.DataProviders.Storage;
@@ -478,16 +479,31 @@ namespace GalteVan.Tests
         [Fact]
         public async Task ImportedSymbol_IsOfferedByTheChartsInstrumentSelector()
         {
+            var created = !Session.Instance.ConfiguredConnections.OfType<BacktestConnection>().Any();
             // As Data > Import historical tick file imports it.
             var backtest = Session.Instance.EnsureBacktestConnection();
-            var file = TickFile(_symbol + " 20250115-20250115.Last.txt", "20250115 120000;5000;1");
-            await _importer.ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
+            try
+            {
+                var file = TickFile(_symbol + " 20250115-20250115.Last.txt", "20250115 120000;5000;1");
+                await _importer.ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
 
-            // As the instrument selector of Chart > New chart fetches its lists.
-            var chartParams = new ChartParamsViewModel();
-            await chartParams.FetchData();
-            var imported = Assert.Single(chartParams.InstrumentLists, list => list.Name == "Backtest");
-            Assert.Contains(imported.Instruments, instrument => instrument.Symbol == _symbol && instrument.ConnectionId == backtest.Id);
+                // As the instrument selector of Chart > New chart fetches its lists.
+                var chartParams = new ChartParamsViewModel();
+                await chartParams.FetchData();
+                var imported = Assert.Single(chartParams.InstrumentLists, list => list.Name == "Backtest");
+                Assert.Contains(imported.Instruments, instrument => instrument.Symbol == _symbol && instrument.ConnectionId == backtest.Id);
+            }
+            finally
+            {
+                // The start-up test makes the session's backtest connection from a row of its own.
+                if (created)
+                {
+                    Session.Instance.ConfiguredConnections.Remove(backtest);
+                    using var context = Session.Instance.DbContextFactory.GetContext();
+                    context.Connections.RemoveRange(context.Connections.Where(row => row.Id == backtest.Id));
+                    context.SaveChanges();
+                }
+            }
         }
 
         [Theory]
