@@ -37,7 +37,7 @@ namespace GalteVan
     {
         private readonly Playback _playback = new Playback { CurrentDate = DateTime.Now };
         private ChartParamsViewModel _lastChartParams;
-        private readonly Dictionary<Guid, TradeCopierEngine> _tradeCopiers = new Dictionary<Guid, TradeCopierEngine>();
+        private readonly TradeCopierRunner _tradeCopiers = new TradeCopierRunner();
 
         public MainWindow()
         {
@@ -351,54 +351,22 @@ namespace GalteVan
 
         /// <summary>
         /// One entry per stored copier configuration, checked while its copier runs; a click starts
-        /// it (its accounts must be connected) or stops it.
+        /// it (its accounts must be connected) or stops it. Then the running copiers' controls and
+        /// the import / export of configurations.
         /// </summary>
         private void TradeCopierMenu_SubmenuOpened(object sender, RoutedEventArgs e)
         {
             TradeCopierMenu.Items.Clear();
             foreach (var config in TradeCopierConfigurationManager.Instance.GetAllConfigurations())
             {
-                var item = new MenuItem { Header = config.Name, IsChecked = _tradeCopiers.ContainsKey(config.Id) };
-                item.Click += (_, _) => ToggleTradeCopier(config);
+                var item = new MenuItem { Header = config.Name, IsChecked = _tradeCopiers.GetRunning(config.Id) != null };
+                item.Click += (_, _) => _tradeCopiers.Toggle(config);
                 TradeCopierMenu.Items.Add(item);
             }
 
             if (TradeCopierMenu.Items.Count == 0)
                 TradeCopierMenu.Items.Add(new MenuItem { Header = "(no copier configuration)", IsEnabled = false });
-        }
-
-        private void ToggleTradeCopier(TradeCopierConfiguration config)
-        {
-            if (_tradeCopiers.Remove(config.Id, out var running))
-            {
-                running.Dispose();
-                return;
-            }
-
-            var (isValid, error) = TradeCopierConfigurationManager.Instance.ValidateConfiguration(config);
-            if (!isValid)
-            {
-                LogController.Print($"Trade copier {config.Name} not started: {error}");
-                return;
-            }
-
-            var engine = new TradeCopierEngine(config);
-            try
-            {
-                if (!engine.Initialize())
-                {
-                    engine.Dispose();
-                    return;
-                }
-
-                engine.Start();
-                _tradeCopiers[config.Id] = engine;
-            }
-            catch (Exception exc)
-            {
-                engine.Dispose();
-                LogController.Print($"Trade copier {config.Name} could not start: {exc.Message}");
-            }
+            AddTradeCopierControls();
         }
 
         private void GoToDate_Click(object sender, RoutedEventArgs e)

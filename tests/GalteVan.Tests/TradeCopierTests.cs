@@ -1,7 +1,9 @@
 using System.Reflection;
+using BinanceStandIn;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Binance;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
@@ -9,6 +11,7 @@ using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
 using GalteVan.Core.TradeCopier;
 using GalteVan.Model.Model;
+using Microsoft.EntityFrameworkCore;
 
 namespace GalteVan.Tests
 {
@@ -892,6 +895,243 @@ namespace GalteVan.Tests
             public Task Disconnect() => Task.CompletedTask;
 
             private sealed record LiveRequest(string Symbol) : IRequest;
+        }
+    }
+
+    /// <summary>
+    /// The copier as the program runs it: three Binance connections loaded by the started session
+    /// from their rows, trading on their local paper accounts at the prices of a Binance stand-in
+    /// host (a trade at the current price every 20 ms); configurations stored through the
+    /// configuration manager and started, flattened and stopped through the Trade copier menu's
+    /// runner.
+    /// </summary>
+    [Collection("Session")]
+    public class TradeCopierSessionTests : IAsyncLifetime
+    {
+        private const string Symbol = "BTCUSDT";
+        private readonly (string Address, string Stream) _shipped = (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl);
+        private readonly List<int> _rows = new List<int>();
+        private readonly List<ConnectionBase> _connections = new List<ConnectionBase>();
+        private readonly List<TradeCopierConfiguration> _configurations = new List<TradeCopierConfiguration>();
+        private readonly TradeCopierRunner _runner = new TradeCopierRunner();
+        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private BinanceStandInServer _host;
+        private Task _ticker;
+        private double _price;
+
+        public async Task InitializeAsync()
+        {
+            _host = await BinanceStandInServer.StartAsync();
+            _host.AddSymbol(Symbol, "BTC", "USDT");
+            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = (_host.RestAddress, _host.StreamAddress);
+            _ticker = Task.Run(async () =>
+            {
+                while (!_stop.IsCancellationRequested)
+                {
+                    var price = Volatile.Read(ref _price);
+                    if (price > 0)
+                        _host.AddTrades(Symbol, new BinanceStandInTrade(DateTime.UtcNow, (decimal)price, 1));
+                    await Task.Delay(20);
+                }
+            });
+        }
+
+        public async Task DisposeAsync()
+        {
+            foreach (var config in _configurations)
+            {
+                if (_runner.GetRunning(config.Id) != null)
+                    _runner.Toggle(config);
+                TradeCopierConfigurationManager.Instance.DeleteConfiguration(config.Id);
+            }
+
+            _stop.Cancel();
+            await _ticker;
+            foreach (var connection in _connections)
+            {
+                Session.Instance.ConfiguredConnections.Remove(connection);
+                await connection.Client.Disconnect();
+                connection.Disconnect();
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection)).ToList())
+                    Session.Instance.Accounts.Remove(account);
+            }
+
+            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = _shipped;
+            await _host.DisposeAsync();
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
+            context.SaveChanges();
+        }
+
+        [Fact]
+        public async Task ChangedProtectiveStop_StaysCappedToTheFollowersPosition()
+        {
+            var (lead, a, b) = await ThreeAccounts();
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 3);
+            // The copier starts while the lead holds 3, so the followers hold 2 after its next buy.
+            Start(CopyMode.Order, lead, a, b);
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => Signed(a) == 2);
+
+            var stop = await Submit(lead, OrderAction.Sell, OrderType.StopMarket, 5, stop: 90, oco: "G1");
+            Order FollowerStop() => a.GetOrdersSnapshot().SingleOrDefault(order => order.OrderType == OrderType.StopMarket);
+            await WaitFor(() => FollowerStop()?.OrderState == OrderState.Working);
+            Assert.True(await lead.ChangeOrderAsync(stop.Guid, null, null, 95));
+            await WaitFor(() => FollowerStop().StopPrice == 95);
+            Assert.Equal(2, FollowerStop().Quantity);
+
+            Volatile.Write(ref _price, 94);
+            await WaitFor(() => Signed(lead) == 0 && FollowerStop().OrderState == OrderState.Filled);
+            Assert.Equal(0, Signed(a));
+        }
+
+        [Fact]
+        public async Task OrderMode_TheLeadersFill_LeavesTheFollowersCopyToFill()
+        {
+            var (lead, a, b) = await ThreeAccounts();
+            var engine = Start(CopyMode.Order, lead, a, b);
+            var failures = new List<string>();
+            engine.WorkingOrderMutationFailed += (_, e) => failures.Add(e.ErrorMessage);
+            var entry = await Submit(lead, OrderAction.Buy, OrderType.Limit, 2, limit: 95);
+            Order FollowerEntry() => a.GetOrdersSnapshot().SingleOrDefault(order => order.OrderType == OrderType.Limit);
+            await WaitFor(() => FollowerEntry()?.OrderState == OrderState.Working);
+
+            // Moved through the price, the lead's entry fills; the follower's rests at 95.
+            Assert.True(await lead.ChangeOrderAsync(entry.Guid, null, 101, null));
+            await WaitFor(() => entry.OrderState == OrderState.Filled);
+            Volatile.Write(ref _price, 94);
+            await WaitFor(() => Signed(a) == 2);
+            Assert.Empty(failures);
+        }
+
+        [Theory]
+        [InlineData(CopyMode.Execution)]
+        [InlineData(CopyMode.FastMarket)]
+        public async Task FillModes_MirrorTheLeadersCancelOfAProtectiveStop(CopyMode mode)
+        {
+            var (lead, a, b) = await ThreeAccounts();
+            Start(mode, lead, a, b);
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => Signed(a) == 2);
+
+            var stop = await Submit(lead, OrderAction.Sell, OrderType.StopMarket, 2, stop: 90, oco: "G1");
+            Order FollowerStop() => a.GetOrdersSnapshot().SingleOrDefault(order => order.OrderType == OrderType.StopMarket);
+            await WaitFor(() => FollowerStop()?.OrderState == OrderState.Working);
+            Assert.True(await lead.CancelOrderAsync(stop.Guid));
+            await WaitFor(() => FollowerStop().OrderState == OrderState.Cancelled);
+        }
+
+        [Fact]
+        public async Task RestingOrder_OfTheSameInstrument_KeepsItsQuantity_WhenTheFollowerHoldsIt()
+        {
+            var (lead, a, b) = await ThreeAccounts(45.5);
+            await Submit(a, OrderAction.Buy, OrderType.Market, 2);
+            Volatile.Write(ref _price, 41);
+            Start(CopyMode.Order, lead, a, b);
+
+            await Submit(lead, OrderAction.Buy, OrderType.Limit, 2, limit: 40);
+            Order FollowerEntry() => a.GetOrdersSnapshot().SingleOrDefault(order => order.OrderType == OrderType.Limit);
+            await WaitFor(() => FollowerEntry()?.OrderState == OrderState.Working);
+            Assert.Equal(2, FollowerEntry().Quantity);
+        }
+
+        [Fact]
+        public async Task Menu_ImportsAConfigurationFile_StartsIt_AndFlattensItsFollowers()
+        {
+            var (lead, a, b) = await ThreeAccounts();
+            var path = Path.Combine(TestHome.Root, Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, $$"""
+                {"name": "Imported", "masterAccountName": "{{lead.TradingDisplayName}}",
+                 "followerAccountNames": ["{{a.TradingDisplayName}}", "{{b.TradingDisplayName}}"], "mode": "FastMarket"}
+                """);
+
+            var config = TradeCopierConfigurationManager.Instance.ImportConfiguration(path);
+            _configurations.Add(config);
+            _runner.Toggle(config);
+            var engine = _runner.GetRunning(config.Id);
+            Assert.NotNull(engine);
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => Signed(a) == 2 && Signed(b) == 2);
+
+            await TradeCopierRunner.FlattenFollowersAsync(engine);
+            Assert.Equal((0d, 0d, 2d), (Signed(a), Signed(b), Signed(lead)));
+            _runner.Toggle(config);
+            Assert.Null(_runner.GetRunning(config.Id));
+        }
+
+        /// <summary>
+        /// The local paper accounts of three Binance connections loaded from their rows, the
+        /// stand-in trading at the price.
+        /// </summary>
+        private async Task<(Account Lead, Account A, Account B)> ThreeAccounts(double price = 100)
+        {
+            Volatile.Write(ref _price, price);
+            var accounts = new List<Account>();
+            foreach (var name in new[] { "Lead", "A", "B" })
+            {
+                var row = new Connection { Name = $"Copier {name} {Guid.NewGuid():N}" };
+                using (var context = Session.Instance.DbContextFactory.GetContext())
+                {
+                    row.DataProviderId = context.DataProviders.Single(x => x.Code == "Binance").Id;
+                    row.Options = new List<ConnectionOption>
+                    {
+                        new ConnectionOption { Name = "APIKey", Value = "key" },
+                        new ConnectionOption { Name = "APISecret", Value = "secret" },
+                        new ConnectionOption { Name = "AutoConnect", Value = "True" }
+                    };
+                    context.Connections.Add(row);
+                    context.SaveChanges();
+                }
+
+                _rows.Add(row.Id);
+                Session.Instance.LoadConfiguredConnections();
+                var connection = Assert.IsAssignableFrom<ConnectionBase>(Session.Instance.GetConnection(row.Id));
+                _connections.Add(connection);
+                Account Paper() => Session.Instance.Accounts.SingleOrDefault(x => ReferenceEquals(x.Connection, connection) && x.IsActive);
+                await WaitFor(() => connection.IsConnected && Paper() != null);
+                accounts.Add(Paper());
+            }
+
+            return (accounts[0], accounts[1], accounts[2]);
+        }
+
+        /// <summary>
+        /// Stores the configuration (the accounts named as the account lists show them) and starts
+        /// it as the menu does.
+        /// </summary>
+        private TradeCopierEngine Start(CopyMode mode, Account lead, params Account[] followers)
+        {
+            var config = new TradeCopierConfiguration { Name = "Copier " + Guid.NewGuid().ToString("N"), MasterAccountName = lead.TradingDisplayName, Mode = mode };
+            config.FollowerAccountNames.AddRange(followers.Select(follower => follower.TradingDisplayName));
+            TradeCopierConfigurationManager.Instance.SaveConfiguration(config);
+            _configurations.Add(config);
+            _runner.Toggle(config);
+            return Assert.IsType<TradeCopierEngine>(_runner.GetRunning(config.Id));
+        }
+
+        private static async Task<Order> Submit(Account account, OrderAction action, OrderType type, double quantity,
+            double limit = 0, double stop = 0, string oco = null)
+        {
+            var order = new Order { OrderAction = action, OrderType = type, Quantity = quantity, LimitPrice = limit, StopPrice = stop, Oco = oco };
+            await account.SubmitPreparedOrderAsync(order, new Instrument { Symbol = Symbol, ConnectionId = account.Connection.Id });
+            // A market order waits for the stand-in's next trade.
+            if (type == OrderType.Market)
+                await WaitFor(() => order.OrderState == OrderState.Filled);
+            return order;
+        }
+
+        private static double Signed(Account account) => account.GetPositionsSnapshot()
+            .Where(position => position.Instrument?.Symbol == Symbol)
+            .Sum(position => position.MarketPosition == MarketPosition.Short ? -position.Quantity : position.Quantity);
+
+        private static async Task WaitFor(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "The expected state was not reached in time.");
+                await Task.Delay(20);
+            }
         }
     }
 }

@@ -436,16 +436,20 @@ namespace GalteVan.Core.TradeCopier
                     return;
                }
 
-               // A removal or a final state on the master cancels the followers' copies, and this
-               // takes precedence over any update.
-               if (changeAction == OrderChangeAction.Remove || IsFinalOrderState(masterOrder.OrderState))
+               // A removal or a final state other than a fill on the master cancels the followers'
+               // copies, and this takes precedence over any update; a filled master order leaves
+               // the followers' copies to fill at their own prices.
+               if (changeAction == OrderChangeAction.Remove
+                   || (IsFinalOrderState(masterOrder.OrderState) && masterOrder.OrderState != OrderState.Filled))
                {
                     EnqueueWorkingOrderMutation(TradeCopierWorkingOrderMutation.CreateCancel(relationship, masterOrder));
                     return;
                }
 
+               // A protective child stays capped to the follower's position when it changes.
                if (changeAction == OrderChangeAction.Update && CanMirrorWorkingOrderChange(masterOrder))
-                    EnqueueWorkingOrderMutation(TradeCopierWorkingOrderMutation.CreateChange(relationship, masterOrder, null, false));
+                    EnqueueWorkingOrderMutation(TradeCopierWorkingOrderMutation.CreateChange(relationship, masterOrder, null,
+                         IsProtectiveChildOrder(masterOrder)));
           }
 
           private void EnqueueWorkingOrderMutation(TradeCopierWorkingOrderMutation mutation)

@@ -548,10 +548,12 @@ namespace GalteVan.Core.TradeCopier
                     ? sourceQuantity * sourceMultiplier * sourcePrice
                     : 0d;
 
-            // Without a usable notional or follower price, the conversion falls back to the
-            // multiplier ratio alone. Example: 3 units at multiplier 10 into an instrument with
-            // multiplier 100 gives 0.3, before normalization.
-            var followerQuantity = notional > 0 && followerPrice > 0
+            // Without a usable notional or follower price, or for the same instrument (a shared
+            // symbol), the conversion falls back to the multiplier ratio alone. Example: 3 units
+            // at multiplier 10 into an instrument with multiplier 100 gives 0.3, before
+            // normalization.
+            var sourceKeys = ResolveInstrumentKeys(sourceInstrument).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var followerQuantity = notional > 0 && followerPrice > 0 && !ResolveInstrumentKeys(followerInstrument).Any(sourceKeys.Contains)
                 ? notional / followerPrice / followerMultiplier
                 : sourceQuantity * sourceMultiplier / followerMultiplier;
 

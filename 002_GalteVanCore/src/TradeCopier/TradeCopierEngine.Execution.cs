@@ -69,6 +69,14 @@ namespace GalteVan.Core.TradeCopier
                 return;
             }
 
+            // A protective child that ended unfilled (cancelled, rejected, expired) cancels its
+            // mirrored follower order.
+            if (IsProtectiveChildOrder(order) && IsFinalOrderState(order.OrderState))
+            {
+                MirrorWorkingOrderChange(order, changeAction);
+                return;
+            }
+
             // A market order that was fast-copied and then ended in a non-filled final state, such
             // as cancelled or rejected, may have left followers filled while the leader was not.
             // The entry is removed so the warning is logged only once.

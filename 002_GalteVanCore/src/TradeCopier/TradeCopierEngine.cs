@@ -685,6 +685,10 @@ namespace GalteVan.Core.TradeCopier
                             else
                                 MirrorWorkingOrderChange(order, e.ChangeAction);
                         }
+                        else if (IsProtectiveChildOrder(order) && IsFinalOrderState(order.OrderState))
+                        {
+                            MirrorWorkingOrderChange(order, e.ChangeAction);
+                        }
                     }
                     else if (_config.Mode == CopyMode.FastMarket)
                     {
