@@ -745,7 +745,7 @@ namespace GalteVan.Tests
         private static TradeCopierConfigurationManager NewConfigurationManager() =>
             (TradeCopierConfigurationManager)Activator.CreateInstance(typeof(TradeCopierConfigurationManager), nonPublic: true);
 
-        private static async Task WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        internal static async Task WaitFor(Func<bool> condition, int timeoutMs = 10000)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition())
@@ -1124,14 +1124,6 @@ namespace GalteVan.Tests
             .Where(position => position.Instrument?.Symbol == Symbol)
             .Sum(position => position.MarketPosition == MarketPosition.Short ? -position.Quantity : position.Quantity);
 
-        private static async Task WaitFor(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(15);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "The expected state was not reached in time.");
-                await Task.Delay(20);
-            }
-        }
+        private static Task WaitFor(Func<bool> condition) => TradeCopierTests.WaitFor(condition);
     }
 }

@@ -552,8 +552,7 @@ namespace GalteVan.Core.TradeCopier
             // symbol), the conversion falls back to the multiplier ratio alone. Example: 3 units
             // at multiplier 10 into an instrument with multiplier 100 gives 0.3, before
             // normalization.
-            var sourceKeys = ResolveInstrumentKeys(sourceInstrument).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var followerQuantity = notional > 0 && followerPrice > 0 && !ResolveInstrumentKeys(followerInstrument).Any(sourceKeys.Contains)
+            var followerQuantity = notional > 0 && followerPrice > 0 && !IsSameInstrument(sourceInstrument, followerInstrument)
                 ? notional / followerPrice / followerMultiplier
                 : sourceQuantity * sourceMultiplier / followerMultiplier;
 
@@ -598,6 +597,14 @@ namespace GalteVan.Core.TradeCopier
             if (!IsFuturesInstrument(sourceInstrument) || !IsFuturesInstrument(followerInstrument))
                 return false;
 
+            return IsSameInstrument(sourceInstrument, followerInstrument);
+        }
+
+        /// <summary>
+        /// The two instruments share a symbol, local symbol or provider id.
+        /// </summary>
+        private static bool IsSameInstrument(Instrument sourceInstrument, Instrument followerInstrument)
+        {
             var sourceKeys = ResolveInstrumentKeys(sourceInstrument).ToHashSet(StringComparer.OrdinalIgnoreCase);
             return sourceKeys.Count > 0 && ResolveInstrumentKeys(followerInstrument).Any(sourceKeys.Contains);
         }
