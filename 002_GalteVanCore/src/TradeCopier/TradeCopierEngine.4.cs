@@ -548,10 +548,11 @@ namespace GalteVan.Core.TradeCopier
                     ? sourceQuantity * sourceMultiplier * sourcePrice
                     : 0d;
 
-            // Without a usable notional or follower price, the conversion falls back to the
-            // multiplier ratio alone. Example: 3 units at multiplier 10 into an instrument with
-            // multiplier 100 gives 0.3, before normalization.
-            var followerQuantity = notional > 0 && followerPrice > 0
+            // Without a usable notional or follower price, or for the same instrument (a shared
+            // symbol), the conversion falls back to the multiplier ratio alone. Example: 3 units
+            // at multiplier 10 into an instrument with multiplier 100 gives 0.3, before
+            // normalization.
+            var followerQuantity = notional > 0 && followerPrice > 0 && !IsSameInstrument(sourceInstrument, followerInstrument)
                 ? notional / followerPrice / followerMultiplier
                 : sourceQuantity * sourceMultiplier / followerMultiplier;
 
@@ -596,6 +597,14 @@ namespace GalteVan.Core.TradeCopier
             if (!IsFuturesInstrument(sourceInstrument) || !IsFuturesInstrument(followerInstrument))
                 return false;
 
+            return IsSameInstrument(sourceInstrument, followerInstrument);
+        }
+
+        /// <summary>
+        /// The two instruments share a symbol, local symbol or provider id.
+        /// </summary>
+        private static bool IsSameInstrument(Instrument sourceInstrument, Instrument followerInstrument)
+        {
             var sourceKeys = ResolveInstrumentKeys(sourceInstrument).ToHashSet(StringComparer.OrdinalIgnoreCase);
             return sourceKeys.Count > 0 && ResolveInstrumentKeys(followerInstrument).Any(sourceKeys.Contains);
         }
