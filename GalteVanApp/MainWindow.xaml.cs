@@ -102,11 +102,7 @@ namespace GalteVan
         /// </summary>
         private void ResearchTool_Click(object sender, RoutedEventArgs e)
         {
-            var tool = (string)((FrameworkElement)sender).Tag;
-            var result = new ResearchLabCommandBridge().Execute(tool, null);
-            LogController.Print(result.Success
-                ? $"{tool}: {JsonConvert.SerializeObject(result.Data)}"
-                : $"{tool} failed: {result.Error}");
+            new ResearchLabCommandBridge().ExecuteToLog((string)((FrameworkElement)sender).Tag, null);
         }
 
         /// <summary>

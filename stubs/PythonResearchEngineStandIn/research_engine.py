@@ -18,8 +18,10 @@ Each command prints one JSON object on stdout and, with --output, writes it to t
 A failed command prints {"success": false, "error": "..."} and exits with code 1.
 
 Bars come from a prescan config: inline "bars" ([{time, open, high, low, close, volume}]) or a
-"barsPath" (relative to the config's folder) to a Research Lab dataset export, CSV
-(timestamp,open,high,low,close,volume,...) or JSON (a dataset with "Rows").
+"barsPath" (relative to the config's folder, ~ for the home folder) to a Research Lab dataset export,
+CSV (timestamp,open,high,low,close,volume,...) or JSON (a dataset with "Rows"), or to a folder, whose
+newest CSV export is taken. configs/prescan_default.json, the config the program uses when it names
+none, takes the newest export in the Research Lab's Exports folder.
 """
 
 import argparse
@@ -111,7 +113,12 @@ def load_bars(config, base_dir):
     rows = config.get("bars")
     bars_path = config.get("barsPath")
     if rows is None and bars_path:
-        path = bars_path if os.path.isabs(bars_path) else os.path.join(base_dir, bars_path)
+        path = os.path.join(base_dir, os.path.expanduser(bars_path))
+        if os.path.isdir(path):
+            exports = [os.path.join(path, name) for name in os.listdir(path) if name.lower().endswith(".csv")]
+            if not exports:
+                raise EngineError("No dataset export (.csv) in %s" % path)
+            path = max(exports, key=os.path.getmtime)
         if not os.path.isfile(path):
             raise EngineError("Bars file was not found: %s" % path)
         if path.lower().endswith(".csv"):

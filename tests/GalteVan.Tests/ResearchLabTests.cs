@@ -717,23 +717,24 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public void SaveDataset_EncryptsWithDpapi_WhichRunsOnlyOnWindows()
+        public void SaveDataset_EncryptsWithDpapiOnWindows_StoresPlainJsonElsewhere()
         {
             var dataset = Dataset(new List<ResearchFeatureRow> { Row(new DateTime(2024, 1, 2), 0.01, ("atr14", 1)) });
 
+            var path = _storage.SaveDataset(dataset);
             if (OperatingSystem.IsWindows())
             {
-                var path = _storage.SaveDataset(dataset);
                 Assert.EndsWith(ResearchLabStorage.EncryptedDatasetExtension, path);
                 Assert.StartsWith("HXRD1\n", File.ReadAllText(path)[..6]);
-                Assert.Single(_storage.LoadDataset(dataset.Id).Rows);
                 Assert.Equal(1, _storage.GetDatasetSummaries().Single().RowCount);
             }
             else
             {
-                Assert.Throws<PlatformNotSupportedException>(() => _storage.SaveDataset(dataset));
-                Assert.Empty(Directory.GetFiles(_storage.DatasetsPath));
+                Assert.Equal(dataset.Id, JsonConvert.DeserializeObject<ResearchDataset>(File.ReadAllText(path))!.Id);
+                Assert.Equal(dataset.Id, _storage.GetDatasetSummaries().Single().Id);
             }
+
+            Assert.Single(_storage.LoadDataset(dataset.Id).Rows);
         }
     }
 
@@ -887,24 +888,43 @@ namespace GalteVan.Tests
 
             var job = _storage.GetJobs().Single(item => item.JobType == "BuildDataset");
             Assert.Equal((120L, "ES worker"), ((long)job.Parameters["bars"]!, job.Name.Replace("Worker dataset build - ", "")));
-            if (OperatingSystem.IsWindows())
+            var data = Ok(result);
+            Assert.Equal(120, (int)data["rowCount"]!);
+            var stored = _storage.LoadDataset(Guid.Parse(data["datasetId"]!.ToString()));
+            Assert.Equal(120, stored.Rows.Count);
+            Assert.Equal(ResearchJobStatus.Completed, job.Status);
+            Assert.NotNull(_storage.GetReports().Single(item => item.Id == Guid.Parse(data["scanReportId"]!.ToString())));
+            Assert.False(File.Exists(inputPath));
+        }
+
+        /// <summary>
+        /// Research > Run research tool... as the main window runs it: the program's storage, each
+        /// tool's arguments as the name=value text typed into the prompt.
+        /// </summary>
+        [Fact]
+        public void RunResearchTool_BuildsScansExportsAndPrescansADatasetFromABarsFile()
+        {
+            var bars = ResearchLabTests.MakeBars(120);
+            var inputPath = WriteJson("bars.json", new ResearchDatasetBuildPayload
             {
-                var data = Ok(result);
-                Assert.Equal(120, (int)data["rowCount"]!);
-                var stored = _storage.LoadDataset(Guid.Parse(data["datasetId"]!.ToString()));
-                Assert.Equal(120, stored.Rows.Count);
-                Assert.Equal(ResearchJobStatus.Completed, job.Status);
-                Assert.NotNull(_storage.GetReports().Single(item => item.Id == Guid.Parse(data["scanReportId"]!.ToString())));
-                Assert.False(File.Exists(inputPath));
-            }
-            else
-            {
-                // The dataset is built, then saving it needs DPAPI, which is Windows only: the job fails there.
-                Refused(result, "not supported");
-                Assert.Equal(ResearchJobStatus.Failed, job.Status);
-                Assert.Empty(_storage.GetDatasetSummaries());
-                Assert.True(File.Exists(inputPath));
-            }
+                Request = new ResearchDatasetRequest { Name = "ES bars", Symbol = "ES", Timeframe = "5 Minute", StartDate = bars[0].Time, EndDate = bars[^1].Time },
+                Bars = bars
+            });
+            var bridge = new ResearchLabCommandBridge();
+
+            var datasetId = Ok(bridge.ExecuteToLog("research.build_dataset_from_bars", $"inputPath=\"{inputPath}\""))["datasetId"]!.ToString();
+            var scan = Ok(bridge.ExecuteToLog("research.scan_patterns", $"datasetId={datasetId} minSampleSize=5"));
+            var report = Ok(bridge.ExecuteToLog("research.get_report", $"reportId={scan["reportId"]}"));
+            var export = Ok(bridge.ExecuteToLog("research.export_dataset", $"datasetId={datasetId}"));
+            var prescan = Ok(bridge.ExecuteToLog("research.prescan_strategy", ""));
+
+            // The top candidate's returns, in six folds, all positive; five train/test windows tried,
+            // their picks too rare in the test blocks to score.
+            Assert.Equal(("Return stability passed", 6), (report["Stats"]!["walkForward.result"]!.ToString(), (int)report["Stats"]!["walkForward.foldCount"]!));
+            Assert.Equal((5, "Insufficient valid true walk-forward windows"), ((int)report["Stats"]!["trueWalkForward.attemptedWindowCount"]!, report["Stats"]!["trueWalkForward.result"]!.ToString()));
+            Assert.Equal(Path.Combine(TestHome.Documents, "GalteVan", "ResearchLab", "Exports"), Path.GetDirectoryName(export["path"]!.ToString()));
+            var prescanReport = Ok(bridge.ExecuteToLog("research.get_report", $"reportId={prescan["reportId"]}"));
+            Assert.Equal((120, "ES"), ((int)prescanReport["Stats"]!["bars"]!, prescanReport["Stats"]!["symbol"]!.ToString()));
         }
 
         [Fact]
@@ -1026,7 +1046,7 @@ namespace GalteVan.Tests
         [Fact]
         public void PythonPrescan_RefusesAMissingConfig_AndReportsTheEnginesError()
         {
-            Refused(Run("research.prescan_strategy"), "Python prescan config was not found: " + Path.Combine(Path.GetDirectoryName(StandInPath())!, "configs", "prescan_default.json"));
+            Refused(Run("research.prescan_strategy", ("configPath", Path.Combine(_folder, "none.json"))), "Python prescan config was not found: " + Path.Combine(_folder, "none.json"));
 
             var noBars = WriteJson("nobars.json", new { strategy = "sma_cross" });
             Refused(Run("research.prescan_strategy", ("configPath", noBars)), "The prescan config gives no bars");

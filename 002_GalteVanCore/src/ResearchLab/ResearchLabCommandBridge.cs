@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
+using GalteVan.Core.Controllers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -62,6 +64,23 @@ public class ResearchLabCommandBridge
             "research.save_strategy_version" => ResearchLabCommandResult.Fail("Strategy versioning is reserved for a later Research Lab phase."),
             _ => ResearchLabCommandResult.Fail($"Unknown research tool: {tool}")
         };
+    }
+
+    /// <summary>
+    /// The main window's Research items: runs a tool with its arguments given as name=value pairs
+    /// separated by spaces (a value that holds spaces in double quotes, a list as a,b) and prints
+    /// the result to the log.
+    /// </summary>
+    public ResearchLabCommandResult ExecuteToLog(string tool, string? arguments)
+    {
+        var args = new Dictionary<string, object>();
+        foreach (Match match in Regex.Matches(arguments ?? string.Empty, "([^\\s=]+)=(?:\"([^\"]*)\"|(\\S*))"))
+            args[match.Groups[1].Value] = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
+        var result = Execute(tool, args);
+        LogController.Print(result.Success
+            ? $"{tool}: {JsonConvert.SerializeObject(result.Data)}"
+            : $"{tool} failed: {result.Error}");
+        return result;
     }
 
     private ResearchLabCommandResult PythonStatus()
@@ -544,6 +563,8 @@ public class ResearchLabCommandBridge
         {
             _jobManager.MarkRunning(job, "Running");
             var candidates = _scanner.Scan(dataset, patternNames, minSampleSize).ToList();
+            var trueWalkForward = ResearchTrueWalkForwardAnalyzer.Analyze(dataset, minSampleSize);
+            ResearchTrueWalkForwardAnalyzer.ApplyCandidateDiagnostics(candidates, trueWalkForward);
             var report = new ResearchReport
             {
                 JobId = job.Id,
@@ -559,6 +580,16 @@ public class ResearchLabCommandBridge
                 },
                 CreatedAt = DateTime.UtcNow
             };
+            // Return stability of the top candidate's returns in time order; the true walk-forward
+            // picks its pattern from each train block and scores it on the test block after it.
+            var topReturns = candidates.Count == 0
+                ? Enumerable.Empty<double>()
+                : ResearchPatternScanner.SelectRows(dataset.Rows.OrderBy(row => row.Time), candidates[0].PatternName)
+                    .Select(ResearchPatternScanner.GetPrimaryFutureReturn)
+                    .Where(value => value.HasValue)
+                    .Select(value => value!.Value);
+            ResearchWalkForwardAnalyzer.AddStats(report.Stats, ResearchWalkForwardAnalyzer.Analyze(topReturns));
+            ResearchTrueWalkForwardAnalyzer.AddStats(report.Stats, trueWalkForward);
 
             _storage.SaveReport(report);
             _jobManager.MarkCompleted(job, "Completed");

@@ -87,6 +87,15 @@ public class ResearchLabStorage
             dataset.CreatedAt = DateTime.UtcNow;
         }
 
+        if (!OperatingSystem.IsWindows())
+        {
+            // DPAPI is Windows only: elsewhere (where only the tests run) the dataset is stored in
+            // its plain .json form, which LoadDataset and the listing read as well.
+            var plainPath = Path.Combine(DatasetsPath, $"{dataset.Id}_{SanitizeFileName(dataset.Name)}{PlainDatasetExtension}");
+            WriteAllTextWithRetry(plainPath, JsonConvert.SerializeObject(dataset, JsonSettings));
+            return plainPath;
+        }
+
         var path = GetDatasetPath(dataset.Id, dataset.Name);
         WriteEncryptedDatasetWithRetry(path, JsonConvert.SerializeObject(dataset, JsonSettings));
         // The sidecar is written after the dataset, and its failure is swallowed. A missing
