@@ -1,8 +1,10 @@
 // Stand-in for dxFeed's token, instrument-profile and candle-data services, run by itself:
-//   dotnet run --project stubs/DxFeedStandIn -- 5050 [login password]
+//   dotnet run --project stubs/DxFeedStandIn -- 5050 [login password [dxfeed.json]]
 // then point DxFeedEndpoints.TokenBaseUrl, InstrumentsBaseUrl and HistoricalDataBaseUrl at the
 // addresses printed below (and give the DxFeed connection the login and password given here). It
-// starts with no instruments and no candles (AddInstrument / AddCandles give it some).
+// holds the instrument profiles (type, symbol and profile columns) and the candles (by symbol) of
+// the file given (see dxfeed.example.json); without one it holds no instruments and no candles.
+using System.Text.Json;
 using DxFeedStandIn;
 
 var port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 0;
@@ -12,8 +14,27 @@ if (args.Length > 2)
     server.AddUser(args[1], args[2]);
 }
 
+if (args.Length > 3)
+{
+    var data = JsonSerializer.Deserialize<DxFeedStandInData>(File.ReadAllText(args[3]), new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+    foreach (var instrument in data.Instruments ?? [])
+    {
+        server.AddInstrument(instrument.Type, instrument.Symbol, (instrument.Columns ?? []).Select(x => (x.Key, x.Value)).ToArray());
+    }
+
+    foreach (var (symbol, candles) in data.Candles ?? [])
+    {
+        server.AddCandles(symbol, candles);
+    }
+}
+
 Console.WriteLine($"dxFeed stand-in listening on {server.BaseAddress}");
 Console.WriteLine($"  token:       {server.TokenAddress}");
 Console.WriteLine($"  instruments: {server.InstrumentsAddress}");
 Console.WriteLine($"  candle data: {server.CandleDataAddress}");
 await server.WaitForShutdownAsync();
+
+/// <summary>The data file the stand-in is started with.</summary>
+internal sealed record DxFeedStandInData(DxFeedStandInInstrument[]? Instruments, Dictionary<string, DxFeedStandInCandle[]>? Candles);
+
+internal sealed record DxFeedStandInInstrument(string Type, string Symbol, Dictionary<string, string>? Columns);

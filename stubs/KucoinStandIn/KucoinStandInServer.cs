@@ -119,6 +119,9 @@ public sealed class KucoinStandInServer : IAsyncDisposable
         return server;
     }
 
+    /// <summary>Completes when the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         foreach (var session in _sessions.Values)

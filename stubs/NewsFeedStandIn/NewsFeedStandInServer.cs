@@ -72,6 +72,9 @@ public sealed class NewsFeedStandInServer : IAsyncDisposable
         lock (_sync) _rateLimitedRequests = requests;
     }
 
+    /// <summary>Completes when the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

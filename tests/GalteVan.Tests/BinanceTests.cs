@@ -282,6 +282,23 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task StandInStartedByItself_WithTheReadmesFile_ListsItsSymbols_AndKlinesOfItsTrades()
+        {
+            using var standIn = new StandInProgram("BinanceStandIn", StandInProgram.Shipped("BinanceStandIn", "binance.example.json"));
+            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = (standIn.Address.TrimEnd('/'), $"ws://127.0.0.1:{standIn.Port}/ws");
+            var connection = await Load();
+
+            var instrument = Assert.Single((await connection.GetInstruments()).Cast<BinanceInstrument>(), x => x.Type == MarketType.Spot);
+            var day = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc);
+            var request = connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute), day, day.AddMinutes(5));
+            var candles = (await connection.GetHistoricalData(request)).ToList();
+
+            Assert.Equal(("BTCUSDT", 0.01), (instrument.Symbol, instrument.TickSize));
+            Assert.Equal(new[] { day, day.AddMinutes(1) }, candles.Select(x => x.Time));
+            Assert.Equal((65000.0, 65100.0, 65000.0, 65100.0, 0.7), (candles[0].Open.Value, candles[0].High.Value, candles[0].Low.Value, candles[0].Close.Value, candles[0].Volume.Value));
+        }
+
+        [Fact]
         public async Task GetHistoricalData_ALongRange_IsFetchedInPagesOfTheLimit()
         {
             _live.AddSymbol("BTCUSDT", "BTC", "USDT");

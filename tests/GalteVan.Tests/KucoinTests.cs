@@ -183,6 +183,29 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task StandInStartedByItself_ListsTheSymbolsOfItsFile_AndCandlesOfItsTrades()
+        {
+            var minute = DateTime.UtcNow.AddMinutes(-30);
+            minute = new DateTime(minute.Ticks - minute.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            var file = Path.Combine(Path.GetTempPath(), "GalteVanKucoin" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                spotSymbols = new[] { new KucoinSpotSymbol("SOL-USDT", "SOL", "USDT", 0.01m, 0.001m, 0.001m, 1000m, 0.1m) },
+                trades = new[] { new { symbol = "SOL-USDT", price = 150m, size = 2m, side = "buy", timeUtc = minute.AddSeconds(5) }, new { symbol = "SOL-USDT", price = 152m, size = 1m, side = "sell", timeUtc = minute.AddSeconds(30) } }
+            }));
+            using var standIn = new StandInProgram("KucoinStandIn", file);
+            File.Delete(file);
+            var kucoin = new Kucoin { Id = Interlocked.Increment(ref _nextConnectionId), Name = "KuCoin by itself", DataProvider = "Kucoin", Options = new KucoinConnectionOptions { ServerName = standIn.Address } };
+
+            var instrument = Assert.Single((await kucoin.GetInstruments()).Cast<KucoinInstrument>());
+            var request = ((KucoinClient)kucoin.Client).GetHistoricalDataRequest(new DataSeriesParams { Instrument = new Instrument { Symbol = "SOL-USDT", LocalSymbol = "SOL-USDT", DpId = "SOL-USDT", Exchanges = "Spot" } }, minute.AddMinutes(-5), DateTime.UtcNow);
+            var candle = Assert.Single(await kucoin.GetHistoricalData(request));
+
+            Assert.Equal(("SOL-USDT", 0.01), (instrument.Symbol, instrument.TickSize));
+            Assert.Equal((minute, 150.0, 152.0, 150.0, 152.0, 3.0), (candle.Time, candle.Open!.Value, candle.High!.Value, candle.Low!.Value, candle.Close!.Value, candle.Volume!.Value));
+        }
+
+        [Fact]
         public async Task HistoricalCandles_OlderDaysComeFromTheArchive_RecentOnesFromRest()
         {
             _server.RestCandleWindow = TimeSpan.FromHours(6);

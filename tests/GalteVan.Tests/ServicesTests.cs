@@ -75,6 +75,20 @@ namespace GalteVan.Tests
             Assert.Equal(1, _server.RequestCount);
         }
 
+        [Fact]
+        public async Task GetEventsAsync_FromTheStandInStartedByItself_GivesTheEventsOfItsFile()
+        {
+            var cpi = WeekStartUtc.AddDays(2).AddHours(13.5);
+            var file = Path.Combine(_home, "events.json");
+            File.WriteAllText(file, Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new { title = "CPI m/m", country = "USD", impact = "High", timeUtc = cpi, forecast = "0.3%" } }));
+            using var standIn = new StandInProgram("NewsFeedStandIn", file);
+            EconomicNewsCalendarService.FeedUrl = standIn.Address + "ff_calendar_thisweek.xml";
+
+            var cpiEvent = Assert.Single(await EconomicNewsCalendarService.GetEventsAsync(1));
+
+            Assert.Equal(("CPI m/m", "USD", 3, "0.3%", cpi.ToLocalTime()), (cpiEvent.Title, cpiEvent.Country, cpiEvent.ImpactValue, cpiEvent.Forecast, cpiEvent.EventTimeLocal));
+        }
+
         [Theory]
         [InlineData("High", 3)]
         [InlineData("Medium", 2)]

@@ -33,6 +33,65 @@ namespace GalteVan.Tests
     }
 
     /// <summary>
+    /// A stand-in server started by its own program, as the README's "start by itself" command does
+    /// (the built stand-in beside the tests, run by dotnet), on a free port of its own; it is
+    /// ready once it prints where it listens. Disposing ends it.
+    /// </summary>
+    internal sealed class StandInProgram : IDisposable
+    {
+        private readonly System.Diagnostics.Process _process;
+
+        public StandInProgram(string name, params string[] args)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var start = new System.Diagnostics.ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, name + ".dll"));
+            start.ArgumentList.Add(Port.ToString());
+            foreach (var arg in args)
+                start.ArgumentList.Add(arg);
+            _process = System.Diagnostics.Process.Start(start)!;
+            var line = _process.StandardOutput.ReadLine();
+            if (line == null || !line.Contains("listening"))
+            {
+                Dispose();
+                throw new InvalidOperationException($"{name} did not start: {line}");
+            }
+        }
+
+        public int Port { get; }
+
+        /// <summary>The address the stand-in listens on, as it prints it.</summary>
+        public string Address => $"http://127.0.0.1:{Port}/";
+
+        /// <summary>A file shipped in the stand-in's folder (stubs/name/file).</summary>
+        public static string Shipped(string name, string file)
+        {
+            for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder != null; folder = folder.Parent)
+            {
+                var path = Path.Combine(folder.FullName, "stubs", name, file);
+                if (File.Exists(path))
+                    return path;
+            }
+
+            throw new FileNotFoundException($"stubs/{name}/{file} was not found above " + AppContext.BaseDirectory);
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+            _process.Dispose();
+        }
+    }
+
+    /// <summary>
     /// Starts the session once, as the program does, on an empty data folder with a custom-script
     /// bundle beside the executable. Tests that use the session share it.
     /// </summary>
