@@ -117,6 +117,19 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task StandInStartedByItself_WithTheReadmesFile_ListsAndResolvesItsContracts()
+        {
+            using var standIn = new StandInProgram("CQGStandIn", "trader", "secret", Account.ToString(), StandInProgram.Shipped("CQGStandIn", "cqg.example.json"));
+            var connection = await Load(serverName: $"ws://127.0.0.1:{standIn.Port}/");
+
+            var symbols = (await connection.FindInstruments(new FindInstrumentsRequest())).Cast<CQGInstrument>().ToList();
+            var info = Assert.IsType<CQGInstrument>(await connection.GetInstrumentInfo(new InstrumentRequest { Symbol = "ESZ6" }));
+
+            Assert.Equal(new[] { "ESZ6", "CLF7" }, symbols.Select(x => x.Symbol));
+            Assert.Equal(("ES", 0.25, 12.5, "E-mini S&P 500 Dec 26"), (info.InstrumentGroupName, info.TickSize, info.TickValue, info.Description));
+        }
+
+        [Fact]
         public async Task SubscribeToOrderRouting_SnapshotOrdersAndPositions_ReachTheAccountMatchedToLocalInstruments()
         {
             _server.AddPosition(Account, 1, 2, 5000);

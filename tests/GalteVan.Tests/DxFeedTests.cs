@@ -193,6 +193,24 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task StandInStartedByItself_WithTheReadmesFile_GivesItsProfilesAndCandles()
+        {
+            using var standIn = new StandInProgram("DxFeedStandIn", "trader", "secret", StandInProgram.Shipped("DxFeedStandIn", "dxfeed.example.json"));
+            (DxFeedEndpoints.TokenBaseUrl, DxFeedEndpoints.InstrumentsBaseUrl, DxFeedEndpoints.HistoricalDataBaseUrl) =
+                (standIn.Address + "api/v1/token", standIn.Address + "ipf", standIn.Address + "candledata");
+            var connection = await Load();
+
+            var instruments = (await connection.GetInstruments()).Cast<DxFeedInstrument>().ToList();
+            var day = new DateTime(2026, 12, 14, 0, 0, 0, DateTimeKind.Utc);
+            var request = connection.Client.GetHistoricalDataRequest(Series("AAPL", DataSeriesType.Minute), day, day.AddHours(15));
+            var candles = (await connection.GetHistoricalData(request)).ToList();
+
+            Assert.Equal(new[] { ("/ESZ26", "FUTURE", "/ES"), ("AAPL", "STOCK", null) }, instruments.Select(x => (x.Symbol, x.Type, x.Product)));
+            Assert.Equal(new[] { day.AddHours(14.5), day.AddHours(14.5).AddMinutes(1) }, candles.Select(x => x.Time));
+            Assert.Equal((250.1, 250.8, 249.9, 250.5, 12000.0), (candles[0].Open.Value, candles[0].High.Value, candles[0].Low.Value, candles[0].Close.Value, candles[0].Volume.Value));
+        }
+
+        [Fact]
         public async Task FindInstruments_ByTypeAndSymbolPattern_AsTheInstrumentManagerAsks()
         {
             _server.AddInstrument("FUTURE", "/ESH25", ("PRODUCT", "/ES"), ("MULTIPLIER", "50"));

@@ -85,6 +85,19 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task StandInStartedByItself_ListsThePerpetualAndTheSpotMarketOfItsCommandLine()
+        {
+            using var standIn = new StandInProgram("HyperliquidStandIn", "BTC:5:40:65000", "PURR/USDC:0:0.2");
+            var connection = Load(null, ("ApiAddress", standIn.Address));
+            WaitFor(() => connection.IsConnected);
+
+            var instruments = (await connection.GetInstruments()).Cast<HyperliquidInstrument>().ToList();
+
+            Assert.Equal(new[] { ("BTC", HyperliquidMarketType.Perpetual, 65000.0), ("PURR/USDC", HyperliquidMarketType.Spot, 0.2) },
+                instruments.Select(x => (x.Symbol, x.Type, x.MarkPrice)));
+        }
+
+        [Fact]
         public async Task HistoricalCandles_FromTrades_RateLimitedLibraryFallsBackToDirectInfo_BothFailingThrows()
         {
             var server = await Server();

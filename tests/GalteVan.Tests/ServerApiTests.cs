@@ -113,6 +113,19 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task StandInStartedByItself_WithTheReadmesFile_ListsItsStrategiesBySymbolAndTimeFrame()
+        {
+            using var standIn = new StandInProgram("PlatformApiStandIn", "trader", "secret", StandInProgram.Shipped("PlatformApiStandIn", "strategies.example.json"));
+            var client = Client(url: standIn.Address);
+
+            var esHour = Assert.Single(await client.GetStrategies("ES", "H1"));
+            var info = await client.GetStrategyInfo(esHour.Id, 2);
+
+            Assert.Equal(2, (await client.GetStrategies()).Count());
+            Assert.Equal("ES hourly breakout, period 2", info.Strategy);
+        }
+
+        [Fact]
         public async Task GetStrategyInfo_ForAMissingStrategyOrPeriodOrNoId_ThrowsTheServersRefusal()
         {
             var id = _server.AddStrategy("ES", "H1", "only period");
