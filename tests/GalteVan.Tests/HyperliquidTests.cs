@@ -64,7 +64,7 @@ namespace GalteVan.Tests
             var server = await Server();
             server.AddRestingOrder("BTC", true, 64990m, 1m);
             server.AddRestingOrder("BTC", false, 65010m, 2m);
-            var connection = Load(server);
+            var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
 
             var instruments = (await connection.GetInstruments()).Cast<HyperliquidInstrument>().ToList();
@@ -79,7 +79,7 @@ namespace GalteVan.Tests
             Assert.Equal((2, 1), (instruments.Single(x => x.Symbol == "@107").QuantityDecimals, instruments.Single(x => x.Symbol == "@107").Index));
 
             // Nothing listens on this one's address.
-            var refused = Load(null, ("ApiAddress", "http://127.0.0.1:" + FreePort()));
+            var refused = await Load(null, ("ApiAddress", "http://127.0.0.1:" + FreePort()));
             WaitFor(() => LogController.SnapshotLogLines().Any(x => x.Contains($"{refused.Name}: connecting -> disconnected. Hyperliquid /info request failed")));
             Assert.False(refused.IsConnected);
         }
@@ -94,7 +94,7 @@ namespace GalteVan.Tests
             server.AddTrade("BTC", false, 104m, 2m, minute.AddSeconds(20));
             server.AddTrade("BTC", true, 98m, 1m, minute.AddSeconds(40));
             server.AddTrade("BTC", true, 101m, 3m, minute.AddMinutes(2).AddSeconds(1));
-            var connection = Load(server);
+            var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
             var request = connection.Client.GetHistoricalDataRequest(Series("BTC", 1), minute.AddMinutes(-30), DateTime.UtcNow);
 
@@ -119,7 +119,7 @@ namespace GalteVan.Tests
         public async Task LiveData_TradesAndCandles_SevenMinutesFromTradesOnly_UnsubscribeStops()
         {
             var server = await Server();
-            var connection = Load(server);
+            var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
             var client = connection.Client;
             var oneMinute = client.GetLiveDataRequest(Series("BTC", 1));
@@ -157,7 +157,7 @@ namespace GalteVan.Tests
             server.AddRestingOrder("BTC", true, 64990m, 1m);
             server.AddRestingOrder("BTC", true, 64990m, 0.5m, "0x00000000000000000000000000000000000000bb");
             server.AddRestingOrder("BTC", false, 65010m, 2m);
-            var connection = Load(server, ("MarketDataTier", "Pro"), ("PremiumDataProvider", "Custom"), ("PremiumWebSocketUrl", $"ws://127.0.0.1:{server.BaseAddress.Port}/l4"));
+            var connection = await Load(server, ("MarketDataTier", "Pro"), ("PremiumDataProvider", "Custom"), ("PremiumWebSocketUrl", $"ws://127.0.0.1:{server.BaseAddress.Port}/l4"));
             WaitFor(() => connection.IsConnected);
             var client = (HyperliquidClient)connection.Client;
             var instrument = new Instrument { Symbol = "BTC", ConnectionId = connection.Id, Exchanges = "Perpetual" };
@@ -186,7 +186,7 @@ namespace GalteVan.Tests
             Assert.Contains(book.Orders, x => x.UserAddress == "0x00000000000000000000000000000000000000bb" && x.Size == 0.5m);
 
             // Without premium data the same call streams the official book, one entry per level.
-            var plain = (HyperliquidClient)Load(server).Client;
+            var plain = (HyperliquidClient)(await Load(server)).Client;
             var official = new ConcurrentQueue<HyperliquidL4BookMessage>();
             Assert.True(await plain.SubscribeToL4Book("BTC", (_, m) => official.Enqueue(m)));
             WaitFor(() => !official.IsEmpty);
@@ -208,20 +208,17 @@ namespace GalteVan.Tests
             await trader.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Buy, OrderType.Limit, 1, 100, "BTC") });
             trader.Dispose();
 
-            // Address only: balances can be read, nothing can be traded.
-            var connection = Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet.ToUpperInvariant().Replace("0X", "0x")));
-            WaitFor(() => Session.Instance.Accounts.Any(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker));
+            // Address only: balances can be read, nothing can be traded; the connect loads them.
+            var connection = await Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet.ToUpperInvariant().Replace("0X", "0x")));
             var account = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker);
-            var positions = new ConcurrentQueue<Position>();
-            connection.Client.PositionChanged += (_, r) => positions.Enqueue(((GalteVan.Core.DataProviders.Common.Response.PositionChangedResponse)r).Position);
 
-            await connection.Client.InitAccount();
             // 1000 less the fees on 100 (taker 0.045, builder 0.1 %); the order asked no leverage, so
             // it went at 1x and its position holds all 100 as margin. The balance shown is what can
             // be withdrawn.
             Assert.Equal(899.855, account.StartingCapital, 6);
             Assert.Equal(899.855, account.ExternalAvailableBalance!.Value, 6);
-            var position = positions.First();
+            WaitFor(() => account.Positions.Count == 1);
+            var position = account.Positions.Single();
             Assert.Equal(("BTC", MarketPosition.Long, 1.0, 100.0, 1), (position.Instrument.Symbol, position.MarketPosition, position.Quantity, position.AverageEntryPrice, position.Leverage));
 
             // The account socket pushes what changes.
@@ -231,21 +228,20 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task AccountState_EmptyPerpsFallBackToSpotUsdc_InvalidAddressSkipped()
+        public async Task AccountState_EmptyPerpsFallBackToSpotUsdc_FundedPerpsWinOverSpot()
         {
             var server = await Server();
             server.SetSpotBalance(MainWallet, "USDC", 250m);
-            var client = new HyperliquidClient(null, new HyperliquidConnectionOptions { ApiAddress = server.BaseAddress.ToString(), MainWalletAddress = MainWallet });
-            var balances = new ConcurrentQueue<GalteVan.Core.DataProviders.Common.Response.AccountChangedResponse>();
-            client.AccountChanged += (_, r) => balances.Enqueue((GalteVan.Core.DataProviders.Common.Response.AccountChangedResponse)r);
+            var spotOnly = await Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet));
+            var account = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, spotOnly) && x.AccountType == AccountType.Broker);
+            Assert.Equal((250.0, 250.0, "USDC"), (account.StartingCapital, account.ExternalAvailableBalance!.Value, account.ExternalAccountCurrency));
 
-            await client.InitAccount();
-            Assert.Contains(balances, x => x.StartingCapital == 250 && x.AvailableBalance == 250 && x.ExternalAccountCurrency == "USDC");
-            await client.Disconnect();
-
-            var blocked = new HyperliquidClient(null, new HyperliquidConnectionOptions { ApiAddress = server.BaseAddress.ToString(), MainWalletAddress = "not an address" });
-            await blocked.InitAccount();
-            Assert.Equal("Hyperliquid account state requires a main wallet address.", blocked.Message);
+            // A funded perps account is what the account shows, not the spot USDC beside it.
+            const string Funded = "0x00000000000000000000000000000000000000f1";
+            server.Deposit(Funded, 8058m);
+            server.SetSpotBalance(Funded, "USDC", 250m);
+            var perps = await Load(server, ("EnableTrading", "True"), ("MainWalletAddress", Funded));
+            Assert.Equal(8058, Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, perps) && x.AccountType == AccountType.Broker).StartingCapital);
         }
 
         [Fact]
@@ -255,11 +251,12 @@ namespace GalteVan.Tests
             server.Deposit(MainWallet, 10_000m);
             server.ApproveAgent(MainWallet, EvmWalletValidator.DeriveAddressFromPrivateKey(AgentKey), "galtevan");
             server.ApproveBuilderFee(MainWallet, Builder, 100);
-            var connection = Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet), ("ApiWalletPrivateKey", AgentKey));
-            WaitFor(() => Session.Instance.Accounts.Any(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker));
+            var connection = await Load(server, ("EnableTrading", "True"), ("MainWalletAddress", MainWallet), ("ApiWalletPrivateKey", AgentKey));
             Assert.True(connection.IsBuilderFeeApproved);
             Assert.True(connection.IsWalletConnected);
             var account = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker);
+            // The connect started order routing, which loaded the account.
+            Assert.Equal(10_000, account.StartingCapital);
             var btc = HyperInstrument("BTC", 5, 40);
 
             var order = Order(OrderAction.Buy, OrderType.Limit, 0.01, 60000, null);
@@ -284,8 +281,33 @@ namespace GalteVan.Tests
             var market = Order(OrderAction.Buy, OrderType.Market, 0.02, 0, null);
             await account.SubmitPreparedOrderAsync(market, btc);
             WaitFor(() => market.OrderState == OrderState.Filled);
-            Assert.Equal(65000, market.FillPrice);
+            Assert.Equal((65000.0, 0.02, 0.0), (market.FillPrice, market.FilledQuantity, market.RemainingQuantity));
             Assert.Equal("70200", (string?)server.ExchangeActions.Last()["orders"]![0]!["p"]);
+
+            // A resting buy that another trader's sell fills on the exchange: the fill and the
+            // balance reach the account.
+            var resting = Order(OrderAction.Buy, OrderType.Limit, 0.01, 64000, null);
+            await account.SubmitPreparedOrderAsync(resting, btc);
+            WaitFor(() => resting.OrderState == OrderState.Working && resting.RealId > 0);
+            var balance = account.StartingCapital;
+            await SellAsAnotherTrader(server, 64000m, 0.01m);
+            WaitFor(() => resting.OrderState == OrderState.Filled);
+            Assert.Equal((64000.0, 0.01, 0.0), (resting.FillPrice, resting.FilledQuantity, resting.RemainingQuantity));
+            WaitFor(() => account.StartingCapital != balance);
+        }
+
+        /// <summary>
+        /// Another trader, funded on the exchange, sends an immediate-or-cancel BTC sell (the
+        /// stand-in takes the vault address as the acting account).
+        /// </summary>
+        private static async Task SellAsAnotherTrader(HyperliquidStandInServer server, decimal price, decimal size)
+        {
+            const string Trader = "0x00000000000000000000000000000000000000a1";
+            server.Deposit(Trader, 10_000m);
+            var body = $"{{\"action\":{{\"type\":\"order\",\"orders\":[{{\"a\":0,\"b\":false,\"p\":\"{price}\",\"s\":\"{size}\",\"r\":false,\"t\":{{\"limit\":{{\"tif\":\"Ioc\"}}}}}}],\"grouping\":\"na\"}},\"nonce\":{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},\"vaultAddress\":\"{Trader}\"}}";
+            using var http = new HttpClient();
+            var response = await http.PostAsync(new Uri(server.BaseAddress, "exchange"), new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
+            Assert.Contains("\"filled\"", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -346,7 +368,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task Archive_BuildsMidPriceCandlesFromLz4Hours_SavesThemAndWidensMetadata()
+        public async Task Archive_FromTheDataMenu_BuildsMidPriceCandlesFromLz4Hours_SavesThemAndWidensMetadata()
         {
             var server = await Server();
             var previous = HyperliquidArchiveCandleBuilder.ArchiveBaseUrl;
@@ -356,11 +378,6 @@ namespace GalteVan.Tests
             server.AddArchiveFile("market_data/20240102/3/l2Book/BTC.lz4", Snapshots(hour, (0, 99, 101), (2, 103, 105), (7, 95, 97)));
             server.AddArchiveFile("market_data/20240102/4/l2Book/BTC.json.lz4", Snapshots(hour.AddHours(1), (1, 200, 202)));
             var builder = new HyperliquidArchiveCandleBuilder();
-            var request = new HyperliquidArchiveBuildRequest
-            {
-                Symbol = "BTC", DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 5,
-                PeriodStartUtc = hour, PeriodEndUtc = hour.AddHours(2).AddMinutes(30), DataProviderId = 9
-            };
 
             try
             {
@@ -374,24 +391,24 @@ namespace GalteVan.Tests
                 server.AddArchiveFile("market_data/20230916/9/l2Book/SOL.lz4", Snapshots(hour, (0, 1, 2)));
                 await builder.TestArchiveAccessAsync();
 
-                var result = await builder.BuildCandlesAsync(request);
-                Assert.Equal((3, 4, 2, 1), (result.CandleCount, result.SnapshotCount, result.FilesFound, result.FilesMissing));
+                // Data > Build Hyperliquid archive candles: one-minute candles, stored for Hyperliquid (9).
+                var result = (await HyperliquidArchiveCandleBuilder.BuildFromMenuAsync("BTC", hour, hour.AddHours(2).AddMinutes(30), 9))!;
+                Assert.Equal((4, 4, 2, 1), (result.CandleCount, result.SnapshotCount, result.FilesFound, result.FilesMissing));
+                Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("Hyperliquid archive build of BTC: 4 candle(s) stored from 4 snapshot(s), 2 file(s) found, 1 missing."));
 
-                var file = Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Hyperliquid", "minute", "5", "BTC", "20240101");
-                var candles = MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-5-20240101");
-                Assert.Equal(new[] { hour, hour.AddMinutes(5), hour.AddHours(1) }, candles.Select(x => x.Time.ToUniversalTime()));
-                Assert.Equal((100.0, 104.0, 100.0, 104.0, 2), (candles[0].Open, candles[0].High, candles[0].Low, candles[0].Close, candles[0].Count));
-                Assert.Equal(96.0, candles[1].Close);
+                var file = Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Hyperliquid", "minute", "1", "BTC", "20240101");
+                var candles = MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-1-20240101");
+                Assert.Equal(new[] { hour, hour.AddMinutes(2), hour.AddMinutes(7), hour.AddHours(1).AddMinutes(1) }, candles.Select(x => x.Time.ToUniversalTime()));
+                Assert.Equal((100.0, 100.0, 100.0, 100.0, 1), (candles[0].Open, candles[0].High, candles[0].Low, candles[0].Close, candles[0].Count));
+                Assert.Equal((104.0, 96.0, 201.0), (candles[1].Close, candles[2].Close, candles[3].Close));
 
                 // A later hour widens the stored range; the row is not repeated.
                 server.AddArchiveFile("market_data/20240102/06/l2Book/BTC.lz4", Snapshots(hour.AddHours(3), (10, 300, 302)));
-                request.PeriodStartUtc = hour.AddHours(3);
-                request.PeriodEndUtc = hour.AddHours(3).AddMinutes(20);
-                await builder.BuildCandlesAsync(request);
+                await HyperliquidArchiveCandleBuilder.BuildFromMenuAsync("BTC", hour.AddHours(3), hour.AddHours(3).AddMinutes(20), 9);
                 using var context = Session.Instance.DbContextFactory.GetContext();
-                var row = Assert.Single(context.HistoricalMetaDatas.Where(x => x.Symbol == "BTC" && x.DataProviderId == 9 && x.DataSeriesValue == 5));
-                Assert.Equal((hour, hour.AddHours(3).AddMinutes(15).AddTicks(-1)), (row.PeriodStart, row.PeriodEnd));
-                Assert.Equal(4, MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-5-20240101").Count);
+                var row = Assert.Single(context.HistoricalMetaDatas.Where(x => x.Symbol == "BTC" && x.DataProviderId == 9 && x.DataSeriesValue == 1));
+                Assert.Equal((hour, hour.AddHours(3).AddMinutes(11).AddTicks(-1)), (row.PeriodStart, row.PeriodEnd));
+                Assert.Equal(5, MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-1-20240101").Count);
             }
             finally
             {
@@ -427,15 +444,15 @@ namespace GalteVan.Tests
 
         /// <summary>
         /// The connection as the program makes it: a Connections row with its option rows, loaded
-        /// by the session, which connects it because it is set to auto-connect.
+        /// by the session, then connected as the main window's Connect does.
         /// </summary>
-        private HyperliquidConnection Load(HyperliquidStandInServer? server, params (string Name, string Value)[] options)
+        private async Task<HyperliquidConnection> Load(HyperliquidStandInServer? server, params (string Name, string Value)[] options)
         {
             var name = "Hyperliquid " + Guid.NewGuid().ToString("N");
             using (var context = Session.Instance.DbContextFactory.GetContext())
             {
                 var row = new Connection { Name = name, DataProviderId = context.DataProviders.Single(x => x.Code == "Hyperliquid").Id };
-                foreach (var (option, value) in options.Append(("AutoConnect", "True")).Concat(server == null ? Array.Empty<(string, string)>() : new[] { ("ApiAddress", server.BaseAddress.ToString()) }))
+                foreach (var (option, value) in options.Concat(server == null ? Array.Empty<(string, string)>() : new[] { ("ApiAddress", server.BaseAddress.ToString()) }))
                     row.Options.Add(new ConnectionOption { Name = option, Value = value });
                 context.Connections.Add(row);
                 context.SaveChanges();
@@ -443,7 +460,9 @@ namespace GalteVan.Tests
             }
 
             Session.Instance.LoadConfiguredConnections();
-            return Assert.IsType<HyperliquidConnection>(Session.Instance.ConfiguredConnections.Single(x => x.Name == name));
+            var connection = Assert.IsType<HyperliquidConnection>(Session.Instance.ConfiguredConnections.Single(x => x.Name == name));
+            await connection.ConnectAsync();
+            return connection;
         }
 
         private static DataSeriesParams Series(string symbol, int minutes)

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.DataProviders.Kucoin.Archive;
@@ -14,13 +15,15 @@ using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using KucoinStandIn;
+using Microsoft.EntityFrameworkCore;
 
 namespace GalteVan.Tests
 {
     /// <summary>
-    /// The KuCoin connection against the KuCoin stand-in on a free local port: each test makes a
-    /// Kucoin connection whose ServerName option points at the stand-in, as a user's saved
-    /// connection would, and goes through the connection, its client and its accounts.
+    /// The KuCoin connection against the KuCoin stand-in on a free local port: each test stores a
+    /// KuCoin Connections row whose ServerName option points at the stand-in, the session loads
+    /// it, and the test connects it as the main window's Connect does; the connections, accounts,
+    /// instruments and rows it made are removed afterwards.
     /// </summary>
     [Collection("Session")]
     public sealed class KucoinTests : IAsyncLifetime
@@ -28,9 +31,9 @@ namespace GalteVan.Tests
         private const string Key = "key-1";
         private const string Secret = "secret-1";
         private const string Passphrase = "pass-1";
-        private static int _nextConnectionId = 7100;
 
         private readonly string _archiveBaseUrl = KucoinClient.ArchiveBaseUrl;
+        private readonly List<int> _rows = new();
         private KucoinStandInServer _server = null!;
         private Kucoin _kucoin = null!;
 
@@ -56,32 +59,55 @@ namespace GalteVan.Tests
 
         public async Task DisposeAsync()
         {
-            await _kucoin.DisconnectAsync();
+            foreach (var connection in Session.Instance.ConfiguredConnections.Where(x => _rows.Contains(x.Id)).ToList())
+            {
+                await connection.DisconnectAsync();
+                Session.Instance.ConfiguredConnections.Remove(connection);
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, connection)).ToList())
+                    Session.Instance.Accounts.Remove(account);
+            }
+
+            foreach (var key in Session.Instance.Instruments.Keys.Where(key => _rows.Any(id => key.StartsWith(id + ":"))).ToList())
+                Session.Instance.Instruments.TryRemove(key, out _);
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                context.Instruments.RemoveRange(context.Instruments.Where(x => _rows.Contains(x.ConnectionId)));
+                context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
+                context.SaveChanges();
+            }
+
             await _server.DisposeAsync();
             KucoinClient.ArchiveBaseUrl = _archiveBaseUrl;
         }
 
-        private Kucoin NewConnection(string key, string secret, string passphrase)
+        /// <summary>
+        /// A KuCoin Connections row with its option rows, loaded by the session as the program does.
+        /// </summary>
+        private Kucoin NewConnection(string key, string secret, string passphrase, string? serverName = null)
         {
-            var id = Interlocked.Increment(ref _nextConnectionId);
-            return new Kucoin
+            var name = "KuCoin " + Guid.NewGuid().ToString("N");
+            using (var context = Session.Instance.DbContextFactory.GetContext())
             {
-                Id = id,
-                Name = "KuCoin " + id,
-                DataProvider = "Kucoin",
-                Options = new KucoinConnectionOptions
-                {
-                    ServerName = _server.BaseAddress.ToString(),
-                    APIKey = key,
-                    APISecret = secret,
-                    APIPassphrase = passphrase
-                }
-            };
+                var row = new Connection { Name = name, DataProviderId = context.DataProviders.Single(x => x.Code == "Kucoin").Id };
+                foreach (var (option, value) in new[] { ("ServerName", serverName ?? _server.BaseAddress.ToString()), ("APIKey", key), ("APISecret", secret), ("APIPassphrase", passphrase) })
+                    row.Options.Add(new ConnectionOption { Name = option, Value = value });
+                context.Connections.Add(row);
+                context.SaveChanges();
+                _rows.Add(row.Id);
+            }
+
+            Session.Instance.LoadConfiguredConnections();
+            return Assert.IsType<Kucoin>(Session.Instance.ConfiguredConnections.Single(x => x.Name == name));
         }
 
-        private Instrument Register(string providerSymbol, string displaySymbol, KucoinMarketType marketType)
+        /// <summary>
+        /// The instrument row the connection's instrument search stores for a KuCoin symbol; the
+        /// connection's connect makes it known to the session.
+        /// </summary>
+        private void Store(string providerSymbol, string displaySymbol, KucoinMarketType marketType)
         {
-            var instrument = new Instrument
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            context.Instruments.Add(new Instrument
             {
                 Symbol = displaySymbol,
                 LocalSymbol = providerSymbol,
@@ -89,10 +115,11 @@ namespace GalteVan.Tests
                 Type = KucoinInstrumentManager.TypeConvertTable[marketType],
                 Exchanges = marketType.ToString(),
                 ConnectionId = _kucoin.Id
-            };
-            Session.Instance.Instruments[$"{_kucoin.Id}:{providerSymbol}"] = instrument;
-            return instrument;
+            });
+            context.SaveChanges();
         }
+
+        private Instrument Known(string displaySymbol) => Session.Instance.Instruments[$"{_kucoin.Id}:{displaySymbol}"];
 
         private Account ScopedAccount(string scope)
             => Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, _kucoin) && account.ProviderScopeKey == scope);
@@ -108,7 +135,10 @@ namespace GalteVan.Tests
             }
         }
 
-        /// <summary>Connects with private access and loads the instruments, as trading needs.</summary>
+        /// <summary>
+        /// Connects with private access (order routing starts) and runs the instrument search,
+        /// which loads the instrument rules trading needs.
+        /// </summary>
         private async Task ConnectForTrading()
         {
             await _kucoin.ConnectAsync();
@@ -136,6 +166,27 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Connect_WhileAnotherConnectionRetries_TimesOnlyItsOwnClockRequest()
+        {
+            _server.ClockOffset = TimeSpan.FromSeconds(30);
+            // Nothing listens at this address: the port of a server that has stopped.
+            var stopped = await KucoinStandInServer.StartAsync();
+            var nowhere = stopped.BaseAddress.ToString();
+            await stopped.DisposeAsync();
+            var retrying = NewConnection(Key, Secret, Passphrase, nowhere);
+            var retryingConnect = retrying.ConnectAsync();
+            await Task.Delay(500);
+
+            await _kucoin.ConnectAsync();
+
+            Assert.InRange(Client.TimestampOffset.TotalSeconds, 29, 31);
+            Assert.True(_kucoin.IsBrokerSupported, Client.Message);
+            await retrying.DisconnectAsync();
+            await retryingConnect;
+            Assert.False(retrying.IsConnected);
+        }
+
+        [Fact]
         public async Task Connect_WithReadOnlyKey_OrWrongSecret_KeepsMarketDataButNoBrokerAccount()
         {
             _server.SetApiKey(Key, Secret, Passphrase, permission: "General");
@@ -151,7 +202,6 @@ namespace GalteVan.Tests
             Assert.True(wrongSecret.IsConnected);
             Assert.False(wrongSecret.IsBrokerSupported);
             Assert.Equal("Invalid KC-API-PASSPHRASE", wrongSecret.Client.Message);
-            await wrongSecret.DisconnectAsync();
         }
 
         [Fact]
@@ -241,7 +291,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task ArchiveBulkDownload_StoresTheDaysFound_AndWidensTheirHistoricalMetaDataRow()
+        public async Task ArchiveBuild_FromTheDataMenu_StoresTheDaysFound_AndWidensTheirHistoricalMetaDataRow()
         {
             var symbol = "BLK" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
             var day = new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -249,18 +299,13 @@ namespace GalteVan.Tests
             long Seconds(DateTime time) => new DateTimeOffset(time).ToUnixTimeSeconds();
             _server.AddArchiveFile(Key(day), $"time,open,close,high,low,volume\n{Seconds(day.AddHours(1))},10,11,12,9,5\n");
             _server.AddArchiveFile(Key(day.AddDays(2)), $"time,open,close,high,low,volume\n{Seconds(day.AddDays(2).AddHours(1))},20,21,22,19,1\n{Seconds(day.AddDays(2).AddHours(2))},21,20,21.5,19.5,2\n");
-            var builder = new KucoinArchiveDataBuilder();
-            var request = new KucoinArchiveBuildRequest
-            {
-                Symbol = symbol + "-USDT", Market = KucoinArchiveMarket.Spot, DataKind = KucoinArchiveDataKind.Klines,
-                DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 1, DataProviderId = 8,
-                PeriodStartUtc = day, PeriodEndUtc = day.AddDays(2).AddHours(23)
-            };
 
-            var result = await builder.BuildAsync(request);
+            // Data > Build KuCoin archive candles: one-minute spot klines, stored for KuCoin (8).
+            var result = (await KucoinArchiveDataBuilder.BuildFromMenuAsync(symbol + "-USDT", KucoinArchiveMarket.Spot, day, day.AddDays(2).AddHours(23), 8))!;
 
             // The middle day has no file: it is counted missing and the build goes on.
             Assert.Equal((3, 2, 1, 2), (result.CandleCount, result.FilesFound, result.FilesMissing, result.FilesDownloaded));
+            Assert.Contains(LogController.SnapshotLogLines(), line => line.Contains($"KuCoin archive build of {symbol}USDT: 3 candle(s) stored, 2 file(s) found, 1 missing."));
             Assert.Equal((symbol + "USDT", day.AddHours(1), day.AddDays(2).AddHours(2).AddMinutes(1)), (result.CacheSymbol, result.PeriodStartUtc, result.PeriodEndUtc));
             var stored = MarketDataStoreFactory.CreateDefault().Read(
                 Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Kucoin", "minute", "1", symbol + "USDT", "20240101"),
@@ -271,9 +316,7 @@ namespace GalteVan.Tests
             // A later build of an earlier range reuses the cached day and moves only the start of
             // the stored period.
             _server.AddArchiveFile(Key(day.AddDays(-1)), $"time,open,close,high,low,volume\n{Seconds(day.AddDays(-1).AddHours(5))},8,9,9.5,7.5,4\n");
-            request.PeriodStartUtc = day.AddDays(-1);
-            request.PeriodEndUtc = day.AddHours(23);
-            var earlier = await builder.BuildAsync(request);
+            var earlier = (await KucoinArchiveDataBuilder.BuildFromMenuAsync(symbol + "-USDT", KucoinArchiveMarket.Spot, day.AddDays(-1), day.AddHours(23), 8))!;
 
             Assert.Equal((2, 2, 1), (earlier.CandleCount, earlier.FilesFound, earlier.FilesDownloaded));
             Assert.Equal((day.AddDays(-1).AddHours(5), day.AddDays(2).AddHours(2).AddMinutes(1)), MetaDataPeriod(symbol + "USDT"));
@@ -342,11 +385,11 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task SpotOrders_PreflightNormalizesAndRefuses_CancelAndModifyReachTheExchange_FillsComeOverThePrivateStream()
+        public async Task SpotOrders_PreflightNormalizesAndRefuses_CancelAndModifyReachTheExchange_FillAndBalanceComeOverThePrivateStream()
         {
+            Store("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
             await ConnectForTrading();
-            var instrument = Register("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
-            Assert.True(await Client.SubscribeToOrderRouting(null));
+            var instrument = Known("BTCUSDT");
             await Until(() => _server.SubscriberCount("/spotMarket/tradeOrdersV2") == 1, "the private order stream");
             var account = ScopedAccount("kucoin:spot");
 
@@ -382,17 +425,37 @@ namespace GalteVan.Tests
             await Until(() => resting.OrderState == OrderState.Filled, "the fill");
             Assert.Equal((0.002, 28500.0), (resting.FilledQuantity, resting.FillPrice));
             Assert.Contains(account.GetOrdersSnapshot(), order => order.Guid == resting.Guid && order.OrderState == OrderState.Filled);
+            // The USDT the buy spent reaches the account.
+            await Until(() => account.StartingCapital == (double)_server.GetSpotBalance("USDT") && account.StartingCapital < 10000, "the balance after the fill");
+        }
+
+        [Fact]
+        public async Task SpotOrder_WhoseSizeThePreflightRounded_TakesAPriceChange()
+        {
+            Store("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
+            await ConnectForTrading();
+            var instrument = Known("BTCUSDT");
+            var account = ScopedAccount("kucoin:spot");
+            var order = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 0.0020004, LimitPrice = 29000 };
+            await account.SubmitPreparedOrderAsync(order, instrument);
+            var firstId = order.RealGuid;
+
+            account.ChangeOrderPrice(order.Guid, 28500);
+
+            await Until(() => order.RealGuid != firstId, "the replacement order id");
+            var replacement = _server.GetOrder(order.RealGuid)!;
+            Assert.Equal((28500m, 0.002m, true), (replacement.Price, replacement.Size, replacement.IsActive));
         }
 
         [Fact]
         public async Task FuturesOrders_UseTheAccountsMarginAndPositionMode_AndThePositionAndBalanceFollowTheFill()
         {
-            await ConnectForTrading();
-            var instrument = Register("XBTUSDTM", "BTCUSDT.PERP", KucoinMarketType.Futures);
+            Store("XBTUSDTM", "BTCUSDT.PERP", KucoinMarketType.Futures);
             _server.SetOrderBook("XBTUSDTM", new[] { (40000m, 100m) }, new[] { (40001m, 100m) });
             _server.AddTrade("XBTUSDTM", 40000m, 1m, "buy", DateTime.UtcNow);
             _server.SetMarginMode("XBTUSDTM", "ISOLATED");
-            Assert.True(await Client.SubscribeToOrderRouting(null));
+            await ConnectForTrading();
+            var instrument = Known("BTCUSDT.PERP");
             await Until(() => _server.SubscriberCount("/contractMarket/tradeOrders") == 1, "the private futures stream");
             var account = ScopedAccount("kucoin:futures:USDT");
 
@@ -420,12 +483,11 @@ namespace GalteVan.Tests
         public async Task OpenOrders_PlacedElsewhereAreImported_AndClientOrderIdsReconcile()
         {
             var externalId = _server.AddExternalOrder("BTC-USDT", "sell", 45000m, 0.003m, "placed-on-web");
+            Store("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
+
             await ConnectForTrading();
-            Register("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
+
             var account = ScopedAccount("kucoin:spot");
-
-            Assert.True(await Client.SubscribeToOrderRouting(null));
-
             var imported = Assert.Single(account.GetOrdersSnapshot());
             Assert.Equal((externalId, "placed-on-web", OrderAction.Sell, OrderType.Limit), (imported.Sid, imported.Guid, imported.OrderAction, imported.OrderType));
             Assert.Equal((0.003, 45000.0, OrderState.Working), (imported.Quantity, imported.LimitPrice, imported.OrderState));
@@ -471,7 +533,6 @@ namespace GalteVan.Tests
                 Assert.Equal(0, instrument.TakerFeeRate);
                 Assert.Equal("Unavailable: a validated KuCoin Classic private account is required for exact fee lookup", instrument.FeeRateSource);
             });
-            await anonymous.DisconnectAsync();
         }
     }
 }

@@ -329,6 +329,20 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                     // with stale capability flags.
                     IsConnected = true;
                     LogController.Print("Hyperliquid successfully connected!", true);
+                    // With the accounts listening, a trading wallet starts order routing (which
+                    // loads the account state), an address alone only the account state.
+                    if (_options?.EnableTrading == true && Client is HyperliquidClient accountClient)
+                    {
+                        if (EvmWalletValidator.HasValidApiWalletCredentials(_options.MainWalletAddress, _options.ApiWalletPrivateKey))
+                        {
+                            if (!await accountClient.SubscribeToOrderRouting(null))
+                                LogController.Print($"Hyperliquid order routing not subscribed: {accountClient.Message}", true);
+                        }
+                        else if (EvmWalletValidator.IsValidAddress(_options.MainWalletAddress))
+                        {
+                            await accountClient.InitAccount();
+                        }
+                    }
                     OnPropertyChanged(nameof(IsBuilderFeeApproved));
                     OnPropertyChanged(nameof(IsBrokerSupported));
                     OnPropertyChanged(nameof(IsWalletConnected));

@@ -514,9 +514,9 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
             // Available funds are the total minus held USDC, floored at zero. For example, a total
             // of 100 with a hold of 30 publishes 70, and a hold of 120 publishes 0. Spot balances
-            // carry no unrealized PnL, so 0 is passed. Like a zero perps snapshot, a spot wallet
-            // without USDC does not overwrite a funded perps balance, whichever stream came last.
-            if (accountBalance > 0 || _lastPerpsAccountValue <= 0)
+            // carry no unrealized PnL, so 0 is passed. The spot USDC stands in only for an empty
+            // perps account: it never overwrites a funded perps balance, whichever stream came last.
+            if (_lastPerpsAccountValue <= 0)
             {
                 PublishAccountBalance(accountBalance, 0, Math.Max(0, accountBalance - usdcHold));
             }

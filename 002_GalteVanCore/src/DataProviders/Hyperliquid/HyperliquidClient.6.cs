@@ -153,7 +153,7 @@ public sealed partial class HyperliquidClient
 
         var filled = ToDouble(result.FilledQuantity, 0);
         // On a full fill, Quantity is replaced by the exchange's filled size when that size is
-        // positive, and the fill date uses local time.
+        // positive, all of it is filled, and the fill date uses local time.
         if (result.Status == OrderStatus.Filled)
         {
             if (filled > 0)
@@ -161,6 +161,8 @@ public sealed partial class HyperliquidClient
                 order.Quantity = filled;
             }
 
+            order.FilledQuantity = order.Quantity;
+            order.RemainingQuantity = 0;
             order.OrderFillDate = DateTime.Now;
         }
 

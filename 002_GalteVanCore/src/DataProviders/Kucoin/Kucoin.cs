@@ -297,6 +297,13 @@ public class Kucoin : ConnectionBase, IDataProvider
 					// skips creating scoped accounts while the connection is still disconnected.
 					ApplyPrivateCapabilities(_privateCapabilities);
 					await RefreshBrokerAccountSummary();
+					// The connection's stored instruments are made known first, so orders and
+					// positions the streams report resolve to them.
+					using (var context = Session.Instance.DbContextFactory.GetContext())
+						foreach (var instrument in context.Instruments.Where(x => x.ConnectionId == Id).ToList())
+							Session.Instance.Instruments.TryAdd($"{Id}:{instrument.Symbol}", instrument);
+					if (!await Task.Run(() => Client.SubscribeToOrderRouting(null)))
+						LogController.Print($"KuCoin order routing not subscribed: {Client.Message}", true);
 				}
 				OnPropertyChanged(nameof(IsConnected));
 				OnPropertyChanged(nameof(IsBrokerSupported));

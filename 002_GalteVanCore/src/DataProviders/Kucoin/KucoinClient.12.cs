@@ -131,8 +131,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 quantityIncrement = (double)metadata.QuantityIncrement;
             }
 
-            // Futures sizes are converted to contracts using the increment. Spot sizes are sent as
-            // the raw quantity in invariant culture.
+            // Futures sizes are converted to contracts using the increment. Spot sizes are rounded
+            // down to the increment, as the submit preflight sent them.
             var request = new ModifyOrderRequest
             {
                 Symbol = providerSymbol,
@@ -140,7 +140,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 NewPrice = GetModifyPrice(order)?.ToString(CultureInfo.InvariantCulture),
                 NewSize = marketType == KucoinMarketType.Futures
                     ? ResolveFuturesContractSize(order.Quantity, providerSymbol, quantityIncrement).ToString(CultureInfo.InvariantCulture)
-                    : order.Quantity.ToString(CultureInfo.InvariantCulture)
+                    : (quantityIncrement > 0 ? NormalizeQuantityIncrement(order.Quantity, quantityIncrement) : order.Quantity).ToString(CultureInfo.InvariantCulture)
             };
 
             return request;

@@ -33,9 +33,9 @@ namespace GalteVan.Core.DataProviders.Kucoin
         /// Public GET with up to 5 attempts. Every attempt takes the shared semaphore and then
         /// waits for the shared pacing slot, so all public calls in the process are serialised and
         /// spaced. A body code other than "200000" throws at once. A body with no code is returned
-        /// as it is.
+        /// as it is. requestSending runs as each attempt's request is sent.
         /// </summary>
-        private async Task<JObject> GetJson(string url, CancellationToken cancellationToken = default)
+        private async Task<JObject> GetJson(string url, CancellationToken cancellationToken = default, Action requestSending = null)
         {
             string lastContent = null;
             HttpStatusCode lastStatusCode = 0;
@@ -50,6 +50,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 try
                 {
                     await WaitForPublicHttpSlot(cancellationToken).ConfigureAwait(false);
+                    requestSending?.Invoke();
                     using (HttpResponseMessage response = await _httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false))
                     {
                         lastContent = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);

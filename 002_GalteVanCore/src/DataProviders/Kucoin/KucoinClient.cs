@@ -40,10 +40,10 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
     /// </summary>
     private async Task SynchronizeTimestampOffset(CancellationToken cancellationToken = default)
     {
-        // Both local readings are taken right next to the request so that the round trip covers
-        // only the network call.
+        // The start is taken again as the request is sent, after any wait for the shared public
+        // request slot, so that the round trip covers only the network call.
         var requestStartedUtc = DateTimeOffset.UtcNow;
-        var response = await GetJson(_spotBaseUrl + "/api/v1/timestamp", cancellationToken).ConfigureAwait(false);
+        var response = await GetJson(_spotBaseUrl + "/api/v1/timestamp", cancellationToken, () => requestStartedUtc = DateTimeOffset.UtcNow).ConfigureAwait(false);
         var requestCompletedUtc = DateTimeOffset.UtcNow;
 
         var code = response["code"]?.ToString();

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Hyperliquid.Models.Response;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
@@ -43,6 +44,36 @@ public sealed class HyperliquidArchiveCandleBuilder
         if (!await ArchiveObjectExistsAsync("market_data/20230916/9/l2Book/SOL.lz4", token).ConfigureAwait(false))
         {
             throw new InvalidOperationException("Hyperliquid archive access test did not find the expected sample archive object.");
+        }
+    }
+
+    /// <summary>
+    /// Data > Build Hyperliquid archive candles: one-minute mid-price candles of the symbol over
+    /// the UTC period, stored for the data provider given. The builder's messages and the outcome
+    /// go to the log; a failed build is logged and gives null.
+    /// </summary>
+    public static async Task<HyperliquidArchiveBuildResult?> BuildFromMenuAsync(string symbol, DateTime periodStartUtc, DateTime periodEndUtc, int dataProviderId, CancellationToken token = default)
+    {
+        var builder = new HyperliquidArchiveCandleBuilder();
+        builder.RaiseMessageEvent += (_, args) => LogController.Print($"{args.Message} {args.SubMessage}", false);
+        try
+        {
+            var result = await builder.BuildCandlesAsync(new HyperliquidArchiveBuildRequest
+            {
+                Symbol = symbol,
+                DataSeriesType = DataSeriesType.Minute,
+                DataSeriesValue = 1,
+                PeriodStartUtc = periodStartUtc,
+                PeriodEndUtc = periodEndUtc,
+                DataProviderId = dataProviderId
+            }, token).ConfigureAwait(false);
+            LogController.Print($"Hyperliquid archive build of {symbol}: {result.CandleCount} candle(s) stored from {result.SnapshotCount} snapshot(s), {result.FilesFound} file(s) found, {result.FilesMissing} missing.", true);
+            return result;
+        }
+        catch (Exception exception)
+        {
+            LogController.Print($"Hyperliquid archive build of {symbol} failed: {exception.Message}", true);
+            return null;
         }
     }
 

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using GalteVan.Core.Classes;
+using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
@@ -90,6 +91,38 @@ public sealed class KucoinArchiveDataBuilder
         var result = symbols.ToList();
         SymbolIndexCache[cacheKey] = result;
         return result;
+    }
+
+    /// <summary>
+    /// Data > Build KuCoin archive candles: the one-minute klines of the symbol in its market over
+    /// the UTC period, stored for the data provider given. The builder's messages and the outcome
+    /// go to the log; a failed build is logged and gives null.
+    /// </summary>
+    public static async Task<KucoinArchiveBuildResult> BuildFromMenuAsync(string symbol, KucoinArchiveMarket market, DateTime periodStartUtc, DateTime periodEndUtc, int dataProviderId, CancellationToken token = default)
+    {
+        var builder = new KucoinArchiveDataBuilder();
+        builder.RaiseMessageEvent += (_, args) => LogController.Print($"{args.Message} {args.SubMessage}", false);
+        try
+        {
+            var result = await builder.BuildAsync(new KucoinArchiveBuildRequest
+            {
+                Symbol = symbol,
+                Market = market,
+                DataKind = KucoinArchiveDataKind.Klines,
+                DataSeriesType = DataSeriesType.Minute,
+                DataSeriesValue = 1,
+                PeriodStartUtc = periodStartUtc,
+                PeriodEndUtc = periodEndUtc,
+                DataProviderId = dataProviderId
+            }, token).ConfigureAwait(false);
+            LogController.Print($"KuCoin archive build of {result.CacheSymbol}: {result.CandleCount} candle(s) stored, {result.FilesFound} file(s) found, {result.FilesMissing} missing.", true);
+            return result;
+        }
+        catch (Exception exception)
+        {
+            LogController.Print($"KuCoin archive build of {symbol} failed: {exception.Message}", true);
+            return null;
+        }
     }
 
     public async Task<KucoinArchiveBuildResult> BuildAsync(KucoinArchiveBuildRequest request, CancellationToken token = default)
