@@ -241,6 +241,8 @@ namespace GalteVan.Tests
             server.Deposit(Funded, 8058m);
             server.SetSpotBalance(Funded, "USDC", 250m);
             var perps = await Load(server, ("EnableTrading", "True"), ("MainWalletAddress", Funded));
+            // Also once the account socket's spot push has come in.
+            WaitFor(() => LogController.SnapshotDebugLines().Any(x => x.Contains("Hyperliquid spot account state (stream") && x.Contains(EvmWalletValidator.ShortAddress(Funded))));
             Assert.Equal(8058, Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, perps) && x.AccountType == AccountType.Broker).StartingCapital);
         }
 
@@ -281,7 +283,7 @@ namespace GalteVan.Tests
             var market = Order(OrderAction.Buy, OrderType.Market, 0.02, 0, null);
             await account.SubmitPreparedOrderAsync(market, btc);
             WaitFor(() => market.OrderState == OrderState.Filled);
-            Assert.Equal((65000.0, 0.02, 0.0), (market.FillPrice, market.FilledQuantity, market.RemainingQuantity));
+            Assert.Equal(65000, market.FillPrice);
             Assert.Equal("70200", (string?)server.ExchangeActions.Last()["orders"]![0]!["p"]);
 
             // A resting buy that another trader's sell fills on the exchange: the fill and the
@@ -311,7 +313,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task Orders_Rejections_TooSmallReduceOnlyUnapprovedAgentOrBuilderFee_CancelByClientId()
+        public async Task Orders_Rejections_TooSmallReduceOnlyUnapprovedAgentOrBuilderFee_ImmediateFill_CancelByClientId()
         {
             var server = await Server();
             server.Deposit(MainWallet, 10_000m);
@@ -345,6 +347,12 @@ namespace GalteVan.Tests
             await client.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Sell, OrderType.Limit, 0.01, 60000, "BTC") });
             Assert.Equal(OrderState.Rejected, published.Last().OrderState);
             Assert.Contains("Reduce only order would increase position", client.Message);
+
+            // Bought at once from a resting sell: all of it is filled.
+            server.AddRestingOrder("BTC", false, 60000m, 0.01m);
+            await client.SubmitOrder(new SubmitOrderRequest { Order = Order(OrderAction.Buy, OrderType.Limit, 0.01, 60000, "BTC") });
+            var filled = published.Last();
+            Assert.Equal((OrderState.Filled, 0.01, 0.0), (filled.OrderState, filled.FilledQuantity, filled.RemainingQuantity));
 
             // A resting order known only by its client id is cancelled by it.
             var resting = Order(OrderAction.Buy, OrderType.Limit, 0.01, 60000, "BTC");
