@@ -103,15 +103,21 @@ public class ChartWindow : Window
         }
     }
 
-    private void AddStrategy(Type type)
+    /// <summary>
+    /// The series the new script adds with AddDataSeries are loaded before the chart is calculated
+    /// again.
+    /// </summary>
+    private async void AddStrategy(Type type)
     {
         _liveChart.AddStrategy((StrategyBase)Activator.CreateInstance(type));
+        await DataCalcContext.LoadPendingDataSeriesAsync();
         Recalculate();
     }
 
-    private void AddIndicator(Type type)
+    private async void AddIndicator(Type type)
     {
         DataCalcContext.AddScript((ScriptBase)Activator.CreateInstance(type));
+        await DataCalcContext.LoadPendingDataSeriesAsync();
         Recalculate();
     }
 

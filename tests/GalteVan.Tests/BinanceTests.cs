@@ -249,8 +249,7 @@ namespace GalteVan.Tests
         public async Task StandInStartedByItself_WithTheReadmesFile_ListsItsSymbols_AndKlinesOfItsTrades()
         {
             using var standIn = new StandInProgram("BinanceStandIn", StandInProgram.Shipped("BinanceStandIn", "binance.example.json"));
-            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = (standIn.Address.TrimEnd('/'), $"ws://127.0.0.1:{standIn.Port}/ws");
-            var connection = await Load();
+            var connection = await Load(server: standIn.Address.TrimEnd('/'));
 
             var instrument = Assert.Single((await connection.GetInstruments()).Cast<BinanceInstrument>(), x => x.Type == MarketType.Spot);
             var day = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc);

@@ -62,7 +62,7 @@ namespace GalteVan.Tests
         /// A DxFeed Connections row with the login options, loaded by the session as at start-up;
         /// with autoConnect the session connects it and this waits for the outcome.
         /// </summary>
-        private async Task<DxFeed> Load(string password = "secret", bool autoConnect = true)
+        private async Task<DxFeed> Load(string password = "secret", bool autoConnect = true, string server = null)
         {
             var session = Session.Instance;
             var row = new Connection { Name = "dxFeed " + Guid.NewGuid().ToString("N") };
@@ -73,7 +73,7 @@ namespace GalteVan.Tests
                 {
                     new ConnectionOption { Name = "UserName", Value = "trader" },
                     new ConnectionOption { Name = "Password", Value = password },
-                    new ConnectionOption { Name = "ServerAddress", Value = _server.BaseAddress.ToString() },
+                    new ConnectionOption { Name = "ServerAddress", Value = server ?? _server.BaseAddress.ToString() },
                     new ConnectionOption { Name = "AutoConnect", Value = autoConnect.ToString() }
                 };
                 context.Connections.Add(row);
@@ -190,9 +190,7 @@ namespace GalteVan.Tests
         public async Task StandInStartedByItself_WithTheReadmesFile_GivesItsProfilesAndCandles()
         {
             using var standIn = new StandInProgram("DxFeedStandIn", "trader", "secret", StandInProgram.Shipped("DxFeedStandIn", "dxfeed.example.json"));
-            (DxFeedEndpoints.TokenBaseUrl, DxFeedEndpoints.InstrumentsBaseUrl, DxFeedEndpoints.HistoricalDataBaseUrl) =
-                (standIn.Address + "api/v1/token", standIn.Address + "ipf", standIn.Address + "candledata");
-            var connection = await Load();
+            var connection = await Load(server: standIn.Address);
 
             var instruments = (await connection.GetInstruments()).Cast<DxFeedInstrument>().ToList();
             var day = new DateTime(2026, 12, 14, 0, 0, 0, DateTimeKind.Utc);

@@ -909,7 +909,6 @@ namespace GalteVan.Tests
     public class TradeCopierSessionTests : IAsyncLifetime
     {
         private const string Symbol = "BTCUSDT";
-        private readonly (string Address, string Stream) _shipped = (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl);
         private readonly List<int> _rows = new List<int>();
         private readonly List<ConnectionBase> _connections = new List<ConnectionBase>();
         private readonly List<TradeCopierConfiguration> _configurations = new List<TradeCopierConfiguration>();
@@ -923,7 +922,6 @@ namespace GalteVan.Tests
         {
             _host = await BinanceStandInServer.StartAsync();
             _host.AddSymbol(Symbol, "BTC", "USDT");
-            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = (_host.RestAddress, _host.StreamAddress);
             _ticker = Task.Run(async () =>
             {
                 while (!_stop.IsCancellationRequested)
@@ -956,7 +954,6 @@ namespace GalteVan.Tests
                     Session.Instance.Accounts.Remove(account);
             }
 
-            (BinanceEndpoints.SpotBaseUrl, BinanceEndpoints.SpotStreamUrl) = _shipped;
             await _host.DisposeAsync();
             using var context = Session.Instance.DbContextFactory.GetContext();
             context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
@@ -1077,6 +1074,7 @@ namespace GalteVan.Tests
                     {
                         new ConnectionOption { Name = "APIKey", Value = "key" },
                         new ConnectionOption { Name = "APISecret", Value = "secret" },
+                        new ConnectionOption { Name = "ServerName", Value = _host.RestAddress },
                         new ConnectionOption { Name = "AutoConnect", Value = "True" }
                     };
                     context.Connections.Add(row);
