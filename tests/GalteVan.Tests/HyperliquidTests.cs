@@ -88,7 +88,7 @@ namespace GalteVan.Tests
         public async Task StandInStartedByItself_ListsThePerpetualAndTheSpotMarketOfItsCommandLine()
         {
             using var standIn = new StandInProgram("HyperliquidStandIn", "BTC:5:40:65000", "PURR/USDC:0:0.2");
-            var connection = Load(null, ("ApiAddress", standIn.Address));
+            var connection = await Load(null, ("ApiAddress", standIn.Address));
             WaitFor(() => connection.IsConnected);
 
             var instruments = (await connection.GetInstruments()).Cast<HyperliquidInstrument>().ToList();
@@ -458,7 +458,7 @@ namespace GalteVan.Tests
             var server = await Server();
             await using var wallet = await WalletStandIn.WalletStandInServer.StartAsync(WalletKey, server.BaseAddress);
             Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", wallet.BaseAddress.ToString());
-            var connection = Load(server);
+            var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
 
             // Hyperliquid > Connect wallet, the user funding 25 USDC when asked.

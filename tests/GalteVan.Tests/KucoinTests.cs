@@ -245,7 +245,7 @@ namespace GalteVan.Tests
             }));
             using var standIn = new StandInProgram("KucoinStandIn", file);
             File.Delete(file);
-            var kucoin = new Kucoin { Id = Interlocked.Increment(ref _nextConnectionId), Name = "KuCoin by itself", DataProvider = "Kucoin", Options = new KucoinConnectionOptions { ServerName = standIn.Address } };
+            var kucoin = NewConnection(Key, Secret, Passphrase, standIn.Address);
 
             var instrument = Assert.Single((await kucoin.GetInstruments()).Cast<KucoinInstrument>());
             var request = ((KucoinClient)kucoin.Client).GetHistoricalDataRequest(new DataSeriesParams { Instrument = new Instrument { Symbol = "SOL-USDT", LocalSymbol = "SOL-USDT", DpId = "SOL-USDT", Exchanges = "Spot" } }, minute.AddMinutes(-5), DateTime.UtcNow);
