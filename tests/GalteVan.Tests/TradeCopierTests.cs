@@ -135,10 +135,12 @@ namespace GalteVan.Tests
             venue.Feed.SetPrice("XYZ", 100);
             var limit = await venue.Submit(OrderAction.Buy, OrderType.Limit, 1, limit: 90);
 
-            Assert.False(await venue.Account.ChangeOrderAsync(limit.Guid, 1, 90, null));
+            // A change with nothing to change, and a cancel of an order already final, are done.
+            Assert.True(await venue.Account.ChangeOrderAsync(limit.Guid, 1, 90, null));
             Assert.True(await venue.Account.ChangeOrderAsync(limit.Guid, 2, 101, null));
             Assert.Equal((OrderState.Filled, 2d, 100d), (limit.OrderState, limit.Quantity, limit.FillPrice));
-            Assert.False(await venue.Account.CancelOrderAsync(limit.Guid));
+            Assert.True(await venue.Account.CancelOrderAsync(limit.Guid));
+            Assert.False(await venue.Account.ChangeOrderAsync(limit.Guid, 3, 101, null));
             Assert.False(await venue.Account.ChangeOrderAsync("unknown", 1, 1, null));
 
             var resting = await venue.Submit(OrderAction.Sell, OrderType.Limit, 1, limit: 120);
@@ -983,6 +985,26 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task QuantityOnlyChange_ThatTheCapAbsorbs_IsNoFailure()
+        {
+            var (lead, a, b) = await ThreeAccounts();
+            var engine = Start(CopyMode.Order, lead, a, b);
+            var failures = new List<string>();
+            engine.WorkingOrderMutationFailed += (_, e) => failures.Add(e.ErrorMessage);
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 1);
+            await WaitFor(() => Signed(a) == 1 && Signed(b) == 1);
+            var stop = await Submit(lead, OrderAction.Sell, OrderType.StopMarket, 4, stop: 90, oco: "G1");
+            await WaitFor(() => new[] { a, b }.All(follower => follower.GetOrdersSnapshot()
+                .Any(order => order.OrderType == OrderType.StopMarket && order.OrderState == OrderState.Working)));
+
+            // The followers' stops stay 1; a copy queued after the change is placed once it is mirrored.
+            Assert.True(await lead.ChangeOrderAsync(stop.Guid, 2, null, null));
+            await Submit(lead, OrderAction.Buy, OrderType.Limit, 1, limit: 80);
+            await WaitFor(() => a.GetOrdersSnapshot().Any(order => order.OrderType == OrderType.Limit && order.OrderState == OrderState.Working));
+            Assert.Empty(failures);
+        }
+
+        [Fact]
         public async Task OrderMode_TheLeadersFill_LeavesTheFollowersCopyToFill()
         {
             var (lead, a, b) = await ThreeAccounts();
@@ -1054,6 +1076,24 @@ namespace GalteVan.Tests
             Assert.Equal((0d, 0d, 2d), (Signed(a), Signed(b), Signed(lead)));
             _runner.Toggle(config);
             Assert.Null(_runner.GetRunning(config.Id));
+        }
+
+        [Fact]
+        public async Task FlattenFollowers_CancelsTheirMirroredStops_SoThePriceThroughTheStopLeavesThemFlat()
+        {
+            var (lead, a, b) = await ThreeAccounts();
+            var engine = Start(CopyMode.Order, lead, a, b);
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 2);
+            await WaitFor(() => Signed(a) == 2 && Signed(b) == 2);
+            await Submit(lead, OrderAction.Sell, OrderType.StopMarket, 2, stop: 90);
+            Order[] FollowerStops() => new[] { a, b }.Select(follower => follower.GetOrdersSnapshot()
+                .SingleOrDefault(order => order.OrderType == OrderType.StopMarket)).ToArray();
+            await WaitFor(() => FollowerStops().All(order => order?.OrderState == OrderState.Working));
+
+            await TradeCopierRunner.FlattenFollowersAsync(engine);
+            Volatile.Write(ref _price, 89);
+            await WaitFor(() => Signed(lead) == 0 && FollowerStops().All(order => order.OrderState != OrderState.Working));
+            Assert.Equal((0d, 0d), (Signed(a), Signed(b)));
         }
 
         /// <summary>

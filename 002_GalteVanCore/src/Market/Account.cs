@@ -375,14 +375,16 @@ public class Account : INotifyPropertyChanged
 
     /// <summary>
     /// Cancels the tracked order whose Guid or provider id is orderId and waits until the cancel is
-    /// done (local paper) or sent. False when the order is not tracked here or already final; a
-    /// routing failure is thrown.
+    /// done (local paper) or sent. True as well when the order is already final (nothing is left
+    /// to cancel); false when the order is not tracked here; a routing failure is thrown.
     /// </summary>
     public async Task<bool> CancelOrderAsync(string orderId)
     {
         Order order = FindOrder(orderId);
-        if (order == null || IsFinal(order.OrderState))
+        if (order == null)
             return false;
+        if (IsFinal(order.OrderState))
+            return true;
 
         if (AccountType == AccountType.LocalPaper)
             return PaperExchange.Cancel(order);
@@ -400,8 +402,8 @@ public class Account : INotifyPropertyChanged
 
     /// <summary>
     /// Changes the quantity, the limit price (price) and the stop price (trigger) of a tracked
-    /// order; a null or non-positive value keeps the current one. False when the order is not
-    /// tracked here, already final, or nothing would change; a routing failure is thrown.
+    /// order; a null or non-positive value keeps the current one. True as well when nothing would
+    /// change; false when the order is not tracked here or already final; a routing failure is thrown.
     /// </summary>
     public async Task<bool> ChangeOrderAsync(string orderId, double? quantity, double? price, double? trigger)
     {
@@ -413,7 +415,7 @@ public class Account : INotifyPropertyChanged
                        || (price > 0 && price != order.LimitPrice)
                        || (trigger > 0 && trigger != order.StopPrice);
         if (!changes)
-            return false;
+            return true;
 
         if (quantity > 0)
         {

@@ -135,7 +135,7 @@ namespace GalteVan.Core.TradeCopier
                 if (!changed)
                 {
                     var message = $"Mirrored {mutation.Kind.ToString().ToLowerInvariant()} was not applied for " +
-                                  $"{followerRecord.FollowerAccountName}: follower order was not found or had no change";
+                                  $"{followerRecord.FollowerAccountName}: follower order was not found or is final";
                     Log(message, LogLevel.Warning);
                     OnWorkingOrderMutationFailed(mutation, message);
                     return;
@@ -492,6 +492,15 @@ namespace GalteVan.Core.TradeCopier
                 Log($"Flatten failed: follower {followerName} has no active account", LogLevel.Warning);
                 return false;
             }
+
+            // The copier's working copies on the follower are cancelled before the closes, so none
+            // of them (a mirrored stop) reopens a position once the price reaches it.
+            foreach (var copy in _orderMap.GetFollowerRecords()
+                         .Select(record => FindFollowerOrder(followerAccount, record.FollowerOrderId))
+                         .Where(copy => copy?.Instrument != null && !IsFinalOrderState(copy.OrderState)
+                             && (instrumentAllowlist == null || instrumentAllowlist.Contains(
+                                 ResolveInstrumentSymbol(copy.Instrument), StringComparer.OrdinalIgnoreCase))))
+                await followerAccount.CancelOrderAsync(copy.Guid).WaitAsync(cancellationToken).ConfigureAwait(false);
 
             var submitted = 0;
             var resolvedOwnedQuantities = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);

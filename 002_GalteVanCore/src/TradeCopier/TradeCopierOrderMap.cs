@@ -32,6 +32,14 @@ internal sealed class TradeCopierOrderMap
 
         return _relationships.TryGetValue(sourceOrderId, out var relationship) ? relationship : null;
     }
+
+    /// <summary>
+    /// The follower records of every source order.
+    /// </summary>
+    public IEnumerable<TradeCopyFollowerRecord> GetFollowerRecords()
+    {
+        return _relationships.Values.SelectMany(relationship => relationship.GetFollowerSnapshot());
+    }
 }
 
 /// <summary>
