@@ -1,3 +1,4 @@
+using System.Globalization;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.DataCalc;
@@ -990,6 +991,29 @@ namespace GalteVan.Tests
             Assert.Equal(("NQ", 1), (one["strongest"]!["Symbol"]!.ToString(), (int)one["resultCount"]!));
             var byId = Ok(Run("research.market_scan", ("datasetId", es.Id.ToString())));
             Assert.Equal(1, (int)byId["resultCount"]!);
+        }
+
+        /// <summary>
+        /// volumeSpikeRatio=2.5 typed into Research > Run research tool... on a de-DE machine reads as
+        /// 2.5, as under the invariant culture: ES's 3x volume stays a spike.
+        /// </summary>
+        [Fact]
+        public void RunResearchTool_ReadsADecimalArgumentTheSameInEveryCulture()
+        {
+            SavePlainDataset(ResearchLabTests.MarketDataset("ES", breakout: true));
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                var invariant = Ok(_bridge.ExecuteToLog("research.market_scan", "volumeSpikeRatio=2.5"))["strongest"]!["ConfidenceScore"];
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var german = Ok(_bridge.ExecuteToLog("research.market_scan", "volumeSpikeRatio=2.5"))["strongest"]!["ConfidenceScore"];
+                Assert.Equal((double)invariant!, (double)german!);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

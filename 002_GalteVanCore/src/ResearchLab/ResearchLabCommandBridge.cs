@@ -69,13 +69,17 @@ public class ResearchLabCommandBridge
     /// <summary>
     /// The main window's Research items: runs a tool with its arguments given as name=value pairs
     /// separated by spaces (a value that holds spaces in double quotes, a list as a,b) and prints
-    /// the result to the log.
+    /// the result to the log. A number (2.5, written with a point) is handed over as a number, so it
+    /// reads the same in every culture.
     /// </summary>
     public ResearchLabCommandResult ExecuteToLog(string tool, string? arguments)
     {
         var args = new Dictionary<string, object>();
         foreach (Match match in Regex.Matches(arguments ?? string.Empty, "([^\\s=]+)=(?:\"([^\"]*)\"|(\\S*))"))
-            args[match.Groups[1].Value] = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
+        {
+            var value = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
+            args[match.Groups[1].Value] = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : value;
+        }
         var result = Execute(tool, args);
         LogController.Print(result.Success
             ? $"{tool}: {JsonConvert.SerializeObject(result.Data)}"
