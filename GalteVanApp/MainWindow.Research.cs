@@ -6,10 +6,13 @@ namespace GalteVan
 {
     /// <summary>
     /// Research > Run research tool...: any tool of the Research Lab bridge, by name, with its
-    /// arguments as name=value pairs; the result goes to the log.
+    /// arguments as name=value pairs; the result goes to the log. The window keeps one bridge for
+    /// all its Research items, so what a tool sets (python_repair's interpreter) serves the next.
     /// </summary>
     public partial class MainWindow
     {
+        private readonly ResearchLabCommandBridge _researchLab = new ResearchLabCommandBridge();
+
         private async void RunResearchTool_Click(object sender, RoutedEventArgs e)
         {
             var tool = await DialogHelper.ShowInput(
@@ -26,7 +29,7 @@ namespace GalteVan
             if (arguments == null)
                 return;
 
-            new ResearchLabCommandBridge().ExecuteToLog(tool, arguments);
+            _researchLab.ExecuteToLog(tool, arguments);
         }
     }
 }

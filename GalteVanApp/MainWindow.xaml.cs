@@ -97,12 +97,12 @@ namespace GalteVan
         }
 
         /// <summary>
-        /// Runs the Research Lab tool named in the menu item's Tag through the command bridge (as
-        /// Rion calls it) and writes its answer to the log.
+        /// Runs the Research Lab tool named in the menu item's Tag through the window's command bridge
+        /// (as Rion calls it) and writes its answer to the log.
         /// </summary>
         private void ResearchTool_Click(object sender, RoutedEventArgs e)
         {
-            new ResearchLabCommandBridge().ExecuteToLog((string)((FrameworkElement)sender).Tag, null);
+            _researchLab.ExecuteToLog((string)((FrameworkElement)sender).Tag, null);
         }
 
         /// <summary>

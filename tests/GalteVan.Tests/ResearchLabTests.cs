@@ -1229,6 +1229,25 @@ namespace GalteVan.Tests
             Refused(missing.Execute("research.python_list_strategies", null), "Python research engine was not found");
         }
 
+        /// <summary>
+        /// The main window keeps one bridge for its Research items: with GALTEVAN_PYTHON naming a
+        /// missing interpreter, research.python_repair's interpreter serves the next item's status
+        /// and a prescan typed into Run research tool....
+        /// </summary>
+        [Fact]
+        public void RunResearchTool_AfterPythonRepair_TheWindowsBridgeRunsTheRepairedInterpreter()
+        {
+            var dataset = CrossDataset();
+            SavePlainDataset(dataset);
+            var config = CrossConfig(dataset);
+            Environment.SetEnvironmentVariable("GALTEVAN_PYTHON", Path.Combine(_folder, "no-python"));
+            var window = new ResearchLabCommandBridge();
+
+            Assert.True((bool)Ok(window.ExecuteToLog("research.python_repair", null))["repaired"]!);
+            Assert.True((bool)Ok(window.ExecuteToLog("research.python_status", null))["success"]!);
+            Ok(window.ExecuteToLog("research.prescan_strategy", $"configPath=\"{config}\""));
+        }
+
         [Theory]
         [InlineData("research.run_ml_scan", "Cloud ML scan requires the desktop ML client settings")]
         [InlineData("research.create_dataset", "Dataset creation requires a chart/data source context.")]
