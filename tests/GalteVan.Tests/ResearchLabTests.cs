@@ -1,3 +1,4 @@
+using System.Globalization;
 using GalteVan.Chart.Classes;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.DataCalc;
@@ -992,6 +993,29 @@ namespace GalteVan.Tests
             Assert.Equal(1, (int)byId["resultCount"]!);
         }
 
+        /// <summary>
+        /// volumeSpikeRatio=2.5 typed into Research > Run research tool... on a de-DE machine reads as
+        /// 2.5, as under the invariant culture: ES's 3x volume stays a spike.
+        /// </summary>
+        [Fact]
+        public void RunResearchTool_ReadsADecimalArgumentTheSameInEveryCulture()
+        {
+            SavePlainDataset(ResearchLabTests.MarketDataset("ES", breakout: true));
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                var invariant = Ok(_bridge.ExecuteToLog("research.market_scan", "volumeSpikeRatio=2.5"))["strongest"]!["ConfidenceScore"];
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var german = Ok(_bridge.ExecuteToLog("research.market_scan", "volumeSpikeRatio=2.5"))["strongest"]!["ConfidenceScore"];
+                Assert.Equal((double)invariant!, (double)german!);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void ExportDataset_WritesCsvByDefaultOrJson()
         {
@@ -1203,6 +1227,25 @@ namespace GalteVan.Tests
             var notRepaired = Ok(missing.Execute("research.python_repair", null));
             Assert.False((bool)notRepaired["success"]!);
             Refused(missing.Execute("research.python_list_strategies", null), "Python research engine was not found");
+        }
+
+        /// <summary>
+        /// The main window keeps one bridge for its Research items: with GALTEVAN_PYTHON naming a
+        /// missing interpreter, research.python_repair's interpreter serves the next item's status
+        /// and a prescan typed into Run research tool....
+        /// </summary>
+        [Fact]
+        public void RunResearchTool_AfterPythonRepair_TheWindowsBridgeRunsTheRepairedInterpreter()
+        {
+            var dataset = CrossDataset();
+            SavePlainDataset(dataset);
+            var config = CrossConfig(dataset);
+            Environment.SetEnvironmentVariable("GALTEVAN_PYTHON", Path.Combine(_folder, "no-python"));
+            var window = new ResearchLabCommandBridge();
+
+            Assert.True((bool)Ok(window.ExecuteToLog("research.python_repair", null))["repaired"]!);
+            Assert.True((bool)Ok(window.ExecuteToLog("research.python_status", null))["success"]!);
+            Ok(window.ExecuteToLog("research.prescan_strategy", $"configPath=\"{config}\""));
         }
 
         [Theory]
