@@ -94,7 +94,13 @@ public class ScriptCompileTests : IDisposable
         {
             public List<double> Seen { get; } = new();
 
-            public override void OnBarUpdate() => Seen.Add(Scaled(2).Value[0]);
+            public List<double> Averages { get; } = new();
+
+            public override void OnBarUpdate()
+            {
+                Seen.Add(Scaled(2).Value[0]);
+                Averages.Add(SMA(2)[0]);
+            }
         }
         """;
 
@@ -140,9 +146,9 @@ public class ScriptCompileTests : IDisposable
     /// <summary>
     /// The indicator files of the shipped custom project that name WPF types (brushes, colours,
     /// the dispatcher timer, sounds): the tests run without WPF, so these can't compile here and
-    /// are left out of the copy that is seeded. Indicator.cs is one, so its factories are generated.
+    /// are left out of the copy that is seeded, and so are their factories in Indicator.cs.
     /// </summary>
-    private static readonly string[] WpfBoundFiles = { "BarBigTrade.cs", "BarTimer.cs", "Indicator.cs", "NewsEcon.cs", "ORB_GalteVan.cs", "VolumeProfile.cs" };
+    private static readonly string[] WpfBoundFiles = { "BarBigTrade.cs", "BarTimer.cs", "NewsEcon.cs", "ORB_GalteVan.cs", "VolumeProfile.cs" };
 
     private const string AddonSource = """
         using GalteVan.Core.DataCalc.Addons;
@@ -208,6 +214,14 @@ public class ScriptCompileTests : IDisposable
                 continue;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_bundle, relativePath))!);
             File.Copy(file, Path.Combine(_bundle, relativePath));
+            if (Path.GetFileName(file) == "Indicator.cs")
+            {
+                var root = Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(File.ReadAllText(file)).GetRoot();
+                root = Microsoft.CodeAnalysis.SyntaxNodeExtensions.RemoveNodes(root,
+                    root.DescendantNodes().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.MethodDeclarationSyntax>().Where(method => WpfBoundFiles.Contains(method.Identifier.ValueText + ".cs")),
+                    Microsoft.CodeAnalysis.SyntaxRemoveOptions.KeepNoTrivia)!;
+                File.WriteAllText(Path.Combine(_bundle, relativePath), root.ToFullString());
+            }
         }
 
         BundledCustomScriptSeeder.SynchronizeBundle(_bundle, _project, DllPath);
@@ -275,6 +289,8 @@ public class ScriptCompileTests : IDisposable
         context.AddScript(user);
         context.Calculate();
         Assert.Equal(new[] { 20.0, 22, 24 }, (List<double>)user.GetType().GetProperty("Seen")!.GetValue(user)!);
+        // The shipped SMA through its factory in the kept Indicator.cs.
+        Assert.Equal(new[] { 10.0, 10.5, 11.5 }, (List<double>)user.GetType().GetProperty("Averages")!.GetValue(user)!);
         var scaled = Assert.Single(context.Scripts, script => script.GetType().Name == "Scaled");
         Assert.Equal(2.0, scaled.GetType().GetProperty("Factor")!.GetValue(scaled));
 

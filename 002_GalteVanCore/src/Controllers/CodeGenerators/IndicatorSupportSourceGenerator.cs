@@ -25,13 +25,13 @@ public static class IndicatorSupportSourceGenerator
 			if (string.IsNullOrWhiteSpace(className) || !generatedClasses.Add(className))
 				continue;
 
-			// Skips classes whose factory text already appears anywhere in the input, so a
-			// hand-written or previously generated "public X X(" method (Indicator.cs spells it
-			// "public GalteVan.Custom.Indicators.X X(") is not emitted twice; the check is plain
-			// text, so a match inside a comment or string also suppresses generation.
-			if (compilationText.Contains($"public {className} {className}(", StringComparison.Ordinal) ||
-				compilationText.Contains($"public GalteVan.Custom.Indicators.{className} {className}(", StringComparison.Ordinal))
-				continue;
+			// Skips the Indicator part of classes whose factory text already appears anywhere in the
+			// input, so a hand-written or previously generated "public X X(" method (Indicator.cs
+			// spells it "public GalteVan.Custom.Indicators.X X(") is not emitted twice; the Strategy
+			// part is still made. The check is plain text, so a match inside a comment or string
+			// also suppresses the Indicator part.
+			bool indicatorPartWritten = compilationText.Contains($"public {className} {className}(", StringComparison.Ordinal) ||
+				compilationText.Contains($"public GalteVan.Custom.Indicators.{className} {className}(", StringComparison.Ordinal);
 
 			HashSet<string> nestedEnumNames = declaration.Members
 				.OfType<EnumDeclarationSyntax>()
@@ -52,7 +52,7 @@ public static class IndicatorSupportSourceGenerator
 				.ToList();
 
 			generatedTrees.Add(CSharpSyntaxTree.ParseText(
-				GenerateIndicatorSupportCode(className, properties, nestedEnumNames, sourceUsings),
+				GenerateIndicatorSupportCode(className, properties, nestedEnumNames, sourceUsings, !indicatorPartWritten),
 				CSharpParseOptions.Default.WithLanguageVersion(LanguageVersion.Preview),
 				path: $"{className}.GalteVan.g.cs",
 				encoding: Encoding.UTF8));
@@ -92,7 +92,7 @@ public static class IndicatorSupportSourceGenerator
 		};
 	}
 
-	private static string GenerateIndicatorSupportCode(string className, IEnumerable<PropertyDeclarationSyntax> properties, ISet<string> nestedEnumNames, IEnumerable<string> sourceUsings)
+	private static string GenerateIndicatorSupportCode(string className, IEnumerable<PropertyDeclarationSyntax> properties, ISet<string> nestedEnumNames, IEnumerable<string> sourceUsings, bool withIndicatorPart)
 	{
 		var parameters = properties
 			.Select(property =>
@@ -133,8 +133,7 @@ public static class IndicatorSupportSourceGenerator
 		// The first overload uses the script's own Input; the Strategy overloads bind the shared
 		// indicator to the strategy's data context before delegating, so cached indicators come
 		// from that context.
-		return $@"#nullable disable
-{sourceUsingBlock}
+		string indicatorPart = $@"
 namespace GalteVan.Custom.Indicators
 {{
 	public partial class Indicator : GalteVan.Core.DataCalc.IndicatorBase
@@ -159,7 +158,9 @@ namespace GalteVan.Custom.Indicators
 		}}
 	}}
 }}
-
+";
+		return $@"#nullable disable
+{sourceUsingBlock}{(withIndicatorPart ? indicatorPart : string.Empty)}
 namespace GalteVan.Custom.Strategies
 {{
 	public partial class Strategy : GalteVan.Core.DataCalc.StrategyBase
