@@ -283,7 +283,6 @@ namespace GalteVan
                 }
             }
 
-            await context.LoadPendingDataSeriesAsync();
             context.Calculate();
             new ChartWindow(context) { Owner = this }.Show();
         }
