@@ -49,6 +49,12 @@ namespace GalteVan
                 return;
             }
 
+            if (!string.IsNullOrWhiteSpace(CommissionAmountBox.Text) && !double.TryParse(CommissionAmountBox.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out _))
+            {
+                ResultText.Text = "Enter the commission amount as a number, or leave it empty for the commission's default.";
+                return;
+            }
+
             RunButton.IsEnabled = false;
             try
             {
