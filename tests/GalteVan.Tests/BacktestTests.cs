@@ -366,7 +366,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task ScriptOrders_CancelAndChangeTheStrategysOwnOrders_InABacktest()
+        public async Task ScriptOrders_CancelAndChangeTheStrategysOwnOrders_AndIgnoreAnUnknownId_InABacktest()
         {
             TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CancelChangeCloses));
             var strategy = new CancelChangeTwoSeries();
@@ -564,8 +564,8 @@ namespace GalteVan.Tests
 
         /// <summary>
         /// Through the script API: two buy limits and a buy stop on bar 1; on bar 2 the first is
-        /// cancelled and the second changed, on bar 8 what still works is cancelled. It asks for a
-        /// five-minute series and counts that series' bars.
+        /// cancelled, an unknown id changed (ignored) and the second changed, on bar 8 what still
+        /// works is cancelled. It asks for a five-minute series and counts that series' bars.
         /// </summary>
         private sealed class CancelChangeTwoSeries : StrategyBase
         {
@@ -593,6 +593,7 @@ namespace GalteVan.Tests
                 else if (CurrentBar == 2)
                 {
                     Ctx.Orders.Cancel(Cancelled.Guid);
+                    Ctx.Orders.Change("no such order", quantity: 3);
                     Ctx.Orders.Change(Changed.Guid, quantity: 2, limitPrice: 97.5);
                 }
                 else if (CurrentBar == 8)

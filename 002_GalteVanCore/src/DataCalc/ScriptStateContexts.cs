@@ -144,7 +144,8 @@ public sealed class ScriptOrdersContext
     /// <summary>
     /// Works for non-strategy scripts too, using the account of the script's connection. Each
     /// supplied value is sent as its own call, in the order quantity, limit, stop. A strategy
-    /// without an account (a backtest) changes its own order in place, as the account would.
+    /// without an account (a backtest) changes its own order in place, as the account would, and
+    /// ignores an id that is none of its orders, as Cancel does.
     /// </summary>
     public void Change(
         string orderId,
@@ -162,8 +163,9 @@ public sealed class ScriptOrdersContext
             {
                 if (IsWorkingOrder(order))
                     ChangeOwnOrder(order, quantity, limitPrice, stopPrice);
-                return;
             }
+
+            return;
         }
 
         var account = RequireAccount();
