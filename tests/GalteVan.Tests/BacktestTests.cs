@@ -351,6 +351,20 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task RangeSeries_IsBuiltByTheRangeBuilderFromTheStoredMinutes()
+        {
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 100, 100.5, 101, 100.5, 100, 99.5, 99, 99.5));
+            var series = Series();
+            series.BarType = BarType.Range;
+            series.DataSeriesValue = 4;   // four ticks of 0.25: a bar closes once its closes span a point
+
+            var result = await Run(new AddOnce(), series);
+
+            Assert.Equal(new[] { (100d, 101d, 100d, 101d), (101, 101, 100, 100), (100, 100, 99, 99), (99, 99.5, 99, 99.5) },
+                result.Context.Candles.Select(c => (c.O, c.H, c.L, c.C)));
+        }
+
+        [Fact]
         public async Task SdkStrategy_IsFilledThroughItsHost_AndReadsTheBacktestBalance()
         {
             TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CrossCloses));

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataCalc.Bars;
 using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.DataReaders.Csv.Map.DxFeed.Classes;
 using GalteVan.Core.DataProviders.Interfaces;
@@ -68,6 +69,7 @@ public class HistoricalDataManager
         var start = dataSeriesParams.PeriodStart;
         var end = dataSeriesParams.PeriodEnd;
         var connection = _dataCalcContext?.Connection;
+        dataSeriesParams = BaseSeries(connection, dataSeriesParams, start, end);
         var byTime = new SortedDictionary<DateTime, IHistoricalCandle>();
 
         if (readStoredData)
@@ -148,7 +150,8 @@ public class HistoricalDataManager
     /// bars closing one bar length after they open), or for
     /// seconds, minutes and hours with no files of their own the 1-minute (1-second) files made
     /// into bars of the series' length. The connection's provider folder is read first, then the
-    /// imported-data folder; times already read are not read again.
+    /// imported-data folder; times already read are not read again. A series of another bar type
+    /// reads its base data (BaseSeries).
     /// </summary>
     internal static IReadOnlyList<IHistoricalCandle> ReadStored(
         IConnection connection,
@@ -156,6 +159,7 @@ public class HistoricalDataManager
         DateTime start,
         DateTime end)
     {
+        dataSeriesParams = BaseSeries(connection, dataSeriesParams, start, end);
         var store = MarketDataStoreFactory.CreateDefault();
         var type = dataSeriesParams.DataSeriesType;
         var value = Math.Max(1, dataSeriesParams.DataSeriesValue);
@@ -174,6 +178,31 @@ public class HistoricalDataManager
         return Aggregate(baseCandles, interval)
             .Where(candle => candle.Time >= start && candle.Time <= end)
             .ToList();
+    }
+
+    /// <summary>
+    /// A series of a bar type other than Time (range, renko, volume, ...) is built by its bar
+    /// builder from base data, as the chart builds it, and so is loaded, downloaded and stored as
+    /// that base data, never aggregated: the stored ticks where the builder is built from ticks and
+    /// the store holds ticks in the range, else 1-minute bars.
+    /// </summary>
+    private static DataSeriesParams BaseSeries(IConnection connection, DataSeriesParams dataSeriesParams, DateTime start, DateTime end)
+    {
+        if (dataSeriesParams.BarType == BarType.Time)
+            return dataSeriesParams;
+
+        var fromTicks = BarBuilderRegistry.FindDescriptor(dataSeriesParams)?.Metadata?.BuiltFrom == DataSeriesType.Tick &&
+                        ReadSeries(MarketDataStoreFactory.CreateDefault(), connection, dataSeriesParams.Instrument.Symbol, DataSeriesType.Tick, 1, start, end).Count > 0;
+        return new DataSeriesParams
+        {
+            Instrument = dataSeriesParams.Instrument,
+            DataSeriesType = fromTicks ? DataSeriesType.Tick : DataSeriesType.Minute,
+            DataSeriesValue = 1,
+            PeriodStart = dataSeriesParams.PeriodStart,
+            PeriodEnd = dataSeriesParams.PeriodEnd,
+            ContinuousFuturesMergeMode = dataSeriesParams.ContinuousFuturesMergeMode,
+            HistoricalFillModel = dataSeriesParams.HistoricalFillModel
+        };
     }
 
     /// <summary>
