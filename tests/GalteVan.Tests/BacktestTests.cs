@@ -409,6 +409,24 @@ namespace GalteVan.Tests
             Assert.Equal(2, strategy.ExtraBars);
         }
 
+        [Fact]
+        public async Task AddDataSeries_OfAnImportedSecondSymbol_GivesThatSymbolsBars()
+        {
+            var second = TestStore.NewSymbol();
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 10, 11, 12));
+            TestStore.WriteMinuteBars("Historical Data", second, TestStore.Closes(Day, 50, 51, 52));
+            try
+            {
+                var result = await Run(new OtherSymbolSeries(second), Series());
+
+                Assert.Equal(new[] { 50d, 51, 52 }, Assert.Single(result.Context.ExtraDataSeries).Candles.Select(c => c.C));
+            }
+            finally
+            {
+                TestStore.Delete(second);
+            }
+        }
+
         [Theory]
         [InlineData(HistoricalFillModel.OhlcStopFirst, 95, 5)]     // Open-Low-High-Close reaches the target first
         [InlineData(HistoricalFillModel.OhlcVirtualPath, 105, -5)] // both paths tried; the stop is worse for the short
@@ -612,6 +630,23 @@ namespace GalteVan.Tests
                 }
                 else if (CurrentBar == 8)
                     Ctx.Orders.CancelStrategyWorking();
+            }
+        }
+
+        private sealed class OtherSymbolSeries : StrategyBase
+        {
+            private readonly string _other;
+
+            public OtherSymbolSeries(string other) => _other = other;
+
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 1, _other);
+            }
+
+            public override void OnBarUpdate()
+            {
             }
         }
 

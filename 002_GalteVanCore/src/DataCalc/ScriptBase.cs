@@ -9,6 +9,7 @@ using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Attributes;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
@@ -273,17 +274,23 @@ namespace GalteVan.Core.DataCalc
 
         /// <summary>
         /// Asks the context for another series of the same instrument (or the named one); its bars
-        /// become series index 1, 2, … in the order they are requested.
+        /// become series index 1, 2, … in the order they are requested. A name is resolved as the
+        /// Backtest window resolves its symbol: the session's and the stored instruments, else the
+        /// symbol as it is named (imported data is stored by symbol); a name that is none of these
+        /// and has no imported data is logged.
         /// </summary>
         public void AddDataSeries(DataSeriesType dataSeriesType, int dataSeriesValue, string instrumentName)
         {
             var main = _dataCalcContext?.DataSeriesParams;
             var instrument = main?.Instrument;
             if (!string.IsNullOrWhiteSpace(instrumentName) &&
-                !string.Equals(instrumentName, instrument?.Symbol, StringComparison.OrdinalIgnoreCase) &&
-                Session.Instance.Instruments.TryGetValue(instrumentName, out var named))
+                !string.Equals(instrumentName.Trim(), instrument?.Symbol, StringComparison.OrdinalIgnoreCase))
             {
-                instrument = named;
+                var symbol = instrumentName.Trim();
+                instrument = Session.Instance.GetInstrument(symbol).GetAwaiter().GetResult();
+                if (instrument == null && !HistoricalTickDataImporter.HasExistingImportData("Historical Data", symbol, true, true, _dataCalcContext?.Connection?.Client?.IsTestMode == true))
+                    Log($"AddDataSeries: instrument {symbol} was found neither among the instruments nor in the imported data.");
+                instrument ??= new Instrument { Symbol = symbol };
             }
 
             var parameters = new DataSeriesParams
