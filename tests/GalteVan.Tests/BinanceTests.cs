@@ -246,6 +246,35 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task SevenMinuteSeries_LoadedAsTheProgramLoadsIt_IsMadeFromMinuteKlines_AndStoredAsSuch()
+        {
+            var symbol = TestStore.NewSymbol("SV") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            _server.AddTrades(symbol, Minutes(15));
+            var connection = await Load();
+            var series = Series(symbol, DataSeriesType.Minute, 7);
+            // 09:31 and 09:38 open 7-minute slots; the 1-minute klines 09:31 to 09:44 are 101 to 114.
+            series.PeriodStart = Day.AddHours(9).AddMinutes(31);
+            series.PeriodEnd = Day.AddHours(9).AddMinutes(44);
+            var manager = new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection));
+            try
+            {
+                var loaded = await manager.GetData(series, default, true, false, true);
+                var stored = await manager.GetData(series, default, true, false, false);
+
+                foreach (var candles in new[] { loaded, stored })
+                {
+                    Assert.Equal(new[] { (series.PeriodStart, 101d, 107d, 101d, 107d, 7d), (series.PeriodStart.AddMinutes(7), 108, 114, 108, 114, 7) },
+                        candles.Select(x => (x.Time, x.Open.Value, x.High.Value, x.Low.Value, x.Close.Value, x.Volume.Value)));
+                }
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
+        }
+
+        [Fact]
         public async Task StandInStartedByItself_WithTheReadmesFile_ListsItsSymbols_AndKlinesOfItsTrades()
         {
             using var standIn = new StandInProgram("BinanceStandIn", StandInProgram.Shipped("BinanceStandIn", "binance.example.json"));

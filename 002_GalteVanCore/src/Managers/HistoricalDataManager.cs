@@ -376,7 +376,7 @@ public class HistoricalDataManager
     /// down to the length) and takes the first open, the highest high, the lowest low, the last
     /// close and the sums of the volumes and counts.
     /// </summary>
-    private static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval)
+    internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval)
     {
         foreach (var group in candles.GroupBy(candle => new DateTime(candle.Time.Ticks - candle.Time.Ticks % interval.Ticks, candle.Time.Kind)))
         {

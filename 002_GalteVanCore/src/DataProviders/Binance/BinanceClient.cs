@@ -19,6 +19,7 @@ using GalteVan.Core.DataProviders.ServerApi;
 using GalteVan.Core.DataProviders.Utility;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
 using GalteVan.Model.Model;
 using HistoricalCandle = GalteVan.Core.DataProviders.DataReaders.Csv.Map.DxFeed.Classes.Candle;
 
@@ -165,14 +166,26 @@ public class BinanceClient : IDataProviderClient
             startDate = klines[^1].CloseTime.AddMilliseconds(1);
         }
 
+        if (historicalRequest.BarLength is TimeSpan barLength)
+            candles = HistoricalDataManager.Aggregate(candles, barLength).ToList();
+
         return new HistoricalDataResponse { Candles = candles };
     }
 
+    /// <summary>
+    /// A length Binance has no interval for (7 minutes) is asked as the one-unit klines of its type
+    /// and made into bars of its length (BarLength), so it is never served, nor stored, as those
+    /// klines.
+    /// </summary>
     public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate)
     {
+        var interval = GetKlineInterval(dataSeriesParams);
         return new HistoricalDataRequest
         {
-            interval = GetKlineInterval(dataSeriesParams),
+            interval = interval,
+            BarLength = dataSeriesParams.DataSeriesValue > 1 && interval is KlineInterval.OneSecond or KlineInterval.OneMinute or KlineInterval.OneHour or KlineInterval.OneDay
+                ? DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams)
+                : null,
             Symbol = dataSeriesParams.Instrument.Symbol,
             StartDate = startDate,
             EndDate = endDate,
@@ -309,7 +322,8 @@ public class BinanceClient : IDataProviderClient
 
     /// <summary>
     /// The Binance interval of the series where there is one (5 minutes, 4 hours, 3 days); other
-    /// lengths take the one-unit interval of their type (7 minutes gives 1 minute). Tick series
+    /// lengths take the one-unit interval of their type (7 minutes gives 1 minute, which a
+    /// historical request makes into bars of the length). Tick series
     /// take one second, the finest kline.
     /// </summary>
     private static KlineInterval GetKlineInterval(DataSeriesParams dataSeriesParams)

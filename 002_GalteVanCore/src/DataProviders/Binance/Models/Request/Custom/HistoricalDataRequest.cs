@@ -29,5 +29,10 @@ namespace GalteVan.Core.DataProviders.Binance.Models.Request.Custom
 
         [DataMember(Name = "market_type", Order = 5)]
         public MarketType MarketType { get; set; }
+
+        /// <summary>
+        /// Where set, the klines of interval are made into bars of this length.
+        /// </summary>
+        public TimeSpan? BarLength { get; set; }
     }
 }
