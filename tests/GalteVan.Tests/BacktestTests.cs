@@ -351,6 +351,20 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task RangeSeries_IsBuiltByTheRangeBuilderFromTheStoredMinutes()
+        {
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 100, 100.5, 101, 100.5, 100, 99.5, 99, 99.5));
+            var series = Series();
+            series.BarType = BarType.Range;
+            series.DataSeriesValue = 4;   // four ticks of 0.25: a bar closes once its closes span a point
+
+            var result = await Run(new AddOnce(), series);
+
+            Assert.Equal(new[] { (100d, 101d, 100d, 101d), (101, 101, 100, 100), (100, 100, 99, 99), (99, 99.5, 99, 99.5) },
+                result.Context.Candles.Select(c => (c.O, c.H, c.L, c.C)));
+        }
+
+        [Fact]
         public async Task SdkStrategy_IsFilledThroughItsHost_AndReadsTheBacktestBalance()
         {
             TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CrossCloses));
@@ -366,7 +380,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task ScriptOrders_CancelAndChangeTheStrategysOwnOrders_InABacktest()
+        public async Task ScriptOrders_CancelAndChangeTheStrategysOwnOrders_AndIgnoreAnUnknownId_InABacktest()
         {
             TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CancelChangeCloses));
             var strategy = new CancelChangeTwoSeries();
@@ -393,6 +407,24 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { 98d, 102 }, extra.Candles.Select(c => c.C));
             Assert.Empty(result.Context.PendingDataSeries);
             Assert.Equal(2, strategy.ExtraBars);
+        }
+
+        [Fact]
+        public async Task AddDataSeries_OfAnImportedSecondSymbol_GivesThatSymbolsBars()
+        {
+            var second = TestStore.NewSymbol();
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 10, 11, 12));
+            TestStore.WriteMinuteBars("Historical Data", second, TestStore.Closes(Day, 50, 51, 52));
+            try
+            {
+                var result = await Run(new OtherSymbolSeries(second), Series());
+
+                Assert.Equal(new[] { 50d, 51, 52 }, Assert.Single(result.Context.ExtraDataSeries).Candles.Select(c => c.C));
+            }
+            finally
+            {
+                TestStore.Delete(second);
+            }
         }
 
         [Theory]
@@ -564,8 +596,8 @@ namespace GalteVan.Tests
 
         /// <summary>
         /// Through the script API: two buy limits and a buy stop on bar 1; on bar 2 the first is
-        /// cancelled and the second changed, on bar 8 what still works is cancelled. It asks for a
-        /// five-minute series and counts that series' bars.
+        /// cancelled, an unknown id changed (ignored) and the second changed, on bar 8 what still
+        /// works is cancelled. It asks for a five-minute series and counts that series' bars.
         /// </summary>
         private sealed class CancelChangeTwoSeries : StrategyBase
         {
@@ -593,10 +625,28 @@ namespace GalteVan.Tests
                 else if (CurrentBar == 2)
                 {
                     Ctx.Orders.Cancel(Cancelled.Guid);
+                    Ctx.Orders.Change("no such order", quantity: 3);
                     Ctx.Orders.Change(Changed.Guid, quantity: 2, limitPrice: 97.5);
                 }
                 else if (CurrentBar == 8)
                     Ctx.Orders.CancelStrategyWorking();
+            }
+        }
+
+        private sealed class OtherSymbolSeries : StrategyBase
+        {
+            private readonly string _other;
+
+            public OtherSymbolSeries(string other) => _other = other;
+
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 1, _other);
+            }
+
+            public override void OnBarUpdate()
+            {
             }
         }
 
