@@ -85,7 +85,7 @@ namespace GalteVan
             }
             else if (field.PropertyType.IsEnum)
             {
-                var choice = new ComboBox { ItemsSource = Enum.GetNames(field.PropertyType), SelectedItem = field.Text };
+                var choice = new ComboBox { ItemsSource = field.Choices, SelectedItem = field.Text };
                 choice.SelectionChanged += (_, _) => field.Text = (string)choice.SelectedItem;
                 input = choice;
             }

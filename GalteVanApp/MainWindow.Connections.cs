@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using GalteVan.Core.DataProviders.Common;
 
 namespace GalteVan
@@ -23,6 +25,20 @@ namespace GalteVan
 
             if (new ConnectionWindow(new ConnectionEditor(connection)) { Owner = this }.ShowDialog() == true)
                 ConnectionList.Items.Refresh();
+        }
+
+        /// <summary>
+        /// Edit... is offered only for a connection whose provider has a connection class (the
+        /// providers New connection... lists), not for the session's Backtest or Playback.
+        /// </summary>
+        private void ConnectionMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            var menu = (ContextMenu)sender;
+            var connection = menu.DataContext as ConnectionBase;
+            var edit = menu.Items.OfType<MenuItem>().Single(item => Equals(item.Tag, "Edit"));
+            edit.Visibility = connection != null && ConnectionEditor.Providers().Any(provider => provider.Code == connection.DataProvider)
+                ? Visibility.Visible
+                : Visibility.Collapsed;
         }
     }
 }

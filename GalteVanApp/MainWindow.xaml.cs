@@ -151,19 +151,29 @@ namespace GalteVan
 
         /// <summary>
         /// The connection's instrument search; instruments it adds are stored for the connection
-        /// (one row per symbol), so the chart's instrument selector offers them.
+        /// (one row per contract), so the chart's instrument selector offers them. A connection
+        /// that has none (Tradovate, O1Exchange and Jupiter refuse to make one) says so.
         /// </summary>
         private async void Instruments_Click(object sender, RoutedEventArgs e)
         {
             var connection = ConnectionOf(sender);
-            var manager = connection?.CreateInstrumentManager();
+            IInstrumentManager manager;
+            try
+            {
+                manager = connection?.CreateInstrumentManager();
+            }
+            catch (NotSupportedException)
+            {
+                manager = null;
+            }
+
             if (manager == null)
             {
                 await DialogHelper.ShowMessage($"{connection?.Name} has no instrument search.");
                 return;
             }
 
-            manager.InstrumentsAddedEvent += StoreInstruments;
+            manager.InstrumentsAddedEvent += Session.Instance.StoreInstruments;
             var window = new MetroWindow
             {
                 Title = $"{connection.Name} instruments",
@@ -172,19 +182,8 @@ namespace GalteVan
                 Height = 500,
                 Content = InstrumentsViewOf(connection, manager)
             };
-            window.Closed += (_, _) => manager.InstrumentsAddedEvent -= StoreInstruments;
+            window.Closed += (_, _) => manager.InstrumentsAddedEvent -= Session.Instance.StoreInstruments;
             window.Show();
-        }
-
-        private static void StoreInstruments(List<Instrument> instruments)
-        {
-            using var context = Session.Instance.DbContextFactory.GetContext();
-            var added = instruments
-                .Where(instrument => !context.Instruments.Any(stored => stored.ConnectionId == instrument.ConnectionId && stored.Symbol == instrument.Symbol))
-                .ToList();
-            context.Instruments.AddRange(added);
-            context.SaveChanges();
-            LogController.Print($"{added.Count} instrument(s) stored, {instruments.Count - added.Count} already there.");
         }
 
         /// <summary>
@@ -256,12 +255,23 @@ namespace GalteVan
         /// <summary>
         /// The chart is on the given connection, else on the instrument's. Bars come from that
         /// connection when it serves history; the chart's context is calculated over them before
-        /// the chart opens.
+        /// the chart opens. A connection that has no data (its Client refuses, as Tradovate's,
+        /// O1Exchange's and Jupiter's do) says so and no chart opens.
         /// </summary>
         private async Task OpenChart(ChartParamsViewModel chartParams, ConnectionBase connection = null)
         {
             var parameters = chartParams.DataSeriesParams;
             connection ??= Session.Instance.GetConnection(parameters.Instrument.ConnectionId) as ConnectionBase;
+            try
+            {
+                _ = connection?.Client;
+            }
+            catch (NotSupportedException)
+            {
+                await DialogHelper.ShowMessage($"{connection.Name} has no data.");
+                return;
+            }
+
             var context = new DataCalcContext(parameters, connection);
             if (connection is IDataProvider provider && connection.Client != null)
             {

@@ -35,6 +35,7 @@ namespace GalteVan.Tests
 
             using (var context = Session.Instance.DbContextFactory.GetContext())
             {
+                context.Instruments.RemoveRange(context.Instruments.Where(x => _rows.Contains(x.ConnectionId)));
                 context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
                 context.SaveChanges();
             }
@@ -119,6 +120,23 @@ namespace GalteVan.Tests
             // The stored provider data keeps the provider-specific fields, not the Main ones.
             Assert.Contains("<Industry>Technology</Industry>", instrument.ProviderData);
             Assert.DoesNotContain("<ConId>", instrument.ProviderData);
+        }
+
+        [Fact]
+        public async Task AddedInstruments_TwoFuturesOfOneUnderlying_AreBothStored()
+        {
+            Tws(17460, Contracts());
+            var connection = Load("Paper", "17460", "17461");
+            WaitFor(() => connection.IsConnected);
+            var manager = (InteractiveBrokersInstrumentManager)connection.CreateInstrumentManager();
+            var futures = (await connection.FindInstruments(new FindInstrumentsRequest { Type = "FUT", Symbol = "ES" })).Cast<IBInstrument>().ToList();
+
+            // Added one at a time, as the instrument window's Add hands them to the session.
+            Session.Instance.StoreInstruments(new List<Instrument> { Convert(manager, futures[1]) });
+            Session.Instance.StoreInstruments(new List<Instrument> { Convert(manager, futures[0]) });
+
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            Assert.Equal(new[] { "ESH7", "ESM7" }, context.Instruments.Where(x => x.ConnectionId == connection.Id).Select(x => x.LocalSymbol).OrderBy(x => x).ToArray());
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using GalteVan.Core.DataProviders.Binance.Enums;
 using GalteVan.Core.DataProviders.Binance.Models;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Kucoin;
+using GalteVan.Core.DataProviders.Rithmic;
 using GalteVan.Model.Model;
 using KucoinStandIn;
 using Microsoft.EntityFrameworkCore;
@@ -440,6 +441,61 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void Credentials_AreStoredOnlyWithSaveCredentials_ElseTheConnectionKeepsThemForThisRun()
+        {
+            var connection = Create("Binance", ("Name", "Binance " + Guid.NewGuid().ToString("N")), ("APIKey", "key-1"), ("APISecret", "secret-1"));
+            var options = (BinanceConnectionOptions)connection.Options;
+            string[] Stored()
+            {
+                using var context = Session.Instance.DbContextFactory.GetContext();
+                return context.ConnectionOptions.Where(x => x.ConnectionId == connection.Id && (x.Name == "APIKey" || x.Name == "APISecret"))
+                    .OrderBy(x => x.Name).Select(x => x.Value).ToArray();
+            }
+
+            Assert.Empty(Stored());
+            Assert.Equal(("key-1", "secret-1"), (options.APIKey, options.APISecret));
+
+            var editor = new ConnectionEditor(connection);
+            Assert.Equal("key-1", editor.Fields.Single(x => x.Name == "APIKey").Text);
+            Fill(editor, ("SaveCredentials", "True"));
+            Assert.Null(editor.Save());
+            Assert.Equal(new[] { "key-1", "secret-1" }, Stored());
+
+            editor = new ConnectionEditor(connection);
+            Fill(editor, ("SaveCredentials", "False"), ("APIKey", "key-2"));
+            Assert.Null(editor.Save());
+            Assert.Empty(Stored());
+            Assert.Equal("key-2", options.APIKey);
+        }
+
+        [Fact]
+        public void RithmicSystemAndGateway_ChosenByDisplayName_AreStoredAndLoaded_AndEditShowsThemAmongItsChoices()
+        {
+            var connection = Create("Rithmic", ("Name", "Rithmic " + Guid.NewGuid().ToString("N")), ("System", "Rithmic 01"), ("Gateway", "Aurora Area"));
+            var options = (RithmicConnectionOptions)connection.Options;
+            Assert.Equal((RithmicSystem.Rithmic01, RithmicGateway.AuroraArea), (options.System, options.Gateway));
+
+            // The dialog's list shows the field's text as its selection only when the text is one of its choices.
+            foreach (var field in new ConnectionEditor(connection).Fields.Where(x => x.Name is "System" or "Gateway"))
+            {
+                Assert.Contains(field.Text, field.Choices);
+            }
+        }
+
+        [Fact]
+        public async Task KucoinKeys_EnteredInTheDialog_LogTheConnectionIntoItsBrokerAccount()
+        {
+            _kucoin.SetApiKey("key-1", "secret-1", "pass-1");
+            _kucoin.SetSpotBalance("USDT", 100m);
+            var kucoin = Assert.IsType<Kucoin>(Create("Kucoin", ("Name", "KuCoin " + Guid.NewGuid().ToString("N")), ("ServerName", _kucoin.BaseAddress.ToString()),
+                ("APIKey", "key-1"), ("APISecret", "secret-1"), ("APIPassphrase", "pass-1")));
+
+            await kucoin.ConnectAsync();
+
+            Assert.True(kucoin.IsBrokerSupported, kucoin.Client.Message);
+        }
+
+        [Fact]
         public void Save_RefusesAnEmptyName_AndAProviderWithoutAConnectionClass_AndStoresNothing()
         {
             int Rows()
@@ -451,7 +507,7 @@ namespace GalteVan.Tests
             var rows = Rows();
             var editor = new ConnectionEditor("Kucoin");
             // The Main group first, then the Connection group in its Display order; hidden options left out.
-            Assert.Equal(new[] { "Name", "Data provider", "Auto connect", "Save credentials", "Load Spot", "Load Futures", "Server" },
+            Assert.Equal(new[] { "Name", "Data provider", "Auto connect", "Save credentials", "Load Spot", "Load Futures", "Server", "API Key", "API Secret", "API Passphrase" },
                 editor.Fields.Select(x => x.DisplayName));
             Assert.Equal(new[] { "Data provider" }, editor.Fields.Where(x => x.IsReadOnly).Select(x => x.DisplayName));
             Fill(editor, ("Name", " "));

@@ -335,6 +335,24 @@ public class Session
     }
 
     /// <summary>
+    /// Stores the instruments a connection's instrument search adds (Instruments... hands them
+    /// here), so the chart's instrument selector offers them. One already stored for the
+    /// connection is skipped: the same provider id where the instrument has one (IB's Symbol is
+    /// the underlying, shared by its futures and options), else the same symbol.
+    /// </summary>
+    public void StoreInstruments(List<Instrument> instruments)
+    {
+        using var context = DbContextFactory.GetContext();
+        var added = instruments
+            .Where(instrument => !context.Instruments.Any(stored => stored.ConnectionId == instrument.ConnectionId &&
+                (string.IsNullOrEmpty(instrument.DpId) ? stored.Symbol == instrument.Symbol : stored.DpId == instrument.DpId)))
+            .ToList();
+        context.Instruments.AddRange(added);
+        context.SaveChanges();
+        LogController.Print($"{added.Count} instrument(s) stored, {instruments.Count - added.Count} already there.");
+    }
+
+    /// <summary>
     /// The saved instrument lists with their instruments.
     /// </summary>
     public IEnumerable<InstrumentListViewModel> GetInstrumentLists()

@@ -46,6 +46,9 @@ public sealed class ConnectionEditor
             Session.ApplyOptions(Options, context.ConnectionOptions.Where(option => option.ConnectionId == connection.Id).ToList());
         }
 
+        // Credentials that are not stored are the ones the connection holds for this run.
+        if (!Options.SaveCredentials)
+            CopyCredentials(connection.Options, Options);
         Fields = ReadFields(Options);
     }
 
@@ -72,10 +75,11 @@ public sealed class ConnectionEditor
 
     /// <summary>
     /// Takes the fields' texts into the options and stores them: the name and provider on the
-    /// Connections row, each editable option but the name as a ConnectionOptions row. A new
-    /// connection is then loaded into the session's list; an edited one takes the name and
-    /// options at once, and uses them from its next connect. Returns null when stored, else why
-    /// it was refused (nothing is stored then).
+    /// Connections row, each editable option but the name as a ConnectionOptions row (the
+    /// Credential group only when Save credentials is on; otherwise their rows are removed and the
+    /// connection keeps the values in memory for this run). A new connection is then loaded into
+    /// the session's list; an edited one takes the name and options at once, and uses them from
+    /// its next connect. Returns null when stored, else why it was refused (nothing is stored then).
     /// </summary>
     public string Save()
     {
@@ -113,6 +117,13 @@ public sealed class ConnectionEditor
             foreach (var field in Fields.Where(field => !field.IsReadOnly && field.Name != nameof(ConnectionOptionsBase.Name)))
             {
                 var option = row.Options.FirstOrDefault(candidate => candidate.Name == field.Name);
+                if (field.Group == CredentialGroup && !Options.SaveCredentials)
+                {
+                    if (option != null)
+                        context.ConnectionOptions.Remove(option);
+                    continue;
+                }
+
                 if (option == null)
                     row.Options.Add(option = new ConnectionOption { Name = field.Name });
                 option.Value = field.Descriptor.Converter.ConvertToInvariantString(field.Descriptor.GetValue(Options));
@@ -124,13 +135,24 @@ public sealed class ConnectionEditor
         if (_connection == null)
         {
             Session.Instance.LoadConfiguredConnections();
+            if (Session.Instance.GetConnection(row.Id) is ConnectionBase loaded)
+                CopyCredentials(Options, loaded.Options);
             return null;
         }
 
         _connection.Name = row.Name;
         _connection.Options.Name = row.Name;
         Session.ApplyOptions(_connection.Options, row.Options);
+        CopyCredentials(Options, _connection.Options);
         return null;
+    }
+
+    private const string CredentialGroup = "Credential";
+
+    private static void CopyCredentials(ConnectionOptionsBase from, ConnectionOptionsBase to)
+    {
+        foreach (var field in ReadFields(to).Where(field => field.Group == CredentialGroup && !field.IsReadOnly))
+            field.Descriptor.SetValue(to, field.Descriptor.GetValue(from));
     }
 
     private static IReadOnlyList<ConnectionOptionField> ReadFields(ConnectionOptionsBase options)
@@ -174,6 +196,13 @@ public sealed class ConnectionOptionField
     public bool IsReadOnly => Descriptor.IsReadOnly;
 
     public Type PropertyType => Descriptor.PropertyType;
+
+    /// <summary>
+    /// What a choice offers: the converter's standard values as Text shows them (an enum with
+    /// display names, such as Rithmic's System, by those names), so Text is one of them.
+    /// </summary>
+    public IReadOnlyList<string> Choices => Descriptor.Converter.GetStandardValues()?.Cast<object>()
+        .Select(value => Descriptor.Converter.ConvertToInvariantString(value)).ToList();
 
     public string Text { get; set; }
 }

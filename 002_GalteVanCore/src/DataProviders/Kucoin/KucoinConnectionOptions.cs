@@ -19,17 +19,14 @@ namespace GalteVan.Core.DataProviders.Kucoin
 
         [CustomConnectionOption]
         [Display(Name = "API Key", GroupName = "Credential", Order = 0)]
-        [Browsable(false)]
         public string APIKey { get; set; } = string.Empty;
 
         [CustomConnectionOption]
         [Display(Name = "API Secret", GroupName = "Credential", Order = 1)]
-        [Browsable(false)]
         public string APISecret { get; set; } = string.Empty;
 
         [CustomConnectionOption]
         [Display(Name = "API Passphrase", GroupName = "Credential", Order = 2)]
-        [Browsable(false)]
         public string APIPassphrase { get; set; } = string.Empty;
 
         [CustomConnectionOption]
