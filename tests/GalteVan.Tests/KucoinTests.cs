@@ -491,6 +491,8 @@ namespace GalteVan.Tests
             await Until(() => account.Positions.Any(position => position.Quantity == 2), "the position");
             var position = account.Positions.Single();
             Assert.Equal((MarketPosition.Long, 40001.0, "ISOLATED", 5), (position.MarketPosition, position.AverageEntryPrice, position.MarginMode, position.Leverage));
+            // The available balance loses the taker fee and the position's margin: 5000 - 0.048 - 16.0004.
+            await Until(() => Math.Abs(account.ExternalAvailableBalance.GetValueOrDefault() - 4983.9516) < 0.001, "the balance after the fill");
 
             // Leverage above the contract's maximum is refused by preflight.
             var tooLeveraged = new Order { Instrument = instrument, OrderAction = OrderAction.Buy, OrderType = OrderType.Market, Quantity = 1, Leverage = 125 };
@@ -500,6 +502,36 @@ namespace GalteVan.Tests
             // Futures orders cannot be changed in place.
             Assert.Equal(OrderOperationSupport.Submit | OrderOperationSupport.Cancel | OrderOperationSupport.ReconcileByClientOrderId,
                 Client.GetOrderOperationSupport(order));
+        }
+
+        [Fact]
+        public async Task DisconnectAndConnect_ThenAFuturesFill_ThePositionAndBalanceFollow()
+        {
+            Store("XBTUSDTM", "BTCUSDT.PERP", KucoinMarketType.Futures);
+            _server.SetOrderBook("XBTUSDTM", new[] { (40000m, 100m) }, new[] { (40001m, 100m) });
+            await ConnectForTrading();
+            await _kucoin.DisconnectAsync();
+            await ConnectForTrading();
+            await Until(() => _server.SubscriberCount("/contractMarket/tradeOrders") == 1, "the new session's futures stream");
+            var account = ScopedAccount("kucoin:futures:USDT");
+
+            var order = new Order { Instrument = Known("BTCUSDT.PERP"), OrderAction = OrderAction.Buy, OrderType = OrderType.Market, Quantity = 2, Leverage = 5 };
+            await account.SubmitPreparedOrderAsync(order, order.Instrument);
+
+            await Until(() => account.Positions.Any(position => position.Quantity == 2), "the position");
+            await Until(() => account.ExternalAvailableBalance < 5000, "the balance after the fill");
+        }
+
+        [Fact]
+        public async Task Connect_TheLocalPaperAndSpotAccountsKeepTheirNames()
+        {
+            await ConnectForTrading();
+            // Only the client's account updates report the realized figure.
+            await Until(() => ScopedAccount("kucoin:spot").Realized.HasValue, "the client's spot account update");
+
+            var paper = Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, _kucoin) && account.AccountType == AccountType.LocalPaper);
+            Assert.Equal($"{_kucoin.Name} (Hyperion Sim)", paper.TradingDisplayName);
+            Assert.Equal($"{_kucoin.Name} Spot", ScopedAccount("kucoin:spot").TradingDisplayName);
         }
 
         [Fact]

@@ -361,6 +361,23 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task DisconnectAndConnect_ThenAFill_ThePositionAndPnlFollow()
+        {
+            RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 1, DateTime.UtcNow);
+            var connection = await Connected();
+            await connection.DisconnectAsync();
+            await connection.ConnectAsync();
+            Assert.True(connection.IsConnected, connection.Client.Message);
+            var account = BrokerAccount(connection);
+
+            var market = await account.SubmitPreparedOrderAsync(NewOrder(OrderAction.Buy, OrderType.Market, 2), Es(connection));
+            await Until(() => market.OrderState == OrderState.Filled, "the market fill");
+            await Until(() => account.GetPositionsSnapshot().Any(position => position.Quantity == 2 && position.MarketPosition == MarketPosition.Long), "the position");
+            RithmicSimulation.AddTrade("CME", "ESZ5", 5004, 1, DateTime.UtcNow);
+            await Until(() => account.Unrealized == 400, "the PnL update");
+        }
+
+        [Fact]
         public async Task BracketOrder_EntersItsLegsThroughTheOpenOrderReplay_AndATargetFillCancelsTheStop()
         {
             RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 1, DateTime.UtcNow);

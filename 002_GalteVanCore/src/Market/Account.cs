@@ -22,7 +22,8 @@ namespace GalteVan.Core.Market;
 /// balance figures the provider reports, and order submit, cancel and change through the
 /// connection's client. Provider updates arrive as OrderStatusChangedResponse,
 /// PositionChangedResponse and AccountChangedResponse through the client's callbacks; an update
-/// is taken only when its account id and scope key match this account's (a blank one matches any).
+/// is taken only when its account id and scope key match this account's (a blank one matches any);
+/// a local paper account takes none.
 /// A local paper account never routes orders to the provider: its orders go to its own
 /// LocalPaperExchange, which fills them against the connection's prices and reports back fills,
 /// positions and profit.
@@ -182,7 +183,7 @@ public class Account : INotifyPropertyChanged
 
     /// <summary>
     /// Ties the account to a connection and listens to its client's order, position and account
-    /// callbacks. A previous connection's callbacks are released first.
+    /// callbacks. A previous connection's (or previous client's) callbacks are released first.
     /// </summary>
     public void InitConnection(ConnectionBase connection)
     {
@@ -559,6 +560,8 @@ public class Account : INotifyPropertyChanged
         if (client == null || ReferenceEquals(client, _subscribedClient))
             return;
 
+        // A client of an earlier session of the same connection is released first.
+        UnsubscribeServer(Connection);
         _subscribedClient = client;
         client.OrderStatusChanged += ClientOrderStatusChanged;
         client.PositionChanged += ClientPositionChanged;
@@ -657,7 +660,9 @@ public class Account : INotifyPropertyChanged
             AutoLiquidateThreshold = update.AutoLiquidateThreshold;
         if (update.AutoLiquidateThresholdTime.HasValue)
             AutoLiquidateThresholdTime = update.AutoLiquidateThresholdTime;
-        if (!string.IsNullOrWhiteSpace(update.ProviderDisplayName))
+        // A name the account already has (e.g. its connection's "<name> Spot") is kept, so
+        // accounts of two connections of one provider stay apart.
+        if (!string.IsNullOrWhiteSpace(update.ProviderDisplayName) && string.IsNullOrWhiteSpace(ProviderDisplayName))
             ProviderDisplayName = update.ProviderDisplayName;
 
         OnPropertyChanged(nameof(TotalPnL));
@@ -667,6 +672,10 @@ public class Account : INotifyPropertyChanged
 
     private bool IsForThisAccount(string externalAccountId, string providerScopeKey)
     {
+        // A local paper account's state comes from its own exchange, never from the client.
+        if (AccountType == AccountType.LocalPaper)
+            return false;
+
         return Matches(ExternalAccountId, externalAccountId) && Matches(ProviderScopeKey, providerScopeKey);
 
         static bool Matches(string own, string reported) =>

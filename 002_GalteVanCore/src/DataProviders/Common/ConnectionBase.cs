@@ -170,6 +170,11 @@ public abstract class ConnectionBase : IConnection, IAsyncConnectionLifecycle, I
                     account.InitConnection(this);
                     Session.Instance.Accounts.Add(account);
                 }
+                else
+                {
+                    // Each connect may build a new client; the account follows the current one.
+                    account.InitConnection(this);
+                }
 
                 account.IsActive = true;
                 continue;
@@ -206,8 +211,8 @@ public abstract class ConnectionBase : IConnection, IAsyncConnectionLifecycle, I
             Session.Instance.Accounts.Add(account);
         }
 
-        if (!ReferenceEquals(account.Connection, this) || !account.IsActive)
-            account.InitConnection(this);
+        // Also when already active: after a reconnect the account follows the new client.
+        account.InitConnection(this);
 
         account.IsActive = true;
         return account;

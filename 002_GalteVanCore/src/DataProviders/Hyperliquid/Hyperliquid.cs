@@ -410,9 +410,9 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 await client.Disconnect().WaitAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            // Only the first account bound to this connection is unsubscribed.
-            var account = Session.Instance.Accounts.FirstOrDefault(x => x.Connection == this);
-            account?.UnsubscribeServer(this);
+            // Every account bound to this connection stops listening to the dropped client.
+            foreach (var account in Session.Instance.Accounts.Where(x => x.Connection == this).ToList())
+                account.UnsubscribeServer(this);
             IsBuilderFeeApproved = false;
             OnPropertyChanged(nameof(IsBuilderFeeApproved));
             OnPropertyChanged(nameof(IsWalletConnected));

@@ -340,9 +340,9 @@ public class Kucoin : ConnectionBase, IDataProvider
 		}
 
 		await ResetClientAsync(cancellationToken).ConfigureAwait(false);
-		// Only the first account found for this connection is unsubscribed here.
-		var connectedAccount = Session.Instance.Accounts.FirstOrDefault(x => x.Connection == this);
-		connectedAccount?.UnsubscribeServer(this);
+		// Every account of this connection stops listening to the client it dropped.
+		foreach (var connectedAccount in Session.Instance.Accounts.Where(x => x.Connection == this).ToList())
+			connectedAccount.UnsubscribeServer(this);
 	}
 
 	public void ApplySavedConnectionOptions()

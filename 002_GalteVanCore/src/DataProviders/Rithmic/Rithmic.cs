@@ -823,16 +823,9 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 account.ExternalAccountId = accountId;
                 account.ExternalAccountCurrency = "USD";
 
-                // A full InitConnection runs only when the account is tied to another connection
-                // or is inactive; otherwise only its display metadata is refreshed.
-                if (!ReferenceEquals(account.Connection, this) || !account.IsActive)
-                {
-                    account.InitConnection(this);
-                }
-                else
-                {
-                    account.RefreshDisplayMetadata();
-                }
+                // Each connect builds a new client, so the account is tied again every time and
+                // follows the current one (InitConnection also refreshes its display metadata).
+                account.InitConnection(this);
 
                 account.IsActive = true;
             }
