@@ -363,12 +363,14 @@ namespace GalteVan.Tests
         [Fact]
         public async Task DisconnectAndConnect_ThenAFill_ThePositionAndPnlFollow()
         {
+            // A second account: the connection's generic account sync reaches only the first.
+            RithmicSimulation.AddAccount("FCM", "IB", "SIM-1002", "Second sim account", startingBalance: 50000);
             RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 1, DateTime.UtcNow);
             var connection = await Connected();
             await connection.DisconnectAsync();
             await connection.ConnectAsync();
             Assert.True(connection.IsConnected, connection.Client.Message);
-            var account = BrokerAccount(connection);
+            var account = Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, connection) && account.ExternalAccountId == "SIM-1002");
 
             var market = await account.SubmitPreparedOrderAsync(NewOrder(OrderAction.Buy, OrderType.Market, 2), Es(connection));
             await Until(() => market.OrderState == OrderState.Filled, "the market fill");
