@@ -361,6 +361,25 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task DisconnectAndConnect_ThenAFill_ThePositionAndPnlFollow()
+        {
+            // A second account: the connection's generic account sync reaches only the first.
+            RithmicSimulation.AddAccount("FCM", "IB", "SIM-1002", "Second sim account", startingBalance: 50000);
+            RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 1, DateTime.UtcNow);
+            var connection = await Connected();
+            await connection.DisconnectAsync();
+            await connection.ConnectAsync();
+            Assert.True(connection.IsConnected, connection.Client.Message);
+            var account = Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, connection) && account.ExternalAccountId == "SIM-1002");
+
+            var market = await account.SubmitPreparedOrderAsync(NewOrder(OrderAction.Buy, OrderType.Market, 2), Es(connection));
+            await Until(() => market.OrderState == OrderState.Filled, "the market fill");
+            await Until(() => account.GetPositionsSnapshot().Any(position => position.Quantity == 2 && position.MarketPosition == MarketPosition.Long), "the position");
+            RithmicSimulation.AddTrade("CME", "ESZ5", 5004, 1, DateTime.UtcNow);
+            await Until(() => account.Unrealized == 400, "the PnL update");
+        }
+
+        [Fact]
         public async Task BracketOrder_EntersItsLegsThroughTheOpenOrderReplay_AndATargetFillCancelsTheStop()
         {
             RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 1, DateTime.UtcNow);
