@@ -70,10 +70,10 @@ public sealed class BinanceStandInServer : IAsyncDisposable
 
     public Uri BaseAddress { get; private set; } = null!;
 
-    /// <summary>The address for a REST field of BinanceEndpoints ("http://127.0.0.1:5050").</summary>
+    /// <summary>The address for a Binance connection's Server option ("http://127.0.0.1:5050").</summary>
     public string RestAddress => BaseAddress.GetLeftPart(UriPartial.Authority);
 
-    /// <summary>The address for a stream field of BinanceEndpoints ("ws://127.0.0.1:5050/ws").</summary>
+    /// <summary>The stream address that Server option gives ("ws://127.0.0.1:5050/ws").</summary>
     public string StreamAddress => "ws://" + BaseAddress.Authority + "/ws";
 
     /// <summary>How far this host's clock runs ahead of the machine's; its server time adds it.</summary>

@@ -1,9 +1,9 @@
 // Stand-in for a Binance host, run by itself:
 //   dotnet run --project stubs/BinanceStandIn -- 5050 [binance.json]
-// then point BinanceEndpoints' REST address of the chosen Binance (SpotBaseUrl, SpotTestnetBaseUrl,
-// SpotUSBaseUrl, FuturesBaseUrl, FuturesTestnetBaseUrl) and its stream address (SpotStreamUrl, ...)
-// at the two addresses printed below. It holds the symbols and the trades (by symbol) of the file
-// given (see binance.example.json); without one it holds no symbols and no trades.
+// then set the Binance connection's Server option (ServerName) to the REST address printed below;
+// its streams go to the same host with ws and /ws (the streams address printed). It holds the
+// symbols and the trades (by symbol) of the file given (see binance.example.json); without one it
+// holds no symbols and no trades.
 using System.Text.Json;
 using BinanceStandIn;
 

@@ -21,7 +21,7 @@ namespace GalteVan.Tests
     /// The Binance connection as the program makes it (a Connections row of the Binance provider
     /// loaded by the started session) against a Binance stand-in host, named by the row's
     /// ServerName option, that serves spot and futures of whichever Binance the row chooses. In
-    /// the Session collection: the endpoints and Session are process-wide.
+    /// the Session collection: Session is process-wide.
     /// </summary>
     [Collection("Session")]
     public class BinanceTests : IAsyncLifetime
@@ -221,6 +221,25 @@ namespace GalteVan.Tests
             Assert.Empty(await connection.FindInstruments(new HistoricalDataRequest { Symbol = "BTCUSDT" }));
             Assert.Empty(await connection.FindInstruments(null));
             Assert.Equal(asked, _server.Requests.Count);
+        }
+
+        [Fact]
+        public async Task TwoConnections_EachOnItsOwnServer_ListAndLoadTheirOwnWhileBothAreConnected()
+        {
+            await using var other = await BinanceStandInServer.StartAsync();
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddTrades("BTCUSDT", Minutes(3));
+            other.AddSymbol("ETHUSDT", "ETH", "USDT");
+            var first = await Load();
+            var second = await Load(server: other.RestAddress);
+            Assert.True(first.IsConnected && second.IsConnected);
+
+            Assert.Equal(new[] { "BTCUSDT", "BTCUSDT" }, (await first.GetInstruments()).Cast<BinanceInstrument>().Select(x => x.Symbol));
+            Assert.Equal(new[] { "ETHUSDT", "ETHUSDT" }, (await second.GetInstruments()).Cast<BinanceInstrument>().Select(x => x.Symbol));
+            var series = Series("BTCUSDT", DataSeriesType.Minute);
+            Assert.Equal(3, (await first.GetHistoricalData(first.Client.GetHistoricalDataRequest(series, Day, Day.AddDays(1)))).Count());
+            first.Client.SubscribeToLive(first.Client.GetLiveDataRequest(series), new Receiver().Callback);
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
         }
 
         [Fact]

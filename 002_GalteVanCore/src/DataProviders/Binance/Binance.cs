@@ -41,7 +41,7 @@ namespace GalteVan.Core.DataProviders.Binance{
                     // Options is read here when Client is used before Connect has cast it.
                     if (_options == null)
                         _options = (BinanceConnectionOptions)Options;
-                    _client = new BinanceClient(new ClientConfiguration() { UserName = "", Password = "", ApiKey = _options.APIKey, SecretKey = _options.APISecret, ConnectionId = Id }, null, _options.UseTestnet, _options.UseBinanceUS);
+                    _client = new BinanceClient(new ClientConfiguration() { UserName = "", Password = "", ApiKey = _options.APIKey, SecretKey = _options.APISecret, ServerName = _options.ServerName, ConnectionId = Id }, null, _options.UseTestnet, _options.UseBinanceUS);
                 }
                 return _client;
             }
@@ -87,7 +87,8 @@ namespace GalteVan.Core.DataProviders.Binance{
             try
             {
                 Session.Instance.ConnectionStatusChanged(ConnectionStatus.Disconnected, ConnectionStatus.Connecting, Id);
-                BinanceEndpoints.UseServer(_options.ServerName);
+                // The client's own server, as the Server option stands at this connect.
+                Client.ServerName = _options.ServerName;
                 // Client.Connect runs on a pool thread so the caller, typically the UI, is not
                 // blocked; an exception thrown there surfaces at the await and reaches the catch
                 // below.

@@ -26,7 +26,8 @@ using HistoricalCandle = GalteVan.Core.DataProviders.DataReaders.Csv.Map.DxFeed.
 /// Market-data client of Binance (the live exchange, the testnet or Binance.US): server time,
 /// exchange information and klines over HTTP through the API processor, live klines from one
 /// kline stream per symbol, market and interval, fanned out to every callback subscribed to it.
-/// Orders and accounts are not supported.
+/// Orders and accounts are not supported. Requests and streams go to the client's own
+/// ServerName (its connection's Server option), Binance's own hosts when it is empty.
 /// </summary>
 public class BinanceClient : IDataProviderClient
 {
@@ -52,7 +53,7 @@ public class BinanceClient : IDataProviderClient
         ServerName = configuration.ServerName;
         IsTestMode = isTestMode;
         _useBinanceUS = useBinanceUS;
-        _webSocketClient = new BinanceWebSocketClient();
+        _webSocketClient = new BinanceWebSocketClient(() => ServerName);
 
         if (apiProcessor == null)
         {
@@ -95,7 +96,7 @@ public class BinanceClient : IDataProviderClient
     public async Task<bool> Connect(IRequest request = null)
     {
         var serverTime = await _apiProcessor.ProcessGetRequest<ServerTimeResponse>(
-            BinanceEndpoints.MarketData.ServerTime(MarketType.Spot, IsTestMode, _useBinanceUS));
+            BinanceEndpoints.MarketData.ServerTime(MarketType.Spot, IsTestMode, _useBinanceUS, ServerName));
         TimestampOffset = DateTimeOffset.FromUnixTimeMilliseconds(serverTime.ServerTime) - DateTimeOffset.UtcNow;
         return true;
     }
@@ -116,7 +117,7 @@ public class BinanceClient : IDataProviderClient
     private async Task<List<BinanceInstrument>> GetInstruments(MarketType marketType)
     {
         var response = await _apiProcessor.ProcessGetRequest<InstrumentsResponse>(
-            BinanceEndpoints.MarketData.ExchangeInfo(marketType, IsTestMode, _useBinanceUS));
+            BinanceEndpoints.MarketData.ExchangeInfo(marketType, IsTestMode, _useBinanceUS, ServerName));
         var instruments = response.Instruments ?? new List<BinanceInstrument>();
         foreach (var instrument in instruments)
         {
@@ -144,7 +145,7 @@ public class BinanceClient : IDataProviderClient
         while (startDate <= historicalRequest.EndDate)
         {
             var klines = await _apiProcessor.ProcessGetRequest<List<KlineCandleStickResponse>>(
-                BinanceEndpoints.MarketData.Klines(historicalRequest, startDate, IsTestMode, _useBinanceUS));
+                BinanceEndpoints.MarketData.Klines(historicalRequest, startDate, IsTestMode, _useBinanceUS, ServerName));
             candles.AddRange(klines.Select(x => new HistoricalCandle
             {
                 Symbol = historicalRequest.Symbol,

@@ -28,47 +28,33 @@ namespace GalteVan.Core.DataProviders.Binance
         internal static string FuturesStreamUrl = "wss://fstream.binance.com/ws";
         internal static string FuturesTestnetStreamUrl = "wss://stream.binancefuture.com/ws";
 
-        private static readonly string[] ShippedHosts =
-        {
-            SpotBaseUrl, SpotTestnetBaseUrl, SpotUSBaseUrl, FuturesBaseUrl, FuturesTestnetBaseUrl,
-            SpotStreamUrl, SpotTestnetStreamUrl, SpotUSStreamUrl, FuturesStreamUrl, FuturesTestnetStreamUrl
-        };
-
         /// <summary>
         /// The most klines one request asks for; a range holding more is fetched in pages.
         /// </summary>
         public const int KlinesLimit = 1000;
 
         /// <summary>
-        /// Points every REST host at a connection's Server option and every stream at the same
-        /// address with ws (wss for https) and /ws; an empty option gives back Binance's own hosts.
+        /// A connection's Server option (the client's ServerName) is the one REST host of every
+        /// market, and the same address with ws (wss for https) and /ws its stream address; an
+        /// empty option gives Binance's own hosts.
         /// </summary>
-        internal static void UseServer(string serverName)
+        private static string RestBaseUrl(MarketType marketType, bool isTestMode, bool useBinanceUS, string serverName)
         {
-            string rest = null, stream = null;
+            var server = string.IsNullOrWhiteSpace(serverName) ? null : new Uri(serverName.Trim()).GetLeftPart(UriPartial.Authority);
+            if (marketType == MarketType.Futures)
+                return (server ?? (isTestMode ? FuturesTestnetBaseUrl : FuturesBaseUrl)) + "/fapi/v1";
+
+            return (server ?? (isTestMode ? SpotTestnetBaseUrl : useBinanceUS ? SpotUSBaseUrl : SpotBaseUrl)) + "/api/v3";
+        }
+
+        private static string StreamBaseUrl(MarketType marketType, bool isTestMode, bool useBinanceUS, string serverName)
+        {
             if (!string.IsNullOrWhiteSpace(serverName))
             {
                 var server = new Uri(serverName.Trim());
-                rest = server.GetLeftPart(UriPartial.Authority);
-                stream = (server.Scheme == Uri.UriSchemeHttps ? "wss" : "ws") + "://" + server.Authority + "/ws";
+                return (server.Scheme == Uri.UriSchemeHttps ? "wss" : "ws") + "://" + server.Authority + "/ws";
             }
 
-            (SpotBaseUrl, SpotTestnetBaseUrl, SpotUSBaseUrl, FuturesBaseUrl, FuturesTestnetBaseUrl) =
-                (rest ?? ShippedHosts[0], rest ?? ShippedHosts[1], rest ?? ShippedHosts[2], rest ?? ShippedHosts[3], rest ?? ShippedHosts[4]);
-            (SpotStreamUrl, SpotTestnetStreamUrl, SpotUSStreamUrl, FuturesStreamUrl, FuturesTestnetStreamUrl) =
-                (stream ?? ShippedHosts[5], stream ?? ShippedHosts[6], stream ?? ShippedHosts[7], stream ?? ShippedHosts[8], stream ?? ShippedHosts[9]);
-        }
-
-        private static string RestBaseUrl(MarketType marketType, bool isTestMode, bool useBinanceUS)
-        {
-            if (marketType == MarketType.Futures)
-                return (isTestMode ? FuturesTestnetBaseUrl : FuturesBaseUrl) + "/fapi/v1";
-
-            return (isTestMode ? SpotTestnetBaseUrl : useBinanceUS ? SpotUSBaseUrl : SpotBaseUrl) + "/api/v3";
-        }
-
-        private static string StreamBaseUrl(MarketType marketType, bool isTestMode, bool useBinanceUS)
-        {
             if (marketType == MarketType.Futures)
                 return isTestMode ? FuturesTestnetStreamUrl : FuturesStreamUrl;
 
@@ -77,46 +63,46 @@ namespace GalteVan.Core.DataProviders.Binance
 
         public static class MarketData
         {
-            public static EndpointData ServerTime(MarketType marketType, bool isTestMode, bool useBinanceUS)
+            public static EndpointData ServerTime(MarketType marketType, bool isTestMode, bool useBinanceUS, string serverName)
             {
-                return new EndpointData(new Uri(RestBaseUrl(marketType, isTestMode, useBinanceUS) + "/time"), EndpointSecurityType.None);
+                return new EndpointData(new Uri(RestBaseUrl(marketType, isTestMode, useBinanceUS, serverName) + "/time"), EndpointSecurityType.None);
             }
 
-            public static EndpointData ExchangeInfo(MarketType marketType, bool isTestMode, bool useBinanceUS)
+            public static EndpointData ExchangeInfo(MarketType marketType, bool isTestMode, bool useBinanceUS, string serverName)
             {
-                return new EndpointData(new Uri(RestBaseUrl(marketType, isTestMode, useBinanceUS) + "/exchangeInfo"), EndpointSecurityType.None);
+                return new EndpointData(new Uri(RestBaseUrl(marketType, isTestMode, useBinanceUS, serverName) + "/exchangeInfo"), EndpointSecurityType.None);
             }
 
             /// <summary>
             /// One page of klines of the request's symbol and interval, opening from startDate up
             /// to the request's end (times in milliseconds, both inclusive).
             /// </summary>
-            public static EndpointData Klines(HistoricalDataRequest request, DateTime startDate, bool isTestMode, bool useBinanceUS)
+            public static EndpointData Klines(HistoricalDataRequest request, DateTime startDate, bool isTestMode, bool useBinanceUS, string serverName)
             {
                 var query = "symbol=" + Uri.EscapeDataString(request.Symbol) +
                             "&interval=" + EnumExtensions.GetEnumMemberValue(request.interval) +
                             "&startTime=" + startDate.ConvertToUnixTime().ToString(CultureInfo.InvariantCulture) +
                             "&endTime=" + request.EndDate.ConvertToUnixTime().ToString(CultureInfo.InvariantCulture) +
                             "&limit=" + KlinesLimit.ToString(CultureInfo.InvariantCulture);
-                return new EndpointData(new Uri(RestBaseUrl(request.MarketType, isTestMode, useBinanceUS) + "/klines?" + query), EndpointSecurityType.None);
+                return new EndpointData(new Uri(RestBaseUrl(request.MarketType, isTestMode, useBinanceUS, serverName) + "/klines?" + query), EndpointSecurityType.None);
             }
 
             /// <summary>
             /// Stream names are lower-case: BTCUSDT one-minute klines are "btcusdt@kline_1m".
             /// </summary>
-            public static Uri KlineStream(MarketType marketType, string symbol, KlineInterval interval, bool isTestMode, bool useBinanceUS)
+            public static Uri KlineStream(MarketType marketType, string symbol, KlineInterval interval, bool isTestMode, bool useBinanceUS, string serverName)
             {
-                return new Uri(StreamBaseUrl(marketType, isTestMode, useBinanceUS) + "/" + symbol.ToLowerInvariant() + "@kline_" + EnumExtensions.GetEnumMemberValue(interval));
+                return new Uri(StreamBaseUrl(marketType, isTestMode, useBinanceUS, serverName) + "/" + symbol.ToLowerInvariant() + "@kline_" + EnumExtensions.GetEnumMemberValue(interval));
             }
 
-            public static Uri DepthStream(string symbol)
+            public static Uri DepthStream(string symbol, string serverName)
             {
-                return new Uri(SpotStreamUrl + "/" + symbol.ToLowerInvariant() + "@depth");
+                return new Uri(StreamBaseUrl(MarketType.Spot, false, false, serverName) + "/" + symbol.ToLowerInvariant() + "@depth");
             }
 
-            public static Uri AggregateTradeStream(MarketType marketType, string symbol, bool isTestMode, bool useBinanceUS)
+            public static Uri AggregateTradeStream(MarketType marketType, string symbol, bool isTestMode, bool useBinanceUS, string serverName)
             {
-                return new Uri(StreamBaseUrl(marketType, isTestMode, useBinanceUS) + "/" + symbol.ToLowerInvariant() + "@aggTrade");
+                return new Uri(StreamBaseUrl(marketType, isTestMode, useBinanceUS, serverName) + "/" + symbol.ToLowerInvariant() + "@aggTrade");
             }
         }
     }

@@ -16,27 +16,34 @@ namespace GalteVan.Core.DataProviders.Binance.Websockets
     /// <summary>
     /// Opens one raw Binance stream per connect call (wss://host/ws/&lt;stream&gt;) and hands every
     /// message, read as the handler's type, to the handler on the socket's own task. A socket ends
-    /// when it is closed by id, when the server closes it, or on an error, which is logged.
+    /// when it is closed by id, when the server closes it, or on an error, which is logged. The
+    /// host is the one of its client's server (empty: Binance's own), read at each connect call.
     /// </summary>
     public class BinanceWebSocketClient : IBinanceWebSocketClient
     {
         private readonly ConcurrentDictionary<Guid, CancellationTokenSource> _sockets = new();
+        private readonly Func<string> _serverName;
+
+        public BinanceWebSocketClient(Func<string> serverName)
+        {
+            _serverName = serverName;
+        }
 
         public Guid ConnectToKlineWebSocket(MarketType mt, string symbol, bool isTestMode, KlineInterval interval,
             BinanceWebSocketMessageHandler<BinanceKlineData> messageEventHandler, bool useBinanceUS = false)
         {
-            return Open(BinanceEndpoints.MarketData.KlineStream(mt, symbol, interval, isTestMode, useBinanceUS), messageEventHandler);
+            return Open(BinanceEndpoints.MarketData.KlineStream(mt, symbol, interval, isTestMode, useBinanceUS, _serverName()), messageEventHandler);
         }
 
         public Guid ConnectToDepthWebSocket(string symbol, BinanceWebSocketMessageHandler<BinanceDepthData> messageEventHandler)
         {
-            return Open(BinanceEndpoints.MarketData.DepthStream(symbol), messageEventHandler);
+            return Open(BinanceEndpoints.MarketData.DepthStream(symbol, _serverName()), messageEventHandler);
         }
 
         public Guid ConnectToTradesWebSocket(MarketType mt, string symbol, bool isTestMode,
             BinanceWebSocketMessageHandler<BinanceAggregateTradeData> messageEventHandler, bool useBinanceUS = false)
         {
-            return Open(BinanceEndpoints.MarketData.AggregateTradeStream(mt, symbol, isTestMode, useBinanceUS), messageEventHandler);
+            return Open(BinanceEndpoints.MarketData.AggregateTradeStream(mt, symbol, isTestMode, useBinanceUS, _serverName()), messageEventHandler);
         }
 
         /// <summary>
