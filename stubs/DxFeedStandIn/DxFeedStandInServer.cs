@@ -58,13 +58,13 @@ public sealed class DxFeedStandInServer : IAsyncDisposable
 
     public Uri BaseAddress { get; private set; } = null!;
 
-    /// <summary>The address for DxFeedEndpoints.TokenBaseUrl.</summary>
+    /// <summary>The token service, at the Server option's host.</summary>
     public Uri TokenAddress => new(BaseAddress, TokenPath);
 
-    /// <summary>The address for DxFeedEndpoints.InstrumentsBaseUrl.</summary>
+    /// <summary>The instrument-profile service, at the Server option's host.</summary>
     public Uri InstrumentsAddress => new(BaseAddress, InstrumentsPath);
 
-    /// <summary>The address for DxFeedEndpoints.HistoricalDataBaseUrl.</summary>
+    /// <summary>The candle-data service, at the Server option's host.</summary>
     public Uri CandleDataAddress => new(BaseAddress, CandleDataPath);
 
     public static async Task<DxFeedStandInServer> StartAsync(int port = 0)

@@ -1,7 +1,7 @@
 // Stand-in for dxFeed's token, instrument-profile and candle-data services, run by itself:
 //   dotnet run --project stubs/DxFeedStandIn -- 5050 [login password [dxfeed.json]]
-// then point DxFeedEndpoints.TokenBaseUrl, InstrumentsBaseUrl and HistoricalDataBaseUrl at the
-// addresses printed below (and give the DxFeed connection the login and password given here). It
+// then set the DxFeed connection's Server option (ServerAddress) to the address it listens on,
+// printed below (and give the connection the login and password given here). It
 // holds the instrument profiles (type, symbol and profile columns) and the candles (by symbol) of
 // the file given (see dxfeed.example.json); without one it holds no instruments and no candles.
 using System.Text.Json;

@@ -19,7 +19,7 @@ namespace GalteVan.Tests
     /// loaded by the started session) against the dxFeed HTTP stand-in, named by the row's
     /// ServerAddress option, and the simulated live feed of the DxFeedNative stand-in, registered
     /// on the stand-in's host and port, where that option points the live feed. In the Session
-    /// collection: the endpoints, DxFeed's credentials and Session are process-wide.
+    /// collection: DxFeed's credentials and Session are process-wide.
     /// </summary>
     [Collection("Session")]
     public class DxFeedTests : IAsyncLifetime
@@ -184,6 +184,24 @@ namespace GalteVan.Tests
             Assert.Equal("/ES", instruments[0].Product);
             Assert.Equal(50, instruments[0].Multiplier);
             Assert.Equal("USD", instruments[2].Currency);
+        }
+
+        [Fact]
+        public async Task TwoConnections_EachOnItsOwnServer_ListAndLoadTheirOwnWhileBothAreConnected()
+        {
+            await using var other = await DxFeedStandInServer.StartAsync();
+            other.AddUser("trader", "secret");
+            _server.AddInstrument("STOCK", "AAPL");
+            other.AddInstrument("STOCK", "MSFT");
+            AddMinutes("AAPL", 3);
+            var first = await Load();
+            var second = await Load(server: other.BaseAddress.ToString());
+            Assert.True(first.IsConnected && second.IsConnected);
+
+            Assert.Equal(new[] { "AAPL" }, (await first.GetInstruments()).Cast<DxFeedInstrument>().Select(x => x.Symbol));
+            Assert.Equal(new[] { "MSFT" }, (await second.GetInstruments()).Cast<DxFeedInstrument>().Select(x => x.Symbol));
+            var request = first.Client.GetHistoricalDataRequest(Series("AAPL", DataSeriesType.Minute), Day, Day.AddHours(10));
+            Assert.Equal(3, (await first.GetHistoricalData(request)).Count());
         }
 
         [Fact]

@@ -43,7 +43,8 @@ namespace GalteVan.Core.DataProviders.DxFeed
 
         /// <summary>
         /// Built on first read from the static credentials as they stand at that moment; later
-        /// credential changes do not reach a client that already exists.
+        /// credential changes do not reach a client that already exists. Its server is the
+        /// connection's Server option, taken again at each connect.
         /// </summary>
         public override IDataProviderClient Client
         {
@@ -53,7 +54,8 @@ namespace GalteVan.Core.DataProviders.DxFeed
                 {
                     _client = new DxFeedClient(new ClientConfiguration
                     {
-                        ApiKey = _apiKey, UserName = _userName, Password = _password
+                        ApiKey = _apiKey, UserName = _userName, Password = _password,
+                        ServerName = ((DxFeedConnectionOptions)Options).ServerAddress
                     }, null, false);
                 }
 
@@ -107,8 +109,8 @@ namespace GalteVan.Core.DataProviders.DxFeed
                 // Reports Connecting before the awaited sign-in so the session sees the
                 // transition; each failure path below reports the move back to Disconnected.
                 Session.Instance.ConnectionStatusChanged(GalteVan.Core.Enums.ConnectionStatus.Disconnected, GalteVan.Core.Enums.ConnectionStatus.Connecting, Id, null);
-                ServerAddress = _options.ServerAddress;
-                DxFeedEndpoints.UseServer(ServerAddress);
+                // The client's own server, as the Server option stands at this connect.
+                Client.ServerName = _options.ServerAddress;
                 if (await Client.Connect(new GetTokenRequest() { Login = _userName, Password = _password }))
                 {
                     IsConnected = true;

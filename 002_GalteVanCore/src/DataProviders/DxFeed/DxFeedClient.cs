@@ -103,14 +103,14 @@ public class DxFeedClient : IDataProviderClient
     public async Task<IResponse> GetHistoricalData(IRequest request)
     {
         var response = await _apiProcessor.ProcessGetRequest<HistoricalDataResponse>(
-            DxFeedEndpoints.MarketData.HistoricalData(request), 5000, "file");
+            DxFeedEndpoints.MarketData.HistoricalData(request, ServerName), 5000, "file");
         return response;
     }
 
     public async Task<IResponse> Get(IRequest request)
     {
         var response =
-            await _apiProcessor.ProcessGetRequest<InstrumentsResponse>(DxFeedEndpoints.MarketData.Instruments(request), 5000, "file");
+            await _apiProcessor.ProcessGetRequest<InstrumentsResponse>(DxFeedEndpoints.MarketData.Instruments(request, ServerName), 5000, "file");
         return response;
     }
 
@@ -141,7 +141,7 @@ public class DxFeedClient : IDataProviderClient
     public async Task<IResponse> GetInstruments(IRequest request)
     {
         var response =
-            await _apiProcessor.ProcessGetRequest<InstrumentsResponse>(DxFeedEndpoints.MarketData.Instruments(request), 5000, "file");
+            await _apiProcessor.ProcessGetRequest<InstrumentsResponse>(DxFeedEndpoints.MarketData.Instruments(request, ServerName), 5000, "file");
         return response;
     }
 
@@ -149,7 +149,7 @@ public class DxFeedClient : IDataProviderClient
     {
         var response =
             await _apiProcessor.ProcessGetRequest<InstrumentsResponse>(
-                DxFeedEndpoints.MarketData.FindInstruments(request), 5000, "file");
+                DxFeedEndpoints.MarketData.FindInstruments(request, ServerName), 5000, "file");
         return response;
     }
 
@@ -163,7 +163,7 @@ public class DxFeedClient : IDataProviderClient
             // the header and the token endpoint expects the key.
             _requestClient.SetAPIKey("Authorization", "Bearer " + _apiKey);
             var tokenResponse =
-                await _apiProcessor.ProcessPostRequest<TokenResponse>(DxFeedEndpoints.Authorization.Token(request), 5000,
+                await _apiProcessor.ProcessPostRequest<TokenResponse>(DxFeedEndpoints.Authorization.Token(request, ServerName), 5000,
                     postData);
 
             // Any status other than "OK" keeps the API key header and leaves the vendor's reason
@@ -189,7 +189,7 @@ public class DxFeedClient : IDataProviderClient
         {
             try
             {
-                var address = DxFeedEndpoints.MarketData.Live();
+                var address = DxFeedEndpoints.MarketData.Live(ServerName);
                 var symbol = liveRequest.Symbol;
                 var startDate = liveRequest.StartDate;
                 var period = com.dxfeed.api.candle.CandleSymbolAttributes.Period.NewPeriod(liveRequest.Period,
@@ -253,7 +253,7 @@ public class DxFeedClient : IDataProviderClient
         {
             try
             {
-                var address = DxFeedEndpoints.MarketData.Live();
+                var address = DxFeedEndpoints.MarketData.Live(ServerName);
                 var symbol = liveRequest.Symbol;
                 // Unlike subscribe, the start date is converted to UTC here; the value is not used
                 // for removal.

@@ -29,26 +29,15 @@ public static class DxFeedEndpoints
     internal static string HistoricalDataBaseUrl = $"https://valpolicella.dxfeed.com/candledata";
     internal static string LiveDataAddress = "carema.dxfeed.com:7920";
 
-    private static readonly string[] ShippedHosts = { TokenBaseUrl, InstrumentsBaseUrl, HistoricalDataBaseUrl, LiveDataAddress };
-
     /// <summary>
-    /// Points the token, instrument-profile and candle-data services at a connection's Server
-    /// option (their paths kept) and the live feed at its host and port; an empty option gives
-    /// back dxFeed's own hosts.
+    /// A shipped service's address at a connection's Server option (the client's ServerName), its
+    /// path kept; an empty option gives dxFeed's own host.
     /// </summary>
-    internal static void UseServer(string serverAddress)
+    private static string AtServer(string shippedUrl, string serverAddress)
     {
-        if (string.IsNullOrWhiteSpace(serverAddress))
-        {
-            (TokenBaseUrl, InstrumentsBaseUrl, HistoricalDataBaseUrl, LiveDataAddress) = (ShippedHosts[0], ShippedHosts[1], ShippedHosts[2], ShippedHosts[3]);
-            return;
-        }
-
-        var server = new Uri(serverAddress.Trim());
-        TokenBaseUrl = new Uri(server, new Uri(ShippedHosts[0]).AbsolutePath).ToString();
-        InstrumentsBaseUrl = new Uri(server, new Uri(ShippedHosts[1]).AbsolutePath).ToString();
-        HistoricalDataBaseUrl = new Uri(server, new Uri(ShippedHosts[2]).AbsolutePath).ToString();
-        LiveDataAddress = server.Authority;
+        return string.IsNullOrWhiteSpace(serverAddress)
+            ? shippedUrl
+            : new Uri(new Uri(serverAddress.Trim()), new Uri(shippedUrl).AbsolutePath).ToString();
     }
 
     private static string GenerateQueryStringFromData(IRequest request)
@@ -66,11 +55,11 @@ public static class DxFeedEndpoints
 
     public static class Authorization
     {
-        public static EndpointData Token(IRequest request)
+        public static EndpointData Token(IRequest request, string serverAddress)
         {
             // The token endpoint is authorized with the API key; the data endpoints below use the
             // token.
-            var requestUri = new Uri(DxFeedEndpoints.TokenBaseUrl ?? "");
+            var requestUri = new Uri(AtServer(DxFeedEndpoints.TokenBaseUrl, serverAddress) ?? "");
             return new EndpointData(requestUri, EndpointSecurityType.ApiKey, false);
         }
     }
@@ -79,37 +68,40 @@ public static class DxFeedEndpoints
     {
         internal static string ApiVersion = "v2";
 
-        public static EndpointData Instruments(IRequest request)
+        public static EndpointData Instruments(IRequest request, string serverAddress)
         {
-            var requestUri = new Uri(DxFeedEndpoints.InstrumentsBaseUrl + "?compression=gzip");
+            var requestUri = new Uri(AtServer(DxFeedEndpoints.InstrumentsBaseUrl, serverAddress) + "?compression=gzip");
             return new EndpointData(requestUri, EndpointSecurityType.Token, false);
         }
 
-        public static EndpointData FindInstruments(IRequest request)
+        public static EndpointData FindInstruments(IRequest request, string serverAddress)
         {
             // The entire query, names included, is upper-cased; with no non-null properties it
             // falls back to the full instrument list.
             var query = DxFeedEndpoints.GenerateQueryStringFromData(request).ToUpper();
             if (string.IsNullOrEmpty(query))
             {
-                return Instruments(request);
+                return Instruments(request, serverAddress);
             }
-            var requestUri = new Uri(DxFeedEndpoints.InstrumentsBaseUrl + "?" + query + "&compression=gzip");
+            var requestUri = new Uri(AtServer(DxFeedEndpoints.InstrumentsBaseUrl, serverAddress) + "?" + query + "&compression=gzip");
             return new EndpointData(requestUri, EndpointSecurityType.Token, false);
         }
 
-        public static EndpointData HistoricalData(IRequest request)
+        public static EndpointData HistoricalData(IRequest request, string serverAddress)
         {
             var query = DxFeedEndpoints.GenerateQueryStringFromData(request);
             // Results are always requested as gzip-compressed CSV, skipping the server time check.
             var requestUri =
-                new Uri(DxFeedEndpoints.HistoricalDataBaseUrl + "?" + query + "&format=csv&skipServerTimeCheck=1&compression=gzip");
+                new Uri(AtServer(DxFeedEndpoints.HistoricalDataBaseUrl, serverAddress) + "?" + query + "&format=csv&skipServerTimeCheck=1&compression=gzip");
             return new EndpointData(requestUri, EndpointSecurityType.Token, false);
         }
 
-        public static string Live()
+        /// <summary>
+        /// The live feed is at the Server option's host and port.
+        /// </summary>
+        public static string Live(string serverAddress)
         {
-            return DxFeedEndpoints.LiveDataAddress;
+            return string.IsNullOrWhiteSpace(serverAddress) ? DxFeedEndpoints.LiveDataAddress : new Uri(serverAddress.Trim()).Authority;
         }
     }
 }
