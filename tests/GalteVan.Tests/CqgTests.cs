@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.Reflection;
 using CQGStandIn;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.CQG;
 using GalteVan.Core.DataProviders.CQG.Models;
 using GalteVan.Core.DataProviders.CQG.Models.Request;
@@ -67,8 +69,11 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { "trader" }, _server.LoggedOnUsers);
             Assert.Contains(Session.Instance.Accounts, x => ReferenceEquals(x.Connection, paper) && x.AccountType == AccountType.ServerPaper);
 
-            // Connections > Disconnect / Connect, twice: each disconnect logs off.
+            // Connections > Disconnect / Connect, twice: each disconnect logs off, and ends on the
+            // server's answer, not on the logoff's 5 s timeout.
+            var watch = Stopwatch.StartNew();
             await paper.DisconnectAsync();
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(4), $"The disconnect took {watch.Elapsed}.");
             Assert.False(paper.IsConnected);
             Assert.True(await WaitUntil(() => _server.LoggedOnUsers.Count == 0));
             await paper.ConnectAsync();
@@ -97,6 +102,22 @@ namespace GalteVan.Tests
             var nowhere = await Load(serverName: address);
             Assert.False(nowhere.IsConnected);
             Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains($"CQG not connected: Can`t connect to the CQG server {address}."));
+        }
+
+        [Fact]
+        public async Task Connect_AfterThePasswordIsEdited_LogsOnWithTheEditedOne()
+        {
+            var connection = await Load(password: "wrong");
+            Assert.False(connection.IsConnected);
+
+            // Edit...: the right password, then Connect.
+            var editor = new ConnectionEditor(connection);
+            editor.Fields.Single(x => x.Name == "Password").Text = "secret";
+            Assert.Null(editor.Save());
+            await connection.ConnectAsync();
+
+            Assert.True(await WaitUntil(() => connection.IsConnected));
+            Assert.Equal(new[] { "trader" }, _server.LoggedOnUsers);
         }
 
         [Fact]

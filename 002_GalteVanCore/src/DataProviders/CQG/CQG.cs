@@ -28,7 +28,8 @@ public class CQG : ConnectionBase, IDataProvider
     }
 
     /// <summary>
-    /// Made on first use from the options as they are then.
+    /// Made on first use from the options as they are then, and again at each connect while
+    /// disconnected.
     /// </summary>
     public override IDataProviderClient Client
     {
@@ -90,6 +91,9 @@ public class CQG : ConnectionBase, IDataProvider
     public override async void Connect()
     {
         _options = (CQGConnectionOptions)Options;
+        // Options edited since the last client was made (Edit...) are used from this connect.
+        if (!IsConnected)
+            _client = null;
 
         try
         {
@@ -99,6 +103,9 @@ public class CQG : ConnectionBase, IDataProvider
                 // Connected first, so the account exists and listens when the order and position
                 // snapshots arrive.
                 IsConnected = true;
+                // The accounts of an earlier connect listen to this connect's client.
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, this)).ToList())
+                    account.InitConnection(this);
                 LogController.Print("CQG successfully connected!", true);
                 if (!await Task.Run(() => Client.SubscribeToOrderRouting(null)))
                     LogController.Print($"CQG order routing not subscribed: {Client.Message}", true);
@@ -119,15 +126,27 @@ public class CQG : ConnectionBase, IDataProvider
     }
 
     /// <summary>
-    /// Logs off when connected.
+    /// Logs off when connected. The logoff waits for the server's answer off the caller's thread:
+    /// Disconnect starts it, DisconnectAsync ends with it.
     /// </summary>
     public override void Disconnect()
     {
-        if (IsConnected)
-        {
-            IsConnected = false;
-            Client?.Disconnect();
-        }
+        _ = LogOff();
+    }
+
+    public override Task DisconnectAsync(CancellationToken cancellationToken = default)
+    {
+        MarkManualDisconnectRequested(null);
+        return LogOff();
+    }
+
+    private Task LogOff()
+    {
+        if (!IsConnected)
+            return Task.CompletedTask;
+
+        IsConnected = false;
+        return Client.Disconnect();
     }
 
     public override IInstrumentManager CreateInstrumentManager()

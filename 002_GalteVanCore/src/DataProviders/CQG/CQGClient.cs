@@ -1427,18 +1427,22 @@ public class CQGClient : IDataProviderClient
     }
     
     /// <summary>
-    /// Sends a logoff and waits up to 5 s for the LoggedOff result. The result is read but not
-    /// used, and the socket is not disposed here. The LoggedOff slot is always removed, so a later
-    /// Disconnect can register it again.
+    /// Sends a logoff and waits, on a pool thread, up to 5 s for the LoggedOff result or the
+    /// socket's close. The server closes the socket right after LoggedOff, and the socket library
+    /// drops a message that a close follows at once, so the close ends the wait too. The result is
+    /// read but not used, and the socket is not disposed here. The LoggedOff slot is always
+    /// removed, so a later Disconnect can register it again.
     /// </summary>
     public async Task Disconnect()
     {
         try
         {
             _results.Add<LoggedOff>(); 
+            var cancellation = _wsCancellationTokenSource = new CancellationTokenSource();
+            if (_cqgWebSocketClient.ActiveWebSockets.TryGetValue(_webSocketId, out var socket))
+                socket.OnClose += (_, _) => cancellation.Cancel();
             await _cqgWebSocketClient.SendMessage(_webSocketId, new ClientMsg{ Logoff = new Logoff() });
-            _wsCancellationTokenSource = new CancellationTokenSource();
-            if (_results.WaitOne<LoggedOff>(5000, _wsCancellationTokenSource.Token))
+            if (await Task.Run(() => _results.WaitOne<LoggedOff>(5000, cancellation.Token)))
             {
                 _results.GetValue<LoggedOff>();
             }
