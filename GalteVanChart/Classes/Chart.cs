@@ -19,16 +19,15 @@ namespace GalteVan.Chart.Classes;
 /// </summary>
 public class Chart
 {
-    private readonly List<IRequest> _liveRequests = new List<IRequest>();
+    private readonly List<(IRequest Request, Action<string, IEnumerable<ICandle>> Callback)> _liveRequests =
+        new List<(IRequest, Action<string, IEnumerable<ICandle>>)>();
     private readonly object _tickLock = new object();
     private readonly CancellationTokenSource _cts = new CancellationTokenSource();
-    private readonly Action<string, IEnumerable<ICandle>> _liveCallback;
     private Task _tickTask = Task.CompletedTask;
 
     public Chart(DataCalcContext dataCalcContext)
     {
         DataCalcContext = dataCalcContext ?? throw new ArgumentNullException(nameof(dataCalcContext));
-        _liveCallback = (_, ticks) => OnLiveTicks(ticks);
     }
 
     public DataCalcContext DataCalcContext { get; }
@@ -39,8 +38,10 @@ public class Chart
     public event EventHandler TicksProcessed;
 
     /// <summary>
-    /// Subscribes the context to its connection's live data; nothing without a connection or
-    /// when the context does not follow live data.
+    /// Subscribes each series of the context (the main one, then the extra series its scripts
+    /// added) to its connection's live data, each with its own callback; called again after a
+    /// script's series were loaded, it subscribes the ones not followed yet. Nothing without a
+    /// connection or when the context does not follow live data.
     /// </summary>
     public void Open()
     {
@@ -48,12 +49,17 @@ public class Chart
         if (client == null || !DataCalcContext.AllowLive)
             return;
 
-        var request = DataCalcContext.GetLiveRequest(DataCalcContext.DataSeriesParams);
-        if (request == null)
-            return;
+        for (var series = _liveRequests.Count; series <= DataCalcContext.ExtraDataSeries.Count; series++)
+        {
+            var request = DataCalcContext.GetLiveRequest(series == 0 ? DataCalcContext.DataSeriesParams : DataCalcContext.ExtraDataSeries[series - 1].DataSeriesParams);
+            if (request == null)
+                return;
 
-        _liveRequests.Add(request);
-        client.SubscribeToLive(request, _liveCallback);
+            var index = series;
+            Action<string, IEnumerable<ICandle>> callback = (_, ticks) => OnLiveTicks(ticks, index);
+            _liveRequests.Add((request, callback));
+            client.SubscribeToLive(request, callback);
+        }
     }
 
     /// <summary>
@@ -86,19 +92,19 @@ public class Chart
                 Session.Instance.Strategies.Remove(strategy);
         }
 
-        foreach (var request in _liveRequests)
-            DataCalcContext.Connection.Client.UnSubscribeFromLive(request, _liveCallback);
+        foreach (var (request, callback) in _liveRequests)
+            DataCalcContext.Connection.Client.UnSubscribeFromLive(request, callback);
         _liveRequests.Clear();
         if (!adopted)
             DataCalcContext.Destroy();
     }
 
-    private void OnLiveTicks(IEnumerable<ICandle> ticks)
+    private void OnLiveTicks(IEnumerable<ICandle> ticks, int series)
     {
         if (_cts.IsCancellationRequested)
             return;
 
-        DataCalcContext.AddLiveTicks(ticks);
+        DataCalcContext.AddLiveTicks(ticks, series);
         // Each batch queues one more run after the last, so no batch waits for a later one.
         lock (_tickLock)
         {

@@ -105,13 +105,14 @@ public class ChartWindow : Window
 
     /// <summary>
     /// The series the new script adds with AddDataSeries are loaded before the chart is calculated
-    /// again.
+    /// again, and then follow the live data.
     /// </summary>
     private async void AddStrategy(Type type)
     {
         _liveChart.AddStrategy((StrategyBase)Activator.CreateInstance(type));
         await DataCalcContext.LoadPendingDataSeriesAsync();
         Recalculate();
+        _liveChart.Open();
     }
 
     private async void AddIndicator(Type type)
@@ -119,6 +120,7 @@ public class ChartWindow : Window
         DataCalcContext.AddScript((ScriptBase)Activator.CreateInstance(type));
         await DataCalcContext.LoadPendingDataSeriesAsync();
         Recalculate();
+        _liveChart.Open();
     }
 
     /// <summary>

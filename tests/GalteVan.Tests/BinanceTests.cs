@@ -424,19 +424,29 @@ namespace GalteVan.Tests
             var connection = await Load();
             // As the main window opens a chart: its bars from the connection's history, calculated.
             var series = Series("BTCUSDT", DataSeriesType.Minute);
+            series.PeriodStart = Day;
+            series.PeriodEnd = Day.AddHours(10);
             var context = new DataCalcContext(series, connection);
             context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, Day, Day.AddHours(10)))).Select(Session.MapHistoricalCandle));
             context.Calculate();
             var chart = new Chart.Classes.Chart(context);
 
             chart.Open();
-            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
+            // As the chart window adds an indicator that asks for a five-minute series: loaded, calculated, followed.
+            context.AddScript(new FiveMinuteSeries());
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1 && _server.StreamCount("btcusdt@kline_5m") == 1));
             _server.AddTrades("BTCUSDT", Trade(0, 101), Trade(10, 102.5m));
 
             Assert.True(await WaitUntil(() => context.Candles.Count == 2 && context.LastCandle.C == 102.5));
             Assert.Equal((Day.AddHours(10), 101.0, 102.5, 101.0), (context.LastCandle.t, context.LastCandle.O, context.LastCandle.H, context.LastCandle.L));
+            var extra = context.ExtraDataSeries[0].Candles;
+            Assert.True(await WaitUntil(() => extra.Count == 2 && extra[^1].C == 102.5));
+            Assert.Equal((Day.AddHours(9).AddMinutes(55), Day.AddHours(10), 101.0), (extra[0].t, extra[^1].t, extra[^1].O));
             chart.Close();
-            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 0));
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 0 && _server.StreamCount("btcusdt@kline_5m") == 0));
         }
 
         [Fact]
@@ -469,6 +479,15 @@ namespace GalteVan.Tests
             // Removing it from the loaded strategies releases it.
             Session.Instance.Strategies.Remove(strategy);
             Assert.Equal(State.Terminated, context.State);
+        }
+
+        private sealed class FiveMinuteSeries : IndicatorBase
+        {
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 5, "");
+            }
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace GalteVan.Core.DataCalc
         private readonly List<ScriptBase> _scripts = new List<ScriptBase>();
         private readonly List<IndicatorBase> _indicatorCache = new List<IndicatorBase>();
         private readonly Stack<ScriptBase> _running = new Stack<ScriptBase>();
-        private readonly ConcurrentQueue<ICandle[]> _pendingTicks = new ConcurrentQueue<ICandle[]>();
+        private readonly ConcurrentQueue<(int Series, ICandle[] Ticks)> _pendingTicks = new ConcurrentQueue<(int, ICandle[])>();
         private readonly object _processLock = new object();
         private readonly BarTypeProcessor _processor;
         private int _pendingTickCount;
@@ -260,10 +260,11 @@ namespace GalteVan.Core.DataCalc
         }
 
         /// <summary>
-        /// Queues live ticks for ProcessTicks. Past MaxPendingTicks waiting ticks the queue is given
-        /// up and LiveDataResyncRequired is raised, as the data must be loaded again.
+        /// Queues live ticks of a series (0 the main series, n extra series n) for ProcessTicks.
+        /// Past MaxPendingTicks waiting ticks the queue is given up and LiveDataResyncRequired is
+        /// raised, as the data must be loaded again.
         /// </summary>
-        public void AddLiveTicks(IEnumerable<ICandle> ticks)
+        public void AddLiveTicks(IEnumerable<ICandle> ticks, int series = 0)
         {
             if (_destroyed || ticks == null)
                 return;
@@ -287,7 +288,7 @@ namespace GalteVan.Core.DataCalc
                 return;
             }
 
-            _pendingTicks.Enqueue(batch);
+            _pendingTicks.Enqueue((series, batch));
             Interlocked.Add(ref _pendingTickCount, batch.Length);
         }
 
@@ -301,14 +302,14 @@ namespace GalteVan.Core.DataCalc
             {
                 while (!token.IsCancellationRequested && _pendingTicks.TryDequeue(out var batch))
                 {
-                    Interlocked.Add(ref _pendingTickCount, -batch.Length);
+                    Interlocked.Add(ref _pendingTickCount, -batch.Ticks.Length);
                     lock (_processLock)
                     {
-                        foreach (var tick in batch)
+                        foreach (var tick in batch.Ticks)
                         {
                             if (token.IsCancellationRequested || _destroyed)
                                 return;
-                            ProcessTick(tick);
+                            ProcessTick(tick, batch.Series);
                         }
                     }
                 }
@@ -525,9 +526,10 @@ namespace GalteVan.Core.DataCalc
         /// One live tick: the context and its scripts go real time on the first, the bars move
         /// (a new bar, the last bar updated, or the bar type's builder changes), bars that closed
         /// are calculated, and with OnEachTick / OnPriceChange the open bar is calculated on every
-        /// tick. OnTickUpdate sees every tick.
+        /// tick. OnTickUpdate sees every tick. A tick of an extra series only moves that series'
+        /// bars: the scripts get its closed bars with the main bar they close with.
         /// </summary>
-        private void ProcessTick(ICandle tick)
+        private void ProcessTick(ICandle tick, int seriesIndex)
         {
             if (State != State.RealTime)
             {
@@ -540,12 +542,22 @@ namespace GalteVan.Core.DataCalc
             }
 
             HasProcessedLiveTick = true;
+            if (seriesIndex > 0)
+            {
+                var extra = ExtraDataSeries[seriesIndex - 1];
+                if (extra.Processor.HasPreparedLiveBuilder)
+                    ApplyBuilderTick(extra.Processor, extra.Candles, tick);
+                else
+                    ApplyTimeBarTick(extra.Candles, extra.DataSeriesParams, tick);
+                return;
+            }
+
             var before = Candles.Count;
             var lastClose = before > 0 ? Candles[before - 1].C : double.NaN;
             if (_processor.HasPreparedLiveBuilder)
-                ApplyBuilderTick(tick);
+                ApplyBuilderTick(_processor, Candles, tick);
             else
-                ApplyTimeBarTick(tick);
+                ApplyTimeBarTick(Candles, DataSeriesParams, tick);
 
             if (Candles.Count < before)
             {
@@ -576,10 +588,10 @@ namespace GalteVan.Core.DataCalc
                 RunBarUpdate(onTick);
         }
 
-        private void ApplyBuilderTick(ICandle tick)
+        private static void ApplyBuilderTick(BarTypeProcessor processor, ObservableCollection<ICandle> candles, ICandle tick)
         {
-            foreach (var update in _processor.PreparedBuilder.ProcessTick(MarketTick.FromCandle(tick)))
-                BarSeriesBuilder.ApplyUpdate(Candles, update);
+            foreach (var update in processor.PreparedBuilder.ProcessTick(MarketTick.FromCandle(tick)))
+                BarSeriesBuilder.ApplyUpdate(candles, update);
         }
 
         /// <summary>
@@ -589,10 +601,10 @@ namespace GalteVan.Core.DataCalc
         /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them. Older ticks
         /// are dropped.
         /// </summary>
-        private void ApplyTimeBarTick(ICandle tick)
+        private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
-            var duration = GetBarDuration(DataSeriesParams);
-            var last = Candles.Count > 0 ? Candles[Candles.Count - 1] : null;
+            var duration = GetBarDuration(dataSeriesParams);
+            var last = candles.Count > 0 ? candles[candles.Count - 1] : null;
             var slot = duration.HasValue
                 ? new DateTime(tick.t.Ticks - tick.t.Ticks % duration.Value.Ticks, tick.t.Kind)
                 : tick.t;
@@ -603,7 +615,7 @@ namespace GalteVan.Core.DataCalc
             {
                 if (last != null)
                     last.IsClosed = true;
-                Candles.Add(new Candle
+                candles.Add(new Candle
                 {
                     t = slot,
                     ct = duration.HasValue ? slot + duration.Value : tick.ct,
