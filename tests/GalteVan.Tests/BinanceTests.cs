@@ -459,25 +459,32 @@ namespace GalteVan.Tests
             var chart = new Chart.Classes.Chart(context);
             chart.Open();
             var strategy = new FirstTickBuyer();
+            var second = new FirstTickBuyer();
 
             chart.AddStrategy(strategy);
+            chart.AddStrategy(second);
             Assert.Contains(strategy, Session.Instance.Strategies);
             Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
             _server.AddTrades("BTCUSDT", Trade(0, 100));
 
             var account = Session.Instance.GetAccount(connection);
-            Assert.True(await WaitUntil(() => strategy.Entry != null && account.GetOrdersSnapshot().Contains(strategy.Entry)));
+            Assert.True(await WaitUntil(() => strategy.Entry != null && account.GetOrdersSnapshot().Contains(strategy.Entry) && second.Ticks == 1));
             Assert.Equal((OrderAction.Buy, 1.0), (strategy.Entry!.OrderAction, strategy.Entry.Quantity));
 
-            // Closed with the strategy enabled: it is adopted, still loaded, and still gets ticks.
+            // Closed with both enabled: they are adopted on the one context, still loaded, and each
+            // gets each tick once (the 10:00 bar final, then the 10:01 bar).
             chart.Close();
             Assert.Contains(strategy, Session.Instance.Strategies);
-            var seen = strategy.Ticks;
             _server.AddTrades("BTCUSDT", Trade(70, 101));
-            Assert.True(await WaitUntil(() => strategy.Ticks > seen));
+            Assert.True(await WaitUntil(() => strategy.Ticks == 3 && second.Ticks == 3));
 
-            // Removing it from the loaded strategies releases it.
+            // Removing the first from the loaded strategies releases it; the second goes on.
             Session.Instance.Strategies.Remove(strategy);
+            Assert.Equal(State.Terminated, strategy.State);
+            _server.AddTrades("BTCUSDT", Trade(80, 102));
+            Assert.True(await WaitUntil(() => second.Ticks == 4));
+            Assert.Equal(3, strategy.Ticks);
+            Session.Instance.Strategies.Remove(second);
             Assert.Equal(State.Terminated, context.State);
         }
 

@@ -72,12 +72,10 @@ namespace GalteVan.Core.Classes
                 if (run.LiveRequests.Count == 0)
                     return false;
 
-                foreach (IRequest request in run.LiveRequests)
-                    connection.Client.SubscribeToLive(request, run.Callback);
-
                 run.EnabledHandler = (_, e) => OnStrategyPropertyChanged(run, e);
                 strategy.PropertyChanged += run.EnabledHandler;
                 _runs.Add(run);
+                Follow(context);
 
                 // The session collection is subscribed once, on the first successful adoption.
                 if (!_sessionCollectionSubscribed)
@@ -123,15 +121,18 @@ namespace GalteVan.Core.Classes
         {
             if (strategy == null) return;
             DetachedRun run;
+            bool last;
             // The run is removed under the lock, but disposal runs outside it so unsubscription
-            // and Destroy do not hold _lock.
+            // and Destroy do not hold _lock. A context that other strategies still share goes on.
             lock (_lock)
             {
                 run = _runs.FirstOrDefault(candidate => ReferenceEquals(candidate.Strategy, strategy));
                 if (run == null) return;
                 _runs.Remove(run);
+                Follow(run.Context);
+                last = !_runs.Any(candidate => ReferenceEquals(candidate.Context, run.Context));
             }
-            DisposeRun(run);
+            DisposeRun(run, last);
         }
 
         public void ReleaseAll()
@@ -143,10 +144,10 @@ namespace GalteVan.Core.Classes
                 runs = _runs.ToList();
                 _runs.Clear();
             }
-            foreach (DetachedRun run in runs) DisposeRun(run);
+            foreach (DetachedRun run in runs) DisposeRun(run, true);
         }
 
-        private static void DisposeRun(DetachedRun run)
+        private static void DisposeRun(DetachedRun run, bool lastOfContext)
         {
             foreach (IRequest request in run.LiveRequests)
             {
@@ -162,12 +163,44 @@ namespace GalteVan.Core.Classes
                 run.Context.LiveDataResyncRequired -= run.OverflowHandler;
 
             // Teardown runs in this order: unsubscribe first so no new ticks arrive, then cancel
-            // running processing, then destroy the context.
+            // running processing, then destroy the context, or take the strategy off it when other
+            // strategies still share it.
             run.Cts?.Cancel();
             run.Cts?.Dispose();
             run.Cts = null;
 
-            run.Context?.Destroy();
+            if (lastOfContext)
+                run.Context?.Destroy();
+            else
+                run.Context?.RemoveScript(run.Strategy);
+        }
+
+        /// <summary>
+        /// The strategies of one chart share its context, which follows the live data once: through
+        /// the first of its runs whose strategy is enabled (the context skips disabled strategies).
+        /// The new holder subscribes before the old one unsubscribes, so a stream both use stays
+        /// open. Called under _lock after a run of the context was added, removed, enabled or disabled.
+        /// </summary>
+        private void Follow(DataCalcContext context)
+        {
+            DetachedRun holder = _runs.FirstOrDefault(c => ReferenceEquals(c.Context, context) && c.Strategy.Enabled);
+            DetachedRun held = _runs.FirstOrDefault(c => ReferenceEquals(c.Context, context) && c.Subscribed);
+            if (ReferenceEquals(holder, held))
+                return;
+
+            if (holder != null)
+            {
+                foreach (IRequest request in holder.LiveRequests)
+                    holder.Connection.Client.SubscribeToLive(request, holder.Callback);
+                holder.Subscribed = true;
+            }
+
+            if (held != null)
+            {
+                foreach (IRequest request in held.LiveRequests)
+                    held.Connection.Client.UnSubscribeFromLive(request, held.Callback);
+                held.Subscribed = false;
+            }
         }
 
         private void OnLiveTicks(DetachedRun run, IEnumerable<ICandle> ticks)
@@ -222,13 +255,8 @@ namespace GalteVan.Core.Classes
                         run.Cts = new CancellationTokenSource();
                     }
 
-                    // The callback is unsubscribed before subscribing so it is not registered
-                    // twice if the feed was still attached.
-                    foreach (IRequest request in run.LiveRequests)
-                    {
-                        run.Connection.Client.UnSubscribeFromLive(request, run.Callback);
-                        run.Connection.Client.SubscribeToLive(request, run.Callback);
-                    }
+                    // The context is subscribed again unless another of its strategies holds it.
+                    Follow(run.Context);
                 }
 
                 // Any earlier processing task was cancelled on disable, so processing is started
@@ -241,11 +269,10 @@ namespace GalteVan.Core.Classes
             }
 
             // Disabling keeps the run in _runs so that re-enabling can restore the same live
-            // requests.
+            // requests; an enabled strategy of the same context takes the subscription over.
             lock (_lock)
             {
-                foreach (IRequest request in run.LiveRequests)
-                    run.Connection.Client.UnSubscribeFromLive(request, run.Callback);
+                Follow(run.Context);
 
                 run.Cts?.Cancel();
                 run.Cts?.Dispose();
@@ -271,6 +298,7 @@ namespace GalteVan.Core.Classes
             public System.EventHandler<LiveDataResyncRequiredEventArgs> OverflowHandler;
             public StrategyBase Strategy;
             public Task TickTask;
+            public bool Subscribed;
             public readonly object TickLock = new object();
             public List<IRequest> LiveRequests { get; } = new List<IRequest>();
         }

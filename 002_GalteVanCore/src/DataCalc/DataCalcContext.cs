@@ -346,6 +346,18 @@ namespace GalteVan.Core.DataCalc
             }
         }
 
+        /// <summary>
+        /// Takes a top-level script off the context and terminates it; the other scripts go on.
+        /// </summary>
+        public void RemoveScript(ScriptBase script)
+        {
+            lock (_processLock)
+            {
+                if (_scripts.Remove(script))
+                    script.Clear();
+            }
+        }
+
         internal void RequestChartRefresh(ScriptBase script, bool overlayOnly)
         {
             ChartRefreshRequested?.Invoke(script, overlayOnly);
