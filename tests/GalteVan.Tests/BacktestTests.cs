@@ -822,14 +822,10 @@ namespace GalteVan.Tests
             playback.Playback.CurrentDate = Day.AddDays(1);
             playback.AdvanceTo(Day.AddDays(1).AddMinutes(1));
             Assert.Equal(new[] { 110d }, played[^1].Ticks.Select(t => t.C));
-
-            playback.Playback.CurrentDate = Day.AddSeconds(60);
-            playback.AdvanceTo(Day.AddMinutes(3));
-            Assert.Equal(new[] { 99d, 102d }, played[^1].Ticks.Select(t => t.C));
         }
 
         [Fact]
-        public async Task GoToDate_OnTheSessionsPlaybackConnection_AdvancesAChartOnItToThatDate()
+        public async Task GoToDate_OnTheSessionsPlaybackConnection_AdvancesAChartOnItToThatDate_AndBackAndForthKeepsTheVolumes()
         {
             TestStore.WriteTicks(_symbol, new[] { Tick(Day.AddSeconds(10), 100), Tick(Day.AddSeconds(70), 99), Tick(Day.AddSeconds(130), 102) });
             var playback = Session.Instance.EnsurePlaybackConnection();
@@ -844,6 +840,13 @@ namespace GalteVan.Tests
             for (var i = 0; i < 250 && context.Candles.Count < 2; i++)
                 await Task.Delay(20);
             Assert.Equal(new[] { (Day, 100d), (Day.AddMinutes(1), 99d) }, context.Candles.Select(c => (c.t, c.C)));
+
+            // Back a minute (nothing played), then on: only what lies after 10:02 is played.
+            playback.GoToDate(Day.AddMinutes(1));
+            playback.GoToDate(Day.AddMinutes(3));
+            for (var i = 0; i < 250 && context.Candles.Count < 3; i++)
+                await Task.Delay(20);
+            Assert.Equal(new[] { 1d, 1, 1 }, context.Candles.Select(c => c.V));
             chart.Close();
             // Other session tests count the configured connections.
             Session.Instance.ConfiguredConnections.Remove(playback);

@@ -89,9 +89,10 @@ namespace GalteVan.Core.DataProviders.Playback
         public Task Disconnect() => Task.CompletedTask;
 
         /// <summary>
-        /// Gives each subscription the stored ticks after from up to to, and returns them by
-        /// symbol. A subscription keeps what it read up to the end of to's day, so steps within a
-        /// day read the store once.
+        /// Gives each subscription the stored ticks after from (or after the time it was played to,
+        /// when that is later: going back and forward again plays nothing twice) up to to, and
+        /// returns them by symbol. A subscription keeps what it read up to the end of to's day, so
+        /// steps within a day read the store once.
         /// </summary>
         internal IReadOnlyList<(string Symbol, IReadOnlyList<ICandle> Ticks)> Play(DateTime from, DateTime to)
         {
@@ -111,7 +112,10 @@ namespace GalteVan.Core.DataProviders.Playback
                     subscription.Read = ReadTicks(subscription.DataSeriesParams, subscription.ReadFrom, subscription.ReadTo);
                 }
 
-                var ticks = subscription.Read.Where(tick => tick.t > from && tick.t <= to).ToList();
+                var after = from > subscription.PlayedTo ? from : subscription.PlayedTo;
+                var ticks = subscription.Read.Where(tick => tick.t > after && tick.t <= to).ToList();
+                if (to > subscription.PlayedTo)
+                    subscription.PlayedTo = to;
                 if (ticks.Count == 0)
                     continue;
 
@@ -156,6 +160,8 @@ namespace GalteVan.Core.DataProviders.Playback
             public DateTime ReadFrom { get; set; } = DateTime.MaxValue;
 
             public DateTime ReadTo { get; set; } = DateTime.MinValue;
+
+            public DateTime PlayedTo { get; set; } = DateTime.MinValue;
 
             public List<ICandle> Read { get; set; } = new List<ICandle>();
         }
