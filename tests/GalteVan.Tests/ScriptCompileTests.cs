@@ -280,6 +280,8 @@ public class ScriptCompileTests : IDisposable
 
         // The SDK strategy runs through the host generated for it, its parameter projected.
         var host = (StrategyBase)Activator.CreateInstance(assembly.GetType("GalteVan.Custom.Strategies.StepBuyer" + "GalteVanHost")!)!;
+        var optimized = Assert.Single(host.Optimizer.OptimizerParameters);
+        Assert.Equal(("Quantity", "Parameters"), (optimized.Name, optimized.GroupName));
         var sdkContext = Context(10, 11, 12);
         sdkContext.AddScript(host);
         host.GetType().GetProperty("Quantity")!.SetValue(host, 3);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc.Optimization;
@@ -36,6 +37,13 @@ namespace GalteVan.Core.DataCalc
         protected StrategyBase()
         {
             StrategyOwnerId = LocalId;
+            // The optimizer varies the parameters that have a range: the host properties that
+            // SdkScriptHostSourceGenerator makes from the SDK's [Parameter(Min, Max)], in their group.
+            foreach (var property in GetType().GetProperties())
+            {
+                if (property.IsDefined(typeof(System.ComponentModel.DataAnnotations.RangeAttribute), true))
+                    Optimizer.OptimizerParameters.Add(new OptimizerParameter { Name = property.Name, GroupName = property.GetCustomAttribute<System.ComponentModel.DataAnnotations.DisplayAttribute>()?.GroupName });
+            }
         }
 
         /// <summary>
