@@ -995,10 +995,11 @@ namespace GalteVan.Tests
 
         /// <summary>
         /// volumeSpikeRatio=2.5 typed into Research > Run research tool... on a de-DE machine reads as
-        /// 2.5, as under the invariant culture: ES's 3x volume stays a spike.
+        /// 2.5, as under the invariant culture: ES's 3x volume stays a spike. Values the tools read as
+        /// text (a goal of 1.50, the symbol 0700) arrive as typed.
         /// </summary>
         [Fact]
-        public void RunResearchTool_ReadsADecimalArgumentTheSameInEveryCulture()
+        public void RunResearchTool_ReadsADecimalArgumentTheSameInEveryCultureAndTextAsTyped()
         {
             SavePlainDataset(ResearchLabTests.MarketDataset("ES", breakout: true));
             var culture = CultureInfo.CurrentCulture;
@@ -1009,6 +1010,11 @@ namespace GalteVan.Tests
                 CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 var german = Ok(_bridge.ExecuteToLog("research.market_scan", "volumeSpikeRatio=2.5"))["strongest"]!["ConfidenceScore"];
                 Assert.Equal((double)invariant!, (double)german!);
+
+                var workspace = Path.Combine(_folder, "session");
+                Ok(_bridge.ExecuteToLog("research.start_strategy_session", $"goal=1.50 symbol=0700 workspacePath=\"{workspace}\""));
+                var state = JObject.Parse(File.ReadAllText(Path.Combine(workspace, "session.json")));
+                Assert.Equal(("1.50", "0700"), (state["goal"]!.ToString(), state["metadata"]!["symbol"]!.ToString()));
             }
             finally
             {

@@ -69,8 +69,8 @@ public class ResearchLabCommandBridge
     /// <summary>
     /// The main window's Research items: runs a tool with its arguments given as name=value pairs
     /// separated by spaces (a value that holds spaces in double quotes, a list as a,b) and prints
-    /// the result to the log. A number (2.5, written with a point) is handed over as a number, so it
-    /// reads the same in every culture.
+    /// the result to the log. Values are handed over as typed; a number is written with a point (2.5)
+    /// in every culture.
     /// </summary>
     public ResearchLabCommandResult ExecuteToLog(string tool, string? arguments)
     {
@@ -78,7 +78,7 @@ public class ResearchLabCommandBridge
         foreach (Match match in Regex.Matches(arguments ?? string.Empty, "([^\\s=]+)=(?:\"([^\"]*)\"|(\\S*))"))
         {
             var value = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
-            args[match.Groups[1].Value] = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : value;
+            args[match.Groups[1].Value] = value;
         }
         var result = Execute(tool, args);
         LogController.Print(result.Success
@@ -864,7 +864,7 @@ public class ResearchLabCommandBridge
         if (!args.TryGetValue(key, out var raw) || raw == null)
             return false;
 
-        return double.TryParse(raw.ToString(), out value);
+        return double.TryParse(Convert.ToString(raw, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
     }
 
     private static bool TryGetString(IDictionary<string, object> args, string key, out string value)
