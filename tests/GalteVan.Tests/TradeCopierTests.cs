@@ -1078,8 +1078,14 @@ namespace GalteVan.Tests
             Assert.Null(_runner.GetRunning(config.Id));
         }
 
-        [Fact]
-        public async Task FlattenFollowers_CancelsTheirMirroredStops_SoThePriceThroughTheStopLeavesThemFlat()
+        /// <summary>
+        /// Also after the copier was stopped and started again from the menu: the new copier finds
+        /// the earlier copies by the copier's mark.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task FlattenFollowers_CancelsTheirMirroredStops_SoThePriceThroughTheStopLeavesThemFlat(bool restarted)
         {
             var (lead, a, b) = await ThreeAccounts();
             var engine = Start(CopyMode.Order, lead, a, b);
@@ -1089,6 +1095,13 @@ namespace GalteVan.Tests
             Order[] FollowerStops() => new[] { a, b }.Select(follower => follower.GetOrdersSnapshot()
                 .SingleOrDefault(order => order.OrderType == OrderType.StopMarket)).ToArray();
             await WaitFor(() => FollowerStops().All(order => order?.OrderState == OrderState.Working));
+            if (restarted)
+            {
+                _runner.Toggle(_configurations.Last());
+                _runner.Toggle(_configurations.Last());
+                engine = _runner.GetRunning(_configurations.Last().Id);
+                await WaitFor(() => engine.GetFollowerStates().Count == 2);
+            }
 
             await TradeCopierRunner.FlattenFollowersAsync(engine);
             Volatile.Write(ref _price, 89);

@@ -493,10 +493,13 @@ namespace GalteVan.Core.TradeCopier
                 return false;
             }
 
-            // The copier's working copies on the follower are cancelled before the closes, so none
+            // The copier's working copies on the follower (those it mapped and those that carry its
+            // mark, as a copier started before made them) are cancelled before the closes, so none
             // of them (a mirrored stop) reopens a position once the price reaches it.
             foreach (var copy in _orderMap.GetFollowerRecords()
                          .Select(record => FindFollowerOrder(followerAccount, record.FollowerOrderId))
+                         .Union(followerAccount.GetOrdersSnapshot().Where(order => order?.StrategyOwnerId
+                             == (string.IsNullOrWhiteSpace(strategyOwnerId) ? DefaultFollowerOrderOwnerId : strategyOwnerId)))
                          .Where(copy => copy?.Instrument != null && !IsFinalOrderState(copy.OrderState)
                              && (instrumentAllowlist == null || instrumentAllowlist.Contains(
                                  ResolveInstrumentSymbol(copy.Instrument), StringComparer.OrdinalIgnoreCase))))
