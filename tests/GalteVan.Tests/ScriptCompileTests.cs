@@ -145,8 +145,9 @@ public class ScriptCompileTests : IDisposable
 
     /// <summary>
     /// The indicator files of the shipped custom project that name WPF types (brushes, colours,
-    /// the dispatcher timer, sounds): the tests run without WPF, so these can't compile here and
-    /// are left out of the copy that is seeded, and so are their factories in Indicator.cs.
+    /// the dispatcher timer, sounds): the tests run without WPF, so an assembly with these can't be
+    /// loaded here and they are left out of the copy that is seeded for a run, and so are their
+    /// factories in Indicator.cs.
     /// </summary>
     private static readonly string[] WpfBoundFiles = { "BarBigTrade.cs", "BarTimer.cs", "NewsEcon.cs", "ORB_GalteVan.cs", "VolumeProfile.cs" };
 
@@ -199,9 +200,10 @@ public class ScriptCompileTests : IDisposable
 
     /// <summary>
     /// Seeds the project as start-up does, from the custom project the program ships
-    /// (004_GalteVanCustom, copied beside the executable as its bundle) less WpfBoundFiles.
+    /// (004_GalteVanCustom, copied beside the executable as its bundle) less WpfBoundFiles unless
+    /// asked for all.
     /// </summary>
-    private void SeedShippedProject()
+    private void SeedShippedProject(bool all = false)
     {
         var shipped = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(shipped.FullName, "004_GalteVanCustom")))
@@ -210,11 +212,11 @@ public class ScriptCompileTests : IDisposable
         foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {
             string relativePath = Path.GetRelativePath(source, file);
-            if (relativePath.Split(Path.DirectorySeparatorChar)[0] is "bin" or "obj" || WpfBoundFiles.Contains(Path.GetFileName(file)))
+            if (relativePath.Split(Path.DirectorySeparatorChar)[0] is "bin" or "obj" || !all && WpfBoundFiles.Contains(Path.GetFileName(file)))
                 continue;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_bundle, relativePath))!);
             File.Copy(file, Path.Combine(_bundle, relativePath));
-            if (Path.GetFileName(file) == "Indicator.cs")
+            if (!all && Path.GetFileName(file) == "Indicator.cs")
             {
                 var root = Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(File.ReadAllText(file)).GetRoot();
                 root = Microsoft.CodeAnalysis.SyntaxNodeExtensions.RemoveNodes(root,
@@ -305,6 +307,30 @@ public class ScriptCompileTests : IDisposable
         Assert.Equal("Step buyer", host.Name);
         var buy = Assert.Single(host.GetOrders(TradeSourceType.Historical));
         Assert.Equal((OrderAction.Buy, 3.0), (buy.OrderAction, buy.Quantity));
+    }
+
+    [Fact]
+    public async Task WholeSeededFolderCompilesAsOnWindows()
+    {
+        SeedShippedProject(all: true);
+        // On Windows the trusted platform assemblies hold the WindowsDesktop ones that the
+        // WPF-bound scripts name; here the reference pack the build restored is put in front.
+        string packs = Path.Combine(typeof(ScriptCompileTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(metadata => metadata.Key == "NuGetPackageRoot").Value!, "microsoft.windowsdesktop.app.ref");
+        string windowsDesktop = Path.Combine(Directory.GetDirectories(packs).MaxBy(path => Version.Parse(Path.GetFileName(path)))!, "ref", "net10.0");
+        object? trusted = AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES");
+        AppContext.SetData("TRUSTED_PLATFORM_ASSEMBLIES", string.Join(Path.PathSeparator, Directory.GetFiles(windowsDesktop, "*.dll").Append((string)trusted!)));
+        try
+        {
+            await Compile();
+        }
+        finally
+        {
+            AppContext.SetData("TRUSTED_PLATFORM_ASSEMBLIES", trusted);
+        }
+
+        // Built with no error (loading it takes the WindowsDesktop runtime, which is not here).
+        int files = Directory.GetFiles(Path.Combine(_project, "src"), "*.cs", SearchOption.AllDirectories).Length;
+        Assert.Contains(LogLines(), line => line.Contains($"Custom scripts compiled: {files} file(s) into {_project}"));
     }
 
     [Fact]

@@ -28,10 +28,15 @@ public static class IndicatorSupportSourceGenerator
 			// Skips the Indicator part of classes whose factory text already appears anywhere in the
 			// input, so a hand-written or previously generated "public X X(" method (Indicator.cs
 			// spells it "public GalteVan.Custom.Indicators.X X(") is not emitted twice; the Strategy
-			// part is still made. The check is plain text, so a match inside a comment or string
-			// also suppresses the Indicator part.
+			// part is still made, with the parameters of the factories Indicator already has. The
+			// check is plain text, so a match inside a comment or string also suppresses the
+			// Indicator part.
 			bool indicatorPartWritten = compilationText.Contains($"public {className} {className}(", StringComparison.Ordinal) ||
 				compilationText.Contains($"public GalteVan.Custom.Indicators.{className} {className}(", StringComparison.Ordinal);
+			List<MethodDeclarationSyntax> factories = syntaxTrees
+				.SelectMany(tree => tree.GetCompilationUnitRoot().DescendantNodes().OfType<MethodDeclarationSyntax>())
+				.Where(method => method.Identifier.ValueText == className && method.Parent is ClassDeclarationSyntax { Identifier.ValueText: "Indicator" })
+				.ToList();
 
 			HashSet<string> nestedEnumNames = declaration.Members
 				.OfType<EnumDeclarationSyntax>()
@@ -52,7 +57,7 @@ public static class IndicatorSupportSourceGenerator
 				.ToList();
 
 			generatedTrees.Add(CSharpSyntaxTree.ParseText(
-				GenerateIndicatorSupportCode(className, properties, nestedEnumNames, sourceUsings, !indicatorPartWritten),
+				GenerateIndicatorSupportCode(className, properties, nestedEnumNames, sourceUsings, !indicatorPartWritten, factories),
 				CSharpParseOptions.Default.WithLanguageVersion(LanguageVersion.Preview),
 				path: $"{className}.GalteVan.g.cs",
 				encoding: Encoding.UTF8));
@@ -92,7 +97,7 @@ public static class IndicatorSupportSourceGenerator
 		};
 	}
 
-	private static string GenerateIndicatorSupportCode(string className, IEnumerable<PropertyDeclarationSyntax> properties, ISet<string> nestedEnumNames, IEnumerable<string> sourceUsings, bool withIndicatorPart)
+	private static string GenerateIndicatorSupportCode(string className, IEnumerable<PropertyDeclarationSyntax> properties, ISet<string> nestedEnumNames, IEnumerable<string> sourceUsings, bool withIndicatorPart, IReadOnlyList<MethodDeclarationSyntax> factories)
 	{
 		var parameters = properties
 			.Select(property =>
@@ -132,7 +137,8 @@ public static class IndicatorSupportSourceGenerator
 
 		// The first overload uses the script's own Input; the Strategy overloads bind the shared
 		// indicator to the strategy's data context before delegating, so cached indicators come
-		// from that context.
+		// from that context. Where Indicator already has factories, each gets a Strategy overload
+		// of its parameters that hands them on.
 		string indicatorPart = $@"
 namespace GalteVan.Custom.Indicators
 {{
@@ -159,13 +165,13 @@ namespace GalteVan.Custom.Indicators
 	}}
 }}
 ";
-		return $@"#nullable disable
-{sourceUsingBlock}{(withIndicatorPart ? indicatorPart : string.Empty)}
-namespace GalteVan.Custom.Strategies
-{{
-	public partial class Strategy : GalteVan.Core.DataCalc.StrategyBase
-	{{
-		public {className} {className}({signatureParameters}{(string.IsNullOrWhiteSpace(signatureParameters) ? string.Empty : ", ")}GalteVan.Core.DataCalc.ScriptOptions options = null)
+		string strategyPart = factories.Count > 0
+			? string.Join(Environment.NewLine + Environment.NewLine, factories.Select(factory => $@"		public {className} {className}{factory.ParameterList}
+		{{
+			indicator.SetDataCalcContext(GetDataCalcContext());
+			return indicator.{className}({string.Join(", ", factory.ParameterList.Parameters.Select(parameter => parameter.Identifier.ValueText))});
+		}}"))
+			: $@"		public {className} {className}({signatureParameters}{(string.IsNullOrWhiteSpace(signatureParameters) ? string.Empty : ", ")}GalteVan.Core.DataCalc.ScriptOptions options = null)
 		{{
 			indicator.SetDataCalcContext(GetDataCalcContext());
 			return indicator.{className}(Input{extraCallParameters}, options);
@@ -175,7 +181,14 @@ namespace GalteVan.Custom.Strategies
 		{{
 			indicator.SetDataCalcContext(GetDataCalcContext());
 			return indicator.{className}(input{extraCallParameters}, options);
-		}}
+		}}";
+		return $@"#nullable disable
+{sourceUsingBlock}{(withIndicatorPart ? indicatorPart : string.Empty)}
+namespace GalteVan.Custom.Strategies
+{{
+	public partial class Strategy : GalteVan.Core.DataCalc.StrategyBase
+	{{
+{strategyPart}
 	}}
 }}";
 	}
