@@ -365,6 +365,23 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task HeikenAshiSeries_IsBuiltFromTheStoredMinutesMadeIntoBarsOfItsLength()
+        {
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 100, 101, 102, 103, 104, 105, 104, 103, 102, 101));
+            var series = Series();
+            series.BarType = BarType.HeikenAshi;
+            series.DataSeriesValue = 5;
+
+            var result = await Run(new AddOnce(), series);
+
+            // Five-minute bars (100, 104.5, 99.5, 104) and (104, 105.5, 100.5, 101) made Heiken Ashi,
+            // as the chart builds them: closes (100 + 104.5 + 99.5 + 104) / 4 and 411 / 4, opens
+            // (100 + 104) / 2 and (102 + 102) / 2.
+            Assert.Equal(new[] { (Day, 102d, 104.5d, 99.5d, 102d), (Day.AddMinutes(5), 102, 105.5, 100.5, 102.75) },
+                result.Context.Candles.Select(c => (c.t, c.O, c.H, c.L, c.C)));
+        }
+
+        [Fact]
         public async Task SdkStrategy_IsFilledThroughItsHost_AndReadsTheBacktestBalance()
         {
             TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, CrossCloses));

@@ -181,23 +181,26 @@ public class HistoricalDataManager
     }
 
     /// <summary>
-    /// A series of a bar type other than Time (range, renko, volume, ...) is built by its bar
-    /// builder from base data, as the chart builds it, and so is loaded, downloaded and stored as
-    /// that base data, never aggregated: the stored ticks where the builder is built from ticks and
-    /// the store holds ticks in the range, else 1-minute bars.
+    /// A series of a bar type other than Time is built by its bar builder from base data, as the
+    /// chart builds it, and so is loaded, downloaded and stored as that base data: a time-based
+    /// builder (Heiken Ashi, ...) builds from time bars of the series' own length; the others
+    /// (range, renko, volume, ...) from data never aggregated: the stored ticks where the builder
+    /// is built from ticks and the store holds ticks in the range, else 1-minute bars.
     /// </summary>
     private static DataSeriesParams BaseSeries(IConnection connection, DataSeriesParams dataSeriesParams, DateTime start, DateTime end)
     {
         if (dataSeriesParams.BarType == BarType.Time)
             return dataSeriesParams;
 
-        var fromTicks = BarBuilderRegistry.FindDescriptor(dataSeriesParams)?.Metadata?.BuiltFrom == DataSeriesType.Tick &&
+        var metadata = BarBuilderRegistry.FindDescriptor(dataSeriesParams)?.Metadata;
+        var timeBased = metadata?.IsTimeBased == true;
+        var fromTicks = metadata?.BuiltFrom == DataSeriesType.Tick &&
                         ReadSeries(MarketDataStoreFactory.CreateDefault(), connection, dataSeriesParams.Instrument.Symbol, DataSeriesType.Tick, 1, start, end).Count > 0;
         return new DataSeriesParams
         {
             Instrument = dataSeriesParams.Instrument,
-            DataSeriesType = fromTicks ? DataSeriesType.Tick : DataSeriesType.Minute,
-            DataSeriesValue = 1,
+            DataSeriesType = timeBased ? dataSeriesParams.DataSeriesType : fromTicks ? DataSeriesType.Tick : DataSeriesType.Minute,
+            DataSeriesValue = timeBased ? dataSeriesParams.DataSeriesValue : 1,
             PeriodStart = dataSeriesParams.PeriodStart,
             PeriodEnd = dataSeriesParams.PeriodEnd,
             ContinuousFuturesMergeMode = dataSeriesParams.ContinuousFuturesMergeMode,
