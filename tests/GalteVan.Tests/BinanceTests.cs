@@ -498,6 +498,26 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Chart_OfASevenMinuteSeries_OnLiveMinuteKlines_TakesTheVolumeOfEveryMinuteOfTheBar()
+        {
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+            var context = new DataCalcContext(Series("BTCUSDT", DataSeriesType.Minute, 7), connection);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+
+            chart.Open();
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
+            // 10:06 opens a 7-minute slot; its minutes 10:06, 10:07 and 10:08 trade 3, 3 and 1.
+            _server.AddTrades("BTCUSDT", Trade(360, 101, 2), Trade(400, 102), Trade(430, 103, 3), Trade(500, 100));
+
+            Assert.True(await WaitUntil(() => context.LastCandle?.C == 100));
+            var bar = Assert.Single(context.Candles);
+            Assert.Equal((Day.AddHours(10).AddMinutes(6), 101.0, 103.0, 100.0, 100.0, 7.0), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            chart.Close();
+        }
+
+        [Fact]
         public async Task Strategy_OnAChart_OrdersReachTheConnectionsAccount_AndItGoesOnDetachedAfterTheChartCloses()
         {
             _server.AddSymbol("BTCUSDT", "BTC", "USDT");

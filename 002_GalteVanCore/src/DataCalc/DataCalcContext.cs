@@ -33,6 +33,7 @@ namespace GalteVan.Core.DataCalc
         private readonly ConcurrentQueue<(int Series, ICandle[] Ticks)> _pendingTicks = new ConcurrentQueue<(int, ICandle[])>();
         private readonly object _processLock = new object();
         private readonly BarTypeProcessor _processor;
+        private readonly Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)> _snapshotKlines = new Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)>();
         private int _pendingTickCount;
         private int _rejectedTickCount;
         private int[] _extraNext = Array.Empty<int>();
@@ -610,8 +611,9 @@ namespace GalteVan.Core.DataCalc
         /// A tick falls in the bar of its time slot (the bar's open time rounded down to the bar
         /// length; without a length, the last bar until a tick comes after its close time). A tick
         /// of a new slot opens a bar; one of the last bar's slot updates it: a trade moves high,
-        /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them. Older ticks
-        /// are dropped.
+        /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them, its volume
+        /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
+        /// 7-minute bar). Older ticks are dropped.
         /// </summary>
         private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
@@ -627,6 +629,7 @@ namespace GalteVan.Core.DataCalc
             {
                 if (last != null)
                     last.IsClosed = true;
+                _snapshotKlines[candles] = (tick.t, 0);
                 candles.Add(new Candle
                 {
                     t = slot,
@@ -657,7 +660,11 @@ namespace GalteVan.Core.DataCalc
             {
                 last.H = Math.Max(last.H, tick.H);
                 last.L = Math.Min(last.L, tick.L);
-                last.V = tick.V;
+                var kline = _snapshotKlines.TryGetValue(candles, out var known) && known.Start >= last.t ? known : (Start: last.t, Before: 0d);
+                if (tick.t > kline.Start)
+                    kline = (tick.t, last.V);
+                _snapshotKlines[candles] = kline;
+                last.V = kline.Before + tick.V;
                 last.BidVolume = tick.BidVolume;
                 last.AskVolume = tick.AskVolume;
                 last.TradeCount = tick.TradeCount;
