@@ -265,26 +265,46 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task SevenMinuteSeries_LoadedAsTheProgramLoadsIt_IsMadeFromMinuteKlines_AndStoredAsSuch()
+        public async Task SeriesOfALengthWithNoBinanceInterval_LoadedAsTheProgramLoadsIt_IsMadeFromTheOneUnitKlinesOfItsType_AndStoredAsSuch()
         {
             var symbol = TestStore.NewSymbol("SV") + "USDT";
             _server.AddSymbol(symbol, symbol[..^4], "USDT");
             _server.AddTrades(symbol, Minutes(15));
+            // Day is a Wednesday: three more Wednesdays, then one in March, each quantity 2.
+            _server.AddTrades(symbol, new BinanceStandInTrade(Day.AddDays(7), 201, 2), new BinanceStandInTrade(Day.AddDays(14), 202, 2),
+                new BinanceStandInTrade(Day.AddDays(21), 203, 2), new BinanceStandInTrade(Day.AddDays(49), 204, 2));
             var connection = await Load();
-            var series = Series(symbol, DataSeriesType.Minute, 7);
+            var minutes = Series(symbol, DataSeriesType.Minute, 7);
             // 09:31 and 09:38 open 7-minute slots; the 1-minute klines 09:31 to 09:44 are 101 to 114.
-            series.PeriodStart = Day.AddHours(9).AddMinutes(31);
-            series.PeriodEnd = Day.AddHours(9).AddMinutes(44);
-            var manager = new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection));
+            minutes.PeriodStart = Day.AddHours(9).AddMinutes(31);
+            minutes.PeriodEnd = Day.AddHours(9).AddMinutes(44);
+            var weeks = Series(symbol, DataSeriesType.Week, 2);
+            // Mondays 6 and 20 January, 3 February and 3 March open 2-week slots; the 1-week klines
+            // of 13, 20 and 27 January, 3 February and 3 March have volumes 15, 2, 2, 2 and 2.
+            weeks.PeriodStart = new DateTime(2025, 1, 6, 0, 0, 0, DateTimeKind.Utc);
+            weeks.PeriodEnd = new DateTime(2025, 3, 3, 0, 0, 0, DateTimeKind.Utc);
+            // January and March open 2-month slots; the 1-month klines have volumes 19, 2 and 2.
+            var months = Series(symbol, DataSeriesType.Month, 2);
+            months.PeriodStart = new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            months.PeriodEnd = new DateTime(2025, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+            var expected = new[]
+            {
+                (minutes, new[] { (minutes.PeriodStart, 101d, 107d, 101d, 107d, 7d), (minutes.PeriodStart.AddMinutes(7), 108, 114, 108, 114, 7) }),
+                (weeks, new[] { (weeks.PeriodStart, 100d, 114d, 100d, 114d, 15d), (weeks.PeriodStart.AddDays(14), 201, 202, 201, 202, 4), (weeks.PeriodStart.AddDays(28), 203, 203, 203, 203, 2), (weeks.PeriodEnd, 204, 204, 204, 204, 2) }),
+                (months, new[] { (months.PeriodStart, 100d, 203d, 100d, 203d, 21d), (months.PeriodEnd, 204, 204, 204, 204, 2) })
+            };
             try
             {
-                var loaded = await manager.GetData(series, default, true, false, true);
-                var stored = await manager.GetData(series, default, true, false, false);
-
-                foreach (var candles in new[] { loaded, stored })
+                foreach (var (series, bars) in expected)
                 {
-                    Assert.Equal(new[] { (series.PeriodStart, 101d, 107d, 101d, 107d, 7d), (series.PeriodStart.AddMinutes(7), 108, 114, 108, 114, 7) },
-                        candles.Select(x => (x.Time, x.Open.Value, x.High.Value, x.Low.Value, x.Close.Value, x.Volume.Value)));
+                    var manager = new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection));
+                    var loaded = await manager.GetData(series, default, true, false, true);
+                    var stored = await manager.GetData(series, default, true, false, false);
+
+                    foreach (var candles in new[] { loaded, stored })
+                    {
+                        Assert.Equal(bars, candles.Select(x => (x.Time, x.Open.Value, x.High.Value, x.Low.Value, x.Close.Value, x.Volume.Value)));
+                    }
                 }
             }
             finally

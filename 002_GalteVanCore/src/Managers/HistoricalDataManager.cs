@@ -373,12 +373,15 @@ public class HistoricalDataManager
 
     /// <summary>
     /// Bars of interval length from finer bars: each bar starts at its slot (the open time rounded
-    /// down to the length) and takes the first open, the highest high, the lowest low, the last
-    /// close and the sums of the volumes and counts.
+    /// down to the length; with months, the first month of its group of months in the year) and
+    /// takes the first open, the highest high, the lowest low, the last close and the sums of the
+    /// volumes and counts.
     /// </summary>
-    internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval)
+    internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0)
     {
-        foreach (var group in candles.GroupBy(candle => new DateTime(candle.Time.Ticks - candle.Time.Ticks % interval.Ticks, candle.Time.Kind)))
+        foreach (var group in candles.GroupBy(candle => months > 0
+                     ? new DateTime(candle.Time.Year, (candle.Time.Month - 1) / months * months + 1, 1, 0, 0, 0, candle.Time.Kind)
+                     : new DateTime(candle.Time.Ticks - candle.Time.Ticks % interval.Ticks, candle.Time.Kind)))
         {
             var parts = group.ToList();
             yield return new Candle
@@ -386,7 +389,7 @@ public class HistoricalDataManager
                 Symbol = parts[0].Symbol,
                 Time = group.Key,
                 EventTime = group.Key,
-                CloseTime = group.Key + interval,
+                CloseTime = months > 0 ? group.Key.AddMonths(months) : group.Key + interval,
                 Open = parts[0].Open,
                 High = parts.Max(part => part.High),
                 Low = parts.Min(part => part.Low),

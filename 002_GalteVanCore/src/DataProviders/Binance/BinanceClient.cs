@@ -169,14 +169,16 @@ public class BinanceClient : IDataProviderClient
 
         if (historicalRequest.BarLength is TimeSpan barLength)
             candles = HistoricalDataManager.Aggregate(candles, barLength).ToList();
+        else if (historicalRequest.BarMonths is int barMonths)
+            candles = HistoricalDataManager.Aggregate(candles, TimeSpan.Zero, barMonths).ToList();
 
         return new HistoricalDataResponse { Candles = candles };
     }
 
     /// <summary>
-    /// A length Binance has no interval for (7 minutes) is asked as the one-unit klines of its type
-    /// and made into bars of its length (BarLength), so it is never served, nor stored, as those
-    /// klines.
+    /// A length Binance has no interval for (7 minutes, 2 weeks, 2 months) is asked as the one-unit
+    /// klines of its type and made into bars of its length (BarLength, BarMonths), so it is never
+    /// served, nor stored, as those klines.
     /// </summary>
     public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate)
     {
@@ -184,9 +186,10 @@ public class BinanceClient : IDataProviderClient
         return new HistoricalDataRequest
         {
             interval = interval,
-            BarLength = dataSeriesParams.DataSeriesValue > 1 && interval is KlineInterval.OneSecond or KlineInterval.OneMinute or KlineInterval.OneHour or KlineInterval.OneDay
-                ? DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams)
+            BarLength = dataSeriesParams.DataSeriesValue > 1 && interval is KlineInterval.OneSecond or KlineInterval.OneMinute or KlineInterval.OneHour or KlineInterval.OneDay or KlineInterval.OneWeek
+                ? interval == KlineInterval.OneWeek ? TimeSpan.FromDays(7 * dataSeriesParams.DataSeriesValue) : DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams)
                 : null,
+            BarMonths = dataSeriesParams.DataSeriesValue > 1 && interval == KlineInterval.OneMonth ? dataSeriesParams.DataSeriesValue : null,
             Symbol = dataSeriesParams.Instrument.Symbol,
             StartDate = startDate,
             EndDate = endDate,

@@ -34,5 +34,10 @@ namespace GalteVan.Core.DataProviders.Binance.Models.Request.Custom
         /// Where set, the klines of interval are made into bars of this length.
         /// </summary>
         public TimeSpan? BarLength { get; set; }
+
+        /// <summary>
+        /// Where set, the klines of interval (one month) are made into bars of this many months.
+        /// </summary>
+        public int? BarMonths { get; set; }
     }
 }
