@@ -86,7 +86,7 @@ public class Chart
         foreach (var strategy in DataCalcContext.Scripts.OfType<StrategyBase>().ToList())
         {
             if (strategy.Enabled && DetachedStrategyService.Instance.Adopt(DataCalcContext, strategy, DataCalcContext.Connection,
-                    new List<DataSeriesParams> { DataCalcContext.DataSeriesParams }))
+                    DataCalcContext.ExtraDataSeries.Select(series => series.DataSeriesParams).Prepend(DataCalcContext.DataSeriesParams).ToList()))
                 adopted = true;
             else
                 Session.Instance.Strategies.Remove(strategy);

@@ -536,12 +536,63 @@ namespace GalteVan.Tests
             Assert.Equal(State.Terminated, context.State);
         }
 
+        [Fact]
+        public async Task Strategy_WithTheSeriesItAdds_GoesOnDetachedAfterTheChartCloses_EachSeriesBuiltFromItsOwnStream()
+        {
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            _server.AddSymbol("ETHUSDT", "ETH", "USDT");
+            var connection = await Load();
+            var series = Series("BTCUSDT", DataSeriesType.Minute);
+            series.PeriodStart = Day;
+            series.PeriodEnd = Day.AddHours(10);
+            var context = new DataCalcContext(series, connection);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            // As the chart window adds the strategy: its series loaded, calculated, followed.
+            var strategy = new TwoSeriesStrategy();
+            chart.AddStrategy(strategy);
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_5m") == 1 && _server.StreamCount("ethusdt@kline_1m") == 1));
+
+            // Closed while enabled: each series goes on from its own stream.
+            chart.Close();
+            _server.AddTrades("BTCUSDT", Trade(0, 101), Trade(10, 102.5m), Trade(70, 101.5m));
+            _server.AddTrades("ETHUSDT", Trade(20, 3000), Trade(80, 3010));
+
+            var five = context.ExtraDataSeries[0].Candles;
+            var eth = context.ExtraDataSeries[1].Candles;
+            Assert.True(await WaitUntil(() => context.Candles.Count == 2 && five.Count == 1 && five[0].C == 101.5 && eth.Count == 2));
+            Assert.Equal(new[] { (Day.AddHours(10), 101.0, 102.5, 101.0, 102.5), (Day.AddHours(10).AddMinutes(1), 101.5, 101.5, 101.5, 101.5) },
+                context.Candles.Select(c => (c.t, c.O, c.H, c.L, c.C)));
+            Assert.Equal((Day.AddHours(10), 101.0, 102.5, 101.0, 101.5), (five[0].t, five[0].O, five[0].H, five[0].L, five[0].C));
+            Assert.Equal(new[] { (Day.AddHours(10), 3000.0), (Day.AddHours(10).AddMinutes(1), 3010.0) }, eth.Select(c => (c.t, c.C)));
+
+            // Released, it leaves every stream.
+            Session.Instance.Strategies.Remove(strategy);
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 0 && _server.StreamCount("btcusdt@kline_5m") == 0 && _server.StreamCount("ethusdt@kline_1m") == 0));
+        }
+
         private sealed class FiveMinuteSeries : IndicatorBase
         {
             public override void OnStateChanged()
             {
                 if (State == State.Configured)
                     AddDataSeries(DataSeriesType.Minute, 5, "");
+            }
+        }
+
+        private sealed class TwoSeriesStrategy : StrategyBase
+        {
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                {
+                    AddDataSeries(DataSeriesType.Minute, 5, "");
+                    AddDataSeries(DataSeriesType.Minute, 1, "ETHUSDT");
+                }
             }
         }
 

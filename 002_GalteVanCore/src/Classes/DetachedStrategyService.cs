@@ -58,15 +58,16 @@ namespace GalteVan.Core.Classes
                     Cts = new CancellationTokenSource()
                 };
                 // The handlers close over this run, and the same delegate instances are stored so
-                // DisposeRun can unsubscribe exactly what was subscribed.
-                run.Callback = (_, ticks) => OnLiveTicks(run, ticks);
+                // DisposeRun can unsubscribe exactly what was subscribed. Each series (0 the main
+                // one, n extra series n, in the order of parameters) has its own callback.
                 run.OverflowHandler = (_, args) => OnLiveDataOverflow(run, args);
                 context.LiveDataResyncRequired += run.OverflowHandler;
 
-                foreach (DataSeriesParams p in parameters)
+                for (int series = 0; series < parameters.Count; series++)
                 {
-                    IRequest request = context.GetLiveRequest(p);
-                    if (request != null) run.LiveRequests.Add(request);
+                    IRequest request = context.GetLiveRequest(parameters[series]);
+                    int index = series;
+                    if (request != null) run.LiveRequests.Add((request, (_, ticks) => OnLiveTicks(run, ticks, index)));
                 }
 
                 if (run.LiveRequests.Count == 0)
@@ -149,11 +150,11 @@ namespace GalteVan.Core.Classes
 
         private static void DisposeRun(DetachedRun run, bool lastOfContext)
         {
-            foreach (IRequest request in run.LiveRequests)
+            foreach (var (request, callback) in run.LiveRequests)
             {
                 // A failing unsubscribe is ignored so the remaining requests, handlers and context
                 // are still released.
-                try { run.Connection?.Client?.UnSubscribeFromLive(request, run.Callback); }
+                try { run.Connection?.Client?.UnSubscribeFromLive(request, callback); }
                 catch { }
             }
 
@@ -190,20 +191,20 @@ namespace GalteVan.Core.Classes
 
             if (holder != null)
             {
-                foreach (IRequest request in holder.LiveRequests)
-                    holder.Connection.Client.SubscribeToLive(request, holder.Callback);
+                foreach (var (request, callback) in holder.LiveRequests)
+                    holder.Connection.Client.SubscribeToLive(request, callback);
                 holder.Subscribed = true;
             }
 
             if (held != null)
             {
-                foreach (IRequest request in held.LiveRequests)
-                    held.Connection.Client.UnSubscribeFromLive(request, held.Callback);
+                foreach (var (request, callback) in held.LiveRequests)
+                    held.Connection.Client.UnSubscribeFromLive(request, callback);
                 held.Subscribed = false;
             }
         }
 
-        private void OnLiveTicks(DetachedRun run, IEnumerable<ICandle> ticks)
+        private void OnLiveTicks(DetachedRun run, IEnumerable<ICandle> ticks, int series)
         {
             try
             {
@@ -212,7 +213,7 @@ namespace GalteVan.Core.Classes
                     return;
                 // Null ticks are dropped, and the sequence is materialized before it is handed to
                 // the context.
-                run.Context.AddLiveTicks(ticks.Where(tick => tick != null).ToArray());
+                run.Context.AddLiveTicks(ticks.Where(tick => tick != null).ToArray(), series);
                 EnsureTickProcessing(run);
             }
             catch (Exception e)
@@ -290,7 +291,6 @@ namespace GalteVan.Core.Classes
         /// </summary>
         private sealed class DetachedRun
         {
-            public Action<string, IEnumerable<ICandle>> Callback;
             public DataCalcContext Context;
             public IConnection Connection;
             public CancellationTokenSource Cts;
@@ -300,7 +300,8 @@ namespace GalteVan.Core.Classes
             public Task TickTask;
             public bool Subscribed;
             public readonly object TickLock = new object();
-            public List<IRequest> LiveRequests { get; } = new List<IRequest>();
+            public List<(IRequest Request, Action<string, IEnumerable<ICandle>> Callback)> LiveRequests { get; } =
+                new List<(IRequest, Action<string, IEnumerable<ICandle>>)>();
         }
     }
 }
