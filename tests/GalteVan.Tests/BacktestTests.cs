@@ -901,5 +901,50 @@ namespace GalteVan.Tests
             // Other session tests count the configured connections.
             Session.Instance.ConfiguredConnections.Remove(playback);
         }
+
+        [Fact]
+        public async Task AnExtraSeries_AddedOnAPlaybackChart_StartsEmpty_AndIsBuiltByTheReplay()
+        {
+            TestStore.WriteTicks(_symbol, new[]
+            {
+                Tick(Day.AddSeconds(10), 100), Tick(Day.AddSeconds(260), 99), Tick(Day.AddSeconds(280), 101),
+                Tick(Day.AddSeconds(320), 103), Tick(Day.AddSeconds(410), 102), Tick(Day.AddSeconds(490), 104)
+            });
+            // The store holds the day's minute bars too (volume 10 each).
+            TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 100, 99, 99, 99, 101, 103, 102, 102, 104, 104));
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            var context = new DataCalcContext(new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1) }, playback);
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            playback.GoToDate(Day.AddSeconds(270));
+            for (var i = 0; i < 250 && context.Candles.Count < 2; i++)
+                await Task.Delay(20);
+
+            // As the chart window adds an indicator that asks for a five-minute series: loaded, calculated, followed.
+            context.AddScript(new FiveMinuteSeries());
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+            var extra = context.ExtraDataSeries[0].Candles;
+            Assert.Empty(extra);
+
+            // On to 10:07: only the ticks played after 10:04:30 build it.
+            playback.GoToDate(Day.AddMinutes(7));
+            for (var i = 0; i < 250 && extra.Sum(c => c.V) < 3; i++)
+                await Task.Delay(20);
+            Assert.Equal(new[] { (Day, 101d, 101d, 101d, 101d, 1d), (Day.AddMinutes(5), 103d, 103d, 102d, 102d, 2d) },
+                extra.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
+            chart.Close();
+            Session.Instance.ConfiguredConnections.Remove(playback);
+        }
+
+        private sealed class FiveMinuteSeries : IndicatorBase
+        {
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 5, "");
+            }
+        }
     }
 }

@@ -11,6 +11,7 @@ using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc.Bars;
 using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.DataProviders.Playback;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Managers;
@@ -161,13 +162,16 @@ namespace GalteVan.Core.DataCalc
         /// <summary>
         /// Loads each pending series from the context's connection (what the market-data store
         /// holds, then what the connection's client returns for the rest) and adds it as an extra
-        /// series. Called after the scripts are added and before Calculate.
+        /// series; on a playback connection it starts empty, as the main series does, and the
+        /// replay builds it. Called after the scripts are added and before Calculate.
         /// </summary>
         public async Task LoadPendingDataSeriesAsync(CancellationToken token = default)
         {
             foreach (var dataSeriesParams in PendingDataSeries.ToList())
             {
-                var candles = await new HistoricalDataManager(this).GetData(dataSeriesParams, token, true, false, true).ConfigureAwait(false);
+                var candles = Connection is PlaybackConnection
+                    ? new List<IHistoricalCandle>()
+                    : await new HistoricalDataManager(this).GetData(dataSeriesParams, token, true, false, true).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
                 AddExtraDataSeries(dataSeriesParams, candles.Select(Session.MapHistoricalCandle));
                 PendingDataSeries.Remove(dataSeriesParams);
