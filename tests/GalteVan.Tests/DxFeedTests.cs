@@ -4,6 +4,7 @@ using DxFeedStandIn;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.DxFeed;
 using GalteVan.Core.DataProviders.DxFeed.Models;
 using GalteVan.Core.DataProviders.DxFeed.Models.Request;
@@ -151,6 +152,28 @@ namespace GalteVan.Tests
             Assert.True(connection.IsConnected);
             Assert.False(string.IsNullOrEmpty(((DxFeedClient)connection.Client).Token));
             Assert.Contains(LogController.SnapshotLogLines(), x => x.Contains("DxFeed successfully connected!"));
+        }
+
+        [Fact]
+        public async Task NewConnection_WithAutoConnect_AndSaveCredentialsOff_LogsInWithTheTypedCredentials_AndStoresThemNot()
+        {
+            // Connections > New connection..., DxFeed, Auto connect ticked, Save credentials left unticked.
+            var editor = new ConnectionEditor("DxFeed");
+            var name = "dxFeed " + Guid.NewGuid().ToString("N");
+            foreach (var (field, text) in new[] { ("Name", name), ("UserName", "trader"), ("Password", "secret"), ("ServerAddress", _server.BaseAddress.ToString()), ("AutoConnect", "True") })
+            {
+                editor.Fields.Single(x => x.Name == field).Text = text;
+            }
+
+            Assert.Null(editor.Save());
+            var connection = Assert.IsType<DxFeed>(Session.Instance.ConfiguredConnections.Single(x => x.Name == name));
+            _rows.Add(connection.Id);
+            _connections.Add(connection);
+
+            Assert.True(await WaitUntil(() => connection.IsConnected || Logged(name, "disconnected")));
+            Assert.True(connection.IsConnected);
+            using var context = Session.Instance.DbContextFactory.GetContext();
+            Assert.DoesNotContain(context.ConnectionOptions.Where(x => x.ConnectionId == connection.Id).Select(x => x.Name), x => x == "UserName" || x == "Password");
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Hyperliquid;
 using GalteVan.Core.DataProviders.Hyperliquid.Archive;
@@ -491,6 +492,45 @@ namespace GalteVan.Tests
             Assert.False(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(refused));
             Assert.Equal("Wallet: The wallet does not support chain eip155:42161.", refused.Failure);
             Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", null);
+        }
+
+        [Fact]
+        public async Task SaveCredentialsOff_EditRemovesEveryWalletRow_ConnectWalletWritesNone_AndTheConnectionKeepsTheWallet()
+        {
+            const string WalletKey = "0x8f2a55949038a9610f50fb23b5883af3b4ecb3c3bb792cbcefbd1542c692be63";
+            var server = await Server();
+            await using var wallet = await WalletStandIn.WalletStandInServer.StartAsync(WalletKey, server.BaseAddress);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", wallet.BaseAddress.ToString());
+            var connection = await Load(server);
+            var options = (HyperliquidConnectionOptions)connection.Options;
+            string[] Stored()
+            {
+                using var context = Session.Instance.DbContextFactory.GetContext();
+                return context.ConnectionOptions.Where(x => x.ConnectionId == connection.Id).Select(x => x.Name!).AsEnumerable()
+                    .Where(x => x is "MainWalletAddress" or "ApiWalletAddress" or "ApiWalletPrivateKey" or "EnableTrading").OrderBy(x => x).ToArray();
+            }
+
+            // Connect wallet with Save credentials on (Hyperliquid's default) stores the wallet.
+            Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(new WalletSteps(null)));
+            Assert.Equal(new[] { "ApiWalletAddress", "ApiWalletPrivateKey", "EnableTrading", "MainWalletAddress" }, Stored());
+
+            // Edit... with the box unticked removes every Credential-group row, the hidden key and
+            // read-only addresses too; the connection keeps the wallet.
+            var firstAgent = options.ApiWalletAddress;
+            var editor = new ConnectionEditor(connection);
+            editor.Fields.Single(x => x.Name == "SaveCredentials").Text = "False";
+            Assert.Null(editor.Save());
+            Assert.Empty(Stored());
+            Assert.Equal((firstAgent, true), (EvmWalletValidator.DeriveAddressFromPrivateKey(options.ApiWalletPrivateKey), options.EnableTrading));
+
+            // Connect wallet with the box off writes none; the connection holds the new agent for this run.
+            var steps = new WalletSteps(null);
+            Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(steps), steps.Failure);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", null);
+            Assert.Empty(Stored());
+            Assert.NotEqual(firstAgent, options.ApiWalletAddress);
+            Assert.Equal((wallet.Address.ToLowerInvariant(), options.ApiWalletAddress, true),
+                (options.MainWalletAddress, EvmWalletValidator.DeriveAddressFromPrivateKey(options.ApiWalletPrivateKey), options.EnableTrading));
         }
 
         /// <summary>The wallet window's steps, as the flow reports them.</summary>

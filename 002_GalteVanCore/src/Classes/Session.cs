@@ -130,8 +130,9 @@ public class Session
     /// One connection object per Connections row, of the class its provider code names, with its
     /// ConnectionOptions rows applied to its options; the historical-data row becomes the backtest
     /// connection. A row whose provider has no connection class here is skipped with a log line.
+    /// Prepare, when given, sees each new connection before it auto-connects.
     /// </summary>
-    public void LoadConfiguredConnections()
+    public void LoadConfiguredConnections(Action<ConnectionBase> prepare = null)
     {
         List<Connection> rows;
         using (var context = DbContextFactory.GetContext())
@@ -172,6 +173,7 @@ public class Session
             connection.Options.DataProvider = providerCode;
             connection.Options.DataProviderId = row.DataProviderId;
             ApplyOptions(connection.Options, row.Options);
+            prepare?.Invoke(connection);
 
             lock (_connectionsLock)
             {

@@ -76,10 +76,11 @@ public sealed class ConnectionEditor
     /// <summary>
     /// Takes the fields' texts into the options and stores them: the name and provider on the
     /// Connections row, each editable option but the name as a ConnectionOptions row (the
-    /// Credential group only when Save credentials is on; otherwise their rows are removed and the
-    /// connection keeps the values in memory for this run). A new connection is then loaded into
-    /// the session's list; an edited one takes the name and options at once, and uses them from
-    /// its next connect. Returns null when stored, else why it was refused (nothing is stored then).
+    /// Credential group only when Save credentials is on; otherwise all its rows, of fields shown or
+    /// not, are removed and the connection keeps the values in memory for this run). A new
+    /// connection is then loaded into the session's list, with the typed credentials before it
+    /// auto-connects; an edited one takes the name and options at once, and uses them from its
+    /// next connect. Returns null when stored, else why it was refused (nothing is stored then).
     /// </summary>
     public string Save()
     {
@@ -114,15 +115,13 @@ public sealed class ConnectionEditor
                 ? context.Connections.Add(new Connection { DataProviderId = providerId }).Entity
                 : context.Connections.Include(connection => connection.Options).Single(connection => connection.Id == _connection.Id);
             row.Name = Options.Name.Trim();
+            if (!Options.SaveCredentials)
+                context.ConnectionOptions.RemoveRange(row.Options.Where(option => CredentialNames(Options).Contains(option.Name)).ToList());
             foreach (var field in Fields.Where(field => !field.IsReadOnly && field.Name != nameof(ConnectionOptionsBase.Name)))
             {
                 var option = row.Options.FirstOrDefault(candidate => candidate.Name == field.Name);
                 if (field.Group == CredentialGroup && !Options.SaveCredentials)
-                {
-                    if (option != null)
-                        context.ConnectionOptions.Remove(option);
                     continue;
-                }
 
                 if (option == null)
                     row.Options.Add(option = new ConnectionOption { Name = field.Name });
@@ -134,9 +133,11 @@ public sealed class ConnectionEditor
 
         if (_connection == null)
         {
-            Session.Instance.LoadConfiguredConnections();
-            if (Session.Instance.GetConnection(row.Id) is ConnectionBase loaded)
-                CopyCredentials(Options, loaded.Options);
+            Session.Instance.LoadConfiguredConnections(loaded =>
+            {
+                if (loaded.Id == row.Id)
+                    CopyCredentials(Options, loaded.Options);
+            });
             return null;
         }
 
@@ -148,6 +149,17 @@ public sealed class ConnectionEditor
     }
 
     private const string CredentialGroup = "Credential";
+
+    /// <summary>
+    /// The names of the options' Credential-group properties, shown in the dialog or not.
+    /// </summary>
+    internal static List<string> CredentialNames(ConnectionOptionsBase options)
+    {
+        return TypeDescriptor.GetProperties(options).Cast<PropertyDescriptor>()
+            .Where(descriptor => (descriptor.Attributes[typeof(DisplayAttribute)] as DisplayAttribute)?.GetGroupName() == CredentialGroup)
+            .Select(descriptor => descriptor.Name)
+            .ToList();
+    }
 
     private static void CopyCredentials(ConnectionOptionsBase from, ConnectionOptionsBase to)
     {

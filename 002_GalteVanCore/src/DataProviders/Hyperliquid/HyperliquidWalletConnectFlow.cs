@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GalteVan.Core.Classes;
+using GalteVan.Core.DataProviders.Common;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 using Nethereum.Signer;
@@ -272,12 +273,20 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
         }
 
         /// <summary>
-        /// The wallet's options as ConnectionOptions rows, so the next start loads them.
+        /// The wallet's options as ConnectionOptions rows, so the next start loads them; those of the
+        /// Credential group only with Save credentials, otherwise the Credential-group rows are
+        /// removed and the connection keeps the wallet for this run.
         /// </summary>
         private void StoreWalletOptions(bool builderApproved)
         {
             using var context = Session.Instance.DbContextFactory.GetContext();
             var row = context.Connections.Include(connection => connection.Options).Single(connection => connection.Id == _connection.Id);
+            var credentials = ConnectionEditor.CredentialNames(Options);
+            if (!Options.SaveCredentials)
+            {
+                context.ConnectionOptions.RemoveRange(row.Options.Where(option => credentials.Contains(option.Name)).ToList());
+            }
+
             foreach (var (name, value) in new[]
                      {
                          (nameof(HyperliquidConnectionOptions.MainWalletAddress), Options.MainWalletAddress),
@@ -287,6 +296,11 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                          (nameof(HyperliquidConnectionOptions.BuilderFeeApproved), builderApproved.ToString())
                      })
             {
+                if (!Options.SaveCredentials && credentials.Contains(name))
+                {
+                    continue;
+                }
+
                 var option = row.Options.FirstOrDefault(candidate => candidate.Name == name);
                 if (option == null)
                 {
