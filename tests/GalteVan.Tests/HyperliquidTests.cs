@@ -484,6 +484,13 @@ namespace GalteVan.Tests
             await account.SubmitPreparedOrderAsync(order, HyperInstrument("BTC", 5, 40));
             WaitFor(() => order.OrderState == OrderState.Working && order.RealId > 0);
 
+            // Connect wallet again with a second wallet, funding 7 USDC: the account follows it.
+            await using var second = await WalletStandIn.WalletStandInServer.StartAsync("0x59c6995e998f97a5a0044966f0945389dc9e86dae88c7a8412f4603b6b78690d", server.BaseAddress);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", second.BaseAddress.ToString());
+            Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(new WalletSteps(7m)));
+            WaitFor(() => account.StartingCapital == 7);
+            Assert.Equal("Hyperliquid " + EvmWalletValidator.ShortAddress(second.Address.ToLowerInvariant()), account.TradingDisplayName);
+
             // A wallet on another chain refuses the pairing.
             await using var otherChain = await WalletStandIn.WalletStandInServer.StartAsync(WalletKey, server.BaseAddress, chainId: "eip155:1");
             Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", otherChain.BaseAddress.ToString());

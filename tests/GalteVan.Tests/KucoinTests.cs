@@ -523,6 +523,24 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task DisconnectAndConnect_APaperLimitPlacedBefore_FillsAtTheNewSessionsPrice()
+        {
+            Store("BTC-USDT", "BTCUSDT", KucoinMarketType.Spot);
+            await ConnectForTrading();
+            var paper = Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, _kucoin) && account.AccountType == AccountType.LocalPaper);
+            var order = new Order { Instrument = Known("BTCUSDT"), OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 0.01, LimitPrice = 29900 };
+            await paper.SubmitPreparedOrderAsync(order, order.Instrument);
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 1, "the paper price feed");
+            await _kucoin.DisconnectAsync();
+            await ConnectForTrading();
+
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 1, "the new session's paper price feed");
+            _server.AddTrade("BTC-USDT", 29850m, 0.1m, "sell", DateTime.UtcNow);
+            await Until(() => order.OrderState == OrderState.Filled, "the paper fill");
+            Assert.Equal(29850, order.FillPrice);
+        }
+
+        [Fact]
         public async Task Connect_TheLocalPaperAndSpotAccountsKeepTheirNames()
         {
             await ConnectForTrading();

@@ -380,6 +380,17 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Connect_TwoAccounts_EachTakesOnlyItsOwnCapital()
+        {
+            // The login's PnL replay comes while the connection ties its accounts.
+            RithmicSimulation.AddAccount("FCM", "IB", "SIM-1002", "Second sim account", startingBalance: 25000);
+            var connection = await Connected();
+            Account Of(string id) => Session.Instance.Accounts.Single(account => ReferenceEquals(account.Connection, connection) && account.ExternalAccountId == id);
+
+            await Until(() => Of(AccountId).StartingCapital == 50000 && Of("SIM-1002").StartingCapital == 25000, "each account's own capital", 5);
+        }
+
+        [Fact]
         public async Task BracketOrder_EntersItsLegsThroughTheOpenOrderReplay_AndATargetFillCancelsTheStop()
         {
             RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 1, DateTime.UtcNow);

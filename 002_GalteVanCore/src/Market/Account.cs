@@ -34,6 +34,7 @@ public class Account : INotifyPropertyChanged
     private readonly List<Order> _orders = new List<Order>();
     private readonly List<Position> _positions = new List<Position>();
     private IDataProviderClient _subscribedClient;
+    private string _clientDisplayName;
     private LocalPaperExchange _paperExchange;
     private bool _isActive;
     private double _startingCapital;
@@ -568,6 +569,8 @@ public class Account : INotifyPropertyChanged
         client.OrderStatusChanged += ClientOrderStatusChanged;
         client.PositionChanged += ClientPositionChanged;
         client.AccountChanged += ClientAccountChanged;
+        // The local paper exchange's price feeds were made on the earlier client.
+        _paperExchange?.RenewPriceFeeds();
     }
 
     private void ClientOrderStatusChanged(object sender, IResponse response)
@@ -662,10 +665,12 @@ public class Account : INotifyPropertyChanged
             AutoLiquidateThreshold = update.AutoLiquidateThreshold;
         if (update.AutoLiquidateThresholdTime.HasValue)
             AutoLiquidateThresholdTime = update.AutoLiquidateThresholdTime;
-        // A name the account already has (e.g. its connection's "<name> Spot") is kept, so
-        // accounts of two connections of one provider stay apart.
-        if (!string.IsNullOrWhiteSpace(update.ProviderDisplayName) && string.IsNullOrWhiteSpace(ProviderDisplayName))
-            ProviderDisplayName = update.ProviderDisplayName;
+        // A name the connection gave the account (e.g. its "<name> Spot") is kept, so accounts of
+        // two connections of one provider stay apart; a name the client gave follows the client
+        // (e.g. the wallet it now names).
+        if (!string.IsNullOrWhiteSpace(update.ProviderDisplayName) &&
+            (string.IsNullOrWhiteSpace(ProviderDisplayName) || ProviderDisplayName == _clientDisplayName))
+            ProviderDisplayName = _clientDisplayName = update.ProviderDisplayName;
 
         OnPropertyChanged(nameof(TotalPnL));
         OnPropertyChanged(nameof(Equity));

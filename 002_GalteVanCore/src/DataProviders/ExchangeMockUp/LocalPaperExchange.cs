@@ -19,7 +19,8 @@ namespace GalteVan.Core.DataProviders.ExchangeMockUp;
 /// at or through its limit, a stop once the price trades through it (a stop-limit then rests as a
 /// limit). When an order of an OCO group fills, the group's other working orders are cancelled.
 /// Every order change is raised as OrderStatusChanged; every fill or move of an open position's
-/// price as AccountChanged, with the realized and the open profit.
+/// price as AccountChanged, with the realized and the open profit. Each new client of the
+/// connection takes the feeds again (RenewPriceFeeds).
 /// </summary>
 public class LocalPaperExchange
 {
@@ -279,6 +280,25 @@ public class LocalPaperExchange
     {
         var symbol = instrument?.Symbol ?? instrument?.LocalSymbol ?? instrument?.DpId;
         return string.IsNullOrWhiteSpace(symbol) ? null : symbol.Trim().ToUpperInvariant();
+    }
+
+    /// <summary>
+    /// Each connect may build a new client: the feeds of the working orders' and open positions'
+    /// instruments are made again on the connection's current one, and a last price of the earlier
+    /// session is no longer filled against.
+    /// </summary>
+    public void RenewPriceFeeds()
+    {
+        List<Instrument> instruments;
+        lock (_gate)
+        {
+            _priceFeeds.Clear();
+            _lastPrices.Clear();
+            instruments = _workingOrders.Select(order => order.Instrument).Concat(_positions.Values.Select(position => position.Instrument)).ToList();
+        }
+
+        foreach (var instrument in instruments.Where(instrument => GetInstrumentKey(instrument) != null))
+            EnsurePriceFeed(instrument, GetInstrumentKey(instrument));
     }
 
     /// <summary>

@@ -310,10 +310,12 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             await _accountStreamLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                // A running socket is reused as is. Otherwise the old token is cancelled and the
-                // old client is disposed before a replacement is created, so two clients never
+                // A running socket of the same wallet is reused as is. Otherwise (also after
+                // Connect wallet with another wallet) the old token is cancelled and the old
+                // client is disposed before a replacement is created, so two clients never
                 // stream into the same handlers.
-                if (_accountWebSocketClient?.IsRunning == true)
+                if (_accountWebSocketClient?.IsRunning == true &&
+                    string.Equals(_accountWebSocketClient.UserAddress, _options.MainWalletAddress.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }

@@ -651,10 +651,12 @@ namespace GalteVan.Core.DataProviders.Rithmic
                         return;
                     }
 
-                    IsConnected = true;
-                    // Called after IsConnected is set, because the account-change handler returns
-                    // early while disconnected.
+                    // Called here, because the account-change handler returns early while
+                    // disconnected; before IsConnected is set, so the generic account sync finds
+                    // the accounts with their ids and makes no blank one that takes any account's
+                    // updates.
                     SyncRithmicBrokerAccounts();
+                    IsConnected = true;
                     LogController.PrintDebug($"[RITHMIC] Connected successfully.");
                 }
                 else
@@ -840,6 +842,9 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 account.IsActive = false;
                 account.Disconnect();
             }
+
+            // The login's PnL replay can come before the accounts listen: it is asked for again.
+            (Client as RithmicClient)?.ReplayAccountPnl();
         }
 
         private string BuildRithmicAccountLocalId(string accountId)
