@@ -197,6 +197,29 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task SubscribeToOrderRouting_PositionAndOrderOnOneContract_ReachTheAccountAtEachConnect()
+        {
+            // The order and the position at the snapshot ask for the same contract at once, from a
+            // client with empty caches at each connect.
+            _server.AddPosition(Account, 1, 2, 5000);
+            _server.AddWorkingOrder(Account, 1, Side.SIDE_SELL, GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest.Enums.OrderType.ORDER_TYPE_LMT, 2, limitPrice: 5010);
+            var connection = await Load();
+            var account = Session.Instance.GetAccount(connection);
+            Assert.True(await WaitUntil(() => account.GetPositionsSnapshot().Count == 1 && account.GetOrdersSnapshot().Count == 1));
+
+            // Connections > Disconnect; a lot of 1 at 5003 is bought meanwhile; Connect: the
+            // position is 3 at 5001.
+            await connection.DisconnectAsync();
+            _server.AddPosition(Account, 1, 1, 5003);
+            await connection.ConnectAsync();
+
+            Assert.True(await WaitUntil(() => account.GetPositionsSnapshot().SingleOrDefault()?.Quantity == 3));
+            var position = account.GetPositionsSnapshot().Single();
+            Assert.Equal(("ES", MarketPosition.Long, 5001.0), (position.Instrument.LocalSymbol, position.MarketPosition, position.AverageEntryPrice));
+            Assert.Equal("ES", Assert.Single(account.GetOrdersSnapshot()).Instrument.LocalSymbol);
+        }
+
+        [Fact]
         public async Task Orders_PlaceChangeCancel_TheServerHoldsTheOrderAsSentAndTheAccountFollows()
         {
             var connection = await Load();

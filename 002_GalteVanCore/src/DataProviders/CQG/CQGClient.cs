@@ -451,16 +451,24 @@ public class CQGClient : IDataProviderClient
             foreach (var positionStatus in positionStatuses)
             {
                 var contractId = positionStatus.ContractId;
-                // Unlike ProcessOrdersAsync, this lookup runs without _initLockSemaphore.
-                var sim = SymbolContracts.ContainsValue(contractId);
-                if (!sim)
+                // As in ProcessOrdersAsync, the semaphore serialises the check-and-fetch of
+                // contract metadata with the orders path.
+                await _initLockSemaphore.WaitAsync();
+                try
                 {
-                    sim = await GetContractMetadata(contractId);
+                    if (!SymbolContracts.ContainsValue(contractId))
+                    {
+                        await GetContractMetadata(contractId);
+                    }
+                }
+                finally
+                {
+                    _initLockSemaphore.Release();
                 }
 
                 // Contracts whose metadata cannot be obtained are skipped, and the loop moves on
-                // to the next status.
-                if (!sim) continue;
+                // to the next status. A contract the orders path cached first is not skipped.
+                if (!SymbolContracts.ContainsValue(contractId)) continue;
 
                 // An empty OpenPositions list leaves the stored position untouched and raises no
                 // event. A record with quantity 0 is what removes a trade.
@@ -991,9 +999,10 @@ public class CQGClient : IDataProviderClient
 
     
     /// <summary>
-    /// Fetches metadata by contract id with a 5 s wait. Returns true only when a new group name is
-    /// cached. A contract whose group name is already present returns false, and its id is not
-    /// added.
+    /// Fetches metadata by contract id with a 5 s wait, made on a pool thread so a caller on the
+    /// socket's receive thread does not hold the thread that delivers the reply. Returns true only
+    /// when a new group name is cached. A contract whose group name is already present returns
+    /// false, and its id is not added.
     /// </summary>
     private async Task<bool> GetContractMetadata(uint contractId)
     {
@@ -1017,9 +1026,9 @@ public class CQGClient : IDataProviderClient
             };
             await _cqgWebSocketClient.SendMessage(_webSocketId, instrumentRequest);
 
-            _wsCancellationTokenSource = new CancellationTokenSource();
+            var cancellation = _wsCancellationTokenSource = new CancellationTokenSource();
 
-            if (_results.WaitOne(requestId, 5000, _wsCancellationTokenSource.Token))
+            if (await Task.Run(() => _results.WaitOne(requestId, 5000, cancellation.Token)))
             {
                 if (_results.GetValue(requestId) is ContractMetadata result)
                 {
