@@ -313,7 +313,8 @@ namespace GalteVan.Tests
         /// <summary>
         /// A CQG Connections row with its options and the ES and CL instruments stored for it (their
         /// LocalSymbol is the contract's instrument group), loaded by the session as at start-up,
-        /// which connects it; this waits for the outcome.
+        /// which connects it; this waits for the outcome (when connected, also for its account, which
+        /// the connection makes just after IsConnected is set).
         /// </summary>
         private async Task<CQG> Load(string connectionType = "Paper", string password = "secret", string? serverName = null)
         {
@@ -342,7 +343,7 @@ namespace GalteVan.Tests
             session.LoadConfiguredConnections();
             var connection = Assert.IsType<CQG>(session.GetConnection(row.Id));
             _connections.Add(connection);
-            Assert.True(await WaitUntil(() => connection.IsConnected ||
+            Assert.True(await WaitUntil(() => connection.IsConnected && session.GetAccount(connection) != null ||
                                               LogController.SnapshotLogLines().Any(x => x.Contains(row.Name + ": connecting -> disconnected"))));
             return connection;
         }
