@@ -294,21 +294,7 @@ public class CQGClient : IDataProviderClient
             foreach (var orderStatus in orderStatuses)
             {
                 var contractId = orderStatus.Order.ContractId;
-                // The semaphore serialises the check-and-fetch of contract metadata. Without it,
-                // two batches could both miss the same contract and both add it, and the second
-                // Add into _contractMetadataById would throw.
-                await _initLockSemaphore.WaitAsync();
-                try
-                {
-                    if (!SymbolContracts.ContainsValue(contractId))
-                    {
-                        await GetContractMetadata(contractId);
-                    }
-                }
-                finally
-                {
-                    _initLockSemaphore.Release();
-                }
+                await EnsureContractMetadata(contractId);
             
                 // The last transaction status is read but not used further below.
                 var lastOrderStatus = orderStatus.TransactionStatuses.LastOrDefault();
@@ -451,20 +437,7 @@ public class CQGClient : IDataProviderClient
             foreach (var positionStatus in positionStatuses)
             {
                 var contractId = positionStatus.ContractId;
-                // As in ProcessOrdersAsync, the semaphore serialises the check-and-fetch of
-                // contract metadata with the orders path.
-                await _initLockSemaphore.WaitAsync();
-                try
-                {
-                    if (!SymbolContracts.ContainsValue(contractId))
-                    {
-                        await GetContractMetadata(contractId);
-                    }
-                }
-                finally
-                {
-                    _initLockSemaphore.Release();
-                }
+                await EnsureContractMetadata(contractId);
 
                 // Contracts whose metadata cannot be obtained are skipped, and the loop moves on
                 // to the next status. A contract the orders path cached first is not skipped.
@@ -995,6 +968,28 @@ public class CQGClient : IDataProviderClient
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Fetches the contract's metadata unless it is cached. The semaphore serialises the
+    /// check-and-fetch of the orders and positions paths. Without it, two batches could both miss
+    /// the same contract and both add it, and the second Add into _contractMetadataById would
+    /// throw.
+    /// </summary>
+    private async Task EnsureContractMetadata(uint contractId)
+    {
+        await _initLockSemaphore.WaitAsync();
+        try
+        {
+            if (!SymbolContracts.ContainsValue(contractId))
+            {
+                await GetContractMetadata(contractId);
+            }
+        }
+        finally
+        {
+            _initLockSemaphore.Release();
+        }
     }
 
     
