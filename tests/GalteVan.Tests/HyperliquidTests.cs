@@ -484,6 +484,7 @@ namespace GalteVan.Tests
             var order = Order(OrderAction.Buy, OrderType.Limit, 0.0002, 60000, null);
             await account.SubmitPreparedOrderAsync(order, HyperInstrument("BTC", 5, 40));
             WaitFor(() => order.OrderState == OrderState.Working && order.RealId > 0);
+            Assert.Equal(address, order.ExternalAccountId);
 
             // Connect wallet again with a second wallet, funding 7 USDC: the account follows it.
             await using var second = await WalletStandIn.WalletStandInServer.StartAsync("0x59c6995e998f97a5a0044966f0945389dc9e86dae88c7a8412f4603b6b78690d", server.BaseAddress);
@@ -491,6 +492,15 @@ namespace GalteVan.Tests
             Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(new WalletSteps(7m)));
             WaitFor(() => account.StartingCapital == 7);
             Assert.Equal("Hyperliquid " + EvmWalletValidator.ShortAddress(second.Address.ToLowerInvariant()), account.TradingDisplayName);
+            // It holds the second wallet's working orders only (none); the first wallet's resting
+            // order is back, and cancels, when that wallet is connected again.
+            Assert.DoesNotContain(account.GetOrdersSnapshot(), x => x.Guid == order.Guid);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", wallet.BaseAddress.ToString());
+            Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(new WalletSteps(null)));
+            var back = account.GetOrdersSnapshot().Single();
+            Assert.Equal((order.Guid, OrderState.Working, 0.0002, 60000.0), (back.Guid, back.OrderState, back.Quantity, back.LimitPrice));
+            Assert.True(await account.CancelOrderAsync(order.Guid));
+            WaitFor(() => back.OrderState == OrderState.Cancelled);
 
             // A wallet on another chain refuses the pairing.
             await using var otherChain = await WalletStandIn.WalletStandInServer.StartAsync(WalletKey, server.BaseAddress, chainId: "eip155:1");
@@ -502,7 +512,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task SaveCredentialsOff_EditRemovesEveryWalletRow_ConnectWalletWritesNone_AndTheConnectionKeepsTheWallet()
+        public async Task SaveCredentialsOff_EditRemovesEveryWalletRow_ConnectWalletWritesNone_AndTheConnectionKeepsTheWallet_TickedOnItIsStored()
         {
             const string WalletKey = "0x8f2a55949038a9610f50fb23b5883af3b4ecb3c3bb792cbcefbd1542c692be63";
             var server = await Server();
@@ -538,6 +548,15 @@ namespace GalteVan.Tests
             Assert.NotEqual(firstAgent, options.ApiWalletAddress);
             Assert.Equal((wallet.Address.ToLowerInvariant(), options.ApiWalletAddress, true),
                 (options.MainWalletAddress, EvmWalletValidator.DeriveAddressFromPrivateKey(options.ApiWalletPrivateKey), options.EnableTrading));
+
+            // Edit... ticking the box on stores every Credential-group value the connection holds,
+            // the hidden key and read-only addresses too: the rows, as a restart reads them, hold the wallet.
+            editor = new ConnectionEditor(connection);
+            editor.Fields.Single(x => x.Name == "SaveCredentials").Text = "True";
+            Assert.Null(editor.Save());
+            var stored = (HyperliquidConnectionOptions)new ConnectionEditor(connection).Options;
+            Assert.Equal((options.MainWalletAddress, options.ApiWalletAddress, options.ApiWalletPrivateKey, true),
+                (stored.MainWalletAddress, stored.ApiWalletAddress, stored.ApiWalletPrivateKey, stored.EnableTrading));
         }
 
         /// <summary>The wallet window's steps, as the flow reports them.</summary>

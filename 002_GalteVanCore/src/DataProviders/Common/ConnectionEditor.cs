@@ -76,8 +76,9 @@ public sealed class ConnectionEditor
     /// <summary>
     /// Takes the fields' texts into the options and stores them: the name and provider on the
     /// Connections row, each editable option but the name as a ConnectionOptions row (the
-    /// Credential group only when Save credentials is on; otherwise all its rows, of fields shown or
-    /// not, are removed and the connection keeps the values in memory for this run). A new
+    /// Credential group, every value of it shown or not, only when Save credentials is on;
+    /// otherwise all its rows are removed and the connection keeps the values in memory for this
+    /// run). A new
     /// connection is then loaded into the session's list, with the typed credentials before it
     /// auto-connects; an edited one takes the name and options at once, and uses them from its
     /// next connect. Returns null when stored, else why it was refused (nothing is stored then).
@@ -117,15 +118,15 @@ public sealed class ConnectionEditor
             row.Name = Options.Name.Trim();
             if (!Options.SaveCredentials)
                 context.ConnectionOptions.RemoveRange(row.Options.Where(option => CredentialNames(Options).Contains(option.Name)).ToList());
-            foreach (var field in Fields.Where(field => !field.IsReadOnly && field.Name != nameof(ConnectionOptionsBase.Name)))
+            var credentials = CredentialNames(Options);
+            foreach (var descriptor in TypeDescriptor.GetProperties(Options).Cast<PropertyDescriptor>().Where(descriptor => credentials.Contains(descriptor.Name)
+                         ? Options.SaveCredentials
+                         : Fields.Any(field => field.Name == descriptor.Name && !field.IsReadOnly && field.Name != nameof(ConnectionOptionsBase.Name))))
             {
-                var option = row.Options.FirstOrDefault(candidate => candidate.Name == field.Name);
-                if (field.Group == CredentialGroup && !Options.SaveCredentials)
-                    continue;
-
+                var option = row.Options.FirstOrDefault(candidate => candidate.Name == descriptor.Name);
                 if (option == null)
-                    row.Options.Add(option = new ConnectionOption { Name = field.Name });
-                option.Value = field.Descriptor.Converter.ConvertToInvariantString(field.Descriptor.GetValue(Options));
+                    row.Options.Add(option = new ConnectionOption { Name = descriptor.Name });
+                option.Value = descriptor.Converter.ConvertToInvariantString(descriptor.GetValue(Options));
             }
 
             context.SaveChanges();
@@ -161,10 +162,14 @@ public sealed class ConnectionEditor
             .ToList();
     }
 
+    /// <summary>
+    /// Every Credential-group value, shown or not (through the property itself: a descriptor does
+    /// not set a read-only one).
+    /// </summary>
     private static void CopyCredentials(ConnectionOptionsBase from, ConnectionOptionsBase to)
     {
-        foreach (var field in ReadFields(to).Where(field => field.Group == CredentialGroup && !field.IsReadOnly))
-            field.Descriptor.SetValue(to, field.Descriptor.GetValue(from));
+        foreach (var property in CredentialNames(to).Select(name => to.GetType().GetProperty(name)))
+            property.SetValue(to, property.GetValue(from));
     }
 
     private static IReadOnlyList<ConnectionOptionField> ReadFields(ConnectionOptionsBase options)

@@ -369,8 +369,9 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
             // From here the order is recorded and published as Submitted before anything is sent.
             // Exchange identifiers are copied back to the caller's order so later updates can be
-            // matched to it.
+            // matched to it, and so is the wallet it is sent from, whose order it stays.
             var clientOrderId = GetOrCreateClientOrderId(order);
+            order.ExternalAccountId = submitRequest.Order.ExternalAccountId = _options.MainWalletAddress;
             CopyExchangeOrderIdentifiers(order, submitRequest.Order);
             RememberOrder(order);
             PublishOrder(order);

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalteVan.Core.Classes;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.Enums;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 using Nethereum.Signer;
@@ -112,6 +113,18 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 if (_connection.IsConnected && _connection.Client is HyperliquidClient client && !await client.SubscribeToOrderRouting(null).ConfigureAwait(false))
                 {
                     throw new InvalidOperationException(client.Message);
+                }
+
+                // The account holds the connected wallet's working orders only, as it holds its
+                // positions only: another wallet's leave it, and its open orders bring them back
+                // when that wallet is connected again.
+                foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, _connection) && x.AccountType == AccountType.Broker).ToList())
+                {
+                    foreach (var order in account.GetOrdersSnapshot().Where(x => x.OrderState is not (OrderState.Filled or OrderState.Cancelled or OrderState.Rejected or OrderState.Expired) &&
+                                                                                 !string.Equals(x.ExternalAccountId, _walletAddress, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        account.RemoveOrder(order.Guid);
+                    }
                 }
 
                 view.SetAgentApprovalComplete(EvmWalletValidator.ShortAddress(agentAddress));
