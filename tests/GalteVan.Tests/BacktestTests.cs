@@ -4,6 +4,7 @@ using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataCalc.Backtesting;
 using GalteVan.Core.DataCalc.Performance;
 using GalteVan.Core.DataCalc.SdkRuntime;
+using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Playback;
@@ -891,36 +892,66 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { 110d }, played[^1].Ticks.Select(t => t.C));
         }
 
-        [Fact]
-        public async Task GoToDate_OnTheSessionsPlaybackConnection_AdvancesAChartOnItToThatDate_AndBackAndForthKeepsTheVolumes()
+        /// <summary>
+        /// Opens a chart as MainWindow.OpenChart does: history from a connection that serves it,
+        /// calculated, then followed live (as ChartWindow does).
+        /// </summary>
+        private static async Task<Chart.Classes.Chart> OpenChart(ConnectionBase connection, DataSeriesParams parameters)
         {
-            TestStore.WriteTicks(_symbol, new[] { Tick(Day.AddSeconds(10), 100), Tick(Day.AddSeconds(70), 99), Tick(Day.AddSeconds(130), 102) });
-            var playback = Session.Instance.EnsurePlaybackConnection();
-            Assert.Contains(playback, Session.Instance.ConfiguredConnections);
-            var context = new DataCalcContext(new DataSeriesParams { Instrument = TestStore.Stock(_symbol) }, playback);
+            var context = new DataCalcContext(parameters, connection);
+            if (connection is IDataProvider provider && connection.Client != null)
+            {
+                var request = connection.Client.GetHistoricalDataRequest(parameters, parameters.PeriodStart, parameters.PeriodEnd);
+                context.LoadCandles((await provider.GetHistoricalData(request)).Select(Session.MapHistoricalCandle));
+            }
+
+            context.Calculate();
             var chart = new Chart.Classes.Chart(context);
             chart.Open();
+            return chart;
+        }
+
+        private static IEnumerable<(DateTime, double, double, double, double, double)> Bars(IEnumerable<ICandle> candles) =>
+            candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)).ToList();
+
+        [Fact]
+        public async Task GoToDate_OnTheSessionsPlaybackConnection_AdvancesAChartOnIt_AChartOpenedThenHoldsTheTicksUpToThatDate_AndBackAndForthKeepsTheVolumes()
+        {
+            TestStore.WriteTicks(_symbol, new[] { Tick(Day.AddSeconds(10), 100), Tick(Day.AddSeconds(70), 99), Tick(Day.AddSeconds(110), 101), Tick(Day.AddSeconds(130), 102) });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            Assert.Contains(playback, Session.Instance.ConfiguredConnections);
+            var parameters = new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1).AddTicks(-1) };
+            var chart = await OpenChart(playback, parameters);
+            var context = chart.DataCalcContext;
             playback.GoToDate(Day);
-
-            playback.GoToDate(Day.AddMinutes(2));
-
+            playback.GoToDate(Day.AddSeconds(90));
             for (var i = 0; i < 250 && context.Candles.Count < 2; i++)
                 await Task.Delay(20);
-            Assert.Equal(new[] { (Day, 100d), (Day.AddMinutes(1), 99d) }, context.Candles.Select(c => (c.t, c.C)));
+
+            // A chart opened now holds the ticks up to 10:01:30 (100 at 10:00:10, 99 at 10:01:10).
+            var late = await OpenChart(playback, parameters);
+            Assert.Equal(new[] { (Day, 100d, 100d, 100d, 100d, 1d), (Day.AddMinutes(1), 99d, 99d, 99d, 99d, 1d) }, Bars(late.DataCalcContext.Candles));
+
+            playback.GoToDate(Day.AddMinutes(2));
+            for (var i = 0; i < 250 && context.Candles[1].V < 2; i++)
+                await Task.Delay(20);
+            Assert.Equal(new[] { (Day, 100d), (Day.AddMinutes(1), 101d) }, context.Candles.Select(c => (c.t, c.C)));
 
             // Back a minute (nothing played), then on: only what lies after 10:02 is played.
             playback.GoToDate(Day.AddMinutes(1));
             playback.GoToDate(Day.AddMinutes(3));
-            for (var i = 0; i < 250 && context.Candles.Count < 3; i++)
+            for (var i = 0; i < 250 && (context.Candles.Count < 3 || late.DataCalcContext.Candles.Count < 3); i++)
                 await Task.Delay(20);
-            Assert.Equal(new[] { 1d, 1, 1 }, context.Candles.Select(c => c.V));
+            Assert.Equal(new[] { 1d, 2, 1 }, context.Candles.Select(c => c.V));
+            Assert.Equal(Bars(context.Candles), Bars(late.DataCalcContext.Candles));
             chart.Close();
+            late.Close();
             // Other session tests count the configured connections.
             Session.Instance.ConfiguredConnections.Remove(playback);
         }
 
         [Fact]
-        public async Task AnExtraSeries_AddedOnAPlaybackChart_StartsEmpty_AndIsBuiltByTheReplay()
+        public async Task AnExtraSeries_AddedOnAPlaybackChart_StartsFromTheTicksPlayedBefore_AndTheReplayGoesOnFromThere()
         {
             TestStore.WriteTicks(_symbol, new[]
             {
@@ -930,9 +961,8 @@ namespace GalteVan.Tests
             // The store holds the day's minute bars too (volume 10 each).
             TestStore.WriteMinuteBars("Historical Data", _symbol, TestStore.Closes(Day, 100, 99, 99, 99, 101, 103, 102, 102, 104, 104));
             var playback = Session.Instance.EnsurePlaybackConnection();
-            var context = new DataCalcContext(new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1) }, playback);
-            var chart = new Chart.Classes.Chart(context);
-            chart.Open();
+            var chart = await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1) });
+            var context = chart.DataCalcContext;
             playback.GoToDate(Day.AddSeconds(270));
             for (var i = 0; i < 250 && context.Candles.Count < 2; i++)
                 await Task.Delay(20);
@@ -943,14 +973,14 @@ namespace GalteVan.Tests
             context.Calculate();
             chart.Open();
             var extra = context.ExtraDataSeries[0].Candles;
-            Assert.Empty(extra);
+            // The ticks up to 10:04:30 (100 at 10:00:10, 99 at 10:04:20), not the minute bars.
+            Assert.Equal(new[] { (Day, 100d, 100d, 99d, 99d, 2d) }, Bars(extra));
 
-            // On to 10:07: only the ticks played after 10:04:30 build it.
+            // On to 10:07: the ticks after 10:04:30 go on from there, none twice.
             playback.GoToDate(Day.AddMinutes(7));
-            for (var i = 0; i < 250 && extra.Sum(c => c.V) < 3; i++)
+            for (var i = 0; i < 250 && (extra.Count < 2 || extra[1].V < 2); i++)
                 await Task.Delay(20);
-            Assert.Equal(new[] { (Day, 101d, 101d, 101d, 101d, 1d), (Day.AddMinutes(5), 103d, 103d, 102d, 102d, 2d) },
-                extra.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
+            Assert.Equal(new[] { (Day, 100d, 101d, 99d, 101d, 3d), (Day.AddMinutes(5), 103d, 103d, 102d, 102d, 2d) }, Bars(extra));
             chart.Close();
             Session.Instance.ConfiguredConnections.Remove(playback);
         }

@@ -163,15 +163,16 @@ namespace GalteVan.Core.DataCalc
         /// <summary>
         /// Loads each pending series from the context's connection (what the market-data store
         /// holds, then what the connection's client returns for the rest) and adds it as an extra
-        /// series; on a playback connection it starts empty, as the main series does, and the
-        /// replay builds it. Called after the scripts are added and before Calculate.
+        /// series; on a playback connection from its history up to the replay moment, as a chart
+        /// on it loads the main series, and the replay goes on from there. Called after the
+        /// scripts are added and before Calculate.
         /// </summary>
         public async Task LoadPendingDataSeriesAsync(CancellationToken token = default)
         {
             foreach (var dataSeriesParams in PendingDataSeries.ToList())
             {
-                var candles = Connection is PlaybackConnection
-                    ? new List<IHistoricalCandle>()
+                var candles = Connection is PlaybackConnection playback
+                    ? await playback.GetHistoricalData(playback.Client.GetHistoricalDataRequest(dataSeriesParams, dataSeriesParams.PeriodStart, dataSeriesParams.PeriodEnd)).ConfigureAwait(false)
                     : await new HistoricalDataManager(this).GetData(dataSeriesParams, token, true, false, true).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
                 AddExtraDataSeries(dataSeriesParams, candles.Select(Session.MapHistoricalCandle));

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
+using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
@@ -13,7 +15,8 @@ namespace GalteVan.Core.DataProviders.Playback
 {
     /// <summary>
     /// The playback connection's client: live subscriptions are fed from the store as the replay
-    /// moves on. It has no instruments, no history requests and no order routing.
+    /// moves on; a history request is answered from the store up to the replay moment. It has no
+    /// instruments and no order routing.
     /// </summary>
     internal sealed class PlaybackClient : IDataProviderClient
     {
@@ -50,7 +53,22 @@ namespace GalteVan.Core.DataProviders.Playback
 
         public Task<IResponse> FindInstruments(IRequest request) => Task.FromResult<IResponse>(null);
 
-        public Task<IResponse> GetHistoricalData(IRequest request) => Task.FromResult<IResponse>(null);
+        /// <summary>
+        /// What the store holds of the series (ReadStored) from the request's start up to its end
+        /// or Playback.CurrentDate, whichever is earlier (no later tick), made into bars of the
+        /// series' length; the replay then plays what lies after CurrentDate.
+        /// </summary>
+        public Task<IResponse> GetHistoricalData(IRequest request)
+        {
+            if (request is not PlaybackHistoricalDataRequest history || history.DataSeriesParams?.Instrument == null)
+                return Task.FromResult<IResponse>(null);
+
+            var current = _connection.Playback.CurrentDate;
+            var stored = ReadStored(history.DataSeriesParams, history.Start, history.End < current ? history.End : current).Candles;
+            var interval = DataCalcContext.GetBarDuration(history.DataSeriesParams);
+            var candles = interval.HasValue ? HistoricalDataManager.Aggregate(stored, interval.Value).ToList() : stored.ToList();
+            return Task.FromResult<IResponse>(new HistoricalDataResponse { Candles = candles });
+        }
 
         public void SubscribeToLive(IRequest request, Action<string, IEnumerable<ICandle>> callback)
         {
@@ -82,7 +100,8 @@ namespace GalteVan.Core.DataProviders.Playback
 
         public Task ChangeOrder(IRequest request) => Task.CompletedTask;
 
-        public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) => null;
+        public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate) =>
+            new PlaybackHistoricalDataRequest(dataSeriesParams, startDate, endDate);
 
         public IRequest GetLiveDataRequest(DataSeriesParams dataSeriesParams) => new PlaybackLiveRequest(dataSeriesParams);
 
@@ -133,16 +152,22 @@ namespace GalteVan.Core.DataProviders.Playback
         /// </summary>
         private List<ICandle> ReadTicks(DataSeriesParams dataSeriesParams, DateTime from, DateTime to)
         {
-            var tickSeries = new DataSeriesParams { Instrument = dataSeriesParams.Instrument, DataSeriesType = DataSeriesType.Tick };
-            var ticks = HistoricalDataManager.ReadStored(_connection, tickSeries, from, to)
-                .Select(Session.MapHistoricalCandle)
-                .ToList();
+            var (stored, areTicks) = ReadStored(dataSeriesParams, from, to);
+            var ticks = stored.Select(Session.MapHistoricalCandle).ToList();
             foreach (var tick in ticks)
-                tick.IsAggVolume = false;
+                tick.IsAggVolume = !areTicks;
 
-            return ticks.Count > 0
-                ? ticks
-                : HistoricalDataManager.ReadStored(_connection, dataSeriesParams, from, to).Select(Session.MapHistoricalCandle).ToList();
+            return ticks;
+        }
+
+        /// <summary>
+        /// The symbol's stored ticks; where it has none, the series' own bars.
+        /// </summary>
+        private (IReadOnlyList<IHistoricalCandle> Candles, bool AreTicks) ReadStored(DataSeriesParams dataSeriesParams, DateTime from, DateTime to)
+        {
+            var tickSeries = new DataSeriesParams { Instrument = dataSeriesParams.Instrument, DataSeriesType = DataSeriesType.Tick };
+            var ticks = HistoricalDataManager.ReadStored(_connection, tickSeries, from, to);
+            return ticks.Count > 0 ? (ticks, true) : (HistoricalDataManager.ReadStored(_connection, dataSeriesParams, from, to), false);
         }
 
         private sealed class Subscription
@@ -175,5 +200,21 @@ namespace GalteVan.Core.DataProviders.Playback
         }
 
         public DataSeriesParams DataSeriesParams { get; }
+    }
+
+    internal sealed class PlaybackHistoricalDataRequest : IRequest
+    {
+        public PlaybackHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime start, DateTime end)
+        {
+            DataSeriesParams = dataSeriesParams;
+            Start = start;
+            End = end;
+        }
+
+        public DataSeriesParams DataSeriesParams { get; }
+
+        public DateTime Start { get; }
+
+        public DateTime End { get; }
     }
 }

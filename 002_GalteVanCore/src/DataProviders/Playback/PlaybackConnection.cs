@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Common.Response;
 using GalteVan.Core.DataProviders.Interfaces;
+using GalteVan.Core.Interfaces;
 
 namespace GalteVan.Core.DataProviders.Playback;
 
@@ -9,9 +14,9 @@ namespace GalteVan.Core.DataProviders.Playback;
 /// replay stands at: AdvanceTo plays what the store holds after it, up to a later time, to the
 /// live subscribers and moves it there; setting it moves the replay to that moment without
 /// playing what lies between. GoToDate (Go To Date) does the one for a later moment and the other
-/// for an earlier one.
+/// for an earlier one. Its history (GetHistoricalData) is what the store holds up to CurrentDate.
 /// </summary>
-public sealed class PlaybackConnection : ConnectionBase
+public sealed class PlaybackConnection : ConnectionBase, IDataProvider
 {
     private readonly PlaybackClient _client;
 
@@ -48,6 +53,16 @@ public sealed class PlaybackConnection : ConnectionBase
     public override IInstrumentManager CreateInstrumentManager()
     {
         return null;
+    }
+
+    public Task<IEnumerable<object>> GetInstruments() => Task.FromResult(Enumerable.Empty<object>());
+
+    public Task<IEnumerable<object>> FindInstruments(IRequest request) => Task.FromResult(Enumerable.Empty<object>());
+
+    public async Task<IEnumerable<IHistoricalCandle>> GetHistoricalData(IRequest request)
+    {
+        var response = await _client.GetHistoricalData(request) as HistoricalDataResponse;
+        return response?.Candles ?? Enumerable.Empty<IHistoricalCandle>();
     }
 
     /// <summary>
