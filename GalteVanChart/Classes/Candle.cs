@@ -20,4 +20,9 @@ public class Candle : IProvenancedCandle
     public bool IsClosed { get; set; }
     public CandleOrigin Origin { get; set; }
     public CandleQualityFlags QualityFlags { get; set; }
+
+    /// <summary>
+    /// Of a loaded bar made of finer bars (a 7-minute bar of 1-minute klines), the last of them.
+    /// </summary>
+    public ICandle LastPart { get; set; }
 }

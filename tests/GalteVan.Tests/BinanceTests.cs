@@ -518,23 +518,66 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task Chart_OfASevenMinuteSeries_OnLiveMinuteKlines_TakesTheVolumeOfEveryMinuteOfTheBar()
+        public async Task Chart_OfASevenMinuteSeries_OpenedWithinABar_OnLiveMinuteKlines_TakesTheVolumeOfEveryMinuteOfTheBarOnce()
         {
             _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            // 10:06 opens a 7-minute slot; history ends in its minute 10:07 (minutes 10:06 and 10:07 trade 3 and 3).
+            _server.AddTrades("BTCUSDT", Trade(360, 101, 2), Trade(400, 102), Trade(430, 103, 3));
             var connection = await Load();
-            var context = new DataCalcContext(Series("BTCUSDT", DataSeriesType.Minute, 7), connection);
+            var series = Series("BTCUSDT", DataSeriesType.Minute, 7);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, Day, Day.AddHours(11)))).Select(Session.MapHistoricalCandle));
             context.Calculate();
             var chart = new Chart.Classes.Chart(context);
 
             chart.Open();
             Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
-            // 10:06 opens a 7-minute slot; its minutes 10:06, 10:07 and 10:08 trade 3, 3 and 1.
-            _server.AddTrades("BTCUSDT", Trade(360, 101, 2), Trade(400, 102), Trade(430, 103, 3), Trade(500, 100));
+            // Live, 10:07 trades 0.5 more and 10:08 trades 1: the bar's volume is 3 + 3.5 + 1.
+            _server.AddTrades("BTCUSDT", Trade(450, 104, 0.5m), Trade(500, 100));
 
             Assert.True(await WaitUntil(() => context.LastCandle?.C == 100));
             var bar = Assert.Single(context.Candles);
-            Assert.Equal((Day.AddHours(10).AddMinutes(6), 101.0, 103.0, 100.0, 100.0, 7.0), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            Assert.Equal((Day.AddHours(10).AddMinutes(6), 101.0, 104.0, 100.0, 100.0, 7.5), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
             chart.Close();
+        }
+
+        [Fact]
+        public async Task Strategy_OnADailyChart_ReadsItsTwoWeekSeries_AddedAfterAOneWeekOne_OnlyOnceEachBarHasClosed_AlsoFromTheStore()
+        {
+            var symbol = TestStore.NewSymbol("SW") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            _server.AddTrades(symbol, Minutes(15));
+            // Day is a Wednesday; three more Wednesdays, each quantity 2.
+            _server.AddTrades(symbol, new BinanceStandInTrade(Day.AddDays(7), 201, 2), new BinanceStandInTrade(Day.AddDays(14), 202, 2), new BinanceStandInTrade(Day.AddDays(21), 203, 2));
+            var connection = await Load();
+            var series = Series(symbol, DataSeriesType.Day);
+            series.PeriodStart = new DateTime(2025, 1, 6, 0, 0, 0, DateTimeKind.Utc);
+            series.PeriodEnd = Day.AddDays(21);
+            // Mondays 6 and 20 January and 3 February open 2-week slots; the 1-week klines of 13,
+            // 20 and 27 January and 3 February have volumes 15, 2, 2 and 2.
+            var slots = new[] { series.PeriodStart, series.PeriodStart.AddDays(14), series.PeriodStart.AddDays(28) };
+            try
+            {
+                // Opened, then opened again later: the series' earlier bars are read from the store.
+                for (var open = 0; open < 2; open++)
+                {
+                    var context = new DataCalcContext(series, connection);
+                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                    var strategy = new TwoWeekReader();
+                    context.AddScript(strategy);
+                    await context.LoadPendingDataSeriesAsync();
+                    context.Calculate();
+
+                    Assert.Equal(new[] { (slots[0], slots[1], 15.0), (slots[1], slots[2], 4), (slots[2], slots[2].AddDays(14), 2) },
+                        context.ExtraDataSeries[1].Candles.Select(x => (x.t, x.ct, x.V)));
+                    // The days 15, 22 and 29 January and 5 February see none, the first, the first and two closed.
+                    Assert.Equal(new[] { 0, 1, 1, 2 }, strategy.Closed);
+                }
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
         }
 
         [Fact]
@@ -621,6 +664,26 @@ namespace GalteVan.Tests
             {
                 if (State == State.Configured)
                     AddDataSeries(DataSeriesType.Minute, 5, "");
+            }
+        }
+
+        private sealed class TwoWeekReader : StrategyBase
+        {
+            public readonly List<int> Closed = new();
+
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                {
+                    AddDataSeries(DataSeriesType.Week, 1, "");
+                    AddDataSeries(DataSeriesType.Week, 2, "");
+                }
+            }
+
+            public override void OnBarUpdate()
+            {
+                if (BarsInProgress == 0)
+                    Closed.Add(CurrentBars[2]);
             }
         }
 

@@ -394,13 +394,14 @@ public class Session
 
     /// <summary>
     /// A stored candle as a chart candle. Missing prices and volumes become 0; the close time
-    /// falls back to the open time.
+    /// falls back to the open time. A bar made of finer bars keeps the last of them (LastPart).
     /// </summary>
     public static ICandle MapHistoricalCandle(IHistoricalCandle candle)
     {
         var provenance = candle as IHistoricalCandleProvenance;
         return new Candle
         {
+            LastPart = (candle as Managers.HistoricalDataManager.AggregatedCandle)?.LastPart is { } part ? MapHistoricalCandle(part) : null,
             t = candle.Time,
             ct = candle.CloseTime == default ? candle.Time : candle.CloseTime,
             O = candle.Open.GetValueOrDefault(),

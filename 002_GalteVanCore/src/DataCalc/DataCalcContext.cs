@@ -617,7 +617,7 @@ namespace GalteVan.Core.DataCalc
         /// of a new slot opens a bar; one of the last bar's slot updates it: a trade moves high,
         /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them, its volume
         /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
-        /// 7-minute bar). Older ticks are dropped.
+        /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped.
         /// </summary>
         private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
@@ -664,7 +664,9 @@ namespace GalteVan.Core.DataCalc
             {
                 last.H = Math.Max(last.H, tick.H);
                 last.L = Math.Min(last.L, tick.L);
-                var kline = _snapshotKlines.TryGetValue(candles, out var known) && known.Start >= last.t ? known : (Start: last.t, Before: 0d);
+                // A loaded bar holds its last kline's volume so far (Binance's klines include the minute under way).
+                var kline = _snapshotKlines.TryGetValue(candles, out var known) && known.Start >= last.t ? known
+                    : last is Candle { LastPart: { } loaded } ? (Start: loaded.t, Before: last.V - loaded.V) : (Start: last.t, Before: 0d);
                 if (tick.t > kline.Start)
                     kline = (tick.t, last.V);
                 _snapshotKlines[candles] = kline;

@@ -167,9 +167,10 @@ public class HistoricalDataManager
         var own = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, type, value, start, end);
         if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour))
         {
-            // The store keeps open times only; a time bar closes one bar length later.
-            foreach (var candle in own.Where(candle => interval > TimeSpan.Zero && candle.CloseTime <= candle.Time))
-                candle.CloseTime = candle.Time + interval;
+            // The store keeps open times only; a time bar closes one bar length later (weeks and
+            // months by the calendar).
+            foreach (var candle in own.Where(candle => (interval > TimeSpan.Zero || type is DataSeriesType.Week or DataSeriesType.Month) && candle.CloseTime <= candle.Time))
+                candle.CloseTime = type == DataSeriesType.Month ? candle.Time.AddMonths(value) : candle.Time + (type == DataSeriesType.Week ? TimeSpan.FromDays(7 * value) : interval);
             return own;
         }
 
@@ -361,9 +362,9 @@ public class HistoricalDataManager
             DataSeriesType.Second => value == 1 ? "second" : Path.Combine("second", value.ToString(CultureInfo.InvariantCulture)),
             DataSeriesType.Minute => Path.Combine("minute", value.ToString(CultureInfo.InvariantCulture)),
             DataSeriesType.Hour => Path.Combine("hour", value.ToString(CultureInfo.InvariantCulture)),
-            DataSeriesType.Day => "day",
-            DataSeriesType.Week => "week",
-            DataSeriesType.Month => "month",
+            DataSeriesType.Day => value == 1 ? "day" : Path.Combine("day", value.ToString(CultureInfo.InvariantCulture)),
+            DataSeriesType.Week => value == 1 ? "week" : Path.Combine("week", value.ToString(CultureInfo.InvariantCulture)),
+            DataSeriesType.Month => value == 1 ? "month" : Path.Combine("month", value.ToString(CultureInfo.InvariantCulture)),
             _ => type.ToString().ToLowerInvariant()
         };
     }
@@ -378,7 +379,7 @@ public class HistoricalDataManager
     /// Bars of interval length from finer bars: each bar starts at its slot (the open time rounded
     /// down to the length; with months, the first month of its group of months in the year) and
     /// takes the first open, the highest high, the lowest low, the last close and the sums of the
-    /// volumes and counts.
+    /// volumes and counts, and keeps its last finer bar (LastPart).
     /// </summary>
     internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0)
     {
@@ -387,8 +388,9 @@ public class HistoricalDataManager
                      : new DateTime(candle.Time.Ticks - candle.Time.Ticks % interval.Ticks, candle.Time.Kind)))
         {
             var parts = group.ToList();
-            yield return new Candle
+            yield return new AggregatedCandle
             {
+                LastPart = parts[^1],
                 Symbol = parts[0].Symbol,
                 Time = group.Key,
                 EventTime = group.Key,
@@ -404,6 +406,14 @@ public class HistoricalDataManager
                 IsClosed = parts[^1].IsClosed
             };
         }
+    }
+
+    /// <summary>
+    /// A bar made of finer bars, with the last of them.
+    /// </summary>
+    internal sealed class AggregatedCandle : Candle
+    {
+        public IHistoricalCandle LastPart { get; set; }
     }
 
     private void RaiseMessage(string message, string subMessage)
