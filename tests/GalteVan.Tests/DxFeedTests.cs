@@ -10,6 +10,7 @@ using GalteVan.Core.DataProviders.DxFeed.Models;
 using GalteVan.Core.DataProviders.DxFeed.Models.Request;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 
@@ -465,6 +466,38 @@ namespace GalteVan.Tests
             connection.Client.SubscribeToLive(request, second.Callback);
             SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 2));
             Assert.True(await WaitUntil(() => first.Prices.Contains(2) && second.Prices.Contains(2)));
+        }
+
+        [Fact]
+        public async Task LocalPaper_FillsAtTheFeedsPrices_AndAfterDisconnectAndConnect_AtTheNewSessionsPrices()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress);
+            var paper = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.LocalPaper);
+            Task<Order> Place(OrderAction action, double limit) =>
+                paper.SubmitPreparedOrderAsync(new Order { OrderAction = action, OrderType = OrderType.Limit, Quantity = 10, LimitPrice = limit }, new Instrument { Symbol = "AMD" });
+
+            // First session: the buy @151.90 rests until a trade at 151.80 reaches it.
+            var buy = await Place(OrderAction.Buy, 151.90);
+            SimulatedDxFeed.Publish(LiveAddress, "AMD", Tick(DateTime.UtcNow, 151.80));
+            await WaitUntil(() => buy.OrderState == OrderState.Filled);
+            Assert.Equal((OrderState.Filled, 151.80), (buy.OrderState, buy.FillPrice));
+
+            // A sell @152.20 placed before Disconnect; AMD trades at 152.40 while disconnected.
+            var sell = await Place(OrderAction.Sell, 152.20);
+            await connection.DisconnectAsync();
+            SimulatedDxFeed.Publish(LiveAddress, "AMD", Tick(DateTime.UtcNow, 152.40));
+            await connection.ConnectAsync();
+
+            // The new session's feed replays today's trades, the last 152.40: the sell fills at it,
+            // and a buy @151.90 rests (the old 151.80 is gone) until a trade at 151.85.
+            await WaitUntil(() => sell.OrderState == OrderState.Filled);
+            Assert.Equal((OrderState.Filled, 152.40), (sell.OrderState, sell.FillPrice));
+            var again = await Place(OrderAction.Buy, 151.90);
+            Assert.Equal(OrderState.Working, again.OrderState);
+            SimulatedDxFeed.Publish(LiveAddress, "AMD", Tick(DateTime.UtcNow, 151.85));
+            await WaitUntil(() => again.OrderState == OrderState.Filled);
+            Assert.Equal(151.85, again.FillPrice);
         }
     }
 }

@@ -34,6 +34,7 @@ public class Account : INotifyPropertyChanged
     private readonly List<Order> _orders = new List<Order>();
     private readonly List<Position> _positions = new List<Position>();
     private IDataProviderClient _subscribedClient;
+    private int _subscribedConnects;
     private string _clientDisplayName;
     private LocalPaperExchange _paperExchange;
     private bool _isActive;
@@ -560,12 +561,21 @@ public class Account : INotifyPropertyChanged
     private void SubscribeServer()
     {
         var client = Connection?.Client;
+        if (client != null && ReferenceEquals(client, _subscribedClient) && _subscribedConnects != Connection.Connects)
+        {
+            // A client kept across connects (DxFeed's) dropped the local paper price feeds at the
+            // disconnect; they are made again at each connect.
+            _subscribedConnects = Connection.Connects;
+            _paperExchange?.RenewPriceFeeds();
+        }
+
         if (client == null || ReferenceEquals(client, _subscribedClient))
             return;
 
         // A client of an earlier session of the same connection is released first.
         UnsubscribeServer(Connection);
         _subscribedClient = client;
+        _subscribedConnects = Connection.Connects;
         client.OrderStatusChanged += ClientOrderStatusChanged;
         client.PositionChanged += ClientPositionChanged;
         client.AccountChanged += ClientAccountChanged;

@@ -50,6 +50,8 @@ public abstract class ConnectionBase : IConnection, IAsyncConnectionLifecycle, I
                 return;
 
             _isConnected = value;
+            if (value)
+                Connects++;
             string reason = _statusReason;
             _statusReason = null;
             Session.Instance.ConnectionStatusChanged(
@@ -67,6 +69,12 @@ public abstract class ConnectionBase : IConnection, IAsyncConnectionLifecycle, I
             }
         }
     }
+
+    /// <summary>
+    /// How many times the connection has connected; a local paper account makes its price feeds
+    /// again at each connect, also on a client kept from the session before.
+    /// </summary>
+    public int Connects { get; private set; }
 
     public virtual bool IsReadonly => false;
 

@@ -19,8 +19,8 @@ namespace GalteVan.Core.DataProviders.ExchangeMockUp;
 /// at or through its limit, a stop once the price trades through it (a stop-limit then rests as a
 /// limit). When an order of an OCO group fills, the group's other working orders are cancelled.
 /// Every order change is raised as OrderStatusChanged; every fill or move of an open position's
-/// price as AccountChanged, with the realized and the open profit. Each new client of the
-/// connection takes the feeds again (RenewPriceFeeds).
+/// price as AccountChanged, with the realized and the open profit. At each connect the connection's
+/// client takes the feeds again (RenewPriceFeeds).
 /// </summary>
 public class LocalPaperExchange
 {
@@ -283,9 +283,10 @@ public class LocalPaperExchange
     }
 
     /// <summary>
-    /// Each connect may build a new client: the feeds of the working orders' and open positions'
-    /// instruments are made again on the connection's current one, and a last price of the earlier
-    /// session is no longer filled against.
+    /// At each connect, on a new client or on one kept from the session before (whose disconnect
+    /// dropped its live subscriptions, as DxFeed's does), the feeds of the working orders' and open
+    /// positions' instruments are made again on the connection's current one, and a last price of
+    /// the earlier session is no longer filled against.
     /// </summary>
     public void RenewPriceFeeds()
     {
@@ -320,7 +321,10 @@ public class LocalPaperExchange
             {
                 Instrument = instrument,
                 DataSeriesType = DataSeriesType.Tick,
-                DataSeriesValue = 1
+                DataSeriesValue = 1,
+                // A period up to now, as a chart's series carries one (its range ends today).
+                PeriodStart = DateTime.UtcNow.Date,
+                PeriodEnd = DateTime.UtcNow
             });
             if (request == null)
                 throw new InvalidOperationException("the connection gives no live data");
