@@ -763,7 +763,7 @@ public class Account : INotifyPropertyChanged
         RaiseOrdersChanged(OrderChangeAction.Update, order);
     }
 
-    private static bool IsFinal(OrderState state) =>
+    internal static bool IsFinal(OrderState state) =>
         state is OrderState.Filled or OrderState.Cancelled or OrderState.Rejected or OrderState.Expired;
 
     private void RaiseOrdersChanged(OrderChangeAction action, Order order)

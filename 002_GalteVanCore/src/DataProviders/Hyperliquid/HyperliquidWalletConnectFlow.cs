@@ -120,7 +120,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 // when that wallet is connected again.
                 foreach (var account in Session.Instance.Accounts.Where(x => ReferenceEquals(x.Connection, _connection) && x.AccountType == AccountType.Broker).ToList())
                 {
-                    foreach (var order in account.GetOrdersSnapshot().Where(x => x.OrderState is not (OrderState.Filled or OrderState.Cancelled or OrderState.Rejected or OrderState.Expired) &&
+                    foreach (var order in account.GetOrdersSnapshot().Where(x => !Market.Account.IsFinal(x.OrderState) &&
                                                                                  !string.Equals(x.ExternalAccountId, _walletAddress, StringComparison.OrdinalIgnoreCase)))
                     {
                         account.RemoveOrder(order.Guid);
