@@ -116,9 +116,9 @@ public sealed class ConnectionEditor
                 ? context.Connections.Add(new Connection { DataProviderId = providerId }).Entity
                 : context.Connections.Include(connection => connection.Options).Single(connection => connection.Id == _connection.Id);
             row.Name = Options.Name.Trim();
-            if (!Options.SaveCredentials)
-                context.ConnectionOptions.RemoveRange(row.Options.Where(option => CredentialNames(Options).Contains(option.Name)).ToList());
             var credentials = CredentialNames(Options);
+            if (!Options.SaveCredentials)
+                context.ConnectionOptions.RemoveRange(row.Options.Where(option => credentials.Contains(option.Name)).ToList());
             foreach (var descriptor in TypeDescriptor.GetProperties(Options).Cast<PropertyDescriptor>().Where(descriptor => credentials.Contains(descriptor.Name)
                          ? Options.SaveCredentials
                          : Fields.Any(field => field.Name == descriptor.Name && !field.IsReadOnly && field.Name != nameof(ConnectionOptionsBase.Name))))
