@@ -6,6 +6,7 @@ using GalteVan.Core.DataCalc.Performance;
 using GalteVan.Core.DataCalc.SdkRuntime;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Response;
+using GalteVan.Core.DataProviders.DataReaders.Csv.Map.HistoricalTickData;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Playback;
 using GalteVan.Core.DataProviders.Storage;
@@ -238,8 +239,9 @@ namespace GalteVan.Tests
             var result = await loader.LoadAsync(request, CancellationToken.None);
 
             // The stored bars cover 2 minutes of 10 days: the cache is not reused, the provider is
-            // asked for the ranges before and after them, and the 4 days loaded are still short.
-            Assert.Equal(new[] { (start, start.AddHours(10).AddMinutes(-1)), (start.AddHours(10).AddMinutes(2), series.PeriodEnd) }, connection.Provider.Requests);
+            // asked for the ranges before them and from the last (it may have been stored while it
+            // formed), and the 4 days loaded are still short.
+            Assert.Equal(new[] { (start, start.AddHours(10).AddMinutes(-1)), (start.AddHours(10).AddMinutes(1), series.PeriodEnd) }, connection.Provider.Requests);
             Assert.Equal(new double[] { 1, 2, 20, 21 }, result.Candles.Select(c => c.C));
             Assert.Equal("Requested 10 days but loaded 4 days", result.LoadedDataWarning);
             Assert.False(result.HasCompleteRequestedCoverage);
@@ -445,6 +447,26 @@ namespace GalteVan.Tests
             }
         }
 
+        [Fact]
+        public async Task AddDataSeries_OfTwoDays_IsMadeFromTheDayBarsThatTheImportMakesFromTicks()
+        {
+            // As Data > Import historical tick file imports it, with minute and day bars.
+            var backtest = Session.Instance.EnsureBacktestConnection();
+            var file = Path.Combine(Path.GetTempPath(), _symbol + " 20250303-20250306.Last.txt");
+            File.WriteAllLines(file, new[]
+            {
+                "20250303 100000;100;1", "20250303 110000;105;2", "20250304 100000;103;1", "20250305 100000;104;1", "20250305 110000;109;1", "20250306 100000;107;3"
+            });
+            await new HistoricalTickDataImporter().ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
+            File.Delete(file);
+
+            var result = await new BacktestRunner().RunAsync(new TwoDaySeries(), Series(), new DateTime(2025, 3, 3), new DateTime(2025, 3, 6));
+
+            // Two-day slots open on 3 and 5 March.
+            Assert.Equal(new[] { (new DateTime(2025, 3, 3), 100d, 105d, 100d, 103d, 4d), (new DateTime(2025, 3, 5), 104d, 109d, 104d, 107d, 5d) },
+                Assert.Single(result.Context.ExtraDataSeries).Candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
+        }
+
         [Theory]
         [InlineData(HistoricalFillModel.OhlcStopFirst, 95, 5)]     // Open-Low-High-Close reaches the target first
         [InlineData(HistoricalFillModel.OhlcVirtualPath, 105, -5)] // both paths tried; the stop is worse for the short
@@ -648,6 +670,19 @@ namespace GalteVan.Tests
                 }
                 else if (CurrentBar == 8)
                     Ctx.Orders.CancelStrategyWorking();
+            }
+        }
+
+        private sealed class TwoDaySeries : StrategyBase
+        {
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Day, 2, "");
+            }
+
+            public override void OnBarUpdate()
+            {
             }
         }
 
@@ -985,6 +1020,46 @@ namespace GalteVan.Tests
             Session.Instance.ConfiguredConnections.Remove(playback);
         }
 
+        [Fact]
+        public async Task AChartOpenedWithinABarAfterGoToDate_BackAndOnWithItsStrategyDetached_PlaysNothingTwice_AndTheStrategyGetsThatBarOnceClosed()
+        {
+            // Volume 1 each: 10:01 100, 10:03:30 101, 10:05:10 102, 10:06:05 103, 10:06:40 104, 10:07:30 105, 10:10:10 106.
+            TestStore.WriteTicks(_symbol, new[]
+            {
+                Tick(Day.AddSeconds(60), 100), Tick(Day.AddSeconds(210), 101), Tick(Day.AddSeconds(310), 102), Tick(Day.AddSeconds(365), 103),
+                Tick(Day.AddSeconds(400), 104), Tick(Day.AddSeconds(450), 105), Tick(Day.AddSeconds(610), 106)
+            });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            playback.GoToDate(Day.AddSeconds(380));
+            var chart = await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1) });
+            var context = chart.DataCalcContext;
+            // As the chart window adds a strategy: its five-minute series loaded, calculated, followed.
+            var strategy = new BarRecorder { FiveMinutes = true };
+            chart.AddStrategy(strategy);
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+
+            // Back to 10:03, the chart closed (its strategy goes on detached), then on to 10:11.
+            playback.GoToDate(Day.AddMinutes(3));
+            chart.Close();
+            playback.GoToDate(Day.AddMinutes(11));
+            var extra = context.ExtraDataSeries[0].Candles;
+            for (var i = 0; i < 250 && (context.Candles.Count < 6 || extra.Count < 3 || strategy.Bars[^1].Time < Day.AddMinutes(7)); i++)
+                await Task.Delay(20);
+
+            Assert.Equal(new[]
+            {
+                (Day.AddMinutes(1), 100d, 100d, 100d, 100d, 1d), (Day.AddMinutes(3), 101d, 101d, 101d, 101d, 1d), (Day.AddMinutes(5), 102d, 102d, 102d, 102d, 1d),
+                (Day.AddMinutes(6), 103d, 104d, 103d, 104d, 2d), (Day.AddMinutes(7), 105d, 105d, 105d, 105d, 1d), (Day.AddMinutes(10), 106d, 106d, 106d, 106d, 1d)
+            }, Bars(context.Candles));
+            Assert.Equal(new[] { (Day, 100d, 101d, 100d, 101d, 2d), (Day.AddMinutes(5), 102d, 105d, 102d, 105d, 4d), (Day.AddMinutes(10), 106d, 106d, 106d, 106d, 1d) }, Bars(extra));
+            // 10:06 was under way when the chart opened: the strategy gets it once, when it closes.
+            Assert.Equal(new[] { (Day.AddMinutes(6), 2d), (Day.AddMinutes(7), 1d) }, strategy.Bars.Where(bar => bar.Time >= Day.AddMinutes(6)));
+            Session.Instance.Strategies.Remove(strategy);
+            Session.Instance.ConfiguredConnections.Remove(playback);
+        }
+
         private sealed class FiveMinuteSeries : IndicatorBase
         {
             public override void OnStateChanged()
@@ -992,6 +1067,29 @@ namespace GalteVan.Tests
                 if (State == State.Configured)
                     AddDataSeries(DataSeriesType.Minute, 5, "");
             }
+        }
+    }
+
+    /// <summary>
+    /// Records each main-series bar it is given (OnBarClose): open time and volume. With
+    /// FiveMinutes it asks for a five-minute series.
+    /// </summary>
+    internal sealed class BarRecorder : StrategyBase
+    {
+        public readonly List<(DateTime Time, double Volume)> Bars = new();
+
+        public bool FiveMinutes;
+
+        public override void OnStateChanged()
+        {
+            if (State == State.Configured && FiveMinutes)
+                AddDataSeries(DataSeriesType.Minute, 5, "");
+        }
+
+        public override void OnBarUpdate()
+        {
+            if (BarsInProgress == 0)
+                Bars.Add((DateTime[0], Volume[0]));
         }
     }
 }

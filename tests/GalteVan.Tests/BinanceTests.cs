@@ -518,7 +518,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task Chart_OfASevenMinuteSeries_OpenedWithinABar_OnLiveMinuteKlines_TakesTheVolumeOfEveryMinuteOfTheBarOnce()
+        public async Task Chart_OfASevenMinuteSeries_OpenedWithinABar_OnLiveMinuteKlines_TakesTheVolumeOfEveryMinuteOfTheBarOnce_AndItsScriptGetsTheBarOnceClosed()
         {
             _server.AddSymbol("BTCUSDT", "BTC", "USDT");
             // 10:06 opens a 7-minute slot; history ends in its minute 10:07 (minutes 10:06 and 10:07 trade 3 and 3).
@@ -527,18 +527,56 @@ namespace GalteVan.Tests
             var series = Series("BTCUSDT", DataSeriesType.Minute, 7);
             var context = new DataCalcContext(series, connection);
             context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, Day, Day.AddHours(11)))).Select(Session.MapHistoricalCandle));
+            var script = new BarRecorder();
+            context.AddScript(script);
             context.Calculate();
             var chart = new Chart.Classes.Chart(context);
 
             chart.Open();
             Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1));
-            // Live, 10:07 trades 0.5 more and 10:08 trades 1: the bar's volume is 3 + 3.5 + 1.
-            _server.AddTrades("BTCUSDT", Trade(450, 104, 0.5m), Trade(500, 100));
+            // Live, 10:07 trades 0.5 more and 10:08 trades 1: the bar's volume is 3 + 3.5 + 1; 10:13 opens the next bar.
+            _server.AddTrades("BTCUSDT", Trade(450, 104, 0.5m), Trade(500, 100), Trade(780, 99));
 
-            Assert.True(await WaitUntil(() => context.LastCandle?.C == 100));
-            var bar = Assert.Single(context.Candles);
+            Assert.True(await WaitUntil(() => context.Candles.Count == 2 && script.Bars.Count > 0));
+            var bar = context.Candles[0];
             Assert.Equal((Day.AddHours(10).AddMinutes(6), 101.0, 104.0, 100.0, 100.0, 7.5), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            // The script gets the bar under way at opening once, when it closes.
+            Assert.Equal(new[] { (bar.t, 7.5) }, script.Bars);
             chart.Close();
+        }
+
+        [Fact]
+        public async Task Script_OnAChartOpenedAgain_ReadsItsSevenMinuteBarStoredWhileItFormed_WithTheTradesSince()
+        {
+            var symbol = TestStore.NewSymbol("SF") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            // 10:06 opens a 7-minute slot: by the first opening it trades 1 @101 and 2 @103.
+            _server.AddTrades(symbol, Trade(370, 101), Trade(450, 103, 2));
+            var connection = await Load();
+            var series = Series(symbol, DataSeriesType.Minute);
+            series.PeriodStart = Day;
+            series.PeriodEnd = Day.AddHours(11);
+            try
+            {
+                // As the chart window adds the script: its series loaded (and stored), then opened again after 1 @102 and 3 @104.
+                var bars = new List<ICandle>();
+                for (var open = 0; open < 2; open++)
+                {
+                    var context = new DataCalcContext(series, connection);
+                    context.AddScript(new SevenMinuteSeries());
+                    await context.LoadPendingDataSeriesAsync();
+                    bars.Add(Assert.Single(context.ExtraDataSeries[0].Candles));
+                    if (open == 0)
+                        _server.AddTrades(symbol, Trade(520, 102), Trade(550, 104, 3));
+                }
+
+                Assert.Equal(new[] { (Day.AddHours(10).AddMinutes(6), 101.0, 103.0, 101.0, 103.0, 3.0), (Day.AddHours(10).AddMinutes(6), 101.0, 104.0, 101.0, 104.0, 7.0) },
+                    bars.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
         }
 
         [Fact]
@@ -664,6 +702,15 @@ namespace GalteVan.Tests
             {
                 if (State == State.Configured)
                     AddDataSeries(DataSeriesType.Minute, 5, "");
+            }
+        }
+
+        private sealed class SevenMinuteSeries : IndicatorBase
+        {
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 7, "");
             }
         }
 

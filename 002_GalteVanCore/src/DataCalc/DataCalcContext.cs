@@ -236,8 +236,8 @@ namespace GalteVan.Core.DataCalc
         }
 
         /// <summary>
-        /// Runs every script through the loaded bars (Historical), extra-series bars in time order
-        /// before the main bar they close with.
+        /// Runs every script through the loaded bars (Historical; ClosedBarCount), extra-series bars
+        /// in time order before the main bar they close with.
         /// </summary>
         public void Calculate()
         {
@@ -248,7 +248,7 @@ namespace GalteVan.Core.DataCalc
                 foreach (var script in _scripts.ToList())
                     script.SetState(State.Historical);
 
-                for (var index = 0; index < Candles.Count; index++)
+                for (var index = 0; index < ClosedBarCount; index++)
                 {
                     HistoricalBarOpening?.Invoke(index);
                     ProcessBar(_scripts, index, _extraNext);
@@ -456,6 +456,13 @@ namespace GalteVan.Core.DataCalc
             };
         }
 
+        /// <summary>
+        /// The loaded bars Calculate runs: on a context that follows live data (AllowLive, on a
+        /// connection), a last bar still forming (not IsClosed) is left to the live ticks, which
+        /// calculate it when it closes.
+        /// </summary>
+        private int ClosedBarCount => AllowLive && Connection != null && LastCandle is { IsClosed: false } ? Candles.Count - 1 : Candles.Count;
+
         private void ResetCursor()
         {
             CurrentBar = 0;
@@ -553,7 +560,7 @@ namespace GalteVan.Core.DataCalc
             {
                 if (State != State.Historical)
                     Calculate();
-                _calculatedBars = Candles.Count;
+                _calculatedBars = ClosedBarCount;
                 State = State.RealTime;
                 foreach (var script in _scripts.ToList())
                     script.SetState(State.RealTime);

@@ -53,7 +53,7 @@ public class HistoricalDataManager
     /// <summary>
     /// The candles of the series from PeriodStart to PeriodEnd (open times, both included), in time
     /// order. With readStoredData the store is read first; with downloadMissingData the connection
-    /// is asked for the range before the first and after the last stored candle, and with
+    /// is asked for the range before the first and from the last stored candle on, and with
     /// repairMissingCandleRanges for the gaps between stored candles longer than one bar.
     /// </summary>
     public async Task<List<IHistoricalCandle>> GetData(
@@ -89,9 +89,9 @@ public class HistoricalDataManager
             {
                 if (byTime.Keys.First() > start + interval)
                     missing.Add((start, byTime.Keys.First() - interval));
-                var now = DateTime.Now;
-                if (byTime.Keys.Last() < end - interval && byTime.Keys.Last() < now - interval)
-                    missing.Add((byTime.Keys.Last() + interval, end));
+                // The last stored bar is asked for again: it may have been stored while it formed.
+                if (byTime.Keys.Last() < end && byTime.Keys.Last() < DateTime.Now)
+                    missing.Add((byTime.Keys.Last(), end));
             }
         }
 
@@ -147,11 +147,11 @@ public class HistoricalDataManager
 
     /// <summary>
     /// The candles the store holds for the series from start to end: the series' own files (time
-    /// bars closing one bar length after they open), or for
-    /// seconds, minutes and hours with no files of their own the 1-minute (1-second) files made
-    /// into bars of the series' length. The connection's provider folder is read first, then the
-    /// imported-data folder; times already read are not read again. A series of another bar type
-    /// reads its base data (BaseSeries).
+    /// bars closing one bar length after they open), or for seconds, minutes and hours, and for
+    /// days, weeks and months longer than 1, with no files of their own the 1-minute (1-second,
+    /// 1-day, 1-week, 1-month) files made into bars of the series' length. The connection's
+    /// provider folder is read first, then the imported-data folder; times already read are not
+    /// read again. A series of another bar type reads its base data (BaseSeries).
     /// </summary>
     internal static IReadOnlyList<IHistoricalCandle> ReadStored(
         IConnection connection,
@@ -165,7 +165,8 @@ public class HistoricalDataManager
         var value = Math.Max(1, dataSeriesParams.DataSeriesValue);
         var interval = GetInterval(dataSeriesParams);
         var own = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, type, value, start, end);
-        if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour))
+        var calendar = type is DataSeriesType.Day or DataSeriesType.Week or DataSeriesType.Month;
+        if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour || calendar && value > 1))
         {
             // The store keeps open times only; a time bar closes one bar length later (weeks and
             // months by the calendar).
@@ -174,9 +175,11 @@ public class HistoricalDataManager
             return own;
         }
 
-        var baseType = type == DataSeriesType.Second ? DataSeriesType.Second : DataSeriesType.Minute;
-        var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, end + interval);
-        return Aggregate(baseCandles, interval)
+        var baseType = calendar || type == DataSeriesType.Second ? type : DataSeriesType.Minute;
+        var length = type == DataSeriesType.Week ? TimeSpan.FromDays(7 * value) : interval;
+        var months = type == DataSeriesType.Month ? value : 0;
+        var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, months > 0 ? end.AddMonths(months) : end + length);
+        return Aggregate(baseCandles, length, months)
             .Where(candle => candle.Time >= start && candle.Time <= end)
             .ToList();
     }
@@ -379,7 +382,9 @@ public class HistoricalDataManager
     /// Bars of interval length from finer bars: each bar starts at its slot (the open time rounded
     /// down to the length; with months, the first month of its group of months in the year) and
     /// takes the first open, the highest high, the lowest low, the last close and the sums of the
-    /// volumes and counts, and keeps its last finer bar (LastPart).
+    /// volumes and counts, and keeps its last finer bar (LastPart). The last bar is closed only when
+    /// its last part is closed and closes with it; else it was still forming when the parts were
+    /// taken.
     /// </summary>
     internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0)
     {
@@ -388,13 +393,14 @@ public class HistoricalDataManager
                      : new DateTime(candle.Time.Ticks - candle.Time.Ticks % interval.Ticks, candle.Time.Kind)))
         {
             var parts = group.ToList();
+            var closeTime = months > 0 ? group.Key.AddMonths(months) : group.Key + interval;
             yield return new AggregatedCandle
             {
                 LastPart = parts[^1],
                 Symbol = parts[0].Symbol,
                 Time = group.Key,
                 EventTime = group.Key,
-                CloseTime = months > 0 ? group.Key.AddMonths(months) : group.Key + interval,
+                CloseTime = closeTime,
                 Open = parts[0].Open,
                 High = parts.Max(part => part.High),
                 Low = parts.Min(part => part.Low),
@@ -403,7 +409,7 @@ public class HistoricalDataManager
                 BidVolume = parts.Sum(part => part.BidVolume),
                 AskVolume = parts.Sum(part => part.AskVolume),
                 Count = parts.Sum(part => part.Count),
-                IsClosed = parts[^1].IsClosed
+                IsClosed = parts[^1].IsClosed && (parts[^1] != candles[^1] || parts[^1].CloseTime >= closeTime)
             };
         }
     }

@@ -66,7 +66,7 @@ public sealed class BacktestRunner
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, lease.CancellationToken);
             var plan = BacktestDataRangePlan.Create(parameters, start, end);
             var execution = plan.CreateExecutionParameters(parameters);
-            var context = new DataCalcContext(execution, connection ?? Session.Instance.EnsureBacktestConnection());
+            var context = new DataCalcContext(execution, connection ?? Session.Instance.EnsureBacktestConnection()) { AllowLive = false };
             plan.ApplyTo(context);
 
             var loader = new BacktestHistoricalDataLoader();

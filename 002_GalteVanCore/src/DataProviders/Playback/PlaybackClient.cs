@@ -77,7 +77,11 @@ namespace GalteVan.Core.DataProviders.Playback
 
             lock (_lock)
             {
-                _subscriptions.Add(new Subscription(live.DataSeriesParams, callback));
+                // The series holds the store up to the replay moment (its history), or up to where
+                // its earlier subscription played it (a closed chart's strategy taking it over).
+                var playedTo = _subscriptions.Where(subscription => ReferenceEquals(subscription.DataSeriesParams, live.DataSeriesParams))
+                    .Select(subscription => subscription.PlayedTo).Append(_connection.Playback.CurrentDate).Max();
+                _subscriptions.Add(new Subscription(live.DataSeriesParams, callback) { PlayedTo = playedTo });
             }
         }
 
@@ -109,7 +113,8 @@ namespace GalteVan.Core.DataProviders.Playback
 
         /// <summary>
         /// Gives each subscription the stored ticks after from (or after the time it was played to,
-        /// when that is later: going back and forward again plays nothing twice) up to to, and
+        /// when that is later: going back and forward again plays nothing twice, nor what a series
+        /// opened later holds already) up to to, and
         /// returns them by symbol. A subscription keeps what it read up to the end of to's day, so
         /// steps within a day read the store once.
         /// </summary>

@@ -80,7 +80,8 @@ public sealed class PlaybackConnection : ConnectionBase, IDataProvider
     /// <summary>
     /// Plays the stored ticks (bars where the store has no ticks of a symbol) from after
     /// Playback.CurrentDate up to time, then sets CurrentDate to time; nothing when time is not
-    /// later. What a subscription was played already (before going back) is not played again.
+    /// later. What a subscription was played already (before going back), or its series held
+    /// when it was subscribed, is not played again.
     /// </summary>
     public void AdvanceTo(DateTime time)
     {
