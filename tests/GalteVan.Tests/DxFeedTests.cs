@@ -4,6 +4,7 @@ using DxFeedStandIn;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.DxFeed;
 using GalteVan.Core.DataProviders.DxFeed.Models;
@@ -134,6 +135,15 @@ namespace GalteVan.Tests
         private static SimulatedCandle Tick(DateTime time, double price)
         {
             return new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = 1, AskVolume = 1 };
+        }
+
+        /// <summary>
+        /// A limit order for 10 on the connection's local paper account.
+        /// </summary>
+        private static Task<Order> Place(DxFeed connection, string symbol, OrderAction action, double limit)
+        {
+            var paper = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.LocalPaper);
+            return paper.SubmitPreparedOrderAsync(new Order { OrderAction = action, OrderType = OrderType.Limit, Quantity = 10, LimitPrice = limit }, new Instrument { Symbol = symbol });
         }
 
         private sealed class Receiver
@@ -473,18 +483,15 @@ namespace GalteVan.Tests
         {
             var connection = await Load();
             SimulatedDxFeed.Register(LiveAddress);
-            var paper = Session.Instance.Accounts.Single(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.LocalPaper);
-            Task<Order> Place(OrderAction action, double limit) =>
-                paper.SubmitPreparedOrderAsync(new Order { OrderAction = action, OrderType = OrderType.Limit, Quantity = 10, LimitPrice = limit }, new Instrument { Symbol = "AMD" });
 
             // First session: the buy @151.90 rests until a trade at 151.80 reaches it.
-            var buy = await Place(OrderAction.Buy, 151.90);
+            var buy = await Place(connection, "AMD", OrderAction.Buy, 151.90);
             SimulatedDxFeed.Publish(LiveAddress, "AMD", Tick(DateTime.UtcNow, 151.80));
             await WaitUntil(() => buy.OrderState == OrderState.Filled);
             Assert.Equal((OrderState.Filled, 151.80), (buy.OrderState, buy.FillPrice));
 
             // A sell @152.20 placed before Disconnect; AMD trades at 152.40 while disconnected.
-            var sell = await Place(OrderAction.Sell, 152.20);
+            var sell = await Place(connection, "AMD", OrderAction.Sell, 152.20);
             await connection.DisconnectAsync();
             SimulatedDxFeed.Publish(LiveAddress, "AMD", Tick(DateTime.UtcNow, 152.40));
             await connection.ConnectAsync();
@@ -493,11 +500,52 @@ namespace GalteVan.Tests
             // and a buy @151.90 rests (the old 151.80 is gone) until a trade at 151.85.
             await WaitUntil(() => sell.OrderState == OrderState.Filled);
             Assert.Equal((OrderState.Filled, 152.40), (sell.OrderState, sell.FillPrice));
-            var again = await Place(OrderAction.Buy, 151.90);
+            var again = await Place(connection, "AMD", OrderAction.Buy, 151.90);
             Assert.Equal(OrderState.Working, again.OrderState);
             SimulatedDxFeed.Publish(LiveAddress, "AMD", Tick(DateTime.UtcNow, 151.85));
             await WaitUntil(() => again.OrderState == OrderState.Filled);
             Assert.Equal(151.85, again.FillPrice);
+        }
+
+        [Fact]
+        public async Task LocalPaper_ALimitFillsAtATradeInsideABatch_ButNotAtTheTradesFromBeforeItsFeed()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress);
+            SimulatedDxFeed.Publish(LiveAddress, "INTC", Tick(DateTime.UtcNow, 29.80), Tick(DateTime.UtcNow, 30.00));
+
+            // The buy @29.90 makes the feed, which replays 29.80 and 30.00: only the last, 30.00,
+            // counts. In the live batch 29.95 / 29.85 / 29.97, 29.85 reaches it.
+            var buy = await Place(connection, "INTC", OrderAction.Buy, 29.90);
+            SimulatedDxFeed.Publish(LiveAddress, "INTC", Tick(DateTime.UtcNow, 29.95), Tick(DateTime.UtcNow, 29.85), Tick(DateTime.UtcNow, 29.97));
+            await WaitUntil(() => buy.OrderState == OrderState.Filled);
+            Assert.Equal((OrderState.Filled, 29.85), (buy.OrderState, buy.FillPrice));
+        }
+
+        [Fact]
+        public async Task LocalPaper_KeepsItsFeed_WhenAChartOpenedBeforeDisconnectAndConnect_Closes()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress);
+            // A chart on INTC as the main window opens it and its window follows the live data.
+            var context = new DataCalcContext(Series("INTC", DataSeriesType.Minute, periodEnd: DateTime.UtcNow), connection);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var buy = await Place(connection, "INTC", OrderAction.Buy, 30.20);
+            await connection.DisconnectAsync();
+            await connection.ConnectAsync();
+            // Connected again, the chart closes.
+            Assert.True(await WaitUntil(() => connection.IsConnected));
+            chart.Close();
+
+            // The working buy @30.20 fills at 30.15; a new buy @30.10 rests at it, then fills at 30.05.
+            SimulatedDxFeed.Publish(LiveAddress, "INTC", Tick(DateTime.UtcNow, 30.15));
+            await WaitUntil(() => buy.OrderState == OrderState.Filled);
+            var again = await Place(connection, "INTC", OrderAction.Buy, 30.10);
+            SimulatedDxFeed.Publish(LiveAddress, "INTC", Tick(DateTime.UtcNow, 30.05));
+            await WaitUntil(() => again.OrderState == OrderState.Filled);
+            Assert.Equal((OrderState.Filled, 30.15, OrderState.Filled, 30.05), (buy.OrderState, buy.FillPrice, again.OrderState, again.FillPrice));
         }
     }
 }

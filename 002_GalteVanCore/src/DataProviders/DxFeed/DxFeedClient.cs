@@ -277,13 +277,10 @@ public class DxFeedClient : IDataProviderClient
                     _listeners.TryGetValue(symbol, out var existingListener);
                     if (existingListener is LiveEventListener liveListener)
                     {
-                        // The last subscriber tears down the listener and the native subscription
-                        // instead of just removing its callback.
-                        if (liveListener.SubscriberCount > 1)
-                        {
-                            liveListener.RemoveCallback(callback);
-                        }
-                        else
+                        // The callback is removed; the last of the listener's own callbacks tears
+                        // down the listener and the native subscription. One it does not hold (of a
+                        // listener a disconnect dropped) leaves it as it is.
+                        if (liveListener.RemoveCallback(callback) && liveListener.SubscriberCount == 0)
                         {
                             _listeners.TryRemove(symbol, out var oldListener);
                             // Stop is called before disposing the subscription so events still in
@@ -474,11 +471,11 @@ public class DxFeedClient : IDataProviderClient
             }
         }
 
-        public void RemoveCallback(Action<string, IEnumerable<ICandle>> callback)
+        public bool RemoveCallback(Action<string, IEnumerable<ICandle>> callback)
         {
             lock (_lock)
             {
-                _callbacks.Remove(callback);
+                return _callbacks.Remove(callback);
             }
         }
 

@@ -20,7 +20,8 @@ namespace GalteVan.Core.DataProviders.ExchangeMockUp;
 /// limit). When an order of an OCO group fills, the group's other working orders are cancelled.
 /// Every order change is raised as OrderStatusChanged; every fill or move of an open position's
 /// price as AccountChanged, with the realized and the open profit. At each connect the connection's
-/// client takes the feeds again (RenewPriceFeeds).
+/// client takes the feeds again (RenewPriceFeeds); of the prices a feed replays from before it
+/// was made, only the last counts.
 /// </summary>
 public class LocalPaperExchange
 {
@@ -329,11 +330,14 @@ public class LocalPaperExchange
             if (request == null)
                 throw new InvalidOperationException("the connection gives no live data");
 
+            // Each trade made after the feed was made meets the orders, in order; of the trades it
+            // replays from before, only the last.
+            var made = DateTime.UtcNow;
             client.SubscribeToLive(request, (_, candles) =>
             {
-                var last = candles?.LastOrDefault(candle => candle != null && candle.C > 0);
-                if (last != null)
-                    OnPrice(key, last.C);
+                var trades = candles?.Where(candle => candle != null && candle.C > 0).ToList() ?? new List<ICandle>();
+                foreach (var trade in trades.Where((trade, i) => trade.t >= made || i == trades.Count - 1 || trades[i + 1].t >= made))
+                    OnPrice(key, trade.C);
             });
         }
         catch (Exception exception)
