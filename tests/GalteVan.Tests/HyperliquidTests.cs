@@ -560,7 +560,7 @@ namespace GalteVan.Tests
         }
 
         /// <summary>The wallet window's steps, as the flow reports them.</summary>
-        private sealed class WalletSteps : IHyperliquidWalletConnectView
+        internal sealed class WalletSteps : IHyperliquidWalletConnectView
         {
             private readonly decimal? _funding;
 

@@ -5,13 +5,16 @@ using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.DataProviders.Binance;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Hyperliquid;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
 using GalteVan.Core.TradeCopier;
 using GalteVan.Model.Model;
+using HyperliquidStandIn;
 using Microsoft.EntityFrameworkCore;
+using HyperliquidConnection = GalteVan.Core.DataProviders.Hyperliquid.Hyperliquid;
 
 namespace GalteVan.Tests
 {
@@ -903,9 +906,9 @@ namespace GalteVan.Tests
     /// <summary>
     /// The copier as the program runs it: three Binance connections loaded by the started session
     /// from their rows, trading on their local paper accounts at the prices of a Binance stand-in
-    /// host (a trade at the current price every 20 ms); configurations stored through the
-    /// configuration manager and started, flattened and stopped through the Trade copier menu's
-    /// runner.
+    /// host (a trade at the current price every 20 ms), or a Hyperliquid connection's broker account
+    /// leading against the Hyperliquid stand-in; configurations stored through the configuration
+    /// manager and started, flattened and stopped through the Trade copier menu's runner.
     /// </summary>
     [Collection("Session")]
     public class TradeCopierSessionTests : IAsyncLifetime
@@ -916,7 +919,9 @@ namespace GalteVan.Tests
         private readonly List<TradeCopierConfiguration> _configurations = new List<TradeCopierConfiguration>();
         private readonly TradeCopierRunner _runner = new TradeCopierRunner();
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private readonly List<IAsyncDisposable> _standIns = new List<IAsyncDisposable>();
         private BinanceStandInServer _host;
+        private HyperliquidStandInServer _hyperliquid;
         private Task _ticker;
         private double _price;
 
@@ -931,6 +936,13 @@ namespace GalteVan.Tests
                     var price = Volatile.Read(ref _price);
                     if (price > 0)
                         _host.AddTrades(Symbol, new BinanceStandInTrade(DateTime.UtcNow, (decimal)price, 1));
+                    // A Hyperliquid lead's BTC trades there and, under its name, on the Binance host.
+                    if (price > 0 && Volatile.Read(ref _hyperliquid) is { } hyperliquid)
+                    {
+                        hyperliquid.AddTrade("BTC", true, (decimal)price, 0.001m, DateTime.UtcNow);
+                        _host.AddTrades("BTC", new BinanceStandInTrade(DateTime.UtcNow, (decimal)price, 1));
+                    }
+
                     await Task.Delay(20);
                 }
             });
@@ -957,6 +969,9 @@ namespace GalteVan.Tests
             }
 
             await _host.DisposeAsync();
+            foreach (var standIn in _standIns)
+                await standIn.DisposeAsync();
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", null);
             using var context = Session.Instance.DbContextFactory.GetContext();
             context.Connections.RemoveRange(context.Connections.Include(x => x.Options).Where(x => _rows.Contains(x.Id)));
             context.SaveChanges();
@@ -1110,41 +1125,111 @@ namespace GalteVan.Tests
         }
 
         /// <summary>
+        /// Hyperliquid reports the lead's one fill up to three times (the order's answer, its order
+        /// update and its fill, each with its own time); each follower copies it once.
+        /// </summary>
+        [Fact]
+        public async Task FillMode_AHyperliquidLeadsFill_IsCopiedOnce()
+        {
+            var (lead, paper, binance) = await HyperliquidLead();
+            Start(CopyMode.Execution, lead, paper, binance);
+            await Submit(lead, OrderAction.Buy, OrderType.Market, 0.03, symbol: "BTC");
+            await WaitFor(() => Signed(paper, "BTC") == 0.03 && Signed(binance, "BTC") == 0.03);
+
+            // Sold at the 64990 bid, the lead is flat, and so is each follower after one buy and one sell.
+            await Submit(lead, OrderAction.Sell, OrderType.Market, 0.03, symbol: "BTC");
+            await WaitFor(() => Signed(lead, "BTC") == 0 && Signed(paper, "BTC") == 0 && Signed(binance, "BTC") == 0);
+            Assert.All(new[] { paper, binance }, follower => Assert.Equal(new[] { (OrderAction.Buy, 0.03), (OrderAction.Sell, 0.03) },
+                follower.GetOrdersSnapshot().Select(order => (order.OrderAction, order.Quantity))));
+        }
+
+        /// <summary>
+        /// Hyperliquid refuses 0.000001 BTC before sending it, before the copier makes its copy:
+        /// the followers get none. The lead's orders before and after it are copied.
+        /// </summary>
+        [Fact]
+        public async Task OrderMode_AHyperliquidLeadsOrderRefusedBeforeSending_LeavesNoCopy()
+        {
+            var (lead, paper, binance) = await HyperliquidLead();
+            Start(CopyMode.Order, lead, paper, binance);
+            async Task Copied(double quantity, double limit)
+            {
+                await Submit(lead, OrderAction.Buy, OrderType.Limit, quantity, limit: limit, symbol: "BTC");
+                await WaitFor(() => new[] { paper, binance }.All(follower => follower.GetOrdersSnapshot().Any(order => order.Quantity == quantity)));
+            }
+
+            await Copied(0.001, 60000);
+            var refused = await Submit(lead, OrderAction.Buy, OrderType.Limit, 0.000001, limit: 60000, symbol: "BTC");
+            Assert.Equal(OrderState.Rejected, refused.OrderState);
+            await Copied(0.002, 59000);
+            Assert.All(new[] { paper, binance }, follower => Assert.Equal(new[] { (0.001, 60000d), (0.002, 59000d) }, follower.GetOrdersSnapshot()
+                .Where(order => order.OrderState == OrderState.Working).Select(order => (order.Quantity, order.LimitPrice))));
+        }
+
+        /// <summary>
         /// The local paper accounts of three Binance connections loaded from their rows, the
         /// stand-in trading at the price.
         /// </summary>
         private async Task<(Account Lead, Account A, Account B)> ThreeAccounts(double price = 100)
         {
             Volatile.Write(ref _price, price);
-            var accounts = new List<Account>();
-            foreach (var name in new[] { "Lead", "A", "B" })
-            {
-                var row = new Connection { Name = $"Copier {name} {Guid.NewGuid():N}" };
-                using (var context = Session.Instance.DbContextFactory.GetContext())
-                {
-                    row.DataProviderId = context.DataProviders.Single(x => x.Code == "Binance").Id;
-                    row.Options = new List<ConnectionOption>
-                    {
-                        new ConnectionOption { Name = "APIKey", Value = "key" },
-                        new ConnectionOption { Name = "APISecret", Value = "secret" },
-                        new ConnectionOption { Name = "ServerName", Value = _host.RestAddress },
-                        new ConnectionOption { Name = "AutoConnect", Value = "True" }
-                    };
-                    context.Connections.Add(row);
-                    context.SaveChanges();
-                }
+            return (await BinancePaper(), await BinancePaper(), await BinancePaper());
+        }
 
-                _rows.Add(row.Id);
-                Session.Instance.LoadConfiguredConnections();
-                var connection = Assert.IsAssignableFrom<ConnectionBase>(Session.Instance.GetConnection(row.Id));
-                _connections.Add(connection);
-                Account Paper() => Session.Instance.Accounts.SingleOrDefault(x => ReferenceEquals(x.Connection, connection) && x.IsActive);
-                await WaitFor(() => connection.IsConnected && Paper() != null);
-                accounts.Add(Paper());
+        private async Task<Account> BinancePaper() =>
+            Paper(await Load("Binance", ("APIKey", "key"), ("APISecret", "secret"), ("ServerName", _host.RestAddress)));
+
+        /// <summary>
+        /// The broker account of a Hyperliquid connection loaded from its row, its wallet connected
+        /// (Hyperliquid > Connect wallet, funding 5000 USDC) against the Hyperliquid and wallet
+        /// stand-ins; that connection's local paper account and a Binance local paper account. The
+        /// stand-in's BTC book is 64990 / 65010, and BTC trades at 65000 there and on the Binance host.
+        /// </summary>
+        private async Task<(Account Lead, Account Paper, Account Binance)> HyperliquidLead()
+        {
+            var server = await HyperliquidStandInServer.StartAsync();
+            _standIns.Add(server);
+            server.AddPerp("BTC", 5, 40, 65000m);
+            server.AddRestingOrder("BTC", true, 64990m, 1m);
+            server.AddRestingOrder("BTC", false, 65010m, 1m);
+            var wallet = await WalletStandIn.WalletStandInServer.StartAsync("0x8f2a55949038a9610f50fb23b5883af3b4ecb3c3bb792cbcefbd1542c692be63", server.BaseAddress);
+            _standIns.Add(wallet);
+            Environment.SetEnvironmentVariable("GALTEVAN_WALLETCONNECT_RELAY", wallet.BaseAddress.ToString());
+            var connection = (HyperliquidConnection)await Load("Hyperliquid", ("ApiAddress", server.BaseAddress.ToString()));
+            Assert.True(await new HyperliquidWalletConnectFlow(connection).ConnectAsync(new HyperliquidTests.WalletSteps(5000m)));
+            Account Broker() => Session.Instance.Accounts.SingleOrDefault(x => ReferenceEquals(x.Connection, connection) && x.AccountType == AccountType.Broker);
+            await WaitFor(() => Broker()?.StartingCapital == 5000);
+            _host.AddSymbol("BTC", "BTC", "USDC");
+            Volatile.Write(ref _price, 65000);
+            Volatile.Write(ref _hyperliquid, server);
+            return (Broker(), Paper(connection), await BinancePaper());
+        }
+
+        /// <summary>
+        /// A connection of the provider loaded by the session from its row, connected.
+        /// </summary>
+        private async Task<ConnectionBase> Load(string provider, params (string Name, string Value)[] options)
+        {
+            var row = new Connection { Name = $"Copier {provider} {Guid.NewGuid():N}" };
+            using (var context = Session.Instance.DbContextFactory.GetContext())
+            {
+                row.DataProviderId = context.DataProviders.Single(x => x.Code == provider).Id;
+                row.Options = options.Select(x => new ConnectionOption { Name = x.Name, Value = x.Value })
+                    .Append(new ConnectionOption { Name = "AutoConnect", Value = "True" }).ToList();
+                context.Connections.Add(row);
+                context.SaveChanges();
             }
 
-            return (accounts[0], accounts[1], accounts[2]);
+            _rows.Add(row.Id);
+            Session.Instance.LoadConfiguredConnections();
+            var connection = Assert.IsAssignableFrom<ConnectionBase>(Session.Instance.GetConnection(row.Id));
+            _connections.Add(connection);
+            await WaitFor(() => connection.IsConnected && Paper(connection) != null);
+            return connection;
         }
+
+        private static Account Paper(ConnectionBase connection) =>
+            Session.Instance.Accounts.SingleOrDefault(x => ReferenceEquals(x.Connection, connection) && x.IsActive && x.AccountType == AccountType.LocalPaper);
 
         /// <summary>
         /// Stores the configuration (the accounts named as the account lists show them) and starts
@@ -1161,18 +1246,18 @@ namespace GalteVan.Tests
         }
 
         private static async Task<Order> Submit(Account account, OrderAction action, OrderType type, double quantity,
-            double limit = 0, double stop = 0, string oco = null)
+            double limit = 0, double stop = 0, string oco = null, string symbol = Symbol)
         {
             var order = new Order { OrderAction = action, OrderType = type, Quantity = quantity, LimitPrice = limit, StopPrice = stop, Oco = oco };
-            await account.SubmitPreparedOrderAsync(order, new Instrument { Symbol = Symbol, ConnectionId = account.Connection.Id });
+            await account.SubmitPreparedOrderAsync(order, new Instrument { Symbol = symbol, ConnectionId = account.Connection.Id });
             // A market order waits for the stand-in's next trade.
             if (type == OrderType.Market)
                 await WaitFor(() => order.OrderState == OrderState.Filled);
             return order;
         }
 
-        private static double Signed(Account account) => account.GetPositionsSnapshot()
-            .Where(position => position.Instrument?.Symbol == Symbol)
+        private static double Signed(Account account, string symbol = Symbol) => account.GetPositionsSnapshot()
+            .Where(position => position.Instrument?.Symbol == symbol)
             .Sum(position => position.MarketPosition == MarketPosition.Short ? -position.Quantity : position.Quantity);
 
         private static Task WaitFor(Func<bool> condition) => TradeCopierTests.WaitFor(condition);

@@ -128,14 +128,12 @@ namespace GalteVan.Core.TradeCopier
             if (!fillOnly)
                 return sourceIdentity + ":" + (order.OrderType == OrderType.Market ? "market" : "order");
 
-            // A fill with no fill date uses 0 ticks; such fills then differ only by price and
-            // quantity.
-            var fillTicks = order.OrderFillDate?.ToUniversalTime().Ticks ?? 0;
-            // Price and quantity are rounded to 8 places so float noise does not make two reports
-            // of the same fill look like different fills.
-            var fillPrice = Math.Round(order.FillPrice, 8, MidpointRounding.AwayFromZero);
+            // Only a filled order is copied as a fill, so the fill is keyed by its order and
+            // quantity, not by its date or price, which the reports of one fill need not share
+            // (Hyperliquid reports it up to three times). The quantity is rounded to 8 places so
+            // float noise does not make two reports of the same fill look like different fills.
             var quantity = Math.Round(order.Quantity, 8, MidpointRounding.AwayFromZero);
-            return FormattableString.Invariant($"{sourceIdentity}:fill:{fillTicks}:{fillPrice:0.########}:{quantity:0.########}");
+            return FormattableString.Invariant($"{sourceIdentity}:fill:{quantity:0.########}");
         }
 
         private double ResolveFollowerCloseQuantity(Account followerAccount, Instrument followerInstrument, OrderAction action, string providerPositionSide)

@@ -223,6 +223,16 @@ namespace GalteVan.Core.TradeCopier
                 return;
             }
 
+            // A leader order that ended unfilled (rejected, cancelled, expired) before its copy is
+            // made had no copy for MirrorWorkingOrderChange to cancel, so none is made.
+            var sourceOrder = _masterAccount?.GetOrdersSnapshot().FirstOrDefault(order => ResolveSourceOrderId(order) == copyOrder.SourceOrderId);
+            if (sourceOrder != null && IsFinalOrderState(sourceOrder.OrderState) && sourceOrder.OrderState != OrderState.Filled)
+            {
+                copyOrder.MarkSkipped($"Leader order {sourceOrder.OrderState} before it was copied");
+                _statistics.RecordSkippedCopy(copyOrder.ErrorMessage);
+                return;
+            }
+
             TradeCopyRelationship relationship = _orderMap.GetOrCreate(copyOrder);
             var tasks = new List<Task<TradeCopyFollowerRecord>>();
             foreach (var follower in activeFollowers)
