@@ -467,6 +467,25 @@ namespace GalteVan.Tests
                 Assert.Single(result.Context.ExtraDataSeries).Candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
         }
 
+        [Fact]
+        public async Task AddDataSeries_OfAWeekAndAMonth_AreMadeFromTheDayBarsThatTheImportMakesFromTicks()
+        {
+            // As Data > Import historical tick file imports it, with minute and day bars (1 September 2025 is a Monday).
+            var backtest = Session.Instance.EnsureBacktestConnection();
+            var file = Path.Combine(Path.GetTempPath(), _symbol + " 20250901-20251001.Last.txt");
+            File.WriteAllLines(file, new[] { "20250901 100000;100;1", "20250903 110000;105;2", "20250908 100000;103;1", "20251001 100000;104;1" });
+            await new HistoricalTickDataImporter().ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
+            File.Delete(file);
+
+            var result = await new BacktestRunner().RunAsync(new WeekAndMonthSeries(), Series(), new DateTime(2025, 9, 1), new DateTime(2025, 10, 1));
+
+            // Weeks open on Mondays (1, 8 and 29 September), months on the 1st.
+            Assert.Equal(new[] { (new DateTime(2025, 9, 1), 100d, 105d, 100d, 105d, 3d), (new DateTime(2025, 9, 8), 103, 103, 103, 103, 1), (new DateTime(2025, 9, 29), 104, 104, 104, 104, 1) },
+                result.Context.ExtraDataSeries[0].Candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
+            Assert.Equal(new[] { (new DateTime(2025, 9, 1), 100d, 105d, 100d, 103d, 4d), (new DateTime(2025, 10, 1), 104, 104, 104, 104, 1) },
+                result.Context.ExtraDataSeries[1].Candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
+        }
+
         [Theory]
         [InlineData(HistoricalFillModel.OhlcStopFirst, 95, 5)]     // Open-Low-High-Close reaches the target first
         [InlineData(HistoricalFillModel.OhlcVirtualPath, 105, -5)] // both paths tried; the stop is worse for the short
@@ -670,6 +689,22 @@ namespace GalteVan.Tests
                 }
                 else if (CurrentBar == 8)
                     Ctx.Orders.CancelStrategyWorking();
+            }
+        }
+
+        private sealed class WeekAndMonthSeries : StrategyBase
+        {
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                {
+                    AddDataSeries(DataSeriesType.Week, 1, "");
+                    AddDataSeries(DataSeriesType.Month, 1, "");
+                }
+            }
+
+            public override void OnBarUpdate()
+            {
             }
         }
 

@@ -314,6 +314,35 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task ThreeDaySeries_OpenedAfterTheOneDaySeries_KeepsTheSlotsOfTheBarsMadeFromTheDayFiles_AndCountsEachTradeOnce()
+        {
+            var symbol = TestStore.NewSymbol("S3") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            // One trade a day, 16 to 27 January, the i-th priced 100 + i: 3-day slots counted from
+            // 0001-01-01 open on 16, 19, 22 and 25 January (Binance's 3d klines, from 1970-01-01, on 15, 18, ...).
+            _server.AddTrades(symbol, Enumerable.Range(0, 12).Select(i => new BinanceStandInTrade(Day.AddDays(1 + i), 100 + i, 1)).ToArray());
+            var connection = await Load();
+            try
+            {
+                // As a strategy's AddDataSeries loads its series: the 1-day one (stored), then the 3-day one.
+                foreach (var value in new[] { 1, 3 })
+                {
+                    var series = Series(symbol, DataSeriesType.Day, value);
+                    series.PeriodStart = Day.AddDays(1);
+                    series.PeriodEnd = Day.AddDays(12);
+                    var candles = await new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection)).GetData(series, default, true, false, true);
+                    if (value == 3)
+                        Assert.Equal(Enumerable.Range(0, 4).Select(i => (Day.AddDays(1 + 3 * i), 100d + 3 * i, 102d + 3 * i, 100d + 3 * i, 102d + 3 * i, 3d)),
+                            candles.Select(x => (x.Time, x.Open.Value, x.High.Value, x.Low.Value, x.Close.Value, x.Volume.Value)));
+                }
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
+        }
+
+        [Fact]
         public async Task StandInStartedByItself_WithTheReadmesFile_ListsItsSymbols_AndKlinesOfItsTrades()
         {
             using var standIn = new StandInProgram("BinanceStandIn", StandInProgram.Shipped("BinanceStandIn", "binance.example.json"));
@@ -381,7 +410,7 @@ namespace GalteVan.Tests
         [InlineData(DataSeriesType.Minute, 7, KlineInterval.OneMinute)]
         [InlineData(DataSeriesType.Hour, 4, KlineInterval.FourHours)]
         [InlineData(DataSeriesType.Hour, 3, KlineInterval.OneHour)]
-        [InlineData(DataSeriesType.Day, 3, KlineInterval.ThreeDays)]
+        [InlineData(DataSeriesType.Day, 3, KlineInterval.OneDay)]
         [InlineData(DataSeriesType.Day, 2, KlineInterval.OneDay)]
         [InlineData(DataSeriesType.Week, 2, KlineInterval.OneWeek)]
         [InlineData(DataSeriesType.Month, 1, KlineInterval.OneMonth)]
@@ -575,6 +604,46 @@ namespace GalteVan.Tests
             }
             finally
             {
+                TestStore.Delete(symbol);
+            }
+        }
+
+        [Fact]
+        public async Task Script_OnAChartOpenedAgain_WestOfUtc_ReadsItsFiveMinuteBarsWithTheTradesSinceTheyWereStored()
+        {
+            var symbol = TestStore.NewSymbol("SZ") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            // The 5-minute slot an hour ago (UTC, hours ahead of New York's clock): by the first opening it trades 1 @100 and 2 @101.
+            var slot = new DateTime(DateTime.UtcNow.AddHours(-1).Ticks / TimeSpan.TicksPerMinute / 5 * 5 * TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            _server.AddTrades(symbol, new BinanceStandInTrade(slot.AddSeconds(10), 100, 1), new BinanceStandInTrade(slot.AddSeconds(70), 101, 2));
+            var connection = await Load();
+            var series = Series(symbol, DataSeriesType.Minute);
+            series.PeriodStart = slot.Date;
+            series.PeriodEnd = slot.AddHours(1);
+            // The machine in New York time (TZ is read again once the cached zone is cleared).
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                // As the chart window adds the script: its series loaded (and stored), then opened again after 1 @99 and, in the next slot, 0.5 @102.
+                ICandle[] bars = null;
+                for (var open = 0; open < 2; open++)
+                {
+                    var context = new DataCalcContext(series, connection);
+                    context.AddScript(new FiveMinuteSeries());
+                    await context.LoadPendingDataSeriesAsync();
+                    bars = context.ExtraDataSeries[0].Candles.ToArray();
+                    if (open == 0)
+                        _server.AddTrades(symbol, new BinanceStandInTrade(slot.AddSeconds(130), 99, 1), new BinanceStandInTrade(slot.AddSeconds(310), 102, 0.5m));
+                }
+
+                Assert.Equal(new[] { (slot, 100.0, 101.0, 99.0, 99.0, 4.0), (slot.AddMinutes(5), 102, 102, 102, 102, 0.5) }, bars.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
                 TestStore.Delete(symbol);
             }
         }

@@ -90,7 +90,7 @@ public class HistoricalDataManager
                 if (byTime.Keys.First() > start + interval)
                     missing.Add((start, byTime.Keys.First() - interval));
                 // The last stored bar is asked for again: it may have been stored while it formed.
-                if (byTime.Keys.Last() < end && byTime.Keys.Last() < DateTime.Now)
+                if (byTime.Keys.Last() < end)
                     missing.Add((byTime.Keys.Last(), end));
             }
         }
@@ -147,9 +147,9 @@ public class HistoricalDataManager
 
     /// <summary>
     /// The candles the store holds for the series from start to end: the series' own files (time
-    /// bars closing one bar length after they open), or for seconds, minutes and hours, and for
-    /// days, weeks and months longer than 1, with no files of their own the 1-minute (1-second,
-    /// 1-day, 1-week, 1-month) files made into bars of the series' length. The connection's
+    /// bars closing one bar length after they open), or for seconds, minutes and hours, for days
+    /// longer than 1, and for weeks and months, with no files of their own the 1-minute (1-second,
+    /// 1-day) files made into bars of the series' length. The connection's
     /// provider folder is read first, then the imported-data folder; times already read are not
     /// read again. A series of another bar type reads its base data (BaseSeries).
     /// </summary>
@@ -166,7 +166,7 @@ public class HistoricalDataManager
         var interval = GetInterval(dataSeriesParams);
         var own = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, type, value, start, end);
         var calendar = type is DataSeriesType.Day or DataSeriesType.Week or DataSeriesType.Month;
-        if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour || calendar && value > 1))
+        if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour or DataSeriesType.Week or DataSeriesType.Month || calendar && value > 1))
         {
             // The store keeps open times only; a time bar closes one bar length later (weeks and
             // months by the calendar).
@@ -175,7 +175,7 @@ public class HistoricalDataManager
             return own;
         }
 
-        var baseType = calendar || type == DataSeriesType.Second ? type : DataSeriesType.Minute;
+        var baseType = type == DataSeriesType.Second ? type : calendar ? DataSeriesType.Day : DataSeriesType.Minute;
         var length = type == DataSeriesType.Week ? TimeSpan.FromDays(7 * value) : interval;
         var months = type == DataSeriesType.Month ? value : 0;
         var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, months > 0 ? end.AddMonths(months) : end + length);

@@ -176,9 +176,10 @@ public class BinanceClient : IDataProviderClient
     }
 
     /// <summary>
-    /// A length Binance has no interval for (7 minutes, 2 weeks, 2 months) is asked as the one-unit
-    /// klines of its type and made into bars of its length (BarLength, BarMonths), so it is never
-    /// served, nor stored, as those klines.
+    /// A length Binance has no interval for (7 minutes, 2 weeks, 2 months), or whose klines it
+    /// counts in other slots (3 days), is asked as the one-unit klines of its type and made into
+    /// bars of its length (BarLength, BarMonths), so it is never served, nor stored, as those
+    /// klines.
     /// </summary>
     public IRequest GetHistoricalDataRequest(DataSeriesParams dataSeriesParams, DateTime startDate, DateTime endDate)
     {
@@ -325,9 +326,10 @@ public class BinanceClient : IDataProviderClient
     }
 
     /// <summary>
-    /// The Binance interval of the series where there is one (5 minutes, 4 hours, 3 days); other
-    /// lengths take the one-unit interval of their type (7 minutes gives 1 minute, which a
-    /// historical request makes into bars of the length). Tick series
+    /// The Binance interval of the series where there is one (5 minutes, 4 hours); other lengths
+    /// take the one-unit interval of their type (7 minutes gives 1 minute, which a historical
+    /// request makes into bars of the length). Days take 1 day: Binance counts its 3-day klines
+    /// from 1970-01-01, the program's slots from 0001-01-01. Tick series
     /// take one second, the finest kline.
     /// </summary>
     private static KlineInterval GetKlineInterval(DataSeriesParams dataSeriesParams)
@@ -355,7 +357,7 @@ public class BinanceClient : IDataProviderClient
                     _ => KlineInterval.OneHour
                 };
             case DataSeriesType.Day:
-                return value == 3 ? KlineInterval.ThreeDays : KlineInterval.OneDay;
+                return KlineInterval.OneDay;
             case DataSeriesType.Week:
                 return KlineInterval.OneWeek;
             case DataSeriesType.Month:
