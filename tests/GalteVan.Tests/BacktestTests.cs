@@ -929,9 +929,10 @@ namespace GalteVan.Tests
 
         /// <summary>
         /// Opens a chart as MainWindow.OpenChart does: history from a connection that serves it,
-        /// calculated, then followed live (as ChartWindow does).
+        /// calculated, then followed live (as ChartWindow does); with a strategy, then put on it as
+        /// the chart window's Add strategy does.
         /// </summary>
-        private static async Task<Chart.Classes.Chart> OpenChart(ConnectionBase connection, DataSeriesParams parameters)
+        private static async Task<Chart.Classes.Chart> OpenChart(ConnectionBase connection, DataSeriesParams parameters, StrategyBase strategy = null)
         {
             var context = new DataCalcContext(parameters, connection);
             if (connection is IDataProvider provider && connection.Client != null)
@@ -943,6 +944,14 @@ namespace GalteVan.Tests
             context.Calculate();
             var chart = new Chart.Classes.Chart(context);
             chart.Open();
+            if (strategy != null)
+            {
+                chart.AddStrategy(strategy);
+                await context.LoadPendingDataSeriesAsync();
+                context.Calculate();
+                chart.Open();
+            }
+
             return chart;
         }
 
@@ -1060,6 +1069,55 @@ namespace GalteVan.Tests
             Session.Instance.ConfiguredConnections.Remove(playback);
         }
 
+        [Fact]
+        public async Task GoToDate_PastAnExtraSeriesBarsClose_GivesTheScriptThatBarWhole_OnAChartOpenBeforeAndOneOpenedWithinIt()
+        {
+            // Volume 1 each: 10:04 100, 10:05:10 102, 10:06:10 104, 10:07 101, 10:08:30 99, 10:09:50 103, 10:10:30 105.
+            TestStore.WriteTicks(_symbol, new[]
+            {
+                Tick(Day.AddSeconds(240), 100), Tick(Day.AddSeconds(310), 102), Tick(Day.AddSeconds(370), 104), Tick(Day.AddSeconds(420), 101),
+                Tick(Day.AddSeconds(510), 99), Tick(Day.AddSeconds(590), 103), Tick(Day.AddSeconds(630), 105)
+            });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            var charts = new List<Chart.Classes.Chart>();
+            var strategies = new List<BarRecorder>();
+            // A chart opened at 10:06:20, another at 10:07:30, each with the recorder; then on to 10:11 in one step.
+            foreach (var time in new[] { Day.AddSeconds(380), Day.AddSeconds(450) })
+            {
+                playback.GoToDate(time);
+                strategies.Add(new BarRecorder { FiveMinutes = true });
+                charts.Add(await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1) }, strategies[^1]));
+            }
+
+            playback.GoToDate(Day.AddMinutes(11));
+            for (var i = 0; i < 250 && strategies.Any(strategy => strategy.FiveMinuteBars.All(bar => bar.Time < Day.AddMinutes(5))); i++)
+                await Task.Delay(20);
+
+            // The five-minute 10:05 bar holds 102, 104, 101, 99 and 103.
+            foreach (var strategy in strategies)
+                Assert.Equal(new[] { (Day.AddMinutes(5), 102d, 104d, 99d, 103d, 5d) }, strategy.FiveMinuteBars.Where(bar => bar.Time >= Day.AddMinutes(5)));
+            charts.ForEach(chart => chart.Close());
+            strategies.ForEach(strategy => Session.Instance.Strategies.Remove(strategy));
+            Session.Instance.ConfiguredConnections.Remove(playback);
+        }
+
+        [Fact]
+        public async Task AChartOfAnEarlierDay_OpenedAfterGoToDateToTheNextDay_GivesTheScriptItsLastBar()
+        {
+            // 10:00:10 100, 10:01:10 99, 10:01:40 101; the replay stands at 10:02:30 the next day.
+            TestStore.WriteTicks(_symbol, new[] { Tick(Day.AddSeconds(10), 100), Tick(Day.AddSeconds(70), 99), Tick(Day.AddSeconds(100), 101) });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            playback.GoToDate(Day.AddDays(1).AddSeconds(150));
+            var strategy = new BarRecorder();
+            var chart = await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1).AddTicks(-1) }, strategy);
+
+            // 10:01 closed at 10:02, before the replay moment.
+            Assert.Equal(new[] { (Day, 1d), (Day.AddMinutes(1), 2d) }, strategy.Bars.Distinct());
+            chart.Close();
+            Session.Instance.Strategies.Remove(strategy);
+            Session.Instance.ConfiguredConnections.Remove(playback);
+        }
+
         private sealed class FiveMinuteSeries : IndicatorBase
         {
             public override void OnStateChanged()
@@ -1072,11 +1130,14 @@ namespace GalteVan.Tests
 
     /// <summary>
     /// Records each main-series bar it is given (OnBarClose): open time and volume. With
-    /// FiveMinutes it asks for a five-minute series.
+    /// FiveMinutes it asks for a five-minute series and records each bar of it it is given, as it
+    /// reads then.
     /// </summary>
     internal sealed class BarRecorder : StrategyBase
     {
         public readonly List<(DateTime Time, double Volume)> Bars = new();
+
+        public readonly List<(DateTime Time, double O, double H, double L, double C, double V)> FiveMinuteBars = new();
 
         public bool FiveMinutes;
 
@@ -1090,6 +1151,11 @@ namespace GalteVan.Tests
         {
             if (BarsInProgress == 0)
                 Bars.Add((DateTime[0], Volume[0]));
+            else
+            {
+                var bars = Api.Series(1);
+                FiveMinuteBars.Add((bars.Time[0], bars.Open[0], bars.High[0], bars.Low[0], bars.Close[0], bars.Volume[0]));
+            }
         }
     }
 }

@@ -383,10 +383,11 @@ public class HistoricalDataManager
     /// down to the length; with months, the first month of its group of months in the year) and
     /// takes the first open, the highest high, the lowest low, the last close and the sums of the
     /// volumes and counts, and keeps its last finer bar (LastPart). The last bar is closed only when
-    /// its last part is closed and closes with it; else it was still forming when the parts were
+    /// its last part is closed and closes with it, or it closed by closedBy (the moment the parts
+    /// were taken at: the playback's replay moment); else it was still forming when the parts were
     /// taken.
     /// </summary>
-    internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0)
+    internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0, DateTime closedBy = default)
     {
         foreach (var group in candles.GroupBy(candle => months > 0
                      ? new DateTime(candle.Time.Year, (candle.Time.Month - 1) / months * months + 1, 1, 0, 0, 0, candle.Time.Kind)
@@ -409,7 +410,7 @@ public class HistoricalDataManager
                 BidVolume = parts.Sum(part => part.BidVolume),
                 AskVolume = parts.Sum(part => part.AskVolume),
                 Count = parts.Sum(part => part.Count),
-                IsClosed = parts[^1].IsClosed && (parts[^1] != candles[^1] || parts[^1].CloseTime >= closeTime)
+                IsClosed = parts[^1].IsClosed && (parts[^1] != candles[^1] || parts[^1].CloseTime >= closeTime || closeTime <= closedBy)
             };
         }
     }

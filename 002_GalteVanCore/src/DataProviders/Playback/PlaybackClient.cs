@@ -66,7 +66,7 @@ namespace GalteVan.Core.DataProviders.Playback
             var current = _connection.Playback.CurrentDate;
             var stored = ReadStored(history.DataSeriesParams, history.Start, history.End < current ? history.End : current).Candles;
             var interval = DataCalcContext.GetBarDuration(history.DataSeriesParams);
-            var candles = interval.HasValue ? HistoricalDataManager.Aggregate(stored, interval.Value).ToList() : stored.ToList();
+            var candles = interval.HasValue ? HistoricalDataManager.Aggregate(stored, interval.Value, 0, current).ToList() : stored.ToList();
             return Task.FromResult<IResponse>(new HistoricalDataResponse { Candles = candles });
         }
 
@@ -114,9 +114,11 @@ namespace GalteVan.Core.DataProviders.Playback
         /// <summary>
         /// Gives each subscription the stored ticks after from (or after the time it was played to,
         /// when that is later: going back and forward again plays nothing twice, nor what a series
-        /// opened later holds already) up to to, and
-        /// returns them by symbol. A subscription keeps what it read up to the end of to's day, so
-        /// steps within a day read the store once.
+        /// opened later holds already) up to to, in time order across the subscriptions (a run of
+        /// one subscription's ticks in one call): as a tick comes in, every series has had the ticks
+        /// before it, so the main series closes a bar on an extra series that holds its ticks up to
+        /// then. Returns them by symbol. A subscription keeps what it read up to the end of to's
+        /// day, so steps within a day read the store once.
         /// </summary>
         internal IReadOnlyList<(string Symbol, IReadOnlyList<ICandle> Ticks)> Play(DateTime from, DateTime to)
         {
@@ -127,6 +129,7 @@ namespace GalteVan.Core.DataProviders.Playback
             }
 
             var played = new List<(string, IReadOnlyList<ICandle>)>();
+            var due = new List<(Subscription Subscription, ICandle Tick)>();
             foreach (var subscription in subscriptions)
             {
                 if (from < subscription.ReadFrom || to > subscription.ReadTo)
@@ -143,9 +146,19 @@ namespace GalteVan.Core.DataProviders.Playback
                 if (ticks.Count == 0)
                     continue;
 
-                var symbol = subscription.DataSeriesParams.Instrument.Symbol;
-                subscription.Callback(symbol, ticks);
-                played.Add((symbol, ticks));
+                due.AddRange(ticks.Select(tick => (subscription, tick)));
+                played.Add((subscription.DataSeriesParams.Instrument.Symbol, ticks));
+            }
+
+            due = due.OrderBy(item => item.Tick.t).ToList();
+            for (var start = 0; start < due.Count;)
+            {
+                var subscription = due[start].Subscription;
+                var end = start;
+                while (end < due.Count && due[end].Subscription == subscription)
+                    end++;
+                subscription.Callback(subscription.DataSeriesParams.Instrument.Symbol, due.GetRange(start, end - start).Select(item => item.Tick).ToList());
+                start = end;
             }
 
             return played;
