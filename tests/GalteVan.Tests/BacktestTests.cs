@@ -1060,6 +1060,39 @@ namespace GalteVan.Tests
             Session.Instance.ConfiguredConnections.Remove(playback);
         }
 
+        [Fact]
+        public async Task AStrategyAddedToAnOpenPlaybackChart_GetsEachClosedBarOnce_AndTheBarUnderWayOnceWhenItCloses()
+        {
+            // Volume 1 each: 10:01 100, 10:03:30 101, 10:06:05 103, 10:06:40 104, 10:07:10 105, 10:07:50 106, 10:08:05 107.
+            TestStore.WriteTicks(_symbol, new[]
+            {
+                Tick(Day.AddSeconds(60), 100), Tick(Day.AddSeconds(210), 101), Tick(Day.AddSeconds(365), 103), Tick(Day.AddSeconds(400), 104),
+                Tick(Day.AddSeconds(430), 105), Tick(Day.AddSeconds(470), 106), Tick(Day.AddSeconds(485), 107)
+            });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            playback.GoToDate(Day.AddSeconds(380));
+            var chart = await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = Day.Date, PeriodEnd = Day.Date.AddDays(1) });
+            var context = chart.DataCalcContext;
+            playback.GoToDate(Day.AddSeconds(450));
+            for (var i = 0; i < 250 && context.Candles.Count < 4; i++)
+                await Task.Delay(20);
+
+            // At 10:07:30, as the chart window adds a strategy: added, its series loaded, calculated, followed.
+            var strategy = new BarRecorder();
+            chart.AddStrategy(strategy);
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+            playback.GoToDate(Day.AddSeconds(490));
+            for (var i = 0; i < 250 && (strategy.Bars.Count == 0 || strategy.Bars[^1].Time < Day.AddMinutes(7)); i++)
+                await Task.Delay(20);
+
+            Assert.Equal(new[] { (Day.AddMinutes(1), 1d), (Day.AddMinutes(3), 1d), (Day.AddMinutes(6), 2d), (Day.AddMinutes(7), 2d) }, strategy.Bars);
+            chart.Close();
+            Session.Instance.Strategies.Remove(strategy);
+            Session.Instance.ConfiguredConnections.Remove(playback);
+        }
+
         private sealed class FiveMinuteSeries : IndicatorBase
         {
             public override void OnStateChanged()

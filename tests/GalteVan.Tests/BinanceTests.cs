@@ -546,6 +546,46 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Charts_OfOneAndFiveMinutes_OpenedWithinABar_LeaveItToTheLiveKlines_AndTheirScriptsGetItOnceWhole()
+        {
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            // A five-minute slot still to close (it opens after now), opened in its third minute:
+            // by then it traded 3 @3020.5, 3 @3022 and 1 @3024.5.
+            var now = DateTime.UtcNow;
+            var slot = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).AddMinutes(5 - now.Minute % 5);
+            BinanceStandInTrade At(int second, decimal price, decimal quantity) => new(slot.AddSeconds(second), price, quantity);
+            _server.AddTrades("BTCUSDT", At(20, 3020.5m, 3), At(90, 3022, 3), At(125, 3024.5m, 1));
+            var connection = await Load();
+            var charts = new List<(DataCalcContext Context, BarRecorder Script, Chart.Classes.Chart Chart)>();
+            foreach (var minutes in new[] { 1, 5 })
+            {
+                var series = Series("BTCUSDT", DataSeriesType.Minute, minutes);
+                var context = new DataCalcContext(series, connection);
+                context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, slot.AddHours(-1), slot.AddHours(1)))).Select(Session.MapHistoricalCandle));
+                var script = new BarRecorder();
+                context.AddScript(script);
+                context.Calculate();
+                charts.Add((context, script, new Chart.Classes.Chart(context)));
+                charts[^1].Chart.Open();
+            }
+
+            Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 1 && _server.StreamCount("btcusdt@kline_5m") == 1));
+            // Live, the third minute trades 0.5 @3025, the next two 2 @3026 and 1 @3023; the next slot opens the next bar.
+            _server.AddTrades("BTCUSDT", At(160, 3025, 0.5m), At(190, 3026, 2), At(270, 3023, 1), At(310, 3027, 1));
+
+            var (one, five) = (charts[0], charts[1]);
+            Assert.True(await WaitUntil(() => one.Context.Candles.Count == 6 && one.Script.Bars.Count >= 5 && five.Context.Candles.Count == 2 && five.Script.Bars.Count > 0));
+            var (minute, bar) = (one.Context.Candles[2], five.Context.Candles[0]);
+            Assert.Equal((3024.5, 3025.0, 3024.5, 3025.0, 1.5), (minute.O, minute.H, minute.L, minute.C, minute.V));
+            Assert.Equal((slot, 3020.5, 3026.0, 3020.5, 3023.0, 10.5), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            // Each script gets the bar under way at opening once, when it closes, whole.
+            Assert.Equal(new[] { 3, 3, 1.5, 2, 1 }, one.Script.Bars.Select(x => x.Volume));
+            Assert.Equal(new[] { (slot, 10.5) }, five.Script.Bars);
+            one.Chart.Close();
+            five.Chart.Close();
+        }
+
+        [Fact]
         public async Task Script_OnAChartOpenedAgain_ReadsItsSevenMinuteBarStoredWhileItFormed_WithTheTradesSince()
         {
             var symbol = TestStore.NewSymbol("SF") + "USDT";

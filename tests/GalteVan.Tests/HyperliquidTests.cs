@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Hyperliquid;
@@ -162,6 +163,47 @@ namespace GalteVan.Tests
             server.AddTrade("BTC", true, 65100m, 1m, DateTime.UtcNow);
             await Task.Delay(300);
             Assert.Single(sevenMinuteCandles);
+        }
+
+        [Fact]
+        public async Task Chart_OfOneMinute_OpenedWithinAMinute_OpensItsBarAtTheMinutesFirstTrade_AndAStrategyAddedToTheOpenChartGetsEachBarOnce()
+        {
+            var server = await Server();
+            var now = DateTime.UtcNow;
+            var closed = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).AddMinutes(-2);
+            // A closed minute (1 @100), then one still to close (it opens after now) that traded 1 @103 and 0.5 @105 by the opening.
+            var minute = closed.AddMinutes(4);
+            server.AddTrade("BTC", true, 100m, 1m, closed);
+            server.AddTrade("BTC", true, 103m, 1m, minute.AddSeconds(5));
+            server.AddTrade("BTC", true, 105m, 0.5m, minute.AddSeconds(10));
+            var connection = await Load(server);
+            WaitFor(() => connection.IsConnected);
+            var series = Series("BTC", 1);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, closed.AddMinutes(-5), minute.AddMinutes(5)))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            // The subscriptions are made in the background; they are given time to be confirmed.
+            await Task.Delay(2000);
+            server.AddTrade("BTC", false, 104m, 2m, minute.AddSeconds(20));
+            WaitFor(() => context.Candles.Count == 2 && context.LastCandle.V == 3.5);
+
+            // As the chart window adds a strategy: added, its series loaded, calculated, followed.
+            var strategy = new BarRecorder();
+            chart.AddStrategy(strategy);
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+            server.AddTrade("BTC", false, 99m, 1m, minute.AddSeconds(40));
+            server.AddTrade("BTC", true, 101m, 1m, minute.AddSeconds(65));
+
+            WaitFor(() => context.Candles.Count == 3 && strategy.Bars.Any(x => x.Time == minute));
+            var bar = context.Candles[1];
+            Assert.Equal((minute, 103.0, 105.0, 99.0, 99.0, 4.5), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            Assert.Equal(new[] { (closed, 1.0), (minute, 4.5) }, strategy.Bars);
+            chart.Close();
+            Session.Instance.Strategies.Remove(strategy);
         }
 
         [Fact]

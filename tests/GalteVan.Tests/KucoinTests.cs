@@ -2,6 +2,7 @@ using System.IO.Compression;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.DataProviders.Kucoin.Archive;
@@ -379,6 +380,43 @@ namespace GalteVan.Tests
 
             Client.UnSubscribeFromLive(request, callback);
             await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 0, "the unsubscribe");
+        }
+
+        [Fact]
+        public async Task Chart_OfOneMinute_OpenedWithinAMinute_LeavesItToTheLiveKlines_AndAStrategyAddedToTheOpenChartGetsEachBarOnce()
+        {
+            var now = DateTime.UtcNow;
+            var closed = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).AddMinutes(-2);
+            // A closed minute (1 @100), then one still to close (it opens after now) that traded 1 @103 and 0.5 @105 by the opening.
+            var minute = closed.AddMinutes(4);
+            _server.AddTrade("BTC-USDT", 100m, 1m, "buy", closed);
+            _server.AddTrade("BTC-USDT", 103m, 1m, "buy", minute.AddSeconds(5));
+            _server.AddTrade("BTC-USDT", 105m, 0.5m, "buy", minute.AddSeconds(10));
+            var series = new DataSeriesParams { Instrument = new Instrument { Symbol = "BTCUSDT", LocalSymbol = "BTC-USDT", DpId = "BTC-USDT", Exchanges = "Spot" }, DataSeriesValue = 1 };
+            var context = new DataCalcContext(series, _kucoin);
+            context.LoadCandles((await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(series, closed.AddMinutes(-5), minute.AddMinutes(5)))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 1, "the kline subscription");
+            _server.AddTrade("BTC-USDT", 104m, 2m, "sell", minute.AddSeconds(20));
+            await Until(() => context.LastCandle.V == 3.5, "the live kline");
+
+            // As the chart window adds a strategy: added, its series loaded, calculated, followed.
+            var strategy = new BarRecorder();
+            chart.AddStrategy(strategy);
+            await context.LoadPendingDataSeriesAsync();
+            context.Calculate();
+            chart.Open();
+            _server.AddTrade("BTC-USDT", 99m, 1m, "sell", minute.AddSeconds(40));
+            _server.AddTrade("BTC-USDT", 101m, 1m, "buy", minute.AddSeconds(65));
+
+            await Until(() => context.Candles.Count == 3 && strategy.Bars.Any(x => x.Time == minute), "the minute's close");
+            var bar = context.Candles[1];
+            Assert.Equal((minute, 103.0, 105.0, 99.0, 99.0, 4.5), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            Assert.Equal(new[] { (closed, 1.0), (minute, 4.5) }, strategy.Bars);
+            chart.Close();
+            Session.Instance.Strategies.Remove(strategy);
         }
 
         [Fact]

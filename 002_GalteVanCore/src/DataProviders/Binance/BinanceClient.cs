@@ -131,7 +131,8 @@ public class BinanceClient : IDataProviderClient
 
     /// <summary>
     /// The klines of the request's range, fetched KlinesLimit at a time: a full page is followed
-    /// by one starting just after its last kline's close, until a page comes back short.
+    /// by one starting just after its last kline's close, until a page comes back short. A kline
+    /// is closed once its close time has passed (the one under way is not).
     /// </summary>
     public async Task<IResponse> GetHistoricalData(IRequest request)
     {
@@ -158,7 +159,8 @@ public class BinanceClient : IDataProviderClient
                 High = (double)x.High,
                 Low = (double)x.Low,
                 Close = (double)x.Close,
-                Volume = (double)x.Volume
+                Volume = (double)x.Volume,
+                IsClosed = x.CloseTime <= DateTime.UtcNow
             }));
 
             if (klines.Count < BinanceEndpoints.KlinesLimit)

@@ -358,7 +358,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
         /// Spot rows are [time s, open, close, high, low, volume]. Futures rows are [time ms, open,
         /// high, low, close, volume]. Rows with fewer than 6 fields or inconsistent OHLC are
         /// skipped. A monthly candle closes one calendar month after it opens, not after a fixed
-        /// interval.
+        /// interval; a candle is closed once its close time has passed (the one under way is not).
         /// </summary>
         private static IEnumerable<IHistoricalCandle> ParseCandles(JObject json, string symbol, KucoinMarketType marketType, TimeSpan interval, bool calendarMonth)
         {
@@ -397,18 +397,19 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 if (!IsValidOhlc(open, high, low, close))
                     continue;
 
+                DateTime closeTime = calendarMonth ? openTime.AddMonths(1) : openTime.Add(interval);
                 candles.Add(new HistoricalCandle
                 {
                     Symbol = symbol,
                     Time = openTime,
                     EventTime = openTime,
-                    CloseTime = calendarMonth ? openTime.AddMonths(1) : openTime.Add(interval),
+                    CloseTime = closeTime,
                     Open = open,
                     High = high,
                     Low = low,
                     Close = close,
                     Volume = volume,
-                    IsClosed = true
+                    IsClosed = closeTime <= DateTime.UtcNow
                 });
             }
 
