@@ -130,7 +130,10 @@ namespace GalteVan.Tests
         }
     }
 
-    [CollectionDefinition("Session")]
+    /// <summary>
+    /// Runs alone: besides the process-wide session, a test in it sets the machine's time zone (TZ).
+    /// </summary>
+    [CollectionDefinition("Session", DisableParallelization = true)]
     public sealed class SessionCollection : ICollectionFixture<SessionFixture>
     {
     }
