@@ -705,7 +705,7 @@ namespace GalteVan.Tests
             }
         }
 
-        private sealed class SevenMinuteSeries : IndicatorBase
+        internal sealed class SevenMinuteSeries : IndicatorBase
         {
             public override void OnStateChanged()
             {

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.Hyperliquid;
@@ -162,6 +163,57 @@ namespace GalteVan.Tests
             server.AddTrade("BTC", true, 65100m, 1m, DateTime.UtcNow);
             await Task.Delay(300);
             Assert.Single(sevenMinuteCandles);
+        }
+
+        [Fact]
+        public async Task SevenMinuteChart_AndAScriptsSevenMinuteSeries_AreMadeFromOneMinuteCandles_WithTheMinuteUnderWay()
+        {
+            // The minute under way stays under way while the history loads.
+            while (DateTime.UtcNow.Second >= 45)
+                await Task.Delay(200);
+            var minute = DateTime.UtcNow;
+            minute = new DateTime(minute.Ticks - minute.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            var slot = new DateTime(minute.Ticks - minute.Ticks % TimeSpan.FromMinutes(7).Ticks, DateTimeKind.Utc);
+            var server = await Server();
+            var coin = TestStore.NewSymbol("HS");
+            server.AddPerp(coin, 2, 10, 100m);
+            // The slot before trades 1 @100 in its first minute and 2 @102 in its third; before opening, the minute under way trades 1 @101.
+            server.AddTrade(coin, true, 100m, 1m, slot.AddMinutes(-7).AddSeconds(5));
+            server.AddTrade(coin, false, 102m, 2m, slot.AddMinutes(-5).AddSeconds(5));
+            server.AddTrade(coin, true, 101m, 1m, minute);
+            var connection = await Load(server);
+            WaitFor(() => connection.IsConnected);
+            var series = Series(coin, 7);
+            series.PeriodStart = slot.AddMinutes(-7);
+            series.PeriodEnd = slot.AddMinutes(7);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            try
+            {
+                chart.Open();
+                await Task.Delay(1000);
+                // Live, the minute under way trades 0.5 @99.
+                server.AddTrade(coin, false, 99m, 0.5m, minute.AddSeconds(59));
+                WaitFor(() => context.Candles.Count > 0 && context.Candles[^1].C == 99);
+                chart.Close();
+
+                var bars = new[] { (slot.AddMinutes(-7), 100.0, 102.0, 100.0, 102.0, 3.0), (slot, 101, 101, 99, 99, 1.5) };
+                Assert.Equal(bars, context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                // A 1-minute series has the minute under way too, still forming.
+                var last = (await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(Series(coin, 1), minute, series.PeriodEnd))).Last();
+                Assert.Equal((minute, 1.5, false), (last.Time, last.Volume!.Value, last.IsClosed));
+                // A script's AddDataSeries(Minute, 7) on a 1-minute chart loads the same bars.
+                var scripted = new DataCalcContext(new DataSeriesParams { Instrument = series.Instrument, DataSeriesType = DataSeriesType.Minute, PeriodStart = series.PeriodStart, PeriodEnd = series.PeriodEnd }, connection);
+                scripted.AddScript(new BinanceTests.SevenMinuteSeries());
+                await scripted.LoadPendingDataSeriesAsync();
+                Assert.Equal(bars, scripted.ExtraDataSeries[0].Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+            }
+            finally
+            {
+                TestStore.Delete(coin);
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Kucoin;
 using GalteVan.Core.DataProviders.Kucoin.Archive;
@@ -12,6 +13,7 @@ using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
 using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using KucoinStandIn;
@@ -379,6 +381,51 @@ namespace GalteVan.Tests
 
             Client.UnSubscribeFromLive(request, callback);
             await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 0, "the unsubscribe");
+        }
+
+        [Fact]
+        public async Task SevenMinuteChart_AndAScriptsSevenMinuteSeries_AreMadeFromOneMinuteCandles_AndTheChartFollowsTheLiveKlines()
+        {
+            var symbol = TestStore.NewSymbol("KS") + "-USDT";
+            var ten = new DateTime(2025, 1, 15, 10, 0, 0, DateTimeKind.Utc);
+            // 09:59, 10:06 and 10:13 open 7-minute slots. Before opening: 10:04 trades 1 @100, 10:06 2 @101, 10:07 1 @103.
+            _server.AddTrade(symbol, 100m, 1m, "buy", ten.AddMinutes(4.2));
+            _server.AddTrade(symbol, 101m, 2m, "buy", ten.AddMinutes(6.3));
+            _server.AddTrade(symbol, 103m, 1m, "buy", ten.AddMinutes(7.2));
+            await _kucoin.ConnectAsync();
+            var instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Spot" };
+            var series = new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 7, PeriodStart = ten.AddHours(-1), PeriodEnd = ten.AddHours(1) };
+            var context = new DataCalcContext(series, _kucoin);
+            context.LoadCandles((await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            var script = new BarRecorder();
+            context.AddScript(script);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            try
+            {
+                chart.Open();
+                await Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1min") == 1, "the chart's kline stream");
+                // Live, 10:08 trades 0.5 @99; 10:13 opens the next bar.
+                _server.AddTrade(symbol, 99m, 0.5m, "sell", ten.AddMinutes(8));
+                _server.AddTrade(symbol, 104m, 1m, "buy", ten.AddMinutes(13.1));
+                await Until(() => context.Candles.Count > 1 && context.Candles[^1].t == ten.AddMinutes(13) && script.Bars.Count > 1, "the 10:13 bar");
+                chart.Close();
+
+                var bars = new[] { (ten.AddMinutes(-1), 100.0, 100.0, 100.0, 100.0, 1.0), (ten.AddMinutes(6), 101, 103, 99, 99, 3.5), (ten.AddMinutes(13), 104, 104, 104, 104, 1) };
+                Assert.Equal(bars, context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal(new[] { (bars[0].Item1, 1.0), (bars[1].Item1, 3.5) }, script.Bars);
+                // A script's AddDataSeries(Minute, 7) on a 1-minute chart loads the same bars, and stores them.
+                var scripted = new DataCalcContext(new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Minute, PeriodStart = series.PeriodStart, PeriodEnd = series.PeriodEnd }, _kucoin);
+                scripted.AddScript(new BinanceTests.SevenMinuteSeries());
+                await scripted.LoadPendingDataSeriesAsync();
+                Assert.Equal(bars, scripted.ExtraDataSeries[0].Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                var stored = await new HistoricalDataManager(scripted).GetData(series, default, true, false, false);
+                Assert.Equal(bars, stored.Select(x => (x.Time, x.Open!.Value, x.High!.Value, x.Low!.Value, x.Close!.Value, x.Volume!.Value)));
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
 using GalteVan.Core.Market;
 using HyperLiquid.Net.Clients;
 using System;
@@ -47,9 +48,8 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             var intervalDuration = GetIntervalDuration(historicalRequest.Interval);
             var start = FloorUtc(requestedStart, intervalDuration);
             end = AlignHistoricalEndToInterval(end, intervalDuration);
-            // The end is pulled back to the last closed interval. A range that collapses to start
-            // or earlier returns an empty list without any request.
-            end = ClampHistoricalEndToClosedInterval(end, intervalDuration);
+            // The interval under way is included. A range that ends at its start or earlier
+            // returns an empty list without any request.
             if (end <= start)
             {
                 return new HistoricalDataResponse { Candles = new List<IHistoricalCandle>() };
@@ -222,11 +222,14 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             }
 
             // Candles are normalized first and then cut to [start, end]. This drops anything the
-            // provider or the fallback returned outside the aligned and clamped range.
+            // provider or the fallback returned outside the aligned and clamped range. A length
+            // that is no exchange interval is then made from them.
             var candles = NormalizeHistoricalCandles(allCandles, historicalRequest.Symbol, intervalDuration)
                 .Where(x => x.Time >= start && x.Time <= end)
                 .Cast<IHistoricalCandle>()
                 .ToList();
+            if (historicalRequest.BarLength is TimeSpan barLength)
+                candles = HistoricalDataManager.Aggregate(candles, barLength).ToList();
 
             return new HistoricalDataResponse { Candles = candles };
         }

@@ -270,12 +270,15 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             }
 
             RememberInstrument(dataSeriesParams.Instrument);
+            var interval = GetInterval(dataSeriesParams.DataSeriesValue, dataSeriesParams.DataSeriesType);
+            var length = dataSeriesParams.DataSeriesType == DataSeriesType.Week ? TimeSpan.FromDays(7 * dataSeriesParams.DataSeriesValue) : DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams);
             return new HyperliquidHistoricalDataRequest
             {
                 Symbol = NormalizeSymbol(dataSeriesParams.Instrument.Symbol),
-                Interval = GetInterval(dataSeriesParams.DataSeriesValue, dataSeriesParams.DataSeriesType),
+                Interval = interval,
                 StartDate = startDate,
-                EndDate = endDate
+                EndDate = endDate,
+                BarLength = length > GetIntervalDuration(interval) ? length : null
             };
         }
 

@@ -87,7 +87,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 Close = ReadDouble(item, "c") ?? 0d,
                 Volume = ReadDouble(item, "v") ?? 0d,
                 Count = (int?)ReadLong(item, "n"),
-                IsClosed = true
+                IsClosed = closeTime <= DateTime.UtcNow
             };
         }
 

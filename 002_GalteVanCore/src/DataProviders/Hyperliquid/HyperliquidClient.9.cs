@@ -201,7 +201,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 Close = ToDouble(kline.ClosePrice),
                 Volume = ToDouble(kline.Volume),
                 Count = kline.TradeCount,
-                IsClosed = true
+                IsClosed = EnsureUtc(kline.CloseTime) <= DateTime.UtcNow
             };
         }
 

@@ -330,6 +330,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 marketType);
 
             var symbol = ResolveProviderSymbol(dataSeriesParams.Instrument, marketType);
+            var length = dataSeriesParams.DataSeriesType == DataSeriesType.Week ? TimeSpan.FromDays(7 * dataSeriesParams.DataSeriesValue) : DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams);
 
             // The historical request does not reject an empty symbol, unlike the live and depth
             // paths.
@@ -341,7 +342,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 SpotInterval = spotInterval,
                 StartDate = startDate,
                 EndDate = endDate,
-                IsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month
+                IsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month,
+                BarLength = length > TimeSpan.FromMinutes(granularityMinutes) ? length : null
             };
         }
 
@@ -365,7 +367,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 marketType);
 
             // When the requested granularity resolves to zero or less, the target falls back to
-            // the streamed granularity.
+            // the streamed granularity; so it does where the history is made of the streamed
+            // klines, which the chart then builds into its bar as it does the history's.
             var targetGranularityMinutes = GetRequestedGranularityMinutes(
                 dataSeriesParams.DataSeriesValue,
                 dataSeriesParams.DataSeriesType);
@@ -383,7 +386,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 MarketType = marketType,
                 GranularityMinutes = granularityMinutes,
                 SpotInterval = spotInterval,
-                TargetGranularityMinutes = targetGranularityMinutes > 0 ? targetGranularityMinutes : granularityMinutes,
+                TargetGranularityMinutes = targetGranularityMinutes > 0 && GetKucoinRequestInterval(dataSeriesParams.DataSeriesValue, dataSeriesParams.DataSeriesType, marketType).Value != granularityMinutes ? targetGranularityMinutes : granularityMinutes,
                 TargetIsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month,
             };
         }

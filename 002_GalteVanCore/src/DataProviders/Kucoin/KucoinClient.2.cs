@@ -11,6 +11,7 @@ using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -250,8 +251,12 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
             candles.AddRange(await FetchHistoricalRange(historicalRequest, interval, maxCandlesPerRequest, start, end, cancellationToken).ConfigureAwait(false));
 
         // The archive and REST results are merged first and then clipped to the range and
-        // normalized in one pass.
-        return new HistoricalDataResponse { Candles = NormalizeHistoricalCandles(candles, start, end) };
+        // normalized in one pass; a length KuCoin has no interval for is then made from them.
+        candles = NormalizeHistoricalCandles(candles, start, end);
+        if (historicalRequest.BarLength is TimeSpan barLength)
+            candles = HistoricalDataManager.Aggregate(candles, barLength).ToList();
+
+        return new HistoricalDataResponse { Candles = candles };
     }
 
     private async Task<List<IHistoricalCandle>> FetchHistoricalRange(

@@ -7,7 +7,8 @@ namespace GalteVan.Core.DataProviders.Kucoin.Models.Request;
 
 /// <summary>
 /// A historical kline range. Futures requests page by GranularityMinutes, spot requests by the
-/// SpotInterval code.
+/// SpotInterval code. A length KuCoin has no interval for is asked as finer klines and made into
+/// bars of its length (BarLength).
 /// </summary>
 public class KucoinHistoricalDataRequest : ICancellableRequest
 {
@@ -18,5 +19,6 @@ public class KucoinHistoricalDataRequest : ICancellableRequest
 	public DateTime StartDate { get; set; }
 	public DateTime EndDate { get; set; }
 	public bool IsCalendarMonth { get; set; }
+	public TimeSpan? BarLength { get; set; }
 	public CancellationToken CancellationToken { get; set; }
 }
