@@ -169,15 +169,17 @@ namespace GalteVan.Tests
         public async Task Chart_OfOneMinute_OpenedWithinAMinute_OpensItsBarAtTheMinutesFirstTrade_AndAStrategyAddedToTheOpenChartGetsEachBarOnce()
         {
             var server = await Server();
-            var now = DateTime.UtcNow;
-            var closed = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).AddMinutes(-2);
-            // A closed minute (1 @100), then one still to close (it opens after now) that traded 1 @103 and 0.5 @105 by the opening.
-            var minute = closed.AddMinutes(4);
-            server.AddTrade("BTC", true, 100m, 1m, closed);
-            server.AddTrade("BTC", true, 103m, 1m, minute.AddSeconds(5));
-            server.AddTrade("BTC", true, 105m, 0.5m, minute.AddSeconds(10));
             var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
+            // The chart opens in the first half of the minute under way, which has traded 1 @103 and 0.5 @105; two minutes before, 1 @100.
+            while (DateTime.UtcNow.Second is < 3 or >= 30)
+                await Task.Delay(200);
+            var now = DateTime.UtcNow;
+            var minute = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            var closed = minute.AddMinutes(-2);
+            server.AddTrade("BTC", true, 100m, 1m, closed);
+            server.AddTrade("BTC", true, 103m, 1m, minute.AddSeconds(1));
+            server.AddTrade("BTC", true, 105m, 0.5m, minute.AddSeconds(2));
             var series = Series("BTC", 1);
             var context = new DataCalcContext(series, connection);
             context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, closed.AddMinutes(-5), minute.AddMinutes(5)))).Select(Session.MapHistoricalCandle));

@@ -625,8 +625,7 @@ namespace GalteVan.Core.DataCalc
         /// A tick falls in the bar of its time slot (the bar's open time rounded down to the bar
         /// length; without a length, the last bar until a tick comes after its close time). A tick
         /// of a new slot opens a bar; one of the last bar's slot updates it: a trade moves high,
-        /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them (and the open
-        /// of a bar a trade opened, when the snapshot opens with the bar), its volume
+        /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them, its volume
         /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
         /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped.
         /// </summary>
@@ -673,9 +672,6 @@ namespace GalteVan.Core.DataCalc
             last.C = tick.C;
             if (tick.IsAggVolume)
             {
-                // A bar a live trade opened opens at its kline's open, the first trade of its slot.
-                if (!last.IsAggVolume && tick.t == last.t)
-                    last.O = tick.O;
                 last.H = Math.Max(last.H, tick.H);
                 last.L = Math.Min(last.L, tick.L);
                 // A loaded bar holds its last kline's volume so far (Binance's klines include the minute under way).
