@@ -408,6 +408,68 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Charts_OfOneAndFiveMinutes_OpenedWithinABar_LeaveItToTheLiveFeed_AndAStrategyAddedToTheOpenChartGetsItOnceWhole()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            // A five-minute slot still to close (it opens after now), opened in its third minute: by
+            // then it traded 3 @3020.5, 3 @3022 and 1 @3024.5; ten minutes before it, 1 @3000.
+            var now = DateTime.UtcNow;
+            var slot = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).AddMinutes(5 - now.Minute % 5);
+            SimulatedCandle At(int second, double price, double volume) => new SimulatedCandle { Time = slot.AddSeconds(second), Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
+            var traded = new[] { At(-600, 3000, 1), At(20, 3020.5, 3), At(90, 3022, 3), At(125, 3024.5, 1) };
+            // AAPL for one minute, MSFT for five: each chart the first on its symbol's feed, which replays the day.
+            var symbols = new[] { (Symbol: "AAPL", Minutes: 1), ("MSFT", 5) };
+            var charts = new List<(DataCalcContext Context, BarRecorder Strategy, Chart.Classes.Chart Chart)>();
+            var processed = 0;
+            foreach (var (symbol, minutes) in symbols)
+            {
+                _server.AddCandles(symbol, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
+                SimulatedDxFeed.Publish(LiveAddress, symbol, traded);
+                // As the main window opens a chart (its bars from the connection's history,
+                // calculated) and its window follows the live data.
+                var series = Series(symbol, DataSeriesType.Minute, minutes, slot.AddHours(1));
+                var context = new DataCalcContext(series, connection);
+                context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, slot.AddHours(-1), series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                context.Calculate();
+                charts.Add((context, new BarRecorder(), new Chart.Classes.Chart(context)));
+                charts[^1].Chart.TicksProcessed += (_, _) => Interlocked.Increment(ref processed);
+                charts[^1].Chart.Open();
+            }
+
+            // Each chart has taken in its feed's replay (one batch) before a strategy is added.
+            Assert.True(await WaitUntil(() => processed == 2));
+            foreach (var (context, strategy, chart) in charts)
+            {
+                // As the chart window adds a strategy: added, its series loaded, calculated, followed.
+                chart.AddStrategy(strategy);
+                await context.LoadPendingDataSeriesAsync();
+                context.Calculate();
+                chart.Open();
+            }
+
+            // Live, the third minute trades 0.5 @3025, the next two 2 @3026 and 1 @3023; the next slot opens the next bar.
+            foreach (var (symbol, _) in symbols)
+            {
+                SimulatedDxFeed.Publish(LiveAddress, symbol, At(160, 3025, 0.5), At(190, 3026, 2), At(270, 3023, 1), At(310, 3027, 1));
+            }
+
+            var (one, five) = (charts[0], charts[1]);
+            Assert.True(await WaitUntil(() => one.Context.Candles.Count == 7 && one.Strategy.Bars.Count >= 6 && five.Context.Candles.Count == 3 && five.Strategy.Bars.Count >= 2));
+            var (minute, bar) = (one.Context.Candles[3], five.Context.Candles[1]);
+            Assert.Equal((slot.AddMinutes(2), 3024.5, 3025.0, 3024.5, 3025.0, 1.5), (minute.t, minute.O, minute.H, minute.L, minute.C, minute.V));
+            Assert.Equal((slot, 3020.5, 3026.0, 3020.5, 3023.0, 10.5), (bar.t, bar.O, bar.H, bar.L, bar.C, bar.V));
+            // Each strategy gets the bar under way at opening once, when it closes, whole.
+            Assert.Equal(new[] { 1, 3, 3, 1.5, 2, 1 }, one.Strategy.Bars.Select(x => x.Volume));
+            Assert.Equal(new[] { (slot.AddMinutes(-10), 1.0), (slot, 10.5) }, five.Strategy.Bars);
+            foreach (var (_, strategy, chart) in charts)
+            {
+                chart.Close();
+                Session.Instance.Strategies.Remove(strategy);
+            }
+        }
+
+        [Fact]
         public async Task SecondSubscriber_SharesTheSymbolsFeed_AndOnlyTheLastUnsubscribeEndsIt()
         {
             var connection = await Load();

@@ -35,6 +35,7 @@ namespace GalteVan.Core.DataCalc
         private readonly object _processLock = new object();
         private readonly BarTypeProcessor _processor;
         private readonly Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)> _snapshotKlines = new Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)>();
+        private readonly HashSet<ICandle> _replayedBars = new HashSet<ICandle>();
         private int _pendingTickCount;
         private int _rejectedTickCount;
         private int[] _extraNext = Array.Empty<int>();
@@ -628,7 +629,9 @@ namespace GalteVan.Core.DataCalc
         /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them (and the open
         /// of a bar a trade opened, when the snapshot opens with the bar), its volume
         /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
-        /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped.
+        /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped; a
+        /// trade older than a last bar of snapshots (a loaded bar) comes from a feed that replays
+        /// from before it, so that bar's own trades come again: they rebuild it.
         /// </summary>
         private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
@@ -665,6 +668,8 @@ namespace GalteVan.Core.DataCalc
 
             if (duration.HasValue ? slot < last.t : tick.t < last.t)
             {
+                if (!tick.IsAggVolume && last.IsAggVolume)
+                    _replayedBars.Add(last);
                 Interlocked.Increment(ref _rejectedTickCount);
                 return;
             }
@@ -691,6 +696,8 @@ namespace GalteVan.Core.DataCalc
             }
             else
             {
+                if (_replayedBars.Remove(last))
+                    (last.O, last.H, last.L, last.V, last.BidVolume, last.AskVolume, last.TradeCount, last.IsAggVolume) = (tick.C, tick.C, tick.C, 0, 0, 0, null, false);
                 last.H = Math.Max(last.H, tick.C);
                 last.L = Math.Min(last.L, tick.C);
                 last.V += tick.V;

@@ -100,10 +100,16 @@ public class DxFeedClient : IDataProviderClient
     public string Message { get; set; }
     public string ServerName { get; set; }
 
+    /// <summary>
+    /// The candles of the request; of a series of seconds, minutes, hours or days, a candle is
+    /// closed once its bar length has passed since it opened (the one under way is not).
+    /// </summary>
     public async Task<IResponse> GetHistoricalData(IRequest request)
     {
         var response = await _apiProcessor.ProcessGetRequest<HistoricalDataResponse>(
             DxFeedEndpoints.MarketData.HistoricalData(request, ServerName), 5000, "file");
+        if (request is HistoricalDataRequest { BarDuration: { } duration })
+            response.Candles?.ForEach(candle => candle.IsClosed = candle.Time + duration <= DateTime.UtcNow);
         return response;
     }
 
@@ -368,7 +374,8 @@ public class DxFeedClient : IDataProviderClient
             Records = "Candle",
             Symbols = dataSeriesParams.Instrument.Symbol + exchangeCode,
             StartDate = startDateStr,
-            EndDate = endDateStr
+            EndDate = endDateStr,
+            BarDuration = GalteVan.Core.DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams)
         };
     }
 

@@ -22,5 +22,10 @@ namespace GalteVan.Core.DataProviders.DxFeed.Models.Request
 
     [DataMember(Order = 4, Name = "stop")]
     public string EndDate { get; set; }
+
+    /// <summary>
+    /// The bar length of a series of seconds, minutes, hours or days (none for others); not sent.
+    /// </summary>
+    public TimeSpan? BarDuration { get; set; }
   }
 }
