@@ -466,6 +466,58 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task SpotFiveMinuteAndMonthCharts_OpenedWithinABar_AreMadeFromTheStreamedKlines_AndTheScriptGetsTheBarOnceWhole()
+        {
+            var symbol = TestStore.NewSymbol("KF") + "-USDT";
+            var now = DateTime.UtcNow;
+            var five = TimeSpan.FromMinutes(5);
+            // A closed bar (1 @98 in its third minute), then one still to open ("10:10"): 10:10 1 @100, 10:11 2 @101, 10:12 1 @103 by the opening.
+            var closed = new DateTime(now.Ticks - now.Ticks % five.Ticks, DateTimeKind.Utc) - five;
+            var bar = closed + five + five;
+            _server.AddTrade(symbol, 98m, 1m, "buy", closed.AddMinutes(2));
+            _server.AddTrade(symbol, 100m, 1m, "buy", bar.AddMinutes(0.3));
+            _server.AddTrade(symbol, 101m, 2m, "buy", bar.AddMinutes(1.3));
+            _server.AddTrade(symbol, 103m, 1m, "buy", bar.AddMinutes(2.1));
+            await _kucoin.ConnectAsync();
+            var instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Spot" };
+            var series = new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 5 };
+            var context = new DataCalcContext(series, _kucoin);
+            context.LoadCandles((await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(series, closed.AddHours(-1), bar.AddHours(1)))).Select(Session.MapHistoricalCandle));
+            var script = new BarRecorder();
+            context.AddScript(script);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            await Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1min") == 1, "the chart's kline stream");
+            // Live: 10:12 0.5 @99, 10:14 1 @104; 10:15 1 @102 closes 10:10 (O100 H104 L99 C104 V5.5).
+            _server.AddTrade(symbol, 99m, 0.5m, "sell", bar.AddMinutes(2.6));
+            _server.AddTrade(symbol, 104m, 1m, "buy", bar.AddMinutes(4.3));
+            _server.AddTrade(symbol, 102m, 1m, "buy", bar.AddMinutes(5.2));
+            await Until(() => context.Candles.Count == 3 && context.Candles[^1].t == bar + five && script.Bars.Count == 2, "the next bar");
+            chart.Close();
+            Assert.Equal(new[] { (closed, 98.0, 98.0, 98.0, 98.0, 1.0), (bar, 100, 104, 99, 104, 5.5), (bar + five, 102, 102, 102, 102, 1) }, context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+            Assert.Equal(new[] { (closed, 1.0), (bar, 5.5) }, script.Bars);
+
+            // A month chart (live 1-day klines) opened on the 2nd day of a month still to come: day 1 1 @100, day 2 2 @101 by the opening,
+            // then live day 2 0.5 @99 and day 3 1 @104: O100 H104 L99 C104 V4.5.
+            var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(2);
+            _server.AddTrade(symbol, 100m, 1m, "buy", month.AddHours(5));
+            _server.AddTrade(symbol, 101m, 2m, "buy", month.AddHours(29));
+            var monthly = new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Month, DataSeriesValue = 1 };
+            context = new DataCalcContext(monthly, _kucoin);
+            context.LoadCandles((await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(monthly, month.AddMonths(-1), month.AddDays(20)))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            await Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1day") == 1, "the month chart's kline stream");
+            _server.AddTrade(symbol, 99m, 0.5m, "sell", month.AddHours(30));
+            _server.AddTrade(symbol, 104m, 1m, "buy", month.AddHours(50));
+            await Until(() => context.LastCandle.C == 104, "the day-3 kline");
+            chart.Close();
+            Assert.Equal((month, 100.0, 104.0, 99.0, 104.0, 4.5), (context.LastCandle.t, context.LastCandle.O, context.LastCandle.H, context.LastCandle.L, context.LastCandle.C, context.LastCandle.V));
+        }
+
+        [Fact]
         public async Task MarketDepth_SnapshotFromRest_ThenStreamedBooksAreCachedAndPublished()
         {
             _server.SetOrderBook("BTC-USDT", new[] { (30000m, 1m), (29999m, 2m) }, new[] { (30001m, 1.5m), (30002m, 3m) });

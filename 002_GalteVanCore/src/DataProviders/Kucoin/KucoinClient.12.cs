@@ -324,7 +324,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
 
             var marketType = GetMarketType(dataSeriesParams.Instrument);
 
-            var (granularityMinutes, spotInterval) = GetKucoinRequestInterval(
+            var (granularityMinutes, spotInterval) = GetKucoinLiveInterval(
                 dataSeriesParams.DataSeriesValue,
                 dataSeriesParams.DataSeriesType,
                 marketType);
@@ -342,8 +342,9 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 SpotInterval = spotInterval,
                 StartDate = startDate,
                 EndDate = endDate,
-                IsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month,
-                BarLength = length > TimeSpan.FromMinutes(granularityMinutes) ? length : null
+                IsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month && granularityMinutes == 43200,
+                BarLength = length > TimeSpan.FromMinutes(granularityMinutes) ? length : null,
+                BarMonths = dataSeriesParams.DataSeriesType == DataSeriesType.Month && granularityMinutes < 43200 ? 1 : null
             };
         }
 
@@ -367,8 +368,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 marketType);
 
             // When the requested granularity resolves to zero or less, the target falls back to
-            // the streamed granularity; so it does where the history is made of the streamed
-            // klines, which the chart then builds into its bar as it does the history's.
+            // the streamed granularity; so it does where the series' own KuCoin interval is the
+            // streamed one, which the chart then builds into its bar as it does the history's.
             var targetGranularityMinutes = GetRequestedGranularityMinutes(
                 dataSeriesParams.DataSeriesValue,
                 dataSeriesParams.DataSeriesType);

@@ -555,8 +555,9 @@ namespace GalteVan.Core.DataProviders.Kucoin
         }
 
         /// <summary>
-        /// Live feeds deliberately use a finer base than history in three cases: spot 5 minutes
-        /// uses 1 minute, spot month uses 1 day, and futures 6 hours uses 1 hour.
+        /// Live feeds deliberately use a finer base than the series' own interval in three cases:
+        /// spot 5 minutes uses 1 minute, spot month uses 1 day, and futures 6 hours uses 1 hour.
+        /// The history is asked at the same base and made into the series' bars.
         /// </summary>
         private static (int Value, string Code) GetKucoinLiveInterval(int value, DataSeriesType type, KucoinMarketType marketType)
         {

@@ -251,10 +251,12 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
             candles.AddRange(await FetchHistoricalRange(historicalRequest, interval, maxCandlesPerRequest, start, end, cancellationToken).ConfigureAwait(false));
 
         // The archive and REST results are merged first and then clipped to the range and
-        // normalized in one pass; a length KuCoin has no interval for is then made from them.
+        // normalized in one pass; a length KuCoin has no interval (or live feed) for is then made from them.
         candles = NormalizeHistoricalCandles(candles, start, end);
         if (historicalRequest.BarLength is TimeSpan barLength)
             candles = HistoricalDataManager.Aggregate(candles, barLength).ToList();
+        else if (historicalRequest.BarMonths is int barMonths)
+            candles = HistoricalDataManager.Aggregate(candles, TimeSpan.Zero, barMonths).ToList();
 
         return new HistoricalDataResponse { Candles = candles };
     }

@@ -7,8 +7,8 @@ namespace GalteVan.Core.DataProviders.Kucoin.Models.Request;
 
 /// <summary>
 /// A historical kline range. Futures requests page by GranularityMinutes, spot requests by the
-/// SpotInterval code. A length KuCoin has no interval for is asked as finer klines and made into
-/// bars of its length (BarLength).
+/// SpotInterval code. A length KuCoin has no interval (or live feed) for is asked as the finer
+/// klines it streams and made into bars of its length (BarLength; months: BarMonths).
 /// </summary>
 public class KucoinHistoricalDataRequest : ICancellableRequest
 {
@@ -20,5 +20,6 @@ public class KucoinHistoricalDataRequest : ICancellableRequest
 	public DateTime EndDate { get; set; }
 	public bool IsCalendarMonth { get; set; }
 	public TimeSpan? BarLength { get; set; }
+	public int? BarMonths { get; set; }
 	public CancellationToken CancellationToken { get; set; }
 }
