@@ -130,10 +130,7 @@ namespace GalteVan.Tests
         }
     }
 
-    /// <summary>
-    /// Runs alone: besides the process-wide session, a test in it sets the machine's time zone (TZ).
-    /// </summary>
-    [CollectionDefinition("Session", DisableParallelization = true)]
+    [CollectionDefinition("Session")]
     public sealed class SessionCollection : ICollectionFixture<SessionFixture>
     {
     }
