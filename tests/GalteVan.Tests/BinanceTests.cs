@@ -660,19 +660,21 @@ namespace GalteVan.Tests
             var series = Series(symbol, DataSeriesType.Minute);
             series.PeriodStart = slot.Date;
             series.PeriodEnd = slot.AddHours(1);
-            // The machine in New York time (TZ is read again once the cached zone is cleared).
             var zone = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "America/New_York");
-            TimeZoneInfo.ClearCachedData();
             try
             {
                 // As the chart window adds the script: its series loaded (and stored), then opened again after 1 @99 and, in the next slot, 0.5 @102.
                 ICandle[] bars = null;
                 for (var open = 0; open < 2; open++)
                 {
+                    // Opened again on a machine in New York time (TZ is read again once the cached zone is
+                    // cleared); the zone is the process's, so it is set for that opening only.
+                    if (open == 1)
+                        SetTimeZone("America/New_York");
                     var context = new DataCalcContext(series, connection);
                     context.AddScript(new FiveMinuteSeries());
                     await context.LoadPendingDataSeriesAsync();
+                    SetTimeZone(zone);
                     bars = context.ExtraDataSeries[0].Candles.ToArray();
                     if (open == 0)
                         _server.AddTrades(symbol, new BinanceStandInTrade(slot.AddSeconds(130), 99, 1), new BinanceStandInTrade(slot.AddSeconds(310), 102, 0.5m));
@@ -682,9 +684,14 @@ namespace GalteVan.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("TZ", zone);
-                TimeZoneInfo.ClearCachedData();
+                SetTimeZone(zone);
                 TestStore.Delete(symbol);
+            }
+
+            static void SetTimeZone(string name)
+            {
+                Environment.SetEnvironmentVariable("TZ", name);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 
