@@ -419,7 +419,7 @@ namespace GalteVan.Tests
             SimulatedCandle At(int second, double price, double volume) => new SimulatedCandle { Time = slot.AddSeconds(second), Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
             var traded = new[] { At(-600, 3000, 1), At(20, 3020.5, 3), At(90, 3022, 3), At(125, 3024.5, 1) };
             // AAPL for one minute, MSFT for five: each chart the first on its symbol's feed, which replays the day.
-            var symbols = new[] { (Symbol: "AAPL", Minutes: 1), ("MSFT", 5) };
+            var symbols = new[] { ("AAPL", 1), ("MSFT", 5) };
             var charts = new List<(DataCalcContext Context, BarRecorder Strategy, Chart.Classes.Chart Chart)>();
             var processed = 0;
             foreach (var (symbol, minutes) in symbols)
