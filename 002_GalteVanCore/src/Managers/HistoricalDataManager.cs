@@ -163,20 +163,19 @@ public class HistoricalDataManager
         var store = MarketDataStoreFactory.CreateDefault();
         var type = dataSeriesParams.DataSeriesType;
         var value = Math.Max(1, dataSeriesParams.DataSeriesValue);
-        var interval = GetInterval(dataSeriesParams);
+        var length = BarLength(dataSeriesParams) ?? TimeSpan.Zero;
         var own = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, type, value, start, end);
         var calendar = type is DataSeriesType.Day or DataSeriesType.Week or DataSeriesType.Month;
         if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour or DataSeriesType.Week or DataSeriesType.Month || calendar && value > 1))
         {
             // The store keeps open times only; a time bar closes one bar length later (weeks and
             // months by the calendar).
-            foreach (var candle in own.Where(candle => (interval > TimeSpan.Zero || type is DataSeriesType.Week or DataSeriesType.Month) && candle.CloseTime <= candle.Time))
-                candle.CloseTime = type == DataSeriesType.Month ? candle.Time.AddMonths(value) : candle.Time + (type == DataSeriesType.Week ? TimeSpan.FromDays(7 * value) : interval);
+            foreach (var candle in own.Where(candle => (length > TimeSpan.Zero || type == DataSeriesType.Month) && candle.CloseTime <= candle.Time))
+                candle.CloseTime = type == DataSeriesType.Month ? candle.Time.AddMonths(value) : candle.Time + length;
             return own;
         }
 
         var baseType = type == DataSeriesType.Second ? type : calendar ? DataSeriesType.Day : DataSeriesType.Minute;
-        var length = type == DataSeriesType.Week ? TimeSpan.FromDays(7 * value) : interval;
         var months = type == DataSeriesType.Month ? value : 0;
         var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, months > 0 ? end.AddMonths(months) : end + length);
         return Aggregate(baseCandles, length, months)
@@ -377,6 +376,13 @@ public class HistoricalDataManager
 
     private static TimeSpan GetInterval(DataSeriesParams dataSeriesParams) =>
         DataCalcContext.GetBarDuration(dataSeriesParams) ?? TimeSpan.Zero;
+
+    /// <summary>
+    /// The length of the series' bars where it is fixed: weeks of 7 days each, else
+    /// GetBarDuration's (none for months).
+    /// </summary>
+    internal static TimeSpan? BarLength(DataSeriesParams dataSeriesParams) =>
+        dataSeriesParams.DataSeriesType == DataSeriesType.Week ? TimeSpan.FromDays(7 * Math.Max(1, dataSeriesParams.DataSeriesValue)) : DataCalcContext.GetBarDuration(dataSeriesParams);
 
     /// <summary>
     /// Bars of interval length from finer bars: each bar starts at its slot (the open time rounded

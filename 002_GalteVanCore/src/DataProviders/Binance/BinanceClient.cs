@@ -190,7 +190,7 @@ public class BinanceClient : IDataProviderClient
         {
             interval = interval,
             BarLength = dataSeriesParams.DataSeriesValue > 1 && interval is KlineInterval.OneSecond or KlineInterval.OneMinute or KlineInterval.OneHour or KlineInterval.OneDay or KlineInterval.OneWeek
-                ? interval == KlineInterval.OneWeek ? TimeSpan.FromDays(7 * dataSeriesParams.DataSeriesValue) : DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams)
+                ? HistoricalDataManager.BarLength(dataSeriesParams)
                 : null,
             BarMonths = dataSeriesParams.DataSeriesValue > 1 && interval == KlineInterval.OneMonth ? dataSeriesParams.DataSeriesValue : null,
             Symbol = dataSeriesParams.Instrument.Symbol,

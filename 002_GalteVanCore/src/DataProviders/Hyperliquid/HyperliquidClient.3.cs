@@ -271,7 +271,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
             RememberInstrument(dataSeriesParams.Instrument);
             var interval = GetInterval(dataSeriesParams.DataSeriesValue, dataSeriesParams.DataSeriesType);
-            var length = dataSeriesParams.DataSeriesType == DataSeriesType.Week ? TimeSpan.FromDays(7 * dataSeriesParams.DataSeriesValue) : DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams);
+            var length = Managers.HistoricalDataManager.BarLength(dataSeriesParams);
             return new HyperliquidHistoricalDataRequest
             {
                 Symbol = NormalizeSymbol(dataSeriesParams.Instrument.Symbol),

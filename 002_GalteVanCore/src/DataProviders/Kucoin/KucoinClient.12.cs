@@ -330,7 +330,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 marketType);
 
             var symbol = ResolveProviderSymbol(dataSeriesParams.Instrument, marketType);
-            var length = dataSeriesParams.DataSeriesType == DataSeriesType.Week ? TimeSpan.FromDays(7 * dataSeriesParams.DataSeriesValue) : DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams);
+            var length = Managers.HistoricalDataManager.BarLength(dataSeriesParams);
 
             // The historical request does not reject an empty symbol, unlike the live and depth
             // paths.
