@@ -981,10 +981,7 @@ namespace GalteVan.Tests
             chart.Open();
             if (strategy != null)
             {
-                chart.AddStrategy(strategy);
-                await context.LoadPendingDataSeriesAsync();
-                context.Calculate();
-                chart.Open();
+                await ChartWindowSteps.AddStrategy(chart, strategy);
             }
 
             return chart;
@@ -1079,10 +1076,7 @@ namespace GalteVan.Tests
             var context = chart.DataCalcContext;
             // As the chart window adds a strategy: its five-minute series loaded, calculated, followed.
             var strategy = new BarRecorder { FiveMinutes = true };
-            chart.AddStrategy(strategy);
-            await context.LoadPendingDataSeriesAsync();
-            context.Calculate();
-            chart.Open();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
 
             // Back to 10:03, the chart closed (its strategy goes on detached), then on to 10:11.
             playback.GoToDate(Day.AddMinutes(3));
@@ -1172,10 +1166,7 @@ namespace GalteVan.Tests
 
             // At 10:07:30, as the chart window adds a strategy: added, its series loaded, calculated, followed.
             var strategy = new BarRecorder();
-            chart.AddStrategy(strategy);
-            await context.LoadPendingDataSeriesAsync();
-            context.Calculate();
-            chart.Open();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
             playback.GoToDate(Day.AddSeconds(490));
             for (var i = 0; i < 250 && (strategy.Bars.Count == 0 || strategy.Bars[^1].Time < Day.AddMinutes(7)); i++)
                 await Task.Delay(20);
@@ -1193,6 +1184,23 @@ namespace GalteVan.Tests
                 if (State == State.Configured)
                     AddDataSeries(DataSeriesType.Minute, 5, "");
             }
+        }
+    }
+
+    /// <summary>
+    /// What the chart window's Add strategy does with a chart that is open.
+    /// </summary>
+    internal static class ChartWindowSteps
+    {
+        /// <summary>
+        /// The strategy is added, its series loaded, the chart calculated and its new series followed.
+        /// </summary>
+        internal static async Task AddStrategy(Chart.Classes.Chart chart, StrategyBase strategy)
+        {
+            chart.AddStrategy(strategy);
+            await chart.DataCalcContext.LoadPendingDataSeriesAsync();
+            chart.DataCalcContext.Calculate();
+            chart.Open();
         }
     }
 

@@ -788,10 +788,7 @@ namespace GalteVan.Tests
             chart.Open();
             // As the chart window adds the strategy: its series loaded, calculated, followed.
             var strategy = new TwoSeriesStrategy();
-            chart.AddStrategy(strategy);
-            await context.LoadPendingDataSeriesAsync();
-            context.Calculate();
-            chart.Open();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
             Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_5m") == 1 && _server.StreamCount("ethusdt@kline_1m") == 1));
 
             // Closed while enabled: each series goes on from its own stream.

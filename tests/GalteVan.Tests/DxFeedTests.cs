@@ -442,10 +442,7 @@ namespace GalteVan.Tests
             foreach (var (context, strategy, chart) in charts)
             {
                 // As the chart window adds a strategy: added, its series loaded, calculated, followed.
-                chart.AddStrategy(strategy);
-                await context.LoadPendingDataSeriesAsync();
-                context.Calculate();
-                chart.Open();
+                await ChartWindowSteps.AddStrategy(chart, strategy);
             }
 
             // Live, the third minute trades 0.5 @3025, the next two 2 @3026 and 1 @3023; the next slot opens the next bar.

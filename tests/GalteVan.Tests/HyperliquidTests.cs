@@ -193,10 +193,7 @@ namespace GalteVan.Tests
 
             // As the chart window adds a strategy: added, its series loaded, calculated, followed.
             var strategy = new BarRecorder();
-            chart.AddStrategy(strategy);
-            await context.LoadPendingDataSeriesAsync();
-            context.Calculate();
-            chart.Open();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
             server.AddTrade("BTC", false, 99m, 1m, minute.AddSeconds(40));
             server.AddTrade("BTC", true, 101m, 1m, minute.AddSeconds(65));
 

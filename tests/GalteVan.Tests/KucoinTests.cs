@@ -405,10 +405,7 @@ namespace GalteVan.Tests
 
             // As the chart window adds a strategy: added, its series loaded, calculated, followed.
             var strategy = new BarRecorder();
-            chart.AddStrategy(strategy);
-            await context.LoadPendingDataSeriesAsync();
-            context.Calculate();
-            chart.Open();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
             _server.AddTrade("BTC-USDT", 99m, 1m, "sell", minute.AddSeconds(40));
             _server.AddTrade("BTC-USDT", 101m, 1m, "buy", minute.AddSeconds(65));
 
