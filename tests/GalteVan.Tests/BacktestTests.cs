@@ -1215,6 +1215,11 @@ namespace GalteVan.Tests
 
         public readonly List<(DateTime Time, double O, double H, double L, double C, double V)> FiveMinuteBars = new();
 
+        /// <summary>
+        /// Each bar it is given, in order: its series (0 the main one) and open time.
+        /// </summary>
+        public readonly List<(int Series, DateTime Time)> Given = new();
+
         public bool FiveMinutes;
 
         public override void OnStateChanged()
@@ -1232,6 +1237,8 @@ namespace GalteVan.Tests
                 var bars = Api.Series(1);
                 FiveMinuteBars.Add((bars.Time[0], bars.Open[0], bars.High[0], bars.Low[0], bars.Close[0], bars.Volume[0]));
             }
+
+            Given.Add((BarsInProgress, BarsInProgress == 0 ? Bars[^1].Time : FiveMinuteBars[^1].Time));
         }
     }
 }

@@ -257,7 +257,7 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { open, open.AddMinutes(5), open.AddMinutes(10) }, candles.Select(x => x.Time));
             Assert.All(candles, x => Assert.Equal(DateTimeKind.Utc, x.Time.Kind));
             Assert.All(candles, x => Assert.Equal("BTCUSDT", x.Symbol));
-            Assert.Equal(open.AddMinutes(5).AddMilliseconds(-1), candles[0].CloseTime);
+            Assert.Equal(open.AddMinutes(5), candles[0].CloseTime);
             var first = candles[0];
             Assert.Equal((100.0, 104.0, 99.0, 104.0, 7.0, 6), (first.Open.Value, first.High.Value, first.Low.Value, first.Close.Value, first.Volume.Value, first.Count.Value));
             var query = Assert.Single(_server.Requests, x => x.StartsWith("/api/v3/klines"));
@@ -732,6 +732,68 @@ namespace GalteVan.Tests
             {
                 TestStore.Delete(symbol);
             }
+        }
+
+        [Fact]
+        public async Task Script_OnASecondChartOfItsSymbol_GetsEachFiveMinuteBarFromTheStoreWithTheMinuteItEndsIn()
+        {
+            var symbol = TestStore.NewSymbol("SX") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            // One trade a minute, 10:00 to 10:11.
+            _server.AddTrades(symbol, Enumerable.Range(0, 12).Select(i => Trade(60 * i, 100 + i)).ToArray());
+            var connection = await Load();
+            var series = Series(symbol, DataSeriesType.Minute);
+            series.PeriodStart = Day.AddHours(10);
+            series.PeriodEnd = Day.AddHours(11);
+            // The minutes 10:00 to 10:11, the five-minute bars 10:00 and 10:05 each with the minute it ends in (10:04, 10:09).
+            var expected = Enumerable.Range(0, 12).Select(i => (0, series.PeriodStart.AddMinutes(i))).ToList();
+            expected.Insert(9, (1, series.PeriodStart.AddMinutes(5)));
+            expected.Insert(4, (1, series.PeriodStart));
+            try
+            {
+                // Two charts of the symbol as the main window's New chart... opens them, each with a script added as the
+                // chart window adds it: its five-minute series from the exchange (stored), then from the store.
+                for (var open = 0; open < 2; open++)
+                {
+                    var context = new DataCalcContext(series, connection);
+                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                    context.Calculate();
+                    var chart = new Chart.Classes.Chart(context);
+                    var script = new BarRecorder { FiveMinutes = true };
+                    await ChartWindowSteps.AddStrategy(chart, script);
+                    chart.Close();
+                    Session.Instance.Strategies.Remove(script);
+
+                    Assert.Equal(expected, script.Given);
+                }
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
+        }
+
+        [Fact]
+        public async Task WeekChart_OpensTheNextWeeksBar_WithTheNextWeeksFirstLiveKline()
+        {
+            var symbol = TestStore.NewSymbol("SN") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            // The week of Monday 13 January trades 1 @100 and 2 @101.
+            _server.AddTrades(symbol, new BinanceStandInTrade(Day, 100, 1), new BinanceStandInTrade(Day.AddDays(1), 101, 2));
+            var connection = await Load();
+            var series = Series(symbol, DataSeriesType.Week);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, Day.AddDays(-7), Day.AddDays(14)))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            Assert.True(await WaitUntil(() => _server.StreamCount($"{symbol.ToLowerInvariant()}@kline_1w") == 1));
+
+            // Live, Tuesday 21 January trades 0.5 @102.
+            _server.AddTrades(symbol, new BinanceStandInTrade(Day.AddDays(6), 102, 0.5m));
+            Assert.True(await WaitUntil(() => context.LastCandle.C == 102));
+            chart.Close();
+            Assert.Equal(new[] { (Day.AddDays(-2), 100.0, 101.0, 3.0), (Day.AddDays(5), 102, 102, 0.5) }, context.Candles.Select(x => (x.t, x.O, x.C, x.V)));
         }
 
         [Fact]

@@ -146,6 +146,25 @@ namespace GalteVan.Tests
             return paper.SubmitPreparedOrderAsync(new Order { OrderAction = action, OrderType = OrderType.Limit, Quantity = 10, LimitPrice = limit }, new Instrument { Symbol = symbol });
         }
 
+        /// <summary>
+        /// Asks for the 1-minute series of another symbol and records each bar it is given: its
+        /// series (0 the main one) and open time.
+        /// </summary>
+        private sealed class OtherSymbolMinutes : StrategyBase
+        {
+            public readonly List<(int Series, DateTime Time)> Given = new();
+
+            public string Symbol = "";
+
+            public override void OnStateChanged()
+            {
+                if (State == State.Configured)
+                    AddDataSeries(DataSeriesType.Minute, 1, Symbol);
+            }
+
+            public override void OnBarUpdate() => Given.Add((BarsInProgress, Api.Series(BarsInProgress).Time[0]));
+        }
+
         private sealed class Receiver
         {
             public readonly ConcurrentQueue<(string Symbol, ICandle[] Candles)> Batches = new();
@@ -464,6 +483,45 @@ namespace GalteVan.Tests
                 chart.Close();
                 Session.Instance.Strategies.Remove(strategy);
             }
+        }
+
+        [Fact]
+        public async Task Strategy_OnAFiveMinuteChart_GetsEachMinuteOfItsOtherSymbol_WithTheFiveMinuteBarItEndsIn()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            var futures = TestStore.NewSymbol("/NQ");
+            // XLF and the futures trade 1 each minute from 10:00 to 10:09.
+            foreach (var symbol in new[] { "XLF", futures })
+            {
+                _server.AddCandles(symbol, Enumerable.Range(0, 10).Select(i => new DxFeedStandInCandle(Day.AddHours(10).AddMinutes(i), 100 + i, 100 + i, 100 + i, 100 + i, 1)).ToArray());
+            }
+
+            // As the main window's New chart... opens an XLF 5-minute chart and its window adds a
+            // strategy with the futures' 1-minute series.
+            var series = Series("XLF", DataSeriesType.Minute, 5, Day.AddHours(11));
+            series.PeriodStart = Day.AddHours(10);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            var strategy = new OtherSymbolMinutes { Symbol = futures };
+            try
+            {
+                await ChartWindowSteps.AddStrategy(chart, strategy);
+            }
+            finally
+            {
+                chart.Close();
+                Session.Instance.Strategies.Remove(strategy);
+                TestStore.Delete(futures.Replace('/', '@'));
+            }
+
+            // The minutes 10:00 to 10:04 with the 10:00 bar, 10:05 to 10:09 with the 10:05 bar.
+            var minutes = Enumerable.Range(0, 10).Select(i => (1, series.PeriodStart.AddMinutes(i))).ToList();
+            minutes.Insert(10, (0, series.PeriodStart.AddMinutes(5)));
+            minutes.Insert(5, (0, series.PeriodStart));
+            Assert.Equal(minutes, strategy.Given);
         }
 
         [Fact]

@@ -624,7 +624,7 @@ namespace GalteVan.Core.DataCalc
 
         /// <summary>
         /// A tick falls in the bar of its time slot (the bar's open time rounded down to the bar
-        /// length; without a length, the last bar until a tick comes after its close time). A tick
+        /// length; without a length, the last bar until a tick comes at or after its close time). A tick
         /// of a new slot opens a bar; one of the last bar's slot updates it: a trade moves high,
         /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them, its volume
         /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
@@ -641,7 +641,7 @@ namespace GalteVan.Core.DataCalc
                 : tick.t;
 
             var startsBar = last == null ||
-                            (duration.HasValue ? slot > last.t : tick.t > last.ct && tick.t > last.t);
+                            (duration.HasValue ? slot > last.t : tick.t >= last.ct && tick.t > last.t);
             if (startsBar)
             {
                 if (last != null)

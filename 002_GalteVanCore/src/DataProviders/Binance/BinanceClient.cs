@@ -153,14 +153,15 @@ public class BinanceClient : IDataProviderClient
                 Symbol = historicalRequest.Symbol,
                 EventTime = x.OpenTime,
                 Time = x.OpenTime,
-                CloseTime = x.CloseTime,
+                // Binance closes a kline 1 ms before the next opens; the program's bars close as it opens.
+                CloseTime = x.CloseTime.AddMilliseconds(1),
                 Count = x.NumberOfTrades,
                 Open = (double)x.Open,
                 High = (double)x.High,
                 Low = (double)x.Low,
                 Close = (double)x.Close,
                 Volume = (double)x.Volume,
-                IsClosed = x.CloseTime <= DateTime.UtcNow
+                IsClosed = x.CloseTime < DateTime.UtcNow
             }));
 
             if (klines.Count < BinanceEndpoints.KlinesLimit)

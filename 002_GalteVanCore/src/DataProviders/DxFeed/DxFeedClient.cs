@@ -101,15 +101,15 @@ public class DxFeedClient : IDataProviderClient
     public string ServerName { get; set; }
 
     /// <summary>
-    /// The candles of the request; of a series of seconds, minutes, hours or days, a candle is
-    /// closed once its bar length has passed since it opened (the one under way is not).
+    /// The candles of the request; of a series of seconds, minutes, hours or days, a candle closes
+    /// one bar length after it opens, and is closed once that has passed (the one under way is not).
     /// </summary>
     public async Task<IResponse> GetHistoricalData(IRequest request)
     {
         var response = await _apiProcessor.ProcessGetRequest<HistoricalDataResponse>(
             DxFeedEndpoints.MarketData.HistoricalData(request, ServerName), 5000, "file");
         if (request is HistoricalDataRequest { BarDuration: { } duration })
-            response.Candles?.ForEach(candle => candle.IsClosed = candle.Time + duration <= DateTime.UtcNow);
+            response.Candles?.ForEach(candle => (candle.CloseTime, candle.IsClosed) = (candle.Time + duration, candle.Time + duration <= DateTime.UtcNow));
         return response;
     }
 
