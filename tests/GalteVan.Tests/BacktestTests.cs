@@ -239,9 +239,9 @@ namespace GalteVan.Tests
             var result = await loader.LoadAsync(request, CancellationToken.None);
 
             // The stored bars cover 2 minutes of 10 days: the cache is not reused, the provider is
-            // asked for the ranges before them and from the last (it may have been stored while it
-            // formed), and the 4 days loaded are still short.
-            Assert.Equal(new[] { (start, start.AddHours(10).AddMinutes(-1)), (start.AddHours(10).AddMinutes(1), series.PeriodEnd) }, connection.Provider.Requests);
+            // asked for the ranges before them (through the end of its last minute) and from the
+            // last (it may have been stored while it formed), and the 4 days loaded are still short.
+            Assert.Equal(new[] { (start, start.AddHours(10).AddTicks(-1)), (start.AddHours(10).AddMinutes(1), series.PeriodEnd) }, connection.Provider.Requests);
             Assert.Equal(new double[] { 1, 2, 20, 21 }, result.Candles.Select(c => c.C));
             Assert.Equal("Requested 10 days but loaded 4 days", result.LoadedDataWarning);
             Assert.False(result.HasCompleteRequestedCoverage);

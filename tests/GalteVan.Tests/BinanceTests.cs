@@ -313,8 +313,10 @@ namespace GalteVan.Tests
             }
         }
 
-        [Fact]
-        public async Task ThreeDaySeries_OpenedAfterTheOneDaySeries_KeepsTheSlotsOfTheBarsMadeFromTheDayFiles_AndCountsEachTradeOnce()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(8)]
+        public async Task ThreeDaySeries_OpenedAfterTheOneDaySeries_KeepsTheSlotsOfTheBarsMadeFromTheDayFiles_AndCountsEachTradeOnce_AlsoOpenedAgainAndWithoutDownload(int dayFrom)
         {
             var symbol = TestStore.NewSymbol("S3") + "USDT";
             _server.AddSymbol(symbol, symbol[..^4], "USDT");
@@ -324,13 +326,15 @@ namespace GalteVan.Tests
             var connection = await Load();
             try
             {
-                // As a strategy's AddDataSeries loads its series: the 1-day one (stored), then the 3-day one.
-                foreach (var value in new[] { 1, 3 })
+                // As a strategy's AddDataSeries (and, without download, the backtest) loads its series: the 1-day one
+                // from the 16th, or from the 23rd within the slot of the 22nd (stored), then the 3-day one from the 16th,
+                // read again without download, then opened again.
+                foreach (var (value, from, download) in new[] { (1, dayFrom, true), (3, 1, true), (3, 1, false), (3, 1, true) })
                 {
                     var series = Series(symbol, DataSeriesType.Day, value);
-                    series.PeriodStart = Day.AddDays(1);
+                    series.PeriodStart = Day.AddDays(from);
                     series.PeriodEnd = Day.AddDays(12);
-                    var candles = await new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection)).GetData(series, default, true, false, true);
+                    var candles = await new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection)).GetData(series, default, true, false, download);
                     if (value == 3)
                         Assert.Equal(Enumerable.Range(0, 4).Select(i => (Day.AddDays(1 + 3 * i), 100d + 3 * i, 102d + 3 * i, 100d + 3 * i, 102d + 3 * i, 3d)),
                             candles.Select(x => (x.Time, x.Open.Value, x.High.Value, x.Low.Value, x.Close.Value, x.Volume.Value)));

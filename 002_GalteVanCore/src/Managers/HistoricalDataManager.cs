@@ -87,8 +87,13 @@ public class HistoricalDataManager
                 missing.Add((start, end));
             else
             {
-                if (byTime.Keys.First() > start + interval)
-                    missing.Add((start, byTime.Keys.First() - interval));
+                // The range before the first stored bar is asked through the end of its last slot;
+                // a first bar made of stored parts that begin after it opens is held only in part,
+                // and is asked for again through its end, as the last stored bar is.
+                var first = byTime.Values.First();
+                var inPart = first is AggregatedCandle { FirstPart: { } part } && part.Time > first.Time;
+                if (inPart || first.Time > start + interval)
+                    missing.Add((start, (inPart ? first.CloseTime : first.Time) - TimeSpan.FromTicks(1)));
                 // The last stored bar is asked for again: it may have been stored while it formed.
                 if (byTime.Keys.Last() < end)
                     missing.Add((byTime.Keys.Last(), end));
@@ -147,9 +152,9 @@ public class HistoricalDataManager
 
     /// <summary>
     /// The candles the store holds for the series from start to end: the series' own files (time
-    /// bars closing one bar length after they open), or for seconds, minutes and hours, for days
-    /// longer than 1, and for weeks and months, with no files of their own the 1-minute (1-second,
-    /// 1-day) files made into bars of the series' length. The connection's
+    /// bars closing one bar length after they open), and for seconds, minutes and hours, for days
+    /// longer than 1, and for weeks and months, the 1-minute (1-second, 1-day) files made into bars
+    /// of the series' length, which a closed bar of its own files replaces. The connection's
     /// provider folder is read first, then the imported-data folder; times already read are not
     /// read again. A series of another bar type reads its base data (BaseSeries).
     /// </summary>
@@ -166,21 +171,23 @@ public class HistoricalDataManager
         var length = BarLength(dataSeriesParams) ?? TimeSpan.Zero;
         var own = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, type, value, start, end);
         var calendar = type is DataSeriesType.Day or DataSeriesType.Week or DataSeriesType.Month;
-        if (own.Count > 0 || !(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour or DataSeriesType.Week or DataSeriesType.Month || calendar && value > 1))
-        {
-            // The store keeps open times only; a time bar closes one bar length later (weeks and
-            // months by the calendar).
-            foreach (var candle in own.Where(candle => (length > TimeSpan.Zero || type == DataSeriesType.Month) && candle.CloseTime <= candle.Time))
-                candle.CloseTime = type == DataSeriesType.Month ? candle.Time.AddMonths(value) : candle.Time + length;
-            return own;
-        }
-
+        // The store keeps open times only; a time bar closes one bar length later (weeks and
+        // months by the calendar).
+        foreach (var candle in own.Where(candle => (length > TimeSpan.Zero || type == DataSeriesType.Month) && candle.CloseTime <= candle.Time))
+            candle.CloseTime = type == DataSeriesType.Month ? candle.Time.AddMonths(value) : candle.Time + length;
         var baseType = type == DataSeriesType.Second ? type : calendar ? DataSeriesType.Day : DataSeriesType.Minute;
+        if (!(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour or DataSeriesType.Week or DataSeriesType.Month || calendar && value > 1) || type == baseType && value == 1)
+            return own;
+
         var months = type == DataSeriesType.Month ? value : 0;
         var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, months > 0 ? end.AddMonths(months) : end + length);
-        return Aggregate(baseCandles, length, months)
+        var made = Aggregate(baseCandles, length, months)
             .Where(candle => candle.Time >= start && candle.Time <= end)
-            .ToList();
+            .ToDictionary(candle => candle.Time);
+        // A bar of the series' own files stored while it formed gives way to the bar made.
+        foreach (var candle in own.Where(candle => candle.IsClosed || !made.ContainsKey(candle.Time)))
+            made[candle.Time] = candle;
+        return made.Values.OrderBy(candle => candle.Time).ToList();
     }
 
     /// <summary>
@@ -388,10 +395,10 @@ public class HistoricalDataManager
     /// Bars of interval length from finer bars: each bar starts at its slot (the open time rounded
     /// down to the length; with months, the first month of its group of months in the year) and
     /// takes the first open, the highest high, the lowest low, the last close and the sums of the
-    /// volumes and counts, and keeps its last finer bar (LastPart). The last bar is closed only when
-    /// its last part is closed and closes with it, or it closed by closedBy (the moment the parts
-    /// were taken at: the playback's replay moment); else it was still forming when the parts were
-    /// taken.
+    /// volumes and counts, and keeps its first and last finer bars (FirstPart, LastPart). The last
+    /// bar is closed only when its last part is closed and closes with it, or it closed by closedBy
+    /// (the moment the parts were taken at: the playback's replay moment); else it was still
+    /// forming when the parts were taken.
     /// </summary>
     internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0, DateTime closedBy = default)
     {
@@ -403,6 +410,7 @@ public class HistoricalDataManager
             var closeTime = months > 0 ? group.Key.AddMonths(months) : group.Key + interval;
             yield return new AggregatedCandle
             {
+                FirstPart = parts[0],
                 LastPart = parts[^1],
                 Symbol = parts[0].Symbol,
                 Time = group.Key,
@@ -422,10 +430,12 @@ public class HistoricalDataManager
     }
 
     /// <summary>
-    /// A bar made of finer bars, with the last of them.
+    /// A bar made of finer bars, with the first and the last of them.
     /// </summary>
     internal sealed class AggregatedCandle : Candle
     {
+        public IHistoricalCandle FirstPart { get; set; }
+
         public IHistoricalCandle LastPart { get; set; }
     }
 
