@@ -188,6 +188,8 @@ namespace GalteVan.Tests
             chart.Open();
             // The subscriptions are made in the background; they are given time to be confirmed.
             await Task.Delay(2000);
+            // A trade stamped 0.4 s before the minute comes late (it is dropped), then 2 @104.
+            server.AddTrade("BTC", true, 102m, 1m, minute.AddSeconds(-0.4));
             server.AddTrade("BTC", false, 104m, 2m, minute.AddSeconds(20));
             WaitFor(() => context.Candles.Count == 2 && context.LastCandle.V == 3.5);
 

@@ -359,14 +359,14 @@ namespace GalteVan.Tests
         public async Task LiveCandles_FromTheWebSocket_AreBuiltIntoTheChartTimeframe()
         {
             var instrument = new Instrument { Symbol = "BTCUSDT", LocalSymbol = "BTC-USDT", DpId = "BTC-USDT", Exchanges = "Spot" };
-            var request = (KucoinLiveDataRequest)Client.GetLiveDataRequest(new DataSeriesParams { Instrument = instrument, DataSeriesValue = 5 });
-            // Spot 5-minute charts stream 1-minute klines and build the 5-minute bar here.
-            Assert.Equal((1, "1min", 5), (request.GranularityMinutes, request.SpotInterval, request.TargetGranularityMinutes));
+            var request = (KucoinLiveDataRequest)Client.GetLiveDataRequest(new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Month, DataSeriesValue = 1 });
+            // Spot month charts stream 1-day klines and build the month bar here.
+            Assert.Equal((1440, "1day", 43200), (request.GranularityMinutes, request.SpotInterval, request.TargetGranularityMinutes));
             var received = new List<ICandle>();
             Action<string, IEnumerable<ICandle>> callback = (_, candles) => { lock (received) received.AddRange(candles); };
 
             Client.SubscribeToLive(request, callback);
-            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 1, "the kline subscription");
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1day") == 1, "the kline subscription");
             var now = DateTime.UtcNow;
             _server.AddTrade("BTC-USDT", 30000m, 0.5m, "buy", now);
             _server.AddTrade("BTC-USDT", 30100m, 0.25m, "buy", now);
@@ -376,11 +376,10 @@ namespace GalteVan.Tests
             ICandle last;
             lock (received) last = received[^1];
             Assert.Equal((30000.0, 30100.0, 29950.0, 29950.0, 1.0), (last.O, last.H, last.L, last.C, last.V));
-            Assert.Equal(TimeSpan.FromMinutes(5), last.ct - last.t);
-            Assert.Equal(0, last.t.Minute % 5);
+            Assert.Equal((1, TimeSpan.Zero, last.t.AddMonths(1)), (last.t.Day, last.t.TimeOfDay, last.ct));
 
             Client.UnSubscribeFromLive(request, callback);
-            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1min") == 0, "the unsubscribe");
+            await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1day") == 0, "the unsubscribe");
         }
 
         [Fact]
@@ -486,8 +485,8 @@ namespace GalteVan.Tests
             var chart = new Chart.Classes.Chart(context);
             chart.Open();
             await Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1min") == 1, "the chart's kline stream");
-            // Live: 10:12 0.5 @99, 10:14 1 @104; 10:15 1 @102 closes 10:10 (O100 H104 L99 C104 V5.5).
-            _server.AddTrade(symbol, 99m, 0.5m, "sell", bar.AddMinutes(2.6));
+            // Live (10:12 trades no more): 10:13 0.5 @99, 10:14 1 @104; 10:15 1 @102 closes 10:10 (O100 H104 L99 C104 V5.5).
+            _server.AddTrade(symbol, 99m, 0.5m, "sell", bar.AddMinutes(3.6));
             _server.AddTrade(symbol, 104m, 1m, "buy", bar.AddMinutes(4.3));
             _server.AddTrade(symbol, 102m, 1m, "buy", bar.AddMinutes(5.2));
             await Until(() => context.Candles.Count == 3 && context.Candles[^1].t == bar + five && script.Bars.Count == 2, "the next bar");

@@ -10,6 +10,7 @@ using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataCalc.Bars;
+using GalteVan.Core.DataProviders.DxFeed;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Playback;
 using GalteVan.Core.Enums;
@@ -628,9 +629,9 @@ namespace GalteVan.Core.DataCalc
         /// of a new slot opens a bar; one of the last bar's slot updates it: a trade moves high,
         /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them, its volume
         /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
-        /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped; a
-        /// trade older than a last bar of snapshots (a loaded bar) comes from a feed that replays
-        /// from before it, so that bar's own trades come again: they rebuild it.
+        /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped; on
+        /// DxFeed, whose feed replays from the day before, a trade older than a last bar of
+        /// snapshots (a loaded bar) shows that bar's own trades come again: they rebuild it.
         /// </summary>
         private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
@@ -667,7 +668,7 @@ namespace GalteVan.Core.DataCalc
 
             if (duration.HasValue ? slot < last.t : tick.t < last.t)
             {
-                if (!tick.IsAggVolume && last.IsAggVolume)
+                if (!tick.IsAggVolume && last.IsAggVolume && Connection?.Client is DxFeedClient)
                     _replayedBars.Add(last);
                 Interlocked.Increment(ref _rejectedTickCount);
                 return;

@@ -368,8 +368,9 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 marketType);
 
             // When the requested granularity resolves to zero or less, the target falls back to
-            // the streamed granularity; so it does where the series' own KuCoin interval is the
-            // streamed one, which the chart then builds into its bar as it does the history's.
+            // the streamed granularity; so it does for every series but a month (the client makes
+            // the month's snapshots), as the history is made of the streamed klines, which the
+            // chart then builds into its bar as it does the history's.
             var targetGranularityMinutes = GetRequestedGranularityMinutes(
                 dataSeriesParams.DataSeriesValue,
                 dataSeriesParams.DataSeriesType);
@@ -387,7 +388,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 MarketType = marketType,
                 GranularityMinutes = granularityMinutes,
                 SpotInterval = spotInterval,
-                TargetGranularityMinutes = targetGranularityMinutes > 0 && GetKucoinRequestInterval(dataSeriesParams.DataSeriesValue, dataSeriesParams.DataSeriesType, marketType).Value != granularityMinutes ? targetGranularityMinutes : granularityMinutes,
+                TargetGranularityMinutes = targetGranularityMinutes > 0 && dataSeriesParams.DataSeriesType == DataSeriesType.Month ? targetGranularityMinutes : granularityMinutes,
                 TargetIsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month,
             };
         }
