@@ -116,12 +116,12 @@ namespace GalteVan.Tests
             var candles = (await connection.GetHistoricalData(request)).ToList();
             Assert.Equal(new[] { minute, minute.AddMinutes(2) }, candles.Select(x => x.Time));
             Assert.Equal((100.0, 104.0, 98.0, 98.0, 4.0, 3), (candles[0].Open, candles[0].High, candles[0].Low, candles[0].Close, candles[0].Volume, candles[0].Count));
-            Assert.Equal(minute.AddMinutes(1).AddMilliseconds(-1), candles[0].CloseTime);
+            Assert.Equal(minute.AddMinutes(1), candles[0].CloseTime);
 
             // The library's request is refused; the direct /info request gets the candles.
             server.RefuseInfo("candleSnapshot", 1);
             candles = (await connection.GetHistoricalData(request)).ToList();
-            Assert.Equal(2, candles.Count);
+            Assert.Equal((2, minute.AddMinutes(1)), (candles.Count, candles[0].CloseTime));
             Assert.Contains(LogController.SnapshotDebugLines(), x => x.Contains("Direct historical fallback used for BTC OneMinute") && x.Contains("received 2 candles"));
 
             // Refused for the library and all three direct attempts: nothing came back, so it throws.
@@ -251,6 +251,49 @@ namespace GalteVan.Tests
                 scripted.AddScript(new BinanceTests.SevenMinuteSeries());
                 await scripted.LoadPendingDataSeriesAsync();
                 Assert.Equal(bars, scripted.ExtraDataSeries[0].Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+            }
+            finally
+            {
+                TestStore.Delete(coin);
+            }
+        }
+
+        [Fact]
+        public async Task Script_OnASecondChartOfItsCoin_GetsEachFiveMinuteBarFromTheStoreWithTheMinuteItEndsIn()
+        {
+            var server = await Server();
+            var coin = TestStore.NewSymbol("HX");
+            server.AddPerp(coin, 2, 10, 100m);
+            // One trade a minute for twelve minutes from a five-minute slot half an hour ago.
+            var ago = DateTime.UtcNow.AddMinutes(-30);
+            var series = Series(coin, 1);
+            series.PeriodStart = new DateTime(ago.Ticks - ago.Ticks % TimeSpan.FromMinutes(5).Ticks, DateTimeKind.Utc);
+            series.PeriodEnd = series.PeriodStart.AddMinutes(12);
+            for (var i = 0; i < 12; i++)
+                server.AddTrade(coin, true, 100m + i, 1m, series.PeriodStart.AddMinutes(i).AddSeconds(5));
+            var connection = await Load(server);
+            WaitFor(() => connection.IsConnected);
+            // The twelve minutes, the five-minute bars of the first two slots each with the minute it ends in.
+            var expected = Enumerable.Range(0, 12).Select(i => (0, series.PeriodStart.AddMinutes(i))).ToList();
+            expected.Insert(9, (1, series.PeriodStart.AddMinutes(5)));
+            expected.Insert(4, (1, series.PeriodStart));
+            try
+            {
+                // Two charts of the coin as the main window's New chart... opens them, each with a script added as the
+                // chart window adds it: its five-minute series from the exchange (stored), then from the store.
+                for (var open = 0; open < 2; open++)
+                {
+                    var context = new DataCalcContext(series, connection);
+                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                    context.Calculate();
+                    var chart = new Chart.Classes.Chart(context);
+                    var script = new BarRecorder { FiveMinutes = true };
+                    await ChartWindowSteps.AddStrategy(chart, script);
+                    chart.Close();
+                    Session.Instance.Strategies.Remove(script);
+
+                    Assert.Equal(expected, script.Given);
+                }
             }
             finally
             {

@@ -63,7 +63,8 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
         /// <summary>
         /// Returns null when neither "t" nor "time" holds an open time, so callers must skip null
         /// entries. Missing price or volume fields become 0. The close time falls back to open plus
-        /// the interval length.
+        /// the interval length; "T", the candle's last millisecond, closes it 1 ms later, as the
+        /// next opens.
         /// </summary>
         private static HistoricalCandle MapDirectHistoricalCandle(string symbol, JObject item, TimeSpan intervalDuration)
         {
@@ -71,7 +72,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             if (!openTime.HasValue)
                 return null;
 
-            DateTime closeTime = ReadUnixMilliseconds(item, "T")
+            DateTime closeTime = ReadUnixMilliseconds(item, "T")?.AddMilliseconds(1)
                 ?? ReadUnixMilliseconds(item, "closeTime")
                 ?? openTime.Value.Add(intervalDuration);
 

@@ -189,26 +189,28 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
         private static HistoricalCandle MapHistoricalCandle(string symbol, HyperLiquidKline kline)
         {
             var openTime = EnsureUtc(kline.OpenTime);
+            // The kline's close time is its last millisecond; the program's bars close as the next opens.
+            var closeTime = EnsureUtc(kline.CloseTime).AddMilliseconds(1);
             return new HistoricalCandle
             {
                 Symbol = symbol,
                 Time = openTime,
                 EventTime = openTime,
-                CloseTime = EnsureUtc(kline.CloseTime),
+                CloseTime = closeTime,
                 Open = ToDouble(kline.OpenPrice),
                 High = ToDouble(kline.HighPrice),
                 Low = ToDouble(kline.LowPrice),
                 Close = ToDouble(kline.ClosePrice),
                 Volume = ToDouble(kline.Volume),
                 Count = kline.TradeCount,
-                IsClosed = EnsureUtc(kline.CloseTime) <= DateTime.UtcNow
+                IsClosed = closeTime <= DateTime.UtcNow
             };
         }
 
         /// <summary>
         /// One candle per open time (floored to the interval), the one read last winning, in time
         /// order. Candles without a positive close are dropped; a candle without a close time ends
-        /// one tick before the next interval.
+        /// as the next interval opens.
         /// </summary>
         private static IEnumerable<HistoricalCandle> NormalizeHistoricalCandles(IEnumerable<HistoricalCandle> candles, string symbol, TimeSpan intervalDuration)
         {
@@ -220,7 +222,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                     x.EventTime = x.Time;
                     if (x.CloseTime <= x.Time)
                     {
-                        x.CloseTime = x.Time.Add(intervalDuration).AddTicks(-1);
+                        x.CloseTime = x.Time.Add(intervalDuration);
                     }
 
                     if (string.IsNullOrWhiteSpace(x.Symbol))
