@@ -1202,6 +1202,33 @@ namespace GalteVan.Tests
             chart.DataCalcContext.Calculate();
             chart.Open();
         }
+
+        /// <summary>
+        /// Two charts of a series that trades once a minute for twelve minutes from PeriodStart, opened
+        /// as the main window's New chart... opens them (bars from the connection's history,
+        /// calculated), each with a BarRecorder of a five-minute series added as the chart window adds
+        /// it (that series from the connection, stored, then from the store), then closed and the
+        /// recorder released: each recorder gets the twelve minutes, and the five-minute bars of the
+        /// first two slots each with the minute it ends in.
+        /// </summary>
+        internal static async Task TwoNewChartsGiveEachFiveMinuteBarWithTheMinuteItEndsIn<T>(T connection, DataSeriesParams series) where T : IConnection, IDataProvider
+        {
+            var expected = Enumerable.Range(0, 12).Select(i => (0, series.PeriodStart.AddMinutes(i))).ToList();
+            expected.Insert(9, (1, series.PeriodStart.AddMinutes(5)));
+            expected.Insert(4, (1, series.PeriodStart));
+            for (var open = 0; open < 2; open++)
+            {
+                var context = new DataCalcContext(series, connection);
+                context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                context.Calculate();
+                var chart = new Chart.Classes.Chart(context);
+                var script = new BarRecorder { FiveMinutes = true };
+                await AddStrategy(chart, script);
+                chart.Close();
+                Session.Instance.Strategies.Remove(script);
+                Assert.Equal(expected, script.Given);
+            }
+        }
     }
 
     /// <summary>

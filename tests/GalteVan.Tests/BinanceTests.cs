@@ -749,27 +749,10 @@ namespace GalteVan.Tests
             var series = Series(symbol, DataSeriesType.Minute);
             series.PeriodStart = Day.AddHours(10);
             series.PeriodEnd = Day.AddHours(11);
-            // The minutes 10:00 to 10:11, the five-minute bars 10:00 and 10:05 each with the minute it ends in (10:04, 10:09).
-            var expected = Enumerable.Range(0, 12).Select(i => (0, series.PeriodStart.AddMinutes(i))).ToList();
-            expected.Insert(9, (1, series.PeriodStart.AddMinutes(5)));
-            expected.Insert(4, (1, series.PeriodStart));
             try
             {
-                // Two charts of the symbol as the main window's New chart... opens them, each with a script added as the
-                // chart window adds it: its five-minute series from the exchange (stored), then from the store.
-                for (var open = 0; open < 2; open++)
-                {
-                    var context = new DataCalcContext(series, connection);
-                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
-                    context.Calculate();
-                    var chart = new Chart.Classes.Chart(context);
-                    var script = new BarRecorder { FiveMinutes = true };
-                    await ChartWindowSteps.AddStrategy(chart, script);
-                    chart.Close();
-                    Session.Instance.Strategies.Remove(script);
-
-                    Assert.Equal(expected, script.Given);
-                }
+                // The five-minute bars 10:00 and 10:05 come with 10:04 and 10:09, also from the store.
+                await ChartWindowSteps.TwoNewChartsGiveEachFiveMinuteBarWithTheMinuteItEndsIn(connection, series);
             }
             finally
             {

@@ -273,27 +273,10 @@ namespace GalteVan.Tests
                 server.AddTrade(coin, true, 100m + i, 1m, series.PeriodStart.AddMinutes(i).AddSeconds(5));
             var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
-            // The twelve minutes, the five-minute bars of the first two slots each with the minute it ends in.
-            var expected = Enumerable.Range(0, 12).Select(i => (0, series.PeriodStart.AddMinutes(i))).ToList();
-            expected.Insert(9, (1, series.PeriodStart.AddMinutes(5)));
-            expected.Insert(4, (1, series.PeriodStart));
             try
             {
-                // Two charts of the coin as the main window's New chart... opens them, each with a script added as the
-                // chart window adds it: its five-minute series from the exchange (stored), then from the store.
-                for (var open = 0; open < 2; open++)
-                {
-                    var context = new DataCalcContext(series, connection);
-                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
-                    context.Calculate();
-                    var chart = new Chart.Classes.Chart(context);
-                    var script = new BarRecorder { FiveMinutes = true };
-                    await ChartWindowSteps.AddStrategy(chart, script);
-                    chart.Close();
-                    Session.Instance.Strategies.Remove(script);
-
-                    Assert.Equal(expected, script.Given);
-                }
+                // The five-minute bars of the first two slots come with the minute they end in, also from the store.
+                await ChartWindowSteps.TwoNewChartsGiveEachFiveMinuteBarWithTheMinuteItEndsIn(connection, series);
             }
             finally
             {
