@@ -347,6 +347,34 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Series_WhoseStoredBarsBeginOneBarAfterItsStart_GetsThatFirstBar_WithDownloadAndThenWithout()
+        {
+            var symbol = TestStore.NewSymbol("S1") + "USDT";
+            _server.AddSymbol(symbol, symbol[..^4], "USDT");
+            // One trade a day, 16 to 27 January, 1 each (3-day slots open on 16, 19, 22 and 25 January).
+            _server.AddTrades(symbol, Enumerable.Range(1, 12).Select(i => new BinanceStandInTrade(Day.AddDays(i), 100 + i, 1)).ToArray());
+            var connection = await Load();
+            try
+            {
+                // The 1-day series from the 19th is stored; then the 3-day series from the 16th (the bars its day files
+                // make open on the 19th) and the 1-day series from the 18th, each loaded with download, then without.
+                foreach (var (value, from, download) in new[] { (1, 4, true), (3, 1, true), (1, 3, true), (3, 1, false), (1, 3, false) })
+                {
+                    var series = Series(symbol, DataSeriesType.Day, value);
+                    series.PeriodStart = Day.AddDays(from);
+                    series.PeriodEnd = Day.AddDays(12);
+                    var candles = await new GalteVan.Core.Managers.HistoricalDataManager(new DataCalcContext(series, connection)).GetData(series, default, true, false, download);
+                    var expected = value == 3 ? Enumerable.Range(0, 4).Select(i => (Day.AddDays(1 + 3 * i), 3d)) : Enumerable.Range(from, 13 - from).Select(i => (Day.AddDays(i), 1d));
+                    Assert.Equal(expected, candles.Select(x => (x.Time, x.Volume.Value)));
+                }
+            }
+            finally
+            {
+                TestStore.Delete(symbol);
+            }
+        }
+
+        [Fact]
         public async Task StandInStartedByItself_WithTheReadmesFile_ListsItsSymbols_AndKlinesOfItsTrades()
         {
             using var standIn = new StandInProgram("BinanceStandIn", StandInProgram.Shipped("BinanceStandIn", "binance.example.json"));

@@ -87,12 +87,13 @@ public class HistoricalDataManager
                 missing.Add((start, end));
             else
             {
-                // The range before the first stored bar is asked through the end of its last slot;
+                // The range before the first stored bar, when that bar opens one bar after the start
+                // or later, is asked through the end of its last slot;
                 // a first bar made of stored parts that begin after it opens is held only in part,
                 // and is asked for again through its end, as the last stored bar is.
                 var first = byTime.Values.First();
                 var inPart = first is AggregatedCandle { FirstPart: { } part } && part.Time > first.Time;
-                if (inPart || first.Time > start + interval)
+                if (inPart || first.Time > start && first.Time >= start + interval)
                     missing.Add((start, (inPart ? first.CloseTime : first.Time) - TimeSpan.FromTicks(1)));
                 // The last stored bar is asked for again: it may have been stored while it formed.
                 if (byTime.Keys.Last() < end)
