@@ -1027,6 +1027,46 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task WeekAndMonthCharts_OnPlayback_AreOneBarAPeriod_FromMondayAndThe1st_AcrossGoToDate()
+        {
+            // 100 on Friday 7 March, 101 on Monday 10 March, then on Wednesday 12 March 104 at 10:00:10, 99 at 10:01:10, 103 at 10:02:10
+            // and 102 at 10:03:10; 105 and 106 on Monday 17 and Tuesday 18 March, 107 and 108 on Tuesday 1 and Wednesday 2 April.
+            TestStore.WriteTicks(_symbol, new[]
+            {
+                Tick(Day.AddDays(-5), 100), Tick(Day.AddDays(-2), 101), Tick(Day.AddSeconds(10), 104), Tick(Day.AddSeconds(70), 99),
+                Tick(Day.AddSeconds(130), 103), Tick(Day.AddSeconds(190), 102), Tick(Day.AddDays(5), 105), Tick(Day.AddDays(6), 106),
+                Tick(Day.AddDays(20), 107), Tick(Day.AddDays(21), 108)
+            });
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            playback.GoToDate(Day.AddSeconds(90));
+            var week = await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), DataSeriesType = DataSeriesType.Week, PeriodStart = Day.Date.AddDays(-10), PeriodEnd = Day.Date.AddDays(1) });
+            var month = await OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), DataSeriesType = DataSeriesType.Month, PeriodStart = Day.Date.AddDays(-10), PeriodEnd = Day.Date.AddDays(1) });
+            var (weeks, months) = (week.DataCalcContext.Candles, month.DataCalcContext.Candles);
+            var (thisWeek, lastWeek, march) = (Day.Date.AddDays(-2), Day.Date.AddDays(-9), new DateTime(2025, 3, 1));
+            Assert.Equal(new[] { (lastWeek, 100d, 100d, 100d, 100d, 1d), (thisWeek, 101d, 104d, 99d, 99d, 3d) }, Bars(weeks));
+            Assert.Equal(new[] { (march, 100d, 104d, 99d, 99d, 4d) }, Bars(months));
+
+            // On to 10:03:30: 103 and 102 go into this week's and March's bars.
+            playback.GoToDate(Day.AddSeconds(210));
+            for (var i = 0; i < 250 && (weeks[^1].V < 5 || months[^1].V < 6); i++)
+                await Task.Delay(20);
+            Assert.Equal(new[] { (lastWeek, 100d, 100d, 100d, 100d, 1d), (thisWeek, 101d, 104d, 99d, 102d, 5d) }, Bars(weeks));
+            Assert.Equal(new[] { (march, 100d, 104d, 99d, 102d, 6d) }, Bars(months));
+
+            // On to 3 April: the next weeks open on Monday 17 and 31 March, the next month on 1 April, each closing as the next opens.
+            playback.GoToDate(Day.AddDays(22));
+            for (var i = 0; i < 250 && (weeks[^1].C != 108 || months[^1].C != 108); i++)
+                await Task.Delay(20);
+            Assert.Equal(new[] { (thisWeek.AddDays(7), 105d, 106d, 105d, 106d, 2d), (thisWeek.AddDays(21), 107d, 108d, 107d, 108d, 2d) }, Bars(weeks.Skip(2)));
+            Assert.Equal(new[] { thisWeek.AddDays(14), thisWeek.AddDays(28) }, weeks.Skip(2).Select(x => x.ct));
+            Assert.Equal(new[] { (march, 100d, 106d, 99d, 106d, 8d), (march.AddMonths(1), 107d, 108d, 107d, 108d, 2d) }, Bars(months));
+            Assert.Equal(march.AddMonths(2), months[^1].ct);
+            week.Close();
+            month.Close();
+            Session.Instance.ConfiguredConnections.Remove(playback);
+        }
+
+        [Fact]
         public async Task AnExtraSeries_AddedOnAPlaybackChart_StartsFromTheTicksPlayedBefore_AndTheReplayGoesOnFromThere()
         {
             TestStore.WriteTicks(_symbol, new[]

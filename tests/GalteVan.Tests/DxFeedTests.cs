@@ -147,8 +147,8 @@ namespace GalteVan.Tests
         }
 
         /// <summary>
-        /// Asks for the 1-minute series of another symbol and records each bar it is given: its
-        /// series (0 the main one) and open time.
+        /// Asks for the 1-minute series (or one series of each of Types) of another symbol and
+        /// records each bar it is given: its series (0 the main one) and open time.
         /// </summary>
         private sealed class OtherSymbolMinutes : StrategyBase
         {
@@ -156,10 +156,13 @@ namespace GalteVan.Tests
 
             public string Symbol = "";
 
+            public DataSeriesType[] Types = { DataSeriesType.Minute };
+
             public override void OnStateChanged()
             {
                 if (State == State.Configured)
-                    AddDataSeries(DataSeriesType.Minute, 1, Symbol);
+                    foreach (var type in Types)
+                        AddDataSeries(type, 1, Symbol);
             }
 
             public override void OnBarUpdate() => Given.Add((BarsInProgress, Api.Series(BarsInProgress).Time[0]));
@@ -522,6 +525,60 @@ namespace GalteVan.Tests
             minutes.Insert(10, (0, series.PeriodStart.AddMinutes(5)));
             minutes.Insert(5, (0, series.PeriodStart));
             Assert.Equal(minutes, strategy.Given);
+        }
+
+        [Fact]
+        public async Task Strategy_OnAnOpenChart_GetsTheWeekAndMonthOfItsOtherSymbol_OneBarAPeriod_TheFeedsReplayCountedOnce_AndNotThePeriodUnderWay()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            var symbol = TestStore.NewSymbol("INTC");
+            var now = DateTime.UtcNow;
+            var monday = now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7));
+            var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            SimulatedCandle At(DateTime time, double price, double volume) => new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
+            // Traded before the opening: 31.00 x100 four weeks back, 31.50 x200 the week before, this week 32.00 x300 and 32.20 x100.
+            var traded = new[] { At(monday.AddDays(-27), 31, 100), At(monday.AddDays(-6), 31.5, 200), At(now.AddSeconds(-2), 32, 300), At(now.AddSeconds(-1), 32.2, 100) };
+            _server.AddCandles(symbol, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
+            SimulatedDxFeed.Publish(LiveAddress, symbol, traded);
+            _server.AddCandles("XLF", new DxFeedStandInCandle(now.AddMinutes(-2), 50, 50, 50, 50, 1));
+
+            // An XLF 1-minute chart is open; the chart window adds a strategy with the week and month series of the symbol,
+            // whose feed replays this week's trades (the week's live request starts on Monday).
+            var series = Series("XLF", DataSeriesType.Minute, 1, now.AddHours(1));
+            series.PeriodStart = monday.AddDays(-28);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var strategy = new OtherSymbolMinutes { Symbol = symbol, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
+            try
+            {
+                await ChartWindowSteps.AddStrategy(chart, strategy);
+                // Live in the week: 32.40 x50; 32.10 x25 and 32.30 x25; 32.25 x100.
+                var live = DateTime.UtcNow;
+                SimulatedDxFeed.Publish(LiveAddress, symbol, At(live.AddSeconds(1), 32.4, 50));
+                SimulatedDxFeed.Publish(LiveAddress, symbol, At(live.AddSeconds(2), 32.1, 25), At(live.AddSeconds(3), 32.3, 25));
+                SimulatedDxFeed.Publish(LiveAddress, symbol, At(live.AddSeconds(4), 32.25, 100));
+                var (weeks, months) = (context.ExtraDataSeries[0].Candles, context.ExtraDataSeries[1].Candles);
+                Assert.True(await WaitUntil(() => weeks[^1].C == 32.25 && months[^1].C == 32.25));
+
+                Assert.Equal(new[] { (monday.AddDays(-28), 31.0, 31.0, 31.0, 31.0, 100.0), (monday.AddDays(-7), 31.5, 31.5, 31.5, 31.5, 200), (monday, 32, 32.4, 32, 32.25, 600) },
+                    weeks.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                var inMonth = traded.Where(x => x.Time >= month).ToList();
+                Assert.Equal((month, month.AddMonths(1), inMonth[0].Open, 32.4, inMonth.Min(x => x.Low), 32.25, inMonth.Sum(x => x.Volume) + 200),
+                    (months[^1].t, months[^1].ct, months[^1].O, months[^1].H, months[^1].L, months[^1].C, months[^1].V));
+                // Given the weeks that closed, not the week or the month under way.
+                Assert.Equal(new[] { monday.AddDays(-28), monday.AddDays(-7) }, strategy.Given.Where(x => x.Series == 1).Select(x => x.Time));
+                Assert.DoesNotContain((2, month), strategy.Given);
+            }
+            finally
+            {
+                chart.Close();
+                Session.Instance.Strategies.Remove(strategy);
+                TestStore.Delete(symbol);
+            }
         }
 
         [Fact]

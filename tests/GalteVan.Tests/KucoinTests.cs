@@ -356,12 +356,12 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task LiveCandles_FromTheWebSocket_AreBuiltIntoTheChartTimeframe()
+        public async Task LiveCandles_OfASpotMonthChart_AreTheDayKlinesFromTheWebSocket()
         {
             var instrument = new Instrument { Symbol = "BTCUSDT", LocalSymbol = "BTC-USDT", DpId = "BTC-USDT", Exchanges = "Spot" };
             var request = (KucoinLiveDataRequest)Client.GetLiveDataRequest(new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Month, DataSeriesValue = 1 });
-            // Spot month charts stream 1-day klines and build the month bar here.
-            Assert.Equal((1440, "1day", 43200), (request.GranularityMinutes, request.SpotInterval, request.TargetGranularityMinutes));
+            // Spot month charts stream 1-day klines, which the chart builds into the month bar as it does its history's.
+            Assert.Equal((1440, "1day", 1440), (request.GranularityMinutes, request.SpotInterval, request.TargetGranularityMinutes));
             var received = new List<ICandle>();
             Action<string, IEnumerable<ICandle>> callback = (_, candles) => { lock (received) received.AddRange(candles); };
 
@@ -376,7 +376,7 @@ namespace GalteVan.Tests
             ICandle last;
             lock (received) last = received[^1];
             Assert.Equal((30000.0, 30100.0, 29950.0, 29950.0, 1.0), (last.O, last.H, last.L, last.C, last.V));
-            Assert.Equal((1, TimeSpan.Zero, last.t.AddMonths(1)), (last.t.Day, last.t.TimeOfDay, last.ct));
+            Assert.Equal((now.Date, last.t.AddDays(1)), (last.t, last.ct));
 
             Client.UnSubscribeFromLive(request, callback);
             await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1day") == 0, "the unsubscribe");
@@ -494,8 +494,8 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { (closed, 98.0, 98.0, 98.0, 98.0, 1.0), (bar, 100, 104, 99, 104, 5.5), (bar + five, 102, 102, 102, 102, 1) }, context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
             Assert.Equal(new[] { (closed, 1.0), (bar, 5.5) }, script.Bars);
 
-            // A month chart (live 1-day klines) opened on the 2nd day of a month still to come: day 1 1 @100, day 2 2 @101 by the opening,
-            // then live day 2 0.5 @99 and day 3 1 @104: O100 H104 L99 C104 V4.5.
+            // A month chart (live 1-day klines) opened on the 3rd day of a month still to come, before that day traded: day 1 1 @100,
+            // day 2 2 @101 by the opening, then live day 3 0.5 @99 and day 4 1 @104: O100 H104 L99 C104 V4.5.
             var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(2);
             _server.AddTrade(symbol, 100m, 1m, "buy", month.AddHours(5));
             _server.AddTrade(symbol, 101m, 2m, "buy", month.AddHours(29));
@@ -506,9 +506,9 @@ namespace GalteVan.Tests
             chart = new Chart.Classes.Chart(context);
             chart.Open();
             await Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1day") == 1, "the month chart's kline stream");
-            _server.AddTrade(symbol, 99m, 0.5m, "sell", month.AddHours(30));
-            _server.AddTrade(symbol, 104m, 1m, "buy", month.AddHours(50));
-            await Until(() => context.LastCandle.C == 104, "the day-3 kline");
+            _server.AddTrade(symbol, 99m, 0.5m, "sell", month.AddHours(50));
+            _server.AddTrade(symbol, 104m, 1m, "buy", month.AddHours(74));
+            await Until(() => context.LastCandle.C == 104, "the day-4 kline");
             chart.Close();
             Assert.Equal((month, 100.0, 104.0, 99.0, 104.0, 4.5), (context.LastCandle.t, context.LastCandle.O, context.LastCandle.H, context.LastCandle.L, context.LastCandle.C, context.LastCandle.V));
         }

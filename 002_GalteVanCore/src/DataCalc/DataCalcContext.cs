@@ -37,6 +37,7 @@ namespace GalteVan.Core.DataCalc
         private readonly BarTypeProcessor _processor;
         private readonly Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)> _snapshotKlines = new Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)>();
         private readonly HashSet<ICandle> _replayedBars = new HashSet<ICandle>();
+        private readonly Dictionary<ObservableCollection<ICandle>, DateTime> _loadedAt = new Dictionary<ObservableCollection<ICandle>, DateTime>();
         private int _pendingTickCount;
         private int _rejectedTickCount;
         private int[] _extraNext = Array.Empty<int>();
@@ -143,6 +144,7 @@ namespace GalteVan.Core.DataCalc
         public void LoadCandles(IEnumerable<ICandle> rawCandles)
         {
             Candles = _processor.ProcessCandles(rawCandles ?? Array.Empty<ICandle>());
+            _loadedAt[Candles] = DateTime.UtcNow;
         }
 
         /// <summary>
@@ -152,6 +154,7 @@ namespace GalteVan.Core.DataCalc
         {
             var series = new ExtraDataSeries(dataSeriesParams);
             series.Candles = series.Processor.ProcessCandles(rawCandles ?? Array.Empty<ICandle>());
+            _loadedAt[series.Candles] = DateTime.UtcNow;
             ExtraDataSeries.Add(series);
             CurrentBarsBySeries = new int[ExtraDataSeries.Count + 1];
             return series;
@@ -625,24 +628,37 @@ namespace GalteVan.Core.DataCalc
 
         /// <summary>
         /// A tick falls in the bar of its time slot (the bar's open time rounded down to the bar
-        /// length; without a length, the last bar until a tick comes at or after its close time). A tick
+        /// length, weeks from Monday, months from the 1st, as HistoricalDataManager.Slot; without a
+        /// length, the last bar until a tick comes at or after its close time). A tick
         /// of a new slot opens a bar; one of the last bar's slot updates it: a trade moves high,
         /// low and close and adds its volume, a bar snapshot (IsAggVolume) sets them, its volume
         /// added to that of the earlier snapshots' klines of the bar (the 1-minute klines of a
-        /// 7-minute bar; of a loaded bar, those before its last kline). Older ticks are dropped; on
-        /// DxFeed, whose feed replays from the day before, a trade older than a last bar of
-        /// snapshots (a loaded bar) shows that bar's own trades come again: they rebuild it.
+        /// 7-minute bar, the 1-day klines of a month; of a loaded bar, those before its last
+        /// kline). Older ticks are dropped; on DxFeed, whose feed replays from the day before, a
+        /// trade older than a last bar of snapshots (a loaded bar) shows that bar's own trades
+        /// come again: they rebuild it. A week's or month's DxFeed feed replays from the bar's own
+        /// open, so no older trade tells it: there a trade from before the series was loaded is
+        /// one its bars hold, and is dropped.
         /// </summary>
         private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
-            var duration = GetBarDuration(dataSeriesParams);
+            var weekOrMonth = dataSeriesParams?.BarType == BarType.Time && dataSeriesParams.DataSeriesType is DataSeriesType.Week or DataSeriesType.Month;
+            if (weekOrMonth && !tick.IsAggVolume && Connection?.Client is DxFeedClient && _loadedAt.TryGetValue(candles, out var loadedAt) && tick.t < loadedAt)
+            {
+                Interlocked.Increment(ref _rejectedTickCount);
+                return;
+            }
+
+            var duration = weekOrMonth ? HistoricalDataManager.BarLength(dataSeriesParams) : GetBarDuration(dataSeriesParams);
+            var months = weekOrMonth ? HistoricalDataManager.BarMonths(dataSeriesParams) : 0;
+            var slotted = duration.HasValue || months > 0;
             var last = candles.Count > 0 ? candles[candles.Count - 1] : null;
-            var slot = duration.HasValue
-                ? new DateTime(tick.t.Ticks - tick.t.Ticks % duration.Value.Ticks, tick.t.Kind)
+            var slot = slotted
+                ? HistoricalDataManager.Slot(tick.t, duration ?? TimeSpan.Zero, months)
                 : tick.t;
 
             var startsBar = last == null ||
-                            (duration.HasValue ? slot > last.t : tick.t >= last.ct && tick.t > last.t);
+                            (slotted ? slot > last.t : tick.t >= last.ct && tick.t > last.t);
             if (startsBar)
             {
                 if (last != null)
@@ -651,7 +667,7 @@ namespace GalteVan.Core.DataCalc
                 candles.Add(new Candle
                 {
                     t = slot,
-                    ct = duration.HasValue ? slot + duration.Value : tick.ct,
+                    ct = duration.HasValue ? slot + duration.Value : months > 0 ? slot.AddMonths(months) : tick.ct,
                     O = tick.IsAggVolume ? tick.O : tick.C,
                     H = tick.IsAggVolume ? tick.H : tick.C,
                     L = tick.IsAggVolume ? tick.L : tick.C,
@@ -666,7 +682,7 @@ namespace GalteVan.Core.DataCalc
                 return;
             }
 
-            if (duration.HasValue ? slot < last.t : tick.t < last.t)
+            if (slotted ? slot < last.t : tick.t < last.t)
             {
                 if (!tick.IsAggVolume && last.IsAggVolume && Connection?.Client is DxFeedClient)
                     _replayedBars.Add(last);

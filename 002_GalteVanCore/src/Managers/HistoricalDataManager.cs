@@ -403,9 +403,7 @@ public class HistoricalDataManager
     /// </summary>
     internal static IEnumerable<IHistoricalCandle> Aggregate(IReadOnlyList<IHistoricalCandle> candles, TimeSpan interval, int months = 0, DateTime closedBy = default)
     {
-        foreach (var group in candles.GroupBy(candle => months > 0
-                     ? new DateTime(candle.Time.Year, (candle.Time.Month - 1) / months * months + 1, 1, 0, 0, 0, candle.Time.Kind)
-                     : new DateTime(candle.Time.Ticks - candle.Time.Ticks % interval.Ticks, candle.Time.Kind)))
+        foreach (var group in candles.GroupBy(candle => Slot(candle.Time, interval, months)))
         {
             var parts = group.ToList();
             var closeTime = months > 0 ? group.Key.AddMonths(months) : group.Key + interval;
@@ -429,6 +427,20 @@ public class HistoricalDataManager
             };
         }
     }
+
+    /// <summary>
+    /// The open of the bar that time falls in: time rounded down to the length (weeks from a
+    /// Monday, as 0001-01-01 was one), or with months the 1st of its group of months in the year.
+    /// </summary>
+    internal static DateTime Slot(DateTime time, TimeSpan interval, int months) => months > 0
+        ? new DateTime(time.Year, (time.Month - 1) / months * months + 1, 1, 0, 0, 0, time.Kind)
+        : new DateTime(time.Ticks - time.Ticks % interval.Ticks, time.Kind);
+
+    /// <summary>
+    /// The number of months of a month series' bars; 0 for other series.
+    /// </summary>
+    internal static int BarMonths(DataSeriesParams dataSeriesParams) =>
+        dataSeriesParams.DataSeriesType == DataSeriesType.Month ? Math.Max(1, dataSeriesParams.DataSeriesValue) : 0;
 
     /// <summary>
     /// A bar made of finer bars, with the first and the last of them.

@@ -101,15 +101,20 @@ public class DxFeedClient : IDataProviderClient
     public string ServerName { get; set; }
 
     /// <summary>
-    /// The candles of the request; of a series of seconds, minutes, hours or days, a candle closes
-    /// one bar length after it opens, and is closed once that has passed (the one under way is not).
+    /// The candles of the request; of a series of seconds, minutes, hours, days or weeks, a candle
+    /// closes one bar length after it opens (of months, as the next month opens), and is closed
+    /// once that has passed (the one under way is not).
     /// </summary>
     public async Task<IResponse> GetHistoricalData(IRequest request)
     {
         var response = await _apiProcessor.ProcessGetRequest<HistoricalDataResponse>(
             DxFeedEndpoints.MarketData.HistoricalData(request, ServerName), 5000, "file");
-        if (request is HistoricalDataRequest { BarDuration: { } duration })
-            response.Candles?.ForEach(candle => (candle.CloseTime, candle.IsClosed) = (candle.Time + duration, candle.Time + duration <= DateTime.UtcNow));
+        if (request is HistoricalDataRequest history && (history.BarDuration.HasValue || history.BarMonths > 0))
+            response.Candles?.ForEach(candle =>
+            {
+                var close = history.BarDuration is { } duration ? candle.Time + duration : candle.Time.AddMonths(history.BarMonths);
+                (candle.CloseTime, candle.IsClosed) = (close, close <= DateTime.UtcNow);
+            });
         return response;
     }
 
@@ -375,7 +380,8 @@ public class DxFeedClient : IDataProviderClient
             Symbols = dataSeriesParams.Instrument.Symbol + exchangeCode,
             StartDate = startDateStr,
             EndDate = endDateStr,
-            BarDuration = GalteVan.Core.DataCalc.DataCalcContext.GetBarDuration(dataSeriesParams)
+            BarDuration = Managers.HistoricalDataManager.BarLength(dataSeriesParams),
+            BarMonths = Managers.HistoricalDataManager.BarMonths(dataSeriesParams)
         };
     }
 

@@ -367,14 +367,6 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 dataSeriesParams.DataSeriesType,
                 marketType);
 
-            // When the requested granularity resolves to zero or less, the target falls back to
-            // the streamed granularity; so it does for every series but a month (the client makes
-            // the month's snapshots), as the history is made of the streamed klines, which the
-            // chart then builds into its bar as it does the history's.
-            var targetGranularityMinutes = GetRequestedGranularityMinutes(
-                dataSeriesParams.DataSeriesValue,
-                dataSeriesParams.DataSeriesType);
-
             var symbol = ResolveProviderSymbol(dataSeriesParams.Instrument, marketType);
 
             if (string.IsNullOrWhiteSpace(symbol))
@@ -388,8 +380,11 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 MarketType = marketType,
                 GranularityMinutes = granularityMinutes,
                 SpotInterval = spotInterval,
-                TargetGranularityMinutes = targetGranularityMinutes > 0 && dataSeriesParams.DataSeriesType == DataSeriesType.Month ? targetGranularityMinutes : granularityMinutes,
-                TargetIsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month,
+                // The target is the streamed granularity (a spot month's days too), as the history
+                // is made of the streamed klines, which the chart then builds into its bar as it
+                // does the history's; only a month streamed as months keeps its calendar buckets.
+                TargetGranularityMinutes = granularityMinutes,
+                TargetIsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month && granularityMinutes == 43200,
             };
         }
 

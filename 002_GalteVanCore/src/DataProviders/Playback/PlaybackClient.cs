@@ -56,7 +56,8 @@ namespace GalteVan.Core.DataProviders.Playback
         /// <summary>
         /// What the store holds of the series (ReadStored) from the request's start up to its end
         /// or Playback.CurrentDate, whichever is earlier (no later tick), made into bars of the
-        /// series' length; the replay then plays what lies after CurrentDate.
+        /// series' length (weeks from Monday, months from the 1st); the replay then plays what
+        /// lies after CurrentDate.
         /// </summary>
         public Task<IResponse> GetHistoricalData(IRequest request)
         {
@@ -65,8 +66,10 @@ namespace GalteVan.Core.DataProviders.Playback
 
             var current = _connection.Playback.CurrentDate;
             var stored = ReadStored(history.DataSeriesParams, history.Start, history.End < current ? history.End : current).Candles;
-            var interval = DataCalcContext.GetBarDuration(history.DataSeriesParams);
-            var candles = interval.HasValue ? HistoricalDataManager.Aggregate(stored, interval.Value, 0, current).ToList() : stored.ToList();
+            var timeBars = history.DataSeriesParams.BarType == BarType.Time;
+            var interval = timeBars ? HistoricalDataManager.BarLength(history.DataSeriesParams) : null;
+            var months = timeBars ? HistoricalDataManager.BarMonths(history.DataSeriesParams) : 0;
+            var candles = interval.HasValue || months > 0 ? HistoricalDataManager.Aggregate(stored, interval ?? TimeSpan.Zero, months, current).ToList() : stored.ToList();
             return Task.FromResult<IResponse>(new HistoricalDataResponse { Candles = candles });
         }
 

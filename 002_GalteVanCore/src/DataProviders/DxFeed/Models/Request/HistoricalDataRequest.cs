@@ -24,8 +24,13 @@ namespace GalteVan.Core.DataProviders.DxFeed.Models.Request
     public string EndDate { get; set; }
 
     /// <summary>
-    /// The bar length of a series of seconds, minutes, hours or days (none for others); not sent.
+    /// The bar length of a series of seconds, minutes, hours, days or weeks (none for others); not sent.
     /// </summary>
     public TimeSpan? BarDuration { get; set; }
+
+    /// <summary>
+    /// The months of a month series' bars (0 for others); not sent.
+    /// </summary>
+    public int BarMonths { get; set; }
   }
 }
