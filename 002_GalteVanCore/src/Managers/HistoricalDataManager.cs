@@ -180,7 +180,7 @@ public class HistoricalDataManager
         if (!(type is DataSeriesType.Second or DataSeriesType.Minute or DataSeriesType.Hour or DataSeriesType.Week or DataSeriesType.Month || calendar && value > 1) || type == baseType && value == 1)
             return own;
 
-        var months = type == DataSeriesType.Month ? value : 0;
+        var months = BarMonths(dataSeriesParams);
         var baseCandles = ReadSeries(store, connection, dataSeriesParams.Instrument.Symbol, baseType, 1, start, months > 0 ? end.AddMonths(months) : end + length);
         var made = Aggregate(baseCandles, length, months)
             .Where(candle => candle.Time >= start && candle.Time <= end)

@@ -621,30 +621,6 @@ namespace GalteVan.Core.DataProviders.Kucoin
         }
 
         /// <summary>
-        /// Values below 1 are treated as 1. Unknown types return 0, which
-        /// RequiresLiveTimeframeAggregation treats as "no aggregation".
-        /// </summary>
-        private static int GetRequestedGranularityMinutes(int value, DataSeriesType type)
-        {
-            value = Math.Max(1, value);
-            switch (type)
-            {
-                case DataSeriesType.Minute:
-                    return value;
-                case DataSeriesType.Hour:
-                    return value * 60;
-                case DataSeriesType.Day:
-                    return 1440;
-                case DataSeriesType.Week:
-                    return 10080;
-                case DataSeriesType.Month:
-                    return 43200;
-                default:
-                    return 0;
-            }
-        }
-
-        /// <summary>
         /// Calendar months always aggregate. Otherwise aggregation happens only when the target is
         /// a larger exact multiple of the base: a target of 10 on a base of 5 aggregates, a target
         /// of 45 on a base of 30 does not.
