@@ -1273,8 +1273,8 @@ namespace GalteVan.Tests
 
     /// <summary>
     /// Records each main-series bar it is given (OnBarClose): open time and volume. With
-    /// FiveMinutes it asks for a five-minute series and records each bar of it it is given, as it
-    /// reads then.
+    /// FiveMinutes (Month) it asks for a five-minute (month) series and records each bar of it it
+    /// is given, as it reads then.
     /// </summary>
     internal sealed class BarRecorder : StrategyBase
     {
@@ -1289,10 +1289,14 @@ namespace GalteVan.Tests
 
         public bool FiveMinutes;
 
+        public bool Month;
+
         public override void OnStateChanged()
         {
             if (State == State.Configured && FiveMinutes)
                 AddDataSeries(DataSeriesType.Minute, 5, "");
+            if (State == State.Configured && Month)
+                AddDataSeries(DataSeriesType.Month, 1, "");
         }
 
         public override void OnBarUpdate()

@@ -285,6 +285,59 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task MonthChart_AndAStrategysMonthSeries_OpenOnThe1st_AndTheMonthUnderWayTakesTheLiveTrades()
+        {
+            var server = await Server();
+            var coin = TestStore.NewSymbol("HM");
+            server.AddPerp(coin, 2, 10, 300m);
+            var now = DateTime.UtcNow;
+            var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            var (before, next) = (month.AddMonths(-1), month.AddMonths(1));
+            // The month before trades 1 @290 on its 20th; this month 1 @300 on its 1st and 2 @310 a second ago.
+            server.AddTrade(coin, true, 290m, 1m, before.AddDays(19));
+            server.AddTrade(coin, true, 300m, 1m, month.AddSeconds(1));
+            server.AddTrade(coin, true, 310m, 2m, now.AddSeconds(-1));
+            var connection = await Load(server);
+            WaitFor(() => connection.IsConnected);
+            // A month chart and a 1-minute chart from the month before, opened as the main window opens them;
+            // the chart window adds a strategy with the month series to the 1-minute chart.
+            var charts = new List<Chart.Classes.Chart>();
+            foreach (var type in new[] { DataSeriesType.Month, DataSeriesType.Minute })
+            {
+                var series = new DataSeriesParams { Instrument = new Instrument { Symbol = coin }, DataSeriesType = type, DataSeriesValue = 1, PeriodStart = before, PeriodEnd = next };
+                var context = new DataCalcContext(series, connection);
+                context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, type == DataSeriesType.Month ? before : now.AddMinutes(-5), next))).Select(Session.MapHistoricalCandle));
+                context.Calculate();
+                charts.Add(new Chart.Classes.Chart(context));
+                charts[^1].Open();
+            }
+
+            var strategy = new BarRecorder { Month = true };
+            try
+            {
+                await ChartWindowSteps.AddStrategy(charts[1], strategy);
+                await Task.Delay(2000);
+                // Live: 0.5 @312 and 0.25 @303, then 1 @330 and 0.5 @331 in the first two minutes of the next month.
+                server.AddTrade(coin, true, 312m, 0.5m, DateTime.UtcNow);
+                server.AddTrade(coin, false, 303m, 0.25m, DateTime.UtcNow);
+                server.AddTrade(coin, true, 330m, 1m, next.AddSeconds(30));
+                server.AddTrade(coin, true, 331m, 0.5m, next.AddSeconds(65));
+
+                var bars = new[] { (before, 290.0, 290.0, 290.0, 290.0, 1.0), (month, 300, 312, 300, 303, 3.75) };
+                WaitFor(() => strategy.FiveMinuteBars.Count == 2 && charts[0].DataCalcContext.LastCandle.V == 1.5);
+                Assert.Equal(bars.Append((next, 330, 331, 330, 331, 1.5)), charts[0].DataCalcContext.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                // The strategy is given the month before at Add, and this month once, whole, as the next one opens.
+                Assert.Equal(bars, strategy.FiveMinuteBars);
+            }
+            finally
+            {
+                charts.ForEach(chart => chart.Close());
+                Session.Instance.Strategies.Remove(strategy);
+                TestStore.Delete(coin);
+            }
+        }
+
+        [Fact]
         public async Task MarketDepth_SnapshotAndStream_L4FromPremiumSocket_OfficialBookWithoutIt()
         {
             var server = await Server();

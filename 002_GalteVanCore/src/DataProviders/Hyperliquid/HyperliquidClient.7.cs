@@ -197,8 +197,10 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 return normalized;
 
             // Flooring works on raw ticks from year one, which matches clock boundaries for
-            // minute, hour and day intervals. Weekly and 31-day month durations do not line up
-            // with calendar weeks or months.
+            // minute, hour and day intervals, and weeks from Monday (0001-01-01 was one). The
+            // 31-day month duration floors to the calendar month's 1st, where 1M klines open.
+            if (intervalDuration == GetIntervalDuration(HyperLiquidKlineInterval.OneMonth))
+                return Managers.HistoricalDataManager.Slot(normalized, intervalDuration, 1);
             long flooredTicks = normalized.Ticks - (normalized.Ticks % ticks);
             return new DateTime(flooredTicks, DateTimeKind.Utc);
         }

@@ -222,7 +222,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                     x.EventTime = x.Time;
                     if (x.CloseTime <= x.Time)
                     {
-                        x.CloseTime = x.Time.Add(intervalDuration);
+                        x.CloseTime = FloorUtc(x.Time.Add(intervalDuration), intervalDuration);
                     }
 
                     if (string.IsNullOrWhiteSpace(x.Symbol))
