@@ -582,6 +582,61 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Strategy_OnAChartFromYesterday_GetsTheWeekAndMonthUnderWayThenWhole_WithTheirTradesBeforeTheChartsStart()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            var futures = TestStore.NewSymbol("/NQM26");
+            var now = DateTime.UtcNow;
+            var yesterday = now.Date.AddDays(-1);
+            DateTime Monday(DateTime time) => time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7));
+            DateTime First(DateTime time) => new DateTime(time.Year, time.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            SimulatedCandle At(DateTime time, double price, double volume) => new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
+            // Traded before the opening: 21000 x1 in the month before yesterday's, 21100 x2 in yesterday's week and month
+            // (before yesterday but on its Monday or 1st), 21200 x3 and 21250 x1 just now; the feed replays them.
+            var after = Monday(yesterday) > First(yesterday) ? Monday(yesterday) : First(yesterday);
+            var traded = new[] { At(First(yesterday).AddDays(-11), 21000, 1), At(after.AddHours(1), 21100, 2), At(now.AddSeconds(-2), 21200, 3), At(now.AddSeconds(-1), 21250, 1) };
+            _server.AddCandles(futures, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
+            SimulatedDxFeed.Publish(LiveAddress, futures, traded);
+            _server.AddCandles("XLF", new DxFeedStandInCandle(now.AddMinutes(-2), 50, 50, 50, 50, 1));
+
+            // An XLF 1-minute chart from yesterday is open; the chart window adds a strategy with the futures' week and month series.
+            var series = Series("XLF", DataSeriesType.Minute, 1, now.AddHours(1));
+            series.PeriodStart = yesterday;
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var strategy = new OtherSymbolMinutes { Symbol = futures, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
+            try
+            {
+                await ChartWindowSteps.AddStrategy(chart, strategy);
+                // Live: 21300 x1; 21150 x1 and 21280 x1; 21220 x2.
+                var live = DateTime.UtcNow;
+                SimulatedDxFeed.Publish(LiveAddress, futures, At(live.AddSeconds(1), 21300, 1));
+                SimulatedDxFeed.Publish(LiveAddress, futures, At(live.AddSeconds(2), 21150, 1), At(live.AddSeconds(3), 21280, 1));
+                SimulatedDxFeed.Publish(LiveAddress, futures, At(live.AddSeconds(4), 21220, 2));
+                var (weeks, months) = (context.ExtraDataSeries[0].Candles, context.ExtraDataSeries[1].Candles);
+                Assert.True(await WaitUntil(() => weeks[^1].C == 21220 && months[^1].C == 21220));
+
+                // Yesterday's week and month from their Monday and 1st, whole: with today's trades, or closed before today's.
+                (DateTime, double, double, double, double, double)[] Bars(DateTime open, DateTime today) => open == today
+                    ? new[] { (open, 21100.0, 21300.0, 21100.0, 21220.0, 11.0) }
+                    : new[] { (open, 21100.0, 21100.0, 21100.0, 21100.0, 2.0), (today, 21200, 21300, 21150, 21220, 9) };
+                Assert.Equal(Bars(Monday(yesterday), Monday(now)), weeks.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal(Bars(First(yesterday), First(now)), months.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal(Monday(yesterday) == Monday(now) ? Array.Empty<DateTime>() : new[] { Monday(yesterday) }, strategy.Given.Where(x => x.Series == 1).Select(x => x.Time));
+            }
+            finally
+            {
+                chart.Close();
+                Session.Instance.Strategies.Remove(strategy);
+                TestStore.Delete(futures.Replace('/', '@'));
+            }
+        }
+
+        [Fact]
         public async Task SecondSubscriber_SharesTheSymbolsFeed_AndOnlyTheLastUnsubscribeEndsIt()
         {
             var connection = await Load();

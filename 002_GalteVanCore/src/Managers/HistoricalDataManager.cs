@@ -51,10 +51,11 @@ public class HistoricalDataManager
     public bool EnableProviderContinuityRepair { get; set; } = true;
 
     /// <summary>
-    /// The candles of the series from PeriodStart to PeriodEnd (open times, both included), in time
-    /// order. With readStoredData the store is read first; with downloadMissingData the connection
-    /// is asked for the range before the first and from the last stored candle on, and with
-    /// repairMissingCandleRanges for the gaps between stored candles longer than one bar.
+    /// The candles of the series from PeriodStart (of a week or month, the open of its bar:
+    /// RangeStart) to PeriodEnd (open times, both included), in time order. With readStoredData
+    /// the store is read first; with downloadMissingData the connection is asked for the range
+    /// before the first and from the last stored candle on, and with repairMissingCandleRanges for
+    /// the gaps between stored candles longer than one bar.
     /// </summary>
     public async Task<List<IHistoricalCandle>> GetData(
         DataSeriesParams dataSeriesParams,
@@ -66,10 +67,10 @@ public class HistoricalDataManager
         if (dataSeriesParams?.Instrument == null)
             throw new ArgumentException("The data series has no instrument.", nameof(dataSeriesParams));
 
-        var start = dataSeriesParams.PeriodStart;
         var end = dataSeriesParams.PeriodEnd;
         var connection = _dataCalcContext?.Connection;
-        dataSeriesParams = BaseSeries(connection, dataSeriesParams, start, end);
+        dataSeriesParams = BaseSeries(connection, dataSeriesParams, dataSeriesParams.PeriodStart, end);
+        var start = RangeStart(dataSeriesParams, dataSeriesParams.PeriodStart);
         var byTime = new SortedDictionary<DateTime, IHistoricalCandle>();
 
         if (readStoredData)
@@ -435,6 +436,13 @@ public class HistoricalDataManager
     internal static DateTime Slot(DateTime time, TimeSpan interval, int months) => months > 0
         ? new DateTime(time.Year, (time.Month - 1) / months * months + 1, 1, 0, 0, 0, time.Kind)
         : new DateTime(time.Ticks - time.Ticks % interval.Ticks, time.Kind);
+
+    /// <summary>
+    /// Where the range of a series from start begins: of a week or month series, at the open of
+    /// the bar start falls in (Slot), so the bar under way at start is loaded whole; else at start.
+    /// </summary>
+    internal static DateTime RangeStart(DataSeriesParams dataSeriesParams, DateTime start) =>
+        dataSeriesParams.DataSeriesType is DataSeriesType.Week or DataSeriesType.Month ? Slot(start, BarLength(dataSeriesParams) ?? TimeSpan.Zero, BarMonths(dataSeriesParams)) : start;
 
     /// <summary>
     /// The number of months of a month series' bars; 0 for other series.

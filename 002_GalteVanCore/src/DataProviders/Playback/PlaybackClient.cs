@@ -54,8 +54,9 @@ namespace GalteVan.Core.DataProviders.Playback
         public Task<IResponse> FindInstruments(IRequest request) => Task.FromResult<IResponse>(null);
 
         /// <summary>
-        /// What the store holds of the series (ReadStored) from the request's start up to its end
-        /// or Playback.CurrentDate, whichever is earlier (no later tick), made into bars of the
+        /// What the store holds of the series (ReadStored) from the request's start (of a week or
+        /// month, the open of its bar: HistoricalDataManager.RangeStart) up to its end or
+        /// Playback.CurrentDate, whichever is earlier (no later tick), made into bars of the
         /// series' length (weeks from Monday, months from the 1st); the replay then plays what
         /// lies after CurrentDate.
         /// </summary>
@@ -65,7 +66,7 @@ namespace GalteVan.Core.DataProviders.Playback
                 return Task.FromResult<IResponse>(null);
 
             var current = _connection.Playback.CurrentDate;
-            var stored = ReadStored(history.DataSeriesParams, history.Start, history.End < current ? history.End : current).Candles;
+            var stored = ReadStored(history.DataSeriesParams, HistoricalDataManager.RangeStart(history.DataSeriesParams, history.Start), history.End < current ? history.End : current).Candles;
             var timeBars = history.DataSeriesParams.BarType == BarType.Time;
             var interval = timeBars ? HistoricalDataManager.BarLength(history.DataSeriesParams) : null;
             var months = timeBars ? HistoricalDataManager.BarMonths(history.DataSeriesParams) : 0;
