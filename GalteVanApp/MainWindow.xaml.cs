@@ -16,6 +16,7 @@ using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.DataProviders.Playback;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Helpers;
+using GalteVan.Core.Managers;
 using GalteVan.Core.ResearchLab;
 using GalteVan.Core.Services;
 using GalteVan.Core.TradeCopier;
@@ -254,7 +255,8 @@ namespace GalteVan
 
         /// <summary>
         /// The chart is on the given connection, else on the instrument's. Bars come from that
-        /// connection when it serves history; the chart's context is calculated over them before
+        /// connection when it serves history (a week or month chart's from the open of the bar its
+        /// start falls in); the chart's context is calculated over them before
         /// the chart opens. A connection that has no data (its Client refuses, as Tradovate's,
         /// O1Exchange's and Jupiter's do) says so and no chart opens.
         /// </summary>
@@ -278,7 +280,7 @@ namespace GalteVan
                 var progress = await DialogHelper.ShowProgress($"Loading {parameters.DataSeriesName}...");
                 try
                 {
-                    var request = connection.Client.GetHistoricalDataRequest(parameters, parameters.PeriodStart, parameters.PeriodEnd);
+                    var request = connection.Client.GetHistoricalDataRequest(parameters, HistoricalDataManager.RangeStart(parameters, parameters.PeriodStart), parameters.PeriodEnd);
                     var candles = await provider.GetHistoricalData(request);
                     context.LoadCandles(candles.Select(Session.MapHistoricalCandle));
                 }

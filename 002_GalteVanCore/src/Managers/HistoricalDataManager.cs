@@ -441,7 +441,7 @@ public class HistoricalDataManager
     /// Where the range of a series from start begins: of a week or month series, at the open of
     /// the bar start falls in (Slot), so the bar under way at start is loaded whole; else at start.
     /// </summary>
-    internal static DateTime RangeStart(DataSeriesParams dataSeriesParams, DateTime start) =>
+    public static DateTime RangeStart(DataSeriesParams dataSeriesParams, DateTime start) =>
         dataSeriesParams.DataSeriesType is DataSeriesType.Week or DataSeriesType.Month ? Slot(start, BarLength(dataSeriesParams) ?? TimeSpan.Zero, BarMonths(dataSeriesParams)) : start;
 
     /// <summary>
