@@ -1272,7 +1272,8 @@ namespace GalteVan.Tests
     }
 
     /// <summary>
-    /// Records each main-series bar it is given (OnBarClose): open time and volume. With
+    /// Records each main-series bar it is given (OnBarClose): open time and volume, and in
+    /// BarsWithState the whole bar and the state it was given in. With
     /// FiveMinutes it asks for a five-minute series and records each bar of it it is given, as it
     /// reads then.
     /// </summary>
@@ -1281,6 +1282,8 @@ namespace GalteVan.Tests
         public readonly List<(DateTime Time, double Volume)> Bars = new();
 
         public readonly List<(DateTime Time, double O, double H, double L, double C, double V)> FiveMinuteBars = new();
+
+        public readonly List<(DateTime Time, double O, double H, double L, double C, double V, State State)> BarsWithState = new();
 
         /// <summary>
         /// Each bar it is given, in order: its series (0 the main one) and open time.
@@ -1298,7 +1301,10 @@ namespace GalteVan.Tests
         public override void OnBarUpdate()
         {
             if (BarsInProgress == 0)
+            {
                 Bars.Add((DateTime[0], Volume[0]));
+                BarsWithState.Add((DateTime[0], Open[0], High[0], Low[0], Close[0], Volume[0], State));
+            }
             else
             {
                 var bars = Api.Series(1);

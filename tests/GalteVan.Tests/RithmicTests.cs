@@ -1,6 +1,7 @@
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Rithmic;
@@ -294,6 +295,45 @@ namespace GalteVan.Tests
             RithmicSimulation.AddTrade("CME", "ESZ5", 5004, 1, DateTime.UtcNow);
             await Task.Delay(300);
             Assert.Single(received);
+        }
+
+        [Fact]
+        public async Task Chart_OfOneMinute_OpenedWithinAMinute_LeavesItToTheLivePrints_AndAStrategyAddedAtOnceGetsItOnceWhole()
+        {
+            RithmicSimulation.AddInstrument("CME", "NQH6", "E-mini Nasdaq-100 Mar 2026", "NQ", "20260320", tickSize: 0.25, pointValue: 20);
+            var connection = await Connected();
+            // The chart opens in the first half of minute M, which traded 1 @21030 at M+1 s; the three minutes before, 1 @21000, 2 @21010, 3 @21020.
+            while (DateTime.UtcNow.Second is < 3 or >= 30)
+                await Task.Delay(200);
+            var now = DateTime.UtcNow;
+            var minute = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            for (var i = 1; i <= 3; i++)
+                RithmicSimulation.AddTrade("CME", "NQH6", 21030 - 10 * i, 4 - i, minute.AddMinutes(-i));
+            RithmicSimulation.AddTrade("CME", "NQH6", 21030, 1, minute.AddSeconds(1));
+            var series = new DataSeriesParams { Instrument = Es(connection, "NQH6"), DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 1 };
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, minute.AddMinutes(-10), minute.AddMinutes(5)))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            // As the chart window adds a strategy, at once: it gets the three closed minutes.
+            var strategy = new BarRecorder();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
+            var closed = Enumerable.Range(1, 3).Reverse().Select(i => (minute.AddMinutes(-i), 21030.0 - 10 * i, 21030.0 - 10 * i, 21030.0 - 10 * i, 21030.0 - 10 * i, 4.0 - i, State.Historical));
+            Assert.Equal(closed, strategy.BarsWithState);
+
+            // Live, M trades 2 @21040 and 1 @21050, M+1 1 @21060, M+2 1 @21070: M is given once, whole, as M+1 opens.
+            RithmicSimulation.AddTrade("CME", "NQH6", 21040, 2, minute.AddSeconds(40));
+            RithmicSimulation.AddTrade("CME", "NQH6", 21050, 1, minute.AddSeconds(50));
+            await Until(() => context.LastCandle.V == 4, "M's live prints");
+            Assert.Equal(3, strategy.BarsWithState.Count);
+            RithmicSimulation.AddTrade("CME", "NQH6", 21060, 1, minute.AddSeconds(65));
+            await Until(() => strategy.BarsWithState.Count == 4, "M+1's open");
+            RithmicSimulation.AddTrade("CME", "NQH6", 21070, 1, minute.AddSeconds(125));
+            await Until(() => strategy.BarsWithState.Count == 5, "M+2's open");
+            chart.Close();
+            Session.Instance.Strategies.Remove(strategy);
+            Assert.Equal(closed.Append((minute, 21030.0, 21050.0, 21030.0, 21050.0, 4.0, State.RealTime)).Append((minute.AddMinutes(1), 21060.0, 21060.0, 21060.0, 21060.0, 1.0, State.RealTime)), strategy.BarsWithState);
         }
 
         [Fact]

@@ -463,9 +463,9 @@ namespace GalteVan.Core.DataProviders.Rithmic
 
                 foreach (var bar in bars)
                 {
-                    // Start and close times come from helpers, and the close time depends on the
-                    // requested bar type and size. EventTime equals CloseTime, and every returned
-                    // candle is marked closed.
+                    // Start and close times come from helpers, in UTC, and the close time depends
+                    // on the requested bar type and size. EventTime equals CloseTime, and a candle
+                    // is closed once its close time has passed (the bar under way is not).
                     DateTime barStartTime = ResolveHistoricalBarStartTime(bar, unixEpoch2);
                     DateTime barCloseTime = ResolveHistoricalBarCloseTime(bar, barStartTime, unixEpoch2, histRequest.BarType, histRequest.BarValue);
 
@@ -480,7 +480,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                         Time = barStartTime,
                         CloseTime = barCloseTime,
                         EventTime = barCloseTime,
-                        IsClosed = true,
+                        IsClosed = barCloseTime <= DateTime.UtcNow,
                         Count = bar.NumTrades
                     });
                 }
