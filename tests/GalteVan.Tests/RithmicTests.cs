@@ -337,6 +337,35 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task MonthChart_IsMadeOfTheDailyBarsFromThe1st_AndTheMonthUnderWayTakesTheLiveTrades()
+        {
+            RithmicSimulation.AddInstrument("CME", "RTYH6", "E-mini Russell 2000 Mar 2026", "RTY", "20260320", tickSize: 0.1, pointValue: 50);
+            var connection = await Connected();
+            var now = DateTime.UtcNow;
+            var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            var (before, next) = (month.AddMonths(-1), month.AddMonths(1));
+            // The month before trades 1 @2000 on its 20th and 2 @2010 on its 25th; this month 1 @2020 on its 1st and 3 @2030 a second ago.
+            RithmicSimulation.AddTrade("CME", "RTYH6", 2000, 1, before.AddDays(19));
+            RithmicSimulation.AddTrade("CME", "RTYH6", 2010, 2, before.AddDays(24));
+            RithmicSimulation.AddTrade("CME", "RTYH6", 2020, 1, month.AddSeconds(1));
+            RithmicSimulation.AddTrade("CME", "RTYH6", 2030, 3, now.AddSeconds(-1));
+            var series = new DataSeriesParams { Instrument = Es(connection, "RTYH6"), DataSeriesType = DataSeriesType.Month, DataSeriesValue = 1, PeriodStart = before, PeriodEnd = next };
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, before, next))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            await Task.Delay(1000);
+            // Live, 1 @2040 now, then 2 @2050 as the next month opens.
+            RithmicSimulation.AddTrade("CME", "RTYH6", 2040, 1, DateTime.UtcNow);
+            RithmicSimulation.AddTrade("CME", "RTYH6", 2050, 2, next.AddSeconds(30));
+            await Until(() => context.Candles.Count == 3 && context.LastCandle.V == 2, "the next month");
+            chart.Close();
+            Assert.Equal(new[] { (before, 2000.0, 2010.0, 2000.0, 2010.0, 3.0), (month, 2020, 2040, 2020, 2040, 5), (next, 2050, 2050, 2050, 2050, 2) },
+                context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+        }
+
+        [Fact]
         public async Task MarketDepth_SnapshotHasTheBook_StreamFollowsTrades_UntilReleased_AliasesGetNone()
         {
             RithmicSimulation.AddTrade("CME", "ESZ5", 5000, 3, DateTime.UtcNow);

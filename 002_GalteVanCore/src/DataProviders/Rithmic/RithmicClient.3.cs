@@ -795,6 +795,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                     // Months are requested as daily bars and combined into months locally.
                     request.BarType = "Daily";
                     request.BarValue = 1;
+                    request.BarMonths = HistoricalDataManager.BarMonths(dataSeriesParams);
                     LogController.PrintDebug("[RITHMIC] Monthly historical bars use daily Rithmic bars aggregated locally.");
                     break;
 

@@ -485,6 +485,10 @@ namespace GalteVan.Core.DataProviders.Rithmic
                     });
                 }
 
+                // A month series' daily bars are made into its months, from the 1st.
+                if (histRequest.BarMonths > 0)
+                    candles = Managers.HistoricalDataManager.Aggregate(candles, TimeSpan.Zero, histRequest.BarMonths).ToList();
+
                 LogController.PrintDebug($"[RITHMIC-HISTORY] Successfully converted {candles.Count} bars to candles");
 
                 return new HistoricalDataResponse

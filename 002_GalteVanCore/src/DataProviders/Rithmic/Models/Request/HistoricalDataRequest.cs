@@ -39,6 +39,12 @@ namespace GalteVan.Core.DataProviders.Rithmic.Models.Request
         public int OpenSsm { get; set; }
         [DataMember]
         public int CloseSsm { get; set; }
+        /// <summary>
+        /// The months of a month series' bars, which are made of the daily bars asked; 0 for
+        /// other series.
+        /// </summary>
+        [DataMember]
+        public int BarMonths { get; set; }
 
         /// <summary>
         /// A new request asks for one-minute bars and no custom session.
