@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.DataCalc;
+using GalteVan.Core.DataProviders.Common;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Interfaces;
 
@@ -24,6 +26,8 @@ public class Chart
     private readonly object _tickLock = new object();
     private readonly CancellationTokenSource _cts = new CancellationTokenSource();
     private Task _tickTask = Task.CompletedTask;
+    private IDataProviderClient _client;
+    private int _connects;
 
     public Chart(DataCalcContext dataCalcContext)
     {
@@ -41,13 +45,22 @@ public class Chart
     /// Subscribes each series of the context (the main one, then the extra series its scripts
     /// added) to its connection's live data, each with its own callback; called again after a
     /// script's series were loaded, it subscribes the ones not followed yet. Nothing without a
-    /// connection or when the context does not follow live data.
+    /// connection or when the context does not follow live data. Each time the connection connects
+    /// again, the series follow its client of then.
     /// </summary>
     public void Open()
     {
         var client = DataCalcContext.Connection?.Client;
         if (client == null || !DataCalcContext.AllowLive)
             return;
+
+        if (_client == null && DataCalcContext.Connection is ConnectionBase connection)
+        {
+            _connects = connection.Connects;
+            connection.PropertyChanged += ConnectionChanged;
+        }
+
+        _client = client;
 
         for (var series = _liveRequests.Count; series <= DataCalcContext.ExtraDataSeries.Count; series++)
         {
@@ -92,11 +105,35 @@ public class Chart
                 Session.Instance.Strategies.Remove(strategy);
         }
 
+        if (DataCalcContext.Connection is ConnectionBase connection)
+            connection.PropertyChanged -= ConnectionChanged;
         foreach (var (request, callback) in _liveRequests)
             DataCalcContext.Connection.Client.UnSubscribeFromLive(request, callback);
         _liveRequests.Clear();
         if (!adopted)
             DataCalcContext.Destroy();
+    }
+
+    /// <summary>
+    /// A disconnect drops the series' subscriptions and a connect may make a new client: at each
+    /// connect (once, also where the connection reports it twice) the series are subscribed again.
+    /// On a client kept across connects (DxFeed's, playback's) the earlier subscriptions are then
+    /// released, as at a hand-over: playback goes on from where they played.
+    /// </summary>
+    private void ConnectionChanged(object sender, PropertyChangedEventArgs e)
+    {
+        var connection = (ConnectionBase)sender;
+        if (e.PropertyName != nameof(ConnectionBase.IsConnected) || !connection.IsConnected || connection.Connects == _connects)
+            return;
+
+        _connects = connection.Connects;
+        var (client, earlier) = (_client, _liveRequests.ToList());
+        _liveRequests.Clear();
+        DataCalcContext.LiveDataSubscribedAgain();
+        Open();
+        if (ReferenceEquals(client, _client))
+            foreach (var (request, callback) in earlier)
+                client.UnSubscribeFromLive(request, callback);
     }
 
     private void OnLiveTicks(IEnumerable<ICandle> ticks, int series)

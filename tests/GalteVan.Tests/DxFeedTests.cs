@@ -721,5 +721,63 @@ namespace GalteVan.Tests
             await WaitUntil(() => again.OrderState == OrderState.Filled);
             Assert.Equal((OrderState.Filled, 30.15, OrderState.Filled, 30.05), (buy.OrderState, buy.FillPrice, again.OrderState, again.FillPrice));
         }
+
+        [Fact]
+        public async Task Chart_KeptOpenAcrossDisconnectAndConnect_FollowsTheLiveTradesAfterIt_AndItsStrategyIsGivenTheBars()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress);
+            var (symbol, other) = (TestStore.NewSymbol("INTC"), TestStore.NewSymbol("XLF"));
+            var now = DateTime.UtcNow;
+            var minute = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            // Each traded 1 @30 two minutes before the opening.
+            foreach (var name in new[] { symbol, other })
+                _server.AddCandles(name, new DxFeedStandInCandle(minute.AddMinutes(-2), 30, 30, 30, 30, 1));
+
+            // An INTC 1-minute chart is open, and the chart window adds a strategy with the 1-minute series of XLF.
+            var series = Series(symbol, DataSeriesType.Minute, 1, minute.AddHours(1));
+            series.PeriodStart = minute.AddHours(-1);
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var strategy = new OtherSymbolMinutes { Symbol = other };
+            try
+            {
+                await ChartWindowSteps.AddStrategy(chart, strategy);
+                // In the next minute INTC trades 1 @30.05 before the disconnect and 1 @30.20 while disconnected; the feed,
+                // subscribed again, replays both.
+                var next = minute.AddMinutes(1);
+                SimulatedDxFeed.Publish(LiveAddress, symbol, Tick(next.AddSeconds(5), 30.05));
+                Assert.True(await WaitUntil(() => context.Candles.Count == 2));
+                await connection.DisconnectAsync();
+                SimulatedDxFeed.Publish(LiveAddress, symbol, Tick(next.AddSeconds(8), 30.2));
+                await connection.ConnectAsync();
+                Assert.True(await WaitUntil(() => connection.IsConnected));
+
+                // Then, in time order: INTC trades 2 @30.10 and 1 @30.30 in the next minute, XLF 4 @31; in the minute
+                // after, XLF 1 @32, then INTC 3 @30.20; in the third minute INTC 1 @30.40.
+                SimulatedDxFeed.Publish(LiveAddress, symbol, Tick(next.AddSeconds(10), 30.1), Tick(next.AddSeconds(10), 30.1), Tick(next.AddSeconds(40), 30.3));
+                SimulatedDxFeed.Publish(LiveAddress, other, Tick(next.AddSeconds(20), 31), Tick(next.AddSeconds(20), 31), Tick(next.AddSeconds(21), 31), Tick(next.AddSeconds(22), 31));
+                SimulatedDxFeed.Publish(LiveAddress, other, Tick(next.AddSeconds(70), 32));
+                SimulatedDxFeed.Publish(LiveAddress, symbol, Tick(next.AddSeconds(75), 30.2), Tick(next.AddSeconds(76), 30.2), Tick(next.AddSeconds(77), 30.2));
+                SimulatedDxFeed.Publish(LiveAddress, symbol, Tick(next.AddSeconds(121), 30.4));
+                Assert.True(await WaitUntil(() => strategy.Given.Count(x => x.Series == 0) == 3));
+
+                Assert.Equal(new[] { (minute.AddMinutes(-2), 30, 30, 30, 30, 1), (next, 30.05, 30.3, 30.05, 30.3, 5), (next.AddMinutes(1), 30.2, 30.2, 30.2, 30.2, 3), (next.AddMinutes(2), 30.4, 30.4, 30.4, 30.4, 1.0) },
+                    context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal(new[] { (minute.AddMinutes(-2), 30.0, 30.0, 30.0, 30.0, 1.0), (next, 31.0, 31.0, 31.0, 31.0, 4.0), (next.AddMinutes(1), 32.0, 32.0, 32.0, 32.0, 1.0) },
+                    context.ExtraDataSeries[0].Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                // Each XLF minute is given with the INTC minute whose period covers its end, before it.
+                Assert.Equal(new[] { (1, minute.AddMinutes(-2)), (0, minute.AddMinutes(-2)), (1, next), (0, next), (1, next.AddMinutes(1)), (0, next.AddMinutes(1)) }, strategy.Given);
+            }
+            finally
+            {
+                chart.Close();
+                Session.Instance.Strategies.Remove(strategy);
+                TestStore.Delete(symbol, other);
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Rithmic;
@@ -377,6 +378,43 @@ namespace GalteVan.Tests
             await Until(() => account.GetPositionsSnapshot().Any(position => position.Quantity == 2 && position.MarketPosition == MarketPosition.Long), "the position");
             RithmicSimulation.AddTrade("CME", "ESZ5", 5004, 1, DateTime.UtcNow);
             await Until(() => account.Unrealized == 400, "the PnL update");
+        }
+
+        [Fact]
+        public async Task Chart_KeptOpenAcrossDisconnectAndConnect_FollowsTheNewClientsTrades_AndItsStrategyIsGivenTheBars()
+        {
+            var connection = await Connected();
+            // An ESZ5 1-minute chart is open, before anything traded, with a strategy; the user disconnects and connects: a new client.
+            var context = new DataCalcContext(new DataSeriesParams { Instrument = Es(connection), DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 1 }, connection);
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var strategy = new BarRecorder();
+            await ChartWindowSteps.AddStrategy(chart, strategy);
+            var before = connection.Client;
+            await connection.DisconnectAsync();
+            await connection.ConnectAsync();
+            Assert.NotSame(before, connection.Client);
+            try
+            {
+                // 2 @5000.25 and 1 @5001 in the next minute, 3 @4999.50 in the one after, 1 @5002 in the third.
+                var now = DateTime.UtcNow;
+                var next = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).AddMinutes(1);
+                RithmicSimulation.AddTrade("CME", "ESZ5", 5000.25, 2, next.AddSeconds(10));
+                RithmicSimulation.AddTrade("CME", "ESZ5", 5001, 1, next.AddSeconds(30));
+                RithmicSimulation.AddTrade("CME", "ESZ5", 4999.5, 3, next.AddSeconds(65));
+                RithmicSimulation.AddTrade("CME", "ESZ5", 5002, 1, next.AddSeconds(121));
+                await Until(() => strategy.Bars.Count == 2, "the two minutes given");
+
+                Assert.Equal(new[] { (next, 5000.25, 5001, 5000.25, 5001, 3), (next.AddMinutes(1), 4999.5, 4999.5, 4999.5, 4999.5, 3), (next.AddMinutes(2), 5002.0, 5002.0, 5002.0, 5002.0, 1.0) },
+                    context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal(new[] { (next, 3.0), (next.AddMinutes(1), 3.0) }, strategy.Bars);
+            }
+            finally
+            {
+                chart.Close();
+                Session.Instance.Strategies.Remove(strategy);
+            }
         }
 
         [Fact]

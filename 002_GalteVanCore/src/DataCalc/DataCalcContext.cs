@@ -38,6 +38,7 @@ namespace GalteVan.Core.DataCalc
         private readonly Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)> _snapshotKlines = new Dictionary<ObservableCollection<ICandle>, (DateTime Start, double Before)>();
         private readonly HashSet<ICandle> _replayedBars = new HashSet<ICandle>();
         private readonly Dictionary<ObservableCollection<ICandle>, DateTime> _loadedAt = new Dictionary<ObservableCollection<ICandle>, DateTime>();
+        private readonly ConcurrentDictionary<int, (DateTime Time, bool Replayed)> _lastTrades = new ConcurrentDictionary<int, (DateTime, bool)>();
         private int _pendingTickCount;
         private int _rejectedTickCount;
         private int[] _extraNext = Array.Empty<int>();
@@ -304,6 +305,17 @@ namespace GalteVan.Core.DataCalc
         }
 
         /// <summary>
+        /// The series were subscribed again after their connection connected again. DxFeed's feed
+        /// then replays them from the day before: each series drops the trades up to the last one it
+        /// took, until a later one comes.
+        /// </summary>
+        public void LiveDataSubscribedAgain()
+        {
+            foreach (var series in _lastTrades.Keys)
+                _lastTrades[series] = (_lastTrades[series].Time, true);
+        }
+
+        /// <summary>
         /// Works through the queued ticks on a worker until the queue is empty or the token is
         /// cancelled: each tick moves the main series' bars and the scripts run in real time.
         /// </summary>
@@ -559,10 +571,22 @@ namespace GalteVan.Core.DataCalc
         /// (a new bar, the last bar updated, or the bar type's builder changes), bars that closed
         /// are calculated, and with OnEachTick / OnPriceChange the open bar is calculated on every
         /// tick. OnTickUpdate sees every tick. A tick of an extra series only moves that series'
-        /// bars: the scripts get its closed bars with the main bar they close with.
+        /// bars: the scripts get its closed bars with the main bar they close with. A DxFeed trade
+        /// that the series took before its connection connected again, replayed, is dropped.
         /// </summary>
         private void ProcessTick(ICandle tick, int seriesIndex)
         {
+            if (!tick.IsAggVolume && Connection?.Client is DxFeedClient)
+            {
+                if (_lastTrades.TryGetValue(seriesIndex, out var taken) && taken.Replayed && tick.t <= taken.Time)
+                {
+                    Interlocked.Increment(ref _rejectedTickCount);
+                    return;
+                }
+
+                _lastTrades[seriesIndex] = (tick.t, false);
+            }
+
             if (State != State.RealTime)
             {
                 if (State != State.Historical)
