@@ -692,7 +692,6 @@ namespace GalteVan.Tests
             var series = Series(symbol, DataSeriesType.Minute);
             series.PeriodStart = slot.Date;
             series.PeriodEnd = slot.AddHours(1);
-            var zone = Environment.GetEnvironmentVariable("TZ");
             try
             {
                 // As the chart window adds the script: its series loaded (and stored), then opened again after 1 @99 and, in the next slot, 0.5 @102.
@@ -702,11 +701,11 @@ namespace GalteVan.Tests
                     // Opened again on a machine in New York time (TZ is read again once the cached zone is
                     // cleared); the zone is the process's, so it is set for that opening only.
                     if (open == 1)
-                        SetTimeZone("America/New_York");
+                        TestHome.SetTimeZone("America/New_York");
                     var context = new DataCalcContext(series, connection);
                     context.AddScript(new FiveMinuteSeries());
                     await context.LoadPendingDataSeriesAsync();
-                    SetTimeZone(zone);
+                    TestHome.SetTimeZone(null);
                     bars = context.ExtraDataSeries[0].Candles.ToArray();
                     if (open == 0)
                         _server.AddTrades(symbol, new BinanceStandInTrade(slot.AddSeconds(130), 99, 1), new BinanceStandInTrade(slot.AddSeconds(310), 102, 0.5m));
@@ -716,14 +715,8 @@ namespace GalteVan.Tests
             }
             finally
             {
-                SetTimeZone(zone);
+                TestHome.SetTimeZone(null);
                 TestStore.Delete(symbol);
-            }
-
-            static void SetTimeZone(string name)
-            {
-                Environment.SetEnvironmentVariable("TZ", name);
-                TimeZoneInfo.ClearCachedData();
             }
         }
 
@@ -886,7 +879,7 @@ namespace GalteVan.Tests
             Assert.True(await WaitUntil(() => _server.StreamCount("btcusdt@kline_1m") == 0 && _server.StreamCount("btcusdt@kline_5m") == 0 && _server.StreamCount("ethusdt@kline_1m") == 0));
         }
 
-        private sealed class FiveMinuteSeries : IndicatorBase
+        internal sealed class FiveMinuteSeries : IndicatorBase
         {
             public override void OnStateChanged()
             {

@@ -15,6 +15,7 @@ using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
+using GalteVan.Core.Managers;
 using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using HyperliquidStandIn;
@@ -42,6 +43,7 @@ namespace GalteVan.Tests
 
         public async Task DisposeAsync()
         {
+            TestHome.SetTimeZone(null);
             foreach (var connection in Session.Instance.ConfiguredConnections.Where(x => _rows.Contains(x.Id)).ToList())
             {
                 await connection.DisconnectAsync();
@@ -165,9 +167,13 @@ namespace GalteVan.Tests
             Assert.Single(sevenMinuteCandles);
         }
 
-        [Fact]
-        public async Task Chart_OfOneMinute_OpenedWithinAMinute_OpensItsBarAtTheMinutesFirstTrade_AndAStrategyAddedToTheOpenChartGetsEachBarOnce()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        [InlineData("Asia/Tokyo")]
+        public async Task Chart_OfOneMinute_OpenedWithinAMinute_OpensItsBarAtTheMinutesFirstTrade_AndAStrategyAddedToTheOpenChartGetsEachBarOnce(string zone)
         {
+            TestHome.SetTimeZone(zone);
             var server = await Server();
             var connection = await Load(server);
             WaitFor(() => connection.IsConnected);
@@ -207,9 +213,12 @@ namespace GalteVan.Tests
             Session.Instance.Strategies.Remove(strategy);
         }
 
-        [Fact]
-        public async Task SevenMinuteChart_AndAScriptsSevenMinuteSeries_AreMadeFromOneMinuteCandles_WithTheMinuteUnderWay()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        public async Task SevenMinuteChart_AndAScriptsSevenMinuteSeries_AreMadeFromOneMinuteCandles_WithTheMinuteUnderWay(string zone)
         {
+            TestHome.SetTimeZone(zone);
             // The minute under way stays under way while the history loads.
             while (DateTime.UtcNow.Second >= 45)
                 await Task.Delay(200);
@@ -246,11 +255,13 @@ namespace GalteVan.Tests
                 // A 1-minute series has the minute under way too, still forming.
                 var last = (await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(Series(coin, 1), minute, series.PeriodEnd))).Last();
                 Assert.Equal((minute, 1.5, false), (last.Time, last.Volume!.Value, last.IsClosed));
-                // A script's AddDataSeries(Minute, 7) on a 1-minute chart loads the same bars.
+                // A script's AddDataSeries(Minute, 7) on a 1-minute chart loads the same bars, and stores them.
                 var scripted = new DataCalcContext(new DataSeriesParams { Instrument = series.Instrument, DataSeriesType = DataSeriesType.Minute, PeriodStart = series.PeriodStart, PeriodEnd = series.PeriodEnd }, connection);
                 scripted.AddScript(new BinanceTests.SevenMinuteSeries());
                 await scripted.LoadPendingDataSeriesAsync();
                 Assert.Equal(bars, scripted.ExtraDataSeries[0].Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                var stored = await new HistoricalDataManager(scripted).GetData(series, default, true, false, false);
+                Assert.Equal(bars, stored.Select(x => (x.Time, x.Open!.Value, x.High!.Value, x.Low!.Value, x.Close!.Value, x.Volume!.Value)));
             }
             finally
             {

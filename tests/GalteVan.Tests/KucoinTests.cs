@@ -61,6 +61,7 @@ namespace GalteVan.Tests
 
         public async Task DisposeAsync()
         {
+            TestHome.SetTimeZone(null);
             foreach (var connection in Session.Instance.ConfiguredConnections.Where(x => _rows.Contains(x.Id)).ToList())
             {
                 await connection.DisconnectAsync();
@@ -416,17 +417,25 @@ namespace GalteVan.Tests
             Session.Instance.Strategies.Remove(strategy);
         }
 
-        [Fact]
-        public async Task SevenMinuteChart_AndAScriptsSevenMinuteSeries_AreMadeFromOneMinuteCandles_AndTheChartFollowsTheLiveKlines()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        [InlineData(null, "USDTM")]
+        [InlineData("Asia/Tokyo", "USDTM")]
+        public async Task SevenMinuteChart_AndAScriptsSevenMinuteSeries_AreMadeFromOneMinuteCandles_AndTheChartFollowsTheLiveKlines(string zone, string quote = "-USDT")
         {
-            var symbol = TestStore.NewSymbol("KS") + "-USDT";
+            TestHome.SetTimeZone(zone);
+            var symbol = TestStore.NewSymbol("KS") + quote;
+            var futures = quote == "USDTM";
+            if (futures)
+                _server.AddFuturesContract(new KucoinFuturesContract(symbol, "XBT", "USDT", 0.1m, 1m, 0.001m, 100, 1000000m, 1000000m));
             var ten = new DateTime(2025, 1, 15, 10, 0, 0, DateTimeKind.Utc);
             // 09:59, 10:06 and 10:13 open 7-minute slots. Before opening: 10:04 trades 1 @100, 10:06 2 @101, 10:07 1 @103.
             _server.AddTrade(symbol, 100m, 1m, "buy", ten.AddMinutes(4.2));
             _server.AddTrade(symbol, 101m, 2m, "buy", ten.AddMinutes(6.3));
             _server.AddTrade(symbol, 103m, 1m, "buy", ten.AddMinutes(7.2));
             await _kucoin.ConnectAsync();
-            var instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Spot" };
+            var instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = futures ? "Futures" : "Spot" };
             var series = new DataSeriesParams { Instrument = instrument, DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 7, PeriodStart = ten.AddHours(-1), PeriodEnd = ten.AddHours(1) };
             var context = new DataCalcContext(series, _kucoin);
             context.LoadCandles((await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
@@ -437,7 +446,7 @@ namespace GalteVan.Tests
             try
             {
                 chart.Open();
-                await Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1min") == 1, "the chart's kline stream");
+                await Until(() => _server.SubscriberCount((futures ? "/contractMarket/limitCandle:" : "/market/candles:") + symbol + "_1min") == 1, "the chart's kline stream");
                 // Live, 10:08 trades 0.5 @99; 10:13 opens the next bar.
                 _server.AddTrade(symbol, 99m, 0.5m, "sell", ten.AddMinutes(8));
                 _server.AddTrade(symbol, 104m, 1m, "buy", ten.AddMinutes(13.1));

@@ -1,6 +1,7 @@
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
+using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common.Request;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Rithmic;
@@ -54,6 +55,7 @@ namespace GalteVan.Tests
 
         public async Task DisposeAsync()
         {
+            TestHome.SetTimeZone(null);
             foreach (var (rowId, connection) in _connections)
             {
                 await connection.DisconnectAsync();
@@ -294,6 +296,53 @@ namespace GalteVan.Tests
             RithmicSimulation.AddTrade("CME", "ESZ5", 5004, 1, DateTime.UtcNow);
             await Task.Delay(300);
             Assert.Single(received);
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        public async Task Chart_OfOneMinute_OpenedWithinAMinute_TakesTheLiveTrades_AndAScriptsFiveMinuteSeriesOpenedAgainFromTheStoreGetsTheTradeSince(string zone)
+        {
+            TestHome.SetTimeZone(zone);
+            // The chart opens within 10:09, which trades 5003x1 by then; 10:06, 10:07 and 10:08 trade 5000x1, 5001x2, 5002x3.
+            var slot = new DateTime(2025, 1, 15, 10, 5, 0, DateTimeKind.Utc);
+            for (var i = 1; i < 5; i++)
+                RithmicSimulation.AddTrade("CME", "ESZ5", 4999 + i, i == 4 ? 1 : i, slot.AddMinutes(i).AddSeconds(1));
+            var connection = await Connected();
+            var series = new DataSeriesParams { Instrument = Es(connection), DataSeriesType = DataSeriesType.Minute, DataSeriesValue = 1, PeriodStart = slot, PeriodEnd = slot.AddMinutes(9) };
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, slot, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            try
+            {
+                chart.Open();
+                // Live, 5004x2 and 5005x1: 10:09 is O5003 H5005 L5003 C5005 V4.
+                RithmicSimulation.AddTrade("CME", "ESZ5", 5004, 2, slot.AddMinutes(4.3));
+                RithmicSimulation.AddTrade("CME", "ESZ5", 5005, 1, slot.AddMinutes(4.6));
+                await Until(() => context.LastCandle.C == 5005 && context.LastCandle.V == 4, "the live trades");
+                chart.Close();
+                Assert.Equal(new[] { (slot.AddMinutes(1), 5000.0, 5000.0, 5000.0, 5000.0, 1.0), (slot.AddMinutes(2), 5001, 5001, 5001, 5001, 2), (slot.AddMinutes(3), 5002, 5002, 5002, 5002, 3), (slot.AddMinutes(4), 5003, 5005, 5003, 5005, 4) },
+                    context.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+
+                // A script's AddDataSeries(Minute, 5) loads 10:05 O5000 H5005 L5000 C5005 V10 and stores it; opened again after 5006x1: H5006 C5006 V11.
+                var bars = new List<(DateTime, double, double, double, double, double)>();
+                for (var open = 0; open < 2; open++)
+                {
+                    var scripted = new DataCalcContext(series, connection);
+                    scripted.AddScript(new BinanceTests.FiveMinuteSeries());
+                    await scripted.LoadPendingDataSeriesAsync();
+                    bars.AddRange(scripted.ExtraDataSeries[0].Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                    if (open == 0)
+                        RithmicSimulation.AddTrade("CME", "ESZ5", 5006, 1, slot.AddMinutes(4.8));
+                }
+
+                Assert.Equal(new[] { (slot, 5000.0, 5005.0, 5000.0, 5005.0, 10.0), (slot, 5000, 5006, 5000, 5006, 11) }, bars);
+            }
+            finally
+            {
+                TestStore.Delete("ESZ5");
+            }
         }
 
         [Fact]

@@ -39,6 +39,19 @@ namespace GalteVan.Tests
         }
 
         public static string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+
+        /// <summary>
+        /// Sets the process's zone (TZ, read again once the cached zone is cleared; null gives the
+        /// machine's back) and the program's TimeZone option, which follows that zone when not set.
+        /// </summary>
+        public static void SetTimeZone(string name)
+        {
+            Environment.SetEnvironmentVariable("TZ", name ?? MachineZone);
+            TimeZoneInfo.ClearCachedData();
+            SystemOptions.Instance.TimeZone = TimeZoneInfo.Local;
+        }
+
+        private static readonly string MachineZone = Environment.GetEnvironmentVariable("TZ");
     }
 
     /// <summary>

@@ -615,14 +615,13 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
         private static Candle MapLiveKlineCandle(HyperLiquidKline kline)
         {
-            // Exchange times are forced to UTC before converting to the user's configured time
-            // zone, so the conversion does not reject or shift unspecified kinds.
+            // Exchange times are forced to UTC, the zone of the history and the store.
             DateTime openUtc = EnsureUtc(kline.OpenTime);
             DateTime closeUtc = EnsureUtc(kline.CloseTime);
             return new Candle
             {
-                t = TimeZoneInfo.ConvertTimeFromUtc(openUtc, SystemOptions.Instance.TimeZone),
-                ct = TimeZoneInfo.ConvertTimeFromUtc(closeUtc, SystemOptions.Instance.TimeZone),
+                t = openUtc,
+                ct = closeUtc,
                 O = ToDouble(kline.OpenPrice),
                 H = ToDouble(kline.HighPrice),
                 L = ToDouble(kline.LowPrice),

@@ -180,9 +180,8 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 return null;
             }
 
-            var time = TimeZoneInfo.ConvertTimeFromUtc(
-                EnsureUtc(trade.Timestamp),
-                SystemOptions.Instance.TimeZone);
+            // In UTC, as the history and the store are.
+            var time = EnsureUtc(trade.Timestamp);
 
             var price = (double)trade.Price;
             var volume = (double)trade.Quantity;

@@ -156,15 +156,14 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
     }
 
     /// <summary>
-    /// Times of kind Unspecified or Local are relabelled as UTC without shifting, unlike EnsureUtc,
-    /// which converts them.
+    /// Chart times are UTC, as the history's and the store's. Times of kind Unspecified or Local
+    /// are relabelled as UTC without shifting, unlike EnsureUtc, which converts them.
     /// </summary>
     private static DateTime ToChartTime(DateTime utcTimestamp)
     {
-        var utc = utcTimestamp.Kind == DateTimeKind.Utc
+        return utcTimestamp.Kind == DateTimeKind.Utc
             ? utcTimestamp
             : DateTime.SpecifyKind(utcTimestamp, DateTimeKind.Utc);
-        return TimeZoneInfo.ConvertTimeFromUtc(utc, SystemOptions.Instance.TimeZone ?? TimeZoneInfo.Local);
     }
 
     private static long ToUnixSeconds(DateTime value)

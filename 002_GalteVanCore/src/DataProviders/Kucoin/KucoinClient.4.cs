@@ -541,8 +541,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
 
         private static DateTime ResolveProviderOpenTimeUtc(ICandle candle)
         {
-            // The stored provider UTC time wins over the chart time. Chart times may be in a
-            // configured local zone, where converting back can be ambiguous around clock changes.
+            // The stored provider UTC time wins over the chart time.
             if (candle is KucoinLiveCandle live && live.ProviderOpenTimeUtc != default)
             {
                 return EnsureUtc(live.ProviderOpenTimeUtc);

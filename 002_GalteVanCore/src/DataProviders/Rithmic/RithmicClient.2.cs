@@ -539,7 +539,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 // SubscribeToLive. When it is null, routing falls back to every subscription on
                 // the instrument.
                 var subscriptionKey = barInfo.Context?.ToString();
-                var barStartTime = ResolveLiveBarStartTime(barInfo);
+                var barStartTime = ResolveBarStartUtc(barInfo);
                 var barEndTime = ResolveLiveBarEndTime(barInfo, barStartTime, subscriptionKey);
 
                 AppendLiveBarToCache(barInfo, subscriptionKey);
@@ -827,21 +827,10 @@ namespace GalteVan.Core.DataProviders.Rithmic
             return AddBarInterval(startUtc, barType, barValue);
         }
 
-        private static DateTime ResolveLiveBarStartTime(BarInfo barInfo)
-        {
-            if (barInfo?.Type is BarType.BarTypeDaily or BarType.BarTypeWeekly &&
-                TryParseRithmicSpecifiedDate(barInfo.SpecifiedDate, out var specifiedDate))
-            {
-                return ConvertUtcToChartTime(DateTime.SpecifyKind(specifiedDate.Date, DateTimeKind.Utc));
-            }
-
-            return ConvertTimestamp(barInfo?.StartSsboe ?? 0, barInfo?.StartUsecs ?? 0);
-        }
-
         private static DateTime ResolveLiveBarEndTime(BarInfo barInfo, DateTime startTime, string subscriptionKey)
         {
             if (barInfo?.EndSsboe > 0)
-                return ConvertTimestamp(barInfo.EndSsboe, barInfo.EndUsecs);
+                return ConvertTimestampUtc(barInfo.EndSsboe, barInfo.EndUsecs);
 
             var barType = ResolveCacheBarType(barInfo);
             var barValue = 1;

@@ -642,7 +642,7 @@ public partial class RithmicClient : IDataProviderClient, IMarketDepthProvider, 
         if (!hasCallbacks)
             return;
 
-        DateTime timestamp = ConvertTimestamp(tradeInfo.Ssboe, tradeInfo.Usecs);
+        DateTime timestamp = ConvertTimestampUtc(tradeInfo.Ssboe, tradeInfo.Usecs);
         long size = tradeInfo.Size > 0 ? tradeInfo.Size : 0;
         // Each print becomes a one-trade, open partial candle with O=H=L=C set to the trade price.
         ICandle candle = new Candle

@@ -132,13 +132,14 @@ public sealed class ParquetMarketDataStore : IMarketDataStore
             ? (CandleOrigin)row.Origin.GetValueOrDefault()
             : default;
 
-        // Only Time is stored, so EventTime and CloseTime are rebuilt from it. A missing IsClosed
-        // reads as true.
+        // Only Time is stored, so EventTime and CloseTime are rebuilt from it; it reads as UTC, the
+        // zone it is written in. A missing IsClosed reads as true.
+        var time = DateTime.SpecifyKind(row.Time, DateTimeKind.Utc);
         return new Candle
         {
-            Time = row.Time,
-            EventTime = row.Time,
-            CloseTime = row.Time,
+            Time = time,
+            EventTime = time,
+            CloseTime = time,
             Sequence = row.Sequence,
             Count = row.Count,
             Open = row.Open,

@@ -956,13 +956,11 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
 
         private static DateTime ToChartTime(DateTime utcTimestamp)
         {
-            // Chart times use the configured time zone, or the local zone when none is set. An
-            // unspecified Kind is treated as UTC, because ConvertTimeFromUtc rejects local times.
-            var timeZone = SystemOptions.Instance.TimeZone ?? TimeZoneInfo.Local;
-            var utc = utcTimestamp.Kind == DateTimeKind.Utc
+            // Chart times are UTC, as the history's and the store's. An unspecified Kind is
+            // treated as UTC.
+            return utcTimestamp.Kind == DateTimeKind.Utc
                 ? utcTimestamp
                 : DateTime.SpecifyKind(utcTimestamp, DateTimeKind.Utc);
-            return TimeZoneInfo.ConvertTimeFromUtc(utc, timeZone);
         }
 
         /// <summary>
