@@ -827,6 +827,17 @@ namespace GalteVan.Core.DataProviders.Rithmic
             return AddBarInterval(startUtc, barType, barValue);
         }
 
+        private static DateTime ResolveLiveBarStartTime(BarInfo barInfo)
+        {
+            if (barInfo?.Type is BarType.BarTypeDaily or BarType.BarTypeWeekly &&
+                TryParseRithmicSpecifiedDate(barInfo.SpecifiedDate, out var specifiedDate))
+            {
+                return ConvertUtcToChartTime(DateTime.SpecifyKind(specifiedDate.Date, DateTimeKind.Utc));
+            }
+
+            return ConvertTimestamp(barInfo?.StartSsboe ?? 0, barInfo?.StartUsecs ?? 0);
+        }
+
         private static DateTime ResolveLiveBarEndTime(BarInfo barInfo, DateTime startTime, string subscriptionKey)
         {
             if (barInfo?.EndSsboe > 0)
