@@ -337,7 +337,7 @@ namespace GalteVan.Tests
                 var bars = new[] { (before, 290.0, 290.0, 290.0, 290.0, 1.0), (month, 300, 312, 300, 303, 3.75) };
                 WaitFor(() => strategy.FiveMinuteBars.Count == 2 && charts[0].DataCalcContext.LastCandle.V == 1.5);
                 Assert.Equal(bars.Append((next, 330, 331, 330, 331, 1.5)), charts[0].DataCalcContext.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
-                // The strategy is given the month before at Add, and this month once, whole, as the next one opens.
+                // The strategy is given the month before with the first minute that closes, and this month once, whole, as the next one opens.
                 Assert.Equal(bars, strategy.FiveMinuteBars);
             }
             finally
