@@ -137,6 +137,36 @@ namespace GalteVan.Tests
             return new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = 1, AskVolume = 1 };
         }
 
+        private static SimulatedCandle At(DateTime time, double price, double volume) =>
+            new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
+
+        /// <summary>
+        /// An XLF 1-minute chart from start (XLF traded x1 @50 two minutes ago) is open, and the chart
+        /// window adds a strategy with the week and month series of symbol, which traded the given
+        /// trades before the opening (the feed replays them); then the live batches come, a second
+        /// apart. The caller closes the chart and removes the strategy.
+        /// </summary>
+        private async Task<(Chart.Classes.Chart Chart, OtherSymbolMinutes Strategy)> WeekAndMonthOnAnOpenXlfChart(DxFeed connection, string symbol, DateTime start, SimulatedCandle[] traded, params (double Price, double Volume)[][] live)
+        {
+            var now = DateTime.UtcNow;
+            _server.AddCandles(symbol, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
+            SimulatedDxFeed.Publish(LiveAddress, symbol, traded);
+            _server.AddCandles("XLF", new DxFeedStandInCandle(now.AddMinutes(-2), 50, 50, 50, 50, 1));
+            var series = Series("XLF", DataSeriesType.Minute, 1, now.AddHours(1));
+            series.PeriodStart = start;
+            var context = new DataCalcContext(series, connection);
+            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+            context.Calculate();
+            var chart = new Chart.Classes.Chart(context);
+            chart.Open();
+            var strategy = new OtherSymbolMinutes { Symbol = symbol, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
+            await ChartWindowSteps.AddStrategy(chart, strategy);
+            var second = DateTime.UtcNow;
+            foreach (var batch in live)
+                SimulatedDxFeed.Publish(LiveAddress, symbol, batch.Select(x => At(second = second.AddSeconds(1), x.Price, x.Volume)).ToArray());
+            return (chart, strategy);
+        }
+
         /// <summary>
         /// A limit order for 10 on the connection's local paper account.
         /// </summary>
@@ -536,32 +566,16 @@ namespace GalteVan.Tests
             var now = DateTime.UtcNow;
             var monday = now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7));
             var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-            SimulatedCandle At(DateTime time, double price, double volume) => new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
             // Traded before the opening: 31.00 x100 four weeks back, 31.50 x200 the week before, this week 32.00 x300 and 32.20 x100.
             var traded = new[] { At(monday.AddDays(-27), 31, 100), At(monday.AddDays(-6), 31.5, 200), At(now.AddSeconds(-2), 32, 300), At(now.AddSeconds(-1), 32.2, 100) };
-            _server.AddCandles(symbol, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
-            SimulatedDxFeed.Publish(LiveAddress, symbol, traded);
-            _server.AddCandles("XLF", new DxFeedStandInCandle(now.AddMinutes(-2), 50, 50, 50, 50, 1));
 
-            // An XLF 1-minute chart is open; the chart window adds a strategy with the week and month series of the symbol,
-            // whose feed replays this week's trades (the week's live request starts on Monday).
-            var series = Series("XLF", DataSeriesType.Minute, 1, now.AddHours(1));
-            series.PeriodStart = monday.AddDays(-28);
-            var context = new DataCalcContext(series, connection);
-            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
-            context.Calculate();
-            var chart = new Chart.Classes.Chart(context);
-            chart.Open();
-            var strategy = new OtherSymbolMinutes { Symbol = symbol, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
+            // An XLF 1-minute chart from four weeks back is open; the strategy's week series of the symbol is fed this week's
+            // trades again (the week's live request starts on Monday). Live in the week: 32.40 x50; 32.10 x25 and 32.30 x25; 32.25 x100.
+            var (chart, strategy) = await WeekAndMonthOnAnOpenXlfChart(connection, symbol, monday.AddDays(-28), traded,
+                new[] { (32.4, 50.0) }, new[] { (32.1, 25.0), (32.3, 25.0) }, new[] { (32.25, 100.0) });
             try
             {
-                await ChartWindowSteps.AddStrategy(chart, strategy);
-                // Live in the week: 32.40 x50; 32.10 x25 and 32.30 x25; 32.25 x100.
-                var live = DateTime.UtcNow;
-                SimulatedDxFeed.Publish(LiveAddress, symbol, At(live.AddSeconds(1), 32.4, 50));
-                SimulatedDxFeed.Publish(LiveAddress, symbol, At(live.AddSeconds(2), 32.1, 25), At(live.AddSeconds(3), 32.3, 25));
-                SimulatedDxFeed.Publish(LiveAddress, symbol, At(live.AddSeconds(4), 32.25, 100));
-                var (weeks, months) = (context.ExtraDataSeries[0].Candles, context.ExtraDataSeries[1].Candles);
+                var (weeks, months) = (chart.DataCalcContext.ExtraDataSeries[0].Candles, chart.DataCalcContext.ExtraDataSeries[1].Candles);
                 Assert.True(await WaitUntil(() => weeks[^1].C == 32.25 && months[^1].C == 32.25));
 
                 Assert.Equal(new[] { (monday.AddDays(-28), 31.0, 31.0, 31.0, 31.0, 100.0), (monday.AddDays(-7), 31.5, 31.5, 31.5, 31.5, 200), (monday, 32, 32.4, 32, 32.25, 600) },
@@ -591,33 +605,18 @@ namespace GalteVan.Tests
             var yesterday = now.Date.AddDays(-1);
             DateTime Monday(DateTime time) => time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7));
             DateTime First(DateTime time) => new DateTime(time.Year, time.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-            SimulatedCandle At(DateTime time, double price, double volume) => new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
             // Traded before the opening: 21000 x1 in the month before yesterday's, 21100 x2 in yesterday's week and month
             // (before yesterday but on its Monday or 1st), 21200 x3 and 21250 x1 just now; the feed replays them.
             var after = Monday(yesterday) > First(yesterday) ? Monday(yesterday) : First(yesterday);
             var traded = new[] { At(First(yesterday).AddDays(-11), 21000, 1), At(after.AddHours(1), 21100, 2), At(now.AddSeconds(-2), 21200, 3), At(now.AddSeconds(-1), 21250, 1) };
-            _server.AddCandles(futures, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
-            SimulatedDxFeed.Publish(LiveAddress, futures, traded);
-            _server.AddCandles("XLF", new DxFeedStandInCandle(now.AddMinutes(-2), 50, 50, 50, 50, 1));
 
-            // An XLF 1-minute chart from yesterday is open; the chart window adds a strategy with the futures' week and month series.
-            var series = Series("XLF", DataSeriesType.Minute, 1, now.AddHours(1));
-            series.PeriodStart = yesterday;
-            var context = new DataCalcContext(series, connection);
-            context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
-            context.Calculate();
-            var chart = new Chart.Classes.Chart(context);
-            chart.Open();
-            var strategy = new OtherSymbolMinutes { Symbol = futures, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
+            // An XLF 1-minute chart from yesterday is open; the strategy adds the futures' week and month series.
+            // Live: 21300 x1; 21150 x1 and 21280 x1; 21220 x2.
+            var (chart, strategy) = await WeekAndMonthOnAnOpenXlfChart(connection, futures, yesterday, traded,
+                new[] { (21300.0, 1.0) }, new[] { (21150.0, 1.0), (21280.0, 1.0) }, new[] { (21220.0, 2.0) });
             try
             {
-                await ChartWindowSteps.AddStrategy(chart, strategy);
-                // Live: 21300 x1; 21150 x1 and 21280 x1; 21220 x2.
-                var live = DateTime.UtcNow;
-                SimulatedDxFeed.Publish(LiveAddress, futures, At(live.AddSeconds(1), 21300, 1));
-                SimulatedDxFeed.Publish(LiveAddress, futures, At(live.AddSeconds(2), 21150, 1), At(live.AddSeconds(3), 21280, 1));
-                SimulatedDxFeed.Publish(LiveAddress, futures, At(live.AddSeconds(4), 21220, 2));
-                var (weeks, months) = (context.ExtraDataSeries[0].Candles, context.ExtraDataSeries[1].Candles);
+                var (weeks, months) = (chart.DataCalcContext.ExtraDataSeries[0].Candles, chart.DataCalcContext.ExtraDataSeries[1].Candles);
                 Assert.True(await WaitUntil(() => weeks[^1].C == 21220 && months[^1].C == 21220));
 
                 // Yesterday's week and month from their Monday and 1st, whole: with today's trades, or closed before today's.
