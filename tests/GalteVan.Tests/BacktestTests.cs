@@ -313,7 +313,11 @@ namespace GalteVan.Tests
         {
         }
 
-        public void Dispose() => TestStore.Delete(_symbol);
+        public void Dispose()
+        {
+            TestHome.SetTimeZone(null);
+            TestStore.Delete(_symbol);
+        }
 
         private DataSeriesParamsViewModel Series(HistoricalFillModel fillModel = HistoricalFillModel.OhlcStopFirst, Instrument instrument = null) => new DataSeriesParamsViewModel
         {
@@ -324,6 +328,18 @@ namespace GalteVan.Tests
         {
             runner ??= new BacktestRunner();
             return await runner.RunAsync(strategy, series, Day.Date, Day.Date);
+        }
+
+        /// <summary>
+        /// Imports the symbol's ticks of the dates as Data > Import historical tick file does, with minute and day bars.
+        /// </summary>
+        private async Task Import(string dates, params string[] lines)
+        {
+            var backtest = Session.Instance.EnsureBacktestConnection();
+            var file = Path.Combine(Path.GetTempPath(), $"{_symbol} {dates}.Last.txt");
+            File.WriteAllLines(file, lines);
+            await new HistoricalTickDataImporter().ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
+            File.Delete(file);
         }
 
         [Fact]
@@ -450,15 +466,8 @@ namespace GalteVan.Tests
         [Fact]
         public async Task AddDataSeries_OfTwoDays_IsMadeFromTheDayBarsThatTheImportMakesFromTicks()
         {
-            // As Data > Import historical tick file imports it, with minute and day bars.
-            var backtest = Session.Instance.EnsureBacktestConnection();
-            var file = Path.Combine(Path.GetTempPath(), _symbol + " 20250303-20250306.Last.txt");
-            File.WriteAllLines(file, new[]
-            {
-                "20250303 100000;100;1", "20250303 110000;105;2", "20250304 100000;103;1", "20250305 100000;104;1", "20250305 110000;109;1", "20250306 100000;107;3"
-            });
-            await new HistoricalTickDataImporter().ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
-            File.Delete(file);
+            await Import("20250303-20250306",
+                "20250303 100000;100;1", "20250303 110000;105;2", "20250304 100000;103;1", "20250305 100000;104;1", "20250305 110000;109;1", "20250306 100000;107;3");
 
             var result = await new BacktestRunner().RunAsync(new TwoDaySeries(), Series(), new DateTime(2025, 3, 3), new DateTime(2025, 3, 6));
 
@@ -470,12 +479,8 @@ namespace GalteVan.Tests
         [Fact]
         public async Task AddDataSeries_OfAWeekAndAMonth_AreMadeFromTheDayBarsThatTheImportMakesFromTicks()
         {
-            // As Data > Import historical tick file imports it, with minute and day bars (1 September 2025 is a Monday).
-            var backtest = Session.Instance.EnsureBacktestConnection();
-            var file = Path.Combine(Path.GetTempPath(), _symbol + " 20250901-20251001.Last.txt");
-            File.WriteAllLines(file, new[] { "20250901 100000;100;1", "20250903 110000;105;2", "20250908 100000;103;1", "20251001 100000;104;1" });
-            await new HistoricalTickDataImporter().ImportTickDataAutoAsync(file, "Historical Data", backtest.DataProviderId, backtest.Id, generateMinuteBars: true, generateDayBars: true);
-            File.Delete(file);
+            // 1 September 2025 is a Monday.
+            await Import("20250901-20251001", "20250901 100000;100;1", "20250903 110000;105;2", "20250908 100000;103;1", "20251001 100000;104;1");
 
             var result = await new BacktestRunner().RunAsync(new WeekAndMonthSeries(), Series(), new DateTime(2025, 9, 1), new DateTime(2025, 10, 1));
 
@@ -484,6 +489,40 @@ namespace GalteVan.Tests
                 result.Context.ExtraDataSeries[0].Candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
             Assert.Equal(new[] { (new DateTime(2025, 9, 1), 100d, 105d, 100d, 103d, 4d), (new DateTime(2025, 10, 1), 104, 104, 104, 104, 1) },
                 result.Context.ExtraDataSeries[1].Candles.Select(c => (c.t, c.O, c.H, c.L, c.C, c.V)));
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        [InlineData("Asia/Tokyo")]
+        public async Task ImportedTicks_AreTheDaysTickSeriesInABacktest_AndPlayOnAPlaybackChart_InAnyTimeZone(string zone)
+        {
+            // The importer names each tick's day file by its time taken as local, made UTC: in New York 5 March's ticks
+            // from 19:00 on are in the file of the 6th, in Tokyo those before 09:00 in the file of the 4th.
+            TestHome.SetTimeZone(zone);
+            await Import("20250304-20250306", "20250304 233000;99;1", "20250305 003000;100;1", "20250305 100000;101;1", "20250305 193000;102;1",
+                "20250305 210000;103;1", "20250305 233000;104;1", "20250306 003000;105;1", "20250306 100000;106;1");
+            var day = new DateTime(2025, 3, 5);
+            var ticks = new[] { (day.AddMinutes(30), 100d), (day.AddHours(10), 101), (day.AddHours(19.5), 102), (day.AddHours(21), 103), (day.AddHours(23.5), 104), (day.AddHours(24.5), 105), (day.AddHours(34), 106) };
+
+            // A backtest of the 1-tick series over 5 March: the day's five ticks.
+            var series = Series();
+            series.DataSeriesType = DataSeriesType.Tick;
+            var result = await new BacktestRunner().RunAsync(new AddOnce(), series, day, day);
+            Assert.Equal(ticks.Take(5), result.Context.Candles.Select(c => (c.t, c.C)));
+
+            // A playback 1-minute chart opened at 22:00 holds the ticks up to then; Go to date 6 March 10:30 plays the rest.
+            var playback = Session.Instance.EnsurePlaybackConnection();
+            playback.GoToDate(day.AddHours(22));
+            var chart = await PlaybackTests.OpenChart(playback, new DataSeriesParams { Instrument = TestStore.Stock(_symbol), PeriodStart = day, PeriodEnd = day.AddDays(2).AddTicks(-1) });
+            var candles = chart.DataCalcContext.Candles;
+            Assert.Equal(ticks.Take(4), candles.Select(c => (c.t, c.C)));
+            playback.GoToDate(day.AddHours(34.5));
+            for (var i = 0; i < 250 && candles.Count < 7; i++)
+                await Task.Delay(20);
+            Assert.Equal(ticks, candles.Select(c => (c.t, c.C)));
+            chart.Close();
+            Session.Instance.ConfiguredConnections.Remove(playback);
         }
 
         [Theory]
@@ -967,7 +1006,7 @@ namespace GalteVan.Tests
         /// calculated, then followed live (as ChartWindow does); with a strategy, then put on it as
         /// the chart window's Add strategy does.
         /// </summary>
-        private static async Task<Chart.Classes.Chart> OpenChart(ConnectionBase connection, DataSeriesParams parameters, StrategyBase strategy = null)
+        internal static async Task<Chart.Classes.Chart> OpenChart(ConnectionBase connection, DataSeriesParams parameters, StrategyBase strategy = null)
         {
             var context = new DataCalcContext(parameters, connection);
             if (connection is IDataProvider provider && connection.Client != null)

@@ -307,7 +307,8 @@ public class HistoricalDataManager
 
     /// <summary>
     /// Files are named by the day they hold (ticks, days) or by 1 January of the year they hold
-    /// (seconds, minutes, hours).
+    /// (seconds, minutes, hours); the importer names them by the UTC date of its times taken as
+    /// local, so a file may hold times of the day before or after its own, and those are read too.
     /// </summary>
     private static bool CoversRange(string name, DataSeriesType type, DateTime start, DateTime end)
     {
@@ -315,7 +316,7 @@ public class HistoricalDataManager
             return false;
 
         var last = IsYearFile(type) ? first.AddYears(1) : first.AddDays(1);
-        return first <= end && last > start.Date;
+        return first.AddDays(-1) <= end && last.AddDays(1) > start.Date;
     }
 
     private static bool IsYearFile(DataSeriesType type) =>
