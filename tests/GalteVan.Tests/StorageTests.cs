@@ -431,14 +431,15 @@ namespace GalteVan.Tests
             var minutes = Stored(_provider, "minute", "1", _symbol, "20250101");
             Assert.Equal(new[] { day1, day1.AddMinutes(1), day1.AddDays(1) }, minutes.Select(c => c.Time));
             Assert.Equal((2500.25, 2501d, 2499.5, 2499.5, 7d, 3), (minutes[0].Open!.Value, minutes[0].High!.Value, minutes[0].Low!.Value, minutes[0].Close!.Value, minutes[0].Volume!.Value, minutes[0].Count!.Value));
-            var days = Stored(_provider, "day", _symbol, "20250115");
+            // Day files are named by the UTC date of the bar's open taken as local, as tick files are.
+            var days = Stored(_provider, "day", _symbol, $"{day1.Date.ToUniversalTime():yyyyMMdd}");
             Assert.Equal((2500.25, 2502d, 2499.5, 2502d, 11d), (days[0].Open!.Value, days[0].High!.Value, days[0].Low!.Value, days[0].Close!.Value, days[0].Volume!.Value));
-            Assert.Single(Stored(_provider, "day", _symbol, "20250116"));
+            Assert.Single(Stored(_provider, "day", _symbol, $"{day1.Date.AddDays(1).ToUniversalTime():yyyyMMdd}"));
 
             var start = day1.ToUniversalTime();
             Assert.Equal(new[]
             {
-                ("Day", start.Date, start.Date.AddDays(1)),
+                ("Day", day1.Date.ToUniversalTime(), day1.Date.AddDays(1).ToUniversalTime()),
                 ("Minute", start, start.AddDays(1)),
                 ("Tick", start.Date, start.Date.AddDays(1).AddMilliseconds(-1)),
                 ("Tick", start.Date.AddDays(1), start.Date.AddDays(2).AddMilliseconds(-1))
