@@ -777,6 +777,53 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task TwoChartsAndAPaperOrder_KeptAcrossDisconnectAndConnect_EachGetTheTradeMadeWhileDisconnected()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress);
+            var (symbol, now) = ("INTC", DateTime.UtcNow);
+            var (minute, charts) = (new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc), new List<Chart.Classes.Chart>());
+            var next = minute.AddMinutes(1);
+            // INTC traded 1 @32.10 two minutes before the opening.
+            _server.AddCandles(symbol, new DxFeedStandInCandle(minute.AddMinutes(-2), 32.1, 32.1, 32.1, 32.1, 1));
+            try
+            {
+                // Two INTC 1-minute charts are open. At a connect the first subscribes again first; the second (and then the paper
+                // account) waits until the first has taken the feed's replay, where the feed is subscribed before all are in (a second at most).
+                foreach (var _ in new[] { 1, 2 })
+                {
+                    var series = Series(symbol, DataSeriesType.Minute, 1, minute.AddHours(1));
+                    var context = new DataCalcContext(series, connection);
+                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, minute.AddHours(-1), series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                    context.Calculate();
+                    charts.Add(new Chart.Classes.Chart(context));
+                    charts[^1].Open();
+                    if (charts.Count == 1)
+                        connection.PropertyChanged += (_, _) => SpinWait.SpinUntil(() => !connection.IsConnected || context.Candles[^1].V == 31, 1000);
+                }
+
+                // The paper account has a buy limit @32.00. In the next minute INTC trades 1 @32.05, then 30 @31.95 while disconnected.
+                var buy = await Place(connection, symbol, OrderAction.Buy, 32);
+                SimulatedDxFeed.Publish(LiveAddress, symbol, Tick(next.AddSeconds(5), 32.05));
+                Assert.True(await WaitUntil(() => charts.All(x => x.DataCalcContext.Candles.Count == 2)));
+                await connection.DisconnectAsync();
+                SimulatedDxFeed.Publish(LiveAddress, symbol, At(next.AddSeconds(8), 31.95, 30));
+                await connection.ConnectAsync();
+                await WaitUntil(() => charts.All(x => x.DataCalcContext.Candles[^1].V == 31) && buy.OrderState == OrderState.Filled);
+
+                // Each chart's minute holds both trades once; the buy fills at 31.95.
+                foreach (var chart in charts)
+                    Assert.Equal(new[] { (minute.AddMinutes(-2), 32.1, 32.1, 32.1, 32.1, 1.0), (next, 32.05, 32.05, 31.95, 31.95, 31) },
+                        chart.DataCalcContext.Candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal((OrderState.Filled, 31.95), (buy.OrderState, buy.FillPrice));
+            }
+            finally
+            {
+                charts.ForEach(x => x.Close());
+            }
+        }
+
+        [Fact]
         public async Task Chart_KeptOpenAcrossDisconnectAndConnect_FollowsTheLiveTradesAfterIt_AndItsStrategyIsGivenTheBars()
         {
             var connection = await Load();

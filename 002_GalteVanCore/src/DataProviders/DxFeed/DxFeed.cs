@@ -113,7 +113,9 @@ namespace GalteVan.Core.DataProviders.DxFeed
                 Client.ServerName = _options.ServerAddress;
                 if (await Client.Connect(new GetTokenRequest() { Login = _userName, Password = _password }))
                 {
-                    IsConnected = true;
+                    // The open charts and the local paper account subscribe again as the connect is
+                    // reported; the feed is subscribed once all are in, so each gets its replay.
+                    ((DxFeedClient)Client).SubscribeTogether(() => IsConnected = true);
                     LogController.Print("DxFeed successfully connected!", true);
                 }
                 else

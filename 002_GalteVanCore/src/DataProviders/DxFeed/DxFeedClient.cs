@@ -38,6 +38,11 @@ public class DxFeedClient : IDataProviderClient
     private readonly RequestClient _requestClient;
     private readonly ConcurrentDictionary<string, com.dxfeed.api.IDxSubscription> _subscriptions;
     private com.dxfeed.native.NativeConnection _nativeConnection;
+    /// <summary>
+    /// While a connect is reported (SubscribeTogether): the symbols of the native subscriptions
+    /// made meanwhile, added once every subscriber is in.
+    /// </summary>
+    private List<(com.dxfeed.api.IDxSubscription Subscription, com.dxfeed.api.candle.CandleSymbol Symbol)> _held;
     private TimeSpan _timestampOffset;
 
     #endregion
@@ -222,7 +227,8 @@ public class DxFeedClient : IDataProviderClient
                 }
 
                 // One native subscription per base symbol; further subscribers for the same symbol
-                // only add a callback to the existing listener.
+                // only add a callback to the existing listener. While a connect is reported, the
+                // symbol is added once all are in (SubscribeTogether).
                 if (!_subscriptions.ContainsKey(candleSymbol.BaseSymbol))
                 {
                     var listener = new LiveEventListener(callback);
@@ -232,7 +238,10 @@ public class DxFeedClient : IDataProviderClient
                     // throws; the exception is then only logged.
                     _subscriptions.TryAdd(candleSymbol.BaseSymbol, subscription);
                     _listeners.TryAdd(candleSymbol.BaseSymbol, listener);
-                    subscription.AddSymbol(candleSymbol);
+                    if (_held != null)
+                        _held.Add((subscription, candleSymbol));
+                    else
+                        subscription.AddSymbol(candleSymbol);
                 }
                 else
                 {
@@ -254,6 +263,38 @@ public class DxFeedClient : IDataProviderClient
             catch (Exception ex)
             {
                 LogController.Print("Subscribe to live DxFeed exception: " + ex.Message, true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reports a connect (connected), at which the open charts' series and then the local paper
+    /// feeds subscribe again, one after another, and adds their symbols to the native subscriptions
+    /// after it. The feed's replay of a symbol, which brings the trades made while disconnected,
+    /// goes to the callbacks its listener holds when it is delivered: so it reaches every
+    /// subscriber of the connect, once, not only those in before it came.
+    /// </summary>
+    public void SubscribeTogether(Action connected)
+    {
+        _held = new List<(com.dxfeed.api.IDxSubscription, com.dxfeed.api.candle.CandleSymbol)>();
+        try
+        {
+            connected();
+        }
+        finally
+        {
+            var held = _held;
+            _held = null;
+            foreach (var (subscription, symbol) in held)
+            {
+                try
+                {
+                    subscription.AddSymbol(symbol);
+                }
+                catch (com.dxfeed.api.DxException ex)
+                {
+                    LogController.Print("Subscribe to live DxFeed native exception: " + ex.Message, true);
+                }
             }
         }
     }
