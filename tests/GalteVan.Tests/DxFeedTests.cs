@@ -12,6 +12,7 @@ using GalteVan.Core.DataProviders.DxFeed.Models.Request;
 using GalteVan.Core.Enums;
 using GalteVan.Core.Interfaces;
 using GalteVan.Core.Market;
+using GalteVan.Core.ViewModels.DataSeries;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
 
@@ -42,6 +43,7 @@ namespace GalteVan.Tests
 
         public async Task DisposeAsync()
         {
+            TestHome.SetTimeZone(null);
             foreach (var connection in _connections)
             {
                 Session.Instance.ConfiguredConnections.Remove(connection);
@@ -141,26 +143,32 @@ namespace GalteVan.Tests
             new SimulatedCandle { Time = time, Count = 1, Open = price, High = price, Low = price, Close = price, Volume = volume };
 
         /// <summary>
-        /// An XLF 1-minute chart from start (XLF traded x1 @50 two minutes ago) is open, and the chart
+        /// An XLF 1-minute chart of range (XLF traded x1 @50 two minutes ago) is open, and the chart
         /// window adds a strategy with the week and month series of symbol, which traded the given
         /// trades before the opening (the feed replays them); then the live batches come, a second
         /// apart. The caller closes the chart and removes the strategy.
         /// </summary>
-        private async Task<(Chart.Classes.Chart Chart, OtherSymbolMinutes Strategy)> WeekAndMonthOnAnOpenXlfChart(DxFeed connection, string symbol, DateTime start, SimulatedCandle[] traded, params (double Price, double Volume)[][] live)
+        private async Task<(Chart.Classes.Chart Chart, OtherSymbolMinutes Strategy)> WeekAndMonthOnAnOpenXlfChart(DxFeed connection, string symbol, (DateTime Start, DateTime End) range, SimulatedCandle[] traded, params (double Price, double Volume)[][] live)
         {
             var now = DateTime.UtcNow;
             _server.AddCandles(symbol, traded.Select(x => new DxFeedStandInCandle(x.Time, x.Open, x.High, x.Low, x.Close, x.Volume)).ToArray());
             SimulatedDxFeed.Publish(LiveAddress, symbol, traded);
             _server.AddCandles("XLF", new DxFeedStandInCandle(now.AddMinutes(-2), 50, 50, 50, 50, 1));
-            var series = Series("XLF", DataSeriesType.Minute, 1, now.AddHours(1));
-            series.PeriodStart = start;
+            var series = Series("XLF", DataSeriesType.Minute, 1, range.End);
+            series.PeriodStart = range.Start;
             var context = new DataCalcContext(series, connection);
             context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, series.PeriodStart, series.PeriodEnd))).Select(Session.MapHistoricalCandle));
             context.Calculate();
             var chart = new Chart.Classes.Chart(context);
             chart.Open();
             var strategy = new OtherSymbolMinutes { Symbol = symbol, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
+            // The feed delivers once both series are subscribed (a receiver of another symbol holds its one delivery thread):
+            // of two subscribers of a symbol only the first is replayed to, the second only if that comes after it subscribed.
+            var held = new SemaphoreSlim(0);
+            connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("HOLD", DataSeriesType.Minute, periodEnd: now)), (_, _) => held.Wait());
+            SimulatedDxFeed.Publish(LiveAddress, "HOLD", At(now, 1, 1));
             await ChartWindowSteps.AddStrategy(chart, strategy);
+            held.Release();
             var second = DateTime.UtcNow;
             foreach (var batch in live)
                 SimulatedDxFeed.Publish(LiveAddress, symbol, batch.Select(x => At(second = second.AddSeconds(1), x.Price, x.Volume)).ToArray());
@@ -571,7 +579,7 @@ namespace GalteVan.Tests
 
             // An XLF 1-minute chart from four weeks back is open; the strategy's week series of the symbol is fed this week's
             // trades again (the week's live request starts on Monday). Live in the week: 32.40 x50; 32.10 x25 and 32.30 x25; 32.25 x100.
-            var (chart, strategy) = await WeekAndMonthOnAnOpenXlfChart(connection, symbol, monday.AddDays(-28), traded,
+            var (chart, strategy) = await WeekAndMonthOnAnOpenXlfChart(connection, symbol, (monday.AddDays(-28), now.AddHours(1)), traded,
                 new[] { (32.4, 50.0) }, new[] { (32.1, 25.0), (32.3, 25.0) }, new[] { (32.25, 100.0) });
             try
             {
@@ -595,9 +603,13 @@ namespace GalteVan.Tests
             }
         }
 
-        [Fact]
-        public async Task Strategy_OnAChartFromYesterday_GetsTheWeekAndMonthUnderWayThenWhole_WithTheirTradesBeforeTheChartsStart()
+        [Theory]
+        [InlineData(null, false)]
+        [InlineData(null, true)]
+        [InlineData("America/New_York", true)]
+        public async Task Strategy_OnAChartFromYesterday_GetsTheWeekAndMonthUnderWayThenWhole_WithTheirTradesBeforeTheChartsStartAndAfterItsEnd(string zone, bool endedYesterday)
         {
+            TestHome.SetTimeZone(zone);
             var connection = await Load();
             SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
             var futures = TestStore.NewSymbol("/NQM26");
@@ -610,9 +622,12 @@ namespace GalteVan.Tests
             var after = Monday(yesterday) > First(yesterday) ? Monday(yesterday) : First(yesterday);
             var traded = new[] { At(First(yesterday).AddDays(-11), 21000, 1), At(after.AddHours(1), 21100, 2), At(now.AddSeconds(-2), 21200, 3), At(now.AddSeconds(-1), 21250, 1) };
 
-            // An XLF 1-minute chart from yesterday is open; the strategy adds the futures' week and month series.
+            // An XLF 1-minute chart from yesterday is open, or one that ended yesterday (its dates typed as the chart window takes
+            // them: the trades just now are after its end, and only the feed's replay gives them); the strategy adds the futures'
+            // week and month series.
             // Live: 21300 x1; 21150 x1 and 21280 x1; 21220 x2.
-            var (chart, strategy) = await WeekAndMonthOnAnOpenXlfChart(connection, futures, yesterday, traded,
+            var range = endedYesterday ? DataSeriesParamsViewModel.NormalizeInclusiveCalendarRange(yesterday, yesterday) : (yesterday, now.AddHours(1));
+            var (chart, strategy) = await WeekAndMonthOnAnOpenXlfChart(connection, futures, range, traded,
                 new[] { (21300.0, 1.0) }, new[] { (21150.0, 1.0), (21280.0, 1.0) }, new[] { (21220.0, 2.0) });
             try
             {
@@ -625,7 +640,8 @@ namespace GalteVan.Tests
                     : new[] { (open, 21100.0, 21100.0, 21100.0, 21100.0, 2.0), (today, 21200, 21300, 21150, 21220, 9) };
                 Assert.Equal(Bars(Monday(yesterday), Monday(now)), weeks.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
                 Assert.Equal(Bars(First(yesterday), First(now)), months.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
-                Assert.Equal(Monday(yesterday) == Monday(now) ? Array.Empty<DateTime>() : new[] { Monday(yesterday) }, strategy.Given.Where(x => x.Series == 1).Select(x => x.Time));
+                // Given yesterday's week once closed; not on the chart that ended yesterday, which holds no XLF minute to give it with.
+                Assert.Equal(endedYesterday || Monday(yesterday) == Monday(now) ? Array.Empty<DateTime>() : new[] { Monday(yesterday) }, strategy.Given.Where(x => x.Series == 1).Select(x => x.Time));
             }
             finally
             {

@@ -145,7 +145,7 @@ namespace GalteVan.Core.DataCalc
         public void LoadCandles(IEnumerable<ICandle> rawCandles)
         {
             Candles = _processor.ProcessCandles(rawCandles ?? Array.Empty<ICandle>());
-            _loadedAt[Candles] = DateTime.UtcNow;
+            _loadedAt[Candles] = new[] { DateTime.UtcNow, DataSeriesParams.PeriodEnd }.Min();
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace GalteVan.Core.DataCalc
         {
             var series = new ExtraDataSeries(dataSeriesParams);
             series.Candles = series.Processor.ProcessCandles(rawCandles ?? Array.Empty<ICandle>());
-            _loadedAt[series.Candles] = DateTime.UtcNow;
+            _loadedAt[series.Candles] = new[] { DateTime.UtcNow, dataSeriesParams.PeriodEnd }.Min();
             ExtraDataSeries.Add(series);
             CurrentBarsBySeries = new int[ExtraDataSeries.Count + 1];
             return series;
@@ -661,13 +661,13 @@ namespace GalteVan.Core.DataCalc
         /// kline). Older ticks are dropped; on DxFeed, whose feed replays from the day before, a
         /// trade older than a last bar of snapshots (a loaded bar) shows that bar's own trades
         /// come again: they rebuild it. A week's or month's DxFeed feed replays from the bar's own
-        /// open, so no older trade tells it: there a trade from before the series was loaded is
-        /// one its bars hold, and is dropped.
+        /// open, so no older trade tells it: there a trade from before the series was loaded, and
+        /// not after its range's end, is one its bars hold, and is dropped.
         /// </summary>
         private void ApplyTimeBarTick(ObservableCollection<ICandle> candles, DataSeriesParams dataSeriesParams, ICandle tick)
         {
             var weekOrMonth = dataSeriesParams?.BarType == BarType.Time && dataSeriesParams.DataSeriesType is DataSeriesType.Week or DataSeriesType.Month;
-            if (weekOrMonth && !tick.IsAggVolume && Connection?.Client is DxFeedClient && _loadedAt.TryGetValue(candles, out var loadedAt) && tick.t < loadedAt)
+            if (weekOrMonth && !tick.IsAggVolume && Connection?.Client is DxFeedClient && _loadedAt.TryGetValue(candles, out var loadedAt) && tick.t <= loadedAt)
             {
                 Interlocked.Increment(ref _rejectedTickCount);
                 return;
