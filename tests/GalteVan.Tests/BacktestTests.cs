@@ -1269,12 +1269,69 @@ namespace GalteVan.Tests
                 Assert.Equal(expected, script.Given);
             }
         }
+
+        /// <summary>
+        /// A symbol's 2-month series (slots from January) on a chart and in a strategy. Trades, with
+        /// S the 2-month slot now falls in ("11-01"): 1 @80 on the 15th of the third month before S
+        /// ("15 Aug"), 2 @90 on the 10th of the month before S ("10 Oct"), 1 @95 as S opens, then
+        /// 1 @100, 0.5 @104 and 1 @101 in the last seconds. A 1-day chart from the 10th of the fourth
+        /// month before S ("10 Jul") and then a 2-month chart from that day are opened as the main
+        /// window opens them (the 2-month one from the open of its bar, HistoricalDataManager.RangeStart),
+        /// and the chart window adds to the 1-day chart a strategy that asks for the 2-month series,
+        /// each step once the last is followed (followed); then a live 0.5 @106. The chart and the
+        /// strategy's series hold 07-01 V1, 09-01 V2 and 11-01 O95 H106 L95 C106 V4; the strategy is
+        /// given 07-01 and 09-01.
+        /// </summary>
+        internal static async Task TwoMonthSeriesOnAChartAndInAStrategy<T>(T connection, Instrument instrument, Action<decimal, decimal, DateTime> trade, Func<Task> followed) where T : IConnection, IDataProvider
+        {
+            var now = DateTime.UtcNow;
+            var slot = HistoricalDataManager.Slot(now, TimeSpan.Zero, 2);
+            var (july, september) = (slot.AddMonths(-4), slot.AddMonths(-2));
+            trade(80m, 1m, july.AddMonths(1).AddDays(14));
+            trade(90m, 2m, september.AddMonths(1).AddDays(9));
+            trade(95m, 1m, slot.AddSeconds(1));
+            trade(100m, 1m, now.AddSeconds(-3));
+            trade(104m, 0.5m, now.AddSeconds(-2));
+            trade(101m, 1m, now.AddSeconds(-1));
+            var charts = new List<Chart.Classes.Chart>();
+            foreach (var (type, value) in new[] { (DataSeriesType.Day, 1), (DataSeriesType.Month, 2) })
+            {
+                var series = new DataSeriesParams { Instrument = instrument, DataSeriesType = type, DataSeriesValue = value, PeriodStart = july.AddDays(9), PeriodEnd = slot.AddMonths(2) };
+                var context = new DataCalcContext(series, connection);
+                context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, HistoricalDataManager.RangeStart(series, series.PeriodStart), series.PeriodEnd))).Select(Session.MapHistoricalCandle));
+                context.Calculate();
+                charts.Add(new Chart.Classes.Chart(context));
+                charts[^1].Open();
+                await followed();
+            }
+
+            var strategy = new BarRecorder { Months = 2 };
+            try
+            {
+                await AddStrategy(charts[0], strategy);
+                await followed();
+                trade(106m, 0.5m, DateTime.UtcNow);
+                var twoMonths = new[] { charts[1].DataCalcContext.Candles, charts[0].DataCalcContext.ExtraDataSeries[0].Candles };
+                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && twoMonths.Any(candles => candles.LastOrDefault()?.C != 106);)
+                    await Task.Delay(50);
+
+                var bars = new[] { (july, 80.0, 80.0, 80.0, 80.0, 1.0), (september, 90, 90, 90, 90, 2), (slot, 95, 106, 95, 106, 4) };
+                Assert.All(twoMonths, candles => Assert.Equal(bars, candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V))));
+                Assert.Equal(bars[..2], strategy.FiveMinuteBars);
+            }
+            finally
+            {
+                charts.ForEach(chart => chart.Close());
+                Session.Instance.Strategies.Remove(strategy);
+                TestStore.Delete(instrument.Symbol);
+            }
+        }
     }
 
     /// <summary>
     /// Records each main-series bar it is given (OnBarClose): open time and volume, and in
-    /// BarsWithState the whole bar and the state it was given in. With FiveMinutes (Month) it asks
-    /// for a five-minute (month) series and records each bar of it it is given, as it reads then.
+    /// BarsWithState the whole bar and the state it was given in. With FiveMinutes (Months) it asks
+    /// for a five-minute (Months-month) series and records each bar of it it is given, as it reads then.
     /// </summary>
     internal sealed class BarRecorder : StrategyBase
     {
@@ -1291,14 +1348,14 @@ namespace GalteVan.Tests
 
         public bool FiveMinutes;
 
-        public bool Month;
+        public int Months;
 
         public override void OnStateChanged()
         {
             if (State == State.Configured && FiveMinutes)
                 AddDataSeries(DataSeriesType.Minute, 5, "");
-            if (State == State.Configured && Month)
-                AddDataSeries(DataSeriesType.Month, 1, "");
+            if (State == State.Configured && Months > 0)
+                AddDataSeries(DataSeriesType.Month, Months, "");
         }
 
         public override void OnBarUpdate()

@@ -323,7 +323,7 @@ namespace GalteVan.Tests
                 charts[^1].Open();
             }
 
-            var strategy = new BarRecorder { Month = true };
+            var strategy = new BarRecorder { Months = 1 };
             try
             {
                 await ChartWindowSteps.AddStrategy(charts[1], strategy);
@@ -346,6 +346,21 @@ namespace GalteVan.Tests
                 Session.Instance.Strategies.Remove(strategy);
                 TestStore.Delete(coin);
             }
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        public async Task TwoMonthChart_AndAStrategysTwoMonthSeries_HoldTwoMonthBarsFromJanuary_AndTheLiveTrade(string zone)
+        {
+            TestHome.SetTimeZone(zone);
+            var server = await Server();
+            var coin = TestStore.NewSymbol("H2");
+            server.AddPerp(coin, 2, 10, 100m);
+            var connection = await Load(server);
+            WaitFor(() => connection.IsConnected);
+            // The subscriptions are made in the background; they are given time to be confirmed.
+            await ChartWindowSteps.TwoMonthSeriesOnAChartAndInAStrategy(connection, new Instrument { Symbol = coin }, (price, size, time) => server.AddTrade(coin, true, price, size, time), () => Task.Delay(2000));
         }
 
         [Fact]

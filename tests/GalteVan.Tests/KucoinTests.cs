@@ -522,6 +522,19 @@ namespace GalteVan.Tests
             Assert.Equal((month, 100.0, 104.0, 99.0, 104.0, 4.5), (context.LastCandle.t, context.LastCandle.O, context.LastCandle.H, context.LastCandle.L, context.LastCandle.C, context.LastCandle.V));
         }
 
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        public async Task SpotTwoMonthChart_AndAStrategysTwoMonthSeries_HoldTwoMonthBarsFromJanuary_AndTheLiveDayKline(string zone)
+        {
+            TestHome.SetTimeZone(zone);
+            var symbol = TestStore.NewSymbol("K2") + "-USDT";
+            await _kucoin.ConnectAsync();
+            await ChartWindowSteps.TwoMonthSeriesOnAChartAndInAStrategy(_kucoin, new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Spot" },
+                (price, size, time) => _server.AddTrade(symbol, price, size, "buy", time),
+                () => Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1day") == 1, "the day klines"));
+        }
+
         [Fact]
         public async Task MarketDepth_SnapshotFromRest_ThenStreamedBooksAreCachedAndPublished()
         {

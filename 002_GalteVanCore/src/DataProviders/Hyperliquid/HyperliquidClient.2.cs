@@ -230,6 +230,8 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 .ToList();
             if (historicalRequest.BarLength is TimeSpan barLength)
                 candles = HistoricalDataManager.Aggregate(candles, barLength).ToList();
+            else if (historicalRequest.BarMonths is int barMonths)
+                candles = HistoricalDataManager.Aggregate(candles, TimeSpan.Zero, barMonths).ToList();
 
             return new HistoricalDataResponse { Candles = candles };
         }

@@ -278,7 +278,8 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
                 Interval = interval,
                 StartDate = startDate,
                 EndDate = endDate,
-                BarLength = length > GetIntervalDuration(interval) ? length : null
+                BarLength = length > GetIntervalDuration(interval) ? length : null,
+                BarMonths = dataSeriesParams.DataSeriesValue > 1 && interval == KlineInterval.OneMonth ? dataSeriesParams.DataSeriesValue : null
             };
         }
 

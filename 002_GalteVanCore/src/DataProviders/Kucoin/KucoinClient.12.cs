@@ -344,7 +344,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 EndDate = endDate,
                 IsCalendarMonth = dataSeriesParams.DataSeriesType == DataSeriesType.Month && granularityMinutes == 43200,
                 BarLength = length > TimeSpan.FromMinutes(granularityMinutes) ? length : null,
-                BarMonths = dataSeriesParams.DataSeriesType == DataSeriesType.Month && granularityMinutes < 43200 ? 1 : null
+                BarMonths = dataSeriesParams.DataSeriesType == DataSeriesType.Month && (granularityMinutes < 43200 || dataSeriesParams.DataSeriesValue > 1) ? Managers.HistoricalDataManager.BarMonths(dataSeriesParams) : null
             };
         }
 

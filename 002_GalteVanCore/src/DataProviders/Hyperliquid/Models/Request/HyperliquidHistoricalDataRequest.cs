@@ -8,7 +8,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid.Models.Request;
 /// <summary>
 /// Candles of one market and exchange interval between two times; a time without a kind is read
 /// as local time. A length that is no exchange interval is asked as the interval that divides it
-/// and made into bars of its length (BarLength).
+/// and made into bars of its length (BarLength; months: BarMonths).
 /// </summary>
 public sealed class HyperliquidHistoricalDataRequest : IRequest
 {
@@ -21,6 +21,8 @@ public sealed class HyperliquidHistoricalDataRequest : IRequest
     public DateTime EndDate { get; set; }
 
     public TimeSpan? BarLength { get; set; }
+
+    public int? BarMonths { get; set; }
 
     public CancellationToken CancellationToken { get; set; }
 }
