@@ -8,6 +8,7 @@ using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
 using GalteVan.Core.DataCalc;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.DxFeed;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Interfaces;
 
@@ -61,7 +62,16 @@ public class Chart
         }
 
         _client = client;
+        // On DxFeed the series of one symbol share its feed, whose replay goes to those subscribed
+        // when it comes: the symbols are added once all the series are in.
+        if (client is DxFeedClient dxFeed)
+            dxFeed.SubscribeTogether(() => Subscribe(client));
+        else
+            Subscribe(client);
+    }
 
+    private void Subscribe(IDataProviderClient client)
+    {
         for (var series = _liveRequests.Count; series <= DataCalcContext.ExtraDataSeries.Count; series++)
         {
             var request = DataCalcContext.GetLiveRequest(series == 0 ? DataCalcContext.DataSeriesParams : DataCalcContext.ExtraDataSeries[series - 1].DataSeriesParams);

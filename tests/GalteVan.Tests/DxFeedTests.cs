@@ -162,13 +162,7 @@ namespace GalteVan.Tests
             var chart = new Chart.Classes.Chart(context);
             chart.Open();
             var strategy = new OtherSymbolMinutes { Symbol = symbol, Types = new[] { DataSeriesType.Week, DataSeriesType.Month } };
-            // The feed delivers once both series are subscribed (a receiver of another symbol holds its one delivery thread):
-            // of two subscribers of a symbol only the first is replayed to, the second only if that comes after it subscribed.
-            var held = new SemaphoreSlim(0);
-            connection.Client.SubscribeToLive(connection.Client.GetLiveDataRequest(Series("HOLD", DataSeriesType.Minute, periodEnd: now)), (_, _) => held.Wait());
-            SimulatedDxFeed.Publish(LiveAddress, "HOLD", At(now, 1, 1));
             await ChartWindowSteps.AddStrategy(chart, strategy);
-            held.Release();
             var second = DateTime.UtcNow;
             foreach (var batch in live)
                 SimulatedDxFeed.Publish(LiveAddress, symbol, batch.Select(x => At(second = second.AddSeconds(1), x.Price, x.Volume)).ToArray());

@@ -39,8 +39,8 @@ public class DxFeedClient : IDataProviderClient
     private readonly ConcurrentDictionary<string, com.dxfeed.api.IDxSubscription> _subscriptions;
     private com.dxfeed.native.NativeConnection _nativeConnection;
     /// <summary>
-    /// While a connect is reported (SubscribeTogether): the symbols of the native subscriptions
-    /// made meanwhile, added once every subscriber is in.
+    /// While subscribers subscribe together (SubscribeTogether): the symbols of the native
+    /// subscriptions made meanwhile, added once every subscriber is in.
     /// </summary>
     private List<(com.dxfeed.api.IDxSubscription Subscription, com.dxfeed.api.candle.CandleSymbol Symbol)> _held;
     private TimeSpan _timestampOffset;
@@ -227,7 +227,7 @@ public class DxFeedClient : IDataProviderClient
                 }
 
                 // One native subscription per base symbol; further subscribers for the same symbol
-                // only add a callback to the existing listener. While a connect is reported, the
+                // only add a callback to the existing listener. While several subscribe together, the
                 // symbol is added once all are in (SubscribeTogether).
                 if (!_subscriptions.ContainsKey(candleSymbol.BaseSymbol))
                 {
@@ -268,18 +268,25 @@ public class DxFeedClient : IDataProviderClient
     }
 
     /// <summary>
-    /// Reports a connect (connected), at which the open charts' series and then the local paper
-    /// feeds subscribe again, one after another, and adds their symbols to the native subscriptions
-    /// after it. The feed's replay of a symbol, which brings the trades made while disconnected,
-    /// goes to the callbacks its listener holds when it is delivered: so it reaches every
-    /// subscriber of the connect, once, not only those in before it came.
+    /// Runs subscribe, in which several subscribers subscribe one after another (at a connect the
+    /// open charts' series and then the local paper feeds; a chart's series), and adds their
+    /// symbols to the native subscriptions after it (within an outer run, after that). The feed's
+    /// replay of a symbol, which brings the trades made while disconnected or since a series'
+    /// range ended, goes to the callbacks its listener holds when it is delivered: so it reaches
+    /// every subscriber of the run, once, not only those in before it came.
     /// </summary>
-    public void SubscribeTogether(Action connected)
+    public void SubscribeTogether(Action subscribe)
     {
+        if (_held != null)
+        {
+            subscribe();
+            return;
+        }
+
         _held = new List<(com.dxfeed.api.IDxSubscription, com.dxfeed.api.candle.CandleSymbol)>();
         try
         {
-            connected();
+            subscribe();
         }
         finally
         {
