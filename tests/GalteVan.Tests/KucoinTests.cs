@@ -536,6 +536,23 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task FuturesTwoMonthHistory_IsMadeOfTwoMonthBarsFromJanuary()
+        {
+            var symbol = TestStore.NewSymbol("KF") + "USDTM";
+            _server.AddFuturesContract(new KucoinFuturesContract(symbol, "SOL", "USDT", 0.01m, 1m, 0.1m, 20, 100000m, 100000m));
+            // 1 @80 and 2 @90 on the 15th of the second month of the two 2-month slots before the one now falls in; the
+            // futures month klines that hold them open within those slots.
+            var slot = HistoricalDataManager.Slot(DateTime.UtcNow, TimeSpan.Zero, 2);
+            _server.AddTrade(symbol, 80m, 1m, "buy", slot.AddMonths(-3).AddDays(14));
+            _server.AddTrade(symbol, 90m, 2m, "buy", slot.AddMonths(-1).AddDays(14));
+
+            var series = new DataSeriesParams { Instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Futures" }, DataSeriesType = DataSeriesType.Month, DataSeriesValue = 2 };
+            var candles = await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(series, slot.AddMonths(-4), slot.AddTicks(-1)));
+
+            Assert.Equal(new[] { (slot.AddMonths(-4), 80.0, 1.0), (slot.AddMonths(-2), 90.0, 2.0) }, candles.Select(c => (c.Time, c.Close!.Value, c.Volume!.Value)));
+        }
+
+        [Fact]
         public async Task MarketDepth_SnapshotFromRest_ThenStreamedBooksAreCachedAndPublished()
         {
             _server.SetOrderBook("BTC-USDT", new[] { (30000m, 1m), (29999m, 2m) }, new[] { (30001m, 1.5m), (30002m, 3m) });
