@@ -1002,8 +1002,8 @@ namespace GalteVan.Tests
         }
 
         /// <summary>
-        /// Opens a chart as MainWindow.OpenChart does: history from a connection that serves it,
-        /// calculated, then followed live (as ChartWindow does); with a strategy, then put on it as
+        /// Opens a chart as MainWindow.OpenChart does: history from a connection that serves it (a
+        /// week or month chart's from the open of the bar its start falls in), calculated, then followed live (as ChartWindow does); with a strategy, then put on it as
         /// the chart window's Add strategy does.
         /// </summary>
         internal static async Task<Chart.Classes.Chart> OpenChart(ConnectionBase connection, DataSeriesParams parameters, StrategyBase strategy = null)
@@ -1011,7 +1011,7 @@ namespace GalteVan.Tests
             var context = new DataCalcContext(parameters, connection);
             if (connection is IDataProvider provider && connection.Client != null)
             {
-                var request = connection.Client.GetHistoricalDataRequest(parameters, parameters.PeriodStart, parameters.PeriodEnd);
+                var request = connection.Client.GetHistoricalDataRequest(parameters, HistoricalDataManager.RangeStart(parameters, parameters.PeriodStart), parameters.PeriodEnd);
                 context.LoadCandles((await provider.GetHistoricalData(request)).Select(Session.MapHistoricalCandle));
             }
 
@@ -1321,7 +1321,7 @@ namespace GalteVan.Tests
         /// strategy's series hold 07-01 V1, 09-01 V2 and 11-01 O95 H106 L95 C106 V4; the strategy is
         /// given 07-01 and 09-01.
         /// </summary>
-        internal static async Task TwoMonthSeriesOnAChartAndInAStrategy<T>(T connection, Instrument instrument, Action<decimal, decimal, DateTime> trade, Func<Task> followed) where T : IConnection, IDataProvider
+        internal static async Task TwoMonthSeriesOnAChartAndInAStrategy(ConnectionBase connection, Instrument instrument, Action<decimal, decimal, DateTime> trade, Func<Task> followed)
         {
             var now = DateTime.UtcNow;
             var slot = HistoricalDataManager.Slot(now, TimeSpan.Zero, 2);
@@ -1335,12 +1335,7 @@ namespace GalteVan.Tests
             var charts = new List<Chart.Classes.Chart>();
             foreach (var (type, value) in new[] { (DataSeriesType.Day, 1), (DataSeriesType.Month, 2) })
             {
-                var series = new DataSeriesParams { Instrument = instrument, DataSeriesType = type, DataSeriesValue = value, PeriodStart = july.AddDays(9), PeriodEnd = slot.AddMonths(2) };
-                var context = new DataCalcContext(series, connection);
-                context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, HistoricalDataManager.RangeStart(series, series.PeriodStart), series.PeriodEnd))).Select(Session.MapHistoricalCandle));
-                context.Calculate();
-                charts.Add(new Chart.Classes.Chart(context));
-                charts[^1].Open();
+                charts.Add(await PlaybackTests.OpenChart(connection, new DataSeriesParams { Instrument = instrument, DataSeriesType = type, DataSeriesValue = value, PeriodStart = july.AddDays(9), PeriodEnd = slot.AddMonths(2) }));
                 await followed();
             }
 

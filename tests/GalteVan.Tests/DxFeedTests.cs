@@ -803,11 +803,9 @@ namespace GalteVan.Tests
                 foreach (var _ in new[] { 1, 2 })
                 {
                     var series = Series(symbol, DataSeriesType.Minute, 1, minute.AddHours(1));
-                    var context = new DataCalcContext(series, connection);
-                    context.LoadCandles((await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(series, minute.AddHours(-1), series.PeriodEnd))).Select(Session.MapHistoricalCandle));
-                    context.Calculate();
-                    charts.Add(new Chart.Classes.Chart(context));
-                    charts[^1].Open();
+                    series.PeriodStart = minute.AddHours(-1);
+                    charts.Add(await PlaybackTests.OpenChart(connection, series));
+                    var context = charts[^1].DataCalcContext;
                     if (charts.Count == 1)
                         connection.PropertyChanged += (_, _) => SpinWait.SpinUntil(() => !connection.IsConnected || context.Candles[^1].V == 31, 1000);
                 }
