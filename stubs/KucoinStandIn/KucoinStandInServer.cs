@@ -440,13 +440,16 @@ public sealed class KucoinStandInServer : IAsyncDisposable
             }).ToArray()));
     }
 
+    /// <summary>The month klines' length as the client asks them (futures granularity 43200); they run in calendar months (Floor).</summary>
+    private static readonly TimeSpan Month = TimeSpan.FromMinutes(43200);
+
     private static readonly Dictionary<string, TimeSpan> SpotCandleTypes = new(StringComparer.OrdinalIgnoreCase)
     {
         ["1min"] = TimeSpan.FromMinutes(1), ["3min"] = TimeSpan.FromMinutes(3), ["5min"] = TimeSpan.FromMinutes(5),
         ["15min"] = TimeSpan.FromMinutes(15), ["30min"] = TimeSpan.FromMinutes(30), ["1hour"] = TimeSpan.FromHours(1),
         ["2hour"] = TimeSpan.FromHours(2), ["4hour"] = TimeSpan.FromHours(4), ["6hour"] = TimeSpan.FromHours(6),
         ["8hour"] = TimeSpan.FromHours(8), ["12hour"] = TimeSpan.FromHours(12), ["1day"] = TimeSpan.FromDays(1),
-        ["1week"] = TimeSpan.FromDays(7)
+        ["1week"] = TimeSpan.FromDays(7), ["1month"] = Month
     };
 
     /// <summary>Rows [time s, open, close, high, low, volume, turnover] as strings, newest first, at most 1500.</summary>
@@ -492,7 +495,7 @@ public sealed class KucoinStandInServer : IAsyncDisposable
             trades.Sum(t => t.Size), trades.Sum(t => t.Size * t.Price));
 
     private static DateTime Floor(DateTime time, TimeSpan interval)
-        => new(time.Ticks - time.Ticks % interval.Ticks, DateTimeKind.Utc);
+        => interval == Month ? new(time.Year, time.Month, 1, 0, 0, 0, DateTimeKind.Utc) : new(time.Ticks - time.Ticks % interval.Ticks, DateTimeKind.Utc);
 
     private decimal LastPrice(string symbol)
     {

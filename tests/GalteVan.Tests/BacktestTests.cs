@@ -1310,18 +1310,20 @@ namespace GalteVan.Tests
         }
 
         /// <summary>
-        /// A symbol's 2-month series (slots from January) on a chart and in a strategy. Trades, with
-        /// S the 2-month slot now falls in ("11-01"): 1 @80 on the 15th of the third month before S
-        /// ("15 Aug"), 2 @90 on the 10th of the month before S ("10 Oct"), 1 @95 as S opens, then
-        /// 1 @100, 0.5 @104 and 1 @101 in the last seconds. A 1-day chart from the 10th of the fourth
-        /// month before S ("10 Jul") and then a 2-month chart from that day are opened as the main
-        /// window opens them (the 2-month one from the open of its bar, HistoricalDataManager.RangeStart),
-        /// and the chart window adds to the 1-day chart a strategy that asks for the 2-month series,
-        /// each step once the last is followed (followed); then a live 0.5 @106. The chart and the
-        /// strategy's series hold 07-01 V1, 09-01 V2 and 11-01 O95 H106 L95 C106 V4; the strategy is
-        /// given 07-01 and 09-01.
+        /// A symbol's 2-month series (slots from January) in a strategy, and a chart of chartMonths
+        /// months (2 or 1). Trades, with S the 2-month slot now falls in ("11-01"): 1 @80 on the 15th
+        /// of the third month before S ("15 Aug"), 2 @90 on the 10th of the month before S ("10 Oct"),
+        /// 1 @95 as S opens, then 1 @100, 0.5 @104 and 1 @101 in the last seconds. A 1-day chart from
+        /// the 10th of the fourth month before S ("10 Jul") and then the month chart from that day are
+        /// opened as the main window opens them (the month one from the open of its bar,
+        /// HistoricalDataManager.RangeStart), and the chart window adds to the 1-day chart a strategy
+        /// that asks for the 2-month series, each step once the last is followed (followed); then a
+        /// live 0.5 @106. The strategy's series, and a 2-month chart, hold 07-01 V1, 09-01 V2 and 11-01
+        /// O95 H106 L95 C106 V4; the strategy is given 07-01 and 09-01. A 1-month chart holds 08-01 V1,
+        /// 10-01 V2, then, where now is in S's second month ("12-15"), 11-01 V1 and 12-01 O100 H106 L100
+        /// C106 V3, else 11-01 as the 2-month bar.
         /// </summary>
-        internal static async Task TwoMonthSeriesOnAChartAndInAStrategy(ConnectionBase connection, Instrument instrument, Action<decimal, decimal, DateTime> trade, Func<Task> followed)
+        internal static async Task TwoMonthSeriesOnAChartAndInAStrategy(ConnectionBase connection, Instrument instrument, Action<decimal, decimal, DateTime> trade, Func<Task> followed, int chartMonths = 2)
         {
             var now = DateTime.UtcNow;
             var slot = HistoricalDataManager.Slot(now, TimeSpan.Zero, 2);
@@ -1333,7 +1335,7 @@ namespace GalteVan.Tests
             trade(104m, 0.5m, now.AddSeconds(-2));
             trade(101m, 1m, now.AddSeconds(-1));
             var charts = new List<Chart.Classes.Chart>();
-            foreach (var (type, value) in new[] { (DataSeriesType.Day, 1), (DataSeriesType.Month, 2) })
+            foreach (var (type, value) in new[] { (DataSeriesType.Day, 1), (DataSeriesType.Month, chartMonths) })
             {
                 charts.Add(await PlaybackTests.OpenChart(connection, new DataSeriesParams { Instrument = instrument, DataSeriesType = type, DataSeriesValue = value, PeriodStart = july.AddDays(9), PeriodEnd = slot.AddMonths(2) }));
                 await followed();
@@ -1345,12 +1347,16 @@ namespace GalteVan.Tests
                 await AddStrategy(charts[0], strategy);
                 await followed();
                 trade(106m, 0.5m, DateTime.UtcNow);
-                var twoMonths = new[] { charts[1].DataCalcContext.Candles, charts[0].DataCalcContext.ExtraDataSeries[0].Candles };
-                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && twoMonths.Any(candles => candles.LastOrDefault()?.C != 106);)
+                var monthly = new[] { charts[1].DataCalcContext.Candles, charts[0].DataCalcContext.ExtraDataSeries[0].Candles };
+                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && monthly.Any(candles => candles.LastOrDefault()?.C != 106);)
                     await Task.Delay(50);
 
                 var bars = new[] { (july, 80.0, 80.0, 80.0, 80.0, 1.0), (september, 90, 90, 90, 90, 2), (slot, 95, 106, 95, 106, 4) };
-                Assert.All(twoMonths, candles => Assert.Equal(bars, candles.Select(x => (x.t, x.O, x.H, x.L, x.C, x.V))));
+                var months = chartMonths == 2 ? bars
+                    : new[] { (july.AddMonths(1), 80.0, 80.0, 80.0, 80.0, 1.0), (september.AddMonths(1), 90, 90, 90, 90, 2) }.Concat(now.Month == slot.Month ? bars[2..]
+                        : new[] { (slot, 95.0, 95.0, 95.0, 95.0, 1.0), (slot.AddMonths(1), 100, 106, 100, 106, 3) }).ToArray();
+                Assert.Equal(months, monthly[0].Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
+                Assert.Equal(bars, monthly[1].Select(x => (x.t, x.O, x.H, x.L, x.C, x.V)));
                 Assert.Equal(bars[..2], strategy.FiveMinuteBars);
             }
             finally

@@ -535,21 +535,25 @@ namespace GalteVan.Tests
                 () => Until(() => _server.SubscriberCount($"/market/candles:{symbol}_1day") == 1, "the day klines"));
         }
 
-        [Fact]
-        public async Task FuturesTwoMonthHistory_IsMadeOfTwoMonthBarsFromJanuary()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("America/New_York")]
+        public async Task FuturesMonthChart_AndAStrategysTwoMonthSeries_HoldCalendarMonthBars_AndTheLiveMonthKline(string zone)
         {
+            TestHome.SetTimeZone(zone);
             var symbol = TestStore.NewSymbol("KF") + "USDTM";
-            _server.AddFuturesContract(new KucoinFuturesContract(symbol, "SOL", "USDT", 0.01m, 1m, 0.1m, 20, 100000m, 100000m));
-            // 1 @80 and 2 @90 on the 15th of the second month of the two 2-month slots before the one now falls in; the
-            // futures month klines that hold them open within those slots.
-            var slot = HistoricalDataManager.Slot(DateTime.UtcNow, TimeSpan.Zero, 2);
-            _server.AddTrade(symbol, 80m, 1m, "buy", slot.AddMonths(-3).AddDays(14));
-            _server.AddTrade(symbol, 90m, 2m, "buy", slot.AddMonths(-1).AddDays(14));
-
-            var series = new DataSeriesParams { Instrument = new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Futures" }, DataSeriesType = DataSeriesType.Month, DataSeriesValue = 2 };
-            var candles = await _kucoin.GetHistoricalData(Client.GetHistoricalDataRequest(series, slot.AddMonths(-4), slot.AddTicks(-1)));
-
-            Assert.Equal(new[] { (slot.AddMonths(-4), 80.0, 1.0), (slot.AddMonths(-2), 90.0, 2.0) }, candles.Select(c => (c.Time, c.Close!.Value, c.Volume!.Value)));
+            _server.AddFuturesContract(new KucoinFuturesContract(symbol, "ETH", "USDT", 0.01m, 1m, 0.01m, 20, 100000m, 100000m));
+            await _kucoin.ConnectAsync();
+            // The 1-day chart streams day klines, the month chart and the strategy's series month klines.
+            var followed = 0;
+            await ChartWindowSteps.TwoMonthSeriesOnAChartAndInAStrategy(_kucoin, new Instrument { Symbol = symbol, LocalSymbol = symbol, DpId = symbol, Exchanges = "Futures" },
+                (price, size, time) => _server.AddTrade(symbol, price, size, "buy", time),
+                () =>
+                {
+                    var months = followed++ > 0;
+                    return Until(() => _server.SubscriberCount($"/contractMarket/limitCandle:{symbol}_1day") == 1
+                        && (!months || _server.SubscriberCount($"/contractMarket/limitCandle:{symbol}_1month") == 1), "the day and month klines");
+                }, chartMonths: 1);
         }
 
         [Fact]
