@@ -93,9 +93,14 @@ namespace GalteVan.Core.Controllers
         {
             // Each field is swapped to null, so a repeated Complete() or Dispose() finds null and
             // returns without releasing the slot a second time.
-            var coordinator = Interlocked.Exchange(ref _coordinator, null);
             var run = Interlocked.Exchange(ref _run, null);
-            if (coordinator == null || run == null)
+            if (run == null)
+            {
+                return; // already completed (or Dispose()'d again)
+            }
+
+            var coordinator = Interlocked.Exchange(ref _coordinator, null);
+            if (coordinator == null)
             {
                 return; // already completed (or Dispose()'d again)
             }
