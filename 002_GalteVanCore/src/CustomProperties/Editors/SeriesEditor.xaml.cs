@@ -43,6 +43,7 @@ namespace GalteVan.Core.CustomProperties.Editors
             if (propertyItem.Instance is IndicatorBase currentIndicator)
             {
                 indicator = currentIndicator;
+                button.IsEnabled = true;
                 _dataCalcContext = indicator.GetDataCalcContext();
                 _selectSeriesViewModel = new SelectSeriesViewModel(_dataCalcContext);
                 // "Close" is shown when the indicator has no input set.
