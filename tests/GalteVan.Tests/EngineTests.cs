@@ -72,6 +72,19 @@ public class EngineTests
     }
 
     [Fact]
+    public void AnExtraSeriesWithNoBarsGivesBarZero()
+    {
+        var context = Context(10, 11);
+        context.AddExtraDataSeries(Params(30), Array.Empty<ICandle>());
+        var plain = new AlignRecorder { AskForSeries = false };
+        context.AddScript(plain);
+
+        context.Calculate();
+
+        Assert.Equal(new[] { 0, 0 }, plain.ExtraBars);
+    }
+
+    [Fact]
     public async Task SdkStrategyRunsThroughItsHost()
     {
         var context = Context(10, 11, 12, 13, 12);

@@ -71,7 +71,7 @@ namespace GalteVan.Core.DataCalc
             var count = DataCalcContext.ExtraDataSeries[idx].Candles.Count;
             var currentDay = true;
 
-            while (DataCalcContext.ExtraDataSeries[idx].Candles[exIndex].ct <= exDateTime)
+            while (exIndex < count && DataCalcContext.ExtraDataSeries[idx].Candles[exIndex].ct <= exDateTime)
             {
                 var timeX = DataCalcContext.ExtraDataSeries[idx].Candles[exIndex].ct.ToUniversalTime().Date;
                 var timeY = exDateTime.ToUniversalTime().Date;
