@@ -37,8 +37,12 @@ public sealed class ClassicRenkoBarBuilder : IBarBuilder
 
     public void Reset(BarBuilderContext context)
     {
-        // The epsilon floor keeps _brickSize above zero, so the brick loops below always end.
-        double tickSize = Math.Max(context?.TickSize ?? 0.01, double.Epsilon);
+        // A missing or non-positive tick size falls back to the default, so each brick step moves the price and the loops below end.
+        double tickSize = context?.TickSize ?? 0.01;
+        if (!(tickSize > 0))
+        {
+            tickSize = 0.01;
+        }
         int brickTicks = Math.Max(1, context?.DataSeriesParams?.DataSeriesValue ?? DefaultBrickTicks);
         _brickSize = brickTicks * tickSize;
         _lastClose = null;
