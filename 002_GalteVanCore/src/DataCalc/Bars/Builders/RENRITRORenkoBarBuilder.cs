@@ -92,8 +92,9 @@ public sealed class RENRITRORenkoBarBuilder : IBarBuilder
         UniRenkoCandle? candle = _processor!.GetCurrentBrick();
         if (candle is not null && candle.TickCount > 1 && !candle.IsClosed)
         {
+            BarUpdate update = _currentPublished ? BarUpdate.UpdateLast(candle) : BarUpdate.Add(candle);
             _currentPublished = true;
-            return [BarUpdate.Add(candle)];
+            return [update];
         }
 
         return [];

@@ -72,8 +72,9 @@ public sealed class UniRenkoBarBuilder : IBarBuilder
         // least two ticks goes out.
         if (candle is not null && candle.TickCount > 1 && !candle.IsClosed)
         {
+            BarUpdate update = _currentPublished ? BarUpdate.UpdateLast(candle) : BarUpdate.Add(candle);
             _currentPublished = true;
-            return [BarUpdate.Add(candle)];
+            return [update];
         }
 
         return [];
