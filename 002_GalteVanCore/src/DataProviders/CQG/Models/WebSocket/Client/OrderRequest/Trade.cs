@@ -21,13 +21,13 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest
         /// Contract ID of the trade
         /// </summary>
         [ProtoMember(2)]
-        public uint contract_id = 2;
+        public uint contract_id;
 
         /// <summary>
         /// Price correction value
         /// </summary>
         [ProtoMember(13)]
-        public double price_correct = 13;
+        public double price_correct;
 
         /// <summary>
         /// Trade UTC time (deprecated)
@@ -39,7 +39,7 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest
         /// Statement date
         /// </summary>
         [ProtoMember(3)]
-        public long StatementDate = 3;
+        public long StatementDate;
 
         /// <summary>
         /// Trade UTC timestamp
