@@ -292,13 +292,13 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest
         /// <summary>
         /// Current Good Thru Date in UTC
         /// </summary>
-        [ProtoMember(42)]
+        [ProtoMember(42, DataFormat = DataFormat.WellKnown)]
         public DateTime GoodThruUtcTimestamp { get; set; }
 
         /// <summary>
         /// Previous Good Thru Date in UTC when order is being updated
         /// </summary>
-        [ProtoMember(41)]
+        [ProtoMember(41, DataFormat = DataFormat.WellKnown)]
         public DateTime PrevGoodThruUtcTimestamp { get; set; }
 
         /// <summary>
