@@ -41,7 +41,7 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.Strategy
     /// Amount, in quantity of contracts, that should be shown to the market with each order.
     /// </summary>
     [ProtoMember(5)]
-    public decimal VisibleQty { get; set; }
+    public Decimal VisibleQty { get; set; } = new Decimal();
 
     /// <summary>
     /// Amount (in quantity of contracts) that should be shown to the market triggered by a 20% decrease.
