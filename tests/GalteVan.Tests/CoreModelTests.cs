@@ -512,6 +512,24 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void PriceIncrements_AreWrittenWithADecimalPoint_OnADecimalCommaMachine()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.Equal(("0.01", "0.001", "0.25"), (
+                    ProviderInstrumentMapper.ToInstrument(new BinanceInstrument { Symbol = "ETHUSDT", TickSize = 0.01 }, _connection)!.PriceIncrements,
+                    ProviderInstrumentMapper.ToInstrument(new HyperliquidInstrument { Symbol = "SOL", TickSize = 0.001 }, _connection)!.PriceIncrements,
+                    ProviderInstrumentMapper.ToInstrument(new RithmicInstrument { Symbol = "NQZ5", TickSize = 0.25 }, _connection)!.PriceIncrements));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void KucoinXbtContract_IsShownUnderBtc_AndKeepsTheVenueSymbolForRequests()
         {
             var xbt = new KucoinInstrument { Symbol = "XBTUSDTM", Type = KucoinMarketType.Futures, BaseAsset = "XBT", QuoteAsset = "USDT", TickSize = 0.1, Multiplier = 0.001 };

@@ -5,6 +5,7 @@ using GalteVan.Core.DataProviders.CQG.Models.Request;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Model.Model;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 
 namespace GalteVan.Core.DataProviders.CQG;
@@ -63,7 +64,7 @@ public class CQGInstrumentManager : BaseInstrumentManager<CQGInstrumentViewModel
                 Description = providerInstrumentVm.Description,
                 Multiplier = 0,
                 Type = TypeConvertTable.ContainsKey(providerInstrumentVm.InstrumentType) ? TypeConvertTable[providerInstrumentVm.InstrumentType] : providerInstrumentVm.InstrumentType,
-                PriceIncrements = providerInstrumentVm.TickSize.ToString(),
+                PriceIncrements = providerInstrumentVm.TickSize.ToString(CultureInfo.InvariantCulture),
                 ConnectionId = _connection.Id,
                 ProviderData = Serialize(providerInstrumentVm.DataModel)
             };

@@ -86,7 +86,7 @@ public static class ProviderInstrumentMapper
             Type = type,
             DpId = source.Symbol,
             Multiplier = 1.0,
-            PriceIncrements = source.TickSize.ToString(),
+            PriceIncrements = source.TickSize.ToString(CultureInfo.InvariantCulture),
             ProviderData = Serialize(source),
         };
     }
@@ -179,7 +179,7 @@ public static class ProviderInstrumentMapper
             Product = source.Symbol,
             DpId = source.Symbol,
             Multiplier = source.Multiplier,
-            PriceIncrements = source.TickSize.ToString(),
+            PriceIncrements = source.TickSize.ToString(CultureInfo.InvariantCulture),
             ProviderData = Serialize(source),
         };
     }
@@ -193,7 +193,7 @@ public static class ProviderInstrumentMapper
         // falls back to "0.01".
         var priceIncrements = !string.IsNullOrWhiteSpace(source.PriceIncrements)
             ? source.PriceIncrements
-            : source.TickSize > 0 ? source.TickSize.ToString() : "0.01";
+            : source.TickSize > 0 ? source.TickSize.ToString(CultureInfo.InvariantCulture) : "0.01";
 
         return new BaseInstrument()
         {

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Globalization;
 using GalteVan.Core.DataProviders.Interfaces;
 using GalteVan.Core.Controllers;
 using System.Windows.Threading;
@@ -65,7 +66,7 @@ public class HyperliquidInstrumentManager : BaseInstrumentManager<HyperliquidIns
             Product = providerInstrumentVm.Symbol,
             Description = providerInstrumentVm.Description,
             Multiplier = providerInstrumentVm.DataModel.Multiplier,
-            PriceIncrements = providerInstrumentVm.TickSize.ToString(),
+            PriceIncrements = providerInstrumentVm.TickSize.ToString(CultureInfo.InvariantCulture),
             ConnectionId = _connection.Id,
             ProviderData = Serialize(providerInstrumentVm.DataModel),
             Type = TypeConvertTable.ContainsKey(providerInstrumentVm.Type)
