@@ -466,6 +466,17 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task ImportingTheSameFileAgain_KeepsEveryTickOfASecond()
+        {
+            var file = TickFile("ticks.txt", "20250115 120000;100;1", "20250115 120000;101;2");
+
+            await _importer.ImportTickDataAsync(file, _symbol, _provider, _providerId, 1);
+            await _importer.ImportTickDataAsync(file, _symbol, _provider, _providerId, 1);
+
+            Assert.Equal(new double?[] { 100, 101 }, Stored(_provider, "tick", _symbol, "20250115").Select(t => t.Close));
+        }
+
+        [Fact]
         public async Task ImportTickDataAuto_TakesTheSymbolFromTheFileName_IntoTheImportedDataFolder()
         {
             var file = TickFile("ES 06-25 20250115-20250402.Last.txt", "20250115 120000;5000;1");

@@ -1186,15 +1186,14 @@ public class HistoricalTickDataImporter
             RaiseMessage($"Merging with existing data for {period:yyyy-MM-dd}...", "");
             // Read existing data and merge with new data (deduplicating by time)
             var existingCandles = _marketDataStore.Read(fileBasePath, mutexName);
-            // Existing candles come first and new ones after, so taking the last entry of each
-            // time group makes the imported candle replace a stored one with the same Time.
-            // Candles with different times are all kept, and the result is ordered by time again
+            // Stored entries whose Time also occurs in the imported data are replaced by all
+            // imported entries with that Time, so several ticks in the same second are kept.
+            // Candles with other times are all kept, and the result is ordered by time again
             // before writing.
+            var newTimes = new HashSet<DateTime>(newCandles.Where(candle => candle != null).Select(candle => candle.Time));
             newCandles = existingCandles
-                .Concat(newCandles)
-                .Where(candle => candle != null)
-                .GroupBy(candle => candle.Time)
-                .Select(group => group.Last())
+                .Where(candle => candle != null && !newTimes.Contains(candle.Time))
+                .Concat(newCandles.Where(candle => candle != null))
                 .OrderBy(candle => candle.Time)
                 .ToList();
         }
