@@ -97,7 +97,7 @@ namespace GalteVan.Core.DataProviders.DxFeed
             }
             catch (Common.GalteVanException e)
             {
-                throw new Exception(e.ErrorDetails.Message, e);
+                throw new Exception(e.ErrorDetails?.Message ?? e.Message, e);
             }
             catch (Exception ex)
             {
@@ -392,15 +392,15 @@ namespace GalteVan.Core.DataProviders.DxFeed
         }
 
         /// <summary>
-        /// Checked in order: 504 gives a timeout exception, 400 to 500 inclusive a bad-request
+        /// Checked in order: 504 gives a timeout exception, 400 to 499 inclusive a bad-request
         /// exception, other codes below 500 a generic one, and the rest a server exception; so 500
-        /// maps to bad request and 502 to server.
+        /// and 502 map to server.
         /// </summary>
         private Common.GalteVanException CreateGalteVanException(HttpStatusCode statusCode, Common.GalteVanError errorObject)
         {
             if (statusCode == HttpStatusCode.GatewayTimeout)
                 return new Common.GalteVanTimeoutException(errorObject);
-            if ((int)statusCode >= 400 && (int)statusCode <= 500)
+            if ((int)statusCode >= 400 && (int)statusCode < 500)
                 return new Common.GalteVanBadRequestException(errorObject);
             if ((int)statusCode < 500)
             {
