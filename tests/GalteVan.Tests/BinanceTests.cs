@@ -265,6 +265,26 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task GetHistoricalData_ForARangeGivenInNewYorkLocalTime_AsksTheSameMilliseconds()
+        {
+            _server.AddSymbol("BTCUSDT", "BTC", "USDT");
+            var connection = await Load();
+
+            TestHome.SetTimeZone("America/New_York");
+            try
+            {
+                await connection.GetHistoricalData(connection.Client.GetHistoricalDataRequest(Series("BTCUSDT", DataSeriesType.Minute, 5), Day.ToLocalTime(), Day.AddHours(9).ToLocalTime()));
+            }
+            finally
+            {
+                TestHome.SetTimeZone(null);
+            }
+
+            var query = Assert.Single(_server.Requests, x => x.StartsWith("/api/v3/klines"));
+            Assert.Contains($"&startTime={Ms(Day)}&endTime={Ms(Day.AddHours(9))}&", query);
+        }
+
+        [Fact]
         public async Task SeriesOfALengthWithNoBinanceInterval_LoadedAsTheProgramLoadsIt_IsMadeFromTheOneUnitKlinesOfItsType_AndStoredAsSuch()
         {
             var symbol = TestStore.NewSymbol("SV") + "USDT";
