@@ -645,6 +645,50 @@ namespace GalteVan.Tests
             }
         }
 
+        [Fact]
+        public async Task Archive_PeriodEndingInsideABar_KeepsTheStoredBarWhole_TwoDayBarsEveryOtherDay()
+        {
+            var server = await Server();
+            var previous = HyperliquidArchiveCandleBuilder.ArchiveBaseUrl;
+            HyperliquidArchiveCandleBuilder.ArchiveBaseUrl = server.BaseAddress.ToString().TrimEnd('/');
+            Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "AKIDEXAMPLE");
+            Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", "secret");
+            var hour = new DateTime(2023, 5, 1, 3, 0, 0, DateTimeKind.Utc);
+            server.AddArchiveFile("market_data/20230501/3/l2Book/BTC.lz4", Snapshots(hour, (10, 99, 101), (11, 103, 105)));
+            server.AddArchiveFile("market_data/20230502/3/l2Book/BTC.lz4", Snapshots(hour.AddDays(1), (0, 95, 97)));
+            var builder = new HyperliquidArchiveCandleBuilder();
+            HyperliquidArchiveBuildRequest Request(DataSeriesType type, int value, DateTime start, DateTime end) =>
+                new() { Symbol = "BTC", DataSeriesType = type, DataSeriesValue = value, PeriodStartUtc = start, PeriodEndUtc = end, DataProviderId = 9 };
+
+            try
+            {
+                // The 2-minute bar from 03:10 is stored whole; a build ending at 03:10:30 leaves it so.
+                await builder.BuildCandlesAsync(Request(DataSeriesType.Minute, 2, hour, hour.AddMinutes(12)));
+                await builder.BuildCandlesAsync(Request(DataSeriesType.Minute, 2, hour, hour.AddMinutes(10).AddSeconds(30)));
+                var file = Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Hyperliquid", "minute", "2", "BTC", "20230101");
+                var minutes = Assert.Single(MarketDataStoreFactory.CreateDefault().Read(file, "BTC-Minute-2-20230101"));
+                Assert.Equal((100.0, 104.0, 2), (minutes.Open, minutes.Close, minutes.Count));
+
+                // Two-day bars: the 1st and the 2nd make one bar.
+                var result = await builder.BuildCandlesAsync(Request(DataSeriesType.Day, 2, hour.Date, hour.Date.AddDays(2)));
+                var days = Path.Combine(TestHome.Documents, "GalteVan", "DB", "HistoricalData", "Hyperliquid", "day", "BTC", "20230501");
+                var bar = Assert.Single(MarketDataStoreFactory.CreateDefault().Read(days, "BTC-Day-2-20230501"));
+                Assert.Equal((1, 100.0, 104.0, 96.0, 96.0, hour.Date.AddDays(2).AddTicks(-1)), (result.CandleCount, bar.Open, bar.High, bar.Low, bar.Close, result.PeriodEndUtc));
+            }
+            finally
+            {
+                using (var context = Session.Instance.DbContextFactory.GetContext())
+                {
+                    context.HistoricalMetaDatas.RemoveRange(context.HistoricalMetaDatas.Where(x => x.Symbol == "BTC" && x.DataProviderId == 9));
+                    context.SaveChanges();
+                }
+
+                Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", null);
+                Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", null);
+                HyperliquidArchiveCandleBuilder.ArchiveBaseUrl = previous;
+            }
+        }
+
         private static IEnumerable<string> Snapshots(DateTime hour, params (int Minute, double Bid, double Ask)[] books)
         {
             return books.Select(x =>

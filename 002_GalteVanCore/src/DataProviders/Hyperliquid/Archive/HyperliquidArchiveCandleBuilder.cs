@@ -139,11 +139,12 @@ public sealed class HyperliquidArchiveCandleBuilder
             }
         }
 
-        // A bar's start can fall before PeriodStartUtc when the start is not on a bar boundary;
-        // such bars are dropped. This is why a partial first bar is never written.
+        // A bar's start can fall before PeriodStartUtc, or its close after PeriodEndUtc, when the
+        // period is not on bar boundaries; such bars are dropped, so a partial first or last bar
+        // is never written.
         var candles = candlesByStart.Values
             .Select(builder => builder.ToCandle())
-            .Where(candle => candle.Time >= request.PeriodStartUtc && candle.Time <= request.PeriodEndUtc)
+            .Where(candle => candle.Time >= request.PeriodStartUtc && candle.CloseTime <= request.PeriodEndUtc)
             .OrderBy(candle => candle.Time)
             .Cast<IHistoricalCandle>()
             .ToList();
@@ -542,16 +543,16 @@ public sealed class HyperliquidArchiveCandleBuilder
         var interval = GetInterval(dataSeriesType, value);
 
         // Day bars always start at midnight and week bars on Sunday, whatever the count. With a
-        // count above 1 the bars still start daily or weekly, so each bar's CloseTime overlaps the
-        // next bar's start.
+        // count above 1 the bars start every count days or weeks, so no bar overlaps the next.
         if (dataSeriesType == DataSeriesType.Day)
         {
-            return timeUtc.Date;
+            return new DateTime(timeUtc.Date.Ticks - (timeUtc.Date.Ticks % interval.Ticks), DateTimeKind.Utc);
         }
 
         if (dataSeriesType == DataSeriesType.Week)
         {
-            return timeUtc.Date.AddDays(-(int)timeUtc.DayOfWeek);
+            var weekStart = timeUtc.Date.AddDays(-(int)timeUtc.DayOfWeek);
+            return new DateTime(weekStart.Ticks - ((weekStart.Ticks - TimeSpan.FromDays(6).Ticks) % interval.Ticks), DateTimeKind.Utc);
         }
 
         // Floors to a multiple of the interval counted from DateTime.MinValue. For example, with
