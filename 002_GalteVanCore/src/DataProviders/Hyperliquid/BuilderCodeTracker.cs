@@ -67,10 +67,10 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             }
 
             string network = testnet ? "Testnet" : "Mainnet";
-            // The date is moved to UTC before formatting, so a local evening time west of UTC
-            // picks the next day's file, and an Unspecified kind counts as local. The invariant
+            // The date is formatted as given, without a time zone shift, so the calendar day the
+            // caller passed picks the file whatever its kind. The invariant
             // culture keeps the yyyyMMdd digits fixed.
-            string formattedDate = date.ToUniversalTime().ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+            string formattedDate = date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
             // The builder address is inserted exactly as stored, without normalizing its case.
             return new Uri($"https://stats-data.hyperliquid.xyz/{network}/builder_fills/{BuilderAddress}/{formattedDate}.csv.lz4");
