@@ -640,17 +640,17 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             {
                 // Subscriptions are closed before the dictionaries are cleared; clearing first
                 // would leave streams open with no handle to close them.
-                await subscription.CloseAsync();
+                await subscription.CloseAsync().ConfigureAwait(false);
             }
 
             foreach (UpdateSubscription subscription in _liveTradeSubscriptions.Values)
             {
-                await subscription.CloseAsync();
+                await subscription.CloseAsync().ConfigureAwait(false);
             }
 
             foreach (UpdateSubscription subscription in _officialBookSubscriptions.Values)
             {
-                await subscription.CloseAsync();
+                await subscription.CloseAsync().ConfigureAwait(false);
             }
 
             // The account socket is disposed before its subscriptions are closed and before the
@@ -663,7 +663,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
             foreach (UpdateSubscription subscription in _accountSubscriptions.Values)
             {
-                await subscription.CloseAsync();
+                await subscription.CloseAsync().ConfigureAwait(false);
             }
 
             // Cancelling stops any pending account-subscription work before the token source is
@@ -692,9 +692,8 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
         public void Dispose()
         {
-            // Blocks on the async disconnect; calling this on a thread with a synchronization
-            // context, such as the WPF UI thread, can deadlock if Disconnect resumes on that
-            // context.
+            // Blocks on the async disconnect; its awaits do not resume on the caller's
+            // synchronization context, so calling this on the WPF UI thread does not deadlock.
             Disconnect().Wait();
             _restClient?.Dispose();
             _socketClient?.Dispose();
