@@ -99,10 +99,12 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
 
         /// <summary>
         /// The current culture is tried first, then invariant, so "5.5" parses even where the comma
-        /// is the decimal separator.
+        /// is the decimal separator. Group separators are accepted only when neither reading fits without them.
         /// </summary>
         private static bool TryParseAmount(string value, out decimal amount)
-            => decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount) ||
+            => decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount) ||
+               decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount) ||
+               decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount) ||
                decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
 
         /// <summary>
