@@ -19,6 +19,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             string flow = "connect")
         {
             InitializeComponent();
+            Closed += (sender, e) => CompleteFundingPrompt(null);
 
             // Any flow value other than "deposit", in any casing, runs the connect flow.
             _isDepositFlow = string.Equals(flow, "deposit", StringComparison.OrdinalIgnoreCase);
@@ -369,11 +370,13 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
         private static bool TryParseAmount(string value, out decimal amount)
         {
             // Current culture is tried first so a local format such as "5,5" in a comma-decimal
-            // culture reads as 5.5; the invariant fallback then accepts "5.5" typed in that
-            // culture. NumberStyles.Number allows thousands separators and a sign, so a negative
-            // value parses here and is left to the minimum check.
-            return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-                || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+            // culture reads as 5.5; without thousands separators there, "5.5" typed in that
+            // culture is not read as 55 but by the invariant fallback as 5.5, and a local grouped
+            // amount such as "1.000,5" is read last. A sign is allowed, so a negative value parses
+            // here and is left to the minimum check.
+            return decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+                || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+                || decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
         }
 
         /// <summary>
