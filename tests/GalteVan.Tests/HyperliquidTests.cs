@@ -408,6 +408,23 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task PremiumSocket_DroppedByTheServer_IsDisposedWithoutError()
+        {
+            var server = await Server();
+            var premium = new GalteVan.Core.DataProviders.Hyperliquid.MarketData.HyperliquidPremiumDataClient("Custom", $"ws://127.0.0.1:{server.BaseAddress.Port}/l4");
+            var books = new ConcurrentQueue<HyperliquidL4BookMessage>();
+            premium.L4BookUpdated += (_, m) => books.Enqueue(m);
+            await premium.SubscribeL4BookAsync("BTC");
+            WaitFor(() => !books.IsEmpty);
+
+            // The server goes away without a close handshake, which ends the receive loop with a socket error.
+            _servers.Remove(server);
+            await server.DisposeAsync();
+            await Task.Delay(500);
+            await premium.DisposeAsync();
+        }
+
+        [Fact]
         public async Task AccountState_BalancesPositionsOrders_ThenAccountSocketUpdates()
         {
             var server = await Server();

@@ -57,6 +57,7 @@ public sealed class HyperliquidPremiumDataClient : IHyperliquidL4DataClient, IAs
         // object that is going away.
         _receiveCancellation?.Cancel();
         _receiveCancellation?.Dispose();
+        _receiveCancellation = null;
         _socket?.Dispose();
 
         _socket = new ClientWebSocket();
@@ -117,6 +118,9 @@ public sealed class HyperliquidPremiumDataClient : IHyperliquidL4DataClient, IAs
                 await _receiveTask.ConfigureAwait(false);
             }
             catch (OperationCanceledException)
+            {
+            }
+            catch (WebSocketException)
             {
             }
         }
@@ -297,7 +301,7 @@ public sealed class HyperliquidPremiumDataClient : IHyperliquidL4DataClient, IAs
 
         // A group object passes its own side down to its child orders unless a side is already
         // known.
-        if (obj["orders"] is JToken nested)
+        if (obj["orders"] is JToken nested && nested.Type is JTokenType.Array or JTokenType.Object)
         {
             AppendOrders(orders, nested, symbol, side ?? ReadString(obj, "side"), receivedAt);
             return;
