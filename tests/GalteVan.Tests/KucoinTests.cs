@@ -348,6 +348,19 @@ namespace GalteVan.Tests
             Assert.Equal((day.AddDays(-1).AddHours(5), day.AddDays(2).AddHours(2).AddMinutes(1)), MetaDataPeriod(symbol + "USDT"));
         }
 
+        [Fact]
+        public async Task ArchiveBuild_OfAFuturesXbtPairTypedWithoutTheM_ReadsTheBtcFuturesFiles()
+        {
+            var day = new DateTime(2021, 6, 1, 0, 0, 0, DateTimeKind.Utc);
+            // Futures archive rows: time, open, high, low, close, volume.
+            _server.AddArchiveFile($"data/futures/daily/klines/BTCUSDTM/1m/BTCUSDTM-1m-{day:yyyy-MM-dd}.zip",
+                $"time,open,high,low,close,volume\n{new DateTimeOffset(day.AddHours(1)).ToUnixTimeSeconds()},10,12,9,11,5\n");
+
+            var result = (await KucoinArchiveDataBuilder.BuildFromMenuAsync("XBT-USDT", KucoinArchiveMarket.Futures, day, day.AddHours(23), 8))!;
+
+            Assert.Equal((1, 1, 0, "BTCUSDTM", "XBTUSDTM"), (result.CandleCount, result.FilesFound, result.FilesMissing, result.ArchiveSymbol, result.CacheSymbol));
+        }
+
         private static (DateTime Start, DateTime End) MetaDataPeriod(string symbol)
         {
             using var context = Session.Instance.DbContextFactory.GetContext();

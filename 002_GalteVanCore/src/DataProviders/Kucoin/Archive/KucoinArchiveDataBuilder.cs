@@ -653,7 +653,7 @@ public sealed class KucoinArchiveDataBuilder
                 return "BTCUSDTM";
 
             if (compact.StartsWith("XBT", StringComparison.OrdinalIgnoreCase))
-                return "BTC" + compact[3..];
+                compact = "BTC" + compact[3..];
 
             return compact.EndsWith("M", StringComparison.OrdinalIgnoreCase) ? compact : compact + "M";
         }
