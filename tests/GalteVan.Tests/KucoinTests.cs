@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using GalteVan.Chart.Interfaces;
 using GalteVan.Core.Classes;
@@ -18,6 +19,7 @@ using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using KucoinStandIn;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
 
 namespace GalteVan.Tests
 {
@@ -779,6 +781,23 @@ namespace GalteVan.Tests
             Assert.Equal("BTCUSDT.PERP", KucoinInstrumentManager.GetDisplaySymbol(futures, futures.Symbol));
             var displayed = KucoinInstrumentManager.NormalizeInstrumentForDisplay(new Instrument { Symbol = "XBTUSDTM", DpId = "XBTUSDTM", Type = "FUTURE" })!;
             Assert.Equal(("BTCUSDT.PERP", "XBTUSDTM", "USDT"), (displayed.Symbol, displayed.LocalSymbol, displayed.Currency));
+        }
+
+        [Fact]
+        public void FeeRates_SentAsJsonNumbers_AreReadTheSameOnADecimalCommaMachine()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var rate = KucoinClassicFeeRateParser.ParseFutures(JObject.Parse("{\"data\":{\"symbol\":\"XBTUSDTM\",\"makerFeeRate\":0.0002,\"takerFeeRate\":0.0006}}"));
+
+                Assert.Equal((0.0002, 0.0006), (rate!.MakerFeeRate, rate.TakerFeeRate));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -97,10 +97,12 @@ internal static class KucoinClassicFeeRateParser
     private static bool TryParseFiniteRate(JToken? token, out double rate)
     {
         rate = 0;
-        // ToString on a JValue number or string both yield parseable text; invariant culture keeps
+        // A JValue number or string is formatted and parsed with invariant culture, which keeps
         // "0.001" from being misread under comma-decimal locales.
         return token is not null
-               && double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out rate)
+               && double.TryParse(
+                   token is JValue value ? value.ToString(CultureInfo.InvariantCulture) : token.ToString(),
+                   NumberStyles.Float, CultureInfo.InvariantCulture, out rate)
                && double.IsFinite(rate);
     }
 }
