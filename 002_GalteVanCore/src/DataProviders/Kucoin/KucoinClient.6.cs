@@ -99,6 +99,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                         out var routingReason))
                 {
                     _reconciliationSafetyHolds[holdKey] = routingReason;
+                    seenPositionKeys.Add(BuildProviderPositionKey(symbol, NormalizeProviderPositionSide(row["positionSide"]?.ToString())));
                     LogController.Print(
                         $"[KUCOIN] {routingReason}",
                         true);
@@ -119,6 +120,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                     var reason =
                         $"Position update blocked for {symbol}: KuCoin did not return CROSS or ISOLATED margin mode.";
                     _reconciliationSafetyHolds[holdKey] = reason;
+                    seenPositionKeys.Add(BuildProviderPositionKey(symbol, NormalizeProviderPositionSide(row["positionSide"]?.ToString())));
                     LogController.Print(
                         $"[KUCOIN] {reason}",
                         true);
@@ -131,8 +133,8 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
 
                 var providerPositionSide = NormalizeProviderPositionSide(row["positionSide"]?.ToString());
                 var positionKey = BuildProviderPositionKey(symbol, providerPositionSide);
-                // A row is counted as seen only after every check passes, so a blocked row's
-                // earlier slot is treated as gone and reported flat after the loop.
+                // A row blocked by routing or margin mode is counted as seen above, so its earlier
+                // slot stays tracked and is not reported flat after the loop.
                 seenPositionKeys.Add(positionKey);
                 // Only the key matters here; the map acts as a concurrent set of slots reported
                 // live, compared with seenPositionKeys after the loop.

@@ -213,6 +213,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 if (!TryResolveFuturesRoutingIdentity(item.Symbol, instrument, item.SettlementCurrency, item.AccountId, out var routing, out var error))
                 {
                     _reconciliationSafetyHolds[holdKey] = error;
+                    seenPositionKeys.Add(BuildProviderPositionKey(item.Symbol, NormalizeProviderPositionSide(item.PositionSide)));
                     LogController.Print("[KUCOIN-GATEWAY] " + error, true);
                     continue;
                 }
@@ -237,6 +238,7 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 {
                     var marginError = $"Position update blocked for {item.Symbol}: the gateway did not return CROSS or ISOLATED margin mode.";
                     _reconciliationSafetyHolds[holdKey] = marginError;
+                    seenPositionKeys.Add(providerPositionKey);
                     LogController.Print("[KUCOIN-GATEWAY] " + marginError, true);
                     continue;
                 }
