@@ -541,6 +541,16 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void KucoinXbtDeliveryContract_IsDescribedAsDelivery()
+        {
+            var xbt = new KucoinInstrument { Symbol = "XBTMZ25", Type = KucoinMarketType.Futures, BaseAsset = "XBT", QuoteAsset = "USD", TickSize = 1, Multiplier = 1 };
+
+            var instrument = ProviderInstrumentMapper.ToInstrument(xbt, _connection)!;
+
+            Assert.Equal(("BTCUSD.FUT", "BTC/USD Delivery (KuCoin: XBTMZ25)"), (instrument.Symbol, instrument.Description));
+        }
+
+        [Fact]
         public void BlankProviderFields_FallBack_BinanceToTheSymbol_RithmicToSymbolTickSizeAndFuture()
         {
             var binance = ProviderInstrumentMapper.ToInstrument(new BinanceInstrument { Symbol = "BTCUSDT", Type = MarketType.Spot, QuoteAsset = "USDT" }, _connection)!;

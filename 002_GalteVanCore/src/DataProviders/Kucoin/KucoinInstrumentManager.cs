@@ -132,11 +132,12 @@ public class KucoinInstrumentManager : BaseInstrumentManager<KucoinInstrumentVie
 				instrument.Currency = displayQuote;
 			}
 
-			// Every XBT contract is labelled Perpetual here, unlike GetDescription, which tells
-			// Perpetual from Delivery.
+			// XBT contracts are labelled Perpetual or Delivery here, the same way GetDescription
+			// tells them apart.
+			var contractType = IsPerpetualSymbol(providerSymbol) ? "Perpetual" : "Delivery";
 			instrument.Description = string.IsNullOrWhiteSpace(displayQuote)
-				? $"BTC Perpetual (KuCoin: {providerSymbol})"
-				: $"BTC/{displayQuote} Perpetual (KuCoin: {providerSymbol})";
+				? $"BTC {contractType} (KuCoin: {providerSymbol})"
+				: $"BTC/{displayQuote} {contractType} (KuCoin: {providerSymbol})";
 		}
 
 		return instrument;
