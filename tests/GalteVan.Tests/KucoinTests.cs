@@ -10,6 +10,7 @@ using GalteVan.Core.DataProviders.Kucoin.Archive;
 using GalteVan.Core.DataProviders.Kucoin.Enums;
 using GalteVan.Core.DataProviders.Kucoin.Models.Request;
 using GalteVan.Core.DataProviders.Kucoin.Models.Response;
+using GalteVan.Core.DataProviders.Kucoin.Websockets;
 using GalteVan.Core.DataProviders.MarketDepth;
 using GalteVan.Core.DataProviders.Storage;
 using GalteVan.Core.Enums;
@@ -396,6 +397,21 @@ namespace GalteVan.Tests
 
             Client.UnSubscribeFromLive(request, callback);
             await Until(() => _server.SubscriberCount("/market/candles:BTC-USDT_1day") == 0, "the unsubscribe");
+        }
+
+        [Fact]
+        public async Task TradeStream_OfTwoListeners_OneUnsubscribing_ClosesOnlyItsOwnSocket()
+        {
+            using var webSockets = new KucoinWebSocketClient(serverName: _server.BaseAddress.ToString().TrimEnd('/'));
+            Action<string, IEnumerable<ICandle>> first = (_, _) => { };
+            Action<string, IEnumerable<ICandle>> second = (_, _) => { };
+            await webSockets.ConnectToTradesWebSocket(KucoinMarketType.Spot, "BTC-USDT", first);
+            await webSockets.ConnectToTradesWebSocket(KucoinMarketType.Spot, "BTC-USDT", second);
+            await Until(() => _server.SubscriberCount("/market/match:BTC-USDT") == 2, "both trade subscriptions");
+
+            webSockets.UnsubscribeFromTrades("BTC-USDT", KucoinMarketType.Spot, first);
+
+            await Until(() => _server.SubscriberCount("/market/match:BTC-USDT") == 1, "the first listener's unsubscribe", 5);
         }
 
         [Fact]

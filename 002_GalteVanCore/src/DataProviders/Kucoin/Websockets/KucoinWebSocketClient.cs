@@ -1087,15 +1087,17 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
                 Action<string, IEnumerable<ICandle>> callback)
         {
             var key = GetTradeKey(symbol, marketType);
+            var othersRemain = false;
             lock (_callbackLock)
             {
-                // Removing one callback closes nothing while other listeners for the same symbol
-                // and market remain. Only the last removal closes the matching trade sockets.
+                // While other listeners for the same symbol and market remain, only the sockets
+                // of the removed callback are closed. The last removal closes all matching trade
+                // sockets.
                 if (_tradeCallbacks.TryGetValue(key, out var callbacks))
                 {
                     callbacks.Remove(callback);
-                    if (callbacks.Count > 0) return;
-                    _tradeCallbacks.Remove(key);
+                    othersRemain = callbacks.Count > 0;
+                    if (!othersRemain) _tradeCallbacks.Remove(key);
                 }
             }
 
@@ -1107,7 +1109,8 @@ namespace GalteVan.Core.DataProviders.Kucoin.Websockets
                 socketsToClose = _activeWebSockets.Values
                     .Where(ws => ws.MarketType == marketType &&
                         ws.Channel == KucoinWebSocketChannel.Trades &&
-                        string.Equals(ws.Symbol, symbol, StringComparison.OrdinalIgnoreCase))
+                        string.Equals(ws.Symbol, symbol, StringComparison.OrdinalIgnoreCase) &&
+                        (!othersRemain || ws.MessageHandler == callback))
                     .Select(ws => ws.Id)
                     .ToList();
             }
