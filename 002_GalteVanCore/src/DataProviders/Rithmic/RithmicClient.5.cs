@@ -595,6 +595,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                 return _historyEngine;
             }
 
+            var generation = Volatile.Read(ref _sessionGeneration);
             await _historyEngineSemaphore.WaitAsync().ConfigureAwait(false);
             try
             {
@@ -686,6 +687,13 @@ namespace GalteVan.Core.DataProviders.Rithmic
                                        && historyCallbacks.HistoryLoginStatus == RithmicCallbacks.LoginStatus.LoggedIn;
                     var failed = historyCallbacks.MarketDataLoginStatus == RithmicCallbacks.LoginStatus.LoginFailed
                                  || historyCallbacks.HistoryLoginStatus == RithmicCallbacks.LoginStatus.LoginFailed;
+
+                    if (!IsSessionCurrent(generation))
+                    {
+                        historyCallbacks.Client = null;
+                        ShutdownEngineInstanceQuietly(historyEngine);
+                        throw new InvalidOperationException("Rithmic session is not connected.");
+                    }
 
                     if (bothLoggedIn)
                     {
