@@ -270,6 +270,14 @@ namespace GalteVan.Core.DataProviders.Rithmic
                         SelectedInstrument = InstrumentsView.Cast<RithmicInstrumentViewModel>().FirstOrDefault();
                     });
                 }
+                else
+                {
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        Message = "Rithmic connection is not available";
+                        IsBusy = false;
+                    });
+                }
             }
             catch (Exception ex)
             {
