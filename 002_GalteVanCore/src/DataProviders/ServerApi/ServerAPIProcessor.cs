@@ -212,7 +212,15 @@ public class ServerAPIProcessor : IAPIProcessor
         if (responseType == "json")
         {
             var errorReadResponse = await message.Content.ReadAsStringAsync();
-            var error = JsonConvert.DeserializeObject<GalteVanError>(errorReadResponse);
+            GalteVanError error;
+            try
+            {
+                error = JsonConvert.DeserializeObject<GalteVanError>(errorReadResponse);
+            }
+            catch (JsonException)
+            {
+                error = new GalteVanError() { Message = errorReadResponse };
+            }
        
             // A body that deserializes to null, such as the literal null, ends here without a
             // status code.
