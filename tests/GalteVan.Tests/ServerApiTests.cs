@@ -14,8 +14,7 @@ namespace GalteVan.Tests
     /// The platform API client as the program makes it (Session.CreateServerApiClient from the
     /// options of a fresh database per test) against the platform API stand-in; and the "coming
     /// soon" connections loaded by the started session. In the Session collection, so not run
-    /// beside the start-up tests: ServerEndpoints.BaseUrl, the client's credentials and Session are
-    /// process-wide.
+    /// beside the start-up tests: ServerEndpoints.BaseUrl and Session are process-wide.
     /// </summary>
     [Collection("Session")]
     public class ServerApiTests : IAsyncLifetime
@@ -79,6 +78,16 @@ namespace GalteVan.Tests
             Assert.Null(client.Token);
             Assert.False(await client.GetToken("trader", "nope"));
             Assert.Equal("Invalid login or password", client.Message);
+        }
+
+        [Fact]
+        public async Task TwoClients_EachLogInWithTheirOwnCredentials()
+        {
+            var client = Client();
+            var other = Client(password: "wrong");
+
+            Assert.True(await client.GetToken());
+            Assert.False(await other.GetToken());
         }
 
         [Fact]

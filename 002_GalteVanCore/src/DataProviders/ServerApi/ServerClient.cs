@@ -22,12 +22,11 @@ namespace GalteVan.Core.DataProviders.ServerApi
     public class ServerClient : IServerApiClient
     {
         /// <summary>
-        /// These credentials are static, so every ServerClient instance shares the values set by
-        /// the most recently constructed one.
+        /// These credentials belong to this ServerClient instance and are set by its constructor.
         /// </summary>
-        private static string _apiKey = String.Empty;
-        private static string _password;
-        private static string _userName;
+        private string _apiKey = String.Empty;
+        private string _password;
+        private string _userName;
 
         private readonly IAPIProcessor _apiProcessor;
         private readonly RequestClient _requestClient;
@@ -216,8 +215,7 @@ namespace GalteVan.Core.DataProviders.ServerApi
         /// <returns></returns>
         public async Task<bool> GetToken()
         {
-            // Uses the credentials stored by the constructor; because they are static, they may
-            // belong to another instance.
+            // Uses the credentials stored by this instance's constructor.
             var content = new StringContent(JsonConvert.SerializeObject(new GetTokenRequest()
             {
                 Login = _userName,
