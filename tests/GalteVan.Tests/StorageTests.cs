@@ -126,6 +126,23 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void AFileWhoseMutexWasAbandoned_StillWritesAndReads()
+        {
+            var store = new ParquetMarketDataStore();
+            var basePath = Path.Combine(_folder, "20250115");
+            var mutexName = "abandoned-" + Guid.NewGuid().ToString("N");
+            // The store's name for that mutex, taken by a thread that ends without releasing it.
+            var name = @"Local\GalteVan.MarketData." + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(mutexName)));
+            var owner = new Thread(() => new Mutex(false, name).WaitOne());
+            owner.Start();
+            owner.Join();
+
+            var candles = Candles(2);
+            store.Write(basePath, candles, mutexName);
+            AssertSameCandles(candles, store.Read(basePath, mutexName));
+        }
+
+        [Fact]
         public void UnreadablePrimaryFile_FallsBackToTheOtherStore_OrToNoCandles()
         {
             var store = MarketDataStoreFactory.CreateDefault();

@@ -121,8 +121,8 @@ public sealed class CsvMarketDataStore : IMarketDataStore
     }
 
     /// <summary>
-    /// Waits with no timeout; ReleaseMutex is called only if WaitOne returned, so an exception
-    /// before acquiring does not release a mutex that is not held.
+    /// Waits with no timeout; ReleaseMutex is called only if WaitOne returned or reported the
+    /// mutex abandoned, so an exception before acquiring does not release a mutex that is not held.
     /// </summary>
     private static T WithMutex<T>(string mutexName, Func<T> action)
     {
@@ -130,7 +130,16 @@ public sealed class CsvMarketDataStore : IMarketDataStore
         bool lockTaken = false;
         try
         {
-            lockTaken = mutex.WaitOne(Timeout.Infinite, false);
+            try
+            {
+                lockTaken = mutex.WaitOne(Timeout.Infinite, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The wait still acquired the mutex; writes replace the file atomically.
+                lockTaken = true;
+            }
+
             return action.Invoke();
         }
         finally

@@ -1317,7 +1317,16 @@ public sealed class ParquetMarketDataCache : IMarketDataCache
         {
             // This waits without a timeout, so a process holding the mutex indefinitely blocks
             // every other caller on the same path.
-            hasHandle = mutex.WaitOne(Timeout.Infinite, exitContext: false);
+            try
+            {
+                hasHandle = mutex.WaitOne(Timeout.Infinite, exitContext: false);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The wait still acquired the mutex; writes replace the file atomically.
+                hasHandle = true;
+            }
+
             return action();
         }
         finally

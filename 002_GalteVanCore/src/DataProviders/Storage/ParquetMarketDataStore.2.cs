@@ -186,7 +186,16 @@ public sealed class ParquetMarketDataStore : IMarketDataStore
 
         try
         {
-            locked = mutex.WaitOne(Timeout.Infinite, false);
+            try
+            {
+                locked = mutex.WaitOne(Timeout.Infinite, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                // The wait still acquired the mutex; writes replace the file atomically.
+                locked = true;
+            }
+
             return action();
         }
         finally
