@@ -106,8 +106,13 @@ public static class InstrumentMarketMetadataResolver
         // The leverage value is truncated toward zero and floored at 1.
         var maxLeverage = (int)Math.Max(1d, ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "MaxLeverage", "maxLeverage")));
         // InitialMargin is shared with HistoricalMarginPolicy, which treats values above 1 as
-        // dollar amounts. Here the same value is read as a rate.
-        var initialMarginRate = ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "InitialMarginRate", "initialMarginRate", "InitialMargin", "initialMargin"));
+        // dollar amounts. Here it is read as a rate only when it is at most 1.
+        var initialMarginRate = ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "InitialMarginRate", "initialMarginRate"));
+        if (initialMarginRate <= 0d)
+        {
+            var initialMargin = ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "InitialMargin", "initialMargin"));
+            initialMarginRate = initialMargin <= 1d ? initialMargin : 0d;
+        }
         var maintenanceMarginRate = ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "MaintenanceMarginRate", "maintenanceMarginRate", "MaintenanceMargin", "maintainMargin"));
         var makerFeeRate = ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "MakerFeeRate", "makerFeeRate", "MakerFee", "makerFee"));
         var takerFeeRate = ParseDouble(InstrumentMetadataReader.GetFirst(metadata, "TakerFeeRate", "takerFeeRate", "TakerFee", "takerFee"));
