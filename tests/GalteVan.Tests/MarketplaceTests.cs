@@ -369,6 +369,34 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Publish_ALegacyJournalWithASnapshotOnlyBatch_OpensInTheNewGeneration()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("seller", listing, canFollow: false, canPublish: true);
+            var (client, _) = await Connected("a", "seller");
+            var journal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalteVan", "Marketplace", "Publisher", $"{listing:N}.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(journal)!);
+            var session = Guid.NewGuid();
+            var observed = DateTimeOffset.UtcNow;
+            // Written before journals had a listing version or generation id; the batch has no event list.
+            File.WriteAllText(journal, new JsonObject
+            {
+                ["Pending"] = new JsonArray(new JsonObject
+                {
+                    ["BatchPublicId"] = Guid.NewGuid(), ["ListingPublicId"] = listing, ["ListingVersion"] = "1.0.0", ["PublisherSessionPublicId"] = session,
+                    ["SentAtUtc"] = observed, ["Events"] = null,
+                    ["Snapshot"] = new JsonObject { ["ListingPublicId"] = listing, ["ListingVersion"] = "1.0.0", ["PublisherSessionPublicId"] = session, ["ThroughSequence"] = 0, ["ObservedAtUtc"] = observed }
+                })
+            }.ToJsonString());
+
+            var publisher = Publisher(new Account { LocalId = "publisher-" + Guid.NewGuid().ToString("N") }, listing, client);
+
+            var pending = Assert.Single(PendingInJournal(listing))!;
+            Assert.NotEqual(Guid.Empty, publisher.SourceGenerationPublicId);
+            Assert.Equal(publisher.SourceGenerationPublicId, (Guid)pending["Snapshot"]!["SourceGenerationPublicId"]);
+        }
+
+        [Fact]
         public async Task Publish_V1Rules_AFlatStart_OneRolePerAccount_AndAnExactStrategySource()
         {
             var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);

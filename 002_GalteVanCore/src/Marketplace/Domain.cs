@@ -321,7 +321,7 @@ namespace GalteVan.Core.Marketplace
             _state.Pending = [.. _state.Pending.Select(batch => batch with
             {
                 SourceGenerationPublicId = _state.SourceGenerationPublicId,
-                Events = [.. batch.Events.Select(item => item with
+                Events = batch.Events == null ? null : [.. batch.Events.Select(item => item with
                 {
                     SourceGenerationPublicId = _state.SourceGenerationPublicId
                 })],
