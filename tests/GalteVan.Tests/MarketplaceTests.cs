@@ -652,6 +652,22 @@ namespace GalteVan.Tests
             Assert.Contains("daily-loss history", unreadable.Message);
         }
 
+        [Fact]
+        public void AgentPerformance_BooksAFillWhosePriceComesLater_AndIgnoresAStaleLowerFill()
+        {
+            var account = new Account { LocalId = "follower-" + Guid.NewGuid().ToString("N") };
+            using var tracker = new MarketplaceAgentPerformanceTracker(account, "agent-1", Path.Combine(_folder, "performance.json"));
+
+            account.AddOrder(Filled("b-1", "agent-1", OrderAction.Buy, 2, 0, fee: 0));
+            account.AddOrder(Filled("b-1", "agent-1", OrderAction.Buy, 2, 100, fee: 0));
+            account.AddOrder(Filled("s-1", "agent-1", OrderAction.Sell, 2, 105, fee: 0));
+            // A late report of the order's earlier, smaller fill, then the full fill again.
+            account.AddOrder(Filled("s-1", "agent-1", OrderAction.Sell, 1, 105, fee: 0));
+            account.AddOrder(Filled("s-1", "agent-1", OrderAction.Sell, 2, 105, fee: 0));
+
+            Assert.Equal((500m, "Flat"), (tracker.Snapshot.DailyRealizedPnl, tracker.Snapshot.PositionText));
+        }
+
         // ---- helpers -------------------------------------------------------------------------------
 
         /// <summary>

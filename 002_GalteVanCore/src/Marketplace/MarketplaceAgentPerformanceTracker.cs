@@ -49,7 +49,15 @@ internal sealed class MarketplaceAgentPerformanceTracker : IDisposable
     _account.OnPositionsChanged += AccountOnPositionsChanged;
     // Bootstrap replays the account's current orders. Only growth beyond the persisted totals is
     // applied.
-    Record(_account.GetOrdersSnapshot(), isBootstrap: true);
+    try
+    {
+      Record(_account.GetOrdersSnapshot(), isBootstrap: true);
+    }
+    catch
+    {
+      Dispose();
+      throw;
+    }
   }
 
   public event EventHandler? Changed;
@@ -115,6 +123,7 @@ internal sealed class MarketplaceAgentPerformanceTracker : IDisposable
         var fillDay = order.OrderFillDate?.ToUniversalTime().Date;
         var fillIsCurrent = fillDay is null || fillDay.Value == _realizedDayUtc;
 
+        var fillApplied = false;
         if (filledDelta > 0m && TryToPositiveDecimal(order.FillPrice, out var fillPrice))
         {
           // On bootstrap a fill with no timestamp would be counted as today's, which could be
@@ -122,6 +131,7 @@ internal sealed class MarketplaceAgentPerformanceTracker : IDisposable
           if (isBootstrap && fillDay is null)
             throw new InvalidOperationException("A historical marketplace agent fill has no fill timestamp. Starting is blocked because today's loss cannot be reconstructed safely.");
           ApplyFill(order, filledDelta, fillPrice, fillIsCurrent);
+          fillApplied = true;
           realizedChanged = true;
         }
 
@@ -133,7 +143,10 @@ internal sealed class MarketplaceAgentPerformanceTracker : IDisposable
           realizedChanged = true;
         }
 
-        var next = new RecordedOrder(filled, fee);
+        var storedFilled = filledDelta > 0m && !fillApplied
+          ? (previous?.FilledQuantity ?? 0m)
+          : Math.Max(filled, previous?.FilledQuantity ?? 0m);
+        var next = new RecordedOrder(storedFilled, Math.Max(fee, previous?.Fee ?? 0m));
         if (previous != next)
         {
           _orders[order.Guid] = next;
