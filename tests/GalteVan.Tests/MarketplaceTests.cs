@@ -369,6 +369,24 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Publish_AStoppedPublisher_StartsAgain_AndRelaysItsOrders()
+        {
+            var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);
+            _server.AddEntitlement("seller", listing, canFollow: false, canPublish: true);
+            var (client, _) = await Connected("a", "seller");
+            var account = new Account { LocalId = "publisher-" + Guid.NewGuid().ToString("N") };
+
+            var publisher = Publisher(account, listing, client);
+            await publisher.StartAsync();
+            await publisher.StopAsync();
+            await publisher.StartAsync();
+            account.AddOrder(new Order { Guid = "o-1", Instrument = new Instrument { Symbol = "ES" }, OrderAction = OrderAction.Buy, OrderType = OrderType.Limit, Quantity = 1, LimitPrice = 5000, OrderState = OrderState.Working });
+            await WaitFor(() => _server.RelayedBatchesOf(listing).Count == 4);
+            Assert.Equal("Submit", (string)_server.RelayedBatchesOf(listing)[3]["events"]![0]!["eventType"]);
+            await publisher.StopAsync();
+        }
+
+        [Fact]
         public async Task Publish_ALegacyJournalWithASnapshotOnlyBatch_OpensInTheNewGeneration()
         {
             var listing = _server.AddListing("trend", "Trend agent", "1.0.0", RiskProfileJson);

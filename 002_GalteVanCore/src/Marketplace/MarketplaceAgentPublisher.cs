@@ -24,7 +24,7 @@ namespace GalteVan.Core.Marketplace
         /// The outbox is unbounded, so TryWrite fails only once the writer has been completed
         /// during stop. Many threads may write to it, and only PublishLoopAsync reads from it.
         /// </summary>
-        private readonly Channel<MarketplaceAgentEventBatch> _outbox = Channel.CreateUnbounded<MarketplaceAgentEventBatch>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
+        private Channel<MarketplaceAgentEventBatch> _outbox = Channel.CreateUnbounded<MarketplaceAgentEventBatch>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
         private readonly Dictionary<string, PublishedOrderState> _orders = new(StringComparer.Ordinal);
         /// <summary>
         /// Holds the last fingerprint of each finished order, so a repeated final broker update
@@ -115,6 +115,10 @@ namespace GalteVan.Core.Marketplace
                     _listingVersion,
                     DateTimeOffset.UtcNow);
                 _stopping = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                _isStopping = false;
+                // A previous stop completes the outbox writer, so each start uses a fresh outbox.
+                // Anything left undelivered in the old one is still pending in the journal.
+                _outbox = Channel.CreateUnbounded<MarketplaceAgentEventBatch>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
                 // Heartbeat snapshots left from an earlier run are dropped before the pending
                 // replay, so stale account state is not resent ahead of the fresh baseline.
                 _journal.RemoveReplaceableHeartbeatSnapshots();
