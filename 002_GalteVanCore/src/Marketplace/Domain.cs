@@ -113,7 +113,7 @@ namespace GalteVan.Core.Marketplace
             else
             {
                 _path = path;
-                Directory.CreateDirectory(Path.GetDirectoryName(_path) ?? throw new InvalidOperationException("The publisher journal path is invalid."));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)) ?? throw new InvalidOperationException("The publisher journal path is invalid."));
             }
             _state = Load();
             InitializeGeneration(listingVersion, sourceIdentityHash);

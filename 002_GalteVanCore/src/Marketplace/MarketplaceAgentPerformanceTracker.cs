@@ -391,7 +391,7 @@ internal sealed class MarketplaceAgentPerformanceTracker : IDisposable
         },
         StringComparer.OrdinalIgnoreCase)
     };
-    Directory.CreateDirectory(Path.GetDirectoryName(_persistencePath)
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_persistencePath))
       ?? throw new InvalidOperationException("The marketplace performance ledger path is invalid."));
     // Writing to a temporary file and then moving it over the target means a crash leaves either
     // the old ledger or the new one, never a half-written file.

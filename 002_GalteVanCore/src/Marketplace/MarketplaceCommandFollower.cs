@@ -78,7 +78,7 @@ internal sealed class MarketplaceFollowerCheckpoint
                 "GalteVan",
                 "Marketplace",
                 "Followers");
-        Directory.CreateDirectory(directory);
+        if (directory.Length > 0) Directory.CreateDirectory(directory);
 
         if (string.IsNullOrWhiteSpace(persistencePath))
         {
