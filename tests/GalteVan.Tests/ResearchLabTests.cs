@@ -325,6 +325,22 @@ namespace GalteVan.Tests
             Assert.Null(rows[0].FutureReturn5Bars);
         }
 
+        [Fact]
+        public void BuildFeatureRows_AnOvernightOpeningRange_IsReadyAfterItsEnd_AndGivesTheBreakout()
+        {
+            var time = new DateTime(2024, 1, 2, 22, 0, 0, DateTimeKind.Utc);
+            var bars = new List<ResearchBar>();
+            foreach (var close in new[] { 100, 100.5, 99.5, 100, 100, 102 })
+                bars.Add(new ResearchBar { Time = time.AddHours(bars.Count), Symbol = "ES", Timeframe = "60 Minute", Open = 100, High = Math.Max(101, close), Low = 99, Close = close, Volume = 100 });
+
+            // 22:00 to 02:00 UTC: the range crosses midnight, the 03:00 bar closes above it.
+            var rows = new ResearchFeatureBuilder().BuildFeatureRows(
+                bars, new[] { 1 }, new ResearchOpeningRangeSettings { Start = new TimeSpan(22, 0, 0), End = new TimeSpan(2, 0, 0), TimeZone = "UTC" });
+
+            Assert.Equal((1d, 101d, 99d), (rows[5].Features["opening_range_ready"], rows[5].Features["opening_range_high"], rows[5].Features["opening_range_low"]));
+            Assert.Equal(1d, rows[5].Features["opening_range_breakout_up"]);
+        }
+
         // ------------------------------------------------------------------ pattern scans
 
         internal static ResearchDataset ScanDataset()

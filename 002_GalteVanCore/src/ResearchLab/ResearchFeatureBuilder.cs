@@ -769,9 +769,9 @@ public class ResearchFeatureBuilder
         if (!IsOvernightOpeningRange(openingRange))
             return rangeTime.Date;
 
-        // For an overnight range, such as 18:00 to 09:30, bars up to and including the end time
-        // belong to the previous day's session.
-        return rangeTime.TimeOfDay <= openingRange.End
+        // For an overnight range, such as 18:00 to 09:30, bars before the start time belong to
+        // the previous day's session.
+        return rangeTime.TimeOfDay < openingRange.Start
             ? rangeTime.Date.AddDays(-1)
             : rangeTime.Date;
     }
@@ -791,7 +791,7 @@ public class ResearchFeatureBuilder
             return time >= openingRange.End;
 
         // For an overnight range, "closed" spans only the gap between end and start. The session
-        // date rolls at the end time, so closing and reopening stay within one session.
+        // date rolls at the start time, so the range and its closed period stay within one session.
         return time >= openingRange.End && time < openingRange.Start;
     }
 
@@ -1782,11 +1782,11 @@ public class ResearchFeatureBuilder
 
     /// <summary>
     /// Fixed UTC hour buckets: Asia 0-8, London 8-13, otherwise New York. An unspecified Kind is
-    /// treated as local by ToUniversalTime.
+    /// treated as UTC.
     /// </summary>
     private static string GetUtcSession(DateTime time)
     {
-        var hour = time.ToUniversalTime().Hour;
+        var hour = (time.Kind == DateTimeKind.Unspecified ? time : time.ToUniversalTime()).Hour;
         if (hour >= 0 && hour < 8)
             return "Asia";
         if (hour >= 8 && hour < 13)

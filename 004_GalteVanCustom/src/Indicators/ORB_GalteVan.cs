@@ -2385,7 +2385,7 @@ namespace GalteVan.Custom.Indicators
         {
             if (!overnight)
                 return rangeTime.Date;
-            return rangeTime.TimeOfDay < end ? rangeTime.Date.AddDays(-1) : rangeTime.Date;
+            return rangeTime.TimeOfDay < start ? rangeTime.Date.AddDays(-1) : rangeTime.Date;
         }
 
         private static string FriendlyRegime(AdaptiveOrbRegime regime)
