@@ -734,6 +734,18 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void PlainDatasets_WithANullDate_AreStillListed()
+        {
+            var dataset = Dataset(new List<ResearchFeatureRow> { Row(new DateTime(2024, 1, 2, 15, 0, 0), 0.01) });
+            var path = SavePlainDataset(dataset);
+            var json = JObject.Parse(File.ReadAllText(path));
+            json["EndDate"] = null;
+            File.WriteAllText(path, json.ToString());
+
+            Assert.Equal(dataset.Id, _storage.GetDatasetSummaries().Single().Id);
+        }
+
+        [Fact]
         public void SaveDataset_EncryptsWithDpapiOnWindows_StoresPlainJsonElsewhere()
         {
             var dataset = Dataset(new List<ResearchFeatureRow> { Row(new DateTime(2024, 1, 2), 0.01, ("atr14", 1)) });

@@ -355,7 +355,7 @@ public class ResearchLabStorage
             : DateTime.TryParse(
                 Convert.ToString(value, CultureInfo.InvariantCulture),
                 CultureInfo.InvariantCulture,
-                DateTimeStyles.AssumeLocal | DateTimeStyles.RoundtripKind,
+                DateTimeStyles.RoundtripKind,
                 out dateTime)
                 ? dateTime
                 : default;
