@@ -267,6 +267,21 @@ namespace GalteVan.Tests
             });
         }
 
+        [Fact]
+        public void Configurations_CopyOnlyTheWhitelist_AndKeepAConnectionMappingOnItsConnection()
+        {
+            var config = new TradeCopierConfiguration
+            {
+                CopyAllInstruments = false,
+                InstrumentWhitelist = { "ES" },
+                InstrumentSymbolMappings = { new InstrumentSymbolMapping { MasterSymbol = "ES", TargetConnectionName = "Micro", FollowerSymbol = "MES" } }
+            };
+
+            Assert.Equal((true, false), (config.IsInstrumentAllowed("ES 03-26"), config.IsInstrumentAllowed("NQ 03-26")));
+            Assert.Equal("MES", config.ResolveFollowerSymbol("Micro", "A", "ES"));
+            Assert.Null(config.ResolveFollowerSymbol("Other", "A", "ES"));
+        }
+
         [Theory]
         [InlineData("name", "Configuration name is required")]
         [InlineData("master", "Master account is required")]

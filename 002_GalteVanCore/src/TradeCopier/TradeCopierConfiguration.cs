@@ -341,9 +341,9 @@ namespace GalteVan.Core.TradeCopier;
         /// </summary>
         public bool IsInstrumentAllowed(string instrumentName)
         {
-            // When CopyAllInstruments is false this returns false for every instrument, so the
-            // whitelist applies only while CopyAllInstruments is true.
-            if (!CopyAllInstruments)
+            // When CopyAllInstruments is false only whitelisted instruments are copied, so an
+            // empty whitelist copies nothing.
+            if (!CopyAllInstruments && InstrumentWhitelist.Count == 0)
                 return false;
 
             // Check blacklist first
@@ -412,12 +412,13 @@ namespace GalteVan.Core.TradeCopier;
             if (accountSpecific != null && !string.IsNullOrWhiteSpace(accountSpecific.FollowerSymbol))
                 return accountSpecific.FollowerSymbol;
 
-            // A global mapping may still carry a TargetConnectionName; only a blank
-            // FollowerAccountName is required here.
+            // A global mapping needs a blank FollowerAccountName; one with a TargetConnectionName
+            // applies here only when the follower connection is unknown.
             var global = InstrumentSymbolMappings.FirstOrDefault(m =>
                 m != null &&
                 string.Equals(m.MasterSymbol, masterSymbol, StringComparison.OrdinalIgnoreCase) &&
-                string.IsNullOrWhiteSpace(m.FollowerAccountName));
+                string.IsNullOrWhiteSpace(m.FollowerAccountName) &&
+                (string.IsNullOrWhiteSpace(m.TargetConnectionName) || string.IsNullOrWhiteSpace(followerConnectionName)));
 
             if (!string.IsNullOrWhiteSpace(global?.FollowerSymbol))
                 return global!.FollowerSymbol;
@@ -780,9 +781,8 @@ namespace GalteVan.Core.TradeCopier;
             if (config.QuantityMultiplier <= 0)
                 return (false, "Quantity multiplier must be greater than 0");
 
-            // MaxQuantityPerOrder 0 means no cap, yet it fails this check whenever
-            // MinQuantityPerOrder is 1 or more.
-            if (config.MaxQuantityPerOrder < config.MinQuantityPerOrder)
+            // MaxQuantityPerOrder 0 means no cap, so it skips this check.
+            if (config.MaxQuantityPerOrder > 0 && config.MaxQuantityPerOrder < config.MinQuantityPerOrder)
                 return (false, "Max quantity must be greater than or equal to min quantity");
 
             if (config.MaxRetries < 0)
