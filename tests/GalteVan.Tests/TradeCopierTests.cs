@@ -458,8 +458,10 @@ namespace GalteVan.Tests
             Assert.Empty(b.Account.GetPositionsSnapshot());
         }
 
-        [Fact]
-        public async Task DailyLossLimit_StopsCopyingToTheLosingFollower()
+        [Theory]
+        [InlineData(5)]
+        [InlineData(-5)]
+        public async Task DailyLossLimit_StopsCopyingToTheLosingFollower(double limit)
         {
             var (master, a, b) = ThreeVenues("Loss");
             await a.Submit(OrderAction.Buy, OrderType.Market, 1);
@@ -469,7 +471,7 @@ namespace GalteVan.Tests
             var engine = StartCopier(master, new[] { a, b }, config =>
             {
                 config.LimitDailyLoss = true;
-                config.MaxDailyLossAmount = 5;
+                config.MaxDailyLossAmount = limit;
             });
 
             await master.Submit(OrderAction.Buy, OrderType.Market, 1);

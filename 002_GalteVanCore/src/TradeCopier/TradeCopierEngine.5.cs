@@ -372,7 +372,7 @@ namespace GalteVan.Core.TradeCopier
             var pnl = account.Realized ?? account.TotalPnL ?? 0;
             // The amount limit is compared as a negative number, so it works whether it is set as
             // positive or negative.
-            if (_config.MaxDailyLossAmount > 0 && pnl <= -Math.Abs(_config.MaxDailyLossAmount))
+            if (_config.MaxDailyLossAmount != 0 && pnl <= -Math.Abs(_config.MaxDailyLossAmount))
                 return true;
 
             if (_config.MaxDailyLossPercent > 0 && account.StartingCapital > 0)
