@@ -304,6 +304,7 @@ namespace GalteVan.Core.UI.Controls
                 Connections.Clear();
                 InstrumentTypes.Clear();
                 SearchResults.Clear();
+                _typeInstruments.Clear();
                 _selectedConnection = null;
                 _selectedInstrumentType = null;
                 OnPropertyChanged(nameof(SelectedConnection));
@@ -337,7 +338,8 @@ namespace GalteVan.Core.UI.Controls
             // This may already set the type to the instrument's group. The branches below then run
             // only if that did not pick a valid entry.
             ApplySelectedInstrumentType(_selectedInstrument);
-            if (!string.IsNullOrWhiteSpace(previousType) && InstrumentTypes.Any(type => string.Equals(type, previousType, StringComparison.OrdinalIgnoreCase)))
+            if (string.Equals(SelectedInstrumentType, previousType, StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(previousType) && InstrumentTypes.Any(type => string.Equals(type, previousType, StringComparison.OrdinalIgnoreCase)))
             {
                 SelectedInstrumentType = InstrumentTypes.First(type => string.Equals(type, previousType, StringComparison.OrdinalIgnoreCase));
             }
