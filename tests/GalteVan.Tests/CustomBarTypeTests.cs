@@ -215,6 +215,15 @@ public class CustomBarTypeTests
     }
 
     [Fact]
+    public void KagiLineTurnsOnARetraceOfExactlyTheReversalSize()
+    {
+        // Ten ticks of 0.01: 10.5 back to 10.4 is a retrace of the full 0.1.
+        var bars = Prices("KagiBarsType", 10, "0.01", 10, 10.5, 10.4);
+
+        Assert.Equal(new[] { (10.0, 10.5), (10.5, 10.4) }, bars.Select(b => (b.O, b.C)));
+    }
+
+    [Fact]
     public void LineBreakAddsALineOnlyBeyondTheLastLines()
     {
         double[] closes = { 10, 11, 12, 11.5, 10, 9, 12.5 };

@@ -14,6 +14,7 @@ namespace GalteVan.Custom.BarTypes;
 public abstract class KagiCustomBarType : CustomBarType
 {
     private double _reversalSize;
+    private double _tickSize;
     private Candle? _current;
     private bool _published;
     private int _direction;
@@ -39,6 +40,7 @@ public abstract class KagiCustomBarType : CustomBarType
         var reversalTicks = Math.Max(1, context?.DataSeriesParams?.DataSeriesValue ?? 10);
         var tickSize = Math.Max(context?.TickSize ?? 0.01, double.Epsilon);
         _reversalSize = reversalTicks * tickSize;
+        _tickSize = tickSize;
         _current = null;
         _published = false;
         _direction = 0;
@@ -115,7 +117,7 @@ public abstract class KagiCustomBarType : CustomBarType
 
             // Retracing by the reversal size closes this line and starts the next from the old
             // extreme, e.g. extreme 10.5, price 10.4, size 0.1.
-            if (_extreme - price >= _reversalSize)
+            if (_extreme - price >= _reversalSize - _tickSize * 1e-9)
             {
                 updates.Add(BarUpdate.ReplaceLast(CustomBarTypeCandles.Clone(_current, true)));
                 StartReversal(time, _extreme, price, -1, volume, bidVolume, askVolume, tradeCount);
@@ -140,7 +142,7 @@ public abstract class KagiCustomBarType : CustomBarType
             return updates;
         }
 
-        if (price - _extreme >= _reversalSize)
+        if (price - _extreme >= _reversalSize - _tickSize * 1e-9)
         {
             updates.Add(BarUpdate.ReplaceLast(CustomBarTypeCandles.Clone(_current, true)));
             StartReversal(time, _extreme, price, 1, volume, bidVolume, askVolume, tradeCount);

@@ -15,6 +15,7 @@ public abstract class PointAndFigureCustomBarType : CustomBarType
     /// reverse test measures against it.
     /// </summary>
     private double _boxSize;
+    private double _tickSize;
     private int _reversalBoxes = 3;
     private Candle _current;
     private bool _published;
@@ -42,6 +43,7 @@ public abstract class PointAndFigureCustomBarType : CustomBarType
         // negative.
         var tickSize = Math.Max(context?.TickSize ?? 0.01, double.Epsilon);
         _boxSize = boxTicks * tickSize;
+        _tickSize = tickSize;
         // The Renko reversal setting is reused as the number of boxes a reversal needs, at least
         // one.
         _reversalBoxes = Math.Max(1, context?.DataSeriesParams?.RenkoReversalTicks ?? 3);
@@ -79,7 +81,7 @@ public abstract class PointAndFigureCustomBarType : CustomBarType
             // Example: box size 0.10 and open 100.00 means a tick at 100.10 sets direction up and
             // 99.90 sets it down.
             var distance = tick.Price - _current.O;
-            if (Math.Abs(distance) < _boxSize)
+            if (Math.Abs(distance) < _boxSize - _tickSize * 1e-9)
             {
                 CustomBarTypeCandles.UpdateVolumeOnly(_current, tick);
                 Publish(updates);

@@ -15,6 +15,7 @@ public sealed class RangeBarBuilder : IBarBuilder
     private Candle? _current;
     private bool _currentPublished;
     private double _rangeSize;
+    private double _tickSize;
 
     public BarType BarType => BarType.Range;
 
@@ -37,6 +38,7 @@ public sealed class RangeBarBuilder : IBarBuilder
         double tickSize = Math.Max(context?.TickSize ?? 0.01, double.Epsilon);
         int rangeTicks = Math.Max(1, context?.DataSeriesParams?.DataSeriesValue ?? DefaultRangeTicks);
         _rangeSize = rangeTicks * tickSize;
+        _tickSize = tickSize;
         _current = null;
         _currentPublished = false;
     }
@@ -115,9 +117,9 @@ public sealed class RangeBarBuilder : IBarBuilder
         UpdateCurrent(time, price, volume, bidVolume, askVolume, tradeCount);
         PublishCurrent(updates, false);
 
-        // Ranges are compared unrounded, so floating-point error at the exact size can delay the
-        // close by one tick.
-        if (_current.H - _current.L < _rangeSize)
+        // A billionth of a tick absorbs floating-point error, so a range of exactly the size closes
+        // the bar.
+        if (_current.H - _current.L < _rangeSize - _tickSize * 1e-9)
         {
             return updates;
         }
