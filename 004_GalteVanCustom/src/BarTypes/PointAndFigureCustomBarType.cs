@@ -39,9 +39,11 @@ public abstract class PointAndFigureCustomBarType : CustomBarType
         // A missing or non-positive data series value falls back to at least one box tick, so the
         // box size is never zero.
         var boxTicks = Math.Max(1, context?.DataSeriesParams?.DataSeriesValue ?? 10);
-        // Clamping to double.Epsilon keeps the box size positive even if the tick size is zero or
-        // negative.
-        var tickSize = Math.Max(context?.TickSize ?? 0.01, double.Epsilon);
+        // A missing or non-positive tick size falls back to the default, so each box step moves the
+        // close and the loops below end.
+        var tickSize = context?.TickSize ?? 0.01;
+        if (!(tickSize > 0))
+            tickSize = 0.01;
         _boxSize = boxTicks * tickSize;
         _tickSize = tickSize;
         // The Renko reversal setting is reused as the number of boxes a reversal needs, at least
