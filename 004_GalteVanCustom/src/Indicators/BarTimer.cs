@@ -305,15 +305,28 @@ namespace GalteVan.Custom.Indicators
 
             _currentBarTime = lastCandle.t;
 
-            // The period is inferred from the gap between the last two candles, e.g. 10:00 and
-            // 10:05 give 5 minutes. A zero or negative gap keeps the previous period, which starts
-            // at one minute.
+            // The period is inferred from the shorter of the last two candle gaps, e.g. 10:00 and
+            // 10:05 give 5 minutes, so a session gap before the current bar is not taken as the
+            // period. A zero or negative gap keeps the previous period, which starts at one minute.
             if (currentBarIndex > 0)
             {
                 var previousCandle = candles[currentBarIndex - 1];
                 if (previousCandle != null)
                 {
                     var detectedPeriod = _currentBarTime - previousCandle.t;
+                    if (currentBarIndex > 1)
+                    {
+                        var earlierCandle = candles[currentBarIndex - 2];
+                        if (earlierCandle != null)
+                        {
+                            var earlierPeriod = previousCandle.t - earlierCandle.t;
+                            if (earlierPeriod > TimeSpan.Zero && earlierPeriod < detectedPeriod)
+                            {
+                                detectedPeriod = earlierPeriod;
+                            }
+                        }
+                    }
+
                     if (detectedPeriod > TimeSpan.Zero)
                     {
                         _barPeriod = detectedPeriod;
