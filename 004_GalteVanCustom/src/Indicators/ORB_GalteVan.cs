@@ -485,7 +485,7 @@ namespace GalteVan.Custom.Indicators
             if (_activeDirection == 0)
                 return;
 
-            bool newHit = UpdateTargetHitState(tick.C);
+            bool newHit = TargetCrossSource != OrbTargetCrossSource.Close && UpdateTargetHitState(tick.C);
             if (!newHit)
                 return;
 
@@ -1256,7 +1256,7 @@ namespace GalteVan.Custom.Indicators
             }
 
             for (int i = unprocessed.Count - 1; i >= 0; i--)
-                ProcessConfirmationCandle(bars[unprocessed[i]], queueSignalForPrimaryBar: false, publishPresentation: false);
+                ProcessConfirmationCandle(bars[unprocessed[i]], queueSignalForPrimaryBar: true, publishPresentation: false);
 
             if (unprocessed.Count > 0)
                 PublishConfirmationPresentation();
@@ -1355,7 +1355,8 @@ namespace GalteVan.Custom.Indicators
                     : bearOutside && _shortArmed
                         ? -1
                         : confirmationBar.C >= mid ? 1 : -1;
-                AdaptiveOrbResult result = AdaptiveOrbTargetEngine.Evaluate(BuildEngineInput(direction, atr));
+                AdaptiveOrbResult result = AdaptiveOrbTargetEngine.Evaluate(
+                    BuildEngineInput(direction, atr, confirmationBar.H, confirmationBar.L, confirmationBar.C));
                 bool counterBias = IsCounterBias(direction, result.CompositeBiasScore);
                 _latestRequiredQuality = counterBias && UseCompositeBias
                     ? Math.Max(MinimumBreakoutQuality, CounterBiasMinimumQuality)
@@ -1409,7 +1410,7 @@ namespace GalteVan.Custom.Indicators
 
         private static bool IsCounterBias(int direction, double compositeBiasScore)
         {
-            return direction > 0 ? compositeBiasScore < 0 : compositeBiasScore > 0;
+            return compositeBiasScore < 0;
         }
 
         private void AcceptBreakout(int direction, AdaptiveOrbResult result, ICandle confirmationBar = null)
@@ -1493,22 +1494,27 @@ namespace GalteVan.Custom.Indicators
 
         private AdaptiveOrbInput BuildEngineInput(int direction, double atr)
         {
+            return BuildEngineInput(direction, atr, High[0], Low[0], Close[0]);
+        }
+
+        private AdaptiveOrbInput BuildEngineInput(int direction, double atr, double high, double low, double close)
+        {
             double width = _sessionHigh - _sessionLow;
-            double barRange = Math.Max(EffectiveTickSize(), High[0] - Low[0]);
+            double barRange = Math.Max(EffectiveTickSize(), high - low);
             double displacement = direction > 0
-                ? Math.Max(0, Close[0] - _sessionHigh) / Math.Max(atr, EffectiveTickSize())
-                : Math.Max(0, _sessionLow - Close[0]) / Math.Max(atr, EffectiveTickSize());
+                ? Math.Max(0, close - _sessionHigh) / Math.Max(atr, EffectiveTickSize())
+                : Math.Max(0, _sessionLow - close) / Math.Max(atr, EffectiveTickSize());
             double closeLocation = direction > 0
-                ? (Close[0] - Low[0]) / barRange
-                : (High[0] - Close[0]) / barRange;
+                ? (close - low) / barRange
+                : (high - close) / barRange;
             double wickRejection = direction > 0
-                ? (High[0] - Close[0]) / barRange
-                : (Close[0] - Low[0]) / barRange;
+                ? (high - close) / barRange
+                : (close - low) / barRange;
 
             return new AdaptiveOrbInput
             {
                 Direction = direction,
-                CurrentPrice = Close[0],
+                CurrentPrice = close,
                 OpeningRangeHigh = _sessionHigh,
                 OpeningRangeLow = _sessionLow,
                 Atr = atr,
