@@ -258,8 +258,9 @@ namespace GalteVan.Custom.Indicators
                 // of 1 goes to no level, though _totalVolume still counts it.
                 var volumePerStep = volume / priceSteps;
 
-                for (double price = candle.L; price <= candle.H; price += priceLevel)
+                for (int step = 0; step < priceSteps; step++)
                 {
+                    var price = candle.L + step * priceLevel;
                     // Snaps to a multiple of the level size so that prices from different candles
                     // share keys. With TickSize 0.25 and multiplier 2, the level is 0.5 and 101.3
                     // becomes 101.5.
