@@ -237,7 +237,7 @@ public sealed class CQGStandInServer : IAsyncDisposable
     /// <summary>The account's signed position in the contract (long positive, short negative).</summary>
     public long NetPosition(int accountId, uint contractId)
     {
-        lock (_sync) return Lots(accountId, contractId).Sum(x => x.IsShort ? -(long)x.Quantity : x.Quantity);
+        lock (_sync) return Lots(accountId, contractId).Sum(x => x.IsShort ? -x.Quantity : x.Quantity);
     }
 
     /// <summary>The users logged on through a socket that is still open.</summary>

@@ -258,7 +258,7 @@ namespace GalteVan.Tests
         {
             var flat = new Position { Instrument = EthUsdt, MarketPosition = MarketPosition.Flat, Quantity = 2, AverageEntryPrice = 100 };
             Assert.Equal(0, PositionPnlEstimator.CalculateGrossUnrealized(flat, 110));
-            Assert.Equal(0, PositionPnlEstimator.CalculateNetOpenPnl((Position?)null, "BinanceConnection", 110));
+            Assert.Equal(0, PositionPnlEstimator.CalculateNetOpenPnl(null, "BinanceConnection", 110));
             Assert.Equal(0, PositionPnlEstimator.EstimateOpenPositionFees(new Position { MarketPosition = MarketPosition.Long, Quantity = 2, AverageEntryPrice = 100 }, "BinanceConnection", 110));
         }
     }

@@ -167,7 +167,7 @@ namespace GalteVan.Core.TradeCopier
                 quantity,
                 masterPosition?.Instrument,
                 followerInstrument,
-                masterPosition?.AverageEntryPrice > 0 ? masterPosition.AverageEntryPrice : (double?)null);
+                masterPosition?.AverageEntryPrice > 0 ? masterPosition.AverageEntryPrice : null);
             if (signedQuantity < 0)
             {
                 quantity *= -1;
@@ -355,7 +355,7 @@ namespace GalteVan.Core.TradeCopier
                 HasOppositePosition = false,
                 LastError = requiresReconciliation ? reconciliationError : error,
                 LastCheckedAt = DateTime.Now,
-                LastHealthyAt = !isPaused && isConnected && isActive ? DateTime.Now : (DateTime?)null,
+                LastHealthyAt = !isPaused && isConnected && isActive ? DateTime.Now : null,
                 AccountBalance = account?.StartingCapital ?? 0,
                 Equity = displayEquity,
                 RealizedPnL = displayRealized,

@@ -151,7 +151,7 @@ namespace GalteVan.Custom.Indicators
             this ScriptApiV2 api,
             int period,
             ScriptOptions? options = null)
-            => ATR(api, (ISeries<double>?)null, period, options);
+            => ATR(api, null, period, options);
 
         public static V2ATR ATR(
             this ScriptApiV2 api,
@@ -168,7 +168,7 @@ namespace GalteVan.Custom.Indicators
             this ScriptApiV2 api,
             int period,
             ScriptOptions? options = null)
-            => EMA(api, (ISeries<double>?)null, period, options);
+            => EMA(api, null, period, options);
 
         public static V2EMA EMA(
             this ScriptApiV2 api,
@@ -185,7 +185,7 @@ namespace GalteVan.Custom.Indicators
             this ScriptApiV2 api,
             int period,
             ScriptOptions? options = null)
-            => SMA(api, (ISeries<double>?)null, period, options);
+            => SMA(api, null, period, options);
 
         public static V2SMA SMA(
             this ScriptApiV2 api,
@@ -203,7 +203,7 @@ namespace GalteVan.Custom.Indicators
             int period,
             int smooth = 3,
             ScriptOptions? options = null)
-            => RSI(api, (ISeries<double>?)null, period, smooth, options);
+            => RSI(api, null, period, smooth, options);
 
         public static V2RSI RSI(
             this ScriptApiV2 api,
@@ -227,7 +227,7 @@ namespace GalteVan.Custom.Indicators
             int slowPeriod,
             int smoothPeriod,
             ScriptOptions? options = null)
-            => MACD(api, (ISeries<double>?)null, fastPeriod, slowPeriod, smoothPeriod, options);
+            => MACD(api, null, fastPeriod, slowPeriod, smoothPeriod, options);
 
         public static V2MACD MACD(
             this ScriptApiV2 api,

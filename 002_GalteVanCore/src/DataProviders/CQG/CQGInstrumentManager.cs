@@ -38,7 +38,7 @@ public class CQGInstrumentManager : BaseInstrumentManager<CQGInstrumentViewModel
     private readonly CQG _connection;
     public CQGInstrumentManager(CQG connection) : base(connection)
     {
-        _connection = (CQG) connection;
+        _connection = connection;
         InstrumentColumnCustomization = SystemOptions.Instance.GetViewOption("CQGInstruments", "Symbol", "Description", "InstrumentType", "ExchangeAbbreviation", "Currency", "TickSize");
     }
 

@@ -47,7 +47,7 @@ public static class DxFeedEndpoints
         // value is URL-encoded.
         var data = (JObject)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(request, Settings), Settings);
         return string.Join("&",
-            from j in ((JToken)data).Children().Cast<JProperty>()
+            from j in data.Children().Cast<JProperty>()
             where j.Value != null
             select j.Name + "=" + WebUtility.UrlEncode(j.Value.ToString())
         );

@@ -509,7 +509,7 @@ namespace GalteVan.Core.DataProviders.Hyperliquid
             if (referencePrice <= 0)
                 return 0.000001d;
 
-            return Math.Pow(10d, (double)(-ResolveSignificantFigureDecimalPlaces(referencePrice)));
+            return Math.Pow(10d, -ResolveSignificantFigureDecimalPlaces(referencePrice));
         }
     }
 }

@@ -78,7 +78,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
         // the page is the next cursor. Zero, negative or unparsable offsets are skipped. For
         // offsets 905, 903 and 0 the result is 903. No usable offset returns null, which ends
         // paging.
-        return offsets is { Count: > 0 } ? offsets.Min() : (long?)null;
+        return offsets is { Count: > 0 } ? offsets.Min() : null;
     }
 
     private async Task EnrichSpotActualFeeRatesAsync(IReadOnlyList<KucoinInstrument> instruments, CancellationToken cancellationToken)

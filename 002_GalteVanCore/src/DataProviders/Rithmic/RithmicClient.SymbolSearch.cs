@@ -66,7 +66,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
 				if (value.LeaseCount == 0 && value.LivePrintLeaseCount == 0 && value.IsSubscribed)
 				{
 					value.IsSubscribed = false;
-					value.ActiveSubscriptionFlags = (SubscriptionFlags)0;
+					value.ActiveSubscriptionFlags = 0;
 					flag = true;
 				}
 			}
