@@ -279,8 +279,7 @@ public static class ResearchTrueWalkForwardAnalyzer
 
     private static string ResolveResult(ResearchTrueWalkForwardMetrics metrics)
     {
-        // Matches MinimumValidWindows.
-        if (metrics == null || metrics.WindowCount < 3)
+        if (metrics == null || metrics.WindowCount < MinimumValidWindows)
         {
             return "Insufficient valid true walk-forward windows";
         }
