@@ -90,6 +90,9 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                     continue;
                 }
 
+                var providerPositionSide = NormalizeProviderPositionSide(row["positionSide"]?.ToString());
+                var positionKey = BuildProviderPositionKey(symbol, providerPositionSide);
+
                 if (!TryResolveFuturesRoutingIdentity(
                         symbol,
                         instrument,
@@ -99,7 +102,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                         out var routingReason))
                 {
                     _reconciliationSafetyHolds[holdKey] = routingReason;
-                    seenPositionKeys.Add(BuildProviderPositionKey(symbol, NormalizeProviderPositionSide(row["positionSide"]?.ToString())));
+                    seenPositionKeys.Add(positionKey);
                     LogController.Print(
                         $"[KUCOIN] {routingReason}",
                         true);
@@ -120,7 +123,7 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                     var reason =
                         $"Position update blocked for {symbol}: KuCoin did not return CROSS or ISOLATED margin mode.";
                     _reconciliationSafetyHolds[holdKey] = reason;
-                    seenPositionKeys.Add(BuildProviderPositionKey(symbol, NormalizeProviderPositionSide(row["positionSide"]?.ToString())));
+                    seenPositionKeys.Add(positionKey);
                     LogController.Print(
                         $"[KUCOIN] {reason}",
                         true);
@@ -131,8 +134,6 @@ public sealed partial class KucoinClient : IDataProviderClient, IStreamingMarket
                 // still report the last known mode.
                 _futuresMarginModes[symbol] = marginMode;
 
-                var providerPositionSide = NormalizeProviderPositionSide(row["positionSide"]?.ToString());
-                var positionKey = BuildProviderPositionKey(symbol, providerPositionSide);
                 // A row blocked by routing or margin mode is counted as seen above, so its earlier
                 // slot stays tracked and is not reported flat after the loop.
                 seenPositionKeys.Add(positionKey);

@@ -210,15 +210,15 @@ namespace GalteVan.Core.DataProviders.Kucoin
                     _reconciliationSafetyHolds[holdKey] = pending;
                     continue;
                 }
+                var providerSide = NormalizeProviderPositionSide(item.PositionSide);
+                var providerPositionKey = BuildProviderPositionKey(item.Symbol, providerSide);
                 if (!TryResolveFuturesRoutingIdentity(item.Symbol, instrument, item.SettlementCurrency, item.AccountId, out var routing, out var error))
                 {
                     _reconciliationSafetyHolds[holdKey] = error;
-                    seenPositionKeys.Add(BuildProviderPositionKey(item.Symbol, NormalizeProviderPositionSide(item.PositionSide)));
+                    seenPositionKeys.Add(providerPositionKey);
                     LogController.Print("[KUCOIN-GATEWAY] " + error, true);
                     continue;
                 }
-                var providerSide = NormalizeProviderPositionSide(item.PositionSide);
-                var providerPositionKey = BuildProviderPositionKey(item.Symbol, providerSide);
                 var providerQuantity = DecimalToDouble(item.Quantity);
                 var quantity = Math.Abs(providerQuantity);
                 // Hedge-mode LONG and SHORT sides use the absolute quantity. For other sides the
