@@ -203,7 +203,8 @@ namespace GalteVan.Core.DataProviders.Kucoin
                 var holdKey = BuildFuturesScopedHoldKey("position", settlement, item.Symbol);
                 var instrument = ResolvePositionInstrument(item.Symbol);
                 // An unresolved instrument leaves the key out of seenPositionKeys. If the key was
-                // tracked before, the sweep below will publish it as flat while this hold is set.
+                // tracked before, the sweep below drops it from tracking without a flat update, as
+                // the instrument still does not resolve there, while this hold is set.
                 if (instrument == null)
                 {
                     var pending = $"Position update blocked for {item.Symbol}: the authoritative Futures instrument is not loaded.";
