@@ -75,6 +75,25 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task Connect_AfterTheConnectionTypeIsEditedToReal_ConnectsToTheRealPort()
+        {
+            var paperTws = Tws(17470);
+            var realTws = Tws(17471);
+            var connection = Load("Paper", "17470", "17471");
+            WaitFor(() => connection.IsConnected);
+
+            // Disconnect, Edit...: Real, then Connect.
+            connection.Disconnect();
+            var editor = new ConnectionEditor(connection);
+            editor.Fields.Single(x => x.Name == "ConnectionType").Text = "Real";
+            Assert.Null(editor.Save());
+            await connection.ConnectAsync();
+
+            WaitFor(() => connection.IsConnected);
+            Assert.Equal((0, 1), (paperTws.ConnectedClientCount, realTws.ConnectedClientCount));
+        }
+
+        [Fact]
         public async Task FindInstruments_ByTypeAndSymbol_GivesTheContractsOfThatType()
         {
             Tws(17410, Contracts());

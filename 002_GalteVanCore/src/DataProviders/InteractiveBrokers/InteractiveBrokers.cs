@@ -17,12 +17,11 @@ namespace GalteVan.Core.DataProviders.InteractiveBrokers;
 public class InteractiveBrokers : ConnectionBase, IDataProvider
 {
     /// <summary>
-    /// Static, so the credentials are shared by every InteractiveBrokers instance, and the last
-    /// Connect call wins.
+    /// This connection's credentials, set by its Connect.
     /// </summary>
-    private static string _password;
+    private string _password;
 
-    private static string _userName;
+    private string _userName;
 
     private IDataProviderClient _client;
 
@@ -41,9 +40,9 @@ public class InteractiveBrokers : ConnectionBase, IDataProvider
     {
         get
         {
-            // Created once and cached. It uses the credentials, paper or real mode and the TWS
-            // address ("host:port") as they were on first access, so later option changes have no
-            // effect on this instance. Reading this before Connect has set _options throws.
+            // Cached, and made again at each connect while disconnected. It uses the credentials,
+            // paper or real mode and the TWS address ("host:port") as they were when it was made.
+            // Reading this before Connect has set _options throws.
             _client ??= new InteractiveBrokersClient(new()
             {
                 UserName = _userName,
@@ -96,6 +95,9 @@ public class InteractiveBrokers : ConnectionBase, IDataProvider
         // false.
         _isServerPaperSupported = _options.ConnectionType == ConnectionType.Paper;
         _isBrokerSupported = _options.ConnectionType == ConnectionType.Real;
+        // Options edited since the last client was made (Edit...) are used from this connect.
+        if (!IsConnected)
+            _client = null;
 
         try
         {
