@@ -202,7 +202,7 @@ namespace GalteVan.Tests
         }
 
         [Fact]
-        public async Task GetInstruments_KeepsOnlyApprovedOutrightFutures_AndSearchSkipsUnapprovedRoots()
+        public async Task GetInstruments_KeepsOnlyApprovedOutrightFutures_WithTheirTickSizes_AndSearchSkipsUnapprovedRoots()
         {
             // Only COMEX is listed, so only its four approved roots are searched.
             RithmicSimulation.Reset();
@@ -222,6 +222,8 @@ namespace GalteVan.Tests
             Assert.Equal(new[] { "GCZ5", "HGZ5", "MGCZ5" }, instruments.Select(instrument => instrument.Symbol).OrderBy(symbol => symbol));
             var gold = instruments.Single(instrument => instrument.Symbol == "GCZ5");
             Assert.Equal(("COMEX", "Future", "GC", "GC 12-25"), (gold.Exchange, gold.ProductType, gold.Product, gold.Name));
+            // Each contract keeps its own tick size.
+            Assert.Equal(new[] { 0.1, 0.0005, 0.1 }, instruments.OrderBy(instrument => instrument.Symbol).Select(instrument => instrument.TickSize));
 
             var client = (RithmicClient)connection.Client;
             Assert.Empty(client.SearchSymbols("COMEX", "ALI"));

@@ -241,7 +241,7 @@ namespace GalteVan.Core.DataProviders.Rithmic
                                             Type = productType,
                                             Product = ExtractProductRootForDisplay(refData.Symbol),
                                             DpId = refData.Symbol,
-                                            TickSize = 0.01
+                                            TickSize = FuturesContractSpecs.TryResolve(refData.Symbol, out var spec) ? spec.TickSize : 0.01
                                         });
                                     }
                                 }

@@ -153,11 +153,10 @@ namespace GalteVan.Core.DataProviders.Rithmic
                     LogController.PrintDebug("[RITHMIC] Repository connect point: " + connectionProfile.RepositoryConnectPoint);
                     try
                     {
-                        _engine.loginRepository(callbacks, RithmicConstants.DEFAULT_ENVIRONMENT_KEY, _configuration.UserName, _configuration.Password, connectionProfile.RepositoryConnectPoint);
-                        // The status is set after the call, so a callback that reports LoggedIn or
-                        // LoginFailed before this line would be overwritten and the loop would
-                        // wait the full 30 seconds.
+                        // Set before the call, so a callback that reports LoggedIn or LoginFailed
+                        // while the call runs is not overwritten.
                         callbacks.RepositoryLoginStatus = RithmicCallbacks.LoginStatus.LoginInProgress;
+                        _engine.loginRepository(callbacks, RithmicConstants.DEFAULT_ENVIRONMENT_KEY, _configuration.UserName, _configuration.Password, connectionProfile.RepositoryConnectPoint);
 
                         // Polls once a second for up to 30 seconds; it ends early on either
                         // LoggedIn or LoginFailed.
