@@ -670,6 +670,37 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task ThirdChart_SubscribingWhileTheFirstTakesABatch_LeavesThatBatchToTheSecond_AndGetsTheNext()
+        {
+            var connection = await Load();
+            SimulatedDxFeed.Register(LiveAddress, ((DxFeedClient)connection.Client).Token);
+            var request = connection.Client.GetLiveDataRequest(Series("AAPL", DataSeriesType.Minute, periodEnd: DateTime.UtcNow));
+            var (first, second, third) = (new Receiver(), new Receiver(), new Receiver());
+            var (taking, subscribed) = (new SemaphoreSlim(0), new SemaphoreSlim(0));
+            // Two AAPL charts are open; the first is still busy with the first batch when a third opens.
+            connection.Client.SubscribeToLive(request, (symbol, candles) =>
+            {
+                first.Callback(symbol, candles);
+                if (first.Batches.Count == 1)
+                {
+                    taking.Release();
+                    subscribed.Wait(10000);
+                }
+            });
+            connection.Client.SubscribeToLive(request, second.Callback);
+
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 1));
+            Assert.True(await taking.WaitAsync(10000));
+            connection.Client.SubscribeToLive(request, third.Callback);
+            subscribed.Release();
+            SimulatedDxFeed.Publish(LiveAddress, "AAPL", Tick(DateTime.UtcNow, 2));
+
+            Assert.True(await WaitUntil(() => second.Prices.Contains(2) && third.Prices.Contains(2)));
+            Assert.Equal(new[] { 1.0, 2.0 }, second.Prices);
+            Assert.Equal(new[] { 2.0 }, third.Prices);
+        }
+
+        [Fact]
         public async Task SubscribeToLive_WithoutALogin_IsRefusedByTheFeed_AndLogged()
         {
             var loggedIn = await Load();

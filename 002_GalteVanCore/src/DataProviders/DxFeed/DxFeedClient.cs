@@ -513,9 +513,15 @@ public class DxFeedClient : IDataProviderClient
                  // The symbol comes from the first dxFeed candle; the code assumes a batch is never
                  // empty.
                  var symbol = tickEvents.First().EventSymbol.BaseSymbol;
-                 // Iterates without the lock; an AddCallback or RemoveCallback during delivery can
-                 // make this enumeration throw.
-                 foreach (var callback in _callbacks)
+                 // Iterates a copy taken under the lock, so an AddCallback or RemoveCallback during
+                 // delivery does not break it; a callback added meanwhile gets the next batch.
+                 Action<string, IEnumerable<ICandle>>[] callbacks;
+                 lock (_lock)
+                 {
+                     callbacks = _callbacks.ToArray();
+                 }
+
+                 foreach (var callback in callbacks)
                  {
                      callback.Invoke(symbol, ticksCopy);
                  }
