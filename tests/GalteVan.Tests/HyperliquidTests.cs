@@ -458,6 +458,25 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public async Task AccountSocket_WhoseHandlerTimesOut_ReconnectsAndStreamsAgain()
+        {
+            var server = await Server();
+            server.Deposit(MainWallet, 1000m);
+            var states = 0;
+            // The first balance push meets a handler whose HTTP call timed out.
+            await using var socket = new HyperliquidAccountWebSocketClient(new Uri($"ws://127.0.0.1:{server.BaseAddress.Port}/ws"), MainWallet,
+                (channel, _) => channel == "clearinghouseState" && Interlocked.Increment(ref states) == 1
+                    ? Task.FromException(new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout of 100 seconds elapsing."))
+                    : Task.CompletedTask,
+                (_, _) => { });
+            await socket.StartAsync(CancellationToken.None);
+
+            // Five seconds later the socket connects again and gets the balances anew.
+            WaitFor(() => states == 2);
+            Assert.True(socket.IsRunning);
+        }
+
+        [Fact]
         public async Task AccountState_EmptyPerpsFallBackToSpotUsdc_FundedPerpsWinOverSpot()
         {
             var server = await Server();
