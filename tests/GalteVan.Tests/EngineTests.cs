@@ -264,6 +264,26 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task ChangeMovesTheStopAndTheLimitOfAStopLimitOrder()
+    {
+        // One strategy without an account (a backtest) changes its own order, the other's account does.
+        var context = Context(10, 11);
+        var backtest = new PlainStrategy();
+        var live = new PlainStrategy { Account = new Account { AccountType = AccountType.LocalPaper, StartingCapital = 25000 } };
+        context.AddScript(backtest);
+        context.AddScript(live);
+        context.Calculate();
+        await GoRealTime(context, 11.5);
+
+        foreach (var strategy in new[] { backtest, live })
+        {
+            var order = strategy.SubmitOrder(0, OrderAction.Buy, OrderType.StopLimit, 1, 12.25, 12);
+            strategy.Ctx.Orders.Change(order.Guid, limitPrice: 12.75, stopPrice: 12.5);
+            Assert.Equal((OrderState.Working, 12.75, 12.5), (order.OrderState, order.LimitPrice, order.StopPrice));
+        }
+    }
+
+    [Fact]
     public void CachedIndicatorsAreReusedAndRunBeforeTheirUser()
     {
         var context = Context(10, 12, 14, 16, 18);

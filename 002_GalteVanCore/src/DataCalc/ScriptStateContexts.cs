@@ -174,7 +174,7 @@ public sealed class ScriptOrdersContext
         if (limitPrice.HasValue)
             account.ChangeOrderPrice(orderId, limitPrice.Value);
         if (stopPrice.HasValue)
-            account.ChangeOrderPrice(orderId, stopPrice.Value);
+            account.ChangeOrderStopPrice(orderId, stopPrice.Value);
     }
 
     /// <summary>
@@ -305,9 +305,9 @@ public sealed class ScriptOrdersContext
     }
 
     /// <summary>
-    /// What Account.ChangeOrderQuantity and ChangeOrderPrice do to a tracked order: a price moves
-    /// the stop of a stop-market or MIT order and the limit of any other; non-positive values are
-    /// ignored.
+    /// What Account.ChangeOrderQuantity, ChangeOrderPrice and ChangeOrderStopPrice do to a tracked
+    /// order: a limit price moves the stop of a stop-market or MIT order and the limit of any other,
+    /// a stop price moves the stop; non-positive values are ignored.
     /// </summary>
     private static void ChangeOwnOrder(Order order, double? quantity, double? limitPrice, double? stopPrice)
     {
@@ -317,9 +317,9 @@ public sealed class ScriptOrdersContext
             order.RemainingQuantity = Math.Max(0, quantity.Value - order.FilledQuantity);
         }
 
-        foreach (var price in new[] { limitPrice, stopPrice }.Where(price => price > 0))
+        foreach (var (price, isStop) in new[] { (limitPrice, false), (stopPrice, true) }.Where(change => change.Item1 > 0))
         {
-            if (order.OrderType is OrderType.StopMarket or OrderType.MIT)
+            if (isStop || order.OrderType is OrderType.StopMarket or OrderType.MIT)
                 order.StopPrice = price.Value;
             else
                 order.LimitPrice = price.Value;

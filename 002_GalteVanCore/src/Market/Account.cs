@@ -377,6 +377,19 @@ public class Account : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Moves the order's stop price (its trigger).
+    /// </summary>
+    public void ChangeOrderStopPrice(string orderId, double stopPrice)
+    {
+        Order order = FindOrder(orderId);
+        if (order == null || IsFinal(order.OrderState) || stopPrice <= 0)
+            return;
+
+        order.StopPrice = stopPrice;
+        SendChange(order);
+    }
+
+    /// <summary>
     /// Cancels the tracked order whose Guid or provider id is orderId and waits until the cancel is
     /// done (local paper) or sent. True as well when the order is already final (nothing is left
     /// to cancel); false when the order is not tracked here; a routing failure is thrown.
