@@ -1,11 +1,13 @@
 using GalteVan.Core.Classes;
 using GalteVan.Core.Controllers;
 using GalteVan.Core.DataProviders.Common;
+using GalteVan.Core.DataProviders.Enums;
 using GalteVan.Core.DataProviders.ServerApi;
 using GalteVan.Core.DataProviders.ServerApi.Models;
 using GalteVan.Core.Market;
 using GalteVan.DB.DAL;
 using GalteVan.Model.Model;
+using GalteVan.Model.Model.ServerApi;
 using PlatformApiStandIn;
 
 namespace GalteVan.Tests
@@ -119,6 +121,19 @@ namespace GalteVan.Tests
             Assert.Equal(esHour, info.StrategyId);
             Assert.Equal(2, info.PeriodNumber);
             Assert.Equal("es-h1 period 2", info.Strategy);
+        }
+
+        [Fact]
+        public async Task GetRequest_OfAFile_ReadsTheDecompressedBody()
+        {
+            var body = new MemoryStream();
+            using (var gzip = new System.IO.Compression.GZipStream(body, System.IO.Compression.CompressionMode.Compress, true))
+                gzip.Write(System.Text.Encoding.UTF8.GetBytes("{\"StrategyId\":7,\"PeriodNumber\":2,\"Strategy\":\"text\"}"));
+            var processor = new ServerAPIProcessor(null, null, null) { RequestClient = new RequestClient(new HttpClient(new FileHandler(body.ToArray()))) };
+
+            var info = await processor.ProcessGetRequest<StrategyInfo>(new EndpointData(new Uri("http://127.0.0.1/strategy.gz"), EndpointSecurityType.None), 5000, "file");
+
+            Assert.Equal((7, 2, "text"), (info.StrategyId, info.PeriodNumber, info.Strategy));
         }
 
         [Fact]
@@ -293,6 +308,15 @@ namespace GalteVan.Tests
                 context.Connections.Remove(context.Connections.Single(x => x.Id == row.Id));
                 context.SaveChanges();
             }
+        }
+
+        /// <summary>
+        /// Answers every request with the given body.
+        /// </summary>
+        private sealed class FileHandler(byte[] body) : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
         }
     }
 }

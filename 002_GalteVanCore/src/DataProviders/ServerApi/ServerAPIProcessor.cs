@@ -313,14 +313,15 @@ public class ServerAPIProcessor : IAPIProcessor
 
         try
         {
-            // The body is copied to one temp file and decompressed into a second. Both are deleted
-            // in finally, even when the copy or the decompression throws.
+            // The body is copied to one temp file and decompressed into a second, which is read as
+            // JSON. Both are deleted in finally, even when the copy or the decompression throws.
             using (var fs = new FileStream(sourceTempPath, FileMode.Create))
             {         
                 await message.Content.CopyToAsync(fs);
             }
 
             Decompress(sourceTempPath, targetTempPath); 
+            messageObject = JsonConvert.DeserializeObject<T>(File.ReadAllText(targetTempPath));
         }
         finally
         {
