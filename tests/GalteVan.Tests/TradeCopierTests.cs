@@ -268,6 +268,25 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void Configurations_OfAFileLockedAtLoad_AreKeptInABackupWhenTheNextSaveOverwritesIt()
+        {
+            WithHome(() =>
+            {
+                var stored = new TradeCopierConfiguration { Name = "Stored", MasterAccountName = "Lead" };
+                var first = NewConfigurationManager();
+                first.SaveConfiguration(stored);
+
+                TradeCopierConfigurationManager manager;
+                using (new FileStream(Path.Combine(first.GetConfigurationDirectory(), "configurations.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    manager = NewConfigurationManager();
+                Assert.Empty(manager.GetAllConfigurations());
+                manager.SaveConfiguration(new TradeCopierConfiguration { Name = "New", MasterAccountName = "Lead" });
+
+                Assert.Contains(stored.Id.ToString(), File.ReadAllText(Assert.Single(manager.GetBackupFiles())));
+            });
+        }
+
+        [Fact]
         public void Configurations_CopyOnlyTheWhitelist_AndKeepAConnectionMappingOnItsConnection()
         {
             var config = new TradeCopierConfiguration

@@ -462,6 +462,7 @@ namespace GalteVan.Core.TradeCopier;
         private readonly string _defaultConfigPath;
         private readonly JsonSerializerOptions _jsonOptions;
         private List<TradeCopierConfiguration> _configurations;
+        private bool _loadFailed;
 
         /// <summary>
         /// Gets the singleton instance
@@ -511,9 +512,11 @@ namespace GalteVan.Core.TradeCopier;
         public void LoadConfigurations()
         {
             // A missing, unreadable or corrupt file results in an empty list, and the failure is
-            // only logged. Saving after that overwrites the file with what remains.
+            // only logged. Saving after a failed load backs the file up before overwriting it with
+            // what remains.
             try
             {
+                _loadFailed = false;
                 if (!File.Exists(_defaultConfigPath))
                 {
                     LogController.Print("No Trade Copier configuration file found, starting with empty configuration list", true);
@@ -532,6 +535,7 @@ namespace GalteVan.Core.TradeCopier;
                 LogController.Print("Failed to load Trade Copier configurations: " + ex.Message, true);
                 LogController.Print(ex.ToString(), true);
                 _configurations = new List<TradeCopierConfiguration>();
+                _loadFailed = true;
             }
         }
 
@@ -544,8 +548,14 @@ namespace GalteVan.Core.TradeCopier;
             // were not persisted.
             try
             {
+                // The file that failed to load still holds the configurations the list lacks; as
+                // a restore does, it is backed up before being overwritten, and a failed backup
+                // stops the save.
+                if (_loadFailed && File.Exists(_defaultConfigPath))
+                    CreateBackup();
                 var json = JsonSerializer.Serialize(_configurations, _jsonOptions);
                 File.WriteAllText(_defaultConfigPath, json);
+                _loadFailed = false;
                 LogController.Print($"Saved {_configurations.Count} Trade Copier configuration(s)", true);
             }
             catch (Exception ex)
