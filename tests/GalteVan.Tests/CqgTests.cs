@@ -13,6 +13,8 @@ using GalteVan.Core.Enums;
 using GalteVan.Core.Market;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
+using ProtoBuf;
+using CqgRequests = GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest;
 using CqgOrderStatus = GalteVan.Core.DataProviders.CQG.Models.WebSocket.Shared.OrderStatus;
 using Order = GalteVan.Core.Market.Order;
 using OrderType = GalteVan.Core.Enums.OrderType;
@@ -283,6 +285,19 @@ namespace GalteVan.Tests
             await account.SubmitPreparedOrderAsync(stop, es);
             Assert.True(await WaitUntil(() => LogController.SnapshotLogLines().Any(x => x.Contains("Order rejected: A stop price is required for STP and STL orders."))));
             Assert.Single(_server.GetOrders());
+        }
+
+        // Messages of CQG's protocol that the client's socket carries, written and read back as
+        // protobuf frames.
+
+        [Fact]
+        public void ApproveOrder_Rejection_IsWrittenWithItsAction()
+        {
+            var sent = new CqgRequests.ApproveOrder { OrderId = "O-7", AccountId = Account, Action = CqgRequests.Enums.Action.APPROVE_ORDER_ACTION_REJECT, WhenUtcTimestamp = new DateTime(2026, 3, 2, 14, 30, 0, DateTimeKind.Utc) };
+
+            var read = Serializer.DeepClone(sent);
+
+            Assert.Equal(("O-7", Account, CqgRequests.Enums.Action.APPROVE_ORDER_ACTION_REJECT, sent.WhenUtcTimestamp), (read.OrderId, read.AccountId, read.Action, read.WhenUtcTimestamp));
         }
 
         [Fact]

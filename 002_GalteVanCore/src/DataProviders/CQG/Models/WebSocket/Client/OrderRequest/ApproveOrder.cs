@@ -22,11 +22,10 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest
     public int AccountId { get; set; }
 
     /// <summary>
-    /// The property type is System.Action, a delegate, even though it sits at tag 3 of the wire
-    /// contract.
+    /// Approve or reject, carried under tag 3; approve is 0, the default.
     /// </summary>
     [ProtoMember(3)]
-    public System.Action Action { get; set; }
+    public Enums.Action Action { get; set; }
 
     /// <summary>
     /// Non-nullable well-known Timestamp that is always written; set it to the UTC request time.
