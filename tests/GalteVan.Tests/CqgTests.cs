@@ -301,6 +301,26 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void Order_CrossOrderParameters_AreWrittenWithTheOrder()
+        {
+            var cross = new CqgRequests.CrossOrderParameters
+            {
+                SideAllocations = new List<CqgRequests.SideAllocation>
+                {
+                    new CqgRequests.SideAllocation { SideId = 1, AccountId = Account, Qty = 2, Side = Side.SIDE_BUY },
+                    new CqgRequests.SideAllocation { SideId = 2, AccountId = Account + 1, Qty = 2, Side = Side.SIDE_SELL }
+                },
+                Price = 5000.25,
+                TransactionId = "X-1"
+            };
+
+            var read = Serializer.DeepClone(new CqgRequests.Order { AccountId = Account, ContractId = 1, ClOrderId = "C-1", OrderType = CqgRequests.Enums.OrderType.ORDER_TYPE_CROSS, CrossOrderParameters = cross }).CrossOrderParameters;
+
+            Assert.Equal((5000.25, "X-1"), (read.Price, read.TransactionId));
+            Assert.Equal(new[] { (Account, Side.SIDE_BUY), (Account + 1, Side.SIDE_SELL) }, read.SideAllocations.Select(x => (x.AccountId, x.Side)));
+        }
+
+        [Fact]
         public async Task InstrumentManager_FoundSymbolBecomesPlatformInstrumentWithResolvedDetails()
         {
             var connection = await Load();
