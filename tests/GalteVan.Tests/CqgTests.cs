@@ -321,6 +321,17 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void SideAllocation_Quantity_IsWrittenAsTheProtocolsDecimal()
+        {
+            using var wire = new MemoryStream();
+            Serializer.Serialize(wire, new CqgRequests.SideAllocation { SideId = 1, AccountId = Account, Qty = 2.5m, Side = Side.SIDE_BUY });
+            wire.Position = 0;
+
+            // The server reads field 4 as the protocol's Decimal message, the one Order.Qty is.
+            Assert.Equal(2.5m, (decimal)Serializer.Deserialize<SideAllocationQuantity>(wire).Qty);
+        }
+
+        [Fact]
         public async Task InstrumentManager_FoundSymbolBecomesPlatformInstrumentWithResolvedDetails()
         {
             var connection = await Load();
@@ -407,6 +418,16 @@ namespace GalteVan.Tests
         {
             var method = typeof(CQGInstrumentManager).GetMethod("ProviderInstrumentToInstrument", BindingFlags.Instance | BindingFlags.NonPublic)!;
             return Task.Run(() => (Instrument)method.Invoke(manager, new object[] { new CQGInstrumentViewModel(found, connection) })!);
+        }
+
+        /// <summary>
+        /// Field 4 of a side allocation as the server reads it: the protocol's Decimal message.
+        /// </summary>
+        [ProtoContract]
+        public sealed class SideAllocationQuantity
+        {
+            [ProtoMember(4)]
+            public GalteVan.Core.DataProviders.CQG.Models.WebSocket.Shared.Decimal Qty { get; set; } = new();
         }
 
         private static async Task<bool> WaitUntil(Func<bool> condition)

@@ -21,7 +21,7 @@ namespace GalteVan.Core.DataProviders.CQG.Models.WebSocket.Client.OrderRequest
         public ExternalAccount ExternalAccount{ get; set;}
 
         [global::ProtoBuf.ProtoMember(4)]
-        public decimal Qty{ get; set;}
+        public GalteVan.Core.DataProviders.CQG.Models.WebSocket.Shared.Decimal Qty{ get; set;}
 
         [global::ProtoBuf.ProtoMember(5)]
         public Side Side{ get; set;}
