@@ -332,6 +332,31 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void NewCompoundOrder_CompoundOrderAndPartialFillsHandling_AreWritten()
+        {
+            // One cancels the other: two working orders, used by their ids.
+            var sent = new CqgRequests.NewCompoundOrder
+            {
+                CompoundOrder = new CqgRequests.CompoundOrder
+                {
+                    Type = CompoundOrderType.TYPE_OCO,
+                    ClCompoundId = "B-1",
+                    CompoundOrderEntries = new List<CqgRequests.CompoundOrderEntry>
+                    {
+                        new CqgRequests.CompoundOrderEntry { UseOrder = new CqgRequests.UseOrder { OrderId = "101", AccountId = Account } },
+                        new CqgRequests.CompoundOrderEntry { UseOrder = new CqgRequests.UseOrder { OrderId = "102", AccountId = Account } }
+                    }
+                },
+                PartialFillsHandling = true
+            };
+
+            var read = Serializer.DeepClone(sent);
+
+            Assert.Equal((CompoundOrderType.TYPE_OCO, "B-1", true), (read.CompoundOrder?.Type, read.CompoundOrder?.ClCompoundId, read.PartialFillsHandling));
+            Assert.Equal(new[] { "101", "102" }, read.CompoundOrder!.CompoundOrderEntries.Select(x => x.UseOrder.OrderId));
+        }
+
+        [Fact]
         public async Task InstrumentManager_FoundSymbolBecomesPlatformInstrumentWithResolvedDetails()
         {
             var connection = await Load();
