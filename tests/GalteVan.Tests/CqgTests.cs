@@ -357,6 +357,22 @@ namespace GalteVan.Tests
         }
 
         [Fact]
+        public void ContractMetadata_TickSizesByPrice_KeepsEveryTier()
+        {
+            // An option ticking 0.05 below 3.00 and 0.10 from there up.
+            var sent = Contract(5, "ESH6C6000", "ES", 0.05, "OCAFPS", "ES Mar 26 Call 6000");
+            sent.TickSizesByPrice = new List<TickSizeByPrice>
+            {
+                new TickSizeByPrice { TickSize = 0.05, TickValue = 2.5, BoundaryPrice = 0 },
+                new TickSizeByPrice { TickSize = 0.1, TickValue = 5, BoundaryPrice = 3 }
+            };
+
+            var read = Serializer.DeepClone(sent);
+
+            Assert.Equal(new[] { (0.05, 0.0), (0.1, 3.0) }, read.TickSizesByPrice.Select(x => (x.TickSize, x.BoundaryPrice)));
+        }
+
+        [Fact]
         public async Task InstrumentManager_FoundSymbolBecomesPlatformInstrumentWithResolvedDetails()
         {
             var connection = await Load();

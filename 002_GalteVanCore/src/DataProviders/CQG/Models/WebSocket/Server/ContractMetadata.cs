@@ -80,10 +80,10 @@ public class ContractMetadata
     [ProtoMember(22)]
     public string InstrumentGroupDescription { get; set; }
     /// <summary>
-    /// This member holds a single TickSizeByPrice, while TickSizesByDte holds a list.
+    /// One TickSizeByPrice per price tier, so a list, as TickSizesByDte is.
     /// </summary>
     [ProtoMember(23)]
-    public TickSizeByPrice TickSizesByPrice { get; set; }
+    public List<TickSizeByPrice> TickSizesByPrice { get; set; }
     [ProtoMember(24)]
     public List<TickSizeByDateTillExpiration> TickSizesByDte { get; set; }
     /// <summary>
