@@ -252,8 +252,8 @@ public class CQGClient : IDataProviderClient
             }
 
             // When the snapshot for a scope completes, the buffered statuses of that scope are
-            // processed in one pass. Unlike live updates, this call is made directly rather than
-            // posted to the UI context.
+            // processed in one pass, posted to the UI context as live updates are, so on the UI
+            // thread the snapshot and the live batches do not touch the stores at the same time.
             if (serverMsg.TradeSnapshotCompletions != null)
             {
                 if (serverMsg.TradeSnapshotCompletions.Any())
@@ -264,12 +264,12 @@ public class CQGClient : IDataProviderClient
                         // processed before orders.
                         if (snapshot.SubscriptionScopes.Contains(SubscriptionScope.SUBSCRIPTION_SCOPE_POSITIONS))
                         {
-                            ProcessPositionsAsync(_initPositionsStatuses).FireAndForget();
+                            _sc.Post(t => ProcessPositionsAsync(_initPositionsStatuses).FireAndForget(), null);
                         }
 
                         if (snapshot.SubscriptionScopes.Contains(SubscriptionScope.SUBSCRIPTION_SCOPE_ORDERS))
                         {
-                            ProcessOrdersAsync(_initOrderStatuses).FireAndForget();
+                            _sc.Post(t => ProcessOrdersAsync(_initOrderStatuses).FireAndForget(), null);
                         }
                     }
                 }
