@@ -8,7 +8,9 @@ using GalteVan.DB.DAL.Repositories.Presets;
 using GalteVan.DB.DAL.Repositories.Settings;
 using GalteVan.Model.Model;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
 using System.Data.Common;
 using System.Text;
 
@@ -128,6 +130,47 @@ namespace GalteVan.Tests
                 Assert.Equal("Yellow", context.SystemOptions.Single(x => x.Code == "PriceLineColor").Value);
                 Assert.Equal("CQG", context.DataProviders.Single(x => x.Id == 3).Code);
                 Assert.Equal(47, context.SystemOptions.Count());
+            }
+        }
+
+        [Fact]
+        public void DatabaseMigrate_AsTheUpdateCommandRunsIt_RenamesProviderFiveToHistoricalData()
+        {
+            var factory = new DbContextFactory();
+            factory.Init(Path.Combine(_folder, "update"));
+
+            using var context = factory.GetContext();
+            context.Database.Migrate();
+
+            Assert.Equal("Historical Data|Historical Data",
+                context.DataProviders.Where(x => x.Id == 5).Select(x => x.Code + "|" + x.Name).Single());
+        }
+
+        [Fact]
+        public void Migrate_OnFileFromBeforeTheApiServerUrlUpdates_ClearsThePreFilledAddressBeforeTheDefaultIsSet()
+        {
+            var factory = new DbContextFactory();
+            factory.Init(Path.Combine(_folder, "old"));
+
+            using (var context = factory.GetContext())
+            {
+                context.GetService<IMigrator>().Migrate("20260728000000_AddStrategyRunHistory");
+                context.SystemOptions.Add(new SystemOption
+                {
+                    Id = 26, Name = "Api server url", Code = "ApiServerUrl", Category = "General", Group = "Api",
+                    Value = "https://apiserver.example/"
+                });
+                context.SaveChanges();
+            }
+
+            using (var context = factory.GetContext())
+            {
+                context.Migrate();
+
+                Assert.Equal("https://api-host.example", context.SystemOptions.Single(x => x.Code == "ApiServerUrl").Value);
+                var applied = context.Database.GetAppliedMigrations().ToList();
+                Assert.Contains("20260728003000_ClearDefaultApiServerUrl", applied);
+                Assert.Contains("20260728004000_RemoveApiServerUrlDefault", applied);
             }
         }
 

@@ -1,3 +1,5 @@
+using GalteVan.DB.DAL;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace GalteVan.DB.Migrations;
@@ -6,6 +8,8 @@ namespace GalteVan.DB.Migrations;
 /// Clear default API Server URL from database.
 /// This prevents connection errors on fresh installations where the URL doesn't exist.
 /// </summary>
+[DbContext(typeof(GalteVanContext))]
+[Migration("20260728003000_ClearDefaultApiServerUrl")]
 public class ClearDefaultApiServerUrl : Migration
 {
     /// <summary>

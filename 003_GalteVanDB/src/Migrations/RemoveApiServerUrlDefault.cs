@@ -1,3 +1,5 @@
+using GalteVan.DB.DAL;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace GalteVan.DB.Migrations
@@ -5,6 +7,8 @@ namespace GalteVan.DB.Migrations
     /// <summary>
     /// Remove pre-filled API Server URL from database.
     /// </summary>
+    [DbContext(typeof(GalteVanContext))]
+    [Migration("20260728004000_RemoveApiServerUrlDefault")]
     public class RemoveApiServerUrlDefault : Migration
     {
         /// <summary>

@@ -1,3 +1,5 @@
+using GalteVan.DB.DAL;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace GalteVan.DB.Migrations;
@@ -6,6 +8,8 @@ namespace GalteVan.DB.Migrations;
 /// Rename the imported historical data provider from NinjaTrader to a neutral name.
 /// NinjaTrader CSV export is only one compatible source format.
 /// </summary>
+[DbContext(typeof(GalteVanContext))]
+[Migration("20260511000000_RenameImportedHistoricalDataProvider")]
 public class RenameImportedHistoricalDataProvider : Migration
 {
     /// <summary>
